@@ -1,0 +1,47 @@
+using Velvodor.MQTTBase;
+using System;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+
+namespace Velvodor.MQTTPorts
+{
+    /// <summary>
+    /// Reading Smart Meter via SMA Client
+    /// </summary>
+    public class MQTT_SMClient : MQTT_ClientBase
+    {
+        #region Construction 
+
+        public MQTT_SMClient(MQTT_ConnectInfos connectInfos, MQTT_ClientInfos infos) : base(connectInfos, infos)
+        {
+        }
+
+        #endregion
+
+        #region Message handling device -> client  
+
+        public override void Received(string jsonMessage, string topic)
+        {
+            try
+            {
+                var eioMessage = JsonConvert.DeserializeObject<MQTTSmartMeterRoot>(jsonMessage);
+
+                if (RunningDevices.ContainsKey(eioMessage.DeviceID))
+                {
+                    ((MQTTSmartMeter)RunningDevices[eioMessage.DeviceID]).Received(eioMessage);
+                }
+                else
+                {
+                    StatusInfo = $"Device {eioMessage.DeviceID} not defined";
+                }
+            }
+            catch (Exception exc)
+            {
+                StatusInfo = MQTTDeviceManager.GetExceptionInfo("MQTT Message eventhandler", exc);
+            }
+        }
+        #endregion
+    }
+}

@@ -399,7 +399,7 @@ namespace Crossplatform.SSL
                     return true;
                 };
 
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(urlToRetrieveRootCAUpdate);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("SSL_ROOT_CA_URL") ?? urlToRetrieveRootCAUpdate);
                 req.Timeout = 15 * 1000; // 15 seconds
                 stream = req.GetResponse().GetResponseStream();
             }

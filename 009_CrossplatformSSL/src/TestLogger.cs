@@ -5,7 +5,7 @@ namespace Crossplatform.SSL
 {
     public static class TestLogger
     {
-        static readonly string logpath = @"c:\Temp\ssl_test.log";
+        static readonly string logpath = Path.Combine(Path.GetTempPath(), "ssl_test.log");
 
         public static void Log(string logMessage)
         {

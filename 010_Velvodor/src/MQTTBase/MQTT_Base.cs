@@ -1,26 +1,23 @@
 using Newtonsoft.Json;
 using MQTTnet;
-using MQTTnet.Client;
-using MQTTnet.Client.Connecting;
-using MQTTnet.Client.Disconnecting;
-using MQTTnet.Client.Options;
-using MQTTnet.Client.Subscribing;
-using MQTTnet.Client.Unsubscribing;
+using MQTTnet.Protocol;
 using Newtonsoft.Json.Linq;
 using Velvodor.MQTTBase;
 using Velvodor.MQTTPorts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Velvodor.MQTTBase
 {
     public static class MQTTDeviceManager
     {
-        private static MqttFactory m_mqttClientFactory = null;
+        private static MqttClientFactory m_mqttClientFactory = null;
         private static List<MQTT_ConnectInfos> m_connectionInfos = null;
 
         private static DateTime m_NextSubscriptionUpdate;
@@ -47,7 +44,7 @@ namespace Velvodor.MQTTBase
             {
                 m_mqttDeviceManagerState = 1;
                 if (m_mqttClientFactory != null) return; // already initialized
-                m_mqttClientFactory = new MqttFactory();
+                m_mqttClientFactory = new MqttClientFactory();
                 m_connectionInfos = new List<MQTT_ConnectInfos>();
                 // The first subscription and connected-state round comes one minute after
                 // initialization.
@@ -343,11 +340,10 @@ namespace Velvodor.MQTTBase
             {
                 if (client == null || !client.ConnectInfo.IsConnected) return false;
 
-                var message = new MqttApplicationMessageBuilder().WithTopic(client.ClientInfos.GetPublishTopic()).WithPayload(json2Send).WithAtLeastOnceQoS().Build();
-                // Wait with a timeout returns false on expiry rather than throwing, so a publish
-                // that times out still counts as success and refreshes LastReceived. The value is
-                // passed as milliseconds, while StartConnection treats ConnectTimeout as seconds.
-                client.ConnectInfo.Connection.MqttClient.PublishAsync(message).Wait(client.ConnectInfo.ConnectTimeout);
+                var message = new MqttApplicationMessageBuilder().WithTopic(client.ClientInfos.GetPublishTopic()).WithPayload(json2Send).WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce).Build();
+                // ConnectTimeout is in seconds, as in StartConnection; a publish not done by then
+                // counts as a timeout.
+                if (!client.ConnectInfo.Connection.MqttClient.PublishAsync(message).Wait(TimeSpan.FromSeconds(client.ConnectInfo.ConnectTimeout))) throw new TimeoutException();
                 client.ConnectInfo.Connection.UpdateLastReceived(DateTime.UtcNow.Ticks);
                 return true;
             } 
@@ -419,7 +415,7 @@ namespace Velvodor.MQTTBase
             {
                 if (connectInfos.Connection.MqttClient != null)
                 {
-                    connectInfos.Connection.MqttClient.DisconnectAsync(new MqttClientDisconnectOptions() { ReasonCode = MqttClientDisconnectReason.NormalDisconnection, ReasonString = "Client stopping!" }).Wait();
+                    connectInfos.Connection.MqttClient.DisconnectAsync(new MqttClientDisconnectOptions() { Reason = MqttClientDisconnectOptionsReason.NormalDisconnection, ReasonString = "Client stopping!" }).Wait();
                 }
                 if (connectInfos.Connection.MqttClient != null) connectInfos.Connection.MqttClient.Dispose();
             }
@@ -495,7 +491,7 @@ namespace Velvodor.MQTTBase
             connectInfos.Connection.IsConnecting = true;
             connectInfos.Connection.UpdateLastReceived(true);
 
-            IEnumerable<X509Certificate> certs = null;
+            IEnumerable<X509Certificate2> certs = null;
             if (!string.IsNullOrWhiteSpace(connectInfos.CertificateName))
             {
                 try
@@ -532,35 +528,38 @@ namespace Velvodor.MQTTBase
             else
                 addressFamily = AddressFamily.InterNetwork;
 
-            IMqttClientOptions mqttClientOptions;
+            MqttClientOptions mqttClientOptions;
             // TLS is used only when both requested and supported by the controller. Otherwise it
             // silently falls back to plain TCP on the same port.
             if (connectInfos.WithTLS && connectInfos.ControllerHasTLSSupport)
             {
-                mqttClientOptions = new MqttClientOptionsBuilder().WithTcpServer(delegate (MqttClientTcpOptions o) { o.BufferSize = 1024 * 2; o.Server = connectInfos.BrokerUrl; o.Port = connectInfos.Port; o.AddressFamily = addressFamily; })
+                mqttClientOptions = new MqttClientOptionsBuilder().WithEndPoint(new DnsEndPoint(connectInfos.BrokerUrl, connectInfos.Port, addressFamily)).WithTcpServer(delegate (MqttClientTcpOptions o) { o.BufferSize = 1024 * 2; o.AddressFamily = addressFamily; })
                     .WithCredentials(connectInfos.UserName, connectInfos.Password).WithClientId(connectInfos.ClientId + "_" + DateTime.UtcNow.ToString("yyMMdd_HHmmss"))
-                    .WithTls(delegate (MqttClientOptionsBuilderTlsParameters p)
+                    .WithTlsOptions(delegate (MqttClientTlsOptionsBuilder p)
                     {
-                        p.Certificates = certs;
-                        p.SslProtocol = System.Security.Authentication.SslProtocols.Tls12; p.UseTls = true;
+                        if (certs != null) p.WithClientCertificates(certs);
+                        p.WithSslProtocols(System.Security.Authentication.SslProtocols.Tls12).UseTls(true);
                     })
-                    .WithCleanSession(true).WithKeepAlivePeriod(keepAlivePeriod).WithCommunicationTimeout(timeout).Build();
+                    .WithCleanSession(true).WithKeepAlivePeriod(keepAlivePeriod).WithTimeout(timeout).Build();
             }
             else
             {
-                mqttClientOptions = new MqttClientOptionsBuilder().WithTcpServer(delegate (MqttClientTcpOptions o) { o.BufferSize = 1024 * 2; o.Server = connectInfos.BrokerUrl; o.Port = connectInfos.Port; o.AddressFamily = addressFamily; })
+                mqttClientOptions = new MqttClientOptionsBuilder().WithEndPoint(new DnsEndPoint(connectInfos.BrokerUrl, connectInfos.Port, addressFamily)).WithTcpServer(delegate (MqttClientTcpOptions o) { o.BufferSize = 1024 * 2; o.AddressFamily = addressFamily; })
                     .WithCredentials(connectInfos.UserName, connectInfos.Password).WithClientId(connectInfos.ClientId + "_" + DateTime.UtcNow.ToString("yyMMdd_HHmmss"))
-                    .WithCleanSession(true).WithKeepAlivePeriod(keepAlivePeriod).WithCommunicationTimeout(timeout).Build();
+                    .WithCleanSession(true).WithKeepAlivePeriod(keepAlivePeriod).WithTimeout(timeout).Build();
             }
 
             // Handlers are set before connecting, so events raised during the connect are not
             // missed.
-            mqttClient.UseApplicationMessageReceivedHandler(delegate (MqttApplicationMessageReceivedEventArgs n) { connectInfos.Connection.MessageReceived(n); });
-            mqttClient.UseConnectedHandler(delegate (MqttClientConnectedEventArgs n) { connectInfos.Connection.Connected(n); });
-            mqttClient.UseDisconnectedHandler(delegate (MqttClientDisconnectedEventArgs n) { connectInfos.Connection.Disconnected(n); });
+            mqttClient.ApplicationMessageReceivedAsync += delegate (MqttApplicationMessageReceivedEventArgs n) { connectInfos.Connection.MessageReceived(n); return Task.CompletedTask; };
+            mqttClient.ConnectedAsync += delegate (MqttClientConnectedEventArgs n) { connectInfos.Connection.Connected(n); return Task.CompletedTask; };
+            mqttClient.DisconnectedAsync += delegate (MqttClientDisconnectedEventArgs n) { connectInfos.Connection.Disconnected(n); return Task.CompletedTask; };
+            connectInfos.Connection.MqttClient = mqttClient;
             try
             {
                 mqttClient.ConnectAsync(mqttClientOptions, CancellationToken.None).Wait();
+                connectInfos.SetStatusInfo("Connection established.");
+                foreach (MQTT_ClientBase client in connectInfos.Clients.ToArray()) StartConnectSubscribe(client);
             }
             catch (Exception ex)
             {
@@ -728,6 +727,30 @@ namespace Velvodor.MQTTBase
         internal void SetPublishTopic(string topic)
         {
             m_publishTopic = topic;
+        }
+        public string SubscribeTopic
+        {
+            get { return GetSubscribeTopic(); }
+            set { SetSubscribeTopic(value); }
+        }
+        public string PublishTopic
+        {
+            get { return GetPublishTopic(); }
+            set { SetPublishTopic(value); }
+        }
+        /// <summary>
+        /// The topic the client publishes to; empty when it only receives.
+        /// </summary>
+        public string Topic
+        {
+            get { return GetPublishTopic(); }
+        }
+        /// <summary>
+        /// Heartbeats go out with the client's values, on its publish topic.
+        /// </summary>
+        internal string GetHeartbeatTopic()
+        {
+            return GetPublishTopic();
         }
         internal bool Compare(MQTT_ClientInfos info)
         {

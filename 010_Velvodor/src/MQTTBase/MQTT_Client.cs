@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Implementations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

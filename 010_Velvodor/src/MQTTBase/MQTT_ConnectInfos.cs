@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using MQTTnet.Client;
+using MQTTnet;
 
 namespace Velvodor.MQTTBase
 {
@@ -165,7 +165,7 @@ namespace Velvodor.MQTTBase
         public MQTT_Connection Connection
         {
             get { return _connection; }
-            set { _connection = value; }
+            set { _connection = value; if (value != null) value.ConnectInfos = this; }
         }
         /// <summary>
         /// Get the lock object, 2020-02-28
@@ -225,7 +225,7 @@ namespace Velvodor.MQTTBase
                         "}";
                     // The publish task is not awaited, so the catch below only sees errors thrown
                     // before the task is returned.
-                    mqttClient.PublishAsync(sendTopic, sendPayload);
+                    mqttClient.PublishStringAsync(sendTopic, sendPayload);
                 }
                 catch
                 {
@@ -279,7 +279,7 @@ namespace Velvodor.MQTTBase
                             !string.IsNullOrEmpty(client.ClientInfos.GetHeartbeatTopic()))
                         {
                             // Not awaited, so publish failures are not reported here.
-                            Connection.MqttClient.PublishAsync(
+                            Connection.MqttClient.PublishStringAsync(
                                 client.ClientInfos.GetHeartbeatTopic(),
                                 HeartbeatMessage);
                         }

@@ -1,4 +1,5 @@
-using MQTTnet.Client;
+using MQTTnet;
+using System;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Velvodor.MQTTBase
@@ -93,6 +94,63 @@ namespace Velvodor.MQTTBase
         {
             get { return _trustedCaCertificate; }
             set { _trustedCaCertificate = value; }
+        }
+
+        /// <summary>
+        /// The connect infos this connection belongs to; set when it is assigned to them.
+        /// </summary>
+        internal MQTT_ConnectInfos ConnectInfos { get; set; }
+
+        /// <summary>
+        /// Stamps the ticks of the last traffic; 0 marks the connection stale.
+        /// </summary>
+        internal void UpdateLastReceived(long ticks)
+        {
+            SetLastReceivedTicks(ticks);
+        }
+        /// <summary>
+        /// Marks the connection started (stamped now) or stopped.
+        /// </summary>
+        internal void UpdateLastReceived(bool started)
+        {
+            SetIsStarted(started);
+            SetLastReceivedTicks(started ? DateTime.UtcNow.Ticks : 0);
+        }
+        /// <summary>
+        /// Hands an incoming message to each client whose subscription matches its topic.
+        /// </summary>
+        internal void MessageReceived(MqttApplicationMessageReceivedEventArgs e)
+        {
+            UpdateLastReceived(DateTime.UtcNow.Ticks);
+            string topic = e.ApplicationMessage.Topic;
+            string payload = e.ApplicationMessage.ConvertPayloadToString() ?? string.Empty;
+            foreach (MQTT_ClientBase client in ConnectInfos.Clients.ToArray())
+            {
+                string filter = client.ClientInfos.GetSubscribeTopic();
+                if (string.IsNullOrEmpty(filter) || MqttTopicFilterComparer.Compare(topic, filter) != MqttTopicFilterCompareResult.IsMatch) continue;
+                try
+                {
+                    client.Received(payload, topic);
+                }
+                catch (Exception ex)
+                {
+                    client.StatusInfo = MQTTDeviceManager.GetExceptionInfo("Failed to handle message of " + topic, ex);
+                }
+            }
+        }
+        internal void Connected(MqttClientConnectedEventArgs e)
+        {
+            IsConnecting = false;
+            UpdateLastReceived(DateTime.UtcNow.Ticks);
+        }
+        /// <summary>
+        /// A lost connection is marked stale, so the next check restarts it.
+        /// </summary>
+        internal void Disconnected(MqttClientDisconnectedEventArgs e)
+        {
+            IsConnecting = false;
+            UpdateLastReceived(0);
+            foreach (MQTT_ClientBase client in ConnectInfos.Clients.ToArray()) client.Subscribed = false;
         }
     }
 }

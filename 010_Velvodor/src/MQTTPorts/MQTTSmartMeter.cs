@@ -218,3 +218,32 @@ namespace Velvodor.MQTTPorts
         public string Unit { get; set; }
     }
 }
+
+namespace Velvodor.MQTTPorts
+{
+    using Velvodor.MQTTBase;
+
+    /// <summary>
+    /// Smart meter whose messages carry its name as DeviceID.
+    /// </summary>
+    public class MQTTSmartMeter : MQTTInputBase
+    {
+        public MQTTSmartMeterRoot Root { get; private set; }
+
+        public MQTTSmartMeter() : base() { }
+
+        public override string GetSubscribeTopic()
+        {
+            if (string.IsNullOrEmpty(Topic)) return string.Empty;
+            return Topic;
+        }
+
+        public override MQTT_ClientBase CreateNewClient(MQTT_ConnectInfos connectInfos, MQTT_ClientInfos clientInfos) => new MQTT_SMClient(connectInfos, clientInfos);
+
+        public void Received(MQTTSmartMeterRoot root)
+        {
+            Root = root;
+            OnDataReceived();
+        }
+    }
+}

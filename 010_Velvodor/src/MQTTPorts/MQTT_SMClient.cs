@@ -26,7 +26,11 @@ namespace Velvodor.MQTTPorts
         {
             try
             {
-                var eioMessage = JsonConvert.DeserializeObject<MQTTSmartMeterRoot>(jsonMessage);
+                // Full OBIS keys ("1-0:...") or short ones, as the meter sends them.
+                MQTTSmartMeterRoot eioMessage;
+                if (jsonMessage.IndexOf("1-0:") > 0)
+                    eioMessage = JsonConvert.DeserializeObject<MQTTSmartMeterRootFullOBIS>(jsonMessage);
+                else eioMessage = JsonConvert.DeserializeObject<MQTTSmartMeterRootShortOBIS>(jsonMessage);
 
                 if (RunningDevices.ContainsKey(eioMessage.DeviceID))
                 {

@@ -512,13 +512,13 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         private static void UpdatePortConnectorSmartMeter(PortConnector c, MQTTSMRootDoubleValueWithTime mQTTSMRootDoubleValueWithTime)
         {
             c.ChangeValue(mQTTSMRootDoubleValueWithTime.Value,
-                ConvertExt.UnixTime2Date(mQTTSMRootDoubleValueWithTime.Time).Ticks);
+                ConvertExt.UnixTime2Date(mQTTSMRootDoubleValueWithTime.SmaTime).Ticks);
         }
 
         private static void UpdatePortConnectorSmartMeter(PortConnector c, MQTTSMRootLongValueWithTime mQTTSMRootDoubleValueWithTime)
         {
             c.ChangeValue(mQTTSMRootDoubleValueWithTime.Value,
-                ConvertExt.UnixTime2Date(mQTTSMRootDoubleValueWithTime.Time).Ticks);
+                ConvertExt.UnixTime2Date(mQTTSMRootDoubleValueWithTime.SmaTime).Ticks);
         }
 
         /// <summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 
 namespace MBX_2_0
 {
-    delegate void DLGFragment_EVT(MbxEnumerations.enmDirection direction,
-        Fragment fragment);
     /// <summary>
     /// An active MBX-Object. Can send and receive messages.
     /// </summary>

@@ -1,6 +1,6 @@
 using System;
 
-using Oblerio.MBusConnector.MBusTunnelProtocol.MBX_2_0;
+using MBX_2_0;
 
 namespace Oblerio.MBusConnector.MBusTunnelProtocol.Mailbox
 {

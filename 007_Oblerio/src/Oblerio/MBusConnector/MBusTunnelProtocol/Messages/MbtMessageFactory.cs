@@ -25,14 +25,13 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocol.Messages
                 case MbtTelegramId.M2CStatusRsp:
                     return new MbtStatusResponse(rawBytes);
 
-                case MbtTelegramId.M2CIncomingWMbusMsg:
-                case MbtTelegramId.M2CIncomingMBusMsg:
+                case MbtTelegramId.M2CMbusMsg:
                     return new MbtIncomingMBusFragment(rawBytes);
 
                 // Mirror telegrams in both directions share one parser.
                 case MbtTelegramId.C2MMirrorTunnelMsg:
                 case MbtTelegramId.M2CMirrorTunnelMsg:
-                    return MbtMirrorMessage.CreateFromRawData(rawBytes);
+                    return MbtMirrorMessage.CreateFromRaw(rawBytes);
 
                 case MbtTelegramId.M2CStatisticsRsp:
                     return new MbtStatisticsResponse(rawBytes);

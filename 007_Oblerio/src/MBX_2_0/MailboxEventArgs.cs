@@ -1,0 +1,8 @@
+using System;
+
+namespace MBX_2_0
+{
+    public class MailboxEventArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace MBX_2_0
+{
+    public class MailboxParameter
+    {
+    }
+}

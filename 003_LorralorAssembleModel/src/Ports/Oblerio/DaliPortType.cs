@@ -1,0 +1,10 @@
+namespace Lorralor.Assemble.Model.Ports.Oblerio
+{
+    /// <summary>
+    /// Role of a device on the lighting bus.
+    /// </summary>
+    public enum DaliPortType
+    {
+        Actor
+    }
+}

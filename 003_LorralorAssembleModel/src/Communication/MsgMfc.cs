@@ -1,0 +1,94 @@
+using System;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Compatibility;
+
+namespace Lorralor.Assemble.Model.Communication
+{
+    /// <summary>
+    /// System messages of the runtime: each is written to the log.
+    /// </summary>
+    public static class MsgMfc
+    {
+        public static object SendMessage(object sender, SystemMessageId id, params string[] info)
+        {
+            return SendMessage(sender, id, info, false);
+        }
+
+        public static object SendMessage(object sender, SystemMessageId id, string[] info, bool sendAsMulti)
+        {
+            return Send(sender, ResultInfo.GetResultTypeForMessageID(id), id, string.Join(", ", info ?? new string[0]), null);
+        }
+
+        public static object SendMessage(object sender, SystemMessageId id, Exception ex)
+        {
+            return SendMessage(sender, id, ex, false);
+        }
+
+        public static object SendMessage(object sender, SystemMessageId id, Exception ex, bool sendAsMulti)
+        {
+            return Send(sender, ResultTypes.ERROR, id, ex.Message, ex);
+        }
+
+        public static void SendTraceMessage(object sender, string text)
+        {
+            if (LogMfc.Trace2Debug)
+                Send(sender, ResultTypes.TRACE, SystemMessageId.Trace, text, null);
+        }
+
+        public static void SendErrorMessage(object sender, string title, string text)
+        {
+            SendErrorMessage(sender, title, text, false);
+        }
+
+        public static void SendErrorMessage(object sender, string title, string text, bool sendAsMulti)
+        {
+            Send(sender, ResultTypes.ERROR, SystemMessageId.Error, title + " " + text, null);
+        }
+
+        public static void SendExceptionMessage(object sender, string text, Exception ex)
+        {
+            Send(sender, ResultTypes.ERROR, SystemMessageId.Error, text + " " + ex.Message, ex);
+        }
+
+        /// <summary>An exception while a connector's value changed.</summary>
+        public static void SendCVCException(object connector, Exception ex)
+        {
+            Send(connector, ResultTypes.ERROR, SystemMessageId.PortComputeValueFailed, ex.Message, ex);
+        }
+
+        /// <summary>An exception while a port computed its result.</summary>
+        public static void SendCRException(object sender, Exception ex)
+        {
+            Send(sender, ResultTypes.ERROR, SystemMessageId.PortComputeValueFailed, ex.Message, ex);
+        }
+
+        public static void SendResult(object sender, ResultInfo result)
+        {
+            SendResult(sender, result, false, false);
+        }
+
+        public static void SendResult(object sender, ResultInfo result, bool trace)
+        {
+            SendResult(sender, result, trace, false);
+        }
+
+        public static void SendResult(object sender, ResultInfo result, bool trace, bool sendAsMulti)
+        {
+            // The OK result and traces without trace carry nothing to tell.
+            for (var r = result; r != null; r = r.SubInfo)
+            {
+                if (r.ResultType == ResultTypes.NONE || (r.ResultType == ResultTypes.TRACE && !trace))
+                    continue;
+                Send(sender, r.ResultType, r.MessageID,
+                    r.Exception == null ? string.Join(", ", r.Info) : r.Exception.Message + " " + string.Join(", ", r.Info), r.Exception);
+            }
+        }
+
+        private static object Send(object sender, ResultTypes type, SystemMessageId id, string text, Exception ex)
+        {
+            LogMfc.Debug(type + " " + id + (sender == null ? string.Empty : " (" + sender + ")") + ": " + text
+                + (ex == null ? string.Empty : Environment.NewLine + ex.StackTrace));
+            return null;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in for the project's hidden-string lookup EncodedStrings: returns the number it was given, as text.
+namespace Lorralor.Assemble.Model.Common
+{
+    public static class EncodedStrings
+    {
+        public static string Get(int id) { return id.ToString(); }
+    }
+}

@@ -174,5 +174,5 @@ namespace LANRERO.Infrastructure
         }
 	}
 
-	public enum Controller { Other, CX5120, CX8190, CX9020, R02, futusController, Dione, MECIO, AXCF1152, AXCF2152, Raspberry, PFC1, PFC2, Windows, A20MICRO, A20LIME2, IWattController, Dion2, A20MICR2, AdinoIO, SRC, DundH, Roomi, AXVF1152, AXVF2152, MM3, CLF, EOS, W4C, DCK }
+	public enum Controller { Other, CX5120, CX8190, CX9020, R02, futusController, Dione, MECIO, AXCF1152, AXCF2152, Raspberry, PFC1, PFC2, Windows, A20MICRO, A20LIME2, IWattController, Dion2, A20MICR2, AdinoIO, SRC, DundH, Roomi, AXVF1152, AXVF2152, MM3, CLF, EOS, W4C, DCK, DOCKER, OlimexA13150, OlimexA13150Lobi, OlimexA17080, OlimexA20Quad, OlimexA20WlanP1, OlimexA20_Espresso, OlimexA20_HDMI, OblerioController750, OblerioController750830, AasyControllerMx, AasyControllerXii, AasyControllerXVii, AtlasDeltaV, WindowsController, Win32, Notebook, MyIndustryPC, AaeonDr120, Atlas, Beslan, INTAelectronicsEbox, MadesTablet, Fastwel, Enersens, IndraLogicXA21, IndraLogicXA35 }
 }

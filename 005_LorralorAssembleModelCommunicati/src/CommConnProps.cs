@@ -79,7 +79,7 @@ namespace Lorralor.Assemble.Model.Communication
 
 		public virtual void ResponseFailed()
 		{
-			_responseType = MessageType.Failed;
+			_responseType = MessageType.Fail;
 			_responseValue = new byte[0];
 		}
 

@@ -11,7 +11,7 @@ namespace Lorralor.Assemble.Model.Common
             return result;
         }
 
-        public static byte[] AddByteArrays(byte[] first, byte[] second)
+        public static byte[] AddByteArrays(this byte[] first, byte[] second)
         {
             if (first == null) return second;
             if (second == null) return first;

@@ -5,6 +5,7 @@ using AnlagenGeneratorWSClient.OrderService;
 using Lorralor.Assemble.Model.Compatibility;
 
 using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.MonoServer.FrameworkConsole.Properties;
 
 namespace LANRERO.Generator.OrderService
 {
@@ -56,7 +57,7 @@ namespace LANRERO.Generator.OrderService
                     }
                 }
 
-                string webAddress = "https://orders.example/OrderService.svc";
+                string webAddress = Settings.Default.OrderServiceUrl;
                 try
                 {
                     BasicHttpBinding binding;
@@ -137,7 +138,7 @@ namespace LANRERO.Generator.OrderService
                 cid = cid.Substring(0, newLinePos);
             }
         
-            string webAddress = "https://orders.example/OrderService.svc";
+            string webAddress = Settings.Default.OrderServiceUrl;
             try
             {
                 BasicHttpBinding binding;

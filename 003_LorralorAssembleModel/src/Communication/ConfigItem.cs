@@ -1,5 +1,4 @@
 using System;
-using Lorralor.Assemble.Model.IO;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Serializer;
 

@@ -7,7 +7,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
-using Lorralor.Assemble.Model.Communication.I2C;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Lorralor.Assemble.Model.Common;
-using Lorralor.Assemble.Model.FunctionBlock;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Serializer;
 

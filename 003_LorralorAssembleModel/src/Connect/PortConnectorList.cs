@@ -1,6 +1,5 @@
 using System;
 using Lorralor.Assemble.Model.Common;
-using Lorralor.Assemble.Model.FunctionBlock;
 using Lorralor.Assemble.Model.Ports;
 
 namespace Lorralor.Assemble.Model.Connect

@@ -13,6 +13,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
     /// </summary>
     public class ParameterPortMfc : LogicPortBaseMfc, ISerializeMfc, IExternalID
     {
+        public enum Connectors : byte
+        {
+            Current = 1,
+            Freigabe = 2,
+            LimitMin = 11,
+            LimitMax = 12
+        }
+
         public ParameterPortMfc(FunctionBlockMfc fb, ushort iFBAddress) : base(fb, iFBAddress, PortTypes.Parameter)
         {
             Current = new PortConnector(this, (byte)Connectors.Current, true, true, PortConnectorValueTypes.Number | PortConnectorValueTypes.Boolean);

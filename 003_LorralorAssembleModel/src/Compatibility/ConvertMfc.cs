@@ -1,19 +1,13 @@
 using System;
 using System.Globalization;
-using System.Text;
 
-namespace Lorralor.Assemble.Model.Common
+namespace Lorralor.Assemble.Model.Compatibility
 {
 	/// <summary>
 	/// Conversions between text, hex and numbers.
 	/// </summary>
-	public static class ConvertMfc
+	public static partial class ConvertMfc
 	{
-		public static bool TestBit(long value, int bit)
-		{
-			return (value & (1L << bit)) != 0;
-		}
-
 		/// <summary>
 		/// "0A1B" gives { 0x0A, 0x1B }; a guid's dashes are skipped.
 		/// </summary>
@@ -37,16 +31,6 @@ namespace Lorralor.Assemble.Model.Common
 		public static string Bytes2HexString(byte[] data)
 		{
 			return Convert.ToHexString(data);
-		}
-
-		public static string UnicodeStr2HexStr(string text)
-		{
-			return Convert.ToHexString(Encoding.BigEndianUnicode.GetBytes(text ?? string.Empty));
-		}
-
-		public static string HexStr2UnicodeStr(string hex)
-		{
-			return Encoding.BigEndianUnicode.GetString(HexString2Bytes(hex));
 		}
 
 		/// <summary>

@@ -4,7 +4,7 @@ namespace Lorralor.Assemble.Model.Common
 {
     public static class ArrayExt
     {
-        public static byte[] CopyFromByteArray(byte[] source, int start, int length)
+        public static byte[] CopyFromByteArray(this byte[] source, int start, int length)
         {
             byte[] result = new byte[length];
             Array.Copy(source, start, result, 0, length);

@@ -649,11 +649,72 @@ namespace Lorralor.Assemble.Model.Communication
         }
 
         /// <summary>
-        /// Stores the serialization time and moves the remaining items to the beginning of the array.
+        /// Serializes the header and the items and marks the items as serialized: SerializeCommit
+        /// then removes them, SerializeRollback keeps them for the next transfer.
         /// </summary>
-        /// @Conversion aufgehöht. ResetAndDeleteSerializedItems muss überschrieben werden im GetValue weil eine double eben 2 Einträge belegt.
-        protected void SerializeCommit()
+        public byte[] SerializeBegin(SerializeMfc serializer)
         {
+            MonitorExt.Enter(this);
+            try
+            {
+                using (MemoryStream stream = new MemoryStream())
+                {
+                    Serialize(serializer, stream);
+                    for (int counter = _iPeek; counter < _iTail; counter++)
+                    {
+                        ((ISerializeMfc)ItemArray[counter]).Serialize(serializer, stream);
+                        ItemArray[counter].WasSerialized = true;
+                    }
+                    return stream.ToArray();
+                }
+            }
+            finally
+            {
+                MonitorExt.Exit(this);
+            }
+        }
+
+        /// <summary>
+        /// Sends the pack as one frame of the given type; the items are removed when the peer
+        /// answered Ok (the online server: HardwareConfigurationFileResponse), else kept.
+        /// </summary>
+        protected bool Transfer(MessageType type, SerializeMfc serializer, IProcessDataClient client, string remoteAddress, Action beforeCommit)
+        {
+            if (Count == 0)
+            {
+                return true;
+            }
+            client.ProcessType(type, SerializeBegin(serializer), remoteAddress);
+            if (client.ResponseType != MessageType.Ok && client.ResponseType != MessageType.HardwareConfigurationFileResponse)
+            {
+                SerializeRollback();
+                return false;
+            }
+            if (beforeCommit != null)
+            {
+                beforeCommit();
+            }
+            MonitorExt.Enter(this);
+            try
+            {
+                SerializeCommit();
+            }
+            finally
+            {
+                MonitorExt.Exit(this);
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the serialized items, stores the serialization time and moves the remaining items to the beginning of the array.
+        /// </summary>
+        public void SerializeCommit()
+        {
+            while (_iCount > 0 && ItemArray[_iPeek].WasSerialized)
+            {
+                DequeueIntern(false);
+            }
             SetLastSerialized(DateTime.UtcNow);
 
             if (_iCount < 1)

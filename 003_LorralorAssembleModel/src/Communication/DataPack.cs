@@ -104,6 +104,19 @@ namespace Lorralor.Assemble.Model.Communication
 			return (DataItem)base.Peek(iPosition);
 		}
 
+		/// <summary>Called after the peer took the items, before they are removed.</summary>
+		public delegate void BeforeCommitFunctionDelegate(DataPack pack);
+
+		public bool SendToDataClient(MessageType type, SerializeMfc serializer, IProcessDataClient client, string remoteAddress)
+		{
+			return Transfer(type, serializer, client, remoteAddress, null);
+		}
+
+		public bool SendToDataClient(MessageType type, SerializeMfc serializer, IProcessDataClient client, string remoteAddress, BeforeCommitFunctionDelegate beforeCommit)
+		{
+			return Transfer(type, serializer, client, remoteAddress, beforeCommit == null ? null : () => beforeCommit(this));
+		}
+
 		public void Enqueue(DataItem item, long ticks)
 		{
 			Enqueue(item, ticks, true);

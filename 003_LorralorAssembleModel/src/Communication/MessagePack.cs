@@ -85,6 +85,14 @@ namespace Lorralor.Assemble.Model.Communication
 			return (MessageItem)base.Peek(iPosition);
 		}
 
+		/// <summary>Called after the peer took the messages, before they are removed.</summary>
+		public delegate void BeforeCommitFunctionDelegate(MessagePack pack);
+
+		public bool SendToDataClient(SerializeMfc serializer, IProcessDataClient client, string remoteAddress, BeforeCommitFunctionDelegate beforeCommit)
+		{
+			return Transfer(MessageType.MessageWithParameterRequest, serializer, client, remoteAddress, beforeCommit == null ? null : () => beforeCommit(this));
+		}
+
 		public void Enqueue(MessageItem item)
 		{
 			MonitorExt.Enter(this);

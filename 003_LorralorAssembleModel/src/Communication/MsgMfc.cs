@@ -1,38 +1,40 @@
 using System;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
+using Lorralor.Assemble.Model.Connect;
 
 namespace Lorralor.Assemble.Model.Communication
 {
     /// <summary>
-    /// System messages of the runtime: each is written to the log.
+    /// System messages of the runtime: where a schema is loaded they become message items of its
+    /// packs (online and engineering tool); without a schema, and for traces with Trace2Debug,
+    /// they are written to the log.
     /// </summary>
     public static class MsgMfc
     {
-        public static object SendMessage(object sender, SystemMessageId id, params string[] info)
+        public static MessageItem SendMessage(object sender, SystemMessageId id, params string[] info)
         {
             return SendMessage(sender, id, info, false);
         }
 
-        public static object SendMessage(object sender, SystemMessageId id, string[] info, bool sendAsMulti)
+        public static MessageItem SendMessage(object sender, SystemMessageId id, string[] info, bool sendAsMulti)
         {
             return Send(sender, ResultInfo.GetResultTypeForMessageID(id), id, string.Join(", ", info ?? new string[0]), null);
         }
 
-        public static object SendMessage(object sender, SystemMessageId id, Exception ex)
+        public static MessageItem SendMessage(object sender, SystemMessageId id, Exception ex)
         {
             return SendMessage(sender, id, ex, false);
         }
 
-        public static object SendMessage(object sender, SystemMessageId id, Exception ex, bool sendAsMulti)
+        public static MessageItem SendMessage(object sender, SystemMessageId id, Exception ex, bool sendAsMulti)
         {
             return Send(sender, ResultTypes.ERROR, id, ex.Message, ex);
         }
 
         public static void SendTraceMessage(object sender, string text)
         {
-            if (LogMfc.Trace2Debug)
-                Send(sender, ResultTypes.TRACE, SystemMessageId.Trace, text, null);
+            Send(sender, ResultTypes.TRACE, SystemMessageId.Trace, text, null);
         }
 
         public static void SendErrorMessage(object sender, string title, string text)
@@ -84,11 +86,18 @@ namespace Lorralor.Assemble.Model.Communication
             }
         }
 
-        private static object Send(object sender, ResultTypes type, SystemMessageId id, string text, Exception ex)
+        private static MessageItem Send(object sender, ResultTypes type, SystemMessageId id, string text, Exception ex)
         {
-            LogMfc.Debug(type + " " + id + (sender == null ? string.Empty : " (" + sender + ")") + ": " + text
-                + (ex == null ? string.Empty : Environment.NewLine + ex.StackTrace));
-            return null;
+            SchemaMfc schema = GlobalsMfc.Schema;
+            if (schema == null || type != ResultTypes.TRACE || LogMfc.Trace2Debug)
+                LogMfc.Debug(type + " " + id + (sender == null ? string.Empty : " (" + sender + ")") + ": " + text
+                    + (ex == null ? string.Empty : Environment.NewLine + ex.StackTrace));
+            if (schema == null)
+                return null;
+            var item = new MessageItem(type, schema.ControlSystemGuid, ushort.MaxValue, byte.MaxValue, ushort.MaxValue, id, text,
+                ex == null ? string.Empty : ex.StackTrace ?? string.Empty);
+            schema.Packs.SendMessage(item);
+            return item;
         }
     }
 }

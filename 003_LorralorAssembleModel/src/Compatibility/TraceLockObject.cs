@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace Lorralor.Assemble.Model.Compatibility
 {
@@ -12,6 +13,16 @@ namespace Lorralor.Assemble.Model.Compatibility
     public TraceLockObject(string name)
     {
       Name = name;
+    }
+
+    public void Enter()
+    {
+      Monitor.Enter(this);
+    }
+
+    public void Exit()
+    {
+      Monitor.Exit(this);
     }
 
     public IDisposable TakeLock(object owner)

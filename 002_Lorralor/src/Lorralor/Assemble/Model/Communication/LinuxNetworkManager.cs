@@ -25,6 +25,12 @@ namespace Lorralor.Assemble.Model.Communication
         const string WepSSidBegin = "wireless-essid";
         const string WepKeyBegin = "wireless-key";
 
+        /// <summary>The interfaces file of the controller (in the flash folder).</summary>
+        public string ConfigFile = "/boot/Assemble/Network/config";
+
+        /// <summary>False where the host is not the controller: interfaces are left as they are.</summary>
+        public bool ManageInterfaces = true;
+
         public NetworkInterface GetLocalIPv4(NetworkInterfaceType _type, string description) 
         { 
             foreach (NetworkInterface item in NetworkInterface.GetAllNetworkInterfaces()) 
@@ -45,7 +51,7 @@ namespace Lorralor.Assemble.Model.Communication
             NetworkConfiguration conf = new NetworkConfiguration();
             try
             {
-                string network = "/boot/Assemble/Network/config";
+                string network = ConfigFile;
                 if (File.Exists(network))
                 {
                     using (StreamReader sr = File.OpenText(network))
@@ -266,7 +272,7 @@ namespace Lorralor.Assemble.Model.Communication
                 bool refreshNetwork = oldConfig.IsDhcpEnabled != config.IsDhcpEnabled ||
                                      (!config.IsDhcpEnabled && (!string.Equals(oldConfig.IPAddress, config.IPAddress) || !string.Equals(oldConfig.StandardGateway, config.StandardGateway) || !string.Equals(oldConfig.SubnetMask, config.SubnetMask)));
 
-                string network = "/boot/Assemble/Network/config";
+                string network = ConfigFile;
                 if (File.Exists(network))
                 {
                     int eth0Pos = 0;
@@ -446,8 +452,13 @@ namespace Lorralor.Assemble.Model.Communication
             return value == null || value.IndexOfAny(new[] { '\r', '\n' }) < 0;
         }
 
-        private static void DoNetworkTask(string task, string iface)
+        private void DoNetworkTask(string task, string iface)
         {
+            if (!ManageInterfaces)
+            {
+                LogMfc.Debug("Network: " + task + " " + iface + " skipped, interfaces are not managed");
+                return;
+            }
             try
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo();

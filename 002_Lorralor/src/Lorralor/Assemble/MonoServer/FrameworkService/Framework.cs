@@ -14,6 +14,7 @@ using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Points;
 using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkConsole.Properties;
 
 namespace Lorralor.Assemble.MonoServer.FrameworkService;
 
@@ -61,6 +62,50 @@ public static class Framework
     }
 
     private static bool _receivedSchema;
+
+    /// <summary>
+    /// Starts the engineering-tool server, the online client and the worker thread; a schema is
+    /// awaited or loaded on a thread of its own. Returns whether the start succeeded.
+    /// </summary>
+    public static bool Start(IProcessDataClient pdc, FrameworkService service)
+    {
+        try
+        {
+            _service = service;
+            PDC = pdc;
+            IsRunning = true;
+            GlobalsMfc.SYMON_SERVER_HOSTNAME = Settings.Default.TlsCheckHost;
+            NetworkManager = new LinuxNetworkManager
+            {
+                ConfigFile = Path.Combine(FlashMfc.VolumeName, "Network", "config"),
+                ManageInterfaces = Settings.Default.ManageNetworkInterfaces
+            };
+
+            Server = new CommServerMFTCP(NetworkManager) { ServerPort = ServerPort };
+            Server.SchemaLoadedFunction = Server_SchemaLoadedFunction;
+            Server.ConfigLoadedFunction = Server_ConfigLoadedFunction;
+            Server.FirmwareLoadedFunction = Server_FirmwareLoadedFunction;
+            Server.IsLicenseActiveFunction = Server_IsLicenseActiveFunction;
+            Server.LicenseKeyChanged += Server_LicenseKeyChanged;
+            Server.NetworkConfigChanged += Server_NetworkConfigChanged;
+            Server.TimeConfigChanged += Server_TimeConfigChanged;
+            ServerThread = new Thread(Server.Start);
+            ServerThread.Start();
+
+            Client = new CommClientMfc(PDC, NetworkManager) { SendStatisticAtRestart = SendStatisticAtRestart };
+            Client.ConfigLoadedFunction = Client_ConfigLoadedFunction;
+            SetNetworkTrace();
+
+            StartWorkerThread();
+            new Thread(WaitForSchemaOrLoad) { IsBackground = true }.Start();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            LogMfc.DebugExc("Framework.Start", ex);
+            return false;
+        }
+    }
 
     public static void StartWorkerThread()
     {
@@ -355,15 +400,13 @@ public static class Framework
                     break;
                 }
                 
-                if (File.Exists("/boot/Assemble/Schema/Reload"))
+                if (File.Exists(Path.Combine(FlashMfc.SchemaDirectoryName, "Reload")))
                 {
                     LogMfc.Debug("Reloading Schema...");
                     try
                     {
-                        // The existence check uses the absolute /boot path, but the delete uses a
-                        // relative "Reload" path. Both must name the same file or the reload
-                        // repeats on every pass.
-                        File.Delete("Reload");
+                        // The trigger file is deleted first, so the reload runs once.
+                        File.Delete(Path.Combine(FlashMfc.SchemaDirectoryName, "Reload"));
                         using (MemoryTributary m = new MemoryTributary())
                         {
                             GlobalsMfc.Schema.Serialize(GlobalsMfc.Schema.Serializer, m);
@@ -677,9 +720,10 @@ public static class Framework
         finally
         {
             Thread.Sleep(5000);
-            // Runs even when stopping failed. ServerThread must be a thread that can be started at
-            // this point, because starting a thread that has already run throws.
-            ServerThread.Start();            
+            // Runs even when stopping failed. A thread that has run can't be started again, so
+            // the server gets a new one.
+            ServerThread = new Thread(Server.Start);
+            ServerThread.Start();
         }
     }
 

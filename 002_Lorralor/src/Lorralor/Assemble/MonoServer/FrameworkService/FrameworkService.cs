@@ -87,7 +87,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 				}
 
 				//SELECT DATABASE STORAGE MODE
-				MicroStorageMode Licensed = MicroStorageMode.NETWORK_ETHERNET;
+				MicroStorageMode Licensed = MicroStorageMode.NereusEdition;
 				// A null or empty setting leaves FlashMfc's current volume name in place.
 				if (!string.IsNullOrEmpty(dataDir))
 				{
@@ -102,7 +102,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 
 				bool bStarted = false;
 				//Services: Neureus edition
-				if (Licensed >= MicroStorageMode.MICRO_STORAGE_50_DEV)
+				if (Licensed >= MicroStorageMode.NereusEdition)
 				{
 					Log.Debug("Licensed Type: Nereus Edition ");
 					bStarted = StartNeureusEdition(bStarted);

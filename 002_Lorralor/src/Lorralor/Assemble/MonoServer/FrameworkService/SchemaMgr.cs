@@ -3,7 +3,7 @@ using System.IO;
 using System.Diagnostics;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
-using Lorralor.Assemble.Model.Common.Processor;
+using static Lorralor.Assemble.Model.Common.Processor;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Futus;
 using Lorralor.Assemble.Model.Compatibility;

@@ -1,0 +1,159 @@
+using System;
+using System.IO;
+using System.Threading;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Futus;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Compatibility;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Lorralor.Assemble.Model.Serializer;
+using Xunit;
+
+namespace Tests.Schema
+{
+	/// <summary>
+	/// Schema jobs: a schema built in code (Sine -> Scale, a Parameter, one simulated Modbus
+	/// interface) written with the schema's serializer, loaded, started and stopped; its config
+	/// pack saved to the flash folder and loaded back.
+	/// </summary>
+	[Collection("Schema")]
+	public class SchemaJobTests
+	{
+		private const ushort SineAddress = 1;
+		private const ushort ScaleAddress = 2;
+		private const ushort ParameterAddress = 3;
+
+		/// <summary>
+		/// The schema file: Sine (0..100 in 4 s) feeds Scale (line 0..100 -> 0..1000); a
+		/// Parameter; a Modbus TCP interface with one module.
+		/// </summary>
+		internal static byte[] BuildSchema()
+		{
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
+			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			CommunicationInterface modbus = new CommunicationInterface(schema, 1);
+			modbus.Type = CommunicationInterfaceTypes.ModbusIP;
+			modbus.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
+			modbus.AddOrUpdateSetting(InterfaceSettingIndex.Port, 502);
+			schema.Interfaces.Add(modbus);
+			schema.AddModul(new AnyModulMfc(modbus, 1, 0));
+			FunctionBlockMfc fb = schema.FunctionBlock;
+			SinePortMfc sine = new SinePortMfc(fb, SineAddress) { Name = "Sine" };
+			fb.AddPort(sine);
+			sine.MinValue.Value = 0;
+			sine.MaxValue.Value = 100;
+			sine.TimePeriod.Value = 4;
+			ScalePortMfc scale = new ScalePortMfc(fb, ScaleAddress) { Name = "Scale" };
+			fb.AddPort(scale);
+			scale.ScaleList.Create(2);
+			scale.ScaleList.Values[1] = new ScaleValue(100, 1000);
+			scale.ConfigType = (byte)ValueMapTypes.Line;
+			ParameterPortMfc parameter = new ParameterPortMfc(fb, ParameterAddress) { Name = "Setpoint" };
+			fb.AddPort(parameter);
+			parameter.Current.Value = 5;
+			schema.Connect(sine.Current, scale.Input);
+			using (MemoryStream stream = new MemoryStream())
+			{
+				schema.Serialize(schema.Serializer, stream);
+				schema.Dispose();
+				return stream.ToArray();
+			}
+		}
+
+		internal static SchemaMfc Load(byte[] data, ConfigPack pack)
+		{
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { SimulateInterfaces = true };
+			schema.FunctionBlock = new FunctionBlockMfc(schema);
+			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
+			if (pack != null)
+			{
+				schema.LoadConfigurationFromFlash = true;
+				schema.Configuration = pack.SchemaConfiguration;
+			}
+			using (MemoryStream stream = new MemoryStream(data))
+			{
+				schema.DeSerialize(new SerializeMfc(true), stream);
+			}
+			return schema;
+		}
+
+		private static PortBaseMfc Port(SchemaMfc schema, ushort address)
+		{
+			return schema.FunctionBlock.FindFBAddress(address);
+		}
+
+		private static bool WaitFor(Func<bool> condition, int ms)
+		{
+			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+			while (!condition() && DateTime.UtcNow < end)
+			{
+				Thread.Sleep(20);
+			}
+			return condition();
+		}
+
+		[Fact]
+		public void SchemaRunsAndItsParameterIsRestoredFromFlash()
+		{
+			string dataDir = Path.Combine(Path.GetTempPath(), "schema-job-" + Guid.NewGuid().ToString("N"));
+			FlashMfc.VolumeName = dataDir;
+			FlashMfc.BackupVolumeName = Path.Combine(dataDir, "Backup");
+			try
+			{
+				byte[] file = BuildSchema();
+				SchemaMfc schema = Load(file, null);
+				Assert.Equal("Plant", schema.FunctionBlock.Name);
+				Assert.IsType<SimulatorComPort>(schema.ComPorts[0]);
+				Assert.True(schema.ComPorts[0].IsConnected);
+
+				schema.Start();
+				Assert.True(schema.IsRunning);
+				ScalePortMfc scale = (ScalePortMfc)Port(schema, ScaleAddress);
+				SinePortMfc sine = (SinePortMfc)Port(schema, SineAddress);
+				// The sine starts at phase 0 (50) and the scale maps it to 500; values keep flowing.
+				Assert.True(WaitFor(() => scale.Current.Value.HasValue, 3000));
+				Assert.Equal(sine.Current.Value.Value * 10, scale.Current.Value.Value, 3);
+
+				PortBaseMfc parameter = Port(schema, ParameterAddress);
+				parameter.Current.Value = 42;
+				schema.PackFlashData();
+				Assert.True(ModulIO.SaveSchema(file).CanContinue);
+				Assert.True(ModulIO.SaveConfigPack(schema.FlashConfigPack) > 0);
+				schema.Stop();
+				Assert.False(schema.IsRunning);
+				schema.Dispose();
+
+				byte[] saved = new byte[0];
+				long fileDate = 0;
+				bool corrupted;
+				Assert.True(ModulIO.LoadSchema(ref saved, ref fileDate, out corrupted).CanContinue);
+				ConfigPack pack = new ConfigPack();
+				Assert.True(ModulIO.LoadConfigPack(pack).CanContinue);
+				SchemaMfc reloaded = Load(saved, pack);
+				Assert.Equal(5.0, Port(reloaded, ParameterAddress).Current.Value.Value);
+				reloaded.LoadFlashConfigPack(pack, false);
+				Assert.Equal(42.0, Port(reloaded, ParameterAddress).Current.Value.Value);
+				reloaded.Dispose();
+			}
+			finally
+			{
+				Directory.Delete(dataDir, true);
+			}
+		}
+
+		[Fact]
+		public void TruncatedSchemaFileFailsToLoad()
+		{
+			byte[] file = BuildSchema();
+			byte[] truncated = new byte[file.Length / 2];
+			Array.Copy(file, truncated, truncated.Length);
+			Exception ex = Assert.ThrowsAny<Exception>(() => Load(truncated, null));
+			Assert.IsType<EndOfStreamException>(ex);
+		}
+	}
+}

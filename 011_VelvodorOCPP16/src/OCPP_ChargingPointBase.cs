@@ -232,6 +232,11 @@ namespace Velvodor.OCPP16
       }
     }
     
+    /// <summary>
+    /// heartbeats sent and not answered yet.
+    /// </summary>
+    public int OpenHeartBeats { get; protected set; }
+
     private uint meterValueSampleInterval;
     
     /// <summary>

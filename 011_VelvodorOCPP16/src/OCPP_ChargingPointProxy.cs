@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using Newtonsoft.Json.Linq;
 using Velvodor.OCPP16.Enums;
 using Velvodor.OCPP16.Message;
-using static Velvodor.OCPP16.MessageBase;
+using Velvodor.OCPP16.MessageBase;
 
 namespace Velvodor.OCPP16
 {

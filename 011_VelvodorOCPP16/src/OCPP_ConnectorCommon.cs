@@ -1,5 +1,4 @@
 using Velvodor.OCPP16.MessageBase;
-using Velvodor.OCPP16.Messages;
 using Velvodor.OCPP16.Enums;
 using System;
 using System.Timers;
@@ -501,7 +500,7 @@ namespace Velvodor.OCPP16
                 }
                 if (!string.IsNullOrEmpty(ocpp_Connector.ChargePointID) && _ocppChargingPoints.ContainsKey(ocpp_Connector.ServerHostPathID))
                 {
-                    _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector as IOCPP_Connector);
+                    _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector);
                 }
                 ocpp_Connector.__n2c6a9bb329122292f8725a00();
                 GetNotAssignedChargePoint();
@@ -534,7 +533,7 @@ namespace Velvodor.OCPP16
                         }
                         if (!string.IsNullOrEmpty(ocpp_Connector.ChargePointID) && _ocppChargingPoints.ContainsKey(ocpp_Connector.ServerHostPathID))
                         {
-                            _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector as IOCPP_Connector);
+                            _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector);
                             ocpp_Connector.__n2c6a9bb329122292f8725a00();
                             aAssigned = "Assinged";
                         }
@@ -570,7 +569,7 @@ namespace Velvodor.OCPP16
                 ocpp_Connector.qh().StartListener();
                 if (!string.IsNullOrEmpty(ocpp_Connector.ChargePointID) && _ocppChargingPoints.ContainsKey(ocpp_Connector.ServerHostPathID))
                 {
-                    _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector as IOCPP_Connector);
+                    _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector);
                     ocpp_Connector.__n2c6a9bb329122292f8725a00();
                     aAssigned = "Assinged";
                 }

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Velvodor.OCPP16.MessageBase;
-using Velvodor.OCPP16.Messages;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -50,6 +49,19 @@ namespace Velvodor.OCPP16
             get
             {
                 return _chargingPoint;
+            }
+            set
+            {
+                SetChargePoint(value);
+                value.Processor = this;
+            }
+        }
+
+        public CancellationToken Token
+        {
+            set
+            {
+                _token = value;
             }
         }
 

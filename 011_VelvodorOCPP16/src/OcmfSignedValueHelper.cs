@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
-using FluentFTP;
 using Newtonsoft.Json;
 using Velvodor.OCPP16.MessageBase;
 

@@ -40,12 +40,14 @@ namespace Velvodor.OCPP16.WSS
                 return;
             }
 
-            IOCPP_ChargingPoint newChargePoint = CreateNewChargePointDelegate.Invoke();  
+            IOCPP_ChargingPoint newChargePoint = CreateNewChargePointDelegate.Invoke(Manager, string.Empty, string.Empty);  
 
             _processor = new OCPP_WssProcessor(newChargePoint, _cts.Token);
             // A failed connect leaves the charge point unregistered while the processor stays set
             // for later messages.
-            if (!_processor.ConnectClient(Context, Manager)) return;
+            // The charge point is known by the central system's local name, port and path.
+            string requestUri = OCPP_ConnectorServer.LocalHostName + ":" + Context.RequestUri.Port + Context.RequestUri.AbsolutePath;
+            if (!_processor.ConnectClient(requestUri, Context.SecWebSocketProtocols, Context.SecWebSocketKey, Manager)) return;
 
             // Registration is skipped when no ID was set during connect, since the manager would
             // have no key for it.
@@ -61,6 +63,7 @@ namespace Velvodor.OCPP16.WSS
                 cp.ClientStateChanged += ActiveChargingPoint_ClientStateChanged;
 
             Manager.Register(newChargePoint);
+            _ = _processor.SendLoop(Send);
         }
 
         /// <summary>

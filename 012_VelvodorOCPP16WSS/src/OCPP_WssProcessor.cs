@@ -17,6 +17,33 @@ namespace Velvodor.OCPP16.WSS
         public OCPP_WssProcessor(IOCPP_ChargingPoint chargePoint, CancellationToken token) : base(chargePoint)
         {
             _token = token;
+            // The end of the session closes a central system's link to its charge point.
+            _token.Register(() => { if (ChargePoint is IOCPP_ChargingPointServer cs) cs.ClientState = ConnectionStates.CLOSED; });
+        }
+
+        /// <summary>
+        /// Server side: sends the queued requests to the charge point once a second until the
+        /// session ends.
+        /// </summary>
+        public async System.Threading.Tasks.Task SendLoop(SendMessage send)
+        {
+            try
+            {
+                while (!_token.IsCancellationRequested)
+                {
+                    await System.Threading.Tasks.Task.Delay(1000, _token);
+                    string message;
+                    while ((message = Send2ClientFromQueue()) != null)
+                        send(message);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception exc)
+            {
+                LogOCPP.DebugExc("SendLoop", exc);
+            }
         }
 
         /// <summary>
@@ -72,7 +99,8 @@ namespace Velvodor.OCPP16.WSS
         {
             if (ChargePoint is IOCPP_ChargingPointClient csChargePoint)
             {
-                return csChargePoint.TrySendEverySecond(force);
+                csChargePoint.TrySendEverySecond();
+                return true;
             }
             return false;
         }

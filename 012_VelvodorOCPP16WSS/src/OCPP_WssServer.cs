@@ -43,15 +43,7 @@ namespace Velvodor.OCPP16.WSS
                 if (_webSocketServer is object) return;
                 _webSocketServer = new WebSocketServer(_ocppUrl); // z. B. ws://127.0.0.1:9000
 
-                // The initializer runs for each new session, so every connection's behavior
-                // receives the same manager and charge point factory.
-                _webSocketServer.AddWebSocketService<MessageProcessor>(
-                    _servicePath,
-                    p =>
-                    {
-                        p.Manager = _manager;
-                        p.CreateNewChargePointDelegate = _createNewChargePointDelegate;
-                    });
+                AddService(_servicePath);
 
                 _webSocketServer.Start();
                 LogOCPP.Debug("OCPP_WssServer started on " + _ocppUrl);
@@ -65,6 +57,24 @@ namespace Velvodor.OCPP16.WSS
             }
         }
 
+
+        /// <summary>
+        /// Serves one more path on the server; paths are matched exactly, so each charge point ID
+        /// has its own.
+        /// </summary>
+        public void AddService(string servicePath)
+        {
+            // The initializer runs for each new session, so every connection's behavior
+            // receives the same manager and charge point factory.
+            _webSocketServer.AddWebSocketService<MessageProcessor>(
+                servicePath,
+                p =>
+                {
+                    p.Manager = _manager;
+                    p.CreateNewChargePointDelegate = _createNewChargePointDelegate;
+                    p.Protocol = OCPP_ProcessorBase.HttpProtOcpp16;
+                });
+        }
 
         /// <summary>
         /// Stops the WebSocket server.

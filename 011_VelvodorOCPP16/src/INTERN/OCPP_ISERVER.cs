@@ -168,7 +168,7 @@ namespace Velvodor.OCPP16.INTERN
                 // Only Charging moves to Finishing; other states, such as a fault, are kept.
                 if (history.CPStatus == ChargePointStatus.Charging)
                     history.CPStatus = ChargePointStatus.Finishing;
-                OCPP_ConnectorBase connector = OCPP_Connectors.Find(x => (x as OCPP_ConnectorISERVER)?.ConnectorStatusID == history.ConnectorId);
+                OCPP_ConnectorBase connector = OCPP_Connectors.Find(x => (x as OCPP_ConnectorISERVER)?.ConnectorID == history.ConnectorId);
                 if (connector != null)
                     RefreshConnector(connector, history);
             }

@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Velvodor.OCPP16;
+using Velvodor.OCPP16.CLIENT;
+using Velvodor.OCPP16.Enums;
+using Velvodor.OCPP16.INTERN;
+using Velvodor.OCPP16.MessageBase;
+using Velvodor.OCPP16.TCP;
+using Xunit;
+
+namespace Tests.OCPP
+{
+    /// <summary>
+    /// The library's charge point (client role) against its central system (server role) over
+    /// WebSocket on 127.0.0.1.
+    /// </summary>
+    [Collection("OCPP")]
+    public class OcppLinkTests
+    {
+        private static readonly CreateNewListenerDelegate ServerListener = (manager, connector, create) =>
+            new OCPP_TcpServer(manager, new IPEndPoint(IPAddress.Loopback, ((OCPP_ConnectorISERVER)connector).LocalProcessorPort), create);
+
+        private static readonly CreateNewListenerDelegate ClientListener = OCPP_ProcessorBase.GetOCPP_WssClient_FromAssembly;
+
+        private readonly List<MeterValue> _meterValues = new List<MeterValue>();
+
+        private static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void WaitFor(Func<bool> condition, string what, int seconds = 8)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        // The port's check: TAG1 and the master tag are accepted, every other tag is blocked.
+        private IdTagInfo Authorize(IOCPP_ChargingPoint chargePoint, IdToken token, bool startTransaction)
+        {
+            return new IdTagInfo(token.ToString() == "TAG1" || token.ToString() == "MFAB" ? AuthorizationStatus.Accepted : AuthorizationStatus.Blocked, DateTime.UtcNow.AddHours(1), null);
+        }
+
+        private void MeterValues(IOCPP_ChargingPoint chargePoint, IEnumerable<MeterValue> meterValues)
+        {
+            lock (_meterValues)
+                _meterValues.AddRange(meterValues);
+        }
+
+        private OCPP_ConnectorISERVER StartCentralSystem(int port, string chargePointId)
+        {
+            OCPP_ConnectorISERVER server = new OCPP_ConnectorISERVER(Authorize, MeterValues, ServerListener) { LocalProcessorPort = port, ChargePointID = chargePointId, ConnectorID = 1 };
+            server.SchemaStarted();
+            return server;
+        }
+
+        private static OCPP_ConnectorICLIENT StartChargePoint(int port, string chargePointId)
+        {
+            OCPP_ConnectorICLIENT client = new OCPP_ConnectorICLIENT(ClientListener) { ServerHostPath = "ws://127.0.0.1:" + port + "/ocpp", ChargePointID = chargePointId, ConnectorID = 1, Vendor = "Velvodor", Model = "Test" };
+            client.SchemaStarted();
+            WaitFor(() => client.ServerIsConnected, "registration");
+            return client;
+        }
+
+        private static void Stop(OCPP_ConnectorISERVER server, OCPP_ConnectorICLIENT client)
+        {
+            client?.SchemaStopping();
+            server.SchemaStopping();
+        }
+
+        [Fact]
+        public void ChargePointRunsATransactionAtTheCentralSystem()
+        {
+            int port = FreePort();
+            string id = "CP" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OCPP_ConnectorISERVER server = StartCentralSystem(port, id);
+            OCPP_ConnectorICLIENT client = null;
+            try
+            {
+                client = StartChargePoint(port, id);
+                WaitFor(() => server.ClientIsConnected, "charge point at the central system");
+
+                client.ConnectorStatusID = (int)ChargePointStatus.Preparing;
+                WaitFor(() => server.ConnectorStatusID == (int)ChargePointStatus.Preparing, "status notification");
+
+                int authorized = 0;
+                client.IdTagAuthorized += (s, e) => authorized++;
+                client.Authorize("WRONG", false);
+                client.Authorize("TAG1", false);
+                WaitFor(() => authorized == 1, "authorize accepted");
+                Assert.Equal("TAG1", client.AuthorizedIdTag);
+
+                client.Energy[OCPP_ConnectorICLIENT.EnergyActiveImportRegisterID] = 1000;
+                client.ChargingOnOff = true;
+                WaitFor(() => server.ActiveTransactionID.HasValue && server.IsActive, "start transaction");
+                WaitFor(() => client.ActiveTransactionID == server.ActiveTransactionID, "transaction id at the charge point");
+                Assert.Equal(1000UL, server.MeterStartWh);
+                Assert.Equal((int)ChargePointStatus.Charging, server.ConnectorStatusID);
+
+                client.SOC = 40;
+                client.Energy[OCPP_ConnectorICLIENT.EnergyActiveImportRegisterID] = 1500;
+                ((OCPP_ICLIENT)client.ChargingPoint).SendMeterValues(client);
+                WaitFor(() => server.EnergyIn == 1500, "meter values");
+                lock (_meterValues)
+                    Assert.Contains(_meterValues.SelectMany(m => m.SampledValues), v => v.Measurand == Measurand.SOC && v.Value == "40");
+
+                client.Energy[OCPP_ConnectorICLIENT.EnergyActiveImportRegisterID] = 2500;
+                client.ChargingOnOff = false;
+                WaitFor(() => server.MeterStopWh == 2500, "stop transaction");
+                Assert.False(server.IsActive);
+                Assert.Equal("Local", server.StopReason);
+            }
+            finally
+            {
+                Stop(server, client);
+            }
+        }
+        [Fact]
+        public void CentralSystemStartsStopsAndResetsTheChargePoint()
+        {
+            int port = FreePort();
+            string id = "CP" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OCPP_ConnectorISERVER server = StartCentralSystem(port, id);
+            OCPP_ConnectorICLIENT client = null;
+            try
+            {
+                client = StartChargePoint(port, id);
+                int started = 0, stopped = 0;
+                client.StartCharging += (s, e) => started++;
+                client.StopCharging += (s, e) => stopped++;
+                client.ConnectorStatusID = (int)ChargePointStatus.Preparing;
+                WaitFor(() => server.ConnectorStatusID == (int)ChargePointStatus.Preparing, "status notification");
+
+                server.RemoteStartIdTag = "TAG1";
+                server.ChargingOnOff = true;
+                WaitFor(() => started == 1, "remote start");
+                Assert.Equal("TAG1", client.AuthorizedIdTag);
+
+                client.Energy[OCPP_ConnectorICLIENT.EnergyActiveImportRegisterID] = 1000;
+                client.ChargingOnOff = true;
+                WaitFor(() => server.ConnectorStatusID == (int)ChargePointStatus.Charging && client.ActiveTransactionID.HasValue, "start transaction");
+
+                server.ChargingOnOff = false;
+                WaitFor(() => stopped == 1, "remote stop");
+
+                server.HardReset = true;
+                WaitFor(() => server.StopReason == "HardReset", "reset");
+                Assert.Equal(2, client.Reset);
+            }
+            finally
+            {
+                Stop(server, client);
+            }
+        }
+    }
+
+    [CollectionDefinition("OCPP", DisableParallelization = true)]
+    public class OcppCollection
+    {
+    }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 
@@ -23,10 +24,20 @@ namespace Velvodor.OCPP16.WSS
         CancellationTokenSource _cts = new CancellationTokenSource();
         OCPP_WssProcessor _processor;
 
+        /// <summary>
+        /// websocket-sharp drops a session whose first message arrives while OnOpen runs, so the
+        /// charge point is set up beside it and the messages wait for that.
+        /// </summary>
+        Task _opened;
+
         protected override void OnOpen()
         {
             base.OnOpen();
+            _opened = Task.Run(Open);
+        }
 
+        private void Open()
+        {
             Console.WriteLine("OCPP_WssServer client connected: " + this.Context.UserEndPoint?.ToString());
 
             if (!this.Context.IsWebSocketRequest)
@@ -105,6 +116,7 @@ namespace Velvodor.OCPP16.WSS
 
         protected override void OnMessage(MessageEventArgs e)
         {
+            _opened?.Wait();
             if (_processor == null)
             {
                 Console.WriteLine("OCPP_WssServer processor is null");

@@ -4,8 +4,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Velvodor.OCPP16;
 using Velvodor.OCPP16.CLIENT;
 using Velvodor.OCPP16.Enums;
@@ -164,6 +166,41 @@ namespace Tests.OCPP
             finally
             {
                 Stop(server, client);
+            }
+        }
+        [Fact]
+        public void CentralSystemAcceptsKnownChargePointsOnly()
+        {
+            int port = FreePort();
+            string id = "CP" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OCPP_ConnectorISERVER server = StartCentralSystem(port, id);
+            try
+            {
+                using (ClientWebSocket unknown = new ClientWebSocket())
+                {
+                    unknown.Options.AddSubProtocol("ocpp1.6");
+                    Assert.ThrowsAny<WebSocketException>(() => unknown.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ocpp/UNKNOWN"), new CancellationTokenSource(5000).Token).GetAwaiter().GetResult());
+                }
+                using (ClientWebSocket station = new ClientWebSocket())
+                {
+                    station.Options.AddSubProtocol("ocpp1.6");
+                    Assert.True(station.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ocpp/" + id), CancellationToken.None).Wait(5000));
+                    Assert.Equal("ocpp1.6", station.SubProtocol);
+                    station.SendAsync(Encoding.UTF8.GetBytes("[2,\"b1\",\"BootNotification\",{\"chargePointVendor\":\"V\",\"chargePointModel\":\"M\"}]"), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+                    byte[] buffer = new byte[4096];
+                    Task<WebSocketReceiveResult> receive = station.ReceiveAsync(buffer, CancellationToken.None);
+                    Assert.True(receive.Wait(5000));
+                    JArray answer = JArray.Parse(Encoding.UTF8.GetString(buffer, 0, receive.Result.Count));
+                    Assert.Equal(3, (int)answer[0]);
+                    Assert.Equal("b1", (string)answer[1]);
+                    Assert.Equal("Accepted", (string)answer[2]["status"]);
+                    Assert.Equal(60, (int)answer[2]["interval"]);
+                    WaitFor(() => server.ClientIsConnected, "charge point at the central system");
+                }
+            }
+            finally
+            {
+                server.SchemaStopping();
             }
         }
     }

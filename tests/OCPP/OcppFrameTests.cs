@@ -4,6 +4,9 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using Velvodor.OCPP16;
 using Velvodor.OCPP16.CLIENT;
+using Velvodor.OCPP16.Enums;
+using Velvodor.OCPP16.INTERN;
+using Velvodor.OCPP16.MessageBase;
 using Velvodor.OCPP16.WSS;
 using Xunit;
 
@@ -128,6 +131,31 @@ namespace Tests.OCPP
             Assert.True(sendForward);
             Assert.Null(relay.ProcessTextMessage("[2,\"r\",\"RemoteStartTransaction\",{\"idTag\":\"TAG1\"}]", false, out sendForward, out _, out _));
             Assert.True(sendForward);
+        }
+        [Fact]
+        public void CentralSystemKeepsTheConnectorsMeterAndStatus()
+        {
+            OCPP_ConnectorISERVER connector = new OCPP_ConnectorISERVER((cp, token, start) => new IdTagInfo(AuthorizationStatus.Accepted), (cp, values) => { }, OcppLinkTests.ServerListener) { ChargePointID = "CS1", ConnectorID = 1 };
+            OCPP_ISERVER chargePoint = new OCPP_ISERVER(connector.OcppManager, "localhost:1/ocpp/", "CS1");
+            new OCPP_WssProcessor(chargePoint, CancellationToken.None);
+            chargePoint.AssignConnector(connector);
+
+            string meterValues = "[2,\"m{0}\",\"MeterValues\",{{\"connectorId\":1,\"meterValue\":[{{\"timestamp\":\"{1}\",\"sampledValue\":["
+                + "{{\"value\":\"{2}\",\"unit\":\"kWh\"}},{{\"value\":\"7.4\",\"measurand\":\"Power.Active.Import\",\"unit\":\"kW\"}},"
+                + "{{\"value\":\"80\",\"measurand\":\"SoC\",\"unit\":\"Percent\",\"location\":\"EV\"}},{{\"value\":\"99\",\"unit\":\"Wh\",\"context\":\"Sample.Clock\"}}]}}]}}]";
+            Assert.Equal("{}", Answer(chargePoint, string.Format(meterValues, 1, "2024-01-01T10:00:00Z", "12.345"), true)[2].ToString());
+            Assert.Equal(12345UL, connector.EnergyIn);
+            Assert.Equal(80, connector.SOC);
+            Assert.Equal((int)ChargePointStatus.Charging, connector.ConnectorStatusID);
+
+            // A reading older than the last one is not taken.
+            Answer(chargePoint, string.Format(meterValues, 2, "2024-01-01T09:00:00Z", "1"), true);
+            Assert.Equal(12345UL, connector.EnergyIn);
+
+            JToken start = Answer(chargePoint, "[2,\"s\",\"StartTransaction\",{\"connectorId\":2,\"idTag\":\"TAG1\",\"meterStart\":0,\"timestamp\":\"2024-01-01T10:00:00Z\"}]", true)[2];
+            Assert.Equal("Invalid", (string)start["idTagInfo"]["status"]);
+            Assert.Equal(1, (int)start["transactionId"]);
+            Assert.Equal("Accepted", (string)Answer(chargePoint, "[2,\"d\",\"DataTransfer\",{\"vendorId\":\"Other\"}]", true)[2]["status"]);
         }
     }
 }

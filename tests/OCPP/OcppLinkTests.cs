@@ -25,7 +25,7 @@ namespace Tests.OCPP
     [Collection("OCPP")]
     public class OcppLinkTests
     {
-        private static readonly CreateNewListenerDelegate ServerListener = (manager, connector, create) =>
+        internal static readonly CreateNewListenerDelegate ServerListener = (manager, connector, create) =>
             new OCPP_TcpServer(manager, new IPEndPoint(IPAddress.Loopback, ((OCPP_ConnectorISERVER)connector).LocalProcessorPort), create);
 
         private static readonly CreateNewListenerDelegate ClientListener = OCPP_ProcessorBase.GetOCPP_WssClient_FromAssembly;
@@ -115,7 +115,8 @@ namespace Tests.OCPP
 
                 client.SOC = 40;
                 client.Energy[OCPP_ConnectorICLIENT.EnergyActiveImportRegisterID] = 1500;
-                ((OCPP_ICLIENT)client.ChargingPoint).SendMeterValues(client);
+                // Meter values go out clock-aligned, here every second.
+                client.ChargingPoint.ProcessTextMessage("[2,\"c\",\"ChangeConfiguration\",{\"key\":\"MeterValueSampleInterval\",\"value\":\"1\"}]", false, out _, out _, out _);
                 WaitFor(() => server.EnergyIn == 1500, "meter values");
                 lock (_meterValues)
                     Assert.Contains(_meterValues.SelectMany(m => m.SampledValues), v => v.Measurand == Measurand.SOC && v.Value == "40");

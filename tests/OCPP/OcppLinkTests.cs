@@ -52,8 +52,12 @@ namespace Tests.OCPP
         }
 
         // The port's check: TAG1 and the master tag are accepted, every other tag is blocked.
+        private readonly List<string> _asked = new List<string>();
+
         private IdTagInfo Authorize(IOCPP_ChargingPoint chargePoint, IdToken token, bool startTransaction)
         {
+            lock (_asked)
+                _asked.Add(token.ToString());
             return new IdTagInfo(token.ToString() == "TAG1" || token.ToString() == "MFAB" ? AuthorizationStatus.Accepted : AuthorizationStatus.Blocked, DateTime.UtcNow.AddHours(1), null);
         }
 
@@ -102,6 +106,9 @@ namespace Tests.OCPP
                 int authorized = 0;
                 client.IdTagAuthorized += (s, e) => authorized++;
                 client.Authorize("WRONG", false);
+                WaitFor(() => { lock (_asked) return _asked.Contains("WRONG"); }, "authorize at the central system");
+                Thread.Sleep(300);
+                Assert.Equal(0, authorized);
                 client.Authorize("TAG1", false);
                 WaitFor(() => authorized == 1, "authorize accepted");
                 Assert.Equal("TAG1", client.AuthorizedIdTag);
@@ -187,6 +194,8 @@ namespace Tests.OCPP
                     station.Options.AddSubProtocol("ocpp1.6");
                     Assert.True(station.ConnectAsync(new Uri("ws://127.0.0.1:" + port + "/ocpp/" + id), CancellationToken.None).Wait(5000));
                     Assert.Equal("ocpp1.6", station.SubProtocol);
+                    // websocket-sharp drops a session whose first frame comes while it opens.
+                    WaitFor(() => server.ClientIsConnected, "charge point at the central system");
                     station.SendAsync(Encoding.UTF8.GetBytes("[2,\"b1\",\"BootNotification\",{\"chargePointVendor\":\"V\",\"chargePointModel\":\"M\"}]"), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
                     byte[] buffer = new byte[4096];
                     Task<WebSocketReceiveResult> receive = station.ReceiveAsync(buffer, CancellationToken.None);
@@ -196,7 +205,6 @@ namespace Tests.OCPP
                     Assert.Equal("b1", (string)answer[1]);
                     Assert.Equal("Accepted", (string)answer[2]["status"]);
                     Assert.Equal(60, (int)answer[2]["interval"]);
-                    WaitFor(() => server.ClientIsConnected, "charge point at the central system");
                 }
             }
             finally

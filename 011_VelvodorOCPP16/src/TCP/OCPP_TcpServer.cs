@@ -36,9 +36,11 @@ namespace Velvodor.OCPP16.TCP
                 foreach (OCPP_ConnectorBase connector in _manager.OCPP_Connectors.ToArray())
                 {
                     string hostPathID = connector.ServerHostPathID;
-                    if (!(connector is OCPP_ConnectorServer) || !hostPathID.StartsWith(hostPort + "/") || !_servicePaths.Add(hostPathID.Substring(hostPort.Length)))
+                    if (!(connector is OCPP_ConnectorServer) || !hostPathID.StartsWith(hostPort + "/"))
                         continue;
                     string servicePath = hostPathID.Substring(hostPort.Length);
+                    if (!_servicePaths.Add(servicePath))
+                        continue;
                     if (_server == null)
                     {
                         Type type = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, Constants.Dll_Connector_NET)).GetType(Constants.Dll_Connector_NET_SERVER_CLASS, true);

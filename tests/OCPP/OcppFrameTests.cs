@@ -79,15 +79,19 @@ namespace Tests.OCPP
             Assert.Equal("BootNotification", (string)boot[2]);
             Assert.Null(Answer(chargePoint, "[3,\"other\",{\"status\":\"Accepted\",\"currentTime\":\"2024-01-01T00:00:00Z\",\"interval\":30}]"));
             Assert.False(chargePoint.ServerIsConnectedAndRegistered);
-            Answer(chargePoint, "[3,\"" + boot[1] + "\",{\"status\":\"Accepted\",\"currentTime\":\"2024-01-01T00:00:00Z\",\"interval\":30}]");
+            Answer(chargePoint, "[3,\"" + boot[1] + "\",{\"status\":\"Accepted\",\"currentTime\":\"2024-01-01T00:00:00Z\",\"interval\":1}]");
             Assert.True(chargePoint.ServerIsConnectedAndRegistered);
-            Assert.Equal("30", (string)Answer(chargePoint, "[2,\"1\",\"GetConfiguration\",{\"key\":[\"HeartbeatInterval\"]}]")[2]["configurationKey"][0]["value"]);
+            Assert.Equal("1", (string)Answer(chargePoint, "[2,\"1\",\"GetConfiguration\",{\"key\":[\"HeartbeatInterval\"]}]")[2]["configurationKey"][0]["value"]);
 
             // An answer is taken once: a second one with the same id changes nothing.
             Answer(chargePoint, "[3,\"" + boot[1] + "\",{\"status\":\"Rejected\",\"currentTime\":\"2024-01-01T00:00:00Z\",\"interval\":30}]");
             Assert.True(chargePoint.ServerIsConnectedAndRegistered);
 
-            chargePoint.SendHeartbeat();
+            // The heartbeat follows the interval the central system gave.
+            chargePoint.TrySendEverySecond();
+            Assert.True(chargePoint.ServerQueue.IsEmpty);
+            Thread.Sleep(1100);
+            chargePoint.TrySendEverySecond();
             Assert.True(chargePoint.ServerQueue.TryDequeue(out JArray heartbeat));
             Assert.Equal("[2,\"" + heartbeat[1] + "\",\"Heartbeat\",{}]", heartbeat.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(1, chargePoint.OpenHeartBeats);

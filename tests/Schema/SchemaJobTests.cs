@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests.Schema
 {
 	/// <summary>
-	/// Schema jobs: a schema built in code (Sine -> Scale, a Parameter, one simulated Modbus
+	/// Schema jobs: a schema built in code (Sine -> Scale, Parameter -> Delay, one simulated Modbus
 	/// interface) written with the schema's serializer, loaded, started and stopped; its config
 	/// pack saved to the flash folder and loaded back.
 	/// </summary>
@@ -26,10 +26,11 @@ namespace Tests.Schema
 		private const ushort SineAddress = 1;
 		private const ushort ScaleAddress = 2;
 		private const ushort ParameterAddress = 3;
+		private const ushort DelayAddress = 4;
 
 		/// <summary>
 		/// The schema file: Sine (0..100 in 4 s) feeds Scale (line 0..100 -> 0..1000); a
-		/// Parameter; a Modbus TCP interface with one module.
+		/// Parameter feeds a Delay of 1 s; a Modbus TCP interface with one module.
 		/// </summary>
 		internal static byte[] BuildSchema()
 		{
@@ -56,7 +57,11 @@ namespace Tests.Schema
 			ParameterPortMfc parameter = new ParameterPortMfc(fb, ParameterAddress) { Name = "Setpoint" };
 			fb.AddPort(parameter);
 			parameter.Current.Value = 5;
+			DelayPortMfc delay = new DelayPortMfc(fb, DelayAddress) { Name = "Delay" };
+			fb.AddPort(delay);
+			delay.DelayTime.Value = 1;
 			schema.Connect(sine.Current, scale.Input);
+			schema.Connect(parameter.Current, delay.Input);
 			using (MemoryStream stream = new MemoryStream())
 			{
 				schema.Serialize(schema.Serializer, stream);
@@ -120,7 +125,12 @@ namespace Tests.Schema
 				Assert.Equal(sine.Current.Value.Value * 10, scale.Current.Value.Value, 3);
 
 				PortBaseMfc parameter = Port(schema, ParameterAddress);
+				DelayPortMfc delay = (DelayPortMfc)Port(schema, DelayAddress);
+				Assert.True(WaitFor(() => delay.Current.Value.HasValue && delay.Current.Value.Value == 5, 1000));
 				parameter.Current.Value = 42;
+				// The delay hands the new value on after its 1 s.
+				Assert.False(WaitFor(() => delay.Current.Value.Value == 42, 500));
+				Assert.True(WaitFor(() => delay.Current.Value.Value == 42, 2000));
 				schema.PackFlashData();
 				Assert.True(ModulIO.SaveSchema(file).CanContinue);
 				Assert.True(ModulIO.SaveConfigPack(schema.FlashConfigPack) > 0);
@@ -142,7 +152,10 @@ namespace Tests.Schema
 			}
 			finally
 			{
-				Directory.Delete(dataDir, true);
+				if (Directory.Exists(dataDir))
+				{
+					Directory.Delete(dataDir, true);
+				}
 			}
 		}
 

@@ -392,8 +392,21 @@ namespace Lorralor.Assemble.Model.Connect
 				Processor.LogicQueue.Schema = this;
 				Processor.LogicProcessor.Start();
 				CommandQueue.Start();
+				// Inputs take the values of their connections; then every port sees its inputs
+				// and parameters once, so it starts from the loaded values.
+				FunctionBlock.ForEachPort(port => port.ConnectorList.RefreshInputValues());
 				FunctionBlock.ForEachPort(port => port.SchemaStarted());
-				FunctionBlock.ForEachPort(port => Processor.LogicQueue.Enqueue(port.FreigabeIntern ?? port.Current));
+				FunctionBlock.ForEachPort(port =>
+				{
+					for (int i = 0; i < port.ConnectorList.Count; i++)
+					{
+						PortConnector connector = port.ConnectorList.Get(i).Connector;
+						if (connector.Port == port && (connector.IsInput || !connector.IsOutput))
+						{
+							Processor.LogicQueue.Enqueue(connector);
+						}
+					}
+				});
 				foreach (CommunicationInterface communicationInterface in Interfaces)
 				{
 					communicationInterface.Start();

@@ -168,5 +168,19 @@ namespace Tests.Schema
 			Exception ex = Assert.ThrowsAny<Exception>(() => Load(truncated, null));
 			Assert.IsType<EndOfStreamException>(ex);
 		}
+
+		[Fact]
+		public void SerialInterfaceWithoutDeviceFileGetsNoComPort()
+		{
+			CommunicationInterface serial = new CommunicationInterface(null, 7);
+			serial.Type = CommunicationInterfaceTypes.ModbusRTU;
+			serial.AddOrUpdateSetting(InterfaceSettingIndex.COM, "missing-" + Guid.NewGuid().ToString("N"));
+			IComPortMfc comPort = serial.ToComPort(false);
+			Assert.IsType<NoComPort>(comPort);
+			Assert.Same(serial, comPort.ConnectInfo);
+			Assert.False(comPort.Connect(serial).CanContinue);
+			Assert.False(comPort.IsConnected);
+			Assert.IsType<SimulatorComPort>(serial.ToComPort(true));
+		}
 	}
 }

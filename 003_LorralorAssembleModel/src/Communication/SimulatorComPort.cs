@@ -87,6 +87,7 @@ namespace Lorralor.Assemble.Model.Communication
 		public ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
 		{
 			pins[GetKey(port, connector)] = connector.Value;
+			connector.PinValue = connector.Value;
 			if (Trace)
 			{
 				MsgMfc.SendTraceMessage(port, "Simulated write " + GetKey(port, connector) + " = " + connector.Value.ToString());
@@ -104,7 +105,7 @@ namespace Lorralor.Assemble.Model.Communication
 			DoubleN value;
 			if (pins.TryGetValue(GetKey(port, connector), out value))
 			{
-				connector.SetValueFromPin(value, port.ReadBeforeWrite, false);
+				connector.SetValueFromPin(value, false, port.ReadBeforeWrite);
 			}
 			return ResultInfo.OK;
 		}

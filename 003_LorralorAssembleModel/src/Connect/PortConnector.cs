@@ -136,12 +136,9 @@ namespace Lorralor.Assemble.Model.Connect
 		}
 
 		/// <summary>
-		/// The value as a pin level: 100 for a set Boolean, 0 otherwise.
+		/// The value last read from or written to the device pin.
 		/// </summary>
-		public double PinValue
-		{
-			get { return values.Value.HasValue ? values.Value.Value : 0; }
-		}
+		public DoubleN PinValue { get; set; }
 
 		/// <summary>
 		/// The value that the first incoming connection brings, or the own value without one.
@@ -194,11 +191,17 @@ namespace Lorralor.Assemble.Model.Connect
 		}
 
 		/// <summary>
-		/// A value read from the device; with readBeforeWrite an output takes it as well.
+		/// A value read from the device pin. A connector that the logic writes to the device
+		/// (an input) takes it only with acceptValue; sendMessage reports an empty value.
 		/// </summary>
-		public void SetValueFromPin(DoubleN value, bool readBeforeWrite, bool signal)
+		public void SetValueFromPin(DoubleN value, bool sendMessage, bool acceptValue = false)
 		{
-			if (IsOutput || readBeforeWrite || !IsInput)
+			PinValue = value;
+			if (sendMessage && !value.HasValue && port != null)
+			{
+				MsgMfc.SendMessage(port, SystemMessageId.PortGetValueFailed, conID.ToString(), value.NullReason.ToString());
+			}
+			if (IsOutput || acceptValue || !IsInput)
 			{
 				ChangeValue(value, DateTime.UtcNow.Ticks);
 			}

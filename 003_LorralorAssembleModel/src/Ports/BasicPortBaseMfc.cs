@@ -40,7 +40,7 @@ namespace Lorralor.Assemble.Model.Ports
 			AssignablePortType = portType;
 		}
 
-		public override ulong MAddress
+		public override ushort MAddress
 		{
 			get { return mAddress; }
 		}
@@ -80,8 +80,13 @@ namespace Lorralor.Assemble.Model.Ports
 		{
 			if (Current != null)
 			{
-				MsgMfc.SendMessage(this, SystemMessageId.CurrentPortValue, Current.Value.ToString());
+				SendCurrentPortValueMessage(Current.Value.ToString());
 			}
+		}
+
+		public void SendCurrentPortValueMessage(string text)
+		{
+			MsgMfc.SendMessage(this, SystemMessageId.CurrentPortValue, text);
 		}
 
 		public override void ConnectorValueChanged(PortConnector connector)

@@ -56,7 +56,7 @@ namespace Lorralor.Assemble.Model.Ports
 		/// <summary>
 		/// Module address of a hardware port; logic ports have none.
 		/// </summary>
-		public virtual ulong MAddress
+		public virtual ushort MAddress
 		{
 			get { return 0; }
 		}

@@ -158,7 +158,7 @@ namespace Lorralor.Assemble.Model.Connect
 		public DoubleN Value
 		{
 			get { return values.Value; }
-			set { ChangeValue(value, DateTime.UtcNow.Ticks); }
+			set { ChangeValue(value, DateTime.Now.Ticks); }
 		}
 
 		/// <summary>
@@ -203,7 +203,7 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 			if (IsOutput || acceptValue || !IsInput)
 			{
-				ChangeValue(value, DateTime.UtcNow.Ticks);
+				ChangeValue(value, DateTime.Now.Ticks);
 			}
 		}
 

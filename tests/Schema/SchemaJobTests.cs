@@ -170,17 +170,32 @@ namespace Tests.Schema
 		}
 
 		[Fact]
-		public void SerialInterfaceWithoutDeviceFileGetsNoComPort()
+		public void SerialInterfaceWithoutDeviceFileGetsNoComPortUntilTheDeviceAppears()
 		{
-			CommunicationInterface serial = new CommunicationInterface(null, 7);
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.FunctionBlock = new FunctionBlockMfc(schema);
+			CommunicationInterface serial = new CommunicationInterface(schema, 7);
 			serial.Type = CommunicationInterfaceTypes.ModbusRTU;
-			serial.AddOrUpdateSetting(InterfaceSettingIndex.COM, "missing-" + Guid.NewGuid().ToString("N"));
-			IComPortMfc comPort = serial.ToComPort(false);
+			string device = Guid.NewGuid().ToString("N");
+			serial.AddOrUpdateSetting(InterfaceSettingIndex.COM, device);
+			schema.Interfaces.Add(serial);
+			schema.InitializeAndConnectComPorts();
+			IComPortMfc comPort = schema.ComPorts[0];
 			Assert.IsType<NoComPort>(comPort);
 			Assert.Same(serial, comPort.ConnectInfo);
-			Assert.False(comPort.Connect(serial).CanContinue);
 			Assert.False(comPort.IsConnected);
-			Assert.IsType<SimulatorComPort>(serial.ToComPort(true));
+			Assert.False(schema.CheckInterfacesAndGetRestart());
+			// The device file appears ("COM-" + the setting): the runtime restarts to use it.
+			File.WriteAllText("COM-" + device, string.Empty);
+			try
+			{
+				Assert.True(schema.CheckInterfacesAndGetRestart());
+			}
+			finally
+			{
+				File.Delete("COM-" + device);
+				schema.Dispose();
+			}
 		}
 	}
 }

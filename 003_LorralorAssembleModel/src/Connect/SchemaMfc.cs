@@ -336,13 +336,21 @@ namespace Lorralor.Assemble.Model.Connect
 		}
 
 		/// <summary>
-		/// True when an interface lost its driver connection and the runtime should restart.
+		/// Reconnects drivers that lost their connection. True when a serial interface that got a
+		/// NoComPort (device file missing) now finds its device: the runtime restarts to use it.
 		/// </summary>
 		public bool CheckInterfacesAndGetRestart()
 		{
 			foreach (IComPortMfc comPort in ComPorts)
 			{
-				if (!comPort.IsConnected)
+				if (comPort.GetType() == typeof(NoComPort))
+				{
+					if (!SimulateInterfaces && comPort.ConnectInfo != null && comPort.ConnectInfo.ToComPort(false).GetType() != typeof(NoComPort))
+					{
+						return true;
+					}
+				}
+				else if (!comPort.IsConnected)
 				{
 					comPort.ReConnect();
 				}

@@ -20,7 +20,6 @@ namespace Lorralor.Assemble.Model.Modules
 		public int ModulType;
 		public uint Options;
 		public ushort PinCount;
-		public string PortString = string.Empty;
 		public Dictionary<CustomSettingsType, object> Settings = new Dictionary<CustomSettingsType, object>();
 		public PortBaseMfcList PortListMfc = new PortBaseMfcList();
 		public CommunicationInterface ConnectionObject;
@@ -53,7 +52,6 @@ namespace Lorralor.Assemble.Model.Modules
 			stream.Write(serializer.SerializeInt(ModulType));
 			stream.Write(serializer.SerializeUint(Options));
 			stream.Write(serializer.SerializeUshort(PinCount));
-			stream.Write(serializer.SerializeString(PortString));
 			serializer.SerializeCount(stream, (uint)Settings.Count);
 			foreach (KeyValuePair<CustomSettingsType, object> setting in Settings)
 			{
@@ -78,7 +76,6 @@ namespace Lorralor.Assemble.Model.Modules
 			ModulType = serializer.DeSerializeInt(stream);
 			Options = serializer.DeSerializeUint(stream);
 			PinCount = serializer.DeSerializeUshort(stream);
-			PortString = serializer.DeSerializeString(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			for (uint i = 0; i < count; i++)
 			{

@@ -193,6 +193,7 @@ namespace Lorralor.Assemble.Model.Connect
 				throw new NotSupportedException("FunctionBlockMfc - Version: " + b.ToString());
 			}
 			Guid = serializer.DeSerializeString(stream);
+			packs = null;
 			Name = serializer.DeSerializeString(stream);
 			ExternalID = serializer.DeSerializeString(stream);
 			Modus = (byte)stream.ReadByte();

@@ -225,6 +225,7 @@ namespace Lorralor.Assemble.Model.Connect
 				VersionNumber = serializer.DeSerializeInt(stream);
 				LoadedVersionNumber = VersionNumber;
 				ControlSystemGuid = serializer.DeSerializeString(stream);
+				packs = null;
 				IsOnline = serializer.DeSerializeBool(stream);
 				ClientHostname = serializer.DeSerializeString(stream);
 				ClientPort = serializer.DeSerializeUshort(stream);

@@ -5,6 +5,7 @@ using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Serializer;
 
 
 

@@ -165,7 +165,7 @@ namespace Lorralor.Assemble.Model.Serializer
 		public byte[] DeSerializeByteArray(Stream stream)
 		{
 			uint count = DeSerializeCount(stream);
-			if (count > stream.Length - stream.Position)
+			if (stream.CanSeek && count > stream.Length - stream.Position)
 			{
 				throw new EndOfStreamException("SerializeMfc: " + count.ToString() + " bytes expected, " + (stream.Length - stream.Position).ToString() + " left");
 			}

@@ -127,10 +127,10 @@ namespace Tests.Schema
 				PortBaseMfc parameter = Port(schema, ParameterAddress);
 				DelayPortMfc delay = (DelayPortMfc)Port(schema, DelayAddress);
 				Assert.True(WaitFor(() => delay.Current.Value.HasValue && delay.Current.Value.Value == 5, 1000));
-				parameter.Current.Value = 42;
+				parameter.Current.Value = -42.125;
 				// The delay hands the new value on after its 1 s.
-				Assert.False(WaitFor(() => delay.Current.Value.Value == 42, 500));
-				Assert.True(WaitFor(() => delay.Current.Value.Value == 42, 2000));
+				Assert.False(WaitFor(() => delay.Current.Value.Value == -42.125, 500));
+				Assert.True(WaitFor(() => delay.Current.Value.Value == -42.125, 2000));
 				schema.PackFlashData();
 				Assert.True(ModulIO.SaveSchema(file).CanContinue);
 				Assert.True(ModulIO.SaveConfigPack(schema.FlashConfigPack) > 0);
@@ -147,7 +147,7 @@ namespace Tests.Schema
 				SchemaMfc reloaded = Load(saved, pack);
 				Assert.Equal(5.0, Port(reloaded, ParameterAddress).Current.Value.Value);
 				reloaded.LoadFlashConfigPack(pack, false);
-				Assert.Equal(42.0, Port(reloaded, ParameterAddress).Current.Value.Value);
+				Assert.Equal(-42.125, Port(reloaded, ParameterAddress).Current.Value.Value);
 				reloaded.Dispose();
 			}
 			finally

@@ -11,11 +11,6 @@ namespace Lorralor.Assemble.Model.Ports
 	public delegate void PortEventHandler(object sender);
 
 	/// <summary>
-	/// Creates the connector at index of a port's variable group of connectors.
-	/// </summary>
-	public delegate PortConnector CreateMultiPortConnector(int index);
-
-	/// <summary>
 	/// Base of all ports: a block at an address of its function block with connectors. Current
 	/// (ID 1) is the port's value; FreigabeIntern (ID 2) is its enable input. The port runs only
 	/// while FreigabeEuI holds: enabled by configuration (FreigabeExt), by the enable input and by
@@ -41,13 +36,6 @@ namespace Lorralor.Assemble.Model.Ports
 		public long NextGetValueTicks;
 
 		public event PortEventHandler ConfigChanged;
-
-		public event PortEventHandler ConnectorCountChanged;
-
-		/// <summary>
-		/// Size of the port's variable group of connectors.
-		/// </summary>
-		protected ushort _connectorCount;
 
 		protected PortBaseMfc(FunctionBlockMfc fb, ushort iFBAddress, PortTypes portType)
 		{
@@ -105,66 +93,9 @@ namespace Lorralor.Assemble.Model.Ports
 			}
 		}
 
-		/// <summary>
-		/// Size of the variable group of connectors; a change rebuilds the group
-		/// (ConnectorCountChanged).
-		/// </summary>
 		public virtual ushort ConnectorCount
 		{
-			get { return _connectorCount; }
-			set
-			{
-				if (value != _connectorCount)
-				{
-					_connectorCount = value;
-					SignalConnectorCountChanged();
-				}
-			}
-		}
-
-		protected void SignalConnectorCountChanged()
-		{
-			if (ConnectorCountChanged != null)
-			{
-				ConnectorCountChanged(this);
-			}
-		}
-
-		/// <summary>
-		/// Makes the group as long as ConnectorCount: surplus connectors go, new ones are created
-		/// and added to the connector list.
-		/// </summary>
-		public void ManageMultiPortConnector(ref PortConnector[] connectors, CreateMultiPortConnector create)
-		{
-			PortConnector[] old = connectors ?? new PortConnector[0];
-			PortConnector[] group = new PortConnector[ConnectorCount];
-			for (int i = 0; i < Math.Max(old.Length, group.Length); i++)
-			{
-				if (i >= group.Length)
-				{
-					DisposeConnector(ref old[i]);
-				}
-				else
-				{
-					group[i] = i < old.Length && old[i] != null ? old[i] : create(i);
-					ConnectorList.Add(group[i]);
-				}
-			}
-			connectors = group;
-		}
-
-		public void ManageMultiPortConnector(ref PortConnector[] first, ref PortConnector[] second, CreateMultiPortConnector createFirst, CreateMultiPortConnector createSecond)
-		{
-			ManageMultiPortConnector(ref first, createFirst);
-			ManageMultiPortConnector(ref second, createSecond);
-		}
-
-		public void DisposeConnectors(PortConnector[] connectors)
-		{
-			for (int i = 0; connectors != null && i < connectors.Length; i++)
-			{
-				DisposeConnector(ref connectors[i]);
-			}
+			get { return (ushort)ConnectorList.Count; }
 		}
 
 		protected void OnConfigChanged()
@@ -294,9 +225,8 @@ namespace Lorralor.Assemble.Model.Ports
 		}
 
 		/// <summary>
-		/// Layout: version byte, name, enable flag, config type, value interval, size of the
-		/// variable connector group, connector count, then each connector in list order with its
-		/// entry.
+		/// Layout: version byte, name, enable flag, config type, value interval, connector count,
+		/// then each connector by ID in list order with its entry.
 		/// </summary>
 		public void Serialize(SerializeMfc serializer, Stream stream)
 		{
@@ -305,7 +235,6 @@ namespace Lorralor.Assemble.Model.Ports
 			stream.WriteByte(serializer.SerializeBoolToByte(FreigabeExt));
 			stream.WriteByte(configType);
 			stream.Write(serializer.SerializeUint(GetValueInterval));
-			stream.Write(serializer.SerializeUshort(ConnectorCount));
 			stream.Write(serializer.SerializeCount((uint)ConnectorList.Count));
 			for (int i = 0; i < ConnectorList.Count; i++)
 			{
@@ -326,7 +255,6 @@ namespace Lorralor.Assemble.Model.Ports
 			FreigabeExt = serializer.DeSerializeBool(stream);
 			configType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
-			ConnectorCount = serializer.DeSerializeUshort(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			if (count != ConnectorList.Count)
 			{

@@ -15,7 +15,7 @@ namespace Lorralor.Assemble.Model.Connect
 	/// flash and history settings. A new value is handed to the connected sinks and queued for
 	/// the logic processor, which calls the port's ConnectorValueChanged.
 	/// </summary>
-	public class PortConnector : ISerializeMfc, IDisposable
+	public partial class PortConnector : ISerializeMfc, IDisposable
 	{
 		private PortBaseMfc port;
 		private byte conID;

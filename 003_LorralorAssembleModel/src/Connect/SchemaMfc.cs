@@ -19,11 +19,12 @@ namespace Lorralor.Assemble.Model.Connect
 	/// blocks with their ports, and the connections between connectors. Start connects the
 	/// interfaces, starts the logic processor, the command queue and the ports; Stop ends them.
 	/// </summary>
-	public class SchemaMfc : ISerializeMfc, IDisposable
+	public partial class SchemaMfc : ISerializeMfc, IDisposable
 	{
 		private byte version = 1;
 		private readonly TraceLockObject lockObject = new TraceLockObject("SchemaMfc");
 		private TimedCommandItem timedGetValueCommand;
+		private Communication.Bacnet.BacnetServer bacnetServer;
 
 		public FunctionBlockMfc FunctionBlock;
 		public PortFactoryMfc PortFactory;
@@ -182,7 +183,8 @@ namespace Lorralor.Assemble.Model.Connect
 		}
 
 		/// <summary>
-		/// Layout: version byte, schema version, control system guid, settings, interfaces,
+		/// Layout: version byte, schema version, control system guid, settings (online client,
+		/// BACnet device), interfaces,
 		/// modules, the root function block, then the connections.
 		/// </summary>
 		public void Serialize(SerializeMfc serializer, Stream stream)
@@ -194,6 +196,8 @@ namespace Lorralor.Assemble.Model.Connect
 			stream.Write(serializer.SerializeString(ClientHostname));
 			stream.Write(serializer.SerializeUshort(ClientPort));
 			stream.Write(serializer.SerializeUint(ClientRequestInterval));
+			stream.Write(serializer.SerializeUint(BacnetDeviceId));
+			stream.Write(serializer.SerializeUshort(BacnetNetworkId));
 			serializer.SerializeCount(stream, (uint)Interfaces.Count);
 			foreach (CommunicationInterface communicationInterface in Interfaces)
 			{
@@ -230,6 +234,8 @@ namespace Lorralor.Assemble.Model.Connect
 				ClientHostname = serializer.DeSerializeString(stream);
 				ClientPort = serializer.DeSerializeUshort(stream);
 				ClientRequestInterval = serializer.DeSerializeUint(stream);
+				BacnetDeviceId = serializer.DeSerializeUint(stream);
+				BacnetNetworkId = serializer.DeSerializeUshort(stream);
 				uint count = serializer.DeSerializeCount(stream);
 				for (uint i = 0; i < count; i++)
 				{
@@ -422,6 +428,11 @@ namespace Lorralor.Assemble.Model.Connect
 				}
 				timedGetValueCommand = new TimedCommandItem(1000, 1000, TimedGetValues, null) { Name = "TimedGetValue" };
 				CommandQueue.EnqueueWithDelay(timedGetValueCommand);
+				if (BacnetDeviceId > 0)
+				{
+					bacnetServer = new Communication.Bacnet.BacnetServer();
+					bacnetServer.Start(this);
+				}
 				StartCompleted = true;
 				MsgMfc.SendMessage(this, SystemMessageId.SchemaStarted);
 			}
@@ -473,6 +484,11 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 			MsgMfc.SendMessage(this, SystemMessageId.SchemaStopping);
 			IsRunning = false;
+			if (bacnetServer != null)
+			{
+				bacnetServer.Stop();
+				bacnetServer = null;
+			}
 			StartCompleted = false;
 			if (timedGetValueCommand != null)
 			{

@@ -18,7 +18,7 @@ namespace Lorralor.Assemble.Model.Modules
 
 		public ulong Address;
 		public int ModulType;
-		public uint Options;
+		public ModulSettings Options;
 		public ushort PinCount;
 		public Dictionary<CustomSettingsType, object> Settings = new Dictionary<CustomSettingsType, object>();
 		public PortBaseMfcList PortListMfc = new PortBaseMfcList();
@@ -50,7 +50,7 @@ namespace Lorralor.Assemble.Model.Modules
 			stream.Write(serializer.SerializeUshort(ConnectionObject == null ? (ushort)0 : ConnectionObject.ID));
 			stream.Write(serializer.SerializeUlong(Address));
 			stream.Write(serializer.SerializeInt(ModulType));
-			stream.Write(serializer.SerializeUint(Options));
+			stream.Write(serializer.SerializeUint((uint)Options));
 			stream.Write(serializer.SerializeUshort(PinCount));
 			serializer.SerializeCount(stream, (uint)Settings.Count);
 			foreach (KeyValuePair<CustomSettingsType, object> setting in Settings)
@@ -74,7 +74,7 @@ namespace Lorralor.Assemble.Model.Modules
 			InterfaceID = serializer.DeSerializeUshort(stream);
 			Address = serializer.DeSerializeUlong(stream);
 			ModulType = serializer.DeSerializeInt(stream);
-			Options = serializer.DeSerializeUint(stream);
+			Options = (ModulSettings)serializer.DeSerializeUint(stream);
 			PinCount = serializer.DeSerializeUshort(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			for (uint i = 0; i < count; i++)

@@ -22,8 +22,8 @@ namespace Lorralor.Assemble.Model.Ports
 
 		public AnyModulMfc Modul;
 		public bool ReadBeforeWrite;
-		public ushort InpIndex;
-		public ushort OutIndex;
+		public object InpIndex;
+		public object OutIndex;
 		public PortTypes AssignablePortType;
 
 		protected BasicPortBaseMfc(FunctionBlockMfc fb, ushort iFBAddress, PortTypes portType)
@@ -51,11 +51,11 @@ namespace Lorralor.Assemble.Model.Ports
 		}
 
 		/// <summary>
-		/// Calibration offset of the pin; none by default.
+		/// Calibration offset of the pin; empty (none) by default.
 		/// </summary>
-		public double GetKalibri()
+		public DoubleN GetKalibri()
 		{
-			return 0;
+			return (DoubleN)(DummyClass)null;
 		}
 
 		public ResultInfo SetPortValue()
@@ -105,7 +105,7 @@ namespace Lorralor.Assemble.Model.Ports
 		{
 			stream.WriteByte(version);
 			base.Serialize(serializer, stream);
-			stream.Write(serializer.SerializeUshort(Modul != null && Modul.ComPort != null && Modul.ComPort.ConnectInfo != null ? Modul.ComPort.ConnectInfo.ID : modulInterfaceID));
+			stream.Write(serializer.SerializeUshort(Modul != null && Modul.ConnectionObject != null ? Modul.ConnectionObject.ID : modulInterfaceID));
 			stream.Write(serializer.SerializeUlong(Modul != null ? Modul.Address : modulAddress));
 			stream.Write(serializer.SerializeUshort(mAddress));
 		}

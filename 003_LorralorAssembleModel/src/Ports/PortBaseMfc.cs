@@ -225,7 +225,7 @@ namespace Lorralor.Assemble.Model.Ports
 		}
 
 		/// <summary>
-		/// Layout: version byte, name, enable flag, config type, value interval, connector count,
+		/// Layout: version byte, name, enable flag, BACnet visibility, config type, value interval, connector count,
 		/// then each connector by ID in list order with its entry.
 		/// </summary>
 		public void Serialize(SerializeMfc serializer, Stream stream)
@@ -233,6 +233,7 @@ namespace Lorralor.Assemble.Model.Ports
 			stream.WriteByte(version);
 			stream.Write(serializer.SerializeString(Name));
 			stream.WriteByte(serializer.SerializeBoolToByte(FreigabeExt));
+			stream.WriteByte(serializer.SerializeBoolToByte(VisibleBacnet));
 			stream.WriteByte(configType);
 			stream.Write(serializer.SerializeUint(GetValueInterval));
 			stream.Write(serializer.SerializeCount((uint)ConnectorList.Count));
@@ -253,6 +254,7 @@ namespace Lorralor.Assemble.Model.Ports
 			}
 			Name = serializer.DeSerializeString(stream);
 			FreigabeExt = serializer.DeSerializeBool(stream);
+			VisibleBacnet = serializer.DeSerializeBool(stream);
 			configType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
 			uint count = serializer.DeSerializeCount(stream);

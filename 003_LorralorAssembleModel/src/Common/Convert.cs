@@ -405,7 +405,7 @@ namespace Lorralor.Assemble.Model.Common {
             return x;
         }
 
-        public static byte[] FromBase64(string s) {
+        public static byte[] FromBase64(this string s) {
             int i;
             int sl = s == null ? 0 : s.Length;
             if (sl == 0) {

@@ -144,7 +144,7 @@ namespace Lorralor.Assemble.Model.Communication
       }
     }
 
-    public const string SYMON_SERVER_HOSTNAME = "monitor.vendor.example";
+    public static string SYMON_SERVER_HOSTNAME = "monitor.vendor.example";
 
     /// <summary>
     /// Prüft die Verfügbarkeit von IPV6 auf dem Controller bei dem dieses Programm läuft

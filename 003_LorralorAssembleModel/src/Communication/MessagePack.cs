@@ -182,6 +182,12 @@ namespace Lorralor.Assemble.Model.Communication
 			SendVisualOffline(item, DateTime.Now.Ticks);
 		}
 
+		/// <summary>Keeps a value for the engineering tool; replaceSame replaces the pending value of the same item.</summary>
+		public void SendVisualOffline(DataItem item, bool replaceSame)
+		{
+			OfflineVisualizationPack.Enqueue(item, DateTime.Now.Ticks, replaceSame);
+		}
+
 		public void SendVisualOffline(DataItem item, long ticks)
 		{
 			OfflineVisualizationPack.Enqueue(item, ticks);

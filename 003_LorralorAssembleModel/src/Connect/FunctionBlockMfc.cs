@@ -146,6 +146,35 @@ namespace Lorralor.Assemble.Model.Connect
 		/// <summary>
 		/// Calls action for every port of this block and its children.
 		/// </summary>
+		/// <summary>Puts the current value of each connector of the block's ports into its online visualization pack.</summary>
+		public void GetVisualOnline()
+		{
+			GetVisual(Packs.OnlineVisualizationPack);
+		}
+
+		/// <summary>
+		/// Puts the current value of each connector of the block's ports into its offline
+		/// visualization pack (values only, so appOnly sends the same).
+		/// </summary>
+		public void GetVisualOffline(bool appOnly)
+		{
+			GetVisual(Packs.OfflineVisualizationPack);
+		}
+
+		private void GetVisual(DataPack pack)
+		{
+			long ticks = DateTime.Now.Ticks;
+			PortBaseMfc[] ports = PortListMfc.Values;
+			for (int p = 0; p < ports.Length; p++)
+			{
+				for (int i = 0; i < ports[p].ConnectorList.Count; i++)
+				{
+					PortConnector connector = ports[p].ConnectorList.Get(i).Connector;
+					pack.Enqueue(new DataItem(ConfigProperties.Value, Serializer.Serialize(connector.Value), Guid, ports[p].FBAddress, connector.ConID), ticks);
+				}
+			}
+		}
+
 		public void ForEachPort(Action<PortBaseMfc> action)
 		{
 			foreach (PortBaseMfc port in PortListMfc.Values)

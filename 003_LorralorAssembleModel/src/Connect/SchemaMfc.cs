@@ -504,6 +504,64 @@ namespace Lorralor.Assemble.Model.Connect
 			Processor.LogicQueue.Clear();
 		}
 
+		/// <summary>Receivers of values sent over the network (NetSnd).</summary>
+		public NetRcvPortList NetRcvPorts => new NetRcvPortList(this);
+
+		/// <summary>True while the online client is connected to its server.</summary>
+		public bool ServerIsConnected;
+
+		/// <summary>Called by the online client; a change of the connection is reported as a message.</summary>
+		public void OnServerIsConnected(bool connected)
+		{
+			if (ServerIsConnected != connected)
+			{
+				ServerIsConnected = connected;
+				MsgMfc.SendMessage(this, connected ? SystemMessageId.ControlSystemConnected : SystemMessageId.ControlSystemNotConnected);
+			}
+		}
+
+		/// <summary>Sends the current values of all function blocks to the online server.</summary>
+		public bool SendVisualizationDataOnline(IProcessDataClient client, bool trace, SerializeMfc serializer, string remoteAddress)
+		{
+			CollectVisualization(FunctionBlock, Packs.OnlineVisualizationPack, true, false);
+			return Packs.OnlineVisualizationPack.SendToDataClient(MessageType.OnlineVisualizationDataRequest, serializer, client, remoteAddress);
+		}
+
+		/// <summary>Sends the current values of all function blocks to the engineering tool.</summary>
+		public bool SendVisualizationDataOffline(IProcessDataClient client, bool trace, SerializeMfc serializer, string remoteAddress, bool appDataOnly)
+		{
+			CollectVisualization(FunctionBlock, Packs.OfflineVisualizationPack, false, appDataOnly);
+			return Packs.OfflineVisualizationPack.SendToDataClient(MessageType.OfflineVisualizationRequest, serializer, client, remoteAddress);
+		}
+
+		private static void CollectVisualization(FunctionBlockMfc fb, DataPack pack, bool online, bool appDataOnly)
+		{
+			if (online)
+			{
+				fb.GetVisualOnline();
+				pack.Append(fb.Packs.OnlineVisualizationPack);
+			}
+			else
+			{
+				fb.GetVisualOffline(appDataOnly);
+				pack.Append(fb.Packs.OfflineVisualizationPack);
+			}
+			for (int i = 0; i < fb.FunctionBlockList.Count; i++)
+			{
+				CollectVisualization(fb.FunctionBlockList.Values[i], pack, online, appDataOnly);
+			}
+		}
+
+		/// <summary>Puts the flash data (the Send2Flash values) into the given pack.</summary>
+		public void GetAllFlashData(ConfigPack configPack)
+		{
+			PackFlashData();
+			for (int i = 0; i < FlashConfigPack.Count; i++)
+			{
+				configPack.Enqueue((ConfigItem)FlashConfigPack.Peek(i), DateTime.Now.Ticks);
+			}
+		}
+
 		/// <summary>
 		/// Puts the current value of every Send2Flash connector into the flash config pack;
 		/// LastModifiedTicks moves when a value changed.

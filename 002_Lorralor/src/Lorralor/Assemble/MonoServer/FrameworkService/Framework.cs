@@ -78,7 +78,7 @@ public static class Framework
             NetworkManager = new LinuxNetworkManager
             {
                 ConfigFile = Path.Combine(FlashMfc.VolumeName, "Network", "config"),
-                ManageInterfaces = Settings.Default.ManageNetworkInterfaces
+                ManageInterfaces = Settings.Default.ManageHost
             };
 
             Server = new CommServerMFTCP(NetworkManager) { ServerPort = ServerPort };
@@ -1135,6 +1135,10 @@ public static class Framework
             {
                 File.Delete("/tmp/StartupOK");
             }
+        }
+        else if (!Settings.Default.ManageHost)
+        {
+            LogMfc.Debug("reboot skipped, the host is not managed");
         }
         else
         {

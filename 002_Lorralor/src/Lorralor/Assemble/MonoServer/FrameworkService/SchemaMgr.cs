@@ -11,6 +11,7 @@ using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Points;
 using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkConsole.Properties;
 
 namespace Lorralor.Assemble.MonoServer.FrameworkService
 {
@@ -159,9 +160,13 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 
 			try
 			{
+				if (!Settings.Default.ManageHost)
+				{
+					LogMfc.Debug("Hostname " + GetHostnameFromSchema() + " not set, the host is not managed");
+				}
 				// The firmware script is preferred. Otherwise /etc/hostname is written, the
 				// hostname is reapplied and samba is restarted.
-				if (File.Exists("/boot/Assemble/Firmware/SetHostname.sh"))
+				else if (File.Exists("/boot/Assemble/Firmware/SetHostname.sh"))
 				{
 					string hostnameFromSchema = GetHostnameFromSchema();
 					using (Process process = Process.Start("/boot/Assemble/Firmware/SetHostname.sh", hostnameFromSchema))

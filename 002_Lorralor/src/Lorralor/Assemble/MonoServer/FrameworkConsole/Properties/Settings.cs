@@ -50,8 +50,11 @@ namespace Lorralor.Assemble.MonoServer.FrameworkConsole.Properties
         [ApplicationScopedSetting, DefaultSettingValue("127.0.0.1")]
         public string TlsCheckHost => (string)this[nameof(TlsCheckHost)];
 
-        /// <summary>False: network changes are written to the config file only, interfaces stay as they are.</summary>
+        /// <summary>
+        /// True on the controller. False: the host is not managed, so network interfaces, the
+        /// hostname and reboots are only logged (network changes still go to the config file).
+        /// </summary>
         [ApplicationScopedSetting, DefaultSettingValue("False")]
-        public bool ManageNetworkInterfaces => (bool)this[nameof(ManageNetworkInterfaces)];
+        public bool ManageHost => (bool)this[nameof(ManageHost)];
     }
 }

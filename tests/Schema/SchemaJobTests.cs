@@ -72,7 +72,7 @@ namespace Tests.Schema
 
 		internal static SchemaMfc Load(byte[] data, ConfigPack pack)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { SimulateInterfaces = true };
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
 			schema.FunctionBlock = new FunctionBlockMfc(schema);
 			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
 			if (pack != null)
@@ -106,8 +106,11 @@ namespace Tests.Schema
 		public void SchemaRunsAndItsParameterIsRestoredFromFlash()
 		{
 			string dataDir = Path.Combine(Path.GetTempPath(), "schema-job-" + Guid.NewGuid().ToString("N"));
+			string volume = FlashMfc.VolumeName;
+			string backupVolume = FlashMfc.BackupVolumeName;
 			FlashMfc.VolumeName = dataDir;
 			FlashMfc.BackupVolumeName = Path.Combine(dataDir, "Backup");
+			SchemaMfc.SimulateInterfaces = true;
 			try
 			{
 				byte[] file = BuildSchema();
@@ -152,6 +155,9 @@ namespace Tests.Schema
 			}
 			finally
 			{
+				SchemaMfc.SimulateInterfaces = false;
+				FlashMfc.VolumeName = volume;
+				FlashMfc.BackupVolumeName = backupVolume;
 				if (Directory.Exists(dataDir))
 				{
 					Directory.Delete(dataDir, true);

@@ -356,6 +356,8 @@ namespace Lorralor.Assemble.Model.Common
                     return ResultTypes.ERROR;
                 case SystemMessageId.LoadConfigPackError:
                     return ResultTypes.ERROR;
+                case SystemMessageId.LoadNewSchemaOrConfigFailed:
+                    return ResultTypes.ERROR;
                 case SystemMessageId.CommandQueueCommandError:
                     return ResultTypes.ERROR;
                 case SystemMessageId.LogicProcessorStartWorkerError:

@@ -40,7 +40,11 @@ namespace Lorralor.Assemble.Model.Connect
 		public ConfigPack FlashConfigPack = new ConfigPack();
 		public TimedCommandQueue CommandQueue;
 		public NetworkConfiguration LocalNetworkConfig;
-		public bool SimulateInterfaces;
+		/// <summary>
+		/// When set, every interface of a schema gets a SimulatorComPort (values kept in memory)
+		/// instead of its driver.
+		/// </summary>
+		public static bool SimulateInterfaces;
 		public ushort NextInterfaceId = 1;
 		public IComPortMfc ModbusSlave;
 

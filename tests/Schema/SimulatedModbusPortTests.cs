@@ -1,0 +1,90 @@
+using System;
+using System.IO;
+using System.Threading;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Communication.Modbus;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Extensions;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Lorralor.Assemble.Model.Serializer;
+using Xunit;
+
+namespace Tests.Schema
+{
+	/// <summary>
+	/// Hardware ports on a simulated Modbus interface: a parameter is written to a holding
+	/// register by one Modbus port and read back by another on the same register.
+	/// </summary>
+	[Collection("Schema")]
+	public class SimulatedModbusPortTests
+	{
+		private static ModbusPortMfc AddModbusPort(FunctionBlockMfc fb, ushort address, AnyModulMfc modul, ReadFunctions read, WriteFunctions write)
+		{
+			ModbusPortMfc port = new ModbusPortMfc(fb, address) { Modul = modul };
+			fb.AddPort(port);
+			modul.PortListMfc.Add(port);
+			ModbusPortConfig config = new ModbusPortConfig();
+			config.Create(1);
+			config.Items[0].RegisterID = 100;
+			config.Items[0].FunctionRead = read;
+			config.Items[0].FunctionWrite = write;
+			port.LoadModbusConfig(config);
+			return port;
+		}
+
+		[Fact]
+		public void ParameterGoesThroughTheSimulatedRegister()
+		{
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
+			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			CommunicationInterface modbus = new CommunicationInterface(schema, 1);
+			modbus.Type = CommunicationInterfaceTypes.ModbusIP;
+			modbus.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
+			schema.Interfaces.Add(modbus);
+			AnyModulMfc modul = new AnyModulMfc(modbus, 1, 0);
+			schema.AddModul(modul);
+			ParameterPortMfc parameter = new ParameterPortMfc(schema.FunctionBlock, 1);
+			schema.FunctionBlock.AddPort(parameter);
+			ModbusPortMfc writer = AddModbusPort(schema.FunctionBlock, 2, modul, ReadFunctions.None, WriteFunctions.F6_Write_Single_Register);
+			ModbusPortMfc reader = AddModbusPort(schema.FunctionBlock, 3, modul, ReadFunctions.F3_Read_Holding_Registers, WriteFunctions.None);
+			schema.Connect(parameter.Current, writer.Current);
+			byte[] file;
+			using (MemoryStream stream = new MemoryStream())
+			{
+				schema.Serialize(schema.Serializer, stream);
+				file = stream.ToArray();
+			}
+			schema.Dispose();
+
+			SchemaMfc.SimulateInterfaces = true;
+			SchemaMfc loaded = SchemaJobTests.Load(file, null);
+			try
+			{
+				loaded.Start();
+				Port(loaded, 1).Current.Value = 1234;
+				PortBaseMfc read = Port(loaded, 3);
+				DateTime end = DateTime.UtcNow.AddSeconds(4);
+				while (!(read.Current.Value.HasValue && read.Current.Value.Value == 1234) && DateTime.UtcNow < end)
+				{
+					Thread.Sleep(20);
+				}
+				Assert.Equal(1234.0, read.Current.Value.Value);
+			}
+			finally
+			{
+				SchemaMfc.SimulateInterfaces = false;
+				loaded.Dispose();
+			}
+		}
+
+		private static PortBaseMfc Port(SchemaMfc schema, ushort address)
+		{
+			return schema.FunctionBlock.FindFBAddress(address);
+		}
+	}
+}

@@ -49,6 +49,7 @@ namespace Tests.Schema
 			sine.MinValue.Value = 0;
 			sine.MaxValue.Value = 100;
 			sine.TimePeriod.Value = 4;
+			sine.GetValueInterval = 1;
 			ScalePortMfc scale = new ScalePortMfc(fb, ScaleAddress) { Name = "Scale" };
 			fb.AddPort(scale);
 			scale.ScaleList.Create(2);
@@ -125,6 +126,10 @@ namespace Tests.Schema
 				SinePortMfc sine = (SinePortMfc)Port(schema, SineAddress);
 				// The sine starts at phase 0 (50) and the scale maps it to 500; values keep flowing.
 				Assert.True(WaitFor(() => scale.Current.Value.HasValue, 3000));
+				double first = scale.Current.Value.Value;
+				Assert.Equal(500, first, 3);
+				// A second later the sine has moved a quarter period (100) and the scale follows.
+				Assert.True(WaitFor(() => scale.Current.Value.Value != first, 2500));
 				Assert.Equal(sine.Current.Value.Value * 10, scale.Current.Value.Value, 3);
 
 				PortBaseMfc parameter = Port(schema, ParameterAddress);

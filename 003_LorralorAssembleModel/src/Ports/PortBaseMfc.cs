@@ -29,7 +29,7 @@ namespace Lorralor.Assemble.Model.Ports
 		public string Name = string.Empty;
 		public bool FreigabeExt = true;
 		public bool FreigabeErr;
-		public uint GetValueInterval = 1;
+		public uint GetValueInterval = ConstMfc.DefaultGetValueInterval;
 		public double OutOfRangeToleranceUp;
 		public double OutOfRangeToleranceDown;
 		public bool VisibleBacnet;

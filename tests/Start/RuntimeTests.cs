@@ -1,0 +1,248 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using log4net;
+using log4net.Appender;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Network.Client;
+using Lorralor.Assemble.Model.Compatibility;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Points;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkConsole.Properties;
+using Lorralor.Assemble.MonoServer.FrameworkService;
+using Xunit;
+
+namespace Tests.Start
+{
+	/// <summary>
+	/// The runtime started in this process as the program starts it (FrameworkService.StartAsync),
+	/// its settings pointing at a temp data folder and a free loopback port.
+	/// </summary>
+	public sealed class RuntimeFixture
+	{
+		public readonly string DataDir = Directory.CreateTempSubdirectory("start").FullName;
+		public readonly MemoryAppender Log = new MemoryAppender();
+
+		public RuntimeFixture()
+		{
+			log4net.Config.BasicConfigurator.Configure(LogManager.GetRepository(typeof(LogMfc).Assembly), Log);
+			Directory.CreateDirectory(Path.Combine(DataDir, "Network"));
+			File.WriteAllText(NetworkConfigFile, "auto eth0\niface eth0 inet static\n      address 127.0.0.5\n      netmask 255.0.0.0\n      gateway 127.0.0.1\n#\n#iface wlan0 inet dhcp\n#\n");
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			Settings.Default["Port"] = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+			Settings.Default["DataDir"] = DataDir;
+			Settings.Default["DataBackupDir"] = Path.Combine(DataDir, "Backup");
+
+			new FrameworkService().StartAsync();
+			WaitFor(CanConnect, 5000);
+		}
+
+		public int Port => Framework.ServerPort;
+
+		public string NetworkConfigFile => Path.Combine(DataDir, "Network", "config");
+
+		private bool CanConnect()
+		{
+			using (var probe = new TcpClient())
+			{
+				try { probe.Connect(IPAddress.Loopback, Port); return true; }
+				catch (SocketException) { return false; }
+			}
+		}
+
+		/// <summary>The runtime's own client side of the framing, pointed at the server.</summary>
+		public ProcessDataOnline Connect()
+		{
+			var schema = new SchemaMfc(new PortFactoryMfc()) { ClientHostname = "127.0.0.1", ClientPort = (ushort)Port };
+			var client = new ProcessDataOnline("test");
+			client.SetGlobalSchema(schema);
+			client.Start();
+			return client;
+		}
+
+		public bool Logged(string text) => Log.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+
+		public static bool WaitFor(Func<bool> condition, int ms)
+		{
+			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+			while (!condition() && DateTime.UtcNow < end)
+				Thread.Sleep(50);
+			return condition();
+		}
+	}
+
+	[Collection("Schema")]
+	public class RuntimeTests : IClassFixture<RuntimeFixture>
+	{
+		private readonly RuntimeFixture _runtime;
+		private readonly SerializeMfc _serializer = new SerializeMfc(true);
+
+		public RuntimeTests(RuntimeFixture runtime)
+		{
+			_runtime = runtime;
+		}
+
+		private (MessageType, byte[]) Exchange(MessageType type, byte[] data)
+		{
+			ProcessDataOnline client = _runtime.Connect();
+			client.ProcessType(type, data, string.Empty);
+			client.Stop();
+			return (client.ResponseType, client.ResponseValue);
+		}
+
+		private PointsInformation LicenceInfo()
+		{
+			var (type, value) = Exchange(MessageType.LicenseRequest, new byte[] { 1 });
+			Assert.Equal(MessageType.LicenseAnswer, type);
+			var info = new PointsInformation();
+			_serializer.DeSerialize(value, info);
+			return info;
+		}
+
+		private static Socket OpenSocket(int port)
+		{
+			var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			socket.Connect(IPAddress.Loopback, port);
+			return socket;
+		}
+
+		[Fact]
+		public void RuntimeStartsNotActivatedWithItsServerAndWorker()
+		{
+			Assert.True(_runtime.Logged("Runtime is not activated!"));
+			Assert.True(_runtime.Logged("MonoStorageService is started"));
+			Assert.True(_runtime.Logged("WorkerThread started!"));
+			Assert.Equal(_runtime.DataDir, FlashMfc.VolumeName);
+			Assert.True(Framework.ServerThread.IsAlive);
+		}
+
+		[Fact]
+		public void PingIsAnswered()
+		{
+			Assert.Equal(MessageType.PingAnswer, Exchange(MessageType.PingRequest, new byte[0]).Item1);
+		}
+
+		[Fact]
+		public void VersionIsAgreedAndAnUnsupportedVersionGetsAnEmptyAnswer()
+		{
+			var (type, value) = Exchange(MessageType.ComVersionAnswer, _serializer.SerializeCount(2));
+			Assert.Equal(MessageType.ComVersionResponse, type);
+			Assert.Equal(2u, _serializer.DeSerializeCount(new MemoryStream(value)));
+
+			(type, value) = Exchange(MessageType.ComVersionAnswer, _serializer.SerializeCount(3));
+			Assert.Equal(MessageType.ComVersionResponse, type);
+			Assert.Empty(value);
+		}
+
+		[Fact]
+		public void LicenceInfoSaysNotActivated()
+		{
+			PointsInformation info = LicenceInfo();
+			Assert.False(info.IsActivated);
+			Assert.Equal(0, info.Points);
+		}
+
+		[Fact]
+		public void UploadedLicenceKeyIsStoredButTheRuntimeStaysNotActivated()
+		{
+			byte[] key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+			Assert.Equal(MessageType.Ok, Exchange(MessageType.LicenseKeyRequest, _serializer.SerializeByteArray(key)).Item1);
+			Assert.Equal(key, File.ReadAllBytes(Path.Combine(_runtime.DataDir, "License.key")));
+			Assert.False(LicenceInfo().IsActivated);
+
+			Assert.Equal(MessageType.Fail, Exchange(MessageType.LicenseKeyRequest, new byte[0]).Item1);
+		}
+
+		[Fact]
+		public void PointPoolUploadIsRefused()
+		{
+			Assert.Equal(MessageType.Fail, Exchange(MessageType.LicenseAnswer, new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9 }).Item1);
+		}
+
+		[Fact]
+		public void NetworkConfigurationIsReadFromAndWrittenToTheDataFolder()
+		{
+			var (type, value) = Exchange(MessageType.GetNetworkConfigurationRequest, new byte[0]);
+			Assert.Equal(MessageType.SetNetworkConfigurationRequest, type);
+			var config = new NetworkConfiguration();
+			config.DeSerialize(_serializer, new MemoryStream(value));
+			Assert.Equal("127.0.0.5", config.IPAddress);
+			Assert.Equal("255.0.0.0", config.SubnetMask);
+
+			config.IPAddress = "127.0.0.6";
+			var stream = new MemoryStream();
+			config.Serialize(_serializer, stream);
+			Assert.Equal(MessageType.Ok, Exchange(MessageType.SetNetworkConfigurationRequest, stream.ToArray()).Item1);
+			Assert.Contains("address 127.0.0.6", File.ReadAllText(_runtime.NetworkConfigFile));
+			Assert.True(_runtime.Logged("eth0 down skipped, interfaces are not managed"));
+		}
+
+		[Fact]
+		public void UnknownTypeIsAnErrorAndTheConnectionGoesOn()
+		{
+			using (Socket socket = OpenSocket(_runtime.Port))
+			{
+				byte[] empty = new byte[0];
+				ApplicationLayerTransmitionControl.SendPrefix(socket, 250, ref empty);
+				Assert.False(socket.Poll(1500000, SelectMode.SelectRead));
+				Assert.True(_runtime.Logged("unknown request: 250"));
+
+				ApplicationLayerTransmitionControl.SendPrefix(socket, (byte)MessageType.PingRequest, ref empty);
+				Assert.True(socket.Poll(3000000, SelectMode.SelectRead));
+				Assert.Equal("", SocketMfc.Receive(socket, 1000, out byte[] answer));
+				Assert.Equal((byte)MessageType.PingAnswer, ApplicationLayerTransmitionControl.ExtractIntegratedDataFromBuffer(ref answer)[0]);
+			}
+		}
+
+		[Fact]
+		public void SchemaUploadIsRefusedBehindTheLicence()
+		{
+			using (Socket socket = OpenSocket(_runtime.Port))
+			{
+				byte[] schema = Enumerable.Range(0, 64).Select(i => (byte)i).ToArray();
+				ApplicationLayerTransmitionControl.SendPrefix(socket, (byte)MessageType.SchemaAnswer, ref schema);
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("OnStart error -12: Service is not activated!"), 4000));
+				Assert.False(socket.Poll(100000, SelectMode.SelectRead));
+			}
+			SchemaMgr.NewSchema = null;
+			SchemaMgr.IsLoadingNewSchema = false;
+		}
+
+		[Fact]
+		public void WorkerChecksASchemaStartedBehindTheLicenceGate()
+		{
+			var schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
+			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			schema.FunctionBlock.AddPort(new ParameterPortMfc(schema.FunctionBlock, 1) { Name = "Setpoint" });
+			byte[] data;
+			using (var stream = new MemoryStream())
+			{
+				schema.Serialize(schema.Serializer, stream);
+				data = stream.ToArray();
+			}
+			schema.Dispose();
+
+			Assert.True(SchemaMgr.LoadSchema(data, new ConfigPack()).CanContinue);
+			SchemaMgr.Start();
+			try
+			{
+				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
+			}
+			finally
+			{
+				SchemaMgr.Stop();
+				GlobalsMfc.Schema = null;
+			}
+		}
+	}
+}

@@ -2,6 +2,7 @@ using System;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Ports;
 
 namespace Lorralor.Assemble.Model.Communication
 {
@@ -29,7 +30,7 @@ namespace Lorralor.Assemble.Model.Communication
 
         public static MessageItem SendMessage(object sender, SystemMessageId id, Exception ex, bool sendAsMulti)
         {
-            return Send(sender, ResultTypes.ERROR, id, ex.Message, ex);
+            return Send(sender, ResultInfo.GetResultTypeForMessageID(id), id, ex.Message, ex);
         }
 
         public static void SendTraceMessage(object sender, string text)
@@ -94,8 +95,13 @@ namespace Lorralor.Assemble.Model.Communication
                     + (ex == null ? string.Empty : Environment.NewLine + ex.StackTrace));
             if (schema == null)
                 return null;
-            var item = new MessageItem(type, schema.ControlSystemGuid, ushort.MaxValue, byte.MaxValue, ushort.MaxValue, id, text,
-                ex == null ? string.Empty : ex.StackTrace ?? string.Empty);
+            // The message names the port (and connector) it comes from, else the schema.
+            PortConnector connector = sender as PortConnector;
+            PortBaseMfc port = connector != null ? connector.Port : sender as PortBaseMfc;
+            FunctionBlockMfc fb = port != null ? port.FunctionBlock : sender as FunctionBlockMfc;
+            var item = new MessageItem(type, fb != null ? fb.Guid : schema.ControlSystemGuid,
+                port != null ? port.FBAddress : ushort.MaxValue, connector != null ? connector.ConID : byte.MaxValue,
+                ushort.MaxValue, id, text, ex == null ? string.Empty : ex.StackTrace ?? string.Empty);
             schema.Packs.SendMessage(item);
             return item;
         }

@@ -185,9 +185,17 @@ namespace Lorralor.Assemble.Model.Connect
 			LastModifiedTicks = ticks;
 		}
 
+		/// <summary>
+		/// A value set by the configuration (flash, server or tool): the port sees it whatever
+		/// the connector's direction.
+		/// </summary>
 		public void SetValueFromFlash(DoubleN value, long ticks)
 		{
 			ChangeValue(value, ticks);
+			if (port != null && Processor.LogicQueue != null)
+			{
+				Processor.LogicQueue.Enqueue(this);
+			}
 		}
 
 		/// <summary>

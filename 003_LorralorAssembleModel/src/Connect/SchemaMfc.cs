@@ -286,7 +286,8 @@ namespace Lorralor.Assemble.Model.Connect
 
 		/// <summary>
 		/// Creates a driver for each interface (a SimulatorComPort each with SimulateInterfaces),
-		/// hands it to the interface's modules and connects it.
+		/// hands it to the interface's modules, connects it and then initializes the modules over
+		/// the open link.
 		/// </summary>
 		public void InitializeAndConnectComPorts()
 		{
@@ -305,18 +306,23 @@ namespace Lorralor.Assemble.Model.Connect
 				comPort.Trace = TraceComPorts;
 				ComPorts.Add(comPort);
 				comPort.Initialize(this);
+				List<AnyModulMfc> moduls = new List<AnyModulMfc>();
 				foreach (AnyModulMfc modul in ModulesMfc.Values)
 				{
 					if (modul.ConnectionObject == communicationInterface)
 					{
 						modul.ComPort = comPort;
-						comPort.InitializeModul(modul);
+						moduls.Add(modul);
 					}
 				}
 				ResultInfo result = comPort.Connect(communicationInterface);
 				if (!result.CanContinue)
 				{
 					MsgMfc.SendResult(this, result);
+				}
+				foreach (AnyModulMfc modul in moduls)
+				{
+					comPort.InitializeModul(modul);
 				}
 			}
 		}

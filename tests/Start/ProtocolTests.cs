@@ -19,8 +19,8 @@ using Xunit;
 namespace Tests.Start
 {
 	/// <summary>
-	/// The engineering-tool server on a loopback port with its data folder, wired to the licence
-	/// and network handlers as Framework.Start wires them.
+	/// The engineering-tool server on a loopback port with its data folder, wired to the licence,
+	/// network and clock handlers as Framework.Start wires them.
 	/// </summary>
 	public sealed class ServerFixture
 	{
@@ -44,6 +44,7 @@ namespace Tests.Start
 			var server = new CommServerMFTCP(new LinuxNetworkManager { ConfigFile = NetworkConfigFile, ManageInterfaces = false }) { ServerPort = Port };
 			server.IsLicenseActiveFunction = LicenseKey.IsValid;
 			server.NetworkConfigChanged += config => server.NetworkManager.WriteConfig((NetworkConfiguration)config);
+			server.TimeConfigChanged += time => SchemaMfc.SetOsTime((DateTime)time);
 			new Thread(server.Start) { IsBackground = true }.Start();
 			for (int i = 0; i < 50 && !CanConnect(); i++)
 				Thread.Sleep(100);
@@ -160,6 +161,43 @@ namespace Tests.Start
 			Assert.Equal(MessageType.Ok, Exchange(MessageType.SetNetworkConfigurationRequest, stream.ToArray()).Item1);
 			Assert.Contains("address 127.0.0.6", File.ReadAllText(_fixture.NetworkConfigFile));
 			Assert.True(_fixture.Logged("eth0 down skipped, interfaces are not managed"));
+		}
+
+		[Fact]
+		public void FlashRequestsActOnTheDataFolder()
+		{
+			byte[] rss = Enumerable.Range(0, 40).Select(i => (byte)(i * 3)).ToArray();
+			var (type, value) = Exchange(MessageType.SaveRssSchemaToFileRequest, rss);
+			Assert.Equal(MessageType.SaveRssSchemaToFileAnswer, type);
+			Assert.Equal(new byte[] { 1 }, value);
+			(type, value) = Exchange(MessageType.GetRssSchemaRequest, new byte[0]);
+			Assert.Equal(MessageType.SaveRssSchemaToFileRequest, type);
+			Assert.Equal(rss, value);
+
+			byte[] visualization = Enumerable.Range(0, 20).Select(i => (byte)i).ToArray();
+			Lorralor.Assemble.Model.Communication.Futus.ModulIO.SaveVisualization(visualization);
+			(type, value) = Exchange(MessageType.GetSchemaRequest, new byte[0]);
+			Assert.Equal(MessageType.SchemaAnswer, type);
+			Assert.Equal(visualization, value);
+
+			Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
+			Assert.Equal(MessageType.ResetFlashAnswer, Exchange(MessageType.ResetFlashRequest, new byte[0]).Item1);
+			Assert.False(Directory.Exists(FlashMfc.SchemaDirectoryName));
+		}
+
+		[Fact]
+		public void SchemaRequestsAreNotReadyWithoutASchema()
+		{
+			foreach (MessageType request in new[] { MessageType.ConfigRequest, MessageType.OtherMessagesRequest, MessageType.IsOfflineVisuAvailableRequest, MessageType.FullOfflineDataRequest, MessageType.GetAllFlashDataRequest })
+				Assert.Equal(MessageType.NotReady, Exchange(request, new byte[0]).Item1);
+		}
+
+		[Fact]
+		public void ClockAndWatchdogRequestsAreAcknowledged()
+		{
+			Assert.Equal(MessageType.Ok, Exchange(MessageType.SetSystemToD, _serializer.SerializeDateTime(new DateTime(2030, 1, 2, 3, 4, 5))).Item1);
+			Assert.True(_fixture.Logged("SetOsTime 2030-01-02T03:04:05"));
+			Assert.Equal(MessageType.SetWatchdogIntervalAnswer, Exchange(MessageType.SetWatchdogIntervalRequest, _serializer.SerializeCount(30)).Item1);
 		}
 
 		[Fact]

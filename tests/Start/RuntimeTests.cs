@@ -187,6 +187,43 @@ namespace Tests.Start
 		}
 
 		[Fact]
+		public void FlashRequestsActOnTheDataFolder()
+		{
+			byte[] rss = Enumerable.Range(0, 40).Select(i => (byte)(i * 3)).ToArray();
+			var (type, value) = Exchange(MessageType.SaveRssSchemaToFileRequest, rss);
+			Assert.Equal(MessageType.SaveRssSchemaToFileAnswer, type);
+			Assert.Equal(new byte[] { 1 }, value);
+			(type, value) = Exchange(MessageType.GetRssSchemaRequest, new byte[0]);
+			Assert.Equal(MessageType.SaveRssSchemaToFileRequest, type);
+			Assert.Equal(rss, value);
+
+			byte[] visualization = Enumerable.Range(0, 20).Select(i => (byte)i).ToArray();
+			Lorralor.Assemble.Model.Communication.Futus.ModulIO.SaveVisualization(visualization);
+			(type, value) = Exchange(MessageType.GetSchemaRequest, new byte[0]);
+			Assert.Equal(MessageType.SchemaAnswer, type);
+			Assert.Equal(visualization, value);
+
+			Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
+			Assert.Equal(MessageType.ResetFlashAnswer, Exchange(MessageType.ResetFlashRequest, new byte[0]).Item1);
+			Assert.False(Directory.Exists(FlashMfc.SchemaDirectoryName));
+		}
+
+		[Fact]
+		public void SchemaRequestsAreNotReadyWithoutASchema()
+		{
+			foreach (MessageType request in new[] { MessageType.ConfigRequest, MessageType.OtherMessagesRequest, MessageType.IsOfflineVisuAvailableRequest, MessageType.FullOfflineDataRequest, MessageType.GetAllFlashDataRequest })
+				Assert.Equal(MessageType.NotReady, Exchange(request, new byte[0]).Item1);
+		}
+
+		[Fact]
+		public void ClockAndWatchdogRequestsAreAcknowledged()
+		{
+			Assert.Equal(MessageType.Ok, Exchange(MessageType.SetSystemToD, _serializer.SerializeDateTime(new DateTime(2030, 1, 2, 3, 4, 5))).Item1);
+			Assert.True(_runtime.Logged("SetOsTime 2030-01-02T03:04:05"));
+			Assert.Equal(MessageType.SetWatchdogIntervalAnswer, Exchange(MessageType.SetWatchdogIntervalRequest, _serializer.SerializeCount(30)).Item1);
+		}
+
+		[Fact]
 		public void UnknownTypeIsAnErrorAndTheConnectionGoesOn()
 		{
 			using (Socket socket = OpenSocket(_runtime.Port))
@@ -242,6 +279,7 @@ namespace Tests.Start
 			{
 				SchemaMgr.Stop();
 				GlobalsMfc.Schema = null;
+				Framework.Server.Schema = null;
 			}
 		}
 	}

@@ -16,7 +16,7 @@ using Xunit;
 namespace Tests.Schema
 {
 	/// <summary>
-	/// Schema jobs: a schema built in code (Sine -> Scale, a Parameter, one simulated Modbus
+	/// Schema jobs: a schema built in code (Sine -> Scale, Parameter -> Delay, one simulated Modbus
 	/// interface) written with the schema's serializer, loaded, started and stopped; its config
 	/// pack saved to the flash folder and loaded back.
 	/// </summary>
@@ -26,10 +26,11 @@ namespace Tests.Schema
 		private const ushort SineAddress = 1;
 		private const ushort ScaleAddress = 2;
 		private const ushort ParameterAddress = 3;
+		private const ushort DelayAddress = 4;
 
 		/// <summary>
 		/// The schema file: Sine (0..100 in 4 s) feeds Scale (line 0..100 -> 0..1000); a
-		/// Parameter; a Modbus TCP interface with one module.
+		/// Parameter feeds a Delay of 1 s; a Modbus TCP interface with one module.
 		/// </summary>
 		internal static byte[] BuildSchema()
 		{
@@ -48,6 +49,7 @@ namespace Tests.Schema
 			sine.MinValue.Value = 0;
 			sine.MaxValue.Value = 100;
 			sine.TimePeriod.Value = 4;
+			sine.GetValueInterval = 1;
 			ScalePortMfc scale = new ScalePortMfc(fb, ScaleAddress) { Name = "Scale" };
 			fb.AddPort(scale);
 			scale.ScaleList.Create(2);
@@ -56,7 +58,11 @@ namespace Tests.Schema
 			ParameterPortMfc parameter = new ParameterPortMfc(fb, ParameterAddress) { Name = "Setpoint" };
 			fb.AddPort(parameter);
 			parameter.Current.Value = 5;
+			DelayPortMfc delay = new DelayPortMfc(fb, DelayAddress) { Name = "Delay" };
+			fb.AddPort(delay);
+			delay.DelayTime.Value = 1;
 			schema.Connect(sine.Current, scale.Input);
+			schema.Connect(parameter.Current, delay.Input);
 			using (MemoryStream stream = new MemoryStream())
 			{
 				schema.Serialize(schema.Serializer, stream);
@@ -67,7 +73,7 @@ namespace Tests.Schema
 
 		internal static SchemaMfc Load(byte[] data, ConfigPack pack)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { SimulateInterfaces = true };
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
 			schema.FunctionBlock = new FunctionBlockMfc(schema);
 			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
 			if (pack != null)
@@ -101,8 +107,11 @@ namespace Tests.Schema
 		public void SchemaRunsAndItsParameterIsRestoredFromFlash()
 		{
 			string dataDir = Path.Combine(Path.GetTempPath(), "schema-job-" + Guid.NewGuid().ToString("N"));
+			string volume = FlashMfc.VolumeName;
+			string backupVolume = FlashMfc.BackupVolumeName;
 			FlashMfc.VolumeName = dataDir;
 			FlashMfc.BackupVolumeName = Path.Combine(dataDir, "Backup");
+			SchemaMfc.SimulateInterfaces = true;
 			try
 			{
 				byte[] file = BuildSchema();
@@ -117,10 +126,19 @@ namespace Tests.Schema
 				SinePortMfc sine = (SinePortMfc)Port(schema, SineAddress);
 				// The sine starts at phase 0 (50) and the scale maps it to 500; values keep flowing.
 				Assert.True(WaitFor(() => scale.Current.Value.HasValue, 3000));
+				double first = scale.Current.Value.Value;
+				Assert.Equal(500, first, 3);
+				// A second later the sine has moved a quarter period (100) and the scale follows.
+				Assert.True(WaitFor(() => scale.Current.Value.Value != first, 2500));
 				Assert.Equal(sine.Current.Value.Value * 10, scale.Current.Value.Value, 3);
 
 				PortBaseMfc parameter = Port(schema, ParameterAddress);
-				parameter.Current.Value = 42;
+				DelayPortMfc delay = (DelayPortMfc)Port(schema, DelayAddress);
+				Assert.True(WaitFor(() => delay.Current.Value.HasValue && delay.Current.Value.Value == 5, 1000));
+				parameter.Current.Value = -42.125;
+				// The delay hands the new value on after its 1 s.
+				Assert.False(WaitFor(() => delay.Current.Value.Value == -42.125, 500));
+				Assert.True(WaitFor(() => delay.Current.Value.Value == -42.125, 2000));
 				schema.PackFlashData();
 				Assert.True(ModulIO.SaveSchema(file).CanContinue);
 				Assert.True(ModulIO.SaveConfigPack(schema.FlashConfigPack) > 0);
@@ -137,12 +155,18 @@ namespace Tests.Schema
 				SchemaMfc reloaded = Load(saved, pack);
 				Assert.Equal(5.0, Port(reloaded, ParameterAddress).Current.Value.Value);
 				reloaded.LoadFlashConfigPack(pack, false);
-				Assert.Equal(42.0, Port(reloaded, ParameterAddress).Current.Value.Value);
+				Assert.Equal(-42.125, Port(reloaded, ParameterAddress).Current.Value.Value);
 				reloaded.Dispose();
 			}
 			finally
 			{
-				Directory.Delete(dataDir, true);
+				SchemaMfc.SimulateInterfaces = false;
+				FlashMfc.VolumeName = volume;
+				FlashMfc.BackupVolumeName = backupVolume;
+				if (Directory.Exists(dataDir))
+				{
+					Directory.Delete(dataDir, true);
+				}
 			}
 		}
 
@@ -154,6 +178,35 @@ namespace Tests.Schema
 			Array.Copy(file, truncated, truncated.Length);
 			Exception ex = Assert.ThrowsAny<Exception>(() => Load(truncated, null));
 			Assert.IsType<EndOfStreamException>(ex);
+		}
+
+		[Fact]
+		public void SerialInterfaceWithoutDeviceFileGetsNoComPortUntilTheDeviceAppears()
+		{
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.FunctionBlock = new FunctionBlockMfc(schema);
+			CommunicationInterface serial = new CommunicationInterface(schema, 7);
+			serial.Type = CommunicationInterfaceTypes.ModbusRTU;
+			string device = Guid.NewGuid().ToString("N");
+			serial.AddOrUpdateSetting(InterfaceSettingIndex.COM, device);
+			schema.Interfaces.Add(serial);
+			schema.InitializeAndConnectComPorts();
+			IComPortMfc comPort = schema.ComPorts[0];
+			Assert.IsType<NoComPort>(comPort);
+			Assert.Same(serial, comPort.ConnectInfo);
+			Assert.False(comPort.IsConnected);
+			Assert.False(schema.CheckInterfacesAndGetRestart());
+			// The device file appears ("COM-" + the setting): the runtime restarts to use it.
+			File.WriteAllText("COM-" + device, string.Empty);
+			try
+			{
+				Assert.True(schema.CheckInterfacesAndGetRestart());
+			}
+			finally
+			{
+				File.Delete("COM-" + device);
+				schema.Dispose();
+			}
 		}
 	}
 }

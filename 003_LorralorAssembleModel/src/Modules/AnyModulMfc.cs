@@ -18,9 +18,8 @@ namespace Lorralor.Assemble.Model.Modules
 
 		public ulong Address;
 		public int ModulType;
-		public uint Options;
+		public ModulSettings Options;
 		public ushort PinCount;
-		public string PortString = string.Empty;
 		public Dictionary<CustomSettingsType, object> Settings = new Dictionary<CustomSettingsType, object>();
 		public PortBaseMfcList PortListMfc = new PortBaseMfcList();
 		public CommunicationInterface ConnectionObject;
@@ -51,9 +50,8 @@ namespace Lorralor.Assemble.Model.Modules
 			stream.Write(serializer.SerializeUshort(ConnectionObject == null ? (ushort)0 : ConnectionObject.ID));
 			stream.Write(serializer.SerializeUlong(Address));
 			stream.Write(serializer.SerializeInt(ModulType));
-			stream.Write(serializer.SerializeUint(Options));
+			stream.Write(serializer.SerializeUint((uint)Options));
 			stream.Write(serializer.SerializeUshort(PinCount));
-			stream.Write(serializer.SerializeString(PortString));
 			serializer.SerializeCount(stream, (uint)Settings.Count);
 			foreach (KeyValuePair<CustomSettingsType, object> setting in Settings)
 			{
@@ -76,9 +74,8 @@ namespace Lorralor.Assemble.Model.Modules
 			InterfaceID = serializer.DeSerializeUshort(stream);
 			Address = serializer.DeSerializeUlong(stream);
 			ModulType = serializer.DeSerializeInt(stream);
-			Options = serializer.DeSerializeUint(stream);
+			Options = (ModulSettings)serializer.DeSerializeUint(stream);
 			PinCount = serializer.DeSerializeUshort(stream);
-			PortString = serializer.DeSerializeString(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			for (uint i = 0; i < count; i++)
 			{

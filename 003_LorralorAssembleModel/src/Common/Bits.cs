@@ -29,7 +29,7 @@ namespace Lorralor.Assemble.Model.Common
             return (((s >> pos) & 0x1) == 1);
         }
 
-        public static bool IsBitSet(ushort s, int pos)
+        public static bool IsBitSet(this ushort s, int pos)
         {
             return (((s >> pos) & 0x1) == 1);
         }

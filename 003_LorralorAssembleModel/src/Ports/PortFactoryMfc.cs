@@ -23,6 +23,12 @@ namespace Lorralor.Assemble.Model.Ports
 					return new SinePortMfc(fb, fbAddress);
 				case PortTypes.Delay:
 					return new DelayPortMfc(fb, fbAddress);
+				case PortTypes.Temperature:
+					return new Futus.TemperaturePortMfc(fb, fbAddress);
+				case PortTypes.Mixing:
+					return new Futus.MixingPortMfc(fb, fbAddress);
+				case PortTypes.Modbus:
+					return new Extensions.ModbusPortMfc(fb, fbAddress);
 				default:
 					return null;
 			}

@@ -1,6 +1,5 @@
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Connect;
-using Lorralor.Assemble.Model.Extensions;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Futus;
@@ -9,7 +8,6 @@ using System.Linq;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.Modbus;
 using Lorralor.Assemble.Model.Compatibility;
-using Lorralor.Assemble.Model.Extensions.Compatibility;
 
 namespace Lorralor.Assemble.Model.Communication.Consolinno
 {

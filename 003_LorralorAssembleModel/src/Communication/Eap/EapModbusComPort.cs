@@ -1,9 +1,15 @@
+using Lorralor.Assemble.Model.Communication.Modbus;
+
 namespace Lorralor.Assemble.Model.Communication.Eap
 {
-	/// <summary>
-	/// EAP Modbus RTU driver: not part of this runtime; it reports that it cannot connect.
-	/// </summary>
-	public class EapModbusComPort : NoComPort
-	{
-	}
+    /// <summary>
+    /// Modbus driver of the Eap devices, reached over Modbus RTU.
+    /// </summary>
+    public class EapModbusComPort : ModbusComPort
+    {
+        public EapModbusComPort()
+        {
+            ConnectionType = ConnectionTypes.RTU;
+        }
+    }
 }

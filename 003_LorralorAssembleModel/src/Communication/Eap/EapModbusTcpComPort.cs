@@ -1,9 +1,15 @@
+using Lorralor.Assemble.Model.Communication.Modbus;
+
 namespace Lorralor.Assemble.Model.Communication.Eap
 {
-	/// <summary>
-	/// EAP Modbus TCP driver: not part of this runtime; it reports that it cannot connect.
-	/// </summary>
-	public class EapModbusTcpComPort : NoComPort
-	{
-	}
+    /// <summary>
+    /// Modbus driver of the Eap devices, reached over Modbus TCP.
+    /// </summary>
+    public class EapModbusTcpComPort : ModbusComPort
+    {
+        public EapModbusTcpComPort()
+        {
+            ConnectionType = ConnectionTypes.TCP;
+        }
+    }
 }

@@ -1,10 +1,15 @@
+using Lorralor.Assemble.Model.Communication.Modbus;
+
 namespace Lorralor.Assemble.Model.Communication.Futus
 {
-	/// <summary>
-	/// Futus Modbus driver: not part of this runtime; it reports that it cannot connect.
-	/// </summary>
-	public class FutusModbusComPort : NoComPort
-	{
-		public Modbus.ConnectionTypes ConnectionType;
-	}
+    /// <summary>
+    /// Modbus driver of the Futus devices, reached over Modbus RTU.
+    /// </summary>
+    public class FutusModbusComPort : ModbusComPort
+    {
+        public FutusModbusComPort()
+        {
+            ConnectionType = ConnectionTypes.RTU;
+        }
+    }
 }

@@ -9,6 +9,7 @@ using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
 using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Distributed;
 
 namespace Lorralor.Assemble.Model.Communication.Modbus
 {
@@ -536,8 +537,8 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 			byte[] bytes;
 			switch (config.FunctionWrite)
 			{
-			case WriteFunctions.F05_Force_Single_Coil:
-			case WriteFunctions.F06_Write_Single_Register:
+			case WriteFunctions.F5_Write_Coil:
+			case WriteFunctions.F6_Write_Single_Register:
 			{
 				// Negative values are cast through short to their two's complement. For example,
 				// -1 becomes 0xFFFF, while 70000 wraps when cast to ushort.
@@ -1074,7 +1075,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 					_ = ((IModbusPortConfig)port).ModbusConfig.Items[0];
 					// The value read from input register 12 is XORed with 0xAFDE and written to
 					// register 38. Any failure returns InitializePortError.
-					int key = (int)_modbus.Read((byte)port.Modul.Address, 12, ReadFunctions.F04_Read_Input_Registers, 1, port.Trace, DataTypes.Register).Value ^ 0xAFDE;
+					int key = (int)_modbus.Read((byte)port.Modul.Address, 12, ReadFunctions.F4_Read_Input_Registers, 1, port.Trace, DataTypes.Register).Value ^ 0xAFDE;
 					bool responseOK;
 					if (!_modbus.WriteRegister((byte)port.Modul.Address, 38, (ushort)key, port.Trace, out responseOK))
 					{

@@ -1,10 +1,15 @@
+using Lorralor.Assemble.Model.Communication.Modbus;
+
 namespace Lorralor.Assemble.Model.Communication.Oblerio
 {
-	/// <summary>
-	/// Oblerio Modbus driver: not part of this runtime; it reports that it cannot connect.
-	/// </summary>
-	public class OblerioModbusComPort : NoComPort
-	{
-		public Modbus.ConnectionTypes ConnectionType;
-	}
+    /// <summary>
+    /// Modbus driver of the Oblerio devices, reached over Modbus TCP.
+    /// </summary>
+    public class OblerioModbusComPort : ModbusComPort
+    {
+        public OblerioModbusComPort()
+        {
+            ConnectionType = ConnectionTypes.TCP;
+        }
+    }
 }

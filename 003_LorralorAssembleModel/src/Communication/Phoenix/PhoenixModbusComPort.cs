@@ -1,10 +1,15 @@
+using Lorralor.Assemble.Model.Communication.Modbus;
+
 namespace Lorralor.Assemble.Model.Communication.Phoenix
 {
-	/// <summary>
-	/// Phoenix Modbus TCP driver: not part of this runtime; it reports that it cannot connect.
-	/// </summary>
-	public class PhoenixModbusComPort : NoComPort
-	{
-		public Modbus.ConnectionTypes ConnectionType;
-	}
+    /// <summary>
+    /// Modbus driver of the Phoenix devices, reached over Modbus TCP.
+    /// </summary>
+    public class PhoenixModbusComPort : ModbusComPort
+    {
+        public PhoenixModbusComPort()
+        {
+            ConnectionType = ConnectionTypes.TCP;
+        }
+    }
 }

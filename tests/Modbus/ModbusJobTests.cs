@@ -110,9 +110,25 @@ namespace Tests.Modbus
             {
                 slave.Holding[10 + i] = (ushort)(f64[7 - 2 * i] << 8 | f64[6 - 2 * i]);
             }
+            // A group of two items read in one request: an Integer with the low word first and a
+            // Float with the high word first and each word's low byte first.
+            byte[] i32 = BitConverter.GetBytes(-100000);
+            slave.Holding[20] = (ushort)(i32[1] << 8 | i32[0]);
+            slave.Holding[21] = (ushort)(i32[3] << 8 | i32[2]);
+            byte[] f32 = BitConverter.GetBytes(1.5f);
+            slave.Holding[22] = (ushort)(f32[2] << 8 | f32[3]);
+            slave.Holding[23] = (ushort)(f32[0] << 8 | f32[1]);
             byte[] file = BuildSchema(type, settings, (schema, modul) =>
             {
                 FunctionBlockMfc fb = schema.FunctionBlock;
+                ModbusPortConfigItem first = Item(20, ReadFunctions.F3_Read_Holding_Registers, type: DataTypes.Integer);
+                first.ByteOrder = ByteOrders.Low_Reg_High_Byte;
+                first.Min = -1e6;
+                first.MultiReadBegin = true;
+                ModbusPortConfigItem second = Item(22, ReadFunctions.F3_Read_Holding_Registers, type: DataTypes.Float);
+                second.ByteOrder = ByteOrders.High_Reg_Low_Byte;
+                second.MultiReadEnd = true;
+                AddPort(fb, modul, 7, first, second);
                 ModbusPortConfigItem holding = Item(3, ReadFunctions.F3_Read_Holding_Registers);
                 holding.Divisor = 10;
                 AddPort(fb, modul, 1, holding);
@@ -134,6 +150,9 @@ namespace Tests.Modbus
                 Assert.True(WaitFor(() => Has(fb.FindFBAddress(2), 1234), 2000));
                 Assert.True(WaitFor(() => Has(fb.FindFBAddress(3), 1), 2000));
                 Assert.True(WaitFor(() => Has(fb.FindFBAddress(4), 3.25), 2000));
+                PortBaseMfc group = fb.FindFBAddress(7);
+                Assert.True(WaitFor(() => Has(group, -100000), 2000));
+                Assert.Equal(1.5, group.FindConnector(ModbusPortMfc.FirstConID + 1).Value.Value);
                 // The setpoint's new value goes through the connection to the output port.
                 fb.FindFBAddress(6).Current.Value = 4.5;
                 Assert.True(WaitFor(() => slave.Holding[30] == 45, 2000));

@@ -152,7 +152,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
         /// <summary>
         /// Write request for a configured item: the value goes out with the item's write function,
         /// data type and byte order. Negative values of a single register are sent as two's
-        /// complement; a multiple-coil write sends the low byte of the value as the coil bits.
+        /// complement; a multiple-coil write sends the value's low bits as the coil states.
         /// </summary>
         public static void SetMessageBase(byte type, byte address, ModbusPortConfigItem config, double value, bool trace, byte[] message, out uint length)
         {

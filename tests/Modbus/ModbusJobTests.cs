@@ -61,6 +61,10 @@ namespace Tests.Modbus
             }
         }
 
+        /// <summary>
+        /// The steps of SchemaMgr.LoadSchema and SchemaMgr.Start for a schema file (SchemaMgr
+        /// itself builds once Framework does).
+        /// </summary>
         internal static SchemaMfc LoadAndStart(byte[] data)
         {
             SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());

@@ -225,6 +225,7 @@ namespace Lorralor.Assemble.Model.Connect
 				VersionNumber = serializer.DeSerializeInt(stream);
 				LoadedVersionNumber = VersionNumber;
 				ControlSystemGuid = serializer.DeSerializeString(stream);
+				packs = null;
 				IsOnline = serializer.DeSerializeBool(stream);
 				ClientHostname = serializer.DeSerializeString(stream);
 				ClientPort = serializer.DeSerializeUshort(stream);
@@ -336,13 +337,21 @@ namespace Lorralor.Assemble.Model.Connect
 		}
 
 		/// <summary>
-		/// True when an interface lost its driver connection and the runtime should restart.
+		/// Reconnects drivers that lost their connection. True when a serial interface that got a
+		/// NoComPort (device file missing) now finds its device: the runtime restarts to use it.
 		/// </summary>
 		public bool CheckInterfacesAndGetRestart()
 		{
 			foreach (IComPortMfc comPort in ComPorts)
 			{
-				if (!comPort.IsConnected)
+				if (comPort.GetType() == typeof(NoComPort))
+				{
+					if (!SimulateInterfaces && comPort.ConnectInfo != null && comPort.ConnectInfo.ToComPort(false).GetType() != typeof(NoComPort))
+					{
+						return true;
+					}
+				}
+				else if (!comPort.IsConnected)
 				{
 					comPort.ReConnect();
 				}

@@ -22,6 +22,11 @@ namespace Lorralor.Assemble.Model.Communication
   public static class GlobalsMfc
   {
     /// <summary>
+    /// Baud rate of an M-Bus line without a configured rate.
+    /// </summary>
+    public const int MBUS_BASE_BAUDRATE = 2400;
+
+    /// <summary>
     /// Interrupts are supported on controller communication interfaces.
     /// </summary>
     private static bool boolControllerHasInterruptSupport;

@@ -44,6 +44,14 @@ namespace Lorralor.Assemble.Model.Modules
 			return interfaceID.ToString() + ":" + address.ToString();
 		}
 
+		/// <summary>
+		/// The module's parameter string for the PLC's I/O configuration.
+		/// </summary>
+		public string PortString(bool trace)
+		{
+			return Communication.Phoenix.ModuleConfiguration.GetConfigParameter(this, trace);
+		}
+
 		public void Serialize(SerializeMfc serializer, Stream stream)
 		{
 			stream.WriteByte(version);

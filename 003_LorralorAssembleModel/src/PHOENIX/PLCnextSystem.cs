@@ -67,7 +67,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                     {
                         AnyModulMfc modul = myModules[i];
                         String sPort = modul.PortString(Trace);
-                        Int32 number = ConstMfc.GetPhoenixNumber(modul.ModulType);
+                        Int32 number = ConstMfc.GetPhoenixNumber((ushort)modul.ModulType);
                         LogMfc.Debug("Info: " + i.ToString() + " Number: " + number.ToString() + " ModulPortCount: " + modul.PortListMfc.Values.Length.ToString() + " CurrentPortString: " + sPort);
 
 

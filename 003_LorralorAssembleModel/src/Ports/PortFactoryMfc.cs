@@ -29,6 +29,12 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Futus.MixingPortMfc(fb, fbAddress);
 				case PortTypes.Modbus:
 					return new Extensions.ModbusPortMfc(fb, fbAddress);
+				case PortTypes.Analog:
+					return new Futus.AnalogPortMfc(fb, fbAddress);
+				case PortTypes.Impuls:
+					return new Futus.ImpulsPortMfc(fb, fbAddress);
+				case PortTypes.TemperatureCustom:
+					return new Futus.TemperaturePortCustomMfc(fb, fbAddress);
 				default:
 					return null;
 			}

@@ -6,6 +6,7 @@ using System.Threading;
 using MonoServer.Model.PHOENIX.PLCnext;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
+using Lorralor.Assemble.Model.PHOENIX;
 using static MonoServer.Model.PHOENIX.PLCnext.ArpPlcAnsiC;
 #endregion
 

@@ -30,7 +30,22 @@ namespace Lorralor.Assemble.Model.PHOENIX
         BYTE,
         WORD,
         DWORD,
-        LWORD
+        LWORD,
+        /// <summary>
+        /// Bit string of up to 400 bits, the process data of a serial module; its length is given
+        /// in bytes by the context's data count.
+        /// </summary>
+        AnyBitString400,
+
+        // The names the runtime module uses for the same types.
+        Bool = BOOL,
+        Bit = BOOL,
+        Int16 = INT,
+        UInt16 = UINT,
+        UInt64 = ULINT,
+        Word = WORD,
+        AnyBitString8 = BYTE,
+        BitString = DWORD
     }
 
     

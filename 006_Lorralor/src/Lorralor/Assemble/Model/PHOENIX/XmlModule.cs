@@ -50,15 +50,34 @@ namespace Lorralor.Assemble.Model.PHOENIX
             _ApplicationName = value;
         }
 
+        /// <summary>
+        /// Folder of the controller's PLC projects; the runtime's settings point it elsewhere
+        /// before the first project is named.
+        /// </summary>
+        public static string ProjectsDir = "/opt/plcnext/projects/";
+
         public static void SetApplicationName(string applicationName)
         {
             StoreApplicationName(applicationName);
 
-            SetArpBinaryDir("/opt/plcnext/projects/" + applicationName);
-            SetAcfSettingsPath("/opt/plcnext/projects/" + applicationName + "/Settings");
+            SetArpBinaryDir(ProjectsDir + applicationName);
+            SetAcfSettingsPath(ProjectsDir + applicationName + "/Settings");
             SetArpIoAxlCPath(ArpBinaryDir + "/arp.io.axl.cpp");
 
             System.IO.Directory.CreateDirectory(ArpIoAxlCPath);
+        }
+
+        /// <summary>
+        /// Loads the PLC runtime with the project in arpBinaryDir; 3 when the project's folder of
+        /// configuration files does not exist, else the runtime's own result (0 = loaded).
+        /// </summary>
+        public static int InitXmlFiles(string arpBinaryDir, string applicationName, string acfSettingsPath)
+        {
+            if (!System.IO.Directory.Exists(arpBinaryDir + "/arp.io.axl.cpp"))
+            {
+                return 3;
+            }
+            return global::MonoServer.Model.PHOENIX.PLCnext.ArpSystemModulePINVOKE.ArpSystemModule_Load2(arpBinaryDir, applicationName, acfSettingsPath);
         }
 
         static int DeviceIdentificationInputCount = 0;
@@ -305,7 +324,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
             }
 
             //save out current device
-            doc.Save(ArpIoAxlCPath + consecutiveNumber.ToString() + ".xml");
+            doc.Save(ArpIoAxlCPath + "/" + consecutiveNumber.ToString() + ".xml");
 
             //if last device then add Interrupt ds and base ds
             if (consecutiveNumber == deviceCount)
@@ -316,7 +335,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                 interrupt1Out.Element("Value").SetValue(DeviceIdentificationOutputCount.ToString());
 
                 Guid GuidBase = Guid.NewGuid();
-                baseDoc.Save(ArpIoAxlCPath + GuidBase.ToString() + ".xml");
+                baseDoc.Save(ArpIoAxlCPath + "/" + GuidBase.ToString() + ".xml");
 
                 //Compose con.xml
                 doc = GetDevice("AxlPlcNext.arp.io.axl._con.xml");
@@ -339,7 +358,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                     ));
                 }
 
-                doc.Save(ArpIoAxlCPath + "con.xml");               
+                doc.Save(ArpIoAxlCPath + "/con.xml");               
 
             }
 
@@ -568,7 +587,13 @@ namespace Lorralor.Assemble.Model.PHOENIX
         TxBufFull = 0x20,
         TxBufNotEmpty = 0x40,
         DSR = 0x80,
-        Error = 0x100
+        Error = 0x100,
+
+        // The names the serial exchange uses: a received answer waits to be read, the channel is
+        // still sending, the exchange failed.
+        READY = RxBufNotEmpty,
+        BUSY = TxBufNotEmpty,
+        ERROR = Error
     }
 
 

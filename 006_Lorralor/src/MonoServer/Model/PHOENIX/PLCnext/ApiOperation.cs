@@ -45,7 +45,18 @@ namespace MonoServer.Model.PHOENIX.PLCnext
         /// <summary>
         /// 解放
         /// </summary>
-        PlcOperation_Unload = 8
+        PlcOperation_Unload = 8,
+
+        // The names the runtime module uses for the same operations.
+        None = PlcOperation_None,
+        Load = PlcOperation_Load,
+        Halt = PlcOperation_Setup,
+        Start = PlcOperation_StartCold,
+        Restart = PlcOperation_StartWarm,
+        Continue = PlcOperation_StartHot,
+        Stop = PlcOperation_Stop,
+        Reset = PlcOperation_Reset,
+        Unload = PlcOperation_Unload
     }
 
     /// <summary>
@@ -75,6 +86,11 @@ namespace MonoServer.Model.PHOENIX.PLCnext
         /// 当前基于FIltime_daq的项目将不会被启动
         /// </summary>
         PlcStartKind_RestoreWarm = 4,
+
+        /// <summary>
+        /// Start of the program after it has been loaded: a cold start.
+        /// </summary>
+        RuntimeStart = PlcStartKind_Cold,
     }
 
     /// <summary>
@@ -111,6 +127,15 @@ namespace MonoServer.Model.PHOENIX.PLCnext
         /// <summary>
         /// 16 * 4096 = 0x10000, a single flag bit placed above the other state flags.
         /// </summary>
-        PlcState_Changing = 16 * 4096
+        PlcState_Changing = 16 * 4096,
+
+        // The names the runtime module uses for the device states and the masks.
+        Undefined = PlcState_None,
+        Ready = PlcState_Ready,
+        Stopped = PlcState_Stop,
+        Running = PlcState_Running,
+        Faulty = PlcState_Halt,
+        DeviceStateMask = PlcState_StateMask,
+        StateFlagsMask = ~PlcState_StateMask
     }
 }

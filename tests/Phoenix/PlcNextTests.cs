@@ -1,0 +1,145 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Communication.Phoenix;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.PHOENIX;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Futus;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Lorralor.Assemble.Model.Serializer;
+using MonoServer.Model.PHOENIX.PLCnext;
+using Xunit;
+
+namespace Tests.Phoenix
+{
+	/// <summary>
+	/// PLCnext controller: the PLC runtime (stand-in) started as FrameworkService starts it, and a
+	/// schema with AXL modules whose ports are read from and written to the runtime's I/O buffers.
+	/// </summary>
+	[Collection("Schema")]
+	public class PlcNextTests
+	{
+		private static readonly string projectsDir = Path.Combine(Path.GetTempPath(), "plcnext-" + Guid.NewGuid().ToString("N")) + "/";
+		private static readonly object startLock = new object();
+
+		/// <summary>
+		/// What FrameworkService does on a PLCnext controller when the runtime is not activated.
+		/// </summary>
+		private static void StartAsFrameworkService()
+		{
+			lock (startLock)
+			{
+				if (PhoenixAxlComPort.PlcNextSystem != null)
+				{
+					return;
+				}
+				XmlModule.ProjectsDir = projectsDir;
+				GlobalsMfc.SetController("AXC2152", "5.5.2.5");
+				PhoenixAxlComPort.PlcNextSystem = new PLCnextSystem();
+				PLCnextSystem.InitializeAndLoad(Array.Empty<AnyModulMfc>());
+				PhoenixAxlComPort.PlcNextSystem.Start();
+			}
+		}
+
+		private static bool WaitFor(Func<bool> condition, int ms)
+		{
+			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+			while (!condition() && DateTime.UtcNow < end)
+			{
+				Thread.Sleep(20);
+			}
+			return condition();
+		}
+
+		[Fact]
+		public void PlcRuntimeStartsOnAPlcNextController()
+		{
+			StartAsFrameworkService();
+			Assert.True(GlobalsMfc.ConnectToArpPlc);
+			Assert.True(Directory.Exists(projectsDir + "FunktrafoE/arp.io.axl.cpp"));
+			Assert.True(PhoenixAxlComPort.PlcNextSystem.IsRunning);
+			Assert.Equal(TPlcState.Running, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+		}
+
+		/// <summary>
+		/// A counter module (address 1, impulse port on pin 1) and an analog output module (address
+		/// 2, 0..10 V output on pin 1, fed by a parameter) on a PhoenixAxl interface.
+		/// </summary>
+		private static byte[] BuildSchema()
+		{
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
+			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Axl" };
+			CommunicationInterface axl = new CommunicationInterface(schema, 1);
+			axl.Type = CommunicationInterfaceTypes.PhoenixAxl;
+			schema.Interfaces.Add(axl);
+			AnyModulMfc counter = new AnyModulMfc(axl, 1, (int)ModulTypes.PhoenixAXLSECNT1);
+			AnyModulMfc analog = new AnyModulMfc(axl, 2, (int)ModulTypes.PhoenixAXLSEAO4U010);
+			schema.AddModul(counter);
+			schema.AddModul(analog);
+			FunctionBlockMfc fb = schema.FunctionBlock;
+			ImpulsPortMfc impuls = new ImpulsPortMfc(fb, 1) { Name = "Meter" };
+			impuls.Modul = counter;
+			impuls.SetMAddress(1);
+			fb.AddPort(impuls);
+			AnalogPortMfc output = new AnalogPortMfc(fb, 2) { Name = "Valve" };
+			output.Modul = analog;
+			output.SetMAddress(1);
+			output.ConfigType = 2;
+			fb.AddPort(output);
+			ParameterPortMfc setpoint = new ParameterPortMfc(fb, 3) { Name = "Setpoint" };
+			fb.AddPort(setpoint);
+			setpoint.Current.Value = 5;
+			schema.Connect(setpoint.Current, output.Current);
+			using (MemoryStream stream = new MemoryStream())
+			{
+				schema.Serialize(schema.Serializer, stream);
+				schema.Dispose();
+				return stream.ToArray();
+			}
+		}
+
+		[Fact]
+		public void AxlPortsReadAndWriteThePlcBuffers()
+		{
+			StartAsFrameworkService();
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.FunctionBlock = new FunctionBlockMfc(schema);
+			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
+			using (MemoryStream stream = new MemoryStream(BuildSchema()))
+			{
+				schema.DeSerialize(new SerializeMfc(true), stream);
+			}
+			try
+			{
+				// The modules went into the PLC's I/O configuration and the runtime restarted.
+				string axlDir = projectsDir + "FunktrafoE/arp.io.axl.cpp/";
+				Assert.True(File.Exists(axlDir + "con.xml"));
+				Assert.Contains("AXL SE CNT1", File.ReadAllText(axlDir + "1.xml"));
+				Assert.Contains("AXL SE AO4", File.ReadAllText(axlDir + "2.xml"));
+				Assert.Equal(4, Directory.GetFiles(axlDir, "*.xml").Length);
+				Assert.IsType<PhoenixAxlComPort>(schema.ComPorts[0]);
+				Assert.True(schema.ComPorts[0].IsConnected);
+
+				schema.Start();
+				// 5 V on the output: raw 5000 (0..10837 is 0..10.837 V) in the output buffer.
+				Assert.True(WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
+
+				// The counter module delivers 42 impulses.
+				ArpPlcAnsiC.WriteVariable("GDS:1/Modul/InputData/Input/00", BitConverter.GetBytes(42UL));
+				PortBaseMfc impuls = schema.FunctionBlock.FindFBAddress(1);
+				Assert.True(WaitFor(() => impuls.Current.Value.HasValue && impuls.Current.Value.Value == 42, 3000));
+			}
+			finally
+			{
+				schema.Stop();
+				schema.Dispose();
+			}
+		}
+	}
+}

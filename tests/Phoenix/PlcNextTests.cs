@@ -2,16 +2,18 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.Phoenix;
+using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.PHOENIX;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Futus;
 using Lorralor.Assemble.Model.Ports.Logic;
-using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkService;
 using MonoServer.Model.PHOENIX.PLCnext;
 using Xunit;
 
@@ -66,6 +68,33 @@ namespace Tests.Phoenix
 			Assert.Equal(TPlcState.Running, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
 		}
 
+		[Fact]
+		public void PortsAreNotReadWhileThePlcIsStopped()
+		{
+			StartAsFrameworkService();
+			ImpulsPortMfc port = new ImpulsPortMfc(null, 1);
+			Assert.True(PhoenixAxlComPort.PlcNextSystem.Stop());
+			try
+			{
+				Assert.Equal(TPlcState.Ready, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+				Assert.Equal(SystemMessageId.PortGetValueFailed, new PhoenixAxlComPort(1).GetPortValue(port).MessageID);
+			}
+			finally
+			{
+				// Started again: the program is loaded and started anew.
+				Assert.True(PhoenixAxlComPort.PlcNextSystem.Start());
+			}
+			Assert.Equal(TPlcState.Running, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+		}
+
+		[Fact]
+		public void ModuleWithoutIoDescriptionIsRefused()
+		{
+			StartAsFrameworkService();
+			Assert.False(XmlModule.CreateTicFiles(1, 1, 1234567, 1, string.Empty, out string error));
+			Assert.Equal("Could not load manifest AxlPlcNext.arp.io.axl._1234567.xml", error);
+		}
+
 		/// <summary>
 		/// A counter module (address 1, impulse port on pin 1) and an analog output module (address
 		/// 2, 0..10 V output on pin 1, fed by a parameter) on a PhoenixAxl interface.
@@ -108,15 +137,18 @@ namespace Tests.Phoenix
 		public void AxlPortsReadAndWriteThePlcBuffers()
 		{
 			StartAsFrameworkService();
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-			schema.FunctionBlock = new FunctionBlockMfc(schema);
-			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
-			using (MemoryStream stream = new MemoryStream(BuildSchema()))
-			{
-				schema.DeSerialize(new SerializeMfc(true), stream);
-			}
+			string dataDir = Directory.CreateTempSubdirectory("plcnext-data").FullName;
+			string oldVolume = FlashMfc.VolumeName;
+			FlashMfc.VolumeName = dataDir;
+			LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
+			Framework.NetworkManager = network;
+			Framework.Server = new CommServerMFTCP(network);
+			Framework.PDC = new ProcessDataOnline("test");
+			Framework.Client = new CommClientMfc(Framework.PDC, network);
 			try
 			{
+				Assert.True(SchemaMgr.LoadSchema(BuildSchema(), new ConfigPack()).CanContinue);
+				SchemaMfc schema = GlobalsMfc.Schema;
 				// The modules went into the PLC's I/O configuration and the runtime restarted.
 				string axlDir = projectsDir + "FunktrafoE/arp.io.axl.cpp/";
 				Assert.True(File.Exists(axlDir + "con.xml"));
@@ -126,7 +158,7 @@ namespace Tests.Phoenix
 				Assert.IsType<PhoenixAxlComPort>(schema.ComPorts[0]);
 				Assert.True(schema.ComPorts[0].IsConnected);
 
-				schema.Start();
+				SchemaMgr.Start();
 				// 5 V on the output: raw 5000 (0..10837 is 0..10.837 V) in the output buffer.
 				Assert.True(WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
 
@@ -137,8 +169,9 @@ namespace Tests.Phoenix
 			}
 			finally
 			{
-				schema.Stop();
-				schema.Dispose();
+				SchemaMgr.Stop();
+				FlashMfc.VolumeName = oldVolume;
+				Directory.Delete(dataDir, true);
 			}
 		}
 	}

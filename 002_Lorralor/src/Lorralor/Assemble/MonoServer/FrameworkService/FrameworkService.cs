@@ -39,6 +39,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 				
 				// Runs before the licence check, which reads the GlobalsMfc controller flags.
 				GlobalsMfc.SetController(controller,"5.5.2.5");
+				XmlModule.ProjectsDir = Settings.Default.PlcNextProjectsDir;
 
 				bool sendStatisticAtRestart = Settings.Default.SendStatisticAtRestart;
 

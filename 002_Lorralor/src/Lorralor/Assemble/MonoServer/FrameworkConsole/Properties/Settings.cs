@@ -56,5 +56,9 @@ namespace Lorralor.Assemble.MonoServer.FrameworkConsole.Properties
         /// </summary>
         [ApplicationScopedSetting, DefaultSettingValue("False")]
         public bool ManageHost => (bool)this[nameof(ManageHost)];
+
+        /// <summary>Folder of the PLC projects on a PLCnext controller (there /opt/plcnext/projects/).</summary>
+        [ApplicationScopedSetting, DefaultSettingValue("PlcNextProjects/")]
+        public string PlcNextProjectsDir => (string)this[nameof(PlcNextProjectsDir)];
     }
 }

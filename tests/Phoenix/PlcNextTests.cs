@@ -88,6 +88,20 @@ namespace Tests.Phoenix
 		}
 
 		[Fact]
+		public void AxlModuleParameterStrings()
+		{
+			// Serial module, defaults 9600 baud 8E1: baud/format indexes 7/2, packed 0x7C2580.
+			AnyModulMfc rsuni = new AnyModulMfc(null, 1, (int)ModulTypes.PhoenixAXLFRSUNI);
+			Assert.Equal("10720D0A247C2580000000000000", rsuni.PortString(false));
+			AnyModulMfc mbus = new AnyModulMfc(null, 2, (int)ModulTypes.PhoenixAXLFMAMBUS);
+			mbus.Settings[CustomSettingsType.PhysicalQuantities2] = "9600";
+			Assert.Equal("2580", mbus.PortString(false));
+			// Not an M-Bus baud rate: 2400.
+			mbus.Settings[CustomSettingsType.PhysicalQuantities2] = "1234";
+			Assert.Equal("0960", mbus.PortString(false));
+		}
+
+		[Fact]
 		public void ModuleWithoutIoDescriptionIsRefused()
 		{
 			StartAsFrameworkService();

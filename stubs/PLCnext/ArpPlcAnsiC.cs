@@ -6,7 +6,8 @@
 // (Ready -Load-> Stopped -Start-> Running -Stop-> Stopped -Reset-> Ready). A handler is told the
 // state at once when it is registered (Halt: ready, Stop: stopped, Continue: running). Variables get a 64-byte slot in the input
 // buffer, or in the output buffer when their name holds "OutputData", on their first lookup.
-// ReadVariable/WriteVariable are the I/O modules' side of the buffers.
+// ReadVariable/WriteVariable are the I/O modules' side of the buffers; serial modules answer
+// through AxlSerialModule (stubs/PLCnext/AxlSerialModule.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,6 +29,8 @@ namespace MonoServer.Model.PHOENIX.PLCnext
         private static bool booting;
         private static FPtr handler;
         private static string lastError = string.Empty;
+        private static readonly List<AxlSerialModule> serialModules = new List<AxlSerialModule>();
+        private const string SerialOutput = "OutputData/ProcessData/OutputData";
 
         internal static int LoadSystem(string dir, string applicationName, string acfSettingsPath)
         {
@@ -151,6 +154,13 @@ namespace MonoServer.Model.PHOENIX.PLCnext
                     }
                     slot = names.Count * SlotSize;
                     names[gdsName] = slot;
+                    if (gdsName.EndsWith(SerialOutput))
+                    {
+                        string prefix = gdsName.Substring(0, gdsName.Length - SerialOutput.Length);
+                        ArpPlcGds_GetVariableOffset(inputBuffer, prefix + "InputData/ProcessData/InputData", out IntPtr input);
+                        string address = prefix.Substring(prefix.IndexOf(':') + 1).Split('/')[0];
+                        serialModules.Add(new AxlSerialModule(buffer + slot, inputBuffer + (int)input, "AXL-COM-" + address));
+                    }
                 }
                 offset = (IntPtr)slot;
                 return true;
@@ -180,7 +190,21 @@ namespace MonoServer.Model.PHOENIX.PLCnext
 
         public static bool ArpPlcGds_EndWrite(IntPtr buffer)
         {
-            return EndAccess(buffer);
+            EndAccess(buffer);
+            if (buffer == outputBuffer)
+            {
+                lock (sync)
+                {
+                    lock (variables[inputBuffer])
+                    {
+                        foreach (AxlSerialModule module in serialModules)
+                        {
+                            module.Process();
+                        }
+                    }
+                }
+            }
+            return true;
         }
 
         private static bool BeginAccess(IntPtr buffer, out IntPtr data)

@@ -1,20 +1,24 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Communication.Modbus;
 using Lorralor.Assemble.Model.Communication.Phoenix;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.PHOENIX;
 using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Extensions;
 using Lorralor.Assemble.Model.Ports.Futus;
 using Lorralor.Assemble.Model.Ports.Logic;
 using Lorralor.Assemble.MonoServer.FrameworkService;
 using MonoServer.Model.PHOENIX.PLCnext;
+using Tests.Modbus;
 using Xunit;
 
 namespace Tests.Phoenix
@@ -110,10 +114,9 @@ namespace Tests.Phoenix
 		}
 
 		/// <summary>
-		/// A counter module (address 1, impulse port on pin 1) and an analog output module (address
-		/// 2, 0..10 V output on pin 1, fed by a parameter) on a PhoenixAxl interface.
+		/// A schema file with one PhoenixAxl interface; addModules puts modules and ports on it.
 		/// </summary>
-		private static byte[] BuildSchema()
+		private static byte[] BuildSchema(Action<SchemaMfc, CommunicationInterface> addModules)
 		{
 			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
 			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
@@ -121,24 +124,7 @@ namespace Tests.Phoenix
 			CommunicationInterface axl = new CommunicationInterface(schema, 1);
 			axl.Type = CommunicationInterfaceTypes.PhoenixAxl;
 			schema.Interfaces.Add(axl);
-			AnyModulMfc counter = new AnyModulMfc(axl, 1, (int)ModulTypes.PhoenixAXLSECNT1);
-			AnyModulMfc analog = new AnyModulMfc(axl, 2, (int)ModulTypes.PhoenixAXLSEAO4U010);
-			schema.AddModul(counter);
-			schema.AddModul(analog);
-			FunctionBlockMfc fb = schema.FunctionBlock;
-			ImpulsPortMfc impuls = new ImpulsPortMfc(fb, 1) { Name = "Meter" };
-			impuls.Modul = counter;
-			impuls.SetMAddress(1);
-			fb.AddPort(impuls);
-			AnalogPortMfc output = new AnalogPortMfc(fb, 2) { Name = "Valve" };
-			output.Modul = analog;
-			output.SetMAddress(1);
-			output.ConfigType = 2;
-			fb.AddPort(output);
-			ParameterPortMfc setpoint = new ParameterPortMfc(fb, 3) { Name = "Setpoint" };
-			fb.AddPort(setpoint);
-			setpoint.Current.Value = 5;
-			schema.Connect(setpoint.Current, output.Current);
+			addModules(schema, axl);
 			using (MemoryStream stream = new MemoryStream())
 			{
 				schema.Serialize(schema.Serializer, stream);
@@ -147,8 +133,26 @@ namespace Tests.Phoenix
 			}
 		}
 
-		[Fact]
-		public void AxlPortsReadAndWriteThePlcBuffers()
+		private static AnyModulMfc AddModul(SchemaMfc schema, CommunicationInterface axl, ulong address, ModulTypes type)
+		{
+			AnyModulMfc modul = new AnyModulMfc(axl, address, (int)type);
+			schema.AddModul(modul);
+			return modul;
+		}
+
+		private static T AddPort<T>(T port, AnyModulMfc modul, ushort pin) where T : BasicPortBaseMfc
+		{
+			port.Modul = modul;
+			port.SetMAddress(pin);
+			port.FunctionBlock.AddPort(port);
+			return port;
+		}
+
+		/// <summary>
+		/// Loads and starts the schema file as the runtime does (SchemaMgr, behind the licence
+		/// gate), runs check on it and stops it.
+		/// </summary>
+		private static void RunSchema(byte[] file, Action<SchemaMfc> check)
 		{
 			StartAsFrameworkService();
 			string dataDir = Directory.CreateTempSubdirectory("plcnext-data").FullName;
@@ -161,18 +165,46 @@ namespace Tests.Phoenix
 			Framework.Client = new CommClientMfc(Framework.PDC, network);
 			try
 			{
-				Assert.True(SchemaMgr.LoadSchema(BuildSchema(), new ConfigPack()).CanContinue);
-				SchemaMfc schema = GlobalsMfc.Schema;
+				Assert.True(SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue);
+				Assert.IsType<PhoenixAxlComPort>(GlobalsMfc.Schema.ComPorts[0]);
+				Assert.True(GlobalsMfc.Schema.ComPorts[0].IsConnected);
+				SchemaMgr.Start();
+				check(GlobalsMfc.Schema);
+			}
+			finally
+			{
+				SchemaMgr.Stop();
+				FlashMfc.VolumeName = oldVolume;
+				Directory.Delete(dataDir, true);
+			}
+		}
+
+		/// <summary>
+		/// A counter module (address 1, impulse port on pin 1) and an analog output module
+		/// (address 2, 0..10 V output on pin 1, fed by a parameter).
+		/// </summary>
+		[Fact]
+		public void AxlPortsReadAndWriteThePlcBuffers()
+		{
+			byte[] file = BuildSchema((schema, axl) =>
+			{
+				FunctionBlockMfc fb = schema.FunctionBlock;
+				AddPort(new ImpulsPortMfc(fb, 1) { Name = "Meter" }, AddModul(schema, axl, 1, ModulTypes.PhoenixAXLSECNT1), 1);
+				AnalogPortMfc output = AddPort(new AnalogPortMfc(fb, 2) { Name = "Valve", ConfigType = 2 }, AddModul(schema, axl, 2, ModulTypes.PhoenixAXLSEAO4U010), 1);
+				ParameterPortMfc setpoint = new ParameterPortMfc(fb, 3) { Name = "Setpoint" };
+				fb.AddPort(setpoint);
+				setpoint.Current.Value = 5;
+				schema.Connect(setpoint.Current, output.Current);
+			});
+			RunSchema(file, schema =>
+			{
 				// The modules went into the PLC's I/O configuration and the runtime restarted.
 				string axlDir = projectsDir + "FunktrafoE/arp.io.axl.cpp/";
 				Assert.True(File.Exists(axlDir + "con.xml"));
 				Assert.Contains("AXL SE CNT1", File.ReadAllText(axlDir + "1.xml"));
 				Assert.Contains("AXL SE AO4", File.ReadAllText(axlDir + "2.xml"));
 				Assert.Equal(4, Directory.GetFiles(axlDir, "*.xml").Length);
-				Assert.IsType<PhoenixAxlComPort>(schema.ComPorts[0]);
-				Assert.True(schema.ComPorts[0].IsConnected);
 
-				SchemaMgr.Start();
 				// 5 V on the output: raw 5000 (0..10837 is 0..10.837 V) in the output buffer.
 				Assert.True(WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
 
@@ -180,12 +212,50 @@ namespace Tests.Phoenix
 				ArpPlcAnsiC.WriteVariable("GDS:1/Modul/InputData/Input/00", BitConverter.GetBytes(42UL));
 				PortBaseMfc impuls = schema.FunctionBlock.FindFBAddress(1);
 				Assert.True(WaitFor(() => impuls.Current.Value.HasValue && impuls.Current.Value.Value == 42, 3000));
-			}
-			finally
+			});
+		}
+
+		private static ModbusPortConfigItem Register(ushort register, bool groupBegin, bool groupEnd)
+		{
+			return new ModbusPortConfigItem { RegisterID = register, FunctionRead = ReadFunctions.F3_Read_Holding_Registers, DataType = DataTypes.Register, ByteOrder = ByteOrders.High_Reg_High_Byte, MultiReadBegin = groupBegin, MultiReadEnd = groupEnd };
+		}
+
+		/// <summary>
+		/// A Modbus RTU device (unit 7) on the line of an AXL RS-485 module (address 3): socat
+		/// joins the module's line AXL-COM-3 in the working folder to the line the slave answers on.
+		/// </summary>
+		[Fact]
+		public void ModbusDeviceIsReadThroughAnAxlSerialModule()
+		{
+			string line = Path.GetFullPath("AXL-COM-3");
+			string peer = Path.Combine(Path.GetTempPath(), "axl-peer-" + Environment.ProcessId);
+			using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + line + " pty,raw,echo=0,link=" + peer))
+			using (ModbusTestSlave slave = new ModbusTestSlave())
 			{
-				SchemaMgr.Stop();
-				FlashMfc.VolumeName = oldVolume;
-				Directory.Delete(dataDir, true);
+				try
+				{
+					Assert.True(WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
+					slave.StartRtu(peer, 7);
+					slave.Holding[10] = 1234;
+					slave.Holding[11] = 5678;
+					byte[] file = BuildSchema((schema, axl) =>
+					{
+						ModbusPortMfc port = AddPort(new ModbusPortMfc(schema.FunctionBlock, 1) { Name = "Meter" }, AddModul(schema, axl, 3, ModulTypes.PhoenixAXLSERS485), 7);
+						port.LoadModbusConfig(new ModbusPortConfig { Items = new[] { Register(10, true, false), Register(11, false, true) } });
+					});
+					RunSchema(file, schema =>
+					{
+						// Both registers in one request; Current tells that the device answered (100).
+						ModbusPortMfc port = (ModbusPortMfc)schema.FunctionBlock.FindFBAddress(1);
+						PortConnector second = port.ModbusConfig.Items[1].AssignedConnector;
+						Assert.True(WaitFor(() => second.Value.HasValue && second.Value.Value == 5678, 5000));
+						Assert.Equal(100, port.Current.Value.Value);
+					});
+				}
+				finally
+				{
+					socat.Kill();
+				}
 			}
 		}
 	}

@@ -1,0 +1,262 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Communication.Modbus;
+using Lorralor.Assemble.Model.Communication.Phoenix;
+using Lorralor.Assemble.Model.Compatibility;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.PHOENIX;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Extensions;
+using Lorralor.Assemble.Model.Ports.Futus;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Lorralor.Assemble.MonoServer.FrameworkService;
+using MonoServer.Model.PHOENIX.PLCnext;
+using Tests.Modbus;
+using Xunit;
+
+namespace Tests.Phoenix
+{
+	/// <summary>
+	/// PLCnext controller: the PLC runtime (stand-in) started as FrameworkService starts it, and a
+	/// schema with AXL modules whose ports are read from and written to the runtime's I/O buffers.
+	/// </summary>
+	[Collection("Schema")]
+	public class PlcNextTests
+	{
+		private static readonly string projectsDir = Path.Combine(Path.GetTempPath(), "plcnext-" + Guid.NewGuid().ToString("N")) + "/";
+		private static readonly object startLock = new object();
+
+		/// <summary>
+		/// What FrameworkService does on a PLCnext controller when the runtime is not activated.
+		/// </summary>
+		private static void StartAsFrameworkService()
+		{
+			lock (startLock)
+			{
+				if (PhoenixAxlComPort.PlcNextSystem != null)
+				{
+					return;
+				}
+				XmlModule.ProjectsDir = projectsDir;
+				GlobalsMfc.SetController("AXC2152", "5.5.2.5");
+				PhoenixAxlComPort.PlcNextSystem = new PLCnextSystem();
+				PLCnextSystem.InitializeAndLoad(Array.Empty<AnyModulMfc>());
+				PhoenixAxlComPort.PlcNextSystem.Start();
+			}
+		}
+
+		private static bool WaitFor(Func<bool> condition, int ms)
+		{
+			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+			while (!condition() && DateTime.UtcNow < end)
+			{
+				Thread.Sleep(20);
+			}
+			return condition();
+		}
+
+		[Fact]
+		public void PlcRuntimeStartsOnAPlcNextController()
+		{
+			StartAsFrameworkService();
+			Assert.True(GlobalsMfc.ConnectToArpPlc);
+			Assert.True(Directory.Exists(projectsDir + "FunktrafoE/arp.io.axl.cpp"));
+			Assert.True(PhoenixAxlComPort.PlcNextSystem.IsRunning);
+			Assert.Equal(TPlcState.Running, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+		}
+
+		[Fact]
+		public void PortsAreNotReadWhileThePlcIsStopped()
+		{
+			StartAsFrameworkService();
+			ImpulsPortMfc port = new ImpulsPortMfc(null, 1);
+			Assert.True(PhoenixAxlComPort.PlcNextSystem.Stop());
+			try
+			{
+				Assert.Equal(TPlcState.Ready, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+				Assert.Equal(SystemMessageId.PortGetValueFailed, new PhoenixAxlComPort(1).GetPortValue(port).MessageID);
+			}
+			finally
+			{
+				// Started again: the program is loaded and started anew.
+				Assert.True(PhoenixAxlComPort.PlcNextSystem.Start());
+			}
+			Assert.Equal(TPlcState.Running, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+		}
+
+		[Fact]
+		public void AxlModuleParameterStrings()
+		{
+			// Serial module, defaults 9600 baud 8E1: baud/format indexes 7/2, packed 0x7C2580.
+			AnyModulMfc rsuni = new AnyModulMfc(null, 1, (int)ModulTypes.PhoenixAXLFRSUNI);
+			Assert.Equal("10720D0A247C2580000000000000", rsuni.PortString(false));
+			AnyModulMfc mbus = new AnyModulMfc(null, 2, (int)ModulTypes.PhoenixAXLFMAMBUS);
+			mbus.Settings[CustomSettingsType.PhysicalQuantities2] = "9600";
+			Assert.Equal("2580", mbus.PortString(false));
+			// Not an M-Bus baud rate: 2400.
+			mbus.Settings[CustomSettingsType.PhysicalQuantities2] = "1234";
+			Assert.Equal("0960", mbus.PortString(false));
+		}
+
+		[Fact]
+		public void ModuleWithoutIoDescriptionIsRefused()
+		{
+			StartAsFrameworkService();
+			Assert.False(XmlModule.CreateTicFiles(1, 1, 1234567, 1, string.Empty, out string error));
+			Assert.Equal("Could not load manifest AxlPlcNext.arp.io.axl._1234567.xml", error);
+		}
+
+		/// <summary>
+		/// A schema file with one PhoenixAxl interface; addModules puts modules and ports on it.
+		/// </summary>
+		private static byte[] BuildSchema(Action<SchemaMfc, CommunicationInterface> addModules)
+		{
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
+			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Axl" };
+			CommunicationInterface axl = new CommunicationInterface(schema, 1);
+			axl.Type = CommunicationInterfaceTypes.PhoenixAxl;
+			schema.Interfaces.Add(axl);
+			addModules(schema, axl);
+			using (MemoryStream stream = new MemoryStream())
+			{
+				schema.Serialize(schema.Serializer, stream);
+				schema.Dispose();
+				return stream.ToArray();
+			}
+		}
+
+		private static AnyModulMfc AddModul(SchemaMfc schema, CommunicationInterface axl, ulong address, ModulTypes type)
+		{
+			AnyModulMfc modul = new AnyModulMfc(axl, address, (int)type);
+			schema.AddModul(modul);
+			return modul;
+		}
+
+		private static T AddPort<T>(T port, AnyModulMfc modul, ushort pin) where T : BasicPortBaseMfc
+		{
+			port.Modul = modul;
+			port.SetMAddress(pin);
+			port.FunctionBlock.AddPort(port);
+			return port;
+		}
+
+		/// <summary>
+		/// Loads and starts the schema file as the runtime does (SchemaMgr, behind the licence
+		/// gate), runs check on it and stops it.
+		/// </summary>
+		private static void RunSchema(byte[] file, Action<SchemaMfc> check)
+		{
+			StartAsFrameworkService();
+			string dataDir = Directory.CreateTempSubdirectory("plcnext-data").FullName;
+			string oldVolume = FlashMfc.VolumeName;
+			FlashMfc.VolumeName = dataDir;
+			LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
+			Framework.NetworkManager = network;
+			Framework.Server = new CommServerMFTCP(network);
+			Framework.PDC = new ProcessDataOnline("test");
+			Framework.Client = new CommClientMfc(Framework.PDC, network);
+			try
+			{
+				Assert.True(SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue);
+				Assert.IsType<PhoenixAxlComPort>(GlobalsMfc.Schema.ComPorts[0]);
+				Assert.True(GlobalsMfc.Schema.ComPorts[0].IsConnected);
+				SchemaMgr.Start();
+				check(GlobalsMfc.Schema);
+			}
+			finally
+			{
+				SchemaMgr.Stop();
+				FlashMfc.VolumeName = oldVolume;
+				Directory.Delete(dataDir, true);
+			}
+		}
+
+		/// <summary>
+		/// A counter module (address 1, impulse port on pin 1) and an analog output module
+		/// (address 2, 0..10 V output on pin 1, fed by a parameter).
+		/// </summary>
+		[Fact]
+		public void AxlPortsReadAndWriteThePlcBuffers()
+		{
+			byte[] file = BuildSchema((schema, axl) =>
+			{
+				FunctionBlockMfc fb = schema.FunctionBlock;
+				AddPort(new ImpulsPortMfc(fb, 1) { Name = "Meter" }, AddModul(schema, axl, 1, ModulTypes.PhoenixAXLSECNT1), 1);
+				AnalogPortMfc output = AddPort(new AnalogPortMfc(fb, 2) { Name = "Valve", ConfigType = 2 }, AddModul(schema, axl, 2, ModulTypes.PhoenixAXLSEAO4U010), 1);
+				ParameterPortMfc setpoint = new ParameterPortMfc(fb, 3) { Name = "Setpoint" };
+				fb.AddPort(setpoint);
+				setpoint.Current.Value = 5;
+				schema.Connect(setpoint.Current, output.Current);
+			});
+			RunSchema(file, schema =>
+			{
+				// The modules went into the PLC's I/O configuration and the runtime restarted.
+				string axlDir = projectsDir + "FunktrafoE/arp.io.axl.cpp/";
+				Assert.True(File.Exists(axlDir + "con.xml"));
+				Assert.Contains("AXL SE CNT1", File.ReadAllText(axlDir + "1.xml"));
+				Assert.Contains("AXL SE AO4", File.ReadAllText(axlDir + "2.xml"));
+				Assert.Equal(4, Directory.GetFiles(axlDir, "*.xml").Length);
+
+				// 5 V on the output: raw 5000 (0..10837 is 0..10.837 V) in the output buffer.
+				Assert.True(WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
+
+				// The counter module delivers 42 impulses.
+				ArpPlcAnsiC.WriteVariable("GDS:1/Modul/InputData/Input/00", BitConverter.GetBytes(42UL));
+				PortBaseMfc impuls = schema.FunctionBlock.FindFBAddress(1);
+				Assert.True(WaitFor(() => impuls.Current.Value.HasValue && impuls.Current.Value.Value == 42, 3000));
+			});
+		}
+
+		private static ModbusPortConfigItem Register(ushort register, bool groupBegin, bool groupEnd)
+		{
+			return new ModbusPortConfigItem { RegisterID = register, FunctionRead = ReadFunctions.F3_Read_Holding_Registers, DataType = DataTypes.Register, ByteOrder = ByteOrders.High_Reg_High_Byte, MultiReadBegin = groupBegin, MultiReadEnd = groupEnd };
+		}
+
+		/// <summary>
+		/// A Modbus RTU device (unit 7) on the line of an AXL RS-485 module (address 3): socat
+		/// joins the module's line AXL-COM-3 in the working folder to the line the slave answers on.
+		/// </summary>
+		[Fact]
+		public void ModbusDeviceIsReadThroughAnAxlSerialModule()
+		{
+			string line = Path.GetFullPath("AXL-COM-3");
+			string peer = Path.Combine(Path.GetTempPath(), "axl-peer-" + Environment.ProcessId);
+			using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + line + " pty,raw,echo=0,link=" + peer))
+			using (ModbusTestSlave slave = new ModbusTestSlave())
+			{
+				try
+				{
+					Assert.True(WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
+					slave.StartRtu(peer, 7);
+					slave.Holding[10] = 1234;
+					slave.Holding[11] = 5678;
+					byte[] file = BuildSchema((schema, axl) =>
+					{
+						ModbusPortMfc port = AddPort(new ModbusPortMfc(schema.FunctionBlock, 1) { Name = "Meter" }, AddModul(schema, axl, 3, ModulTypes.PhoenixAXLSERS485), 7);
+						port.LoadModbusConfig(new ModbusPortConfig { Items = new[] { Register(10, true, false), Register(11, false, true) } });
+					});
+					RunSchema(file, schema =>
+					{
+						// Both registers in one request; Current tells that the device answered (100).
+						ModbusPortMfc port = (ModbusPortMfc)schema.FunctionBlock.FindFBAddress(1);
+						PortConnector second = port.ModbusConfig.Items[1].AssignedConnector;
+						Assert.True(WaitFor(() => second.Value.HasValue && second.Value.Value == 5678, 5000));
+						Assert.Equal(100, port.Current.Value.Value);
+					});
+				}
+				finally
+				{
+					socat.Kill();
+				}
+			}
+		}
+	}
+}

@@ -4,14 +4,14 @@ namespace Lorralor.Assemble.Model.Common
 {
     public static class ArrayExt
     {
-        public static byte[] CopyFromByteArray(byte[] source, int start, int length)
+        public static byte[] CopyFromByteArray(this byte[] source, int start, int length)
         {
             byte[] result = new byte[length];
             Array.Copy(source, start, result, 0, length);
             return result;
         }
 
-        public static byte[] AddByteArrays(byte[] first, byte[] second)
+        public static byte[] AddByteArrays(this byte[] first, byte[] second)
         {
             if (first == null) return second;
             if (second == null) return first;

@@ -21,6 +21,7 @@ namespace Lorralor.Assemble.Model.Modules
 		public uint Options;
 		public ushort PinCount;
 		public string PortString = string.Empty;
+		public string Custom1 = string.Empty;
 		public Dictionary<CustomSettingsType, object> Settings = new Dictionary<CustomSettingsType, object>();
 		public PortBaseMfcList PortListMfc = new PortBaseMfcList();
 		public CommunicationInterface ConnectionObject;

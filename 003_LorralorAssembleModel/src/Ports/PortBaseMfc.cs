@@ -33,6 +33,8 @@ namespace Lorralor.Assemble.Model.Ports
 		public double OutOfRangeToleranceUp;
 		public double OutOfRangeToleranceDown;
 		public bool VisibleBacnet;
+		public Communication.Bacnet.BacnetObjectConfig BacnetConfig;
+		public string DescendingOrder;
 		public long NextGetValueTicks;
 
 		public event PortEventHandler ConfigChanged;

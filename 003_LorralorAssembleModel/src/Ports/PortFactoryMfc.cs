@@ -21,6 +21,8 @@ namespace Lorralor.Assemble.Model.Ports
 					return new ScalePortMfc(fb, fbAddress);
 				case PortTypes.Sine:
 					return new SinePortMfc(fb, fbAddress);
+				case PortTypes.Bacnet:
+					return new Extensions.BacnetPortMfc(fb, fbAddress);
 				case PortTypes.Delay:
 					return new DelayPortMfc(fb, fbAddress);
 				default:

@@ -45,5 +45,7 @@ namespace Lorralor.Assemble.Model.Ports
 		ShellyPlusPlug = 37,
 		ShellyPro3EM = 38,
 		SmartMeter = 39,
+		Bacnet = 60,
+		Codesys = 61,
 	}
 }

@@ -9,7 +9,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
     /// communication ports in the modular embedded controller(aka MFC) framework.
     /// </summary>
     /// <seealso cref="Lorralor.Assemble.Model.Communication.Generic.IComPortMfc" />
-    public class BacnetComPort : Lorralor.Assemble.Model.Communication.Generic.IComPortMfc
+    public class BacnetComPort : Lorralor.Assemble.Model.Communication.IComPortMfc
     {
         #region private members
         /// <summary>
@@ -107,13 +107,13 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                             // The ID is held as a string setting and must parse as an integer. The
                             // ushort cast keeps only the low 16 bits, so for example 70000 becomes
                             // 4464.
-                            int iID = Convert.ToInt32(FConnectInfo.GetStringSetting(Lorralor.Assemble.Model.Communication.Interfaces.InterfaceSettingIndex.ID));
+                            int iID = Convert.ToInt32(FConnectInfo.GetStringSetting(Lorralor.Assemble.Model.Communication.InterfaceSettingIndex.ID));
                             // int.MinValue is the fallback when a setting is absent. It is passed
                             // through the casts unchanged in meaning, so ConnectBacnetIP receives
                             // these values as they stand.
-                            int iCustom1 = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.Interfaces.InterfaceSettingIndex.Custom1, int.MinValue);
-                            int iSendTimeout = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.Interfaces.InterfaceSettingIndex.SendTimeout, int.MinValue);
-                            int iReceiveTimeout = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.Interfaces.InterfaceSettingIndex.ReceiveTimeout, int.MinValue);
+                            int iCustom1 = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.InterfaceSettingIndex.Custom1, int.MinValue);
+                            int iSendTimeout = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.InterfaceSettingIndex.SendTimeout, int.MinValue);
+                            int iReceiveTimeout = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.InterfaceSettingIndex.ReceiveTimeout, int.MinValue);
                             // 47808 (0xBAC0) is the standard BACnet/IP UDP port.
                             FConnect = new ConnectBacnetIP(FConnectInfo, (ushort)iID, (uint)iCustom1, 47808, iSendTimeout, iReceiveTimeout);
                             break;

@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Lorralor.Assemble.Model.Compatibility;
+using Lorralor.Assemble.Model.Ports.Extensions;
 
 
 namespace Lorralor.Assemble.Model.Communication.Bacnet
@@ -416,5 +419,208 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
         public static extern uint BACnetAPI_RegisterCallbackGetPropertyBool([MarshalAs(UnmanagedType.FunctionPtr)]BacnetBaseAnyCpu.delegateCallbackGetPropertyBool callbackGetPropertyBool);
         [DllImport(BACNET_API_DLL_FILENAME, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint BACnetAPI_RegisterCallbackGetPropertyEnum([MarshalAs(UnmanagedType.FunctionPtr)]BacnetBaseAnyCpu.delegateCallbackGetPropertyEnum callbackGetPropertyEnum);
+    }
+
+    /// <summary>
+    /// A link to BACnet devices: ReadProperty and WriteProperty of an object's present value. The
+    /// APDU (confirmed request, ComplexACK, SimpleACK, Error) is built and read here; the derived
+    /// class carries it to the device (BACnet/IP: BVLC and NPDU over UDP).
+    /// </summary>
+    public abstract class ConnectBacnetBase
+    {
+        internal const byte ReadProperty = 12;
+        internal const byte WriteProperty = 15;
+        internal const uint PresentValue = 85;
+
+        public abstract void Connect();
+
+        public abstract void Disconnect();
+
+        public abstract bool IsConnected();
+
+        /// <summary>
+        /// Sends one confirmed request and returns the APDU that answers it. Throws TimeoutException
+        /// when no answer comes.
+        /// </summary>
+        protected abstract byte[] SendConfirmedRequest(string ip, int udpPort, List<byte> apdu, bool trace);
+
+        /// <summary>
+        /// Reads the present value of the object and stores it on the port's connector for that
+        /// object (connector 32 + index of its config item). False on an error answer.
+        /// </summary>
+        public bool SendReadPropertyRequest(BacnetPortMfc port, string ip, int udpPort, uint objectId, uint objectType, bool trace)
+        {
+            List<byte> apdu = new List<byte>() { 0x00, 0x05, 0x00, ReadProperty };
+            EncodeObjectId(apdu, objectType, objectId);
+            EncodeUnsigned(apdu, 1, true, PresentValue);
+            byte[] reply = SendConfirmedRequest(ip, udpPort, apdu, trace);
+            if (!IsAnswer(reply, 0x30, ip, objectId, objectType))
+                return false;
+            int pos = 3;
+            while (reply[pos] != 0x3E)
+                SkipTag(reply, ref pos);
+            pos++;
+            double value = DecodeValue(reply, ref pos);
+            if (IsBinary(objectType))
+                value = value > 0 ? 100 : 0;
+            int index = Array.FindIndex(port.Config.Items, item => item.ObjectID == objectId && (uint)item.ObjectType == objectType);
+            port.FindConnector((byte)(32 + index)).SetValueFromPin(value, true);
+            return true;
+        }
+
+        /// <summary>
+        /// Writes the present value of the object with the given priority (1..16; 0 writes
+        /// without priority). Binary objects get active for values above 0.
+        /// </summary>
+        public bool SendWritePropertyRequest(string ip, int udpPort, uint objectId, uint objectType, byte priority, float value, bool trace)
+        {
+            List<byte> apdu = new List<byte>() { 0x00, 0x05, 0x00, WriteProperty };
+            EncodeObjectId(apdu, objectType, objectId);
+            EncodeUnsigned(apdu, 1, true, PresentValue);
+            apdu.Add(0x3E);
+            EncodeValue(apdu, objectType, value);
+            apdu.Add(0x3F);
+            if (priority >= 1 && priority <= 16)
+                EncodeUnsigned(apdu, 4, true, priority);
+            return IsAnswer(SendConfirmedRequest(ip, udpPort, apdu, trace), 0x20, ip, objectId, objectType);
+        }
+
+        private static bool IsAnswer(byte[] reply, byte expected, string ip, uint objectId, uint objectType)
+        {
+            if ((reply[0] & 0xF0) == expected)
+                return true;
+            if ((reply[0] & 0xF0) == 0x50)
+            {
+                int pos = 3;
+                LogMfc.Debug("Bacnet error from " + ip + " object " + objectType + ":" + objectId + ": class " + DecodeValue(reply, ref pos) + " code " + DecodeValue(reply, ref pos));
+            }
+            else
+                LogMfc.Debug("Bacnet request to " + ip + " object " + objectType + ":" + objectId + " refused, PDU " + reply[0].ToString("X2"));
+            return false;
+        }
+
+        internal static bool IsBinary(uint objectType)
+        {
+            return objectType == (uint)BacnetObjectType.Binary_Input || objectType == (uint)BacnetObjectType.Binary_Output || objectType == (uint)BacnetObjectType.Binary_Value;
+        }
+
+        internal static void EncodeTag(List<byte> apdu, byte tag, bool context, uint length)
+        {
+            byte first = (byte)((tag << 4) | (context ? 0x08 : 0));
+            if (length < 5)
+                apdu.Add((byte)(first | length));
+            else
+                apdu.AddRange(new byte[] { (byte)(first | 5), (byte)length });
+        }
+
+        internal static void EncodeUnsigned(List<byte> apdu, byte tag, bool context, uint value)
+        {
+            byte[] bytes = BitConverter.GetBytes(value).Reverse().SkipWhile((b, i) => b == 0 && i < 3).ToArray();
+            EncodeTag(apdu, tag, context, (uint)bytes.Length);
+            apdu.AddRange(bytes);
+        }
+
+        internal static void EncodeObjectId(List<byte> apdu, uint objectType, uint instance)
+        {
+            EncodeTag(apdu, 0, true, 4);
+            apdu.AddRange(BitConverter.GetBytes((objectType << 22) | (instance & 0x3FFFFF)).Reverse());
+        }
+
+        /// <summary>
+        /// The application-tagged present value for the object type: ENUMERATED for binary, UNSIGNED
+        /// for multi-state, SIGNED for integer values, else REAL.
+        /// </summary>
+        internal static void EncodeValue(List<byte> apdu, uint objectType, double value)
+        {
+            switch ((BacnetObjectType)objectType)
+            {
+                case BacnetObjectType.Binary_Input:
+                case BacnetObjectType.Binary_Output:
+                case BacnetObjectType.Binary_Value:
+                    EncodeUnsigned(apdu, 9, false, value > 0 ? 1u : 0u);
+                    break;
+                case BacnetObjectType.Multi_State_Input:
+                case BacnetObjectType.Multi_State_Output:
+                case BacnetObjectType.Multi_State_Value:
+                    EncodeUnsigned(apdu, 2, false, (uint)value);
+                    break;
+                case BacnetObjectType.Integer_Value:
+                    EncodeTag(apdu, 3, false, 4);
+                    apdu.AddRange(BitConverter.GetBytes((int)value).Reverse());
+                    break;
+                default:
+                    EncodeTag(apdu, 4, false, 4);
+                    apdu.AddRange(BitConverter.GetBytes((float)value).Reverse());
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Reads a tag header; returns the tag number, length in lvt (for BOOLEAN its value).
+        /// </summary>
+        internal static byte DecodeTag(byte[] apdu, ref int pos, out bool context, out uint lvt)
+        {
+            byte first = apdu[pos++];
+            byte tag = (byte)(first >> 4);
+            context = (first & 0x08) != 0;
+            lvt = (uint)(first & 0x07);
+            if (tag == 15)
+                tag = apdu[pos++];
+            if (lvt == 5)
+            {
+                lvt = apdu[pos++];
+                if (lvt == 254)
+                    lvt = DecodeUnsigned(apdu, ref pos, 2);
+                else if (lvt == 255)
+                    lvt = DecodeUnsigned(apdu, ref pos, 4);
+            }
+            return tag;
+        }
+
+        internal static uint DecodeUnsigned(byte[] apdu, ref int pos, uint length)
+        {
+            uint value = 0;
+            for (uint i = 0; i < length; i++)
+                value = (value << 8) | apdu[pos++];
+            return value;
+        }
+
+        internal static void SkipTag(byte[] apdu, ref int pos)
+        {
+            bool context;
+            uint lvt;
+            byte tag = DecodeTag(apdu, ref pos, out context, out lvt);
+            if (lvt < 6 && (context || tag != 1))
+                pos += (int)lvt;
+        }
+
+        /// <summary>
+        /// Reads an application-tagged BOOLEAN, UNSIGNED, SIGNED, REAL, DOUBLE or ENUMERATED value.
+        /// </summary>
+        internal static double DecodeValue(byte[] apdu, ref int pos)
+        {
+            bool context;
+            uint length;
+            byte tag = DecodeTag(apdu, ref pos, out context, out length);
+            byte[] bytes = apdu.Skip(pos).Take((int)length).Reverse().ToArray();
+            pos += tag == 1 ? 0 : (int)length;
+            long raw = bytes.Select((b, i) => (long)b << (8 * i)).Sum();
+            switch (tag)
+            {
+                case 1:
+                    return length;
+                case 2:
+                case 9:
+                    return raw;
+                case 3:
+                    return (raw << (64 - 8 * (int)length)) >> (64 - 8 * (int)length);
+                case 4:
+                    return BitConverter.ToSingle(bytes, 0);
+                case 5:
+                    return BitConverter.ToDouble(bytes, 0);
+                default:
+                    throw new NotSupportedException("Bacnet application tag " + tag);
+            }
+        }
     }
 }

@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Tests.Drivers7
 {
+    [Collection("Schema")]
     public class BacnetTests
     {
         /// <summary>

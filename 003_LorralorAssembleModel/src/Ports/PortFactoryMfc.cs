@@ -23,6 +23,8 @@ namespace Lorralor.Assemble.Model.Ports
 					return new SinePortMfc(fb, fbAddress);
 				case PortTypes.Bacnet:
 					return new Extensions.BacnetPortMfc(fb, fbAddress);
+				case PortTypes.Codesys:
+					return new Extensions.CodesysPortMfc(fb, fbAddress);
 				case PortTypes.Delay:
 					return new DelayPortMfc(fb, fbAddress);
 				default:

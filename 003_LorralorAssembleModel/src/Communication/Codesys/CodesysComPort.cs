@@ -269,7 +269,7 @@ namespace Lorralor.Assemble.Model.Communication.Codesys
                 // The module address selects the target on the shared netvars object, so it is set
                 // right before each transfer.
                 this._netvars.CobID = (int)port.Modul.Address;
-                this._netvars.SetValue(cyPort, cyPort.Config.Items, port.Trace);
+                this._netvars.SendAPdu(cyPort, cyPort.Config.Items, port.Trace);
                 return ResultInfo.OK;
             }
             catch (Exception ex)
@@ -301,7 +301,7 @@ namespace Lorralor.Assemble.Model.Communication.Codesys
             try
             {
                 this._netvars.CobID = (int)port.Modul.Address;
-                this._netvars.GetValue(cyPort, cyPort.Config.Items, port.Trace);
+                this._netvars.ReceiveAPdu(cyPort, cyPort.Config.Items, port.Trace);
                 for (int i = 0; i < cyPort.MultiInputs.Length; i++)
                 {
                     CodesysPortConfigItem item = cyPort.Config.Items[i];

@@ -6,7 +6,8 @@
 // DeviceValueNotification (bool), multi-state -> GetDevicesValueU (uint). Setters by value tag:
 // REAL -> SetDeviceValueR, DOUBLE -> IncomingUnsigned_Long, BOOLEAN/ENUMERATED -> IncomingString,
 // UNSIGNED -> SetDevicesValueU. Present values of outputs and of the object types given to
-// InitControlDevice are writable.
+// InitControlDevice are writable. ReadPresentValue reads an object as a local application of the
+// stack would.
 using System;
 using System.Collections.Generic;
 using Lorralor.Assemble.Model.Communication.Bacnet;
@@ -104,7 +105,7 @@ namespace BacnetTests
             ConnectBacnetBase.DecodeTag(message, ref pos, out context, out lvt);
             uint propertyId = ConnectBacnetBase.DecodeUnsigned(message, ref pos, lvt);
             uint arrayIndex = uint.MaxValue;
-            if (message[pos] == 0x29 || message[pos] == 0x2A)
+            if (pos < length && (message[pos] == 0x29 || message[pos] == 0x2A))
             {
                 ConnectBacnetBase.DecodeTag(message, ref pos, out context, out lvt);
                 arrayIndex = ConnectBacnetBase.DecodeUnsigned(message, ref pos, lvt);
@@ -150,26 +151,12 @@ namespace BacnetTests
             }
             else if (propertyId != ConnectBacnetBase.PresentValue)
                 return Error(invokeId, ConnectBacnetBase.ReadProperty, 2, 32); // property: unknown-property
-            else if (ConnectBacnetBase.IsBinary(objectType))
-            {
-                bool b;
-                if (!getBool(objectType, instance, propertyId, deviceId, &b))
-                    return Error(invokeId, ConnectBacnetBase.ReadProperty, 2, 0);
-                ConnectBacnetBase.EncodeValue(value, objectType, b ? 1 : 0);
-            }
-            else if (objectType == (uint)BacnetObjectType.Multi_State_Input || objectType == (uint)BacnetObjectType.Multi_State_Output || objectType == (uint)BacnetObjectType.Multi_State_Value)
-            {
-                uint u;
-                if (!getUnsigned(objectType, instance, propertyId, deviceId, &u))
-                    return Error(invokeId, ConnectBacnetBase.ReadProperty, 2, 0);
-                ConnectBacnetBase.EncodeValue(value, objectType, u);
-            }
             else
             {
-                float f;
-                if (!getReal(objectType, instance, propertyId, deviceId, &f))
+                double present;
+                if (!GetPresentValue(objectType, instance, out present))
                     return Error(invokeId, ConnectBacnetBase.ReadProperty, 2, 0);
-                ConnectBacnetBase.EncodeValue(value, objectType, f);
+                ConnectBacnetBase.EncodeValue(value, objectType, present);
             }
             List<byte> ack = new List<byte>() { 0x30, invokeId, ConnectBacnetBase.ReadProperty };
             ConnectBacnetBase.EncodeObjectId(ack, objectType, instance);
@@ -178,6 +165,43 @@ namespace BacnetTests
             ack.AddRange(value);
             ack.Add(0x3F);
             return ack;
+        }
+
+        /// <summary>
+        /// The present value of a registered object of the device, as the application gives it
+        /// (binary 0/1); null for an unknown object or when the application has none.
+        /// </summary>
+        public static double? ReadPresentValue(uint objectType, uint instance)
+        {
+            double value;
+            lock (objects)
+                if (!objects.Contains(((ulong)objectType << 32) | instance))
+                    return null;
+            return GetPresentValue(objectType, instance, out value) ? value : (double?)null;
+        }
+
+        private static bool GetPresentValue(uint objectType, uint instance, out double value)
+        {
+            bool done;
+            if (ConnectBacnetBase.IsBinary(objectType))
+            {
+                bool b;
+                done = getBool(objectType, instance, ConnectBacnetBase.PresentValue, deviceId, &b);
+                value = b ? 1 : 0;
+            }
+            else if (objectType == (uint)BacnetObjectType.Multi_State_Input || objectType == (uint)BacnetObjectType.Multi_State_Output || objectType == (uint)BacnetObjectType.Multi_State_Value)
+            {
+                uint u;
+                done = getUnsigned(objectType, instance, ConnectBacnetBase.PresentValue, deviceId, &u);
+                value = u;
+            }
+            else
+            {
+                float f;
+                done = getReal(objectType, instance, ConnectBacnetBase.PresentValue, deviceId, &f);
+                value = f;
+            }
+            return done;
         }
 
         private static List<byte> Write(byte[] message, int pos, byte invokeId, uint objectType, uint instance, uint propertyId, uint arrayIndex)

@@ -26,7 +26,6 @@ namespace Tests.Drivers7
             schema.Interfaces.Add(bacnet);
             AnyModulMfc device = new AnyModulMfc(bacnet, 0x7F000002, 0);
             device.Settings[CustomSettingsType.Custom1] = "47809";
-            device.ComPort = bacnet.ToComPort(false);
             schema.AddModul(device);
             FunctionBlockMfc fb = schema.FunctionBlock;
             BacnetPortMfc port = new BacnetPortMfc(fb, 1) { Name = "Device", Modul = device };

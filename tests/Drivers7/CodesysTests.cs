@@ -26,7 +26,6 @@ namespace Tests.Drivers7
                 codesys.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.2");
                 schema.Interfaces.Add(codesys);
                 AnyModulMfc telegram = new AnyModulMfc(codesys, 5, 0);
-                telegram.ComPort = codesys.ToComPort(false);
                 schema.AddModul(telegram);
                 CodesysPortMfc port = new CodesysPortMfc(schema.FunctionBlock, 1) { Name = "Plc", Modul = telegram };
                 CodesysPortConfig config = new CodesysPortConfig();

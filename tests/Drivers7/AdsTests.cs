@@ -1,26 +1,79 @@
 using System;
-using Lorralor.Assemble.Model.BECKHOFF;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Beckhoff;
+using Lorralor.Assemble.Model.Communication.Interfaces;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Modules;
+using Lorralor.Assemble.Model.Ports;
+using Lorralor.Assemble.Model.Ports.Futus;
+using Lorralor.Assemble.Model.Ports.Logic;
 using Xunit;
 
 namespace Tests.Drivers7
 {
+    [Collection("Schema")]
     public class AdsTests
     {
+        private static T Add<T>(SchemaMfc schema, T port, AnyModulMfc modul, ushort pin) where T : BasicPortBaseMfc
+        {
+            port.Modul = modul;
+            port.SetMAddress(pin);
+            schema.FunctionBlock.AddPort(port);
+            return port;
+        }
+
+        /// <summary>
+        /// A Beckhoff interface (AMS NetId 127.0.0.2.1.1, port 851, input image group 0xF020,
+        /// output image group 0xF030) with an RTD terminal (pin 1 Pt100, pin 2 without sensor type)
+        /// and an analog output terminal fed by a parameter.
+        /// </summary>
         [Fact]
-        public void ManagerReadsAndWritesThePlcImages()
+        public void PortsReadAndWriteTheProcessImagesOfThePlc()
         {
             using (StandInPlc plc = new StandInPlc("127.0.0.2"))
             {
-                plc.Images[0xF020] = new byte[] { 1, 2, 3, 4 };
-                plc.Images[0xF030] = new byte[4];
-                BeckhoffAdsManager ads = BeckhoffAdsRouter.Connect("plc2", "127.0.0.2.1.1", 851);
-                byte[] inputs = new byte[4];
-                ads.Read(0xF020, 0, inputs);
-                ads.Write(0xF030, 1, new byte[] { 9, 8 });
-                Assert.Equal(new byte[] { 1, 2, 3, 4 }, inputs);
-                Assert.Equal(new byte[] { 0, 9, 8, 0 }, plc.Images[0xF030]);
-                Assert.Throws<InvalidOperationException>(() => ads.Read(0x4040, 0, inputs));
-                ads.Dispose();
+                plc.Images[0xF020] = new byte[16];
+                plc.Images[0xF020][4 + 1] = 215; // RTD channel 1: status byte, then 21.5 degrees in tenths
+                plc.Images[0xF030] = new byte[2060];
+                SchemaMfc schema = Drivers7Schema.NewSchema();
+                CommunicationInterface ads = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Beckhoff };
+                ads.AddOrUpdateSetting(InterfaceSettingIndex.ID, "127.0.0.2.1.1");
+                ads.AddOrUpdateSetting(InterfaceSettingIndex.Port, 851);
+                ads.AddOrUpdateSetting(InterfaceSettingIndex.Custom1, 0xF020);
+                ads.AddOrUpdateSetting(InterfaceSettingIndex.Custom2, 0xF030);
+                schema.Interfaces.Add(ads);
+                AnyModulMfc rtd = new AnyModulMfc(ads, 1, 3202) { Options = ModulSettings.IsRTD | ModulSettings.UseInputProcessImage, PinCount = 2 };
+                AnyModulMfc analogOut = new AnyModulMfc(ads, 2, 4002) { Options = ModulSettings.IsAnalog | ModulSettings.UseOutputProcessImage, PinCount = 2 };
+                schema.AddModul(rtd);
+                schema.AddModul(analogOut);
+                Add(schema, new TemperaturePortMfc(schema.FunctionBlock, 1) { Name = "Flow", ConfigType = (byte)TemperaturePortType.Pt100_4 }, rtd, 1);
+                Add(schema, new TemperaturePortMfc(schema.FunctionBlock, 2) { Name = "Return" }, rtd, 2);
+                AnalogPortMfc valve = Add(schema, new AnalogPortMfc(schema.FunctionBlock, 3) { Name = "Valve" }, analogOut, 1);
+                ParameterPortMfc setpoint = new ParameterPortMfc(schema.FunctionBlock, 4) { Name = "Setpoint" };
+                schema.FunctionBlock.AddPort(setpoint);
+                schema.Connect(setpoint.Current, valve.Current);
+                schema = Drivers7Schema.SaveLoadStart(schema);
+                try
+                {
+                    PortBaseMfc flow = schema.FunctionBlock.FindFBAddress(1);
+                    Assert.IsType<BeckhoffADSComPort>(((BasicPortBaseMfc)flow).Modul.ComPort);
+                    Assert.True(Drivers7Schema.WaitFor(() => flow.Current.Value.HasValue, 4000));
+                    Assert.Equal(21.5, flow.Current.Value.Value, 3);
+                    // A sensor input without sensor type is refused as a configuration error.
+                    Assert.Equal(NullReasons.ConfigError, schema.FunctionBlock.FindFBAddress(2).Current.NullReason);
+
+                    valve = (AnalogPortMfc)schema.FunctionBlock.FindFBAddress(3);
+                    schema.FunctionBlock.FindFBAddress(4).Current.Value = 50;
+                    short expected = (short)((50 - valve.Current.Min) * 32767 / (valve.Current.Max - valve.Current.Min));
+                    Assert.NotEqual(0, expected);
+                    Assert.True(Drivers7Schema.WaitFor(() => { lock (plc.Images) return BitConverter.ToInt16(plc.Images[0xF030], 2052 + 1) == expected; }, 3000));
+                }
+                finally
+                {
+                    schema.Stop();
+                    schema.Dispose();
+                }
             }
         }
     }

@@ -158,7 +158,7 @@ namespace Lorralor.Assemble.Model.Common
         /// </summary>
         /// <param name="messageID">messageID</param>
         public ResultInfo(SystemMessageId messageID)
-            : this(messageID, null, false)
+            : this(messageID, (string[])null, false)
         {
         }
 
@@ -167,7 +167,7 @@ namespace Lorralor.Assemble.Model.Common
         /// </summary>
         /// <param name="messageID">messageID</param>
         public ResultInfo(SystemMessageId messageID, bool sendAsMulti)
-            : this(messageID, null, sendAsMulti)
+            : this(messageID, (string[])null, sendAsMulti)
         {
         }
 
@@ -178,6 +178,14 @@ namespace Lorralor.Assemble.Model.Common
         /// <param name="info">information</param>
         public ResultInfo(SystemMessageId messageID, string[] info)
             : this(messageID, info, false)
+        {
+        }
+
+        public ResultInfo(SystemMessageId messageID, string info) : this(messageID, new string[] { info })
+        {
+        }
+
+        public ResultInfo(SystemMessageId messageID, string info, bool sendAsMulti) : this(messageID, new string[] { info }, sendAsMulti)
         {
         }
 

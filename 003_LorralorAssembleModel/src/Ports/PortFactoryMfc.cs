@@ -27,6 +27,14 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Extensions.CodesysPortMfc(fb, fbAddress);
 				case PortTypes.Delay:
 					return new DelayPortMfc(fb, fbAddress);
+				case PortTypes.Temperature:
+					return new Futus.TemperaturePortMfc(fb, fbAddress);
+				case PortTypes.Mixing:
+					return new Futus.MixingPortMfc(fb, fbAddress);
+				case PortTypes.Analog:
+					return new Futus.AnalogPortMfc(fb, fbAddress);
+				case PortTypes.TemperatureCustom:
+					return new Futus.TemperaturePortCustomMfc(fb, fbAddress);
 				default:
 					return null;
 			}

@@ -20,6 +20,7 @@ namespace Lorralor.Assemble.Model.Modules
 		public int ModulType;
 		public ModulSettings Options;
 		public ushort PinCount;
+		public string Custom1 = string.Empty;
 		public Dictionary<CustomSettingsType, object> Settings = new Dictionary<CustomSettingsType, object>();
 		public PortBaseMfcList PortListMfc = new PortBaseMfcList();
 		public CommunicationInterface ConnectionObject;

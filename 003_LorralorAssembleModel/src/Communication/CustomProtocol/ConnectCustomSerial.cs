@@ -8,6 +8,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
     using Lorralor.Assemble.Model.Common;
     using Lorralor.Assemble.Model.Compatibility;
     using Lorralor.Assemble.Model.Communication.Interfaces;
+    using Lorralor.Assemble.Model.Communication.CustomProtocol.SmsDefinitions;
     using Lorralor.Assemble.Model.Ports.Extensions;
     
     public class ConnectCustomSerial : ConnectCustomBase {
@@ -300,9 +301,9 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                 List<SmsMessageMfc> messages = new List<SmsMessageMfc>();
                 // Read messages are fetched first, and unread ones only if that worked. Both go
                 // into the same list, and a failure from either read leaves result not OK.
-                result = this.ReadMessages(messages, SmsMessageStatus.ReceivedRead);
+                result = this.ReadMessages(messages, ListType.ReceivedRead);
                 if ((result == EncodedStrings.Get(-1704814157))) {
-                    result = this.ReadMessages(messages, SmsMessageStatus.ReceivedUnread);
+                    result = this.ReadMessages(messages, ListType.ReceivedUnread);
                 }
                 // DateTime ticks are 100 ns, so 6,000,000,000 ticks is 600 s. Stored messages
                 // dated more than ten minutes before now are deleted rather than handled.
@@ -329,7 +330,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                         for (int numberIndex = 0; numberIndex < port.PhoneNumbers.Length; numberIndex++) {
                             // The sender must match a configured number exactly as a string; no
                             // normalisation is done here.
-                            if ((message.PhoneNumberFrom.Value == port.PhoneNumbers[numberIndex])) {
+                            if ((message.PhoneNumberFrom.PhoneNumber == port.PhoneNumbers[numberIndex])) {
                                 knownSender = true;
                             }
                         }
@@ -431,19 +432,19 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                 return EncodedStrings.Get(-1704800252);
             }
             if ((this._smsMode == 1)) {
-                CmdMfc pduCommand = new CmdMfc(new PhoneNumberMfc(phoneNumber), text.Trim());
+                SmsSubmitMessage pduCommand = new SmsSubmitMessage(new Address(phoneNumber), text.Trim());
                 command = EncodedStrings.Get(-1704797119);
                 bool success = this.SendCommand(command, this._longWaitMs, out response);
                 if (success) {
                     // The PDU is a hex string with two characters per byte, and the leading byte
                     // is not counted. For example, 40 hex characters give (40 - 2) / 2 = 19 as the
                     // announced length.
-                    command = (EncodedStrings.Get(-1704800154) + ((pduCommand.PduMessage.Length - 2) / 2));
+                    command = (EncodedStrings.Get(-1704800154) + ((pduCommand.Pdu.Length - 2) / 2));
                     success = this.SendCommand(command, this._longWaitMs, out response);
                     // The send can still go ahead when the length command does not report success,
                     // as long as its response ends with the marker that SendCommand also accepts.
                     if ((success || response.EndsWith(EncodedStrings.Get(-1704800169)))) {
-                        success = this.WritePdu(pduCommand.PduMessage, this._longWaitMs, out response);
+                        success = this.WritePdu(pduCommand.Pdu, this._longWaitMs, out response);
                     }
                     LogMfc.Debug((EncodedStrings.Get(-1704800162) 
                                     + (this._longWaitMs 
@@ -469,7 +470,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
             return EncodedStrings.Get(-1704800101);
         }
         
-        private string ReadMessages(List<SmsMessageMfc> messages, SmsMessageStatus status) {
+        private string ReadMessages(List<SmsMessageMfc> messages, ListType status) {
             if ((this._smsMode == 0)) {
                 return EncodedStrings.Get(-1704800101);
             }
@@ -507,7 +508,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                                             && (pdu[0] < '0'))) {
                                     pdu = pdu.Substring(1);
                                 }
-                                messages.Add(new SmsMessageMfc(pdu, new SmsStorageEntry(storage, memoryIndex)));
+                                messages.Add(new SmsMessageMfc(pdu, new MessageLocation(storage, memoryIndex)));
                             }
                             else {
                                 LogMfc.Debug((EncodedStrings.Get(-1704800000) + fields[0]));
@@ -531,19 +532,19 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                 string memoryStatus;
                 // The default branch covers ReceivedUnread and any other status not listed.
                 switch (status) {
-                    case SmsMessageStatus.All:
+                    case ListType.All:
                         memoryStatus = EncodedStrings.Get(-1704799928);
                         break;
-                    case SmsMessageStatus.ReceivedRead:
+                    case ListType.ReceivedRead:
                         memoryStatus = EncodedStrings.Get(-1704799810);
                         break;
                     default:
                         memoryStatus = EncodedStrings.Get(-1704799825);
                         break;
-                    case SmsMessageStatus.StoredSent:
+                    case ListType.StoredSent:
                         memoryStatus = EncodedStrings.Get(-1704799842);
                         break;
-                    case SmsMessageStatus.StoredUnsent:
+                    case ListType.StoredUnsent:
                         memoryStatus = EncodedStrings.Get(-1704799857);
                         break;
                 }
@@ -557,13 +558,13 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                     for (Match match = this._messageRegex.Match(response); match.Success; match = match.NextMatch()) {
                         try {
                             DateTime date;
-                            if (!CnvrtDateTimeExt.TryParseModemDate(match.Groups[5].Value, out date)) {
+                            if (!SmsDefinitions.Convert.TryParseSmsDate(match.Groups[5].Value, out date)) {
                                 LogMfc.Debug((EncodedStrings.Get(-1704799762) + match.Groups[5].Value));
                             }
                             else {
                                 int memoryIndex;
                                 if (int.TryParse(match.Groups[1].Value, out memoryIndex)) {
-                                    messages.Add(new SmsMessageMfc(ConvertMfc.HexStr2UnicodeStr(match.Groups[3].Value), date, ConvertMfc.HexStr2UnicodeStr(match.Groups[6].Value), new SmsStorageEntry(storage, memoryIndex)));
+                                    messages.Add(new SmsMessageMfc(ConvertMfc.HexStr2UnicodeStr(match.Groups[3].Value), date, ConvertMfc.HexStr2UnicodeStr(match.Groups[6].Value), new MessageLocation(storage, memoryIndex)));
                                 }
                                 else {
                                     LogMfc.Debug((EncodedStrings.Get(-1704799692) + match.Groups[1].Value));
@@ -592,7 +593,7 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
                         for (int other = 0; other < messages.Count; other++) {
                             if ((messages[other].IsUnion && ((messages[other].UnionNumber == part) 
                                             && ((messages[other].UnionIdentifyNumber == messages[first].UnionIdentifyNumber) 
-                                            && (messages[other].PhoneNumberFrom.Value == messages[first].PhoneNumberFrom.Value))))) {
+                                            && (messages[other].PhoneNumberFrom.PhoneNumber == messages[first].PhoneNumberFrom.PhoneNumber))))) {
                                 // Parts are joined only if they are dated within 24 hours of part
                                 // 1, so an old part that reuses the same identifier and sender is
                                 // not mixed in.
@@ -631,13 +632,13 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
             for (int index = 0; index < message.Columns.Count; index++) {
                 // Each storage entry of a joined message is deleted in its own storage. A failure
                 // does not stop the rest; the last error is returned.
-                if ((this._isFixedStorageModem || this.SendCommand((EncodedStrings.Get(-1704800026) + (message.Columns[index].Name + EncodedStrings.Get(-1704796330))), this._shortWaitMs, out response))) {
-                    if (!this.SendCommand((EncodedStrings.Get(-1704799629) + message.Columns[index].MemoryIndex), this._shortWaitMs, out response)) {
-                        result = (EncodedStrings.Get(-1704799644) + message.Columns[index].MemoryIndex);
+                if ((this._isFixedStorageModem || this.SendCommand((EncodedStrings.Get(-1704800026) + (message.Columns[index].StorageName + EncodedStrings.Get(-1704796330))), this._shortWaitMs, out response))) {
+                    if (!this.SendCommand((EncodedStrings.Get(-1704799629) + message.Columns[index].MessageIndex), this._shortWaitMs, out response)) {
+                        result = (EncodedStrings.Get(-1704799644) + message.Columns[index].MessageIndex);
                     }
                 }
                 else {
-                    result = (EncodedStrings.Get(-1704799673) + message.Columns[index].Name);
+                    result = (EncodedStrings.Get(-1704799673) + message.Columns[index].StorageName);
                 }
             }
             return result;

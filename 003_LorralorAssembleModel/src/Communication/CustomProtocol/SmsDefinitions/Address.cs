@@ -1,5 +1,4 @@
 using Lorralor.Assemble.Model.Compatibility;
-using Lorralor.Assemble.Model.Network.Phoenix.Base;
 
 namespace Lorralor.Assemble.Model.Communication.CustomProtocol.SmsDefinitions;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Globalization;
 using Lorralor.Assemble.Model.Compatibility;
-using Lorralor.Assemble.Model.Log;
-using Lorralor.Assemble.Model.LogObjectModel;
-using Lorralor.Assemble.Model.Network.Phoenix.Base;
 
 namespace Lorralor.Assemble.Model.Communication.CustomProtocol.SmsDefinitions;
 

@@ -1,4 +1,3 @@
-using Lorralor.Assemble.Model.Network.Phoenix.Base;
 
 namespace Lorralor.Assemble.Model.Communication.CustomProtocol.SmsDefinitions;
 

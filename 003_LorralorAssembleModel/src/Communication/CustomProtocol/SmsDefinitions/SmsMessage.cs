@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text;
 using Lorralor.Assemble.Model.Compatibility;
-using Lorralor.Assemble.Model.Network.Phoenix.Base;
 
 namespace Lorralor.Assemble.Model.Communication.CustomProtocol.SmsDefinitions;
 

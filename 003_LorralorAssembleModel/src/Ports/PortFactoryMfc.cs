@@ -21,6 +21,8 @@ namespace Lorralor.Assemble.Model.Ports
 					return new ScalePortMfc(fb, fbAddress);
 				case PortTypes.Sine:
 					return new SinePortMfc(fb, fbAddress);
+				case PortTypes.Delay:
+					return new DelayPortMfc(fb, fbAddress);
 				case PortTypes.Enocean:
 					return new Extensions.EnoceanPortMfc(fb, fbAddress);
 				case PortTypes.Sms:

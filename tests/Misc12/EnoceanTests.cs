@@ -48,7 +48,7 @@ namespace Tests.Misc12
 			CommunicationInterface ci = new CommunicationInterface(schema, 1) { Type = type };
 			ci.AddOrUpdateSetting(InterfaceSettingIndex.COM, com);
 			schema.Interfaces.Add(ci);
-			AnyModulMfc modul = new AnyModulMfc(ci, 1, 105) { ComPort = new NoComPort { ConnectInfo = ci } };
+			AnyModulMfc modul = new AnyModulMfc(ci, 1, 105);
 			schema.AddModul(modul);
 			build(schema, schema.FunctionBlock, modul);
 			byte[] file;

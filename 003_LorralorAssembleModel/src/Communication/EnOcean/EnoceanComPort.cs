@@ -9,7 +9,6 @@ using Lorralor.Assemble.Model.Communication.EnOcean.Core.Utils;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
-using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
 
@@ -21,7 +20,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 	/// Frames with a wrong CRC are dropped. A port in teach-in takes the id of the next teach-in
 	/// telegram of its profile, or of the device that the gateway's smart acknowledge confirms.
 	/// </summary>
-	public class EnoceanComPort : IComPortMfc
+	public class EnoceanComPort : NoComPort, IComPortMfc
 	{
 		private const byte SmartAckWriteLearnMode = 1;
 		private const byte SmartAckWriteLearnConfirm = 5;
@@ -45,21 +44,17 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 			ConnectionType = connectionType;
 		}
 
-		public bool Trace { get; set; }
-
-		public CommunicationInterface ConnectInfo { get; set; }
-
-		public bool IsConnected
+		public new bool IsConnected
 		{
 			get { return _serialPort != null && _serialPort.IsOpen; }
 		}
 
-		public ResultInfo Connect()
+		public new ResultInfo Connect()
 		{
 			return Connect(ConnectInfo);
 		}
 
-		public ResultInfo Connect(CommunicationInterface oConnectInfo)
+		public new ResultInfo Connect(CommunicationInterface oConnectInfo)
 		{
 			ConnectInfo = oConnectInfo;
 			string portName = oConnectInfo.GetStringSetting(InterfaceSettingIndex.COM);
@@ -79,7 +74,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 			}
 		}
 
-		public ResultInfo Disconnect()
+		public new ResultInfo Disconnect()
 		{
 			SerialPort serialPort = _serialPort;
 			_serialPort = null;
@@ -90,14 +85,14 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 			return ResultInfo.OK;
 		}
 
-		public ResultInfo ReConnect()
+		public new ResultInfo ReConnect()
 		{
 			return Connect(ConnectInfo);
 		}
 
-		public ResultInfo CanConnect(CommunicationInterface oConnectInfo)
+		public new ResultInfo CanConnect(CommunicationInterface oConnectInfo)
 		{
-			return System.IO.File.Exists(oConnectInfo.GetStringSetting(InterfaceSettingIndex.COM)) ? ResultInfo.OK : new ResultInfo(SystemMessageId.CantConnect, new[] { GetType().Name, oConnectInfo.DetailName });
+			return System.IO.File.Exists(oConnectInfo.GetStringSetting(InterfaceSettingIndex.COM)) ? ResultInfo.OK : CantConnect();
 		}
 
 		private void ReadTelegrams(object state)
@@ -258,7 +253,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 		/// <summary>
 		/// Puts the value of the port's sender's last telegram on the port, once per telegram.
 		/// </summary>
-		public ResultInfo GetPortValue(BasicPortBaseMfc port)
+		public new ResultInfo GetPortValue(BasicPortBaseMfc port)
 		{
 			EnoceanPortMfc enoceanPort = port as EnoceanPortMfc;
 			if (enoceanPort == null || enoceanPort.SenderID == null)
@@ -282,7 +277,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 			return ResultInfo.OK;
 		}
 
-		public ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
+		public new ResultInfo GetPortValue(BasicPortBaseMfc port, PortConnector connector)
 		{
 			return GetPortValue(port);
 		}
@@ -338,75 +333,6 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 				command.AddBytes(port.SenderID.ToBytes());
 				return Write(new ESP3RawPacket(ESP3RawPacket.TypeSmartAckCommand, command.Array, null));
 			}
-		}
-
-		public ResultInfo SetPortValue(BasicPortBaseMfc port)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo SetPortValue(BasicPortBaseMfc port, PortConnector connector)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo Initialize(SchemaMfc schema)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo InitializeModul(AnyModulMfc modul)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo UnInitializeModul(AnyModulMfc modul)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo SetPortConfig(BasicPortBaseMfc port)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo GetPortConfig(BasicPortBaseMfc port)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo SetPortMode(KombiPortBaseMfc port)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo GetPortMode(KombiPortBaseMfc port)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo ChangeAddress(ulong iOldAddress, ulong iNewAddress)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo ResetModul(ulong iAddress)
-		{
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo GetModulType(int timeout, ulong iAddress, out int iFutusType, out string strFirmware, out string strFullFirmware)
-		{
-			iFutusType = 0;
-			strFirmware = string.Empty;
-			strFullFirmware = string.Empty;
-			return ResultInfo.OK;
-		}
-
-		public ResultInfo GetFirstModulType(int timeout, out ulong iAddress, out int iFutusType, out string strFirmware, out string strFullFirmware)
-		{
-			iAddress = 0;
-			return GetModulType(timeout, 0, out iFutusType, out strFirmware, out strFullFirmware);
 		}
 	}
 }

@@ -40,7 +40,11 @@ namespace Lorralor.Assemble.Model.Connect
 		public ConfigPack FlashConfigPack = new ConfigPack();
 		public TimedCommandQueue CommandQueue;
 		public NetworkConfiguration LocalNetworkConfig;
-		public bool SimulateInterfaces;
+		/// <summary>
+		/// When set, every interface of a schema gets a SimulatorComPort (values kept in memory)
+		/// instead of its driver.
+		/// </summary>
+		public static bool SimulateInterfaces;
 		public ushort NextInterfaceId = 1;
 		public IComPortMfc ModbusSlave;
 
@@ -282,7 +286,8 @@ namespace Lorralor.Assemble.Model.Connect
 
 		/// <summary>
 		/// Creates a driver for each interface (a SimulatorComPort each with SimulateInterfaces),
-		/// hands it to the interface's modules and connects it.
+		/// hands it to the interface's modules, connects it and then initializes the modules over
+		/// the open link.
 		/// </summary>
 		public void InitializeAndConnectComPorts()
 		{
@@ -301,18 +306,23 @@ namespace Lorralor.Assemble.Model.Connect
 				comPort.Trace = TraceComPorts;
 				ComPorts.Add(comPort);
 				comPort.Initialize(this);
+				List<AnyModulMfc> moduls = new List<AnyModulMfc>();
 				foreach (AnyModulMfc modul in ModulesMfc.Values)
 				{
 					if (modul.ConnectionObject == communicationInterface)
 					{
 						modul.ComPort = comPort;
-						comPort.InitializeModul(modul);
+						moduls.Add(modul);
 					}
 				}
 				ResultInfo result = comPort.Connect(communicationInterface);
 				if (!result.CanContinue)
 				{
 					MsgMfc.SendResult(this, result);
+				}
+				foreach (AnyModulMfc modul in moduls)
+				{
+					comPort.InitializeModul(modul);
 				}
 			}
 		}

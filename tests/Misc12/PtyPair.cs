@@ -14,13 +14,15 @@ namespace Tests.Misc12
 	internal sealed class PtyPair : IDisposable
 	{
 		private readonly Process _socat;
+		private readonly string _runtimeEnd;
+		private readonly string _deviceEnd;
 		public readonly string Name = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
 		public readonly SerialPort Device;
 
 		public PtyPair()
 		{
-			string runtimeEnd = Path.Combine(Directory.GetCurrentDirectory(), "COM-" + Name);
-			string deviceEnd = Path.Combine(Path.GetTempPath(), "dev-" + Name);
+			string runtimeEnd = _runtimeEnd = Path.Combine(Directory.GetCurrentDirectory(), "COM-" + Name);
+			string deviceEnd = _deviceEnd = Path.Combine(Path.GetTempPath(), "dev-" + Name);
 			_socat = Process.Start(new ProcessStartInfo("socat", "pty,raw,echo=0,link=" + runtimeEnd + " pty,raw,echo=0,link=" + deviceEnd) { UseShellExecute = false });
 			for (int i = 0; i < 100 && !(File.Exists(runtimeEnd) && File.Exists(deviceEnd)); i++)
 			{
@@ -36,6 +38,8 @@ namespace Tests.Misc12
 			_socat.Kill();
 			_socat.WaitForExit(2000);
 			_socat.Dispose();
+			File.Delete(_runtimeEnd);
+			File.Delete(_deviceEnd);
 		}
 	}
 }

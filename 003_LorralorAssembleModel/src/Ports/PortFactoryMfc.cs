@@ -39,6 +39,10 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Futus.ImpulsPortMfc(fb, fbAddress);
 				case PortTypes.TemperatureCustom:
 					return new Futus.TemperaturePortCustomMfc(fb, fbAddress);
+				case PortTypes.Enocean:
+					return new Extensions.EnoceanPortMfc(fb, fbAddress);
+				case PortTypes.Sms:
+					return new Extensions.SmsPortMfc(fb, fbAddress);
 				default:
 					return null;
 			}

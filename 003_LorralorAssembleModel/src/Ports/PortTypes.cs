@@ -47,5 +47,7 @@ namespace Lorralor.Assemble.Model.Ports
 		SmartMeter = 39,
 		Bacnet = 60,
 		Codesys = 61,
+		Enocean = 40,
+		Sms = 41,
 	}
 }

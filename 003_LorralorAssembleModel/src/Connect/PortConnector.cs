@@ -15,7 +15,7 @@ namespace Lorralor.Assemble.Model.Connect
 	/// flash and history settings. A new value is handed to the connected sinks and queued for
 	/// the logic processor, which calls the port's ConnectorValueChanged.
 	/// </summary>
-	public class PortConnector : ISerializeMfc, IDisposable
+	public partial class PortConnector : ISerializeMfc, IDisposable
 	{
 		private PortBaseMfc port;
 		private byte conID;
@@ -74,11 +74,13 @@ namespace Lorralor.Assemble.Model.Connect
 		public bool IsInput
 		{
 			get { return isInput; }
+			set { isInput = value; }
 		}
 
 		public bool IsOutput
 		{
 			get { return isOutput; }
+			set { isOutput = value; }
 		}
 
 		/// <summary>
@@ -176,7 +178,7 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 			bool changed = !values.Value.Equals(value) || values.Value.IsString != value.IsString;
 			ChangeValueWithoutSignal(value, ticks);
-			if (changed)
+			if (changed || SignalUnchangedValues)
 			{
 				SignalValueChanged();
 			}

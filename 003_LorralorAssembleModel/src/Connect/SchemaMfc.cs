@@ -19,7 +19,7 @@ namespace Lorralor.Assemble.Model.Connect
 	/// blocks with their ports, and the connections between connectors. Start connects the
 	/// interfaces, starts the logic processor, the command queue and the ports; Stop ends them.
 	/// </summary>
-	public class SchemaMfc : ISerializeMfc, IDisposable
+	public partial class SchemaMfc : ISerializeMfc, IDisposable
 	{
 		private byte version = 1;
 		private readonly TraceLockObject lockObject = new TraceLockObject("SchemaMfc");

@@ -16,7 +16,7 @@ namespace Lorralor.Assemble.Model.Ports
 	/// while FreigabeEuI holds: enabled by configuration (FreigabeExt), by the enable input and by
 	/// its function block.
 	/// </summary>
-	public abstract class PortBaseMfc : ISerializeMfc, IDisposable
+	public abstract partial class PortBaseMfc : ISerializeMfc, IDisposable
 	{
 		private byte version = 1;
 		private bool trace;
@@ -93,9 +93,21 @@ namespace Lorralor.Assemble.Model.Ports
 			}
 		}
 
+		/// <summary>
+		/// Number of the port's dynamic connectors; a change raises ConnectorCountChanged, whose
+		/// handlers rebuild them.
+		/// </summary>
 		public virtual ushort ConnectorCount
 		{
-			get { return (ushort)ConnectorList.Count; }
+			get { return _connectorCount; }
+			set
+			{
+				if (value != _connectorCount)
+				{
+					_connectorCount = value;
+					SignalConnectorCountChanged();
+				}
+			}
 		}
 
 		protected void OnConfigChanged()
@@ -235,6 +247,7 @@ namespace Lorralor.Assemble.Model.Ports
 			stream.WriteByte(serializer.SerializeBoolToByte(FreigabeExt));
 			stream.WriteByte(configType);
 			stream.Write(serializer.SerializeUint(GetValueInterval));
+			stream.Write(serializer.SerializeUshort(ConnectorCount));
 			stream.Write(serializer.SerializeCount((uint)ConnectorList.Count));
 			for (int i = 0; i < ConnectorList.Count; i++)
 			{
@@ -255,6 +268,8 @@ namespace Lorralor.Assemble.Model.Ports
 			FreigabeExt = serializer.DeSerializeBool(stream);
 			configType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
+			// The dynamic connectors are rebuilt before the list is read.
+			ConnectorCount = serializer.DeSerializeUshort(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			if (count != ConnectorList.Count)
 			{

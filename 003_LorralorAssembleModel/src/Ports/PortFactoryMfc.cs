@@ -21,6 +21,36 @@ namespace Lorralor.Assemble.Model.Ports
 					return new ScalePortMfc(fb, fbAddress);
 				case PortTypes.Sine:
 					return new SinePortMfc(fb, fbAddress);
+				case PortTypes.Delay:
+					return new DelayPortMfc(fb, fbAddress);
+				case PortTypes.PID:
+					return new PIDPortMfc(fb, fbAddress);
+				case PortTypes.Summary:
+					return new SummaryPortMfc(fb, fbAddress);
+				case PortTypes.Blink:
+					return new BlinkPortMfc(fb, fbAddress);
+				case PortTypes.LocalTime:
+					return new LocalTimePortMfc(fb, fbAddress);
+				case PortTypes.Timetable:
+					return new TimetablePortMfc(fb, fbAddress);
+				case PortTypes.Anomalie:
+					return new AnomaliePortMfc(fb, fbAddress);
+				case PortTypes.Awattar:
+					return new AwattarPortMfc(fb, fbAddress);
+				case PortTypes.BalanceClient:
+					return new BalanceClientPortMfc(fb, fbAddress);
+				case PortTypes.BalanceMaster:
+					return new BalanceMasterPortMfc(fb, fbAddress);
+				case PortTypes.Emsel:
+					return new EmselPortMfc(fb, fbAddress);
+				case PortTypes.EntsoE:
+					return new EntsoEPortMfc(fb, fbAddress);
+				case PortTypes.PowerOptimizer:
+					return new PowerOptimizerPortMfc(fb, fbAddress);
+				case PortTypes.File:
+					return new Extensions.FilePortMfc(fb, fbAddress);
+				case PortTypes.KNXIn:
+					return new Extensions.KNXInPortMfc(fb, fbAddress);
 				default:
 					return null;
 			}

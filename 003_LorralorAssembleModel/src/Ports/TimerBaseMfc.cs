@@ -5,6 +5,7 @@ using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Serializer;
 
 
 
@@ -715,7 +716,7 @@ namespace Lorralor.Assemble.Model.Ports
 					double num = 0.0;
 					if (flag)
 					{
-						num = now.Subtract(dtInputOn).GetTotalSeconds();
+						num = TimeSpanExt.GetTotalSeconds(now.Subtract(dtInputOn));
 						if (port.Trace)
 						{
 							stringBuilder.Append(",diff:" + num);
@@ -1059,7 +1060,7 @@ namespace Lorralor.Assemble.Model.Ports
 						}
 						else if (flag2 && connectorOffTimeMax.Value.HasValue)
 						{
-							double num3 = now.Subtract(dtInputOff).GetTotalSeconds();
+							double num3 = TimeSpanExt.GetTotalSeconds(now.Subtract(dtInputOff));
 							if (port.Trace)
 							{
 								stringBuilder.Append(",off_On_");

@@ -1,5 +1,4 @@
 using Lorralor.Assemble.Model.Common;
-using Lorralor.Assemble.Model.Common.Manager;
 using Lorralor.Assemble.Model.Communication;
 using System;
 using System.IO;

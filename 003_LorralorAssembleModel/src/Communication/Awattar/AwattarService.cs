@@ -21,10 +21,17 @@ namespace Lorralor.Assemble.Model.Communication.Awattar
 
         #region Private Constructors
         
-        private AwattarService(string sCountry = "")
+        private AwattarService(string sUrl = "")
         {
-            _wsClient = new AwattarWebServiceClient(sCountry);
+            _wsClient = new AwattarWebServiceClient(sUrl);
         }
+
+        /// <summary>
+        /// Market data addresses of the German and the Austrian price service; settings may point
+        /// them elsewhere before the first instance is created.
+        /// </summary>
+        public static string GermanUrl = "https://api.awattar.de/v1/marketdata";
+        public static string AustrianUrl = "https://api.awattar.at/v1/marketdata";
 
         #endregion Private Constructors
 
@@ -78,7 +85,7 @@ namespace Lorralor.Assemble.Model.Communication.Awattar
             {
                 if (_Instance == null)
                 {
-                    _Instance = new AwattarService("at");
+                    _Instance = new AwattarService(AustrianUrl);
                 }
 
                 return _Instance;
@@ -96,7 +103,7 @@ namespace Lorralor.Assemble.Model.Communication.Awattar
             {
                 if (_Instance == null)
                 {
-                    _Instance = new AwattarService("de");
+                    _Instance = new AwattarService(GermanUrl);
                 }
 
                 return _Instance;

@@ -148,10 +148,10 @@ namespace Lorralor.Assemble.Model.Communication.Awattar
         /// <param name="InvokeCompleted"></param>
         public void BeginInvokeService(AsyncCallback InvokeCompleted)
         {
-            // Runs InvokeService on a thread-pool thread. The caller gets the price list by
-            // calling EndInvoke on this delegate type from the callback's IAsyncResult.
+            // Runs InvokeService on a thread-pool thread. The callback's IAsyncResult is a
+            // Task<IList<TimeRangePrice>> whose Result is the price list.
             DelegateInvokeService oDelegate = new DelegateInvokeService(InvokeService);
-            oDelegate.BeginInvoke(InvokeCompleted, null);
+            System.Threading.Tasks.Task.Run(() => oDelegate()).ContinueWith(t => InvokeCompleted(t));
         }
 
         /// <summary>

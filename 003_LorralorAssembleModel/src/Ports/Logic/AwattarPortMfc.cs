@@ -905,7 +905,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
           // Connector IDs for the hourly prices run from 32 to 79, one per hour of the 48-hour
           // grid, starting at local midnight.
-          this.prices[i] = new PortConnector(this, (byte)(Connectors.HourlyPrices + i), false, true, new PortConnectorValues(PortConnectorValueTypes.Real, 2, -10000, 10000));
+          this.prices[i] = new PortConnector(this, (byte)((byte)Connectors.HourlyPrices + i), false, true, new PortConnectorValues(PortConnectorValueTypes.Real, 2, -10000, 10000));
         }
 
         // Hourly prices are stored with Send2Flash, so values loaded from the timetable or the

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Lorralor.Assemble.Infrastructure;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Connect;
-using Lorralor.Assemble.Model.Schema;
 using Lorralor.Assemble.Model.Serializer;
 
 
@@ -36,7 +34,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             // Registered and RemainingPower are outputs that are only computed, so they are not
             // stored to flash.
-            Registered = new PortConnector(this, (byte)Connectors.Registered, false, true, new PortConnectorValues(PortConnectorValueTypes.DoubleN, maxValue: 1000));
+            Registered = new PortConnector(this, (byte)Connectors.Registered, false, true, new PortConnectorValues(PortConnectorValueTypes.DoubleN) { Max = 1000 });
             Registered.Send2Flash = false;
             Registered.CanChangeLimits = false;
             RemainingPower = new PortConnector(this, (byte)Connectors.RemainingPower, false, true, PortConnectorValueTypes.DoubleN);

@@ -609,8 +609,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             OutR.Value = (double)_currentColor.R;
             OutG.Value = (double)_currentColor.G;
             OutB.Value = (double)_currentColor.B;
-            Out16.Value = (double)_currentColor.Color2Ushort();
-            Current.Value = (double)_currentColor.Color2UInt();
+            Out16.Value = (double)ConvertExt.Color2Ushort(_currentColor);
+            Current.Value = (double)ConvertExt.Color2UInt(_currentColor);
             SetCHARXColor();
         }
 

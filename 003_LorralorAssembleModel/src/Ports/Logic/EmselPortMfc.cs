@@ -78,12 +78,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
         private PortConnector EmselPortMfc_CreateMultiSelect(int index)
         {
-            return new PortConnector(this, (byte)(Connectors.MultiSelect + index), false, false, PortConnectorValueTypes.Boolean) { IsImportantForLogic = true };
+            return new PortConnector(this, (byte)((byte)Connectors.MultiSelect + index), false, false, PortConnectorValueTypes.Boolean) { IsImportantForLogic = true };
         }
 
         private PortConnector EmselPortMfc_CreateMultiInput(int index)
         {
-            PortConnector result = new PortConnector(this, (byte)(Connectors.MultiInputs + index), true, false, PortConnectorValueTypes.Number);
+            PortConnector result = new PortConnector(this, (byte)((byte)Connectors.MultiInputs + index), true, false, PortConnectorValueTypes.Number);
             if (FunctionBlock.Schema.VersionNumber > 10)
             {
                 result.AlternateValueTypes = new PortConnectorValueTypes[]

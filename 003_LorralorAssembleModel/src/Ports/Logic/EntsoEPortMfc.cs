@@ -45,6 +45,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             if (_ptt.Schedules.Length != periods)
             {
                 _ptt.Schedules =  new Schedule[periods];
+                for (int i = 0; i < periods; i++) _ptt.Schedules[i] = new Schedule();
             }
 
             // The exchange rate goes into the hash so that a unit change is published even when
@@ -64,7 +65,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 if (price.HasValue)
                 {
                     var dec = (decimal)price.Value;
-                    _ptt.Schedules[i].Value = dec;
+                    _ptt.Schedules[i].Value = (double)dec;
                     hash = hash * 31 + dec.GetHashCode();
                 }
                 else
@@ -581,7 +582,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             // The unit factor is applied first, then the percent surcharge on the
                             // converted price, then the flat amount. Example: 80 with factor 0.1,
                             // 10 % and amount 2 gives 8 + 0.8 + 2 = 10.8.
-                            decimal ep = (sc.Value.Value * _currentExchangeRate);
+                            decimal ep = ((decimal)sc.Value.Value * _currentExchangeRate);
                             // SurchargePercent ist immer irgendwas, aber nie NAN, weil die Logik keine NANs haben mag!
                             if (SurchargePercent.Value.HasValueGT0)
                             {

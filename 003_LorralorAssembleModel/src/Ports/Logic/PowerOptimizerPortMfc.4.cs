@@ -40,9 +40,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     SignalMissingArguments();
                     return;
                 }
+                // The planner holds the values that its plan and simulation steps share with this cycle.
+                SellArbitragePlanner planner = new SellArbitragePlanner { sg = this };
 
                 // ---------------- snapshot inputs ----------------
-                double priceLimitRAW = PriceLimitRAW.Value.Value;                 // ** MAX-BUY-PRICE
+                ref double priceLimitRAW = ref planner.priceLimitRAW; priceLimitRAW = PriceLimitRAW.Value.Value;                 // ** MAX-BUY-PRICE
 
                 bool priceInputOverrideEnabled = FixedImportPriceCENTKW != null && FixedImportPriceCENTKW.Value.HasValueGT0;
                 // Cents per kWh are converted to currency per kWh, so 25 becomes 0.25. The
@@ -57,19 +59,19 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 double assumedPriceRaw = priceInputOverrideEnabled ? fixedPriceKwh * this._pricePerkWhFactor : 0.0;
                 double assumedSellPriceRaw = priceExInputOverrideEnabled ? fixedPriceExKwh * this._pricePerkWhFactor : 0.0;
 
-                double etaStorage = StorageEfficiency != null && StorageEfficiency.Value.HasValueGT0
+                ref double etaStorage = ref planner.etaStorage; etaStorage = StorageEfficiency != null && StorageEfficiency.Value.HasValueGT0
                     ? (StorageEfficiency.Value.Value / 100.0) : 0.96;
                 // A configured efficiency above 100 % (or any value outside (0, 1]) falls back to
                 // 0.96. For example, a configured 96 gives 0.96, while 150 would also end up as
                 // 0.96.
                 if (etaStorage <= 0 || etaStorage > 1.0) etaStorage = 0.96;
 
-                double netUsageChargeCostKWH = GetNetUsageChargeCostEurPerKwh();
-                double netUsageDischargeCostKWH = GetNetUsageDischargeCostEurPerKwh();
+                ref double netUsageChargeCostKWH = ref planner.netUsageChargeCostKWH; netUsageChargeCostKWH = GetNetUsageChargeCostEurPerKwh();
+                ref double netUsageDischargeCostKWH = ref planner.netUsageDischargeCostKWH; netUsageDischargeCostKWH = GetNetUsageDischargeCostEurPerKwh();
 
-                double minEnergyInStorageKWH = MinEnergyInStorageKWH.Value.Value; // 0 .. kWh
-                double maxEnergyInStorageKWH = MaxEnergyInStorageKWH.Value.Value; // 0 ... kWh
-                double curEnergyInStorageKWH = CurEnergyInStorageKWH.Value.Value;
+                ref double minEnergyInStorageKWH = ref planner.minEnergyInStorageKWH; minEnergyInStorageKWH = MinEnergyInStorageKWH.Value.Value; // 0 .. kWh
+                ref double maxEnergyInStorageKWH = ref planner.maxEnergyInStorageKWH; maxEnergyInStorageKWH = MaxEnergyInStorageKWH.Value.Value; // 0 ... kWh
+                ref double curEnergyInStorageKWH = ref planner.curEnergyInStorageKWH; curEnergyInStorageKWH = CurEnergyInStorageKWH.Value.Value;
                 double startEnergyInStorageKWH = curEnergyInStorageKWH;
 
                 // Effective slot 0 duration: when we are mid-slot, shrink slot 0 to the remaining minutes so
@@ -119,26 +121,26 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     }
                 }
 
-                double gridImportLimitKW = GridImportLimitKW.Value.Value; // kW
-                double storageChargeLimitKW = StorageChargeLimitKW != null && StorageChargeLimitKW.Value.HasValue
+                ref double gridImportLimitKW = ref planner.gridImportLimitKW; gridImportLimitKW = GridImportLimitKW.Value.Value; // kW
+                ref double storageChargeLimitKW = ref planner.storageChargeLimitKW; storageChargeLimitKW = StorageChargeLimitKW != null && StorageChargeLimitKW.Value.HasValue
                     ? (double)StorageChargeLimitKW.Value.Value
                     : 0.0; // kW
 
                 // When no discharge limit is configured, the charge limit is used for discharge as
                 // well. When no charge limit is configured, it is 0, which blocks every charge
                 // path that scales with it.
-                double storageDischargeLimitKW = StorageDischargeLimitKW != null && StorageDischargeLimitKW.Value.HasValue
+                ref double storageDischargeLimitKW = ref planner.storageDischargeLimitKW; storageDischargeLimitKW = StorageDischargeLimitKW != null && StorageDischargeLimitKW.Value.HasValue
                     ? (double)StorageDischargeLimitKW.Value.Value
                     : storageChargeLimitKW; // kW
 
-                double storageUsageCostKWH = GetStorageUsageCostEurPerKwh();
+                ref double storageUsageCostKWH = ref planner.storageUsageCostKWH; storageUsageCostKWH = GetStorageUsageCostEurPerKwh();
 
                 // With no export limit configured, the export limit is 0 kW.
-                double gridExportLimitKW = GridExportLimitKW != null && GridExportLimitKW.Value.HasValue
+                ref double gridExportLimitKW = ref planner.gridExportLimitKW; gridExportLimitKW = GridExportLimitKW != null && GridExportLimitKW.Value.HasValue
                     ? (double)GridExportLimitKW.Value.Value
                     : 0.0; // kW
                 // The high-power import limit defaults to the normal import limit.
-                double highPowerGridLimitKW = HighPowerGridImportLimitKW != null && HighPowerGridImportLimitKW.Value.HasValue
+                ref double highPowerGridLimitKW = ref planner.highPowerGridLimitKW; highPowerGridLimitKW = HighPowerGridImportLimitKW != null && HighPowerGridImportLimitKW.Value.HasValue
                     ? (double)HighPowerGridImportLimitKW.Value.Value
                     : gridImportLimitKW; // kW
 
@@ -166,7 +168,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 }
 
                 // ---------------- storage value at start (DB) ----------------
-                double storageAvgPriceEurPerKwh;
+                ref double storageAvgPriceEurPerKwh = ref planner.storageAvgPriceEurPerKwh;
                 if (CurCostInStorageEUR != null)
                 {
                     // A stored cost is used only when it is above zero and the storage holds
@@ -190,7 +192,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 double baselineFailedEnergyKWH = 0.0;
                 int fullSlotCount = _slots.Length;
-                int slotCount = fullSlotCount;
+                ref int slotCount = ref planner.slotCount; slotCount = fullSlotCount;
 
                 // Per-slot buffers
                 EnsureCapacityAndClear(ref _bufPriceKwhBySlot, slotCount);
@@ -240,7 +242,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     {
                         _bufHasPriceBySlot[i] = true;
                         _bufPriceRawBySlot[i] = sl.Price.Value;
-                        _bufPriceKwhBySlot[i] = ConvertToEurPerKwh(_bufPriceRawBySlot[i]);
+                        _bufPriceKwhBySlot[i] = ez(_bufPriceRawBySlot[i]);
                     }
                     else
                     {
@@ -259,7 +261,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     {
                         _bufHasSellPriceBySlot[i] = true;
                         _bufSellPriceRawBySlot[i] = sl.Price.Value;
-                        _bufSellPriceKwhBySlot[i] = ConvertToEurPerKwh(_bufSellPriceRawBySlot[i]);
+                        _bufSellPriceKwhBySlot[i] = ez(_bufSellPriceRawBySlot[i]);
                     }
                     else
                     {
@@ -268,7 +270,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         _bufSellPriceKwhBySlot[i] = 0.0;
                     }
 
-                    double cap = GridChargeCapKwh(i, sl);
+                    double cap = planner.sh(i, sl);
                     _bufGridCapBySlot[i] = cap;
                 }
 
@@ -341,7 +343,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 // ---------------- reserve schedule ----------------
                 EnsureCapacityAndClear(ref _bufReserveStart, slotCount + 1);
-                double[] reserveStart = _bufReserveStart;
+                ref double[] reserveStart = ref planner.reserveStart; reserveStart = _bufReserveStart;
                 // The reserve schedule is built backwards from the end of the horizon. Each slot's
                 // start reserve is the next slot's reserve, plus the demand that neither PV nor
                 // the slot's grid cap can cover, minus the PV and grid headroom the storage can
@@ -392,7 +394,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // For each slot i the cumulative PV surplus over slots [i .. T-1] that would arrive
                 // in the storage, clamped to the storage headroom (maxSoC - minSoC).
                 EnsureCapacityAndClear(ref _bufPvHeadroomNeedStored, slotCount + 1);
-                double[] pvHeadroomNeedStored = _bufPvHeadroomNeedStored;
+                ref double[] pvHeadroomNeedStored = ref planner.pvHeadroomNeedStored; pvHeadroomNeedStored = _bufPvHeadroomNeedStored;
                 // pvHeadroomNeedStored[i] is the PV energy that would reach storage from slot i to
                 // the end of the horizon, capped at max − min. For example, with a 2 to 12 kWh
                 // window the value never exceeds 10. Entry [slotCount] stays 0 from the clear.
@@ -419,7 +421,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     pvHeadroomNeedStored[i] = stateAfter;
                 }
 
-                int firstPvSurplusSlot = -1;
+                ref int firstPvSurplusSlot = ref planner.firstPvSurplusSlot; firstPvSurplusSlot = -1;
                 for (int i = 0; i < slotCount; i++)
                 {
                     SlotInfo sl = _slots[i];
@@ -442,18 +444,18 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 }
 
                 // ---------------- Shared state and PRE-PV headroom sell plan ----------------
-                double minSoc = minEnergyInStorageKWH;
-                double remainingHeadroomSellKwh = 0.0;
-                bool[] headroomSellSlots = null;
+                ref double minSoc = ref planner.minSoc; minSoc = minEnergyInStorageKWH;
+                ref double remainingHeadroomSellKwh = ref planner.remainingHeadroomSellKwh; remainingHeadroomSellKwh = 0.0;
+                ref bool[] headroomSellSlots = ref planner.headroomSellSlots; headroomSellSlots = null;
                 double[] headroomSellCap = null;
                 double[] headroomSellCapInit = null;
-                double[] finalPrePvSellPlan = null;
-                double[] executedPreSellBySlot = null;
-                double pvSpillAvgNetExportValueKwh = 0.0;
+                ref double[] finalPrePvSellPlan = ref planner.finalPrePvSellPlan; finalPrePvSellPlan = null;
+                ref double[] executedPreSellBySlot = ref planner.executedPreSellBySlot; executedPreSellBySlot = null;
+                ref double pvSpillAvgNetExportValueKwh = ref planner.pvSpillAvgNetExportValueKwh; pvSpillAvgNetExportValueKwh = 0.0;
 
                 // Future-best INCLUDING current slot.
                 EnsureCapacityAndClear(ref _bufFutureBestPriceRaw, slotCount + 1);
-                double[] futureBestPriceRaw = _bufFutureBestPriceRaw;
+                ref double[] futureBestPriceRaw = ref planner.futureBestPriceRaw; futureBestPriceRaw = _bufFutureBestPriceRaw;
                 // The buffer was just sized to slotCount + 1. This check protects FutureBestNext,
                 // which reads entry fi + 1.
                 if (futureBestPriceRaw == null || futureBestPriceRaw.Length < slotCount + 1)
@@ -646,7 +648,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 for (int i = slotCount - 1; i >= 0; i--)
                 {
                     double sv = 0.0;
-                    double cap = ExportCapKwh(i);
+                    double cap = planner.si(i);
                     if (_bufHasSellPriceBySlot[i] && cap > EPS)
                     {
                         // Net sell value is floored at 0, and only slots with export capacity
@@ -704,19 +706,19 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 // One full cycle pays both grid fees and the storage wear twice. For example, fees
                 // of 0.10 and 0.05 and a wear cost of 0.02 give 0.19 per kWh.
-                double cycleCostEurPerKwh = (netUsageChargeCostKWH + netUsageDischargeCostKWH) + 2.0 * storageUsageCostKWH;
+                ref double cycleCostEurPerKwh = ref planner.cycleCostEurPerKwh; cycleCostEurPerKwh = (netUsageChargeCostKWH + netUsageDischargeCostKWH) + 2.0 * storageUsageCostKWH;
 
                 // ================== BASELINE SIMULATION ==================
-                SimulatePlansDelegate simulateLocal = SimulatePlansCore;
+                SimulatePlansDelegate simulateLocal = planner.ta;
                 Array.Clear(_bufZero, 0, slotCount);
                 double[] simSoC = _bufSocSim;
                 double[] simReq = _bufReqSim;
                 double[] simPower = _bufPowerSim;
                 // The baseline uses empty buy and sell plans. If it fails, its failed energy
                 // counts as 0, while the result buffers keep whatever the simulation left in them.
-                if (!SimulateAll(_bufZero, _bufZero, out _, out double simFailed, out _, out _, out _, false, false))
+                if (!planner.sy(_bufZero, _bufZero, out _, out double simFailed, out _, out _, out _, false, false))
                 {
-                    if (Trace) TraceSimulationFailure(_bufZero, _bufZero);
+                    if (Trace) planner.tb(_bufZero, _bufZero);
                     baselineFailedEnergyKWH = 0.0;
                 }
                 else
@@ -737,7 +739,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // When no simulated PV export exists, export falls back to the PV surplus not
                     // charged into storage, capped at the export limit below.
                     double pvExport = _bufPvExportSim != null && i < _bufPvExportSim.Length ? Math.Max(0.0, _bufPvExportSim[i]) : Math.Max(0.0, fc - overlap - pvCharge);
-                    double exportCap = ExportCapKwh(i);
+                    double exportCap = planner.si(i);
                     if (pvExport > exportCap) pvExport = exportCap;
                     // Baseline grid import is the demand not covered by PV or by storage
                     // discharge. This gives the baseline cost, against which the optimized cost is
@@ -768,7 +770,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     if (surplus > EPS && _bufHasSellPriceBySlot[i])
                     {
                         double exportKwh = surplus;
-                        double exportCap = ExportCapKwh(i);
+                        double exportCap = planner.si(i);
                         if (exportKwh > exportCap) exportKwh = exportCap;
                         if (exportKwh > EPS)
                         {
@@ -805,7 +807,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         if (executedPreSellBySlot[i] > 0.0)
                         {
                             _bufSellPlan[i] = executedPreSellBySlot[i];
-                            double exportCap = ExportCapKwh(i);
+                            double exportCap = planner.si(i);
                             if (_bufSellPlan[i] > exportCap) _bufSellPlan[i] = exportCap;
                         }
                     }
@@ -845,18 +847,18 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // revenue, gives 1.6.
                 double endCostEUR = curEnergyInStorageKWH * storageAvgPriceEurPerKwh + allocCostEUR - dischargeRevenueEUR;
                 double storagePriceAfter = endSoc > EPS ? (endCostEUR / endSoc) : storageAvgPriceEurPerKwh;
-                double baselineFailedEnergy = baselineFailedEnergyKWH;
+                ref double baselineFailedEnergy = ref planner.baselineFailedEnergy; baselineFailedEnergy = baselineFailedEnergyKWH;
                 for (int i = 0; i < slotCount; i++)
                 {
                     _bufRemainingChargeCap[i] = Math.Max(0.0, _bufGridCapBySlot[i] - Math.Max(0.0, simReq[i]));
                 }
                 ConvertPriceToEurPerKwh(storagePriceAfter);
 
-                double minSellPriceKwh = MinSellPriceKwh(cheapestEnergyRequired);
-                PlanHeadroomSells(_bufExtraBuyPlan, _bufSellPlan);
-                PlanCheapGridCharge(_bufExtraBuyPlan, _bufSellPlan);
-                PlanPvCharge(_bufExtraBuyPlan, _bufSellPlan);
-                SimulateFromSlotInPlace(0, Clean(curEnergyInStorageKWH), _bufExtraBuyPlan, _bufSellPlan, out _, false, false);
+                double minSellPriceKwh = planner.sj(cheapestEnergyRequired);
+                planner.RunArbitrage(_bufExtraBuyPlan, _bufSellPlan);
+                planner.te(_bufExtraBuyPlan, _bufSellPlan);
+                planner.tf(_bufExtraBuyPlan, _bufSellPlan);
+                planner.sx(0, Clean(curEnergyInStorageKWH), _bufExtraBuyPlan, _bufSellPlan, out _, false, false);
                 // Grid charging in the last slot is dropped, because that energy would not be used
                 // inside the horizon.
                 if (slotCount > 0) _bufExtraBuyPlan[slotCount - 1] = 0.0;
@@ -898,17 +900,17 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         continue;
                     baselineFailedEnergy = failedNow;
 
-                    double sellable = SellableEnergyKwh(sellSlot, _bufSocSim[sellSlot], _bufSellPriceKwhBySlot[sellSlot], out _, out _, out _);
+                    double sellable = planner.sp(sellSlot, _bufSocSim[sellSlot], _bufSellPriceKwhBySlot[sellSlot], out _, out _, out _);
                     if (sellable < 0.0) sellable = 0.0;
                     double dischargeCap = storageDischargeLimitKW * SlotHours(sellSlot);
-                    double maxSell = Math.Min(ExportCapKwh(sellSlot), dischargeCap);
+                    double maxSell = Math.Min(planner.si(sellSlot), dischargeCap);
                     if (maxSell <= EPS) continue;
                     double sellTarget = Math.Min(maxSell, sellable);
                     if (sellTarget <= EPS) continue;
 
                     if (!simulateLocal(_bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failedCheck, out _, out _, out _, out _))
                         continue;
-                    if (!IsFailureAcceptable(failedCheck)) continue;
+                    if (!planner.IsNotWorseThanBaseline(failedCheck)) continue;
 
                     // The sellable amount is recomputed from the freshly simulated SoC, so energy
                     // committed to earlier candidates is not sold twice.
@@ -925,9 +927,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // The full amount is tried first. The plan entry is always restored after the
                     // trial, and only an accepted amount is written through SetPlan.
                     _bufSellPlan[sellSlot] = Clean(prevSell + upper);
-                    bool ok = SimulateFromSlot(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failTry, false, false);
-                    if (ok && !IsFailureAcceptable(failTry)) ok = false;
-                    if (ok && !IsSellBestAgainstFuture(sellSlot, _bufSocSim, _bufSellPlan)) ok = false;
+                    bool ok = planner.sw(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failTry, false, false);
+                    if (ok && !planner.IsNotWorseThanBaseline(failTry)) ok = false;
+                    if (ok && !planner.IsSellFeasible(sellSlot, _bufSocSim, _bufSellPlan)) ok = false;
                     _bufSellPlan[sellSlot] = savedSell;
                     if (ok) accepted = upper;
 
@@ -943,12 +945,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             double mid = (lower + upper) * 0.5;
                             double savedMid = _bufSellPlan[sellSlot];
                             _bufSellPlan[sellSlot] = Clean(prevSell + mid);
-                            bool okMid = SimulateFromSlot(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failMid, false, false);
-                            if (okMid && !IsFailureAcceptable(failMid))
+                            bool okMid = planner.sw(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failMid, false, false);
+                            if (okMid && !planner.IsNotWorseThanBaseline(failMid))
                             {
                                 okMid = false;
                             }
-                            else if (okMid && !IsSellBestAgainstFuture(sellSlot, _bufSocSim, _bufSellPlan))
+                            else if (okMid && !planner.IsSellFeasible(sellSlot, _bufSocSim, _bufSellPlan))
                             {
                                 if (Trace)
                                 {
@@ -961,7 +963,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             _bufSellPlan[sellSlot] = savedMid;
                             if (!okMid)
                             {
-                                if (Trace) TraceSimulationFailure(_bufExtraBuyPlan, _bufSellPlan);
+                                if (Trace) planner.tb(_bufExtraBuyPlan, _bufSellPlan);
                                 upper = mid;
                             }
                             else
@@ -982,7 +984,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         // The sell is cut by the reserve deficit at the slot that violates it, for
                         // at most 120 rounds. The cut is at least EPS, so each round makes
                         // progress, and it never exceeds the current sell.
-                        for (int guard = 0; _bufSellPlan[sellSlot] > 1e-9 && guard < 120 && !IsSellReserveSafe(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out violatingSlot, out violatingSoc, true); guard++)
+                        for (int guard = 0; _bufSellPlan[sellSlot] > 1e-9 && guard < 120 && !planner.tc(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out violatingSlot, out violatingSoc, true); guard++)
                         {
                             double floor = minEnergyInStorageKWH;
                             if (violatingSlot >= 0 && violatingSlot < slotCount)
@@ -1000,19 +1002,19 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         }
                         // A sell that still breaks the reserve after all the rounds is dropped
                         // completely.
-                        if (_bufSellPlan[sellSlot] > 1e-9 && !IsSellReserveSafe(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out _, out _, true))
+                        if (_bufSellPlan[sellSlot] > 1e-9 && !planner.tc(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out _, out _, true))
                         {
                             _bufSellPlan[sellSlot] = 0.0;
                         }
                         if (Trace)
                         {
-                            GetSellSocTrace(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out double socBeforeSell, out double socAfterSell, out double nextReserve);
+                            planner.td(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out double socBeforeSell, out double socAfterSell, out double nextReserve);
                             TraceDiagServer($"[SELL-APPLY] slot={sellSlot} max={sellTarget:F2} kWh={_bufSellPlan[sellSlot]:F2} socBeforeSell={socBeforeSell:F2} socAfterSell={socAfterSell:F2} nextReserve={nextReserve:F2}");
                         }
-                        RecordSellDiagnostics(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSellPriceKwhBySlot[sellSlot], out _);
+                        planner.TryImproveWithPostBuy(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSellPriceKwhBySlot[sellSlot], out _);
                     }
                 }
-                CleanupPlans(_bufExtraBuyPlan, _bufSellPlan);
+                planner.ClampOverfill(_bufExtraBuyPlan, _bufSellPlan);
 
                 // ---------------- final simulation ----------------
                 double[] socSim = _bufSocSim;
@@ -1027,13 +1029,13 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // baseline failed energy.
                 if (!simulateLocal(_bufExtraBuyPlan, _bufSellPlan, socSim, reqSim, powerSim, out failedEnergyKWH, out firstFailHours, out simAux, out powerRequiredKWH, out failedIdx))
                 {
-                    if (Trace) TraceSimulationFailure(_bufExtraBuyPlan, _bufSellPlan);
+                    if (Trace) planner.tb(_bufExtraBuyPlan, _bufSellPlan);
                     socSim = simSoC;
                     reqSim = simReq;
                     powerSim = simPower;
                     failedEnergyKWH = baselineFailedEnergyKWH;
                 }
-                PrepareSellAdjustment();
+                planner.sz();
                 AdjustSellPlansForDiagnosticsAndFeasibility(_bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, slotCount,
                     simulateLocal,
                     curEnergyInStorageKWH, maxEnergyInStorageKWH, minEnergyInStorageKWH, priceLimitRAW, etaStorage, cycleCostEurPerKwh,
@@ -1042,7 +1044,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     ref failedEnergyKWH, ref firstFailHours);
                 // The final SimulateAll overwrites the failure outputs, so the published failed
                 // energy and first failed slot come from this run.
-                SimulateAll(_bufExtraBuyPlan, _bufSellPlan, out failedEnergyKWH, out firstFailHours, out simAux, out powerRequiredKWH, out failedIdx,
+                planner.sy(_bufExtraBuyPlan, _bufSellPlan, out failedEnergyKWH, out firstFailHours, out simAux, out powerRequiredKWH, out failedIdx,
                     false, false);
 
                 // ============== ACCOUNTING ==============
@@ -1074,7 +1076,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // earns revenue.
                     double balance = demandD - forecastD + slS.SlotEnergyKwh;
                     if (balance < 0.0) exportKwh = -balance;
-                    double exportCap = ExportCapKwh(t3);
+                    double exportCap = planner.si(t3);
                     if (exportKwh > exportCap) exportKwh = exportCap;
 
                     double extraBuyKwh = t3 < _bufExtraBuyPlan.Length ? Math.Max(0.0, _bufExtraBuyPlan[t3]) : 0.0;
@@ -1176,11 +1178,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     }
 
                     bool buyNowCheap = !double.IsNaN(nowBuyPriceKwh) && nowBuyPriceKwh <= maxBuyPriceKwh + EPS_PRICE && nowBuyPriceKwh <= minFutureBuyPriceKwh + EPS_PRICE;
-                    PrepareSellLookahead(0);
+                    planner.GetMaxSellPriceFrom(0);
                     // Selling now pays if the net price beats the stored average plus wear, or if
                     // it beats refilling later at the cheapest future price plus both fees and two
                     // wear costs.
-                    bool sellNowProfitable = SellableEnergyKwh(0, curEnergyInStorageKWH, nowSellPriceKwh, out _, out _, out _) > EPS
+                    bool sellNowProfitable = planner.sp(0, curEnergyInStorageKWH, nowSellPriceKwh, out _, out _, out _) > EPS
                         && !double.IsNaN(nowSellPriceKwh)
                         && (nowSellPriceKwh - netDischargeKwh > storedAvgPriceKwh + storageUseKwh + EPS_PRICE
                             || nowSellPriceKwh > minFutureBuyPriceKwh + netChargeKwh + netDischargeKwh + storageUseKwh + storageUseKwh + EPS_PRICE);
@@ -1210,7 +1212,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         double futureRaw = FutureBestNext(futureBestPriceRaw, nowIdx);
                         if (futureRaw > 0.0)
                         {
-                            futureSellNetKwh = ConvertToEurPerKwh(futureRaw) - netDischargeKwh;
+                            futureSellNetKwh = ez(futureRaw) - netDischargeKwh;
                             if (futureSellNetKwh < 0.0) futureSellNetKwh = 0.0;
                         }
                     }
@@ -1320,7 +1322,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     }
                     double minKWH = minEnergyInStorageKWH;
                     double maxKWH = maxEnergyInStorageKWH;
-                    double priceLimitKwh = ConvertToEurPerKwh(priceLimitRAW);
+                    double priceLimitKwh = ez(priceLimitRAW);
 
                     for (int k = 0; k < slotCount; k++)
                     {
@@ -1347,7 +1349,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         double pvSurplus = fc - Math.Min(fc, dem);
                         double maxChargeKWH = storageChargeLimitKW * SlotHours(k);
                         double maxDischargeKWH = storageDischargeLimitKW * SlotHours(k);
-                        double maxSellKWH = Math.Min(ExportCapKwh(k), maxDischargeKWH);
+                        double maxSellKWH = Math.Min(planner.si(k), maxDischargeKWH);
 
                         double pvChargeKWH = 0.0;
                         if (chargeKWH > EPS)

@@ -43,7 +43,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 		private static readonly TimeSpan _minSocDeviationReoptInterval = TimeSpan.FromSeconds(30);
 
-		private sealed partial class an
+		private sealed partial class SellArbitragePlanner
 		{
 			public double highPowerGridLimitKW;
 			public double gridImportLimitKW;
@@ -904,6 +904,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			return ConvertPriceToEurPerKwh(priceRAW);
 		}
 
+		private double _gridCapOrZero(int slot)
+		{
+			return _bufGridCapBySlot != null && slot >= 0 && slot < _bufGridCapBySlot.Length ? _bufGridCapBySlot[slot] : 0.0;
+		}
+
 		private static readonly Comparison<CandItem> _candComparison =
 			(a, b) =>
 			{
@@ -923,7 +928,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		/// after the existing entries, so the order among equal prices is kept. The array must have
 		/// room for one more entry.
 		/// </summary>
-		private void fa(int slotId, ref ao a)
+		private void fa(int slotId, ref FallbackBuyState a)
 		{
 			double newBuyPrice = _bufPriceKwhBySlot[slotId];
 			int insertAt = a.orderedBuyCount;

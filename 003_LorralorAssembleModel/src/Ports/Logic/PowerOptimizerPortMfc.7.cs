@@ -8,7 +8,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         global::Lorralor.Assemble.Model.Serializer.ISerializeMfc,
         IDisposable
     {
-        private sealed partial class an
+        private sealed partial class SellArbitragePlanner
         {
             internal bool sw(int startSlot, double startSoc, double[] extraBuy, double[] sell, double[] socSim, double[] reqSim, double[] powerSim, out double failedSim, bool demandFirst = false, bool allowFail = false)
             {
@@ -149,7 +149,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     }
                     if (hiExportVal > loExportVal + EPS_PRICE)
                     {
-                        PowerOptimizerPortMfc.NetPvExportAgainstGridCharge(pvSurplus, ref pvCharged, ref extraBuyKwh, ref soc, socCeiling, chargeCap, useBatteryAsEnergyBuffer: true, etaStorage);
+                        PowerOptimizerPortMfc.NetPvExportAgainstGridCharge(pvSurplus, ref pvCharged, ref extraBuyKwh, ref soc, socCeiling, chargeCap, pvAlreadyAppliedToSoc: true, etaStorage);
                     }
                     if (!allowGridCharge)
                     {
@@ -351,7 +351,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     }
                     double gridCharge = PowerOptimizerPortMfc.ClampGridToStorageExtra(sg._bufExtraBuyPlan[i], gridCap, gridToDemand, soc, maxEnergyInStorageKWH, chargeLeft, etaStorage);
                     double gridChargeBefore = gridCharge;
-                    PowerOptimizerPortMfc.NetPvExportAgainstGridCharge(pvSurplus, ref pvCharge, ref gridCharge, ref soc, maxEnergyInStorageKWH, chargeCap, useBatteryAsEnergyBuffer: false, etaStorage);
+                    PowerOptimizerPortMfc.NetPvExportAgainstGridCharge(pvSurplus, ref pvCharge, ref gridCharge, ref soc, maxEnergyInStorageKWH, chargeCap, pvAlreadyAppliedToSoc: false, etaStorage);
                     // When PV export was netted against grid charging, the plan is reduced by the
                     // netted amount and then set to the final clamped value. The later call
                     // decides the stored result.
@@ -835,7 +835,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// </summary>
             internal void tf(double[] extraBuyPlanPC, double[] sellPlanPC)
             {
-                ao state = default;
+                FallbackBuyState state = default;
                 state.extraBuyPlanPC = extraBuyPlanPC;
                 double failedSim;
                 if (!sx(0, curEnergyInStorageKWH, state.extraBuyPlanPC, sg._bufZero, out failedSim, demandFirst: true, allowFail: true))
@@ -903,7 +903,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                                 }
                                 // Only the gain that tg reports is subtracted, and it may be less
                                 // than the amount tried.
-                                if (!(shiftKwh <= EPS) && tg(earlierSlot, shiftKwh, out var gain, ref state) && gain > EPS)
+                                if (!(shiftKwh <= EPS) && TryApplyFallbackBuy(earlierSlot, shiftKwh, out var gain, ref state) && gain > EPS)
                                 {
                                     remaining -= gain;
                                 }

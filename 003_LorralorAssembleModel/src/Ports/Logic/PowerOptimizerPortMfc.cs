@@ -4,11 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Connect;
-using Lorralor.Assemble.Model.Ports.Logic.BECKHOFF;
-using Lorralor.Assemble.Model.Ports.Logic.PHOENIX;
-using Lorralor.Assemble.Model.Ports.Logic.OBLERIO;
 using Lorralor.Assemble.Model.Serializer;
-using Lorralor.Assemble.Model.Trace;
 
 namespace Lorralor.Assemble.Model.Ports.Logic
 {

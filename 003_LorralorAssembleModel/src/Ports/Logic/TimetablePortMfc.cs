@@ -1,6 +1,5 @@
 using System.IO;
 
-using Lorralor.Assemble.Core;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;

@@ -1,0 +1,182 @@
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Xunit;
+
+namespace Tests.Logic
+{
+	/// <summary>
+	/// Logic ports without files or timers of their own, each in a started schema.
+	/// </summary>
+	[Collection("Schema")]
+	public class SimpleLogicPortTests
+	{
+		/// <summary>
+		/// The logic processor takes the connector, not each value: a value set while the last
+		/// one still waits replaces it. So each input waits until it is taken.
+		/// </summary>
+		private static void Feed(PortConnector connector, double value)
+		{
+			connector.Value = value;
+			System.Threading.Thread.Sleep(100);
+		}
+
+		private static bool Is(PortConnector connector, double value)
+		{
+			return LogicSchema.WaitFor(() => connector.Value.HasValue && connector.Value.Value == value, 2000);
+		}
+
+		[Fact]
+		public void EmselPassesTheFirstSelectedInput()
+		{
+			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new EmselPortMfc(fb, 1))).Start())
+			{
+				EmselPortMfc port = s.Port<EmselPortMfc>(1);
+				PortConnector in0 = port.FindConnector((byte)EmselPortMfc.Connectors.MultiInputs);
+				PortConnector in1 = port.FindConnector((byte)EmselPortMfc.Connectors.MultiInputs + 1);
+				PortConnector sel0 = port.FindConnector((byte)EmselPortMfc.Connectors.MultiSelect);
+				PortConnector sel1 = port.FindConnector((byte)EmselPortMfc.Connectors.MultiSelect + 1);
+				in0.Value = 10;
+				in1.Value = 20;
+				sel1.Value = 100;
+				Assert.True(Is(port.Current, 20));
+				sel0.Value = 100;
+				Assert.True(Is(port.Current, 10));
+				// An input that is not selected does not reach the output.
+				in1.Value = 21;
+				in0.Value = 11;
+				Assert.True(Is(port.Current, 11));
+				sel0.Value = 0;
+				Assert.True(Is(port.Current, 21));
+				sel1.Value = 0;
+				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoValue, 2000));
+			}
+		}
+
+		[Fact]
+		public void DelayKeepsCountMinMaxOfQueuedValues()
+		{
+			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new DelayPortMfc(fb, 1))).Start())
+			{
+				DelayPortMfc port = s.Port<DelayPortMfc>(1);
+				port.DelayTime.Value = 1;
+				Feed(port.Input, 5);
+				Assert.True(Is(port.Current, 5));
+				Feed(port.Input, 9);
+				Feed(port.Input, 1);
+				// 5 is still shown; the queue holds the three values.
+				Assert.Equal(5.0, port.Current.Value.Value);
+				Assert.Equal(3.0, port.Count.Value.Value);
+				Assert.Equal(1.0, port.Min.Value.Value);
+				Assert.Equal(9.0, port.Max.Value.Value);
+				Assert.True(Is(port.Current, 1));
+			}
+		}
+
+		[Fact]
+		public void ParameterIsClampedToItsLimits()
+		{
+			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new ParameterPortMfc(fb, 1))).Start())
+			{
+				ParameterPortMfc port = s.Port<ParameterPortMfc>(1);
+				PortConnector min = port.FindConnector((byte)ParameterPortMfc.Connectors.LimitMin);
+				PortConnector max = port.FindConnector((byte)ParameterPortMfc.Connectors.LimitMax);
+				port.Current.Value = 15;
+				max.Value = 10;
+				Assert.True(Is(port.Current, 10));
+				Assert.Equal(10.0, port.Current.Max);
+				min.Value = 12;
+				Assert.True(Is(port.Current, 12));
+			}
+		}
+
+		[Fact]
+		public void ScaleMapsByValueTableAndNeedsTwoPoints()
+		{
+			using (LogicSchema s = new LogicSchema(fb =>
+			{
+				ScalePortMfc scale = new ScalePortMfc(fb, 1);
+				fb.AddPort(scale);
+				scale.ScaleList.Create(3);
+				scale.ScaleList.Values[1] = new ScaleValue(10, 1);
+				scale.ScaleList.Values[2] = new ScaleValue(20, 2);
+				scale.ConfigType = (byte)ValueMapTypes.Value;
+			}).Start())
+			{
+				ScalePortMfc port = s.Port<ScalePortMfc>(1);
+				port.Input.Value = 15;
+				Assert.True(Is(port.Current, 1));
+				port.Input.Value = 25;
+				Assert.True(Is(port.Current, 2));
+				// A table of one point maps nothing.
+				port.ScaleList.Create(1);
+				port.Input.Value = 5;
+				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoInput, 2000));
+			}
+		}
+
+		[Fact]
+		public void SineWithoutItsLimitsGivesNoInput()
+		{
+			using (LogicSchema s = new LogicSchema(fb =>
+			{
+				SinePortMfc sine = new SinePortMfc(fb, 1);
+				fb.AddPort(sine);
+				sine.TimePeriod.Value = 4;
+				sine.MinValue.Value = NullReasons.NoData;
+			}).Start())
+			{
+				SinePortMfc port = s.Port<SinePortMfc>(1);
+				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoInput, 3000));
+				port.MinValue.Value = 10;
+				port.MaxValue.Value = 30;
+				// Phase 0 is the middle of the range.
+				Assert.True(Is(port.Current, 20));
+			}
+		}
+
+		[Fact]
+		public void SummaryAddsCounterRisesOnly()
+		{
+			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new SummaryPortMfc(fb, 1))).Start())
+			{
+				SummaryPortMfc port = s.Port<SummaryPortMfc>(1);
+				PortConnector impulse = port.FindConnector((byte)SummaryPortMfc.Connectors.Impulse);
+				PortConnector summary = port.FindConnector((byte)SummaryPortMfc.Connectors.Summary);
+				Feed(impulse, 100);
+				Feed(impulse, 103);
+				Assert.True(Is(summary, 3));
+				Feed(impulse, 105);
+				Assert.True(Is(summary, 5));
+				// A counter that drops adds nothing.
+				Feed(impulse, 104);
+				Feed(impulse, 106);
+				Assert.True(Is(summary, 7));
+			}
+		}
+
+		[Fact]
+		public void PidDrivesTheValveTowardsTheSetpoint()
+		{
+			using (LogicSchema s = new LogicSchema(fb =>
+			{
+				PIDPortMfc pid = new PIDPortMfc(fb, 1);
+				fb.AddPort(pid);
+				pid.Frequence.Value = 20;
+				pid.OutputMin.Value = 0;
+				pid.OutputMax.Value = 100;
+			}).Start())
+			{
+				PIDPortMfc port = s.Port<PIDPortMfc>(1);
+				// Without a measured value the controller leaves the valve at rest.
+				port.SollTemp.Value = 40;
+				Assert.False(LogicSchema.WaitFor(() => port.Ventil.Value.HasValue && port.Ventil.Value.Value > 0, 300));
+				port.Current.Value = 20;
+				Assert.True(LogicSchema.WaitFor(() => port.Ventil.Value.HasValue && port.Ventil.Value.Value > 5, 3000));
+				double open = port.Ventil.Value.Value;
+				port.Current.Value = 90;
+				Assert.True(LogicSchema.WaitFor(() => port.Ventil.Value.Value < open - 5, 3000));
+			}
+		}
+	}
+}

@@ -54,6 +54,8 @@ namespace Lorralor.Assemble.Model.Connect
 			this.isInput = isService;
 			this.isOutput = readOnly;
 			this.values = values;
+			// The own type is the first one offered; ports replace or overwrite it.
+			AlternateValueTypes = new PortConnectorValueTypes[] { values.ValueType };
 		}
 
 		public PortConnector(PortBaseMfc port, byte conID, bool isService, bool readOnly, PortConnectorValueTypes valueType)

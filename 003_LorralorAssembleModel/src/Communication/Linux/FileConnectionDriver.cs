@@ -15,7 +15,10 @@ namespace Lorralor.Assemble.Model.Communication.Linux
     /// </summary>
     public class FileConnectionDriver
     {
-        public static string PinDirectory = Path.Combine(FlashMfc.VolumeName, "Pins");
+        public static string PinDirectory
+        {
+            get { return Path.Combine(FlashMfc.VolumeName, "Pins"); }
+        }
 
         public bool Trace;
         private readonly HashSet<FilePinHandle> _allocated = new HashSet<FilePinHandle>();

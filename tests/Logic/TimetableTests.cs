@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Ports.Logic;
+using Xunit;
+
+namespace Tests.Logic
+{
+	[Collection("Schema")]
+	public class TimetableTests
+	{
+		[Fact]
+		public void TimetableFileValuesReachTheSlotOutputs()
+		{
+			using (LogicSchema s = new LogicSchema(fb =>
+			{
+				TimetablePortMfc tt = new TimetablePortMfc(fb, 1);
+				fb.AddPort(tt);
+				tt.TimetablePrefix.Value = new DoubleN("timetable");
+				tt.Device.Value = new DoubleN("boiler");
+				tt.Method.Value = new DoubleN("DailyTimes");
+				tt.ConnectorCount = 4;
+			}))
+			{
+				// Five 15 minute slots from the current one: 1, 2, 3, 4, 5.
+				DateTime now = DateTime.UtcNow;
+				DateTime slot = now.Date.AddMinutes((int)now.TimeOfDay.TotalMinutes / 15 * 15);
+				Timetable table = new Timetable { Device = "boiler", Unit = "degC", Schedules = new List<Schedule>() };
+				for (int i = 0; i < 5; i++)
+				{
+					table.Schedules.Add(new Schedule { Timestamp = slot.AddMinutes(15 * i), Value = i + 1 });
+				}
+				string file = TimetableManager.GetTimetableFilename("timetable", "boiler", "DailyTimes");
+				Assert.True(TimetableManager.SaveTimetable(table, new StringBuilder(), file, null, false));
+				s.Start();
+				TimetablePortMfc port = s.Port<TimetablePortMfc>(1);
+				Assert.Equal(4, port.TimeValues.Length);
+				Assert.True(LogicSchema.WaitFor(() => port.TimeValues[3].Value.HasValue, 3000), port.Current.Value.ToString());
+				for (int i = 0; i < 4; i++)
+				{
+					Assert.Equal(i + 1.0, port.TimeValues[i].Value.Value);
+				}
+				Assert.Equal(15.0, port.FindConnector((byte)TimetablePortMfc.Connectors.HasDeltaMinutes).Value.Value);
+				Assert.Equal(75.0, port.FindConnector((byte)TimetablePortMfc.Connectors.HasTotalMinutes).Value.Value);
+				// Another device whose table does not exist: no values.
+				port.Device.Value = new DoubleN("missing");
+				Assert.True(LogicSchema.WaitFor(() => port.TimeValues[0].Value.NullReason == NullReasons.NoData, 3000), port.Current.Value.ToString());
+			}
+		}
+	}
+}

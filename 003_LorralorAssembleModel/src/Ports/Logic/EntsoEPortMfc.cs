@@ -538,18 +538,16 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // Despite the name, this holds the period length in seconds: 60 minutes gives
                 // 3600.
                 int iMinutes = _ptt.MinutesOfPeriod * 60;
-                int iPeriod = GetPeriodFromTime(currentTime, dayBegin);
+                int iPeriod = GetPeriodFromTime(dayBegin, currentTime);
 
                 SetClockAllignedTimer(iMinutes, iPeriod, out int wait);
                 bReturn = true;
 
-                // The current time is passed as the start, so period 0 is the period that contains
-                // now, not the start of the day.
-                _loadedPeriods = LoadTarifsFromTimetable(currentTime);
-                CalculateConnectorValues(currentTime, dayBegin);
-                // The start used for publishing is the current time, not dayBegin, so published
-                // timestamps begin at now.
-                _beginOfDayUtc = currentTime;
+                // Period 0 is the first period of the UTC day.
+                _loadedPeriods = LoadTarifsFromTimetable(dayBegin);
+                CalculateConnectorValues(dayBegin, currentTime);
+                // Published timestamps begin at the start of the day.
+                _beginOfDayUtc = dayBegin;
                 // vollständiges Timetable an Logik senden
                 PublishScheduleIfChanged(forced: false);
             }

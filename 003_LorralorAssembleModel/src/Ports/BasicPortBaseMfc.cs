@@ -22,8 +22,8 @@ namespace Lorralor.Assemble.Model.Ports
 
 		public AnyModulMfc Modul;
 		public bool ReadBeforeWrite;
-		public ushort InpIndex;
-		public ushort OutIndex;
+		public object InpIndex;
+		public object OutIndex;
 		public PortTypes AssignablePortType;
 
 		protected BasicPortBaseMfc(FunctionBlockMfc fb, ushort iFBAddress, PortTypes portType)
@@ -40,7 +40,7 @@ namespace Lorralor.Assemble.Model.Ports
 			AssignablePortType = portType;
 		}
 
-		public override ulong MAddress
+		public override ushort MAddress
 		{
 			get { return mAddress; }
 		}
@@ -51,11 +51,11 @@ namespace Lorralor.Assemble.Model.Ports
 		}
 
 		/// <summary>
-		/// Calibration offset of the pin; none by default.
+		/// Calibration offset of the pin; empty (none) by default.
 		/// </summary>
-		public double GetKalibri()
+		public DoubleN GetKalibri()
 		{
-			return 0;
+			return (DoubleN)(DummyClass)null;
 		}
 
 		public ResultInfo SetPortValue()
@@ -80,8 +80,13 @@ namespace Lorralor.Assemble.Model.Ports
 		{
 			if (Current != null)
 			{
-				MsgMfc.SendMessage(this, SystemMessageId.CurrentPortValue, Current.Value.ToString());
+				SendCurrentPortValueMessage(Current.Value.ToString());
 			}
+		}
+
+		public void SendCurrentPortValueMessage(string text)
+		{
+			MsgMfc.SendMessage(this, SystemMessageId.CurrentPortValue, text);
 		}
 
 		public override void ConnectorValueChanged(PortConnector connector)
@@ -100,7 +105,7 @@ namespace Lorralor.Assemble.Model.Ports
 		{
 			stream.WriteByte(version);
 			base.Serialize(serializer, stream);
-			stream.Write(serializer.SerializeUshort(Modul != null && Modul.ComPort != null && Modul.ComPort.ConnectInfo != null ? Modul.ComPort.ConnectInfo.ID : modulInterfaceID));
+			stream.Write(serializer.SerializeUshort(Modul != null && Modul.ConnectionObject != null ? Modul.ConnectionObject.ID : modulInterfaceID));
 			stream.Write(serializer.SerializeUlong(Modul != null ? Modul.Address : modulAddress));
 			stream.Write(serializer.SerializeUshort(mAddress));
 		}

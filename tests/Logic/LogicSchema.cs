@@ -23,7 +23,8 @@ namespace Tests.Logic
 			DataDir = Path.Combine(Path.GetTempPath(), "logic-" + Guid.NewGuid().ToString("N"));
 			FlashMfc.VolumeName = DataDir;
 			FlashMfc.BackupVolumeName = Path.Combine(DataDir, "Backup");
-			SchemaMfc source = new SchemaMfc(new PortFactoryMfc());
+			// A schema of the newest version the ports know, so each has all its connectors.
+			SchemaMfc source = new SchemaMfc(new PortFactoryMfc()) { VersionNumber = 36 };
 			source.FunctionBlock = new FunctionBlockMfc(source) { Name = "Logic" };
 			build(source.FunctionBlock);
 			byte[] file;

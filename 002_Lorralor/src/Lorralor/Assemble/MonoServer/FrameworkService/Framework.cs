@@ -75,6 +75,8 @@ public static class Framework
             PDC = pdc;
             IsRunning = true;
             GlobalsMfc.SYMON_SERVER_HOSTNAME = Settings.Default.TlsCheckHost;
+            Lorralor.Assemble.Model.Communication.Awattar.AwattarService.GermanUrl = Settings.Default.AwattarGermanUrl;
+            Lorralor.Assemble.Model.Communication.Awattar.AwattarService.AustrianUrl = Settings.Default.AwattarAustrianUrl;
             NetworkManager = new LinuxNetworkManager
             {
                 ConfigFile = Path.Combine(FlashMfc.VolumeName, "Network", "config"),

@@ -50,6 +50,13 @@ namespace Lorralor.Assemble.MonoServer.FrameworkConsole.Properties
         [ApplicationScopedSetting, DefaultSettingValue("127.0.0.1")]
         public string TlsCheckHost => (string)this[nameof(TlsCheckHost)];
 
+        /// <summary>Market price service of the Awattar ports (German and Austrian prices).</summary>
+        [ApplicationScopedSetting, DefaultSettingValue("http://127.0.0.1:50081/v1/marketdata")]
+        public string AwattarGermanUrl => (string)this[nameof(AwattarGermanUrl)];
+
+        [ApplicationScopedSetting, DefaultSettingValue("http://127.0.0.1:50081/v1/marketdata")]
+        public string AwattarAustrianUrl => (string)this[nameof(AwattarAustrianUrl)];
+
         /// <summary>False: network changes are written to the config file only, interfaces stay as they are.</summary>
         [ApplicationScopedSetting, DefaultSettingValue("False")]
         public bool ManageNetworkInterfaces => (bool)this[nameof(ManageNetworkInterfaces)];

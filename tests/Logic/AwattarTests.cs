@@ -43,7 +43,9 @@ namespace Tests.Logic
 				s.Start();
 				AwattarPortMfc port = s.Port<AwattarPortMfc>(1);
 				PortConnector current = port.FindConnector((byte)AwattarPortMfc.Connectors.CurrentPrice);
-				Assert.True(LogicSchema.WaitFor(() => current.Value.HasValue, 5000));
+				PortConnector hours = port.FindConnector((byte)AwattarPortMfc.Connectors.AvailableHours);
+				PortConnector percent = port.FindConnector((byte)AwattarPortMfc.Connectors.CurrentPricePercent);
+				Assert.True(LogicSchema.WaitFor(() => hours.Value.HasValue && hours.Value.Value == 48 && percent.Value.HasValue, 5000));
 				int hour = DateTime.UtcNow.Hour;
 				Assert.Equal(10.0 + hour, current.Value.Value);
 				Assert.Equal(port.Current.Max, port.Current.Value.Value);
@@ -55,8 +57,7 @@ namespace Tests.Logic
 				Assert.Equal(10.0 + hour, port.FindConnector((byte)AwattarPortMfc.Connectors.MinPrice).Value.Value);
 				Assert.Equal(57.0, port.FindConnector((byte)AwattarPortMfc.Connectors.MaxPrice).Value.Value);
 				Assert.Equal(47.0, port.FindConnector((byte)AwattarPortMfc.Connectors.MaxHour).Value.Value);
-				Assert.Equal(48.0, port.FindConnector((byte)AwattarPortMfc.Connectors.AvailableHours).Value.Value);
-				Assert.Equal(0.0, port.FindConnector((byte)AwattarPortMfc.Connectors.CurrentPricePercent).Value.Value);
+				Assert.Equal(0.0, percent.Value.Value);
 				// The prices are kept in the port's timetable file.
 				Timetable saved = TimetableManager.LoadTimetable(TimetableManager.GetTimetableFilename("-1704935790", "-1704935784", "-1704935798"), new StringBuilder());
 				Assert.Equal(48, saved.Schedules.Count);

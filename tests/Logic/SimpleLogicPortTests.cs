@@ -18,7 +18,7 @@ namespace Tests.Logic
 		private static void Feed(PortConnector connector, double value)
 		{
 			connector.Value = value;
-			System.Threading.Thread.Sleep(100);
+			System.Threading.Thread.Sleep(200);
 		}
 
 		private static bool Is(PortConnector connector, double value)
@@ -59,17 +59,18 @@ namespace Tests.Logic
 			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new DelayPortMfc(fb, 1))).Start())
 			{
 				DelayPortMfc port = s.Port<DelayPortMfc>(1);
-				port.DelayTime.Value = 1;
+				Feed(port.DelayTime, 2);
 				Feed(port.Input, 5);
 				Assert.True(Is(port.Current, 5));
 				Feed(port.Input, 9);
+				Assert.True(Is(port.Count, 2));
 				Feed(port.Input, 1);
+				Assert.True(Is(port.Count, 3));
 				// 5 is still shown; the queue holds the three values.
 				Assert.Equal(5.0, port.Current.Value.Value);
-				Assert.Equal(3.0, port.Count.Value.Value);
 				Assert.Equal(1.0, port.Min.Value.Value);
 				Assert.Equal(9.0, port.Max.Value.Value);
-				Assert.True(Is(port.Current, 1));
+				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.Value == 1, 4000));
 			}
 		}
 

@@ -214,7 +214,8 @@ public partial class PowerOptimizerPortMfc : LogicPortBaseMfc, ISerializeMfc, ID
     // Port / FB freigegeben
     public override void OnFreigabeChanged()
     {
-        StartStopTimer(false);
+        // Enabling links the price source and the timetables again; disabling lets them go.
+        StartStopTimer(FreigabeEuI);
     }
 
     // FB Kompletter hochstart, ohne DIP, Linkumkonfiguration

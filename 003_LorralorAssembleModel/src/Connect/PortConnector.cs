@@ -54,6 +54,8 @@ namespace Lorralor.Assemble.Model.Connect
 			this.isInput = isService;
 			this.isOutput = readOnly;
 			this.values = values;
+			// The own type is the first one offered; ports replace or overwrite it.
+			AlternateValueTypes = new PortConnectorValueTypes[] { values.ValueType };
 		}
 
 		public PortConnector(PortBaseMfc port, byte conID, bool isService, bool readOnly, PortConnectorValueTypes valueType)
@@ -74,11 +76,13 @@ namespace Lorralor.Assemble.Model.Connect
 		public bool IsInput
 		{
 			get { return isInput; }
+			set { isInput = value; }
 		}
 
 		public bool IsOutput
 		{
 			get { return isOutput; }
+			set { isOutput = value; }
 		}
 
 		/// <summary>
@@ -173,7 +177,7 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 			bool changed = !values.Value.Equals(value) || values.Value.IsString != value.IsString;
 			ChangeValueWithoutSignal(value, ticks);
-			if (changed)
+			if (changed || SignalUnchangedValues)
 			{
 				SignalValueChanged();
 			}

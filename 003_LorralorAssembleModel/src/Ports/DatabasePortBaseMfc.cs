@@ -20,7 +20,8 @@ namespace Lorralor.Assemble.Model.Ports
         #region Variablen
         protected PortConnector Trigger;
         /// <summary>
-        /// Passed to the queue on every enqueue; false unless a derived port sets it.
+        /// True: every record is queued; false (unless a derived port sets it): a queued record of
+        /// this port not sent yet is replaced by the newer one.
         /// </summary>
         protected bool SendEveryItem = false;
 
@@ -132,7 +133,7 @@ namespace Lorralor.Assemble.Model.Ports
                 // item.
                 DataItem item = new DataItem(this.ConfigProperty, this.FunctionBlock.Serializer.Serialize(this.DataObject), this.FunctionBlock.Guid, this.FBAddress, (byte)255);
 
-                this.FunctionBlock.Packs.RemoteDataPack.Enqueue(item, Ticks, this.SendEveryItem);
+                this.FunctionBlock.Packs.RemoteDataPack.Enqueue(item, Ticks, !this.SendEveryItem);
 
                 // Asks the schema to send the queue at once instead of waiting.
                 this.FunctionBlock.Schema.SendRemoteDataNow = true;

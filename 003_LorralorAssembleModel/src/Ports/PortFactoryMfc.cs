@@ -23,6 +23,10 @@ namespace Lorralor.Assemble.Model.Ports
 					return new SinePortMfc(fb, fbAddress);
 				case PortTypes.Delay:
 					return new DelayPortMfc(fb, fbAddress);
+				case PortTypes.ChargePoint:
+					return new Database.ChargePointPortMfc(fb, fbAddress);
+				case PortTypes.Vehicle:
+					return new Database.VehiclePortMfc(fb, fbAddress);
 				default:
 					return null;
 			}

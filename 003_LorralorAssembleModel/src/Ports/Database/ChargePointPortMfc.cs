@@ -484,12 +484,20 @@ namespace Lorralor.Assemble.Model.Ports.Database
             {
                 LogMfc.Debug("ChargePointPortMfc " + Name + ": Start" + (_enableComandoTrace ? " ||Debugging " : "") + "MFC SWV: " + FunctionBlock.Schema.VersionNumber.ToString() + "  ");
             }
-            PrepareConnectorConfiguration();
-            _data.DataType = ChargePointDataType.Init;
-            if (FreigabeEuI)
+            PortMonitorEnter();
+            try
             {
-                // Inbetriebnahme, Wenn die Freigabe schon im Programm ist, muss diese auch gesendet werden.
-                base.SendToServer();
+                PrepareConnectorConfiguration();
+                _data.DataType = ChargePointDataType.Init;
+                if (FreigabeEuI)
+                {
+                    // Inbetriebnahme, Wenn die Freigabe schon im Programm ist, muss diese auch gesendet werden.
+                    base.SendToServer();
+                }
+            }
+            finally
+            {
+                PortMonitorExit();
             }
             if (_timeOut.Value.HasValueGT0)
             {
@@ -780,6 +788,10 @@ namespace Lorralor.Assemble.Model.Ports.Database
                         }
 
                         return;
+                    }
+                    else if (_iServerCommunication.Enabled && connector == _triggerReset && _triggerReset.Value.HasValueGT0)
+                    {
+                        _iServerCommunication.SoftReset = true;
                     }
                 }
                 if (_triggerCountDown > 0 &&

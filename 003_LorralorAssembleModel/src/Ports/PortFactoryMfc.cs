@@ -71,6 +71,10 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Extensions.FilePortMfc(fb, fbAddress);
 				case PortTypes.KNXIn:
 					return new Extensions.KNXInPortMfc(fb, fbAddress);
+				case PortTypes.ChargePoint:
+					return new Database.ChargePointPortMfc(fb, fbAddress);
+				case PortTypes.Vehicle:
+					return new Database.VehiclePortMfc(fb, fbAddress);
 				default:
 					return null;
 			}

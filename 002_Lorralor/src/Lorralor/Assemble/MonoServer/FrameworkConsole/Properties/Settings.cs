@@ -50,12 +50,6 @@ namespace Lorralor.Assemble.MonoServer.FrameworkConsole.Properties
         [ApplicationScopedSetting, DefaultSettingValue("127.0.0.1")]
         public string TlsCheckHost => (string)this[nameof(TlsCheckHost)];
 
-<<<<<<< HEAD
-        /// <summary>
-        /// True on the controller. False: the host is not managed, so network interfaces, the
-        /// hostname and reboots are only logged (network changes still go to the config file).
-        /// </summary>
-=======
         /// <summary>Market price service of the Awattar ports (German and Austrian prices).</summary>
         [ApplicationScopedSetting, DefaultSettingValue("http://127.0.0.1:50081/v1/marketdata")]
         public string AwattarGermanUrl => (string)this[nameof(AwattarGermanUrl)];
@@ -63,8 +57,10 @@ namespace Lorralor.Assemble.MonoServer.FrameworkConsole.Properties
         [ApplicationScopedSetting, DefaultSettingValue("http://127.0.0.1:50081/v1/marketdata")]
         public string AwattarAustrianUrl => (string)this[nameof(AwattarAustrianUrl)];
 
-        /// <summary>False: network changes are written to the config file only, interfaces stay as they are.</summary>
->>>>>>> logic
+        /// <summary>
+        /// True on the controller. False: the host is not managed, so network interfaces, the
+        /// hostname and reboots are only logged (network changes still go to the config file).
+        /// </summary>
         [ApplicationScopedSetting, DefaultSettingValue("False")]
         public bool ManageHost => (bool)this[nameof(ManageHost)];
 

@@ -183,13 +183,14 @@ namespace Tests.Modbus
         }
 
         /// <summary>
-        /// The same over a serial line: socat joins the device file COM-n in the working folder
-        /// (the interface's COM setting n) to the line the slave answers on.
+        /// Runs job with a slave answering RTU on a serial line: socat joins the device file COM-n
+        /// in the working folder (the interface's COM setting n) to the line the slave answers on.
         /// </summary>
-        [Fact]
-        public void ModbusRtuPortsReadAndWriteTheSlavesRegisters()
+        private static int _lines;
+
+        private static void OnSerialLine(Action<ModbusTestSlave, Action<CommunicationInterface>> job)
         {
-            int n = 9000 + Environment.ProcessId % 1000;
+            int n = 9000 + Environment.ProcessId % 500 * 2 + _lines++;
             string com = Path.GetFullPath("COM-" + n);
             string peer = Path.Combine(Path.GetTempPath(), "modbus-peer-" + n);
             using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + com + " pty,raw,echo=0,link=" + peer))
@@ -199,7 +200,7 @@ namespace Tests.Modbus
                 {
                     Assert.True(WaitFor(() => File.Exists(com) && File.Exists(peer), 3000));
                     slave.StartRtu(peer, 1);
-                    ReadAndWrite(slave, CommunicationInterfaceTypes.ModbusRTU, ci =>
+                    job(slave, ci =>
                     {
                         ci.AddOrUpdateSetting(InterfaceSettingIndex.COM, n.ToString());
                         ci.AddOrUpdateSetting(InterfaceSettingIndex.BaudRate, 9600);
@@ -209,8 +210,44 @@ namespace Tests.Modbus
                 finally
                 {
                     socat.Kill();
+                    socat.WaitForExit();
+                    File.Delete(com);
+                    File.Delete(peer);
                 }
             }
+        }
+
+        [Fact]
+        public void ModbusRtuPortsReadAndWriteTheSlavesRegisters()
+        {
+            OnSerialLine((slave, settings) => ReadAndWrite(slave, CommunicationInterfaceTypes.ModbusRTU, settings));
+        }
+
+        /// <summary>
+        /// An RTU reply whose CRC-16 is wrong is not taken: the read is reported as failed and the
+        /// port keeps no value.
+        /// </summary>
+        [Fact]
+        public void RtuReplyWithWrongCrcIsRejected()
+        {
+            OnSerialLine((slave, settings) =>
+            {
+                slave.Holding[3] = 7;
+                slave.BadCrc = true;
+                byte[] file = BuildSchema(CommunicationInterfaceTypes.ModbusRTU, settings, (schema, modul) =>
+                    AddPort(schema.FunctionBlock, modul, 1, Item(3, ReadFunctions.F3_Read_Holding_Registers)));
+                SchemaMfc loaded = LoadAndStart(file);
+                try
+                {
+                    Assert.True(WaitFor(() => HasMessage(loaded, SystemMessageId.ComPortCommandError), 4000));
+                    Assert.False(loaded.FunctionBlock.FindFBAddress(1).Current.Value.HasValue);
+                }
+                finally
+                {
+                    loaded.Dispose();
+                    GlobalsMfc.Schema = null;
+                }
+            });
         }
 
         /// <summary>

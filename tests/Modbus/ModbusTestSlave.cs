@@ -23,6 +23,8 @@ namespace Tests.Modbus
         private readonly List<TcpClient> _clients = new List<TcpClient>();
         private SerialPort _serial;
         private volatile bool _stopped;
+        /// <summary>Sends RTU replies with a wrong CRC.</summary>
+        public volatile bool BadCrc;
 
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -110,7 +112,7 @@ namespace Tests.Modbus
                         frame[0] = unit;
                         reply.CopyTo(frame, 1);
                         ushort crc = Crc(frame, frame.Length - 2);
-                        frame[frame.Length - 2] = (byte)crc;
+                        frame[frame.Length - 2] = (byte)(BadCrc ? ~crc : crc);
                         frame[frame.Length - 1] = (byte)(crc >> 8);
                         _serial.Write(frame, 0, frame.Length);
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
@@ -70,6 +71,87 @@ namespace Tests.Phoenix
 			Assert.True(Directory.Exists(projectsDir + "FunktrafoE/arp.io.axl.cpp"));
 			Assert.True(PhoenixAxlComPort.PlcNextSystem.IsRunning);
 			Assert.Equal(TPlcState.Running, ArpPlcAnsiC.ArpPlcDomain_GetPlcState());
+		}
+
+		/// <summary>
+		/// An M-Bus meter (address 5) on the line of an AXL M-Bus module (address 4, line
+		/// AXL-COM-4): it acknowledges the application reset (E5) and answers REQ_UD2 with one
+		/// record, 12345 litres (DIF 04, VIF 13).
+		/// </summary>
+		[Fact]
+		public void MBusMeterIsReadThroughAnAxlMBusModule()
+		{
+			string line = Path.GetFullPath("AXL-COM-4");
+			string peer = Path.Combine(Path.GetTempPath(), "axl-mbus-" + Environment.ProcessId);
+			using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + line + " pty,raw,echo=0,link=" + peer))
+			{
+				SchemaMfc schema = null;
+				try
+				{
+					Assert.True(WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
+					using SerialPort meter = new SerialPort(peer, 2400) { ReadTimeout = 5000 };
+					meter.Open();
+					new Thread(() => AnswerAsMeter(meter, 5)) { IsBackground = true }.Start();
+					StartAsFrameworkService();
+					schema = new SchemaMfc(new PortFactoryMfc());
+					schema.FunctionBlock = new FunctionBlockMfc(schema);
+					CommunicationInterface axl = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.PhoenixAxl };
+					schema.Interfaces.Add(axl);
+					MBusPortMfc port = AddPort(new MBusPortMfc(schema.FunctionBlock, 1), AddModul(schema, axl, 4, ModulTypes.PhoenixAXLFMAMBUS), 5);
+					port.Config.Create(1);
+					port.Config.Items[0].Id = 1;
+					port.MultiInputs = new[] { new PortConnector(port, 32, false, true, PortConnectorValueTypes.Number) };
+					port.Modul.PortListMfc.Add(port);
+					schema.InitializeAndConnectComPorts();
+
+					Assert.True(schema.ComPorts[0].GetPortValue(port).CanContinue);
+					Assert.Equal(12.345, port.MultiInputs[0].Value.Value, 3);
+					Assert.Equal(100, port.Current.Value.Value);
+				}
+				finally
+				{
+					schema?.Dispose();
+					socat.Kill();
+				}
+			}
+		}
+
+		private static void AnswerAsMeter(SerialPort meter, byte address)
+		{
+			try
+			{
+				while (meter.IsOpen)
+				{
+					int start = meter.ReadByte();
+					int length = start == 0x10 ? 5 : start == 0x68 ? 0 : 1;
+					byte[] frame = new byte[start == 0x68 ? 4 : length];
+					frame[0] = (byte)start;
+					for (int i = 1; i < frame.Length; i++) frame[i] = (byte)meter.ReadByte();
+					if (start == 0x68)
+					{
+						Array.Resize(ref frame, frame[1] + 6);
+						for (int i = 4; i < frame.Length; i++) frame[i] = (byte)meter.ReadByte();
+					}
+					if (frame.Length < 5 || frame[frame.Length == 5 ? 2 : 5] != address) continue;
+					byte control = frame[frame.Length == 5 ? 1 : 4];
+					if ((control & 0x4F) != 0x4B)
+					{
+						meter.Write(new byte[] { 0xE5 }, 0, 1);
+						continue;
+					}
+					byte[] user = { 0x08, address, 0x72, 0x78, 0x56, 0x34, 0x12, 0x2D, 0x2C, 0x01, 0x07, 0x01, 0x00, 0x00, 0x00, 0x04, 0x13, 0x39, 0x30, 0x00, 0x00 };
+					byte[] answer = new byte[user.Length + 6];
+					answer[0] = answer[3] = 0x68;
+					answer[1] = answer[2] = (byte)user.Length;
+					user.CopyTo(answer, 4);
+					answer[answer.Length - 2] = (byte)user.Sum(b => b);
+					answer[answer.Length - 1] = 0x16;
+					meter.Write(answer, 0, answer.Length);
+				}
+			}
+			catch (Exception)
+			{
+			}
 		}
 
 		[Fact]

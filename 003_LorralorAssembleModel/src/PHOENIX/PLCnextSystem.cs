@@ -1572,7 +1572,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                         // Full long-frame size is L + 6 (two start bytes, two L bytes, checksum,
                         // stop). Example: L = 4 gives 10.
                         len = (length & 0xff) + 6;
-                        EnsureByteArray(instance, forceTrace, ref inMessage, ref ok, ref ok3, startPos + len);
+                        EnsureByteArray(instance, forceTrace, ref inMessage, ref ok, ref ok3, startPos + len - 1);
                         if (forceTrace)
                         {
                             LogMfc.TraceBytes(inMessage, Info + " step-len expanded to: " + MessageToString(ok, ok3, startPos));
@@ -1592,7 +1592,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                         0x16
                         */
                         len = 5;
-                        EnsureByteArray(instance, forceTrace, ref inMessage, ref ok, ref ok3, startPos + len);
+                        EnsureByteArray(instance, forceTrace, ref inMessage, ref ok, ref ok3, startPos + len - 1);
                         if (forceTrace)
                         {
                             LogMfc.TraceBytes(inMessage, Info + " - System-Wide-Request " + MessageToString(ok, ok3, startPos));
@@ -1670,7 +1670,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
             // Fetches more bytes only when the wanted index is past the received data.
             if (position >= inMessage.Length)
             {
-                inMessage = ArpSystemModule.ReceiveMoreMBUS(instance, inMessage, (uint)position, forceTrace, ref ok3, out ok);
+                inMessage = ArpSystemModule.ReceiveMoreMBUS(instance, inMessage, (uint)position + 1, forceTrace, ref ok3, out ok);
             }
         }
         private static Int32 MBusSearchLPDUStart(Byte[] LPDU_ST)

@@ -3,7 +3,8 @@ using Lorralor.Assemble.Model.Connect;
 namespace Lorralor.Assemble.Model.Ports.Extensions
 {
     /// <summary>
-    /// Port of an M-Bus meter at MAddress: MultiInputs[i] receives the value of Config.Items[i].
+    /// Port of an M-Bus meter at MAddress: MultiInputs[i] receives the value of Config.Items[i];
+    /// Current is 100 while the meter answers, else 0.
     /// </summary>
     public class MBusPortMfc : BasicPortBaseMfc
     {
@@ -13,6 +14,8 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         public MBusPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
             : base(fb, iFBAddress, PortTypes.None)
         {
+            Current = new PortConnector(this, 1, false, true, PortConnectorValueTypes.Number);
+            ConnectorList.Add(Current);
         }
     }
 }

@@ -61,6 +61,10 @@ namespace Tests.Modbus
             }
         }
 
+        /// <summary>
+        /// The steps of SchemaMgr.LoadSchema and SchemaMgr.Start for a schema file (SchemaMgr
+        /// itself builds once Framework does).
+        /// </summary>
         internal static SchemaMfc LoadAndStart(byte[] data)
         {
             SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
@@ -110,9 +114,25 @@ namespace Tests.Modbus
             {
                 slave.Holding[10 + i] = (ushort)(f64[7 - 2 * i] << 8 | f64[6 - 2 * i]);
             }
+            // A group of two items read in one request: an Integer with the low word first and a
+            // Float with the high word first and each word's low byte first.
+            byte[] i32 = BitConverter.GetBytes(-100000);
+            slave.Holding[20] = (ushort)(i32[1] << 8 | i32[0]);
+            slave.Holding[21] = (ushort)(i32[3] << 8 | i32[2]);
+            byte[] f32 = BitConverter.GetBytes(1.5f);
+            slave.Holding[22] = (ushort)(f32[2] << 8 | f32[3]);
+            slave.Holding[23] = (ushort)(f32[0] << 8 | f32[1]);
             byte[] file = BuildSchema(type, settings, (schema, modul) =>
             {
                 FunctionBlockMfc fb = schema.FunctionBlock;
+                ModbusPortConfigItem first = Item(20, ReadFunctions.F3_Read_Holding_Registers, type: DataTypes.Integer);
+                first.ByteOrder = ByteOrders.Low_Reg_High_Byte;
+                first.Min = -1e6;
+                first.MultiReadBegin = true;
+                ModbusPortConfigItem second = Item(22, ReadFunctions.F3_Read_Holding_Registers, type: DataTypes.Float);
+                second.ByteOrder = ByteOrders.High_Reg_Low_Byte;
+                second.MultiReadEnd = true;
+                AddPort(fb, modul, 7, first, second);
                 ModbusPortConfigItem holding = Item(3, ReadFunctions.F3_Read_Holding_Registers);
                 holding.Divisor = 10;
                 AddPort(fb, modul, 1, holding);
@@ -134,6 +154,9 @@ namespace Tests.Modbus
                 Assert.True(WaitFor(() => Has(fb.FindFBAddress(2), 1234), 2000));
                 Assert.True(WaitFor(() => Has(fb.FindFBAddress(3), 1), 2000));
                 Assert.True(WaitFor(() => Has(fb.FindFBAddress(4), 3.25), 2000));
+                PortBaseMfc group = fb.FindFBAddress(7);
+                Assert.True(WaitFor(() => Has(group, -100000), 2000));
+                Assert.Equal(1.5, group.FindConnector(ModbusPortMfc.FirstConID + 1).Value.Value);
                 // The setpoint's new value goes through the connection to the output port.
                 fb.FindFBAddress(6).Current.Value = 4.5;
                 Assert.True(WaitFor(() => slave.Holding[30] == 45, 2000));
@@ -160,13 +183,14 @@ namespace Tests.Modbus
         }
 
         /// <summary>
-        /// The same over a serial line: socat joins the device file COM-n in the working folder
-        /// (the interface's COM setting n) to the line the slave answers on.
+        /// Runs job with a slave answering RTU on a serial line: socat joins the device file COM-n
+        /// in the working folder (the interface's COM setting n) to the line the slave answers on.
         /// </summary>
-        [Fact]
-        public void ModbusRtuPortsReadAndWriteTheSlavesRegisters()
+        private static int _lines;
+
+        private static void OnSerialLine(Action<ModbusTestSlave, Action<CommunicationInterface>> job)
         {
-            int n = 9000 + Environment.ProcessId % 1000;
+            int n = 9000 + Environment.ProcessId % 500 * 2 + _lines++;
             string com = Path.GetFullPath("COM-" + n);
             string peer = Path.Combine(Path.GetTempPath(), "modbus-peer-" + n);
             using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + com + " pty,raw,echo=0,link=" + peer))
@@ -176,7 +200,7 @@ namespace Tests.Modbus
                 {
                     Assert.True(WaitFor(() => File.Exists(com) && File.Exists(peer), 3000));
                     slave.StartRtu(peer, 1);
-                    ReadAndWrite(slave, CommunicationInterfaceTypes.ModbusRTU, ci =>
+                    job(slave, ci =>
                     {
                         ci.AddOrUpdateSetting(InterfaceSettingIndex.COM, n.ToString());
                         ci.AddOrUpdateSetting(InterfaceSettingIndex.BaudRate, 9600);
@@ -186,8 +210,44 @@ namespace Tests.Modbus
                 finally
                 {
                     socat.Kill();
+                    socat.WaitForExit();
+                    File.Delete(com);
+                    File.Delete(peer);
                 }
             }
+        }
+
+        [Fact]
+        public void ModbusRtuPortsReadAndWriteTheSlavesRegisters()
+        {
+            OnSerialLine((slave, settings) => ReadAndWrite(slave, CommunicationInterfaceTypes.ModbusRTU, settings));
+        }
+
+        /// <summary>
+        /// An RTU reply whose CRC-16 is wrong is not taken: the read is reported as failed and the
+        /// port keeps no value.
+        /// </summary>
+        [Fact]
+        public void RtuReplyWithWrongCrcIsRejected()
+        {
+            OnSerialLine((slave, settings) =>
+            {
+                slave.Holding[3] = 7;
+                slave.BadCrc = true;
+                byte[] file = BuildSchema(CommunicationInterfaceTypes.ModbusRTU, settings, (schema, modul) =>
+                    AddPort(schema.FunctionBlock, modul, 1, Item(3, ReadFunctions.F3_Read_Holding_Registers)));
+                SchemaMfc loaded = LoadAndStart(file);
+                try
+                {
+                    Assert.True(WaitFor(() => HasMessage(loaded, SystemMessageId.ComPortCommandError), 4000));
+                    Assert.False(loaded.FunctionBlock.FindFBAddress(1).Current.Value.HasValue);
+                }
+                finally
+                {
+                    loaded.Dispose();
+                    GlobalsMfc.Schema = null;
+                }
+            });
         }
 
         /// <summary>

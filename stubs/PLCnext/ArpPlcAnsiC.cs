@@ -4,8 +4,9 @@
 // which then loads and starts the project's program by itself: it runs from the first state
 // query after a handler is registered. Load/Start/Stop/Reset move the state as the API asks
 // (Ready -Load-> Stopped -Start-> Running -Stop-> Stopped -Reset-> Ready). A handler is told the
-// state at once when it is registered (Halt: ready, Stop: stopped, Continue: running). Variables get a 64-byte slot in the input
-// buffer, or in the output buffer when their name holds "OutputData", on their first lookup.
+// state at once when it is registered (Halt: ready, Stop: stopped, Continue: running).
+// Variables get a 64-byte slot in the input buffer, or in the output buffer when their name holds
+// "OutputData", on their first lookup.
 // ReadVariable/WriteVariable are the I/O modules' side of the buffers; serial modules answer
 // through AxlSerialModule (stubs/PLCnext/AxlSerialModule.cs).
 using System;

@@ -20,7 +20,7 @@ namespace Lorralor.Assemble.Model.Communication
 		Fixed,
 	}
 
-	public static class TimetableManager
+	public static partial class TimetableManager
 	{
 		public static string GetTimetableFilename(string prefix, string device, string method)
 		{

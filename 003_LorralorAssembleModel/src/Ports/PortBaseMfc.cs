@@ -270,7 +270,8 @@ namespace Lorralor.Assemble.Model.Ports
 			Name = serializer.DeSerializeString(stream);
 			FreigabeExt = serializer.DeSerializeBool(stream);
 			VisibleBacnet = serializer.DeSerializeBool(stream);
-			configType = (byte)stream.ReadByte();
+			// Through the property: ports build the connectors of their type before the list is read.
+			ConfigType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
 			// The dynamic connectors are rebuilt before the list is read.
 			ConnectorCount = serializer.DeSerializeUshort(stream);

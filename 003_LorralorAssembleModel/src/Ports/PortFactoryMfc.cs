@@ -43,6 +43,10 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Extensions.EnoceanPortMfc(fb, fbAddress);
 				case PortTypes.Sms:
 					return new Extensions.SmsPortMfc(fb, fbAddress);
+				case PortTypes.SWITCH_OUTPUT_A:
+					return new Extensions.MQTTPortMfc(fb, fbAddress);
+				case PortTypes.MQTTIO:
+					return new Extensions.MQTTIOPortMfc(fb, fbAddress);
 				case PortTypes.PID:
 					return new PIDPortMfc(fb, fbAddress);
 				case PortTypes.Summary:

@@ -95,68 +95,68 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 			// text handling.
 			switch (itemType_)
 			{
-				case MQTTIODataTypes.reltimetable:
-				case MQTTIODataTypes.reltimetableW3:
+				case MQTTIODataTypes.Type_Reltimetable:
+				case MQTTIODataTypes.Type_ReltimetableW3:
 					getValueDelegate = new GetValueDelegate(getValueFromTimetable);
 					setValueDelegate = new SetValueDelegate(setValueFromTimetable);
 					break;
 
-				case MQTTIODataTypes.byteType:
+				case MQTTIODataTypes.Type_Byte:
 					getValueDelegate = new GetValueDelegate(getValueFromByte);
 					setValueDelegate = new SetValueDelegate(setValueFromByte);
 					break;
 
-				case MQTTIODataTypes.boolType:
+				case MQTTIODataTypes.Type_Boolean:
 					getValueDelegate = new GetValueDelegate(getValueFromBoolean);
 					setValueDelegate = new SetValueDelegate(setValueFromBoolean);
 					break;
 
-				case MQTTIODataTypes.decimalType:
+				case MQTTIODataTypes.Type_Decimal:
 					getValueDelegate = new GetValueDelegate(getValueFromDecimal);
 					setValueDelegate = new SetValueDelegate(setValueFromDecimal);
 					break;
 
-				case MQTTIODataTypes.doubleType:
+				case MQTTIODataTypes.Type_Double:
 					getValueDelegate = new GetValueDelegate(getValueFromDouble);
 					setValueDelegate = new SetValueDelegate(setValueFromDouble);
 					break;
 
-				case MQTTIODataTypes.floatType:
+				case MQTTIODataTypes.Type_Float:
 					getValueDelegate = new GetValueDelegate(getValueFromFloat);
 					setValueDelegate = new SetValueDelegate(setValueFromFloat);
 					break;
 
-				case MQTTIODataTypes.intType:
+				case MQTTIODataTypes.Type_Int:
 					getValueDelegate = new GetValueDelegate(getValueFromInt);
 					setValueDelegate = new SetValueDelegate(setValueFromInt);
 					break;
 
-				case MQTTIODataTypes.longType:
+				case MQTTIODataTypes.Type_Long:
 					getValueDelegate = new GetValueDelegate(getValueFromLong);
 					setValueDelegate = new SetValueDelegate(setValueFromLong);
 					break;
 
-				case MQTTIODataTypes.sbyteType:
+				case MQTTIODataTypes.Type_SByte:
 					getValueDelegate = new GetValueDelegate(getValueFromSByte);
 					setValueDelegate = new SetValueDelegate(setValueFromSByte);
 					break;
 
-				case MQTTIODataTypes.shortType:
+				case MQTTIODataTypes.Type_Short:
 					getValueDelegate = new GetValueDelegate(getValueFromShort);
 					setValueDelegate = new SetValueDelegate(setValueFromShort);
 					break;
 
-				case MQTTIODataTypes.uintType:
+				case MQTTIODataTypes.Type_UInt:
 					getValueDelegate = new GetValueDelegate(getValueFromUInt);
 					setValueDelegate = new SetValueDelegate(setValueFromUInt);
 					break;
 
-				case MQTTIODataTypes.ulongType:
+				case MQTTIODataTypes.Type_ULong:
 					getValueDelegate = new GetValueDelegate(getValueFromULong);
 					setValueDelegate = new SetValueDelegate(setValueFromULong);
 					break;
 
-				case MQTTIODataTypes.ushortType:
+				case MQTTIODataTypes.Type_UShort:
 					getValueDelegate = new GetValueDelegate(getValueFromUShort);
 					setValueDelegate = new SetValueDelegate(setValueFromUShort);
 					break;

@@ -1,4 +1,3 @@
-using CalcEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +14,6 @@ using Velvodor.MQTTPorts;
 
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.MQTT;
-using Lorralor.Assemble.Model.IO;
 
 namespace Lorralor.Assemble.Model.Ports.Extensions
 {
@@ -512,13 +510,13 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         private static void UpdatePortConnectorSmartMeter(PortConnector c, MQTTSMRootDoubleValueWithTime mQTTSMRootDoubleValueWithTime)
         {
             c.ChangeValue(mQTTSMRootDoubleValueWithTime.Value,
-                ConvertExt.UnixTime2Date(mQTTSMRootDoubleValueWithTime.SmaTime).Ticks);
+                ConvertExt.UnixTime2Date((int)mQTTSMRootDoubleValueWithTime.SmaTime).Ticks);
         }
 
         private static void UpdatePortConnectorSmartMeter(PortConnector c, MQTTSMRootLongValueWithTime mQTTSMRootDoubleValueWithTime)
         {
             c.ChangeValue(mQTTSMRootDoubleValueWithTime.Value,
-                ConvertExt.UnixTime2Date(mQTTSMRootDoubleValueWithTime.SmaTime).Ticks);
+                ConvertExt.UnixTime2Date((int)mQTTSMRootDoubleValueWithTime.SmaTime).Ticks);
         }
 
         /// <summary>

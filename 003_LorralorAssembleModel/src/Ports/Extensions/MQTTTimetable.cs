@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using Velvodor.MQTTBase;
 using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.MQTT;
 
 namespace Lorralor.Assemble.Model.Ports.Extensions
 {

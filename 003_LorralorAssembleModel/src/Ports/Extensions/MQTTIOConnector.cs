@@ -461,9 +461,10 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 					int i = 0;
 					foreach (JToken item in items)
 					{
-						// JToken.ToString keeps the quotes on string elements, so typed parsers
-						// get the quoted text, e.g. "\"5\"" fails an int parse.
-						string itemS = item.ToString();
+						// Compact JSON text keeps the quotes on string elements, so typed parsers
+						// get the quoted text, e.g. "\"5\"" fails an int parse; a timetable
+						// element keeps its "[[...]]" form.
+						string itemS = item.ToString(Formatting.None);
 						if (!setValueDelegate(i, itemS))
 							ParseError(i, itemS, null);
 						i++;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Reflection;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
+using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.MQTT;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Ports.Extensions;
@@ -136,6 +137,22 @@ namespace Tests.MQTT
 			broker.Publish("site/sm", "{\"name\":\"sm1\",\"1-0:32.7.0\":{\"value\":230.5,\"sma_time\":1700000000}}");
 			Until(() => schema.Connector(5, StatusInfo).Value.ToString().StartsWith("MQTT Message eventhandler"));
 			Assert.Equal(230.5, schema.Value(5, Voltage1));
+		}
+
+		[Fact]
+		public void InterfaceWithoutBrokerPortLeavesItsPortsUnconnected()
+		{
+			using var broker = new MqttTestBroker();
+			using var schema = new MqttSchema(broker, (fb, modul) => MqttSchema.Add(new MQTTPortMfc(fb, 3), modul, (byte)MQTTPortTypes.ShellyPlug, "shellies/plug1", "plug1"),
+				mqtt => mqtt.AddOrUpdateSetting(InterfaceSettingIndex.Port, "0"));
+			MQTTComPort comPort = Assert.IsType<MQTTComPort>(GlobalsMfc.Schema.ComPorts[0]);
+			Assert.False(comPort.IsConnected);
+			Assert.Equal("Invalid ConnectInfo: Port missing!", comPort.MqttConnectInfos.StatusInfo);
+			Assert.Equal("No Client available!", schema.Connector(3, StatusInfo).Value.ToString());
+			broker.Publish("shellies/plug1/relay/0/apower", "12.5");
+			System.Threading.Thread.Sleep(1500);
+			Assert.Equal(NullReasons.NoValue, schema.Connector(3, ActivePower1).Value.NullReason);
+			Assert.Equal(0, schema.Value(3, Current));
 		}
 
 		[Fact]

@@ -21,7 +21,7 @@ namespace Tests.MQTT
 		private readonly string dataDir = Directory.CreateTempSubdirectory("mqtt-schema").FullName;
 		private readonly string oldVolume = FlashMfc.VolumeName;
 
-		public MqttSchema(MqttTestBroker broker, Action<FunctionBlockMfc, AnyModulMfc> addPorts)
+		public MqttSchema(MqttTestBroker broker, Action<FunctionBlockMfc, AnyModulMfc> addPorts, Action<CommunicationInterface> settings = null)
 		{
 			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
 			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
@@ -29,6 +29,7 @@ namespace Tests.MQTT
 			mqtt.AddOrUpdateSetting(InterfaceSettingIndex.ID, "ctl");
 			mqtt.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
 			mqtt.AddOrUpdateSetting(InterfaceSettingIndex.Port, broker.Port.ToString());
+			settings?.Invoke(mqtt);
 			schema.Interfaces.Add(mqtt);
 			AnyModulMfc modul = new AnyModulMfc(mqtt, 1, 0);
 			schema.AddModul(modul);

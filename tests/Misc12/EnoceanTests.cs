@@ -140,6 +140,10 @@ namespace Tests.Misc12
 					Send(line, Released);
 					Assert.True(WaitFor(() => rocker.Current.Value.Value == 0, 5000));
 					Assert.Equal(1, comPort.BadFrames);
+
+					// Teach-out: the sensor taught in by telegram forgets its sender.
+					Configure(schema, TemperatureAddress, ConfigProperties.TeachInOut, schema.Serializer.SerializeBool(false));
+					Assert.Null(((EnoceanPortMfc)room).SenderID);
 				}
 				finally
 				{

@@ -315,7 +315,8 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 		}
 
 		/// <summary>
-		/// Ends the teach-in of the port and has the gateway teach its smart-acknowledge device out.
+		/// Ends the teach-in of the port and has the gateway teach its smart-acknowledge device out;
+		/// a port taught in by telegram forgets its sender.
 		/// </summary>
 		public bool TeachOutOneSmackEVC(byte address, EnoceanPortMfc port)
 		{
@@ -325,6 +326,12 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean
 				if (port.SenderID == null)
 				{
 					return false;
+				}
+				if (!EnoceanPortMfc.IsSMACK(port.ConfigType))
+				{
+					_applied.Remove(port);
+					port.SenderID = null;
+					return true;
 				}
 				_postMasters.TryGetValue(port.SenderID.Value, out uint postMaster);
 				ByteArray command = new ByteArray(12);

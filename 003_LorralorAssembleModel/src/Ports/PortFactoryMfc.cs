@@ -41,6 +41,8 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Futus.TemperaturePortCustomMfc(fb, fbAddress);
 				case PortTypes.Enocean:
 					return new Extensions.EnoceanPortMfc(fb, fbAddress);
+				case PortTypes.MBus:
+					return new Extensions.MBusPortMfc(fb, fbAddress);
 				case PortTypes.Sms:
 					return new Extensions.SmsPortMfc(fb, fbAddress);
 				case PortTypes.PID:

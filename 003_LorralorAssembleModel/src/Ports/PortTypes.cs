@@ -49,5 +49,6 @@ namespace Lorralor.Assemble.Model.Ports
 		Codesys = 61,
 		Enocean = 40,
 		Sms = 41,
+		MBus = 42,
 	}
 }

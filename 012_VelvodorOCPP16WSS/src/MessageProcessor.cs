@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using WebSocketSharp;
 using WebSocketSharp.Server;
 
@@ -23,10 +24,20 @@ namespace Velvodor.OCPP16.WSS
         CancellationTokenSource _cts = new CancellationTokenSource();
         OCPP_WssProcessor _processor;
 
+        /// <summary>
+        /// websocket-sharp drops a session whose first message arrives while OnOpen runs, so the
+        /// charge point is set up beside it and the messages wait for that.
+        /// </summary>
+        Task _opened;
+
         protected override void OnOpen()
         {
             base.OnOpen();
+            _opened = Task.Run(Open);
+        }
 
+        private void Open()
+        {
             Console.WriteLine("OCPP_WssServer client connected: " + this.Context.UserEndPoint?.ToString());
 
             if (!this.Context.IsWebSocketRequest)
@@ -40,12 +51,14 @@ namespace Velvodor.OCPP16.WSS
                 return;
             }
 
-            IOCPP_ChargingPoint newChargePoint = CreateNewChargePointDelegate.Invoke();  
+            IOCPP_ChargingPoint newChargePoint = CreateNewChargePointDelegate.Invoke(Manager, string.Empty, string.Empty);  
 
             _processor = new OCPP_WssProcessor(newChargePoint, _cts.Token);
             // A failed connect leaves the charge point unregistered while the processor stays set
             // for later messages.
-            if (!_processor.ConnectClient(Context, Manager)) return;
+            // The charge point is known by the central system's local name, port and path.
+            string requestUri = OCPP_ConnectorServer.LocalHostName + ":" + Context.RequestUri.Port + Context.RequestUri.AbsolutePath;
+            if (!_processor.ConnectClient(requestUri, Context.SecWebSocketProtocols, Context.SecWebSocketKey, Manager)) return;
 
             // Registration is skipped when no ID was set during connect, since the manager would
             // have no key for it.
@@ -61,6 +74,7 @@ namespace Velvodor.OCPP16.WSS
                 cp.ClientStateChanged += ActiveChargingPoint_ClientStateChanged;
 
             Manager.Register(newChargePoint);
+            _ = _processor.SendLoop(Send);
         }
 
         /// <summary>
@@ -102,6 +116,7 @@ namespace Velvodor.OCPP16.WSS
 
         protected override void OnMessage(MessageEventArgs e)
         {
+            _opened?.Wait();
             if (_processor == null)
             {
                 Console.WriteLine("OCPP_WssServer processor is null");

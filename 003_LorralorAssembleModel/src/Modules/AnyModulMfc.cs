@@ -20,6 +20,7 @@ namespace Lorralor.Assemble.Model.Modules
 		public int ModulType;
 		public ModulSettings Options;
 		public ushort PinCount;
+		public string Custom1 = string.Empty;
 		public Dictionary<CustomSettingsType, object> Settings = new Dictionary<CustomSettingsType, object>();
 		public PortBaseMfcList PortListMfc = new PortBaseMfcList();
 		public CommunicationInterface ConnectionObject;
@@ -42,6 +43,14 @@ namespace Lorralor.Assemble.Model.Modules
 		public static string GetKey(ushort interfaceID, ulong address)
 		{
 			return interfaceID.ToString() + ":" + address.ToString();
+		}
+
+		/// <summary>
+		/// The module's parameter string for the PLC's I/O configuration.
+		/// </summary>
+		public string PortString(bool trace)
+		{
+			return Communication.Phoenix.ModuleConfiguration.GetConfigParameter(this, trace);
 		}
 
 		public void Serialize(SerializeMfc serializer, Stream stream)

@@ -21,8 +21,28 @@ namespace Lorralor.Assemble.Model.Ports
 					return new ScalePortMfc(fb, fbAddress);
 				case PortTypes.Sine:
 					return new SinePortMfc(fb, fbAddress);
+				case PortTypes.Bacnet:
+					return new Extensions.BacnetPortMfc(fb, fbAddress);
+				case PortTypes.Codesys:
+					return new Extensions.CodesysPortMfc(fb, fbAddress);
 				case PortTypes.Delay:
 					return new DelayPortMfc(fb, fbAddress);
+				case PortTypes.Temperature:
+					return new Futus.TemperaturePortMfc(fb, fbAddress);
+				case PortTypes.Mixing:
+					return new Futus.MixingPortMfc(fb, fbAddress);
+				case PortTypes.Modbus:
+					return new Extensions.ModbusPortMfc(fb, fbAddress);
+				case PortTypes.Analog:
+					return new Futus.AnalogPortMfc(fb, fbAddress);
+				case PortTypes.Impuls:
+					return new Futus.ImpulsPortMfc(fb, fbAddress);
+				case PortTypes.TemperatureCustom:
+					return new Futus.TemperaturePortCustomMfc(fb, fbAddress);
+				case PortTypes.Enocean:
+					return new Extensions.EnoceanPortMfc(fb, fbAddress);
+				case PortTypes.Sms:
+					return new Extensions.SmsPortMfc(fb, fbAddress);
 				case PortTypes.PID:
 					return new PIDPortMfc(fb, fbAddress);
 				case PortTypes.Summary:
@@ -51,6 +71,10 @@ namespace Lorralor.Assemble.Model.Ports
 					return new Extensions.FilePortMfc(fb, fbAddress);
 				case PortTypes.KNXIn:
 					return new Extensions.KNXInPortMfc(fb, fbAddress);
+				case PortTypes.ChargePoint:
+					return new Database.ChargePointPortMfc(fb, fbAddress);
+				case PortTypes.Vehicle:
+					return new Database.VehiclePortMfc(fb, fbAddress);
 				default:
 					return null;
 			}

@@ -45,5 +45,9 @@ namespace Lorralor.Assemble.Model.Ports
 		ShellyPlusPlug = 37,
 		ShellyPro3EM = 38,
 		SmartMeter = 39,
+		Bacnet = 60,
+		Codesys = 61,
+		Enocean = 40,
+		Sms = 41,
 	}
 }

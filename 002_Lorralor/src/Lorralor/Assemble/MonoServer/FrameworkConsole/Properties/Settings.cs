@@ -57,8 +57,15 @@ namespace Lorralor.Assemble.MonoServer.FrameworkConsole.Properties
         [ApplicationScopedSetting, DefaultSettingValue("http://127.0.0.1:50081/v1/marketdata")]
         public string AwattarAustrianUrl => (string)this[nameof(AwattarAustrianUrl)];
 
-        /// <summary>False: network changes are written to the config file only, interfaces stay as they are.</summary>
+        /// <summary>
+        /// True on the controller. False: the host is not managed, so network interfaces, the
+        /// hostname and reboots are only logged (network changes still go to the config file).
+        /// </summary>
         [ApplicationScopedSetting, DefaultSettingValue("False")]
-        public bool ManageNetworkInterfaces => (bool)this[nameof(ManageNetworkInterfaces)];
+        public bool ManageHost => (bool)this[nameof(ManageHost)];
+
+        /// <summary>Folder of the PLC projects on a PLCnext controller (there /opt/plcnext/projects/).</summary>
+        [ApplicationScopedSetting, DefaultSettingValue("PlcNextProjects/")]
+        public string PlcNextProjectsDir => (string)this[nameof(PlcNextProjectsDir)];
     }
 }

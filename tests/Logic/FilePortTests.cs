@@ -15,7 +15,8 @@ namespace Tests.Logic
 		{
 			using (LogicSchema s = new LogicSchema(fb =>
 			{
-				FilePortMfc file = new FilePortMfc(fb, 1);
+				// The pins are read once a second.
+				FilePortMfc file = new FilePortMfc(fb, 1) { GetValueInterval = 1 };
 				fb.AddPort(file);
 				FilePortConfig config = new FilePortConfig();
 				config.Create(2);

@@ -1,17 +1,19 @@
 using System;
 using System.IO;
 using System.Threading;
+using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Ports;
-using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkService;
 
 namespace Tests.Logic
 {
 	/// <summary>
 	/// A schema file made in code from the ports that build adds to its root function block,
-	/// written with the schema's serializer, read back into a new schema and started, as a schema
-	/// load does it. The flash folder is a fresh temp folder.
+	/// written with the schema's serializer, loaded by SchemaMgr.LoadSchema and started by
+	/// SchemaMgr.Start, as the runtime does it behind its licence gate. The flash folder is a fresh
+	/// temp folder.
 	/// </summary>
 	internal sealed class LogicSchema : IDisposable
 	{
@@ -34,17 +36,24 @@ namespace Tests.Logic
 				source.Dispose();
 				file = stream.ToArray();
 			}
-			Schema = new SchemaMfc(new PortFactoryMfc());
-			Schema.FunctionBlock = new FunctionBlockMfc(Schema);
-			using (MemoryStream stream = new MemoryStream(file))
+			if (Framework.Server == null)
 			{
-				Schema.DeSerialize(new SerializeMfc(true), stream);
+				LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(Path.GetTempPath(), "logic-network"), ManageInterfaces = false };
+				Framework.NetworkManager = network;
+				Framework.Server = new CommServerMFTCP(network);
+				Framework.PDC = new ProcessDataOnline("logic");
+				Framework.Client = new CommClientMfc(Framework.PDC, network);
 			}
+			if (!SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue)
+			{
+				throw new InvalidDataException("schema not loaded");
+			}
+			Schema = GlobalsMfc.Schema;
 		}
 
 		public LogicSchema Start()
 		{
-			Schema.Start();
+			SchemaMgr.Start();
 			return this;
 		}
 
@@ -65,6 +74,7 @@ namespace Tests.Logic
 
 		public void Dispose()
 		{
+			SchemaMgr.Stop();
 			Schema.Dispose();
 			if (Directory.Exists(DataDir))
 			{

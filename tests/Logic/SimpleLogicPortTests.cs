@@ -137,16 +137,20 @@ namespace Tests.Logic
 		}
 
 		[Fact]
-		public void SummaryAddsCounterRisesOnly()
+		public void SummaryAddsCounterRisesAndGivesTheRate()
 		{
 			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new SummaryPortMfc(fb, 1))).Start())
 			{
 				SummaryPortMfc port = s.Port<SummaryPortMfc>(1);
 				PortConnector impulse = port.FindConnector((byte)SummaryPortMfc.Connectors.Impulse);
 				PortConnector summary = port.FindConnector((byte)SummaryPortMfc.Connectors.Summary);
+				// A rate over a window of 1 s, per minute; the first window is warm-up.
+				Feed(port.FindConnector((byte)SummaryPortMfc.Connectors.DeltaTime), 1);
+				System.Threading.Thread.Sleep(1000);
 				Feed(impulse, 100);
 				Feed(impulse, 103);
 				Assert.True(Is(summary, 3));
+				Assert.Equal(180.0, port.Current.Value.Value);
 				Feed(impulse, 105);
 				Assert.True(Is(summary, 5));
 				// A counter that drops adds nothing.

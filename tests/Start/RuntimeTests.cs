@@ -69,7 +69,9 @@ namespace Tests.Start
 			return client;
 		}
 
-		public bool Logged(string text) => Log.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+		public bool Logged(string text) => Count(text) > 0;
+
+		public int Count(string text) => Log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
 
 		public static bool WaitFor(Func<bool> condition, int ms)
 		{
@@ -243,11 +245,12 @@ namespace Tests.Start
 		[Fact]
 		public void SchemaUploadIsRefusedBehindTheLicence()
 		{
+			int refused = _runtime.Count("OnStart error -12: Service is not activated!");
 			using (Socket socket = OpenSocket(_runtime.Port))
 			{
 				byte[] schema = Enumerable.Range(0, 64).Select(i => (byte)i).ToArray();
 				ApplicationLayerTransmitionControl.SendPrefix(socket, (byte)MessageType.SchemaAnswer, ref schema);
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("OnStart error -12: Service is not activated!"), 4000));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 4000));
 				Assert.False(socket.Poll(100000, SelectMode.SelectRead));
 			}
 			SchemaMgr.NewSchema = null;
@@ -255,7 +258,7 @@ namespace Tests.Start
 		}
 
 		[Fact]
-		public void WorkerChecksASchemaStartedBehindTheLicenceGate()
+		public void WorkerChecksAndReloadsASchemaStartedBehindTheLicenceGate()
 		{
 			var schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
 			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
@@ -274,9 +277,18 @@ namespace Tests.Start
 			{
 				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
 				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
+
+				string reload = Path.Combine(FlashMfc.SchemaDirectoryName, "Reload");
+				Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
+				int refused = _runtime.Count("OnStart error -12: Service is not activated!");
+				File.WriteAllText(reload, string.Empty);
+				Assert.True(RuntimeFixture.WaitFor(() => !File.Exists(reload), 3000));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
 			}
 			finally
 			{
+				SchemaMgr.NewSchema = null;
+				SchemaMgr.IsLoadingNewSchema = false;
 				SchemaMgr.Stop();
 				GlobalsMfc.Schema = null;
 				Framework.Server.Schema = null;

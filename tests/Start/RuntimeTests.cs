@@ -257,8 +257,11 @@ namespace Tests.Start
 			SchemaMgr.IsLoadingNewSchema = false;
 		}
 
-		[Fact]
-		public void WorkerChecksAndReloadsASchemaStartedBehindTheLicenceGate()
+		/// <summary>
+		/// A schema with one parameter (address 1), loaded and started behind the licence gates
+		/// (SchemaMgr.LoadSchema, SchemaMgr.Start); the action runs while it runs.
+		/// </summary>
+		private static void WithSchemaBehindTheGate(Action<SchemaMfc> action)
 		{
 			var schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
 			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
@@ -275,15 +278,7 @@ namespace Tests.Start
 			SchemaMgr.Start();
 			try
 			{
-				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
-
-				string reload = Path.Combine(FlashMfc.SchemaDirectoryName, "Reload");
-				Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
-				int refused = _runtime.Count("OnStart error -12: Service is not activated!");
-				File.WriteAllText(reload, string.Empty);
-				Assert.True(RuntimeFixture.WaitFor(() => !File.Exists(reload), 3000));
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
+				action(GlobalsMfc.Schema);
 			}
 			finally
 			{
@@ -293,6 +288,50 @@ namespace Tests.Start
 				GlobalsMfc.Schema = null;
 				Framework.Server.Schema = null;
 			}
+		}
+
+		[Fact]
+		public void WorkerChecksAndReloadsASchemaStartedBehindTheLicenceGate()
+		{
+			WithSchemaBehindTheGate(schema =>
+			{
+				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
+
+				string reload = Path.Combine(FlashMfc.SchemaDirectoryName, "Reload");
+				Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
+				int refused = _runtime.Count("OnStart error -12: Service is not activated!");
+				File.WriteAllText(reload, string.Empty);
+				Assert.True(RuntimeFixture.WaitFor(() => !File.Exists(reload), 3000));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
+			});
+		}
+
+		[Fact]
+		public void ConfigPackFromTheToolSetsAParameterAndFlashDataComesBack()
+		{
+			WithSchemaBehindTheGate(schema =>
+			{
+				FunctionBlockMfc fb = schema.FunctionBlock;
+				PortBaseMfc parameter = fb.FindFBAddress(1);
+				var pack = new ConfigPack(fb.Guid, schema.ControlSystemGuid);
+				pack.Enqueue(new ConfigItem(0, ConfigProperties.Value, schema.Serializer.Serialize(new DoubleN(42.5)), fb.Guid, 1, parameter.Current.ConID), DateTime.Now.Ticks);
+				var stream = new MemoryStream();
+				pack.Serialize(_serializer, stream);
+
+				var (type, value) = Exchange(MessageType.ConfigRequest, stream.ToArray());
+				Assert.Equal(MessageType.ConfigResponse, type);
+				Assert.Equal(new byte[] { 1 }, value);
+				Assert.True(RuntimeFixture.WaitFor(() => parameter.Current.Value.HasValue && parameter.Current.Value.Value == 42.5, 2000));
+
+				(type, value) = Exchange(MessageType.GetAllFlashDataRequest, new byte[0]);
+				Assert.Equal(MessageType.ConfigRequest, type);
+				ConfigPack flash = ConfigPack.Create(_serializer, new MemoryStream(value));
+				var item = (ConfigItem)flash.Peek(0);
+				var saved = new DoubleN();
+				saved.DeSerialize(_serializer, item.Value);
+				Assert.Equal(42.5, saved.Value);
+			});
 		}
 	}
 }

@@ -307,6 +307,35 @@ namespace Tests.Start
 			});
 		}
 
+		private byte[] NetSnd(string portName, int hint, double value)
+		{
+			var item = new NetSndItem { Value = new DoubleN(value) };
+			item.NetRcvPort.Name = portName;
+			item.NetRcvPort.Hint = hint;
+			var stream = new MemoryStream();
+			item.Serialize(_serializer, stream);
+			return stream.ToArray();
+		}
+
+		[Fact]
+		public void NetSndSetsTheNamedPortAndCorrectsTheHint()
+		{
+			Assert.Equal(MessageType.Idle, Exchange(MessageType.NetSnd, NetSnd("Setpoint", 0, 7)).Item1);
+
+			WithSchemaBehindTheGate(schema =>
+			{
+				var (type, value) = Exchange(MessageType.NetSnd, NetSnd("Setpoint", 5, 7));
+				Assert.Equal(MessageType.NetSnd, type);
+				var answer = new NetSndItem();
+				answer.DeSerialize(_serializer, new MemoryStream(value));
+				Assert.Equal(0, answer.NetRcvPort.Hint);
+				Assert.Equal(7.0, schema.FunctionBlock.FindFBAddress(1).Current.Value.Value);
+
+				Assert.Equal(MessageType.IdleResponse, Exchange(MessageType.NetSnd, NetSnd("Setpoint", 0, 8)).Item1);
+				Assert.Equal(MessageType.IdleResponse, Exchange(MessageType.NetSnd, NetSnd("NoSuchPort", 0, 9)).Item1);
+			});
+		}
+
 		[Fact]
 		public void ConfigPackFromTheToolSetsAParameterAndFlashDataComesBack()
 		{

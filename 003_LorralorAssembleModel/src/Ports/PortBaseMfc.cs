@@ -255,7 +255,7 @@ namespace Lorralor.Assemble.Model.Ports
 			Name = serializer.DeSerializeString(stream);
 			FreigabeExt = serializer.DeSerializeBool(stream);
 			VisibleBacnet = serializer.DeSerializeBool(stream);
-			configType = (byte)stream.ReadByte();
+			ConfigType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			if (count != ConnectorList.Count)

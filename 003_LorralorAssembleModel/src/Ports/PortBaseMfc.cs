@@ -29,7 +29,7 @@ namespace Lorralor.Assemble.Model.Ports
 		public string Name = string.Empty;
 		public bool FreigabeExt = true;
 		public bool FreigabeErr;
-		public uint GetValueInterval = 1;
+		public uint GetValueInterval = ConstMfc.DefaultGetValueInterval;
 		public double OutOfRangeToleranceUp;
 		public double OutOfRangeToleranceDown;
 		public bool VisibleBacnet;
@@ -257,7 +257,7 @@ namespace Lorralor.Assemble.Model.Ports
 			Name = serializer.DeSerializeString(stream);
 			FreigabeExt = serializer.DeSerializeBool(stream);
 			VisibleBacnet = serializer.DeSerializeBool(stream);
-			configType = (byte)stream.ReadByte();
+			ConfigType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
 			uint count = serializer.DeSerializeCount(stream);
 			if (count != ConnectorList.Count)

@@ -270,7 +270,7 @@ namespace Lorralor.Assemble.Model.Ports
 			Name = serializer.DeSerializeString(stream);
 			FreigabeExt = serializer.DeSerializeBool(stream);
 			VisibleBacnet = serializer.DeSerializeBool(stream);
-			configType = (byte)stream.ReadByte();
+			ConfigType = (byte)stream.ReadByte();
 			GetValueInterval = serializer.DeSerializeUint(stream);
 			// The dynamic connectors are rebuilt before the list is read.
 			ConnectorCount = serializer.DeSerializeUshort(stream);

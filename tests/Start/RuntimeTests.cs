@@ -69,7 +69,9 @@ namespace Tests.Start
 			return client;
 		}
 
-		public bool Logged(string text) => Log.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+		public bool Logged(string text) => Count(text) > 0;
+
+		public int Count(string text) => Log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
 
 		public static bool WaitFor(Func<bool> condition, int ms)
 		{
@@ -243,19 +245,23 @@ namespace Tests.Start
 		[Fact]
 		public void SchemaUploadIsRefusedBehindTheLicence()
 		{
+			int refused = _runtime.Count("OnStart error -12: Service is not activated!");
 			using (Socket socket = OpenSocket(_runtime.Port))
 			{
 				byte[] schema = Enumerable.Range(0, 64).Select(i => (byte)i).ToArray();
 				ApplicationLayerTransmitionControl.SendPrefix(socket, (byte)MessageType.SchemaAnswer, ref schema);
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("OnStart error -12: Service is not activated!"), 4000));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 4000));
 				Assert.False(socket.Poll(100000, SelectMode.SelectRead));
 			}
 			SchemaMgr.NewSchema = null;
 			SchemaMgr.IsLoadingNewSchema = false;
 		}
 
-		[Fact]
-		public void WorkerChecksASchemaStartedBehindTheLicenceGate()
+		/// <summary>
+		/// A schema with one parameter (address 1), loaded and started behind the licence gates
+		/// (SchemaMgr.LoadSchema, SchemaMgr.Start); the action runs while it runs.
+		/// </summary>
+		private static void WithSchemaBehindTheGate(Action<SchemaMfc> action)
 		{
 			var schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
 			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
@@ -272,15 +278,89 @@ namespace Tests.Start
 			SchemaMgr.Start();
 			try
 			{
-				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
+				action(GlobalsMfc.Schema);
 			}
 			finally
 			{
+				SchemaMgr.NewSchema = null;
+				SchemaMgr.IsLoadingNewSchema = false;
 				SchemaMgr.Stop();
 				GlobalsMfc.Schema = null;
 				Framework.Server.Schema = null;
 			}
+		}
+
+		[Fact]
+		public void WorkerChecksAndReloadsASchemaStartedBehindTheLicenceGate()
+		{
+			WithSchemaBehindTheGate(schema =>
+			{
+				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
+
+				string reload = Path.Combine(FlashMfc.SchemaDirectoryName, "Reload");
+				Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
+				int refused = _runtime.Count("OnStart error -12: Service is not activated!");
+				File.WriteAllText(reload, string.Empty);
+				Assert.True(RuntimeFixture.WaitFor(() => !File.Exists(reload), 3000));
+				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
+			});
+		}
+
+		private byte[] NetSnd(string portName, int hint, double value)
+		{
+			var item = new NetSndItem { Value = new DoubleN(value) };
+			item.NetRcvPort.Name = portName;
+			item.NetRcvPort.Hint = hint;
+			var stream = new MemoryStream();
+			item.Serialize(_serializer, stream);
+			return stream.ToArray();
+		}
+
+		[Fact]
+		public void NetSndSetsTheNamedPortAndCorrectsTheHint()
+		{
+			Assert.Equal(MessageType.Idle, Exchange(MessageType.NetSnd, NetSnd("Setpoint", 0, 7)).Item1);
+
+			WithSchemaBehindTheGate(schema =>
+			{
+				var (type, value) = Exchange(MessageType.NetSnd, NetSnd("Setpoint", 5, 7));
+				Assert.Equal(MessageType.NetSnd, type);
+				var answer = new NetSndItem();
+				answer.DeSerialize(_serializer, new MemoryStream(value));
+				Assert.Equal(0, answer.NetRcvPort.Hint);
+				Assert.Equal(7.0, schema.FunctionBlock.FindFBAddress(1).Current.Value.Value);
+
+				Assert.Equal(MessageType.IdleResponse, Exchange(MessageType.NetSnd, NetSnd("Setpoint", 0, 8)).Item1);
+				Assert.Equal(MessageType.IdleResponse, Exchange(MessageType.NetSnd, NetSnd("NoSuchPort", 0, 9)).Item1);
+			});
+		}
+
+		[Fact]
+		public void ConfigPackFromTheToolSetsAParameterAndFlashDataComesBack()
+		{
+			WithSchemaBehindTheGate(schema =>
+			{
+				FunctionBlockMfc fb = schema.FunctionBlock;
+				PortBaseMfc parameter = fb.FindFBAddress(1);
+				var pack = new ConfigPack(fb.Guid, schema.ControlSystemGuid);
+				pack.Enqueue(new ConfigItem(0, ConfigProperties.Value, schema.Serializer.Serialize(new DoubleN(42.5)), fb.Guid, 1, parameter.Current.ConID), DateTime.Now.Ticks);
+				var stream = new MemoryStream();
+				pack.Serialize(_serializer, stream);
+
+				var (type, value) = Exchange(MessageType.ConfigRequest, stream.ToArray());
+				Assert.Equal(MessageType.ConfigResponse, type);
+				Assert.Equal(new byte[] { 1 }, value);
+				Assert.True(RuntimeFixture.WaitFor(() => parameter.Current.Value.HasValue && parameter.Current.Value.Value == 42.5, 2000));
+
+				(type, value) = Exchange(MessageType.GetAllFlashDataRequest, new byte[0]);
+				Assert.Equal(MessageType.ConfigRequest, type);
+				ConfigPack flash = ConfigPack.Create(_serializer, new MemoryStream(value));
+				var item = (ConfigItem)flash.Peek(0);
+				var saved = new DoubleN();
+				saved.DeSerialize(_serializer, item.Value);
+				Assert.Equal(42.5, saved.Value);
+			});
 		}
 	}
 }

@@ -49,6 +49,7 @@ namespace Lorralor.Assemble.Model.Ports
 		Codesys = 61,
 		Enocean = 40,
 		Sms = 41,
-		MQTTIO = 42,
+		MBus = 42,
+		MQTTIO = 43,
 	}
 }

@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using MQTTnet;
+using MQTTnet.Formatter;
 using MQTTnet.Protocol;
 using Newtonsoft.Json.Linq;
 using Velvodor.MQTTBase;
@@ -415,7 +416,8 @@ namespace Velvodor.MQTTBase
             {
                 if (connectInfos.Connection.MqttClient != null)
                 {
-                    connectInfos.Connection.MqttClient.DisconnectAsync(new MqttClientDisconnectOptions() { Reason = MqttClientDisconnectOptionsReason.NormalDisconnection, ReasonString = "Client stopping!" }).Wait();
+                    // MQTT 3.1.1 (see StartConnection) carries no reason text.
+                    connectInfos.Connection.MqttClient.DisconnectAsync(new MqttClientDisconnectOptions() { Reason = MqttClientDisconnectOptionsReason.NormalDisconnection }).Wait();
                 }
                 if (connectInfos.Connection.MqttClient != null) connectInfos.Connection.MqttClient.Dispose();
             }
@@ -516,7 +518,8 @@ namespace Velvodor.MQTTBase
             }
 
             // HeartbeatDelay and ConnectTimeout are in seconds, for example 30 and 10 give a 30 s
-            // keep-alive and a 10 s communication timeout.
+            // keep-alive and a 10 s communication timeout. The protocol is MQTT 3.1.1, so a
+            // keep-alive of 0 stays off (a 5.0 broker may impose its own, which the client misses).
             var keepAlivePeriod = TimeSpan.FromSeconds(connectInfos.HeartbeatDelay);
             var timeout = TimeSpan.FromSeconds(connectInfos.ConnectTimeout);
 
@@ -540,13 +543,13 @@ namespace Velvodor.MQTTBase
                         if (certs != null) p.WithClientCertificates(certs);
                         p.WithSslProtocols(System.Security.Authentication.SslProtocols.Tls12).UseTls(true);
                     })
-                    .WithCleanSession(true).WithKeepAlivePeriod(keepAlivePeriod).WithTimeout(timeout).Build();
+                    .WithCleanSession(true).WithProtocolVersion(MqttProtocolVersion.V311).WithKeepAlivePeriod(keepAlivePeriod).WithTimeout(timeout).Build();
             }
             else
             {
                 mqttClientOptions = new MqttClientOptionsBuilder().WithEndPoint(new DnsEndPoint(connectInfos.BrokerUrl, connectInfos.Port, addressFamily)).WithTcpServer(delegate (MqttClientTcpOptions o) { o.BufferSize = 1024 * 2; o.AddressFamily = addressFamily; })
                     .WithCredentials(connectInfos.UserName, connectInfos.Password).WithClientId(connectInfos.ClientId + "_" + DateTime.UtcNow.ToString("yyMMdd_HHmmss"))
-                    .WithCleanSession(true).WithKeepAlivePeriod(keepAlivePeriod).WithTimeout(timeout).Build();
+                    .WithCleanSession(true).WithProtocolVersion(MqttProtocolVersion.V311).WithKeepAlivePeriod(keepAlivePeriod).WithTimeout(timeout).Build();
             }
 
             // Handlers are set before connecting, so events raised during the connect are not

@@ -22,7 +22,7 @@ namespace Tests.Start
 	/// The engineering-tool server on a loopback port with its data folder, wired to the licence,
 	/// network and clock handlers as Framework.Start wires them.
 	/// </summary>
-	public sealed class ServerFixture
+	public sealed class ServerFixture : IDisposable
 	{
 		public readonly string DataDir = Directory.CreateTempSubdirectory("start").FullName;
 		public readonly MemoryAppender Log = new MemoryAppender();
@@ -48,6 +48,11 @@ namespace Tests.Start
 			new Thread(server.Start) { IsBackground = true }.Start();
 			for (int i = 0; i < 50 && !CanConnect(); i++)
 				Thread.Sleep(100);
+		}
+
+		public void Dispose()
+		{
+			LogManager.GetRepository(typeof(LogMfc).Assembly).ResetConfiguration();
 		}
 
 		public string NetworkConfigFile => Path.Combine(DataDir, "Network", "config");

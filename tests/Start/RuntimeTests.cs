@@ -23,9 +23,10 @@ namespace Tests.Start
 {
 	/// <summary>
 	/// The runtime started in this process as the program starts it (FrameworkService.StartAsync),
-	/// its settings pointing at a temp data folder and a free loopback port.
+	/// its settings pointing at a temp data folder and a free loopback port; stopped afterwards
+	/// (Framework.Stop), so its worker leaves the schemas of later tests alone.
 	/// </summary>
-	public sealed class RuntimeFixture
+	public sealed class RuntimeFixture : IDisposable
 	{
 		public readonly string DataDir = Directory.CreateTempSubdirectory("start").FullName;
 		public readonly MemoryAppender Log = new MemoryAppender();
@@ -44,6 +45,12 @@ namespace Tests.Start
 
 			new FrameworkService().StartAsync();
 			WaitFor(CanConnect, 5000);
+		}
+
+		public void Dispose()
+		{
+			Framework.Stop("tests");
+			LogManager.GetRepository(typeof(LogMfc).Assembly).ResetConfiguration();
 		}
 
 		public int Port => Framework.ServerPort;

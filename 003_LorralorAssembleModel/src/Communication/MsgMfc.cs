@@ -90,19 +90,21 @@ namespace Lorralor.Assemble.Model.Communication
         private static MessageItem Send(object sender, ResultTypes type, SystemMessageId id, string text, Exception ex)
         {
             SchemaMfc schema = GlobalsMfc.Schema;
+            MessageItem item = null;
+            if (schema != null)
+            {
+                // The message names the port (and connector) it comes from, else the schema.
+                PortConnector connector = sender as PortConnector;
+                PortBaseMfc port = connector != null ? connector.Port : sender as PortBaseMfc;
+                FunctionBlockMfc fb = port != null ? port.FunctionBlock : sender as FunctionBlockMfc;
+                item = new MessageItem(type, fb != null ? fb.Guid : schema.ControlSystemGuid,
+                    port != null ? port.FBAddress : ushort.MaxValue, connector != null ? connector.ConID : byte.MaxValue,
+                    ushort.MaxValue, id, text, ex == null ? string.Empty : ex.StackTrace ?? string.Empty);
+                schema.Packs.SendMessage(item);
+            }
             if (schema == null || type != ResultTypes.TRACE || LogMfc.Trace2Debug)
                 LogMfc.Debug(type + " " + id + (sender == null ? string.Empty : " (" + sender + ")") + ": " + text
                     + (ex == null ? string.Empty : Environment.NewLine + ex.StackTrace));
-            if (schema == null)
-                return null;
-            // The message names the port (and connector) it comes from, else the schema.
-            PortConnector connector = sender as PortConnector;
-            PortBaseMfc port = connector != null ? connector.Port : sender as PortBaseMfc;
-            FunctionBlockMfc fb = port != null ? port.FunctionBlock : sender as FunctionBlockMfc;
-            var item = new MessageItem(type, fb != null ? fb.Guid : schema.ControlSystemGuid,
-                port != null ? port.FBAddress : ushort.MaxValue, connector != null ? connector.ConID : byte.MaxValue,
-                ushort.MaxValue, id, text, ex == null ? string.Empty : ex.StackTrace ?? string.Empty);
-            schema.Packs.SendMessage(item);
             return item;
         }
     }

@@ -73,7 +73,7 @@ namespace Tests.Schema
 
 		internal static SchemaMfc Load(byte[] data, ConfigPack pack)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
+			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { SimulateInterfaces = true };
 			schema.FunctionBlock = new FunctionBlockMfc(schema);
 			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
 			if (pack != null)
@@ -111,7 +111,6 @@ namespace Tests.Schema
 			string backupVolume = FlashMfc.BackupVolumeName;
 			FlashMfc.VolumeName = dataDir;
 			FlashMfc.BackupVolumeName = Path.Combine(dataDir, "Backup");
-			SchemaMfc.SimulateInterfaces = true;
 			try
 			{
 				byte[] file = BuildSchema();
@@ -160,7 +159,6 @@ namespace Tests.Schema
 			}
 			finally
 			{
-				SchemaMfc.SimulateInterfaces = false;
 				FlashMfc.VolumeName = volume;
 				FlashMfc.BackupVolumeName = backupVolume;
 				if (Directory.Exists(dataDir))

@@ -26,7 +26,6 @@ namespace Tests.Schema
 			string dataDir = Directory.CreateTempSubdirectory("schemamgr").FullName;
 			string oldVolume = FlashMfc.VolumeName;
 			FlashMfc.VolumeName = dataDir;
-			SchemaMfc.SimulateInterfaces = true;
 			LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
 			Framework.NetworkManager = network;
 			Framework.Server = new CommServerMFTCP(network);
@@ -37,6 +36,10 @@ namespace Tests.Schema
 				Assert.False(SchemaMgr.LoadSchemaFromFlash());
 				byte[] file = SchemaJobTests.BuildSchema();
 				Assert.True(SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue);
+				// The runtime's own driver can't reach a device here: the interfaces are simulated,
+				// as a restart of the interfaces (Framework) connects them again.
+				GlobalsMfc.Schema.SimulateInterfaces = true;
+				GlobalsMfc.Schema.InitializeAndConnectComPorts();
 				SchemaMgr.Start();
 				Assert.True(GlobalsMfc.Schema.IsRunning);
 				Assert.IsType<SimulatorComPort>(GlobalsMfc.Schema.ComPorts[0]);
@@ -53,7 +56,6 @@ namespace Tests.Schema
 			}
 			finally
 			{
-				SchemaMfc.SimulateInterfaces = false;
 				FlashMfc.VolumeName = oldVolume;
 				Directory.Delete(dataDir, true);
 			}

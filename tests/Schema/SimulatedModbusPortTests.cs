@@ -61,7 +61,6 @@ namespace Tests.Schema
 			}
 			schema.Dispose();
 
-			SchemaMfc.SimulateInterfaces = true;
 			SchemaMfc loaded = SchemaJobTests.Load(file, null);
 			try
 			{
@@ -77,7 +76,6 @@ namespace Tests.Schema
 			}
 			finally
 			{
-				SchemaMfc.SimulateInterfaces = false;
 				loaded.Dispose();
 			}
 		}

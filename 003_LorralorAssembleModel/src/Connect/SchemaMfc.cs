@@ -41,10 +41,10 @@ namespace Lorralor.Assemble.Model.Connect
 		public TimedCommandQueue CommandQueue;
 		public NetworkConfiguration LocalNetworkConfig;
 		/// <summary>
-		/// When set, every interface of a schema gets a SimulatorComPort (values kept in memory)
-		/// instead of its driver.
+		/// When set, every interface of the schema gets a SimulatorComPort (values kept in
+		/// memory) instead of its driver.
 		/// </summary>
-		public static bool SimulateInterfaces;
+		public bool SimulateInterfaces;
 		public ushort NextInterfaceId = 1;
 		public IComPortMfc ModbusSlave;
 

@@ -3,12 +3,14 @@ using System.Threading;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Ports;
 
 namespace Lorralor.Assemble.Model.Common
 {
 	/// <summary>
 	/// Worker of the logic queue: each connector that received a value is handed to its port's
-	/// ConnectorValueChanged, one at a time, while the schema runs.
+	/// ConnectorValueChanged, one at a time; connectors of a schema that is not running are
+	/// dropped.
 	/// </summary>
 	public class LogicProcessor
 	{
@@ -60,9 +62,14 @@ namespace Lorralor.Assemble.Model.Common
 					ready.WaitOne(1000);
 					continue;
 				}
+				PortBaseMfc port = connector.Port;
+				if (port == null || port.FunctionBlock == null || port.FunctionBlock.Schema == null || !port.FunctionBlock.Schema.IsRunning)
+				{
+					continue;
+				}
 				try
 				{
-					connector.Port.ConnectorValueChanged(connector);
+					port.ConnectorValueChanged(connector);
 				}
 				catch (Exception ex)
 				{

@@ -25,6 +25,7 @@ namespace Lorralor.Assemble.Model.Connect
 		private readonly TraceLockObject lockObject = new TraceLockObject("SchemaMfc");
 		private TimedCommandItem timedGetValueCommand;
 		private Communication.Bacnet.BacnetServer bacnetServer;
+		private static int runningSchemas;
 
 		public FunctionBlockMfc FunctionBlock;
 		public PortFactoryMfc PortFactory;
@@ -413,6 +414,10 @@ namespace Lorralor.Assemble.Model.Connect
 					InitializeAndConnectComPorts();
 				}
 				InitializeIndexComPorts();
+				if (!IsRunning)
+				{
+					Interlocked.Increment(ref runningSchemas);
+				}
 				IsRunning = true;
 				Processor.LogicQueue.Schema = this;
 				Processor.LogicProcessor.Start();
@@ -510,8 +515,12 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 			FunctionBlock.ForEachPort(port => port.SchemaStopping());
 			CommandQueue.Stop();
-			Processor.LogicProcessor.Stop();
-			Processor.LogicQueue.Clear();
+			// The logic processor is the process's: it stops with the last running schema.
+			if (Interlocked.Decrement(ref runningSchemas) == 0)
+			{
+				Processor.LogicProcessor.Stop();
+				Processor.LogicQueue.Clear();
+			}
 		}
 
 		/// <summary>Receivers of values sent over the network (NetSnd).</summary>

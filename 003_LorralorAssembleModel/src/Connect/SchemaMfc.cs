@@ -25,6 +25,7 @@ namespace Lorralor.Assemble.Model.Connect
 		private readonly TraceLockObject lockObject = new TraceLockObject("SchemaMfc");
 		private TimedCommandItem timedGetValueCommand;
 		private Communication.Bacnet.BacnetServer bacnetServer;
+		private static int runningSchemas;
 
 		public FunctionBlockMfc FunctionBlock;
 		public PortFactoryMfc PortFactory;
@@ -41,10 +42,10 @@ namespace Lorralor.Assemble.Model.Connect
 		public TimedCommandQueue CommandQueue;
 		public NetworkConfiguration LocalNetworkConfig;
 		/// <summary>
-		/// When set, every interface of a schema gets a SimulatorComPort (values kept in memory)
-		/// instead of its driver.
+		/// When set, every interface of the schema gets a SimulatorComPort (values kept in
+		/// memory) instead of its driver.
 		/// </summary>
-		public static bool SimulateInterfaces;
+		public bool SimulateInterfaces;
 		public ushort NextInterfaceId = 1;
 		public IComPortMfc ModbusSlave;
 
@@ -413,6 +414,10 @@ namespace Lorralor.Assemble.Model.Connect
 					InitializeAndConnectComPorts();
 				}
 				InitializeIndexComPorts();
+				if (!IsRunning)
+				{
+					Interlocked.Increment(ref runningSchemas);
+				}
 				IsRunning = true;
 				Processor.LogicQueue.Schema = this;
 				Processor.LogicProcessor.Start();
@@ -510,8 +515,12 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 			FunctionBlock.ForEachPort(port => port.SchemaStopping());
 			CommandQueue.Stop();
-			Processor.LogicProcessor.Stop();
-			Processor.LogicQueue.Clear();
+			// The logic processor is the process's: it stops with the last running schema.
+			if (Interlocked.Decrement(ref runningSchemas) == 0)
+			{
+				Processor.LogicProcessor.Stop();
+				Processor.LogicQueue.Clear();
+			}
 		}
 
 		/// <summary>Receivers of values sent over the network (NetSnd).</summary>

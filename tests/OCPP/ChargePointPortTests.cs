@@ -25,8 +25,39 @@ namespace Tests.OCPP
     /// connects to ws://127.0.0.1:3002/ocpp/ID.
     /// </summary>
     [Collection("OCPP")]
-    public class ChargePointPortTests
+    public class ChargePointPortTests : IClassFixture<ChargePointPortTests.CentralSystemPort>
     {
+        /// <summary>
+        /// The port's central system always listens on 3002: test runs of other checkouts on this
+        /// machine take turns through a lock file.
+        /// </summary>
+        public sealed class CentralSystemPort : IDisposable
+        {
+            private readonly FileStream _lock;
+
+            public CentralSystemPort()
+            {
+                string path = Path.Combine(Path.GetTempPath(), "ocpp-central-system-3002.lock");
+                DateTime end = DateTime.UtcNow.AddMinutes(3);
+                while (_lock == null)
+                {
+                    try
+                    {
+                        _lock = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    }
+                    catch (IOException) when (DateTime.UtcNow < end)
+                    {
+                        Thread.Sleep(200);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                _lock.Dispose();
+            }
+        }
+
         private const ushort ChargePointAddress = 1;
         private const ushort VehicleAddress = 2;
         // Connector IDs of ChargePointPortMfc and VehiclePortMfc.
@@ -196,11 +227,9 @@ namespace Tests.OCPP
                 ChargePointPortData record = null;
                 WaitFor(() => (record = Records<ChargePointPortData>(schema, ConfigProperties.ChargePointData).LastOrDefault(r => r.DataType == ChargePointDataType.Authorize && r.CardNumber == "TAG1")) != null, "authorize record", 12);
                 Assert.Equal(id, record.Name);
-                // The server's answer: the record's dialog number on AuthorizeConnector, handed to
-                // the port as the logic processor does.
-                PortConnector answer = C(port, AuthorizeConnector);
-                answer.Value = record.ConnectorId;
-                port.ConnectorValueChanged(answer);
+                // The server's answer: the record's dialog number on AuthorizeConnector, as its
+                // config pack sets it.
+                C(port, AuthorizeConnector).SetValueFromFlash(record.ConnectorId, DateTime.Now.Ticks);
                 WaitFor(() => authorized == 1, "server accepted the tag");
                 Assert.Equal("TAG1", client.AuthorizedIdTag);
 
@@ -239,9 +268,7 @@ namespace Tests.OCPP
                 C(port, ChargingOnOff).Value = 0;
                 WaitFor(() => stopped == 1, "remote stop");
 
-                PortConnector reset = C(port, TriggerReset);
-                reset.Value = 1;
-                port.ConnectorValueChanged(reset);
+                C(port, TriggerReset).SetValueFromFlash(1, DateTime.Now.Ticks);
                 WaitFor(() => client.Reset == 1, "soft reset");
             }
             finally

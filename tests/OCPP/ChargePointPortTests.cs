@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.OCPP;
@@ -12,6 +13,7 @@ using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Database;
 using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkService;
 using Velvodor.OCPP16;
 using Velvodor.OCPP16.CLIENT;
 using Velvodor.OCPP16.Enums;
@@ -81,7 +83,7 @@ namespace Tests.OCPP
 
         private static byte[] BuildSchema(string chargePointId, bool ocpp, bool online)
         {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { VersionNumber = 36, IsOnline = online };
+            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { VersionNumber = 36, IsOnline = online, ClientHostname = "127.0.0.1", ClientPort = 9 };
             schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
             schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Charging" };
             CommunicationInterface ocppInterface = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.OCPP };
@@ -103,28 +105,34 @@ namespace Tests.OCPP
             }
         }
 
-        // As SchemaMgr.LoadSchema and SchemaMgr.Start do it (behind the licence gate).
+        private static string _volumeName;
+
+        // Loaded and started by SchemaMgr as the runtime does, behind its licence gate; the
+        // online server it names is a closed port on this machine.
         private static SchemaMfc LoadAndStart(byte[] file)
         {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            GlobalsMfc.Schema = schema;
-            schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
-            using (MemoryStream stream = new MemoryStream(file))
-            {
-                schema.DeSerialize(new SerializeMfc(true), stream);
-            }
-            schema.Start();
-            Assert.True(schema.IsRunning);
-            return schema;
+            string dataDir = Directory.CreateTempSubdirectory("chargepoint").FullName;
+            _volumeName = FlashMfc.VolumeName;
+            FlashMfc.VolumeName = dataDir;
+            LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
+            Framework.NetworkManager = network;
+            Framework.Server = new CommServerMFTCP(network);
+            Framework.PDC = new ProcessDataOnline("test");
+            Framework.Client = new CommClientMfc(Framework.PDC, network);
+            Assert.True(SchemaMgr.LoadSchema(file, null).CanContinue);
+            SchemaMgr.Start();
+            Assert.True(GlobalsMfc.Schema.IsRunning);
+            return GlobalsMfc.Schema;
         }
 
         private static void Stop(SchemaMfc schema, OCPP_ConnectorICLIENT client)
         {
             client?.SchemaStopping();
-            schema.Stop();
+            SchemaMgr.Stop();
             schema.Dispose();
             GlobalsMfc.Schema = null;
+            Directory.Delete(FlashMfc.VolumeName, true);
+            FlashMfc.VolumeName = _volumeName;
         }
 
         private static OCPP_ConnectorICLIENT StartChargePoint(string chargePointId)

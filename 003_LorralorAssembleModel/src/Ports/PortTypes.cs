@@ -50,5 +50,6 @@ namespace Lorralor.Assemble.Model.Ports
 		Enocean = 40,
 		Sms = 41,
 		MBus = 42,
+		MQTTIO = 43,
 	}
 }

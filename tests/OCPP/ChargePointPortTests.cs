@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.OCPP;
@@ -12,6 +13,7 @@ using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Database;
 using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkService;
 using Velvodor.OCPP16;
 using Velvodor.OCPP16.CLIENT;
 using Velvodor.OCPP16.Enums;
@@ -25,8 +27,39 @@ namespace Tests.OCPP
     /// connects to ws://127.0.0.1:3002/ocpp/ID.
     /// </summary>
     [Collection("OCPP")]
-    public class ChargePointPortTests
+    public class ChargePointPortTests : IClassFixture<ChargePointPortTests.CentralSystemPort>
     {
+        /// <summary>
+        /// The port's central system always listens on 3002: test runs of other checkouts on this
+        /// machine take turns through a lock file.
+        /// </summary>
+        public sealed class CentralSystemPort : IDisposable
+        {
+            private readonly FileStream _lock;
+
+            public CentralSystemPort()
+            {
+                string path = Path.Combine(Path.GetTempPath(), "ocpp-central-system-3002.lock");
+                DateTime end = DateTime.UtcNow.AddMinutes(3);
+                while (_lock == null)
+                {
+                    try
+                    {
+                        _lock = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    }
+                    catch (IOException) when (DateTime.UtcNow < end)
+                    {
+                        Thread.Sleep(200);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                _lock.Dispose();
+            }
+        }
+
         private const ushort ChargePointAddress = 1;
         private const ushort VehicleAddress = 2;
         // Connector IDs of ChargePointPortMfc and VehiclePortMfc.
@@ -50,7 +83,7 @@ namespace Tests.OCPP
 
         private static byte[] BuildSchema(string chargePointId, bool ocpp, bool online)
         {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { VersionNumber = 36, IsOnline = online };
+            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { VersionNumber = 36, IsOnline = online, ClientHostname = "127.0.0.1", ClientPort = 9 };
             schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
             schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Charging" };
             CommunicationInterface ocppInterface = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.OCPP };
@@ -72,28 +105,34 @@ namespace Tests.OCPP
             }
         }
 
-        // As SchemaMgr.LoadSchema and SchemaMgr.Start do it (behind the licence gate).
+        private static string _volumeName;
+
+        // Loaded and started by SchemaMgr as the runtime does, behind its licence gate; the
+        // online server it names is a closed port on this machine.
         private static SchemaMfc LoadAndStart(byte[] file)
         {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            GlobalsMfc.Schema = schema;
-            schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
-            using (MemoryStream stream = new MemoryStream(file))
-            {
-                schema.DeSerialize(new SerializeMfc(true), stream);
-            }
-            schema.Start();
-            Assert.True(schema.IsRunning);
-            return schema;
+            string dataDir = Directory.CreateTempSubdirectory("chargepoint").FullName;
+            _volumeName = FlashMfc.VolumeName;
+            FlashMfc.VolumeName = dataDir;
+            LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
+            Framework.NetworkManager = network;
+            Framework.Server = new CommServerMFTCP(network);
+            Framework.PDC = new ProcessDataOnline("test");
+            Framework.Client = new CommClientMfc(Framework.PDC, network);
+            Assert.True(SchemaMgr.LoadSchema(file, null).CanContinue);
+            SchemaMgr.Start();
+            Assert.True(GlobalsMfc.Schema.IsRunning);
+            return GlobalsMfc.Schema;
         }
 
         private static void Stop(SchemaMfc schema, OCPP_ConnectorICLIENT client)
         {
             client?.SchemaStopping();
-            schema.Stop();
+            SchemaMgr.Stop();
             schema.Dispose();
             GlobalsMfc.Schema = null;
+            Directory.Delete(FlashMfc.VolumeName, true);
+            FlashMfc.VolumeName = _volumeName;
         }
 
         private static OCPP_ConnectorICLIENT StartChargePoint(string chargePointId)
@@ -196,11 +235,9 @@ namespace Tests.OCPP
                 ChargePointPortData record = null;
                 WaitFor(() => (record = Records<ChargePointPortData>(schema, ConfigProperties.ChargePointData).LastOrDefault(r => r.DataType == ChargePointDataType.Authorize && r.CardNumber == "TAG1")) != null, "authorize record", 12);
                 Assert.Equal(id, record.Name);
-                // The server's answer: the record's dialog number on AuthorizeConnector, handed to
-                // the port as the logic processor does.
-                PortConnector answer = C(port, AuthorizeConnector);
-                answer.Value = record.ConnectorId;
-                port.ConnectorValueChanged(answer);
+                // The server's answer: the record's dialog number on AuthorizeConnector, as its
+                // config pack sets it.
+                C(port, AuthorizeConnector).SetValueFromFlash(record.ConnectorId, DateTime.Now.Ticks);
                 WaitFor(() => authorized == 1, "server accepted the tag");
                 Assert.Equal("TAG1", client.AuthorizedIdTag);
 
@@ -239,9 +276,7 @@ namespace Tests.OCPP
                 C(port, ChargingOnOff).Value = 0;
                 WaitFor(() => stopped == 1, "remote stop");
 
-                PortConnector reset = C(port, TriggerReset);
-                reset.Value = 1;
-                port.ConnectorValueChanged(reset);
+                C(port, TriggerReset).SetValueFromFlash(1, DateTime.Now.Ticks);
                 WaitFor(() => client.Reset == 1, "soft reset");
             }
             finally

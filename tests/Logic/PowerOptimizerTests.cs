@@ -16,11 +16,13 @@ namespace Tests.Logic
 	{
 		private static void Save(string file, string device, string unit, Func<int, double> value)
 		{
-			DateTime day = DateTime.UtcNow.Date;
+			// The plan starts at the current hour, so the timetable does too.
+			DateTime now = DateTime.UtcNow;
+			DateTime hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
 			Timetable table = new Timetable { Device = device, Unit = unit, Schedules = new List<Schedule>() };
 			for (int i = 0; i < 48; i++)
 			{
-				table.Schedules.Add(new Schedule { Timestamp = day.AddHours(i), Value = value(i) });
+				table.Schedules.Add(new Schedule { Timestamp = hour.AddHours(i), Value = value(i) });
 			}
 			Assert.True(TimetableManager.SaveTimetable(table, new StringBuilder(), file, null, false));
 		}
@@ -44,7 +46,7 @@ namespace Tests.Logic
 				fb.Schema.Connect(prices.Current, optimizer.FindConnector((byte)C.ENTSOEPricesLink));
 			}))
 			{
-				// Cheap nights (before noon UTC), dear afternoons; 1 kWh of demand each hour.
+				// Cheap for the next 12 hours, dear for the 12 after; 1 kWh of demand each hour.
 				Save(TimetableManager.GetTimetableFilename("ENTSOE", "10YAT-APG------L1.PT60M", "setPrice"), "10YAT-APG------L1", "EUR/MWh", i => i % 24 < 12 ? 50 : 300);
 				Save(TimetableManager.GetTimetableFilename("house-demand"), "house", "kWh", i => 1);
 				s.Schema.SchemaTimeZone = TimeZoneInfo.Utc;

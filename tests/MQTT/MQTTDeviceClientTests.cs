@@ -68,11 +68,12 @@ namespace Tests.MQTT
         {
             var conOut = Start(new MQTTConOut { OutputProperties = new Dictionary<string, IMQTTIOItem> { ["x"] = new TestItem("x", "42"), ["s"] = new TestItem("s", "\"on\"") } }, "site/conout", "d8");
             conOut.SendAllItems();
-            var msg = JObject.Parse(broker.WaitFor(t => t == "site/conout/d8").Payload);
+            // Dates stay text, so the time is checked as written, not as re-formatted by the reader.
+            var msg = Newtonsoft.Json.JsonConvert.DeserializeObject<JObject>(broker.WaitFor(t => t == "site/conout/d8").Payload, new Newtonsoft.Json.JsonSerializerSettings { DateParseHandling = Newtonsoft.Json.DateParseHandling.None });
             Assert.Equal("d8", (string)msg["device"]);
             Assert.Equal(42, (int)msg["x"]);
             Assert.Equal("on", (string)msg["s"]);
-            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}Z$", msg["time"].ToString(Newtonsoft.Json.Formatting.None).Trim('"'));
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\.\d{3}Z$", (string)msg["time"]);
         }
 
         [Fact]

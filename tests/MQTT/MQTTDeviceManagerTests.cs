@@ -72,7 +72,8 @@ namespace Tests.MQTT
                 broker.StopServer();
                 Assert.True(MqttTestBroker.Until(() => !ci.IsConnected));
                 Assert.False(ara.IsConnected);
-                Assert.False(ara.Subscribed);
+                // The client's Disconnected event, which drops the subscriptions, runs after its state turned.
+                Assert.True(MqttTestBroker.Until(() => !ara.Subscribed));
 
                 broker.StartServer();
                 Tick(true);

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
@@ -135,8 +137,20 @@ namespace Tests.OCPP
             FlashMfc.VolumeName = _volumeName;
         }
 
+        // The port opens 3002 on the schema's threads; a charge point that finds it closed retries
+        // only after 60 s, so it starts once the central system listens.
+        private static bool CentralSystemListens()
+        {
+            using (TcpClient probe = new TcpClient())
+            {
+                try { probe.Connect(IPAddress.Loopback, 3002); return true; }
+                catch (SocketException) { return false; }
+            }
+        }
+
         private static OCPP_ConnectorICLIENT StartChargePoint(string chargePointId)
         {
+            WaitFor(CentralSystemListens, "the central system on 3002");
             OCPP_ConnectorICLIENT client = new OCPP_ConnectorICLIENT(OCPP_ProcessorBase.GetOCPP_WssClient_FromAssembly) { ServerHostPath = "ws://127.0.0.1:3002/ocpp", ChargePointID = chargePointId, ConnectorID = 1, Vendor = "Velvodor", Model = "Test" };
             client.SchemaStarted();
             WaitFor(() => client.ServerIsConnected, "boot at the charge point port");

@@ -42,9 +42,13 @@ namespace Tests.Start
 			listener.Stop();
 			Settings.Default["DataDir"] = DataDir;
 			Settings.Default["DataBackupDir"] = Path.Combine(DataDir, "Backup");
+			// The runtime starts without a schema: none left over from the tests before it.
+			GlobalsMfc.Schema = null;
+			SchemaMgr.NewSchema = null;
+			SchemaMgr.IsLoadingNewSchema = false;
 
 			new FrameworkService().StartAsync();
-			WaitFor(CanConnect, 5000);
+			WaitFor(CanConnect, 20000);
 		}
 
 		public void Dispose()

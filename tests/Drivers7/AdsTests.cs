@@ -36,7 +36,7 @@ namespace Tests.Drivers7
                 plc.Images[0xF020] = new byte[16];
                 plc.Images[0xF020][4 + 1] = 215; // RTD channel 1: status byte, then 21.5 degrees in tenths
                 plc.Images[0xF030] = new byte[2060];
-                SchemaMfc schema = Drivers7Schema.NewSchema();
+                SchemaMfc schema = TestSchema.New();
                 CommunicationInterface ads = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Beckhoff };
                 ads.AddOrUpdateSetting(InterfaceSettingIndex.ID, "127.0.0.2.1.1");
                 ads.AddOrUpdateSetting(InterfaceSettingIndex.Port, 851);
@@ -53,12 +53,12 @@ namespace Tests.Drivers7
                 ParameterPortMfc setpoint = new ParameterPortMfc(schema.FunctionBlock, 4) { Name = "Setpoint" };
                 schema.FunctionBlock.AddPort(setpoint);
                 schema.Connect(setpoint.Current, valve.Current);
-                schema = Drivers7Schema.SaveLoadStart(schema);
-                try
+                using (TestSchema run = new TestSchema(schema).Start())
                 {
+                    schema = run.Schema;
                     PortBaseMfc flow = schema.FunctionBlock.FindFBAddress(1);
                     Assert.IsType<BeckhoffADSComPort>(((BasicPortBaseMfc)flow).Modul.ComPort);
-                    Assert.True(Drivers7Schema.WaitFor(() => flow.Current.Value.HasValue, 4000));
+                    Assert.True(TestSchema.WaitFor(() => flow.Current.Value.HasValue, 4000));
                     Assert.Equal(21.5, flow.Current.Value.Value, 3);
                     // A sensor input without sensor type is refused as a configuration error.
                     Assert.Equal(NullReasons.ConfigError, schema.FunctionBlock.FindFBAddress(2).Current.NullReason);
@@ -67,12 +67,7 @@ namespace Tests.Drivers7
                     schema.FunctionBlock.FindFBAddress(4).Current.Value = 50;
                     short expected = (short)((50 - valve.Current.Min) * 32767 / (valve.Current.Max - valve.Current.Min));
                     Assert.NotEqual(0, expected);
-                    Assert.True(Drivers7Schema.WaitFor(() => { lock (plc.Images) return BitConverter.ToInt16(plc.Images[0xF030], 2052 + 1) == expected; }, 3000));
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.Dispose();
+                    Assert.True(TestSchema.WaitFor(() => { lock (plc.Images) return BitConverter.ToInt16(plc.Images[0xF030], 2052 + 1) == expected; }, 3000));
                 }
             }
         }

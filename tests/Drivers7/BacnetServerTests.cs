@@ -30,14 +30,14 @@ namespace Tests.Drivers7
         [Fact]
         public void SchemaWithDeviceIdServesItsPortsAsBacnetObjects()
         {
-            SchemaMfc schema = Drivers7Schema.NewSchema();
+            SchemaMfc schema = TestSchema.New();
             schema.BacnetDeviceId = 1234;
             ParameterPortMfc setpoint = new ParameterPortMfc(schema.FunctionBlock, 1) { Name = "Setpoint", VisibleBacnet = true };
             setpoint.Current.Value = 21.5;
             schema.FunctionBlock.AddPort(setpoint);
-            schema = Drivers7Schema.SaveLoadStart(schema);
-            try
+            using (TestSchema run = new TestSchema(schema).Start())
             {
+                schema = run.Schema;
                 setpoint = (ParameterPortMfc)schema.FunctionBlock.FindFBAddress(1);
                 // The parameter is Analog Value 1 of device 1234; there is no Analog Value 2.
                 Assert.Equal(21.5, Bacnet.ReadPresentValue(2, 1));
@@ -46,12 +46,7 @@ namespace Tests.Drivers7
                 Assert.Equal(7.0, Bacnet.ReadPresentValue(2, 1));
 
                 Write(33);
-                Assert.True(Drivers7Schema.WaitFor(() => setpoint.Current.Value.Value == 33, 3000));
-            }
-            finally
-            {
-                schema.Stop();
-                schema.Dispose();
+                Assert.True(TestSchema.WaitFor(() => setpoint.Current.Value.Value == 33, 3000));
             }
         }
     }

@@ -18,9 +18,9 @@ namespace Tests.Drivers7
         /// A BACnet/IP interface with the device 127.0.0.2:47809 (module address and Custom1); one
         /// BACnet port with AI 1, AO 2 (priority 8, fed by a parameter), BI 3 and AI 99 (unknown).
         /// </summary>
-        private static SchemaMfc StartSchema()
+        private static TestSchema StartSchema()
         {
-            SchemaMfc schema = Drivers7Schema.NewSchema();
+            SchemaMfc schema = TestSchema.New();
             CommunicationInterface bacnet = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.BacnetIP };
             bacnet.AddOrUpdateSetting(InterfaceSettingIndex.ID, "1");
             schema.Interfaces.Add(bacnet);
@@ -47,7 +47,7 @@ namespace Tests.Drivers7
             ParameterPortMfc setpoint = new ParameterPortMfc(fb, 2) { Name = "Setpoint" };
             fb.AddPort(setpoint);
             schema.Connect(setpoint.Current, port.FindConnector(33));
-            return Drivers7Schema.SaveLoadStart(schema);
+            return new TestSchema(schema).Start();
         }
 
         [Fact]
@@ -58,28 +58,23 @@ namespace Tests.Drivers7
                 peer.Objects[(0, 1)] = 21.5f;
                 peer.Objects[(1, 2)] = 0;
                 peer.Objects[(3, 3)] = 1;
-                SchemaMfc schema = StartSchema();
-                try
+                using (TestSchema run = StartSchema())
                 {
+                    SchemaMfc schema = run.Schema;
                     BacnetPortMfc port = (BacnetPortMfc)schema.FunctionBlock.FindFBAddress(1);
                     Assert.IsType<BacnetComPort>(port.Modul.ComPort);
-                    Assert.True(Drivers7Schema.WaitFor(() => port.Current.Value.HasValue, 3000));
+                    Assert.True(TestSchema.WaitFor(() => port.Current.Value.HasValue, 3000));
                     Assert.Equal(21.5, port.Current.Value.Value, 3);
-                    Assert.True(Drivers7Schema.WaitFor(() => port.FindConnector(34).Value.HasValue, 3000));
+                    Assert.True(TestSchema.WaitFor(() => port.FindConnector(34).Value.HasValue, 3000));
                     Assert.Equal(100.0, port.FindConnector(34).Value.Value);
 
                     schema.FunctionBlock.FindFBAddress(2).Current.Value = 55;
-                    Assert.True(Drivers7Schema.WaitFor(() => peer.Writes.Count > 0, 3000));
+                    Assert.True(TestSchema.WaitFor(() => peer.Writes.Count > 0, 3000));
                     Assert.Equal((1u, 2u, 55f, 8), peer.Writes.Last());
 
                     // AI 99 is not on the device: the read is refused with the device's error.
                     ResultInfo result = port.Modul.ComPort.GetPortValue(port, port.FindConnector(35));
                     Assert.Equal(SystemMessageId.ComPortCommandError, result.MessageID);
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.Dispose();
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace Tests.Drivers7
             byte[] data = BitConverter.GetBytes(0f).Concat(BitConverter.GetBytes((short)215)).Concat(new byte[] { 1 }).ToArray();
             using (CodesysPeer plc = new CodesysPeer(5, 3, data))
             {
-                SchemaMfc schema = Drivers7Schema.NewSchema();
+                SchemaMfc schema = TestSchema.New();
                 CommunicationInterface codesys = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Codesys };
                 codesys.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.2");
                 schema.Interfaces.Add(codesys);
@@ -46,28 +46,23 @@ namespace Tests.Drivers7
                 ParameterPortMfc setpoint = new ParameterPortMfc(schema.FunctionBlock, 2) { Name = "Setpoint" };
                 schema.FunctionBlock.AddPort(setpoint);
                 schema.Connect(setpoint.Current, port.FindConnector(32));
-                schema = Drivers7Schema.SaveLoadStart(schema);
-                try
+                using (TestSchema run = new TestSchema(schema).Start())
                 {
+                    schema = run.Schema;
                     port = (CodesysPortMfc)schema.FunctionBlock.FindFBAddress(1);
                     Assert.IsType<CodesysComPort>(port.Modul.ComPort);
                     // The driver also hears its own telegram (sent before the first read, with 0s).
-                    Assert.True(Drivers7Schema.WaitFor(() => port.MultiInputs[1].Value.HasValue && port.MultiInputs[1].Value.Value == 21.5, 5000));
+                    Assert.True(TestSchema.WaitFor(() => port.MultiInputs[1].Value.HasValue && port.MultiInputs[1].Value.Value == 21.5, 5000));
                     Assert.Equal(100.0, port.MultiInputs[2].Value.Value);
 
                     schema.FunctionBlock.FindFBAddress(2).Current.Value = 2.5;
                     Func<byte[]> sent = () => { lock (plc.Received) return plc.Received.LastOrDefault(t => t.Length == 27 && t[8] == 5 && BitConverter.ToSingle(t, 20) == 25f); };
-                    Assert.True(Drivers7Schema.WaitFor(() => sent() != null, 3000));
+                    Assert.True(TestSchema.WaitFor(() => sent() != null, 3000));
                     byte[] t = sent();
                     Assert.Equal(new byte[] { 0x00, 0x2D, 0x53, 0x33 }, t.Take(4));
                     Assert.Equal(3, BitConverter.ToUInt16(t, 12));
                     Assert.Equal(27, BitConverter.ToUInt16(t, 14));
                     Assert.Equal(215, BitConverter.ToInt16(t, 24));
-                }
-                finally
-                {
-                    schema.Stop();
-                    schema.Dispose();
                 }
             }
         }

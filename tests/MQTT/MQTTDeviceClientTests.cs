@@ -24,7 +24,7 @@ namespace Tests.MQTT
             devices.Add(device);
             return MqttTestBroker.Start(device, ci, topic, id);
         }
-        private static void Until(Func<bool> condition) => Assert.True(MqttTestBroker.Until(condition));
+        private static void Until(Func<bool> condition) => Assert.True(TestSchema.WaitFor(condition, 3000));
 
         public void Dispose()
         {

@@ -38,7 +38,7 @@ namespace Tests.MQTT
                 // the minute round publishes the state again
                 int before = broker.Seen.Count;
                 Tick(true);
-                Assert.True(MqttTestBroker.Until(() => broker.Seen.Count > before));
+                Assert.True(TestSchema.WaitFor(() => broker.Seen.Count > before, 3000));
             }
             finally { ara.Dispose(); }
         }
@@ -70,16 +70,16 @@ namespace Tests.MQTT
             try
             {
                 broker.StopServer();
-                Assert.True(MqttTestBroker.Until(() => !ci.IsConnected));
+                Assert.True(TestSchema.WaitFor(() => !ci.IsConnected, 3000));
                 Assert.False(ara.IsConnected);
                 // The client's Disconnected event, which drops the subscriptions, runs after its state turned.
-                Assert.True(MqttTestBroker.Until(() => !ara.Subscribed));
+                Assert.True(TestSchema.WaitFor(() => !ara.Subscribed, 3000));
 
                 broker.StartServer();
                 Tick(true);
-                Assert.True(MqttTestBroker.Until(() => ci.IsConnected && ara.Subscribed));
+                Assert.True(TestSchema.WaitFor(() => ci.IsConnected && ara.Subscribed, 3000));
                 broker.Publish("site/ara2", "{\"timestamp\":\"2025-03-01T10:00:00Z\",\"stationId\":\"st2\",\"data\":[{\"unit\":\"m3\",\"id\":1,\"value\":3.5}]}");
-                Assert.True(MqttTestBroker.Until(() => ara.Root != null));
+                Assert.True(TestSchema.WaitFor(() => ara.Root != null, 3000));
                 Assert.True(ara.IsConnected);
             }
             finally { ara.Dispose(); }

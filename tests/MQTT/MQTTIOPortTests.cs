@@ -18,7 +18,7 @@ namespace Tests.MQTT
 		// Connectors: temp 32, pair 33 and 34, on 35, level 36, plan 37
 		private const ushort Port = 7;
 
-		private static void Until(Func<bool> condition) => Assert.True(MqttTestBroker.Until(condition, 4000));
+		private static void Until(Func<bool> condition) => Assert.True(TestSchema.WaitFor(condition, 4000));
 
 		private static MQTTIOPortConfigItem Item(string name, MQTTIODataTypes type, bool input, ushort count = 1, double min = 0, double max = 1000)
 		{
@@ -51,7 +51,7 @@ namespace Tests.MQTT
 				};
 				port.LoadMQTTConfig(config);
 			});
-			Assert.True(MqttTestBroker.Until(() => Processor.LogicQueue.Count == 0, 4000));
+			Assert.True(TestSchema.WaitFor(() => Processor.LogicQueue.Count == 0, 4000));
 			System.Threading.Thread.Sleep(300);
 			return schema;
 		}

@@ -22,7 +22,7 @@ namespace Tests.MQTT
 		private const byte Current = 1, StatusInfo = 12, Voltage1 = 15, Current2 = 19, Current3 = 20, ActivePowerTotal = 22, ReactivePowerTotal = 24,
 			ActivePower1 = 25, PowerFactor2 = 35, ActivePowerInput = 40, ActiveEnergyInput = 41, TemperatureC = 54, OutputStatus = 55, OutputRequest = 56;
 
-		private static void Until(Func<bool> condition) => Assert.True(MqttTestBroker.Until(condition, 4000));
+		private static void Until(Func<bool> condition) => Assert.True(TestSchema.WaitFor(condition, 4000));
 
 		private static MqttSchema PlugSchema(MqttTestBroker broker)
 		{

@@ -1,13 +1,10 @@
 using System;
-using System.IO;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
-using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
-using Lorralor.Assemble.MonoServer.FrameworkService;
 using Xunit;
 
 namespace Tests.MQTT
@@ -18,13 +15,11 @@ namespace Tests.MQTT
 	/// </summary>
 	public sealed class MqttSchema : IDisposable
 	{
-		private readonly string dataDir = Directory.CreateTempSubdirectory("mqtt-schema").FullName;
-		private readonly string oldVolume = FlashMfc.VolumeName;
+		private readonly TestSchema run;
 
 		public MqttSchema(MqttTestBroker broker, Action<FunctionBlockMfc, AnyModulMfc> addPorts, Action<CommunicationInterface> settings = null)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			SchemaMfc schema = TestSchema.New();
 			CommunicationInterface mqtt = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.MQTT };
 			mqtt.AddOrUpdateSetting(InterfaceSettingIndex.ID, "ctl");
 			mqtt.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
@@ -34,22 +29,7 @@ namespace Tests.MQTT
 			AnyModulMfc modul = new AnyModulMfc(mqtt, 1, 0);
 			schema.AddModul(modul);
 			addPorts(schema.FunctionBlock, modul);
-			byte[] file;
-			using (MemoryStream stream = new MemoryStream())
-			{
-				schema.Serialize(schema.Serializer, stream);
-				file = stream.ToArray();
-			}
-			schema.Dispose();
-
-			FlashMfc.VolumeName = dataDir;
-			LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
-			Framework.NetworkManager = network;
-			Framework.Server = new CommServerMFTCP(network);
-			Framework.PDC = new ProcessDataOnline("test");
-			Framework.Client = new CommClientMfc(Framework.PDC, network);
-			Assert.True(SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue);
-			SchemaMgr.Start();
+			run = new TestSchema(schema).Start();
 		}
 
 		/// <summary>
@@ -58,9 +38,9 @@ namespace Tests.MQTT
 		/// </summary>
 		public void WaitSubscribed(params ushort[] ports)
 		{
-			Assert.True(MqttTestBroker.Until(() => Processor.LogicQueue.Count == 0, 4000));
+			Assert.True(TestSchema.WaitFor(() => Processor.LogicQueue.Count == 0, 4000));
 			System.Threading.Thread.Sleep(300);
-			Assert.True(MqttTestBroker.Until(() => Array.TrueForAll(ports, p => Value(p, 10) > 0), 4000), "ports subscribed");
+			Assert.True(TestSchema.WaitFor(() => Array.TrueForAll(ports, p => Value(p, 10) > 0), 4000), "ports subscribed");
 		}
 
 		public static T Add<T>(T port, AnyModulMfc modul, byte configType, string topic, string deviceId) where T : BasicPortBaseMfc
@@ -81,11 +61,11 @@ namespace Tests.MQTT
 			return port;
 		}
 
-		public string DataDir => dataDir;
+		public string DataDir => run.DataDir;
 
 		public PortConnector Connector(ushort port, byte conID)
 		{
-			return GlobalsMfc.Schema.FunctionBlock.FindFBAddress(port).FindConnector(conID);
+			return run.Schema.FunctionBlock.FindFBAddress(port).FindConnector(conID);
 		}
 
 		public double Value(ushort port, byte conID)
@@ -96,11 +76,7 @@ namespace Tests.MQTT
 
 		public void Dispose()
 		{
-			SchemaMgr.Stop();
-			GlobalsMfc.Schema.Dispose();
-			GlobalsMfc.Schema = null;
-			FlashMfc.VolumeName = oldVolume;
-			Directory.Delete(dataDir, true);
+			run.Dispose();
 		}
 	}
 }

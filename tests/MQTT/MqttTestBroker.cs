@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using MQTTnet;
 using MQTTnet.Server;
@@ -52,7 +51,7 @@ namespace Tests.MQTT
         public (string Topic, string Payload) WaitFor(Func<string, bool> topic, int ms = 3000)
         {
             (string, string) found = default;
-            Assert.True(Until(() => { foreach (var m in Seen) if (topic(m.Topic)) { found = m; return true; } return false; }, ms), "no message seen");
+            Assert.True(TestSchema.WaitFor(() => { foreach (var m in Seen) if (topic(m.Topic)) { found = m; return true; } return false; }, ms), "no message seen");
             return found;
         }
 
@@ -74,17 +73,6 @@ namespace Tests.MQTT
             device.DataReceived += (s, e) => { };
             device.SchemaStarted();
             return device;
-        }
-
-        public static bool Until(Func<bool> condition, int ms = 3000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(ms);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(20);
-            }
-            return true;
         }
 
         public void Dispose()

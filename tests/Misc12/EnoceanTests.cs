@@ -41,31 +41,16 @@ namespace Tests.Misc12
 		private const string LearnIn = "55 00 04 00 02 A5 00 00 00 00 00";
 		private const string TeachOut = "55 00 0C 00 06 E8 05 01 F4 20 FF 9E 00 80 05 12 34 56 E1";
 
-		internal static SchemaMfc LoadSchema(Action<SchemaMfc, FunctionBlockMfc, AnyModulMfc> build, CommunicationInterfaceTypes type, string com)
+		internal static TestSchema LoadSchema(Action<SchemaMfc, FunctionBlockMfc, AnyModulMfc> build, CommunicationInterfaceTypes type, string com)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			SchemaMfc schema = TestSchema.New();
 			CommunicationInterface ci = new CommunicationInterface(schema, 1) { Type = type };
 			ci.AddOrUpdateSetting(InterfaceSettingIndex.COM, com);
 			schema.Interfaces.Add(ci);
 			AnyModulMfc modul = new AnyModulMfc(ci, 1, 105);
 			schema.AddModul(modul);
 			build(schema, schema.FunctionBlock, modul);
-			byte[] file;
-			using (MemoryStream stream = new MemoryStream())
-			{
-				schema.Serialize(schema.Serializer, stream);
-				schema.Dispose();
-				file = stream.ToArray();
-			}
-			SchemaMfc loaded = new SchemaMfc(new PortFactoryMfc());
-			loaded.FunctionBlock = new FunctionBlockMfc(loaded);
-			loaded.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
-			using (MemoryStream stream = new MemoryStream(file))
-			{
-				loaded.DeSerialize(new SerializeMfc(true), stream);
-			}
-			return loaded;
+			return new TestSchema(schema);
 		}
 
 		internal static void Configure(SchemaMfc schema, ushort fbAddress, ConfigProperties property, byte[] value)
@@ -75,16 +60,6 @@ namespace Tests.Misc12
 			bool traceNetwork = false, timeChanged = false, restart = false, modbusSlaveRestart = false;
 			byte[] newSchema = null, newSchemaRss = null;
 			new ConfigPackLoader(pack, schema, schema.Serializer, false).LoadConfigPack(ref traceNetwork, ref timeChanged, ref newSchema, ref newSchemaRss, ref restart, ref modbusSlaveRestart);
-		}
-
-		internal static bool WaitFor(Func<bool> condition, int ms)
-		{
-			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-			while (!condition() && DateTime.UtcNow < end)
-			{
-				Thread.Sleep(20);
-			}
-			return condition();
 		}
 
 		private static void Send(PtyPair line, string hex)
@@ -108,16 +83,16 @@ namespace Tests.Misc12
 		{
 			using (PtyPair line = new PtyPair())
 			{
-				SchemaMfc schema = LoadSchema((s, fb, modul) =>
+				using (TestSchema run = LoadSchema((s, fb, modul) =>
 				{
 					fb.AddPort(new EnoceanPortMfc(fb, RockerAddress) { Name = "Rocker", ConfigType = EnoceanPortMfc.Rocker, Modul = modul });
 					fb.AddPort(new EnoceanPortMfc(fb, TemperatureAddress) { Name = "Room", ConfigType = EnoceanPortMfc.Temperature, Modul = modul });
-				}, CommunicationInterfaceTypes.EnoceanESP3, line.Name);
-				try
+				}, CommunicationInterfaceTypes.EnoceanESP3, line.Name))
 				{
+					SchemaMfc schema = run.Schema;
 					EnoceanComPort comPort = Assert.IsType<EnoceanComPort>(schema.ComPorts[0]);
 					Assert.True(comPort.IsConnected);
-					schema.Start();
+					run.Start();
 					PortBaseMfc rocker = schema.FunctionBlock.FindFBAddress(RockerAddress);
 					PortBaseMfc room = schema.FunctionBlock.FindFBAddress(TemperatureAddress);
 
@@ -125,29 +100,25 @@ namespace Tests.Misc12
 					Configure(schema, RockerAddress, ConfigProperties.ModulAssignment, schema.Serializer.SerializeUlong(0xFEF81234UL * 100));
 					Configure(schema, TemperatureAddress, ConfigProperties.TeachInOut, schema.Serializer.SerializeBool(true));
 					Send(line, TeachIn4BS);
-					Assert.True(WaitFor(() => ((EnoceanPortMfc)room).SenderID != null, 3000));
+					Assert.True(TestSchema.WaitFor(() => ((EnoceanPortMfc)room).SenderID != null, 3000));
 					Assert.Equal(0x0181A2B3u, ((EnoceanPortMfc)room).SenderID.Value);
 					Assert.False(room.Current.Value.HasValue);
 
 					Send(line, Data4BS);
 					Send(line, PressedAO);
-					Assert.True(WaitFor(() => room.Current.Value.HasValue && rocker.Current.Value.HasValue, 5000));
+					Assert.True(TestSchema.WaitFor(() => room.Current.Value.HasValue && rocker.Current.Value.HasValue, 5000));
 					Assert.Equal(21.18, room.Current.Value.Value, 2);
 					Assert.Equal(2.0, rocker.Current.Value.Value);
 
 					// A frame whose data CRC is wrong is dropped; the next good one is read.
 					Send(line, PressedBI.Substring(0, PressedBI.Length - 2) + "D4");
 					Send(line, Released);
-					Assert.True(WaitFor(() => rocker.Current.Value.Value == 0, 5000));
+					Assert.True(TestSchema.WaitFor(() => rocker.Current.Value.Value == 0, 5000));
 					Assert.Equal(1, comPort.BadFrames);
 
 					// Teach-out: the sensor taught in by telegram forgets its sender.
 					Configure(schema, TemperatureAddress, ConfigProperties.TeachInOut, schema.Serializer.SerializeBool(false));
 					Assert.Null(((EnoceanPortMfc)room).SenderID);
-				}
-				finally
-				{
-					schema.Dispose();
 				}
 			}
 		}
@@ -157,13 +128,13 @@ namespace Tests.Misc12
 		{
 			using (PtyPair line = new PtyPair())
 			{
-				SchemaMfc schema = LoadSchema((s, fb, modul) =>
+				using (TestSchema run = LoadSchema((s, fb, modul) =>
 				{
 					fb.AddPort(new EnoceanPortMfc(fb, SmackAddress) { Name = "Smack", ConfigType = EnoceanPortMfc.TemperatureSmack, Modul = modul });
-				}, CommunicationInterfaceTypes.EnoceanESP3, line.Name);
-				try
+				}, CommunicationInterfaceTypes.EnoceanESP3, line.Name))
 				{
-					schema.Start();
+					SchemaMfc schema = run.Schema;
+					run.Start();
 					EnoceanPortMfc port = (EnoceanPortMfc)schema.FunctionBlock.FindFBAddress(SmackAddress);
 					Configure(schema, SmackAddress, ConfigProperties.TeachInOut, schema.Serializer.SerializeBool(true));
 					Assert.Equal(LearnMode, Receive(line, 14));
@@ -172,10 +143,6 @@ namespace Tests.Misc12
 					Assert.Equal(0x05123456u, port.SenderID.Value);
 					Configure(schema, SmackAddress, ConfigProperties.TeachInOut, schema.Serializer.SerializeBool(false));
 					Assert.Equal(TeachOut, Receive(line, 19));
-				}
-				finally
-				{
-					schema.Dispose();
 				}
 			}
 		}

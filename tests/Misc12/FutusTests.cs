@@ -36,10 +36,9 @@ namespace Tests.Misc12
 		{
 			using (PtyPair line = new PtyPair())
 			{
-				SchemaMfc schema = EnoceanTests.LoadSchema((s, fb, modul) => { }, CommunicationInterfaceTypes.Futus, line.Name);
-				try
+				using (TestSchema run = EnoceanTests.LoadSchema((s, fb, modul) => { }, CommunicationInterfaceTypes.Futus, line.Name))
 				{
-					IComPortMfc comPort = Assert.IsType<FutusRS485ComPort>(schema.ComPorts[0]);
+					IComPortMfc comPort = Assert.IsType<FutusRS485ComPort>(run.Schema.ComPorts[0]);
 					Assert.True(comPort.IsConnected);
 
 					// Module 3 gets address 7: 'M', 0, 3, 0x41, 0, 7, checksum 0x0098; module 7 answers.
@@ -59,10 +58,6 @@ namespace Tests.Misc12
 					}
 					Assert.True(reset.Wait(3000));
 					Assert.Equal(SystemMessageId.ComPortCommandError, reset.Result.MessageID);
-				}
-				finally
-				{
-					schema.Dispose();
 				}
 			}
 		}

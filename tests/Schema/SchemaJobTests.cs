@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Futus;
@@ -10,7 +9,7 @@ using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Logic;
-using Lorralor.Assemble.Model.Serializer;
+using Lorralor.Assemble.MonoServer.FrameworkService;
 using Xunit;
 
 namespace Tests.Schema
@@ -34,9 +33,7 @@ namespace Tests.Schema
 		/// </summary>
 		internal static byte[] BuildSchema()
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			SchemaMfc schema = TestSchema.New();
 			CommunicationInterface modbus = new CommunicationInterface(schema, 1);
 			modbus.Type = CommunicationInterfaceTypes.ModbusIP;
 			modbus.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
@@ -63,119 +60,77 @@ namespace Tests.Schema
 			delay.DelayTime.Value = 1;
 			schema.Connect(sine.Current, scale.Input);
 			schema.Connect(parameter.Current, delay.Input);
-			using (MemoryStream stream = new MemoryStream())
-			{
-				schema.Serialize(schema.Serializer, stream);
-				schema.Dispose();
-				return stream.ToArray();
-			}
+			return TestSchema.Serialize(schema);
 		}
 
-		internal static SchemaMfc Load(byte[] data, ConfigPack pack)
+		/// <summary>
+		/// The schema file loaded through SchemaMgr; its interfaces simulated, as a restart of the
+		/// interfaces connects them again (the runtime's own driver can't reach a device here).
+		/// </summary>
+		internal static TestSchema Load(byte[] file)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { SimulateInterfaces = true };
-			schema.FunctionBlock = new FunctionBlockMfc(schema);
-			schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
-			if (pack != null)
-			{
-				schema.LoadConfigurationFromFlash = true;
-				schema.Configuration = pack.SchemaConfiguration;
-			}
-			using (MemoryStream stream = new MemoryStream(data))
-			{
-				schema.DeSerialize(new SerializeMfc(true), stream);
-			}
-			return schema;
-		}
-
-		private static PortBaseMfc Port(SchemaMfc schema, ushort address)
-		{
-			return schema.FunctionBlock.FindFBAddress(address);
-		}
-
-		private static bool WaitFor(Func<bool> condition, int ms)
-		{
-			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-			while (!condition() && DateTime.UtcNow < end)
-			{
-				Thread.Sleep(20);
-			}
-			return condition();
+			TestSchema run = new TestSchema(file, new ConfigPack());
+			run.Schema.SimulateInterfaces = true;
+			run.Schema.InitializeAndConnectComPorts();
+			return run;
 		}
 
 		[Fact]
 		public void SchemaRunsAndItsParameterIsRestoredFromFlash()
 		{
-			string dataDir = Path.Combine(Path.GetTempPath(), "schema-job-" + Guid.NewGuid().ToString("N"));
-			string volume = FlashMfc.VolumeName;
-			string backupVolume = FlashMfc.BackupVolumeName;
-			FlashMfc.VolumeName = dataDir;
-			FlashMfc.BackupVolumeName = Path.Combine(dataDir, "Backup");
-			try
+			byte[] file = BuildSchema();
+			using (TestSchema run = Load(file))
 			{
-				byte[] file = BuildSchema();
-				SchemaMfc schema = Load(file, null);
+				// Without a licence the runtime refuses the flash schema; the tests load behind that gate.
+				Assert.False(SchemaMgr.LoadSchemaFromFlash());
+				SchemaMfc schema = run.Schema;
 				Assert.Equal("Plant", schema.FunctionBlock.Name);
 				Assert.IsType<SimulatorComPort>(schema.ComPorts[0]);
 				Assert.True(schema.ComPorts[0].IsConnected);
 
-				schema.Start();
+				run.Start();
 				Assert.True(schema.IsRunning);
-				ScalePortMfc scale = (ScalePortMfc)Port(schema, ScaleAddress);
-				SinePortMfc sine = (SinePortMfc)Port(schema, SineAddress);
+				ScalePortMfc scale = run.Port<ScalePortMfc>(ScaleAddress);
+				SinePortMfc sine = run.Port<SinePortMfc>(SineAddress);
 				// The sine starts at phase 0 (50) and the scale maps it to 500; values keep flowing.
-				Assert.True(WaitFor(() => scale.Current.Value.HasValue, 3000));
+				Assert.True(TestSchema.WaitFor(() => scale.Current.Value.HasValue, 3000));
 				double first = scale.Current.Value.Value;
 				Assert.Equal(500, first, 3);
 				// A second later the sine has moved a quarter period (100) and the scale follows.
-				Assert.True(WaitFor(() => scale.Current.Value.Value != first, 2500));
+				Assert.True(TestSchema.WaitFor(() => scale.Current.Value.Value != first, 2500));
 				Assert.Equal(sine.Current.Value.Value * 10, scale.Current.Value.Value, 3);
 
-				PortBaseMfc parameter = Port(schema, ParameterAddress);
-				DelayPortMfc delay = (DelayPortMfc)Port(schema, DelayAddress);
-				Assert.True(WaitFor(() => delay.Current.Value.HasValue && delay.Current.Value.Value == 5, 1000));
+				PortBaseMfc parameter = run.Port<PortBaseMfc>(ParameterAddress);
+				DelayPortMfc delay = run.Port<DelayPortMfc>(DelayAddress);
+				Assert.True(TestSchema.WaitFor(() => delay.Current.Value.HasValue && delay.Current.Value.Value == 5, 1000));
 				parameter.Current.Value = -42.125;
 				// The delay hands the new value on after its 1 s.
-				Assert.False(WaitFor(() => delay.Current.Value.Value == -42.125, 500));
-				Assert.True(WaitFor(() => delay.Current.Value.Value == -42.125, 2000));
+				Assert.False(TestSchema.WaitFor(() => delay.Current.Value.Value == -42.125, 500));
+				Assert.True(TestSchema.WaitFor(() => delay.Current.Value.Value == -42.125, 2000));
 				schema.PackFlashData();
 				Assert.True(ModulIO.SaveSchema(file).CanContinue);
 				Assert.True(ModulIO.SaveConfigPack(schema.FlashConfigPack) > 0);
-				schema.Stop();
+				SchemaMgr.Stop();
 				Assert.False(schema.IsRunning);
-				schema.Dispose();
 
+				// Loaded back from the flash folder as LoadSchemaFromFlash does behind its gate.
 				byte[] saved = new byte[0];
 				long fileDate = 0;
 				bool corrupted;
 				Assert.True(ModulIO.LoadSchema(ref saved, ref fileDate, out corrupted).CanContinue);
 				ConfigPack pack = new ConfigPack();
 				Assert.True(ModulIO.LoadConfigPack(pack).CanContinue);
-				SchemaMfc reloaded = Load(saved, pack);
-				Assert.Equal(5.0, Port(reloaded, ParameterAddress).Current.Value.Value);
-				reloaded.LoadFlashConfigPack(pack, false);
-				Assert.Equal(-42.125, Port(reloaded, ParameterAddress).Current.Value.Value);
-				reloaded.Dispose();
-			}
-			finally
-			{
-				FlashMfc.VolumeName = volume;
-				FlashMfc.BackupVolumeName = backupVolume;
-				if (Directory.Exists(dataDir))
-				{
-					Directory.Delete(dataDir, true);
-				}
-			}
-		}
+				Assert.True(SchemaMgr.LoadSchema(saved, pack).CanContinue);
+				PortBaseMfc reloaded = GlobalsMfc.Schema.FunctionBlock.FindFBAddress(ParameterAddress);
+				Assert.Equal(5.0, reloaded.Current.Value.Value);
+				SchemaMgr.LoadConfigFromFlash(pack);
+				Assert.Equal(-42.125, reloaded.Current.Value.Value);
 
-		[Fact]
-		public void TruncatedSchemaFileFailsToLoad()
-		{
-			byte[] file = BuildSchema();
-			byte[] truncated = new byte[file.Length / 2];
-			Array.Copy(file, truncated, truncated.Length);
-			Exception ex = Assert.ThrowsAny<Exception>(() => Load(truncated, null));
-			Assert.IsType<EndOfStreamException>(ex);
+				// A truncated schema file fails to load.
+				byte[] truncated = new byte[file.Length / 2];
+				Array.Copy(file, truncated, truncated.Length);
+				Assert.False(SchemaMgr.LoadSchema(truncated, null).CanContinue);
+			}
 		}
 
 		[Fact]

@@ -1,6 +1,3 @@
-using System;
-using System.IO;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
@@ -10,7 +7,6 @@ using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
 using Lorralor.Assemble.Model.Ports.Logic;
-using Lorralor.Assemble.Model.Serializer;
 using Xunit;
 
 namespace Tests.Schema
@@ -39,9 +35,7 @@ namespace Tests.Schema
 		[Fact]
 		public void ParameterGoesThroughTheSimulatedRegister()
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			SchemaMfc schema = TestSchema.New();
 			CommunicationInterface modbus = new CommunicationInterface(schema, 1);
 			modbus.Type = CommunicationInterfaceTypes.ModbusIP;
 			modbus.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
@@ -53,36 +47,12 @@ namespace Tests.Schema
 			ModbusPortMfc writer = AddModbusPort(schema.FunctionBlock, 2, modul, ReadFunctions.None, WriteFunctions.F6_Write_Single_Register);
 			ModbusPortMfc reader = AddModbusPort(schema.FunctionBlock, 3, modul, ReadFunctions.F3_Read_Holding_Registers, WriteFunctions.None);
 			schema.Connect(parameter.Current, writer.Current);
-			byte[] file;
-			using (MemoryStream stream = new MemoryStream())
+			using (TestSchema run = SchemaJobTests.Load(TestSchema.Serialize(schema)).Start())
 			{
-				schema.Serialize(schema.Serializer, stream);
-				file = stream.ToArray();
+				run.Port<PortBaseMfc>(1).Current.Value = 1234;
+				PortBaseMfc read = run.Port<PortBaseMfc>(3);
+				Assert.True(TestSchema.WaitFor(() => read.Current.Value.HasValue && read.Current.Value.Value == 1234, 4000));
 			}
-			schema.Dispose();
-
-			SchemaMfc loaded = SchemaJobTests.Load(file, null);
-			try
-			{
-				loaded.Start();
-				Port(loaded, 1).Current.Value = 1234;
-				PortBaseMfc read = Port(loaded, 3);
-				DateTime end = DateTime.UtcNow.AddSeconds(4);
-				while (!(read.Current.Value.HasValue && read.Current.Value.Value == 1234) && DateTime.UtcNow < end)
-				{
-					Thread.Sleep(20);
-				}
-				Assert.Equal(1234.0, read.Current.Value.Value);
-			}
-			finally
-			{
-				loaded.Dispose();
-			}
-		}
-
-		private static PortBaseMfc Port(SchemaMfc schema, ushort address)
-		{
-			return schema.FunctionBlock.FindFBAddress(address);
 		}
 	}
 }

@@ -143,9 +143,6 @@ namespace Lorralor.Assemble.Model.Connect
 		{
 		}
 
-		/// <summary>
-		/// Calls action for every port of this block and its children.
-		/// </summary>
 		/// <summary>Puts the current value of each connector of the block's ports into its online visualization pack.</summary>
 		public void GetVisualOnline()
 		{
@@ -175,6 +172,9 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 		}
 
+		/// <summary>
+		/// Calls action for every port of this block and its children.
+		/// </summary>
 		public void ForEachPort(Action<PortBaseMfc> action)
 		{
 			foreach (PortBaseMfc port in PortListMfc.Values)

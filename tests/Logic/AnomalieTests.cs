@@ -8,19 +8,30 @@ namespace Tests.Logic
 	[Collection("Schema")]
 	public class AnomalieTests
 	{
+		/// <summary>
+		/// A Parameter feeds Current through a connection; the alarm follows each new Current.
+		/// </summary>
 		[Fact]
-		public void AlarmFollowsCurrentAgainstLimit()
+		public void AlarmFollowsItsFedCurrentAgainstLimit()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new AnomaliePortMfc(fb, 1))).Start())
+			using (LogicSchema s = new LogicSchema(fb =>
 			{
-				AnomaliePortMfc port = s.Port<AnomaliePortMfc>(1);
+				ParameterPortMfc parameter = new ParameterPortMfc(fb, 1);
+				fb.AddPort(parameter);
+				AnomaliePortMfc anomalie = new AnomaliePortMfc(fb, 2);
+				fb.AddPort(anomalie);
+				fb.Schema.Connect(parameter.Current, anomalie.Current);
+			}).Start())
+			{
+				PortConnector fed = s.Port<ParameterPortMfc>(1).Current;
+				AnomaliePortMfc port = s.Port<AnomaliePortMfc>(2);
 				PortConnector alarm = port.FindConnector((byte)AnomaliePortMfc.AnomaliePortConnectors.Alarm);
 				PortConnector limit = port.FindConnector((byte)AnomaliePortMfc.AnomaliePortConnectors.Limit);
-				port.Current.Value = 60;
 				limit.Value = 50;
+				fed.Value = 60;
 				Assert.True(LogicSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Max, 2000));
-				port.Current.Value = 40;
-				limit.Value = 45;
+				// Only the fed Current changes.
+				fed.Value = 40;
 				Assert.True(LogicSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Min, 2000));
 				// A limit of 0 counts as unset: the alarm is unknown.
 				limit.Value = 0;

@@ -74,6 +74,34 @@ namespace Tests.Logic
 			}
 		}
 
+		/// <summary>
+		/// Parameter -> Delay of 2.7 s (taken as 2 s): a value fed right after the start is held
+		/// for the delay, and each fed value is queued once.
+		/// </summary>
+		[Fact]
+		public void DelayHoldsAValueFedAtTheStart()
+		{
+			using (LogicSchema s = new LogicSchema(fb =>
+			{
+				ParameterPortMfc parameter = new ParameterPortMfc(fb, 1);
+				fb.AddPort(parameter);
+				DelayPortMfc delay = new DelayPortMfc(fb, 2);
+				fb.AddPort(delay);
+				delay.DelayTime.Value = 2.7;
+				fb.Schema.Connect(parameter.Current, delay.Input);
+			}))
+			{
+				PortConnector fed = s.Port<ParameterPortMfc>(1).Current;
+				DelayPortMfc port = s.Port<DelayPortMfc>(2);
+				fed.Value = 5;
+				s.Start();
+				fed.Value = 7;
+				Assert.False(LogicSchema.WaitFor(() => port.Current.Value.HasValue && port.Current.Value.Value == 7, 1500));
+				Assert.Equal(2.0, port.Count.Value.Value);
+				Assert.True(Is(port.Current, 7));
+			}
+		}
+
 		[Fact]
 		public void ParameterIsClampedToItsLimits()
 		{

@@ -167,19 +167,21 @@ namespace Lorralor.Assemble.Model.Connect
 
 		/// <summary>
 		/// Sets the value; an empty value is dropped when IgnoreEmptyValues is set. A change is
-		/// passed on to the connected sinks and queued for the port.
+		/// passed on to the connected sinks and queued for the port: always when it came through
+		/// a connection, else when the connector is an input or a parameter. The same value again
+		/// keeps its time, unless SignalUnchangedValues passes it on as new.
 		/// </summary>
-		public void ChangeValue(DoubleN value, long ticks)
+		public void ChangeValue(DoubleN value, long ticks, bool fromConnection = false)
 		{
 			if (IgnoreEmptyValues && !value.HasValue && !value.IsString)
 			{
 				return;
 			}
 			bool changed = !values.Value.Equals(value) || values.Value.IsString != value.IsString;
-			ChangeValueWithoutSignal(value, ticks);
+			ChangeValueWithoutSignal(value, changed || SignalUnchangedValues ? ticks : LastModifiedTicks);
 			if (changed || SignalUnchangedValues)
 			{
-				SignalValueChanged();
+				SignalValueChanged(fromConnection);
 			}
 		}
 
@@ -224,7 +226,7 @@ namespace Lorralor.Assemble.Model.Connect
 			GetHistoryInterval1 = interval;
 		}
 
-		private void SignalValueChanged()
+		private void SignalValueChanged(bool fromConnection)
 		{
 			if (SourceConnectionList != null)
 			{
@@ -233,11 +235,11 @@ namespace Lorralor.Assemble.Model.Connect
 					PortConnectionMfc connection = SourceConnectionList.Value(i);
 					if (connection.Sink != null && connection.Sink != this)
 					{
-						connection.Sink.ChangeValue(connection.GetSinkValue(), LastModifiedTicks);
+						connection.Sink.ChangeValue(connection.GetSinkValue(), LastModifiedTicks, true);
 					}
 				}
 			}
-			if (port != null && (IsInput || !IsOutput) && Processor.LogicQueue != null)
+			if (port != null && (fromConnection || IsInput || !IsOutput) && Processor.LogicQueue != null)
 			{
 				Processor.LogicQueue.Enqueue(this);
 			}

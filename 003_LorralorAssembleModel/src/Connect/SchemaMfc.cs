@@ -414,6 +414,19 @@ namespace Lorralor.Assemble.Model.Connect
 					InitializeAndConnectComPorts();
 				}
 				InitializeIndexComPorts();
+				// Before it runs, every port sees its loaded parameters, as when they are loaded, so
+				// a port that takes an input at its start (Delay: its delay time) has them.
+				FunctionBlock.ForEachPort(port =>
+				{
+					for (int i = 0; i < port.ConnectorList.Count; i++)
+					{
+						PortConnector connector = port.ConnectorList.Get(i).Connector;
+						if (connector.Port == port && connector.IsParameter)
+						{
+							port.ConnectorValueChanged(connector);
+						}
+					}
+				});
 				if (!IsRunning)
 				{
 					Interlocked.Increment(ref runningSchemas);

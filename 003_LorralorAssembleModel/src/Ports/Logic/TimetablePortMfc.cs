@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace Lorralor.Assemble.Model.Ports.Logic
 {
-	public class TimetablePortMfc : LogicPortBaseMfc, ISerializeMfc, IExternalID
+	public class TimetablePortMfc : LogicPortBaseMfc, ISerializeMfc, IExternalID, ITimeRangeProvider
 	{
 		public enum Connectors : byte
 		{
@@ -586,6 +586,23 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			{
 				Communication.MsgMfc.SendCVCException(connector, exception);
 			}
+		}
+
+		/// <summary>
+		/// True when the entry of the loaded timetable in force at utc (the last one begun by
+		/// then) has a value above 0.
+		/// </summary>
+		public bool TestAnySwitchOn(DateTime utc)
+		{
+			var loaded = timetable;
+			if (loaded == null || loaded.Schedules == null)
+				return false;
+			for (int i = loaded.Schedules.Count - 1; i >= 0; --i)
+			{
+				if (loaded.Schedules[i].Timestamp <= utc)
+					return loaded.Schedules[i].Value > 0;
+			}
+			return false;
 		}
 
 		private void UpdateTimeValues(Connect.PortConnector connector)

@@ -14,7 +14,7 @@ namespace Tests.Logic
 		[Fact]
 		public void AlarmFollowsItsFedCurrentAgainstLimit()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				ParameterPortMfc parameter = new ParameterPortMfc(fb, 1);
 				fb.AddPort(parameter);
@@ -29,13 +29,13 @@ namespace Tests.Logic
 				PortConnector limit = port.FindConnector((byte)AnomaliePortMfc.AnomaliePortConnectors.Limit);
 				limit.Value = 50;
 				fed.Value = 60;
-				Assert.True(LogicSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Max, 2000));
+				Assert.True(TestSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Max, 2000));
 				// Only the fed Current changes.
 				fed.Value = 40;
-				Assert.True(LogicSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Min, 2000));
+				Assert.True(TestSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Min, 2000));
 				// A limit of 0 counts as unset: the alarm is unknown.
 				limit.Value = 0;
-				Assert.True(LogicSchema.WaitFor(() => alarm.Value.NullReason == NullReasons.UNKNOWN, 2000));
+				Assert.True(TestSchema.WaitFor(() => alarm.Value.NullReason == NullReasons.UNKNOWN, 2000));
 			}
 		}
 	}

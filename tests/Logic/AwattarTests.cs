@@ -34,7 +34,7 @@ namespace Tests.Logic
 			DateTime day = DateTime.UtcNow.Date;
 			using (PriceServiceStandIn service = new PriceServiceStandIn { Body = Prices(day) })
 			using (TlsCheckStandIn tls = new TlsCheckStandIn())
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new AwattarPortMfc(fb, 1))))
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new AwattarPortMfc(fb, 1))))
 			{
 				GlobalsMfc.SYMON_SERVER_HOSTNAME = "127.0.0.1";
 				AwattarService.AustrianUrl = service.Url;
@@ -45,7 +45,7 @@ namespace Tests.Logic
 				PortConnector current = port.FindConnector((byte)AwattarPortMfc.Connectors.CurrentPrice);
 				PortConnector hours = port.FindConnector((byte)AwattarPortMfc.Connectors.AvailableHours);
 				PortConnector percent = port.FindConnector((byte)AwattarPortMfc.Connectors.CurrentPricePercent);
-				Assert.True(LogicSchema.WaitFor(() => hours.Value.HasValue && hours.Value.Value == 48 && percent.Value.HasValue, 5000));
+				Assert.True(TestSchema.WaitFor(() => hours.Value.HasValue && hours.Value.Value == 48 && percent.Value.HasValue, 5000));
 				int hour = DateTime.UtcNow.Hour;
 				Assert.Equal(10.0 + hour, current.Value.Value);
 				Assert.Equal(port.Current.Max, port.Current.Value.Value);

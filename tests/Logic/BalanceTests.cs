@@ -18,7 +18,7 @@ namespace Tests.Logic
 		[Fact]
 		public void MasterSplitsItsSetpointByStateOfCharge()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				BalanceMasterPortMfc master = new BalanceMasterPortMfc(fb, 1);
 				fb.AddPort(master);
@@ -39,7 +39,7 @@ namespace Tests.Logic
 				System.Threading.Thread.Sleep(100);
 				master.Current.Value = 10;
 				// The lowest SOC is served first up to its MAX, the rest goes to the next.
-				Assert.True(LogicSchema.WaitFor(() => low.Power == 6 && high.Power == 4, 2000), low.Power + " " + high.Power);
+				Assert.True(TestSchema.WaitFor(() => low.Power == 6 && high.Power == 4, 2000), low.Power + " " + high.Power);
 				Assert.Equal(0.0, full.Power);
 				Assert.Equal(3.0, master.FindConnector((byte)BalanceMasterPortMfc.Connectors.Registered).Value.Value);
 			}

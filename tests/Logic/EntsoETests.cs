@@ -18,7 +18,7 @@ namespace Tests.Logic
 		[Fact]
 		public void PricesOfTheAreaFileArePublished()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new EntsoEPortMfc(fb, 1))))
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new EntsoEPortMfc(fb, 1))))
 			{
 				// Hourly day-ahead prices from UTC midnight for two days: 50, 51, ... 97.
 				DateTime day = DateTime.UtcNow.Date;
@@ -35,7 +35,7 @@ namespace Tests.Logic
 				port.PriceScheduleChanged += (sender, e) => published = e;
 				s.Start();
 				PortConnector current = port.FindConnector(CurrentPrice);
-				Assert.True(LogicSchema.WaitFor(() => current.Value.HasValue, 4000), port.Current.Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => current.Value.HasValue, 4000), port.Current.Value.ToString());
 				int hour = DateTime.UtcNow.Hour;
 				Assert.Equal(50.0 + hour, current.Value.Value);
 				Assert.Equal((double)hour, port.FindConnector(CurrentPeriod).Value.Value);
@@ -55,7 +55,7 @@ namespace Tests.Logic
 				// An area code that is not known is put back.
 				PortConnector eic = port.FindConnector(EICCode);
 				eic.Value = new DoubleN("10XX-UNKNOWN----");
-				Assert.True(LogicSchema.WaitFor(() => eic.Value.ToString() == "10YAT-APG------L1", 2000), eic.Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => eic.Value.ToString() == "10YAT-APG------L1", 2000), eic.Value.ToString());
 			}
 		}
 	}

@@ -13,7 +13,7 @@ namespace Tests.Logic
 		[Fact]
 		public void PinsAreReadAndWrittenThroughTheirFiles()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				// The pins are read once a second.
 				FilePortMfc file = new FilePortMfc(fb, 1) { GetValueInterval = 1 };
@@ -32,17 +32,17 @@ namespace Tests.Logic
 				FilePortMfc port = s.Port<FilePortMfc>(1);
 				string relayFile = Path.Combine(FileConnectionDriver.PinDirectory, "relay");
 				string levelFile = Path.Combine(FileConnectionDriver.PinDirectory, "level");
-				Assert.True(LogicSchema.WaitFor(() => File.Exists(levelFile), 2000));
+				Assert.True(TestSchema.WaitFor(() => File.Exists(levelFile), 2000));
 				PortConnector relay = port.FindConnector((byte)FilePortMfc.Connectors.MultiInputs);
 				PortConnector level = port.FindConnector((byte)FilePortMfc.Connectors.MultiInputs + 1);
 				relay.Value = 100;
-				Assert.True(LogicSchema.WaitFor(() => File.ReadAllText(relayFile) == "1", 2000));
+				Assert.True(TestSchema.WaitFor(() => File.ReadAllText(relayFile) == "1", 2000));
 				File.WriteAllText(levelFile, "42.5\n");
-				Assert.True(LogicSchema.WaitFor(() => level.Value.HasValue && level.Value.Value == 42.5, 3000));
+				Assert.True(TestSchema.WaitFor(() => level.Value.HasValue && level.Value.Value == 42.5, 3000));
 				Assert.Equal(port.Current.Max, port.Current.Value.Value);
 				// Text that is no number fails the pin and the port's state.
 				File.WriteAllText(levelFile, "high");
-				Assert.True(LogicSchema.WaitFor(() => level.Value.NullReason == NullReasons.Failure, 3000));
+				Assert.True(TestSchema.WaitFor(() => level.Value.NullReason == NullReasons.Failure, 3000));
 				Assert.Equal(port.Current.Min, port.Current.Value.Value);
 			}
 		}

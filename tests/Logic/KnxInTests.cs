@@ -12,7 +12,7 @@ namespace Tests.Logic
 		[Fact]
 		public void DatapointTypeSetsRangeAndAlarmWatchesIt()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				KNXInPortMfc knx = new KNXInPortMfc(fb, 1);
 				fb.AddPort(knx);
@@ -27,9 +27,9 @@ namespace Tests.Logic
 				PortConnector aMax = port.FindConnector(ConstMfc.ConIDAMax);
 				port.Current.SetValueFromPin(30, false, true);
 				aMax.Value = 25;
-				Assert.True(LogicSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Max, 2000));
+				Assert.True(TestSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Max, 2000));
 				aMax.Value = 35;
-				Assert.True(LogicSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Min, 2000));
+				Assert.True(TestSchema.WaitFor(() => alarm.Value.HasValue && alarm.Value.Value == alarm.Min, 2000));
 				// A 14 character string has no range: no alarm.
 				port.ConfigType = (byte)DataPointTypes.DPT16;
 				Assert.Equal(PortConnectorValueTypes.String, port.Current.ValueType);

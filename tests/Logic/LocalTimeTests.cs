@@ -12,7 +12,7 @@ namespace Tests.Logic
 		[Fact]
 		public void PeriodsAreLabelledInTheSchemaTimeZone()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new LocalTimePortMfc(fb, 1))))
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new LocalTimePortMfc(fb, 1))))
 			{
 				s.Schema.SchemaTimeZone = TimeZoneInfo.CreateCustomTimeZone("UTC+2", TimeSpan.FromHours(2), "UTC+2", "UTC+2");
 				s.Start();
@@ -22,7 +22,7 @@ namespace Tests.Logic
 				PortConnector afterTomorrow = port.FindConnector((byte)LocalTimePortMfc.Connectors.Times + 48);
 				PortConnector period = port.FindConnector((byte)LocalTimePortMfc.Connectors.CurrentPeriod);
 				// From period 0 (UTC midnight) in hours, as local time two hours ahead.
-				Assert.True(LogicSchema.WaitFor(() => first.Value.IsString && first.Value.ToString() == "02:00", 3000), first.Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => first.Value.IsString && first.Value.ToString() == "02:00", 3000), first.Value.ToString());
 				Assert.Equal("02:00", tomorrow.Value.ToString());
 				// MaxDays 1: no label beyond tomorrow.
 				Assert.False(afterTomorrow.Value.IsString);
@@ -33,7 +33,7 @@ namespace Tests.Logic
 				port.FindConnector((byte)LocalTimePortMfc.Connectors.Format).Value = new DoubleN("%");
 				port.FindConnector((byte)LocalTimePortMfc.Connectors.MinutesOfPeriod).Value = 30;
 				PortConnector second = port.FindConnector((byte)LocalTimePortMfc.Connectors.Times + 1);
-				Assert.True(LogicSchema.WaitFor(() => second.Value.ToString() == "02:30", 3000), second.Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => second.Value.ToString() == "02:30", 3000), second.Value.ToString());
 			}
 		}
 	}

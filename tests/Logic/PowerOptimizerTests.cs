@@ -49,7 +49,7 @@ namespace Tests.Logic
 			return optimizer;
 		}
 
-		private static void SavePricesAndDemand(LogicSchema s)
+		private static void SavePricesAndDemand(TestSchema s)
 		{
 			Save(TimetableManager.GetTimetableFilename("ENTSOE", "10YAT-APG------L1.PT60M", "setPrice"), "10YAT-APG------L1", "EUR/MWh", i => i % 24 < 12 ? 50 : 300);
 			Save(TimetableManager.GetTimetableFilename("house-demand"), "house", "kWh", i => 1);
@@ -59,19 +59,19 @@ namespace Tests.Logic
 		[Fact]
 		public void PlansGridPowerFromPricesAndDemand()
 		{
-			using (LogicSchema s = new LogicSchema(fb => Build(fb)))
+			using (TestSchema s = new TestSchema(fb => Build(fb)))
 			{
 				SavePricesAndDemand(s);
 				s.Start();
 				PowerOptimizerPortMfc port = s.Port<PowerOptimizerPortMfc>(2);
 				PortConnector first = port.FindConnector(32);
 				// Without the storage level and the import limit nothing is planned.
-				Assert.True(LogicSchema.WaitFor(() => first.Value.NullReason == NullReasons.MissingArguments, 8000));
+				Assert.True(TestSchema.WaitFor(() => first.Value.NullReason == NullReasons.MissingArguments, 8000));
 				Assert.Equal(port.Current.Min, port.Current.Value.Value);
 				port.FindConnector((byte)C.CurEnergyInStorageKWH).Value = 5;
 				port.FindConnector((byte)C.GridImportLimitKW).Value = 10;
 				// 5 s after the last change the plan is made.
-				Assert.True(LogicSchema.WaitFor(() => first.Value.HasValue, 8000), port.FindConnector((byte)C.StatusPrices).Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => first.Value.HasValue, 8000), port.FindConnector((byte)C.StatusPrices).Value.ToString());
 				Assert.Equal(port.Current.Max, port.Current.Value.Value);
 				for (int i = 0; i < 24; i++)
 				{
@@ -91,7 +91,7 @@ namespace Tests.Logic
 		[Fact]
 		public void TimetableOnHoursKeepTheHighPowerLimit()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				PowerOptimizerPortMfc optimizer = Build(fb);
 				optimizer.FindConnector((byte)C.CurEnergyInStorageKWH).Value = 1;
@@ -110,7 +110,7 @@ namespace Tests.Logic
 				Save(TimetableManager.GetTimetableFilename("timetable", "peak", "DailyTimes"), "peak", "", i => i >= 1 && i < 6 ? 1 : 0);
 				s.Start();
 				PowerOptimizerPortMfc port = s.Port<PowerOptimizerPortMfc>(2);
-				Assert.True(LogicSchema.WaitFor(() => port.FindConnector(32).Value.HasValue, 10000));
+				Assert.True(TestSchema.WaitFor(() => port.FindConnector(32).Value.HasValue, 10000));
 				double outside = 0;
 				for (int i = 0; i < 12; i++)
 				{

@@ -23,13 +23,13 @@ namespace Tests.Logic
 
 		private static bool Is(PortConnector connector, double value)
 		{
-			return LogicSchema.WaitFor(() => connector.Value.HasValue && connector.Value.Value == value, 2000);
+			return TestSchema.WaitFor(() => connector.Value.HasValue && connector.Value.Value == value, 2000);
 		}
 
 		[Fact]
 		public void EmselPassesTheFirstSelectedInput()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new EmselPortMfc(fb, 1))).Start())
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new EmselPortMfc(fb, 1))).Start())
 			{
 				EmselPortMfc port = s.Port<EmselPortMfc>(1);
 				PortConnector in0 = port.FindConnector((byte)EmselPortMfc.Connectors.MultiInputs);
@@ -49,14 +49,14 @@ namespace Tests.Logic
 				sel0.Value = 0;
 				Assert.True(Is(port.Current, 21));
 				sel1.Value = 0;
-				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoValue, 2000));
+				Assert.True(TestSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoValue, 2000));
 			}
 		}
 
 		[Fact]
 		public void DelayKeepsCountMinMaxOfQueuedValues()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new DelayPortMfc(fb, 1))).Start())
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new DelayPortMfc(fb, 1))).Start())
 			{
 				DelayPortMfc port = s.Port<DelayPortMfc>(1);
 				Feed(port.DelayTime, 2);
@@ -70,7 +70,7 @@ namespace Tests.Logic
 				Assert.Equal(5.0, port.Current.Value.Value);
 				Assert.Equal(1.0, port.Min.Value.Value);
 				Assert.Equal(9.0, port.Max.Value.Value);
-				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.Value == 1, 4000));
+				Assert.True(TestSchema.WaitFor(() => port.Current.Value.Value == 1, 4000));
 			}
 		}
 
@@ -81,7 +81,7 @@ namespace Tests.Logic
 		[Fact]
 		public void DelayHoldsAValueFedAtTheStart()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				ParameterPortMfc parameter = new ParameterPortMfc(fb, 1);
 				fb.AddPort(parameter);
@@ -96,7 +96,7 @@ namespace Tests.Logic
 				fed.Value = 5;
 				s.Start();
 				fed.Value = 7;
-				Assert.False(LogicSchema.WaitFor(() => port.Current.Value.HasValue && port.Current.Value.Value == 7, 1500));
+				Assert.False(TestSchema.WaitFor(() => port.Current.Value.HasValue && port.Current.Value.Value == 7, 1500));
 				Assert.Equal(2.0, port.Count.Value.Value);
 				Assert.True(Is(port.Current, 7));
 			}
@@ -105,7 +105,7 @@ namespace Tests.Logic
 		[Fact]
 		public void ParameterIsClampedToItsLimits()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new ParameterPortMfc(fb, 1))).Start())
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new ParameterPortMfc(fb, 1))).Start())
 			{
 				ParameterPortMfc port = s.Port<ParameterPortMfc>(1);
 				PortConnector min = port.FindConnector((byte)ParameterPortMfc.Connectors.LimitMin);
@@ -122,7 +122,7 @@ namespace Tests.Logic
 		[Fact]
 		public void ScaleMapsByValueTableAndNeedsTwoPoints()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				ScalePortMfc scale = new ScalePortMfc(fb, 1);
 				fb.AddPort(scale);
@@ -140,14 +140,14 @@ namespace Tests.Logic
 				// A table of one point maps nothing.
 				port.ScaleList.Create(1);
 				port.Input.Value = 5;
-				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoInput, 2000));
+				Assert.True(TestSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoInput, 2000));
 			}
 		}
 
 		[Fact]
 		public void SineWithoutItsLimitsGivesNoInput()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				SinePortMfc sine = new SinePortMfc(fb, 1);
 				fb.AddPort(sine);
@@ -156,7 +156,7 @@ namespace Tests.Logic
 			}).Start())
 			{
 				SinePortMfc port = s.Port<SinePortMfc>(1);
-				Assert.True(LogicSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoInput, 3000));
+				Assert.True(TestSchema.WaitFor(() => port.Current.Value.NullReason == NullReasons.NoInput, 3000));
 				port.MinValue.Value = 10;
 				port.MaxValue.Value = 30;
 				// Phase 0 is the middle of the range.
@@ -167,7 +167,7 @@ namespace Tests.Logic
 		[Fact]
 		public void SummaryAddsCounterRisesAndGivesTheRate()
 		{
-			using (LogicSchema s = new LogicSchema(fb => fb.AddPort(new SummaryPortMfc(fb, 1))).Start())
+			using (TestSchema s = new TestSchema(fb => fb.AddPort(new SummaryPortMfc(fb, 1))).Start())
 			{
 				SummaryPortMfc port = s.Port<SummaryPortMfc>(1);
 				PortConnector impulse = port.FindConnector((byte)SummaryPortMfc.Connectors.Impulse);
@@ -191,7 +191,7 @@ namespace Tests.Logic
 		[Fact]
 		public void PidDrivesTheValveTowardsTheSetpoint()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				PIDPortMfc pid = new PIDPortMfc(fb, 1);
 				fb.AddPort(pid);
@@ -203,12 +203,12 @@ namespace Tests.Logic
 				PIDPortMfc port = s.Port<PIDPortMfc>(1);
 				// Without a measured value the controller leaves the valve at rest.
 				port.SollTemp.Value = 40;
-				Assert.False(LogicSchema.WaitFor(() => port.Ventil.Value.HasValue && port.Ventil.Value.Value > 0, 300));
+				Assert.False(TestSchema.WaitFor(() => port.Ventil.Value.HasValue && port.Ventil.Value.Value > 0, 300));
 				port.Current.Value = 20;
-				Assert.True(LogicSchema.WaitFor(() => port.Ventil.Value.HasValue && port.Ventil.Value.Value > 5, 3000));
+				Assert.True(TestSchema.WaitFor(() => port.Ventil.Value.HasValue && port.Ventil.Value.Value > 5, 3000));
 				double open = port.Ventil.Value.Value;
 				port.Current.Value = 90;
-				Assert.True(LogicSchema.WaitFor(() => port.Ventil.Value.Value < open - 5, 3000));
+				Assert.True(TestSchema.WaitFor(() => port.Ventil.Value.Value < open - 5, 3000));
 			}
 		}
 	}

@@ -15,7 +15,7 @@ namespace Tests.Logic
 		[Fact]
 		public void TimetableFileValuesReachTheSlotOutputs()
 		{
-			using (LogicSchema s = new LogicSchema(fb =>
+			using (TestSchema s = new TestSchema(fb =>
 			{
 				TimetablePortMfc tt = new TimetablePortMfc(fb, 1);
 				fb.AddPort(tt);
@@ -38,7 +38,7 @@ namespace Tests.Logic
 				s.Start();
 				TimetablePortMfc port = s.Port<TimetablePortMfc>(1);
 				Assert.Equal(4, port.TimeValues.Length);
-				Assert.True(LogicSchema.WaitFor(() => port.TimeValues[3].Value.HasValue, 3000), port.Current.Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => port.TimeValues[3].Value.HasValue, 3000), port.Current.Value.ToString());
 				for (int i = 0; i < 4; i++)
 				{
 					Assert.Equal(i + 1.0, port.TimeValues[i].Value.Value);
@@ -47,7 +47,7 @@ namespace Tests.Logic
 				Assert.Equal(75.0, port.FindConnector((byte)TimetablePortMfc.Connectors.HasTotalMinutes).Value.Value);
 				// Another device whose table does not exist: no values.
 				port.Device.Value = new DoubleN("missing");
-				Assert.True(LogicSchema.WaitFor(() => port.TimeValues[0].Value.NullReason == NullReasons.NoData, 3000), port.Current.Value.ToString());
+				Assert.True(TestSchema.WaitFor(() => port.TimeValues[0].Value.NullReason == NullReasons.NoData, 3000), port.Current.Value.ToString());
 			}
 		}
 	}

@@ -122,17 +122,22 @@ namespace Velvodor.OCPP16
         /// </summary>
         protected virtual AuthorizeResponse ProcessOnServer(AuthorizeRequest request, ref bool sendForward)
         {
+            return new AuthorizeResponse(request, AuthorizeIdTag(request.IdTag));
+        }
+
+        private IdTagInfo AuthorizeIdTag(IdToken idTag)
+        {
             IdTagInfo info = new IdTagInfo(AuthorizationStatus.Invalid);
             foreach (OCPP_ConnectorBase connector in OCPP_Connectors.ToArray())
             {
                 if (connector is OCPP_ConnectorServer server)
                 {
-                    info = server.AuthorizeChargePointToken(this, request.IdTag, false);
+                    info = server.AuthorizeChargePointToken(this, idTag, false);
                     if (info.Status == AuthorizationStatus.Accepted)
                         break;
                 }
             }
-            return new AuthorizeResponse(request, info);
+            return info;
         }
 
         /// <summary>
@@ -158,9 +163,12 @@ namespace Velvodor.OCPP16
             return new MeterValuesResponse(request, Result.OK());
         }
 
+        /// <summary>
+        /// The id tag of a stop, when it has one, is checked as an Authorize is.
+        /// </summary>
         protected virtual StopTransactionResponse ProcessOnServer(StopTransactionRequest request, ref bool sendForward)
         {
-            StopTransactionResponse response = new StopTransactionResponse(request, request.IdTag.HasValue ? new IdTagInfo(AuthorizationStatus.Accepted) : null);
+            StopTransactionResponse response = new StopTransactionResponse(request, request.IdTag.HasValue ? AuthorizeIdTag(request.IdTag.Value) : null);
             DoStopTransaction(response);
             return response;
         }

@@ -5,7 +5,9 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Communication;
@@ -16,6 +18,7 @@ using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Database;
 using Lorralor.Assemble.Model.Serializer;
 using Lorralor.Assemble.MonoServer.FrameworkService;
+using Newtonsoft.Json.Linq;
 using Velvodor.OCPP16;
 using Velvodor.OCPP16.CLIENT;
 using Velvodor.OCPP16.Enums;
@@ -296,6 +299,42 @@ namespace Tests.OCPP
             finally
             {
                 Stop(schema, client);
+            }
+        }
+
+        // A station's call on its own WebSocket to the port's central system; the answer's payload.
+        private static JToken Call(ClientWebSocket station, string frame)
+        {
+            station.SendAsync(Encoding.UTF8.GetBytes(frame), WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000);
+            byte[] buffer = new byte[4096];
+            Task<WebSocketReceiveResult> receive = station.ReceiveAsync(buffer, CancellationToken.None);
+            Assert.True(receive.Wait(15000));
+            return JArray.Parse(Encoding.UTF8.GetString(buffer, 0, receive.Result.Count))[2];
+        }
+
+        [Fact]
+        public void StopTransactionTagIsCheckedAtThePort()
+        {
+            string id = NewId();
+            SchemaMfc schema = LoadAndStart(BuildSchema(id, true, true));
+            try
+            {
+                WaitFor(CentralSystemListens, "the central system on 3002");
+                using (ClientWebSocket station = new ClientWebSocket())
+                {
+                    station.Options.AddSubProtocol("ocpp1.6");
+                    Assert.True(station.ConnectAsync(new Uri("ws://127.0.0.1:3002/ocpp/" + id), CancellationToken.None).Wait(5000));
+
+                    // Unknown to the port and no server answer within its time-out (5 s).
+                    JToken answer = Call(station, "[2,\"s1\",\"StopTransaction\",{\"transactionId\":999,\"idTag\":\"NEVER-SEEN\",\"meterStop\":0,\"timestamp\":\"2030-01-01T00:00:00Z\"}]");
+                    Assert.Equal("Blocked", (string)answer["idTagInfo"]["status"]);
+                    answer = Call(station, "[2,\"s2\",\"StopTransaction\",{\"transactionId\":999,\"meterStop\":0,\"timestamp\":\"2030-01-01T00:00:00Z\"}]");
+                    Assert.Null(answer["idTagInfo"]);
+                }
+            }
+            finally
+            {
+                Stop(schema, null);
             }
         }
 

@@ -269,14 +269,15 @@ namespace Tests.Start
 		}
 
 		/// <summary>
-		/// A schema with one parameter (address 1), loaded and started behind the licence gates
-		/// (SchemaMgr.LoadSchema, SchemaMgr.Start); the action runs while it runs.
+		/// A schema with one parameter (address 1), changed by prepare, loaded and started behind
+		/// the licence gates (SchemaMgr.LoadSchema, SchemaMgr.Start); the action runs while it runs.
 		/// </summary>
-		private static void WithSchemaBehindTheGate(Action<SchemaMfc> action)
+		private static void WithSchemaBehindTheGate(Action<SchemaMfc> action, Action<SchemaMfc> prepare = null)
 		{
 			var schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
 			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
 			schema.FunctionBlock.AddPort(new ParameterPortMfc(schema.FunctionBlock, 1) { Name = "Setpoint" });
+			prepare?.Invoke(schema);
 			byte[] data;
 			using (var stream = new MemoryStream())
 			{
@@ -316,6 +317,43 @@ namespace Tests.Start
 				Assert.True(RuntimeFixture.WaitFor(() => !File.Exists(reload), 3000));
 				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
 			});
+		}
+
+		[Fact]
+		public void OnlineClientSendsTheHistoryOfAConnectorToTheServer()
+		{
+			using (var server = new OnlineServerStandIn())
+			{
+				WithSchemaBehindTheGate(schema =>
+				{
+					// The server turns history on through its config pack.
+					Assert.True(RuntimeFixture.WaitFor(() => server.Requests.Any(r => r.Type == MessageType.FunctionBlockPackRequest), 5000));
+					var pack = new ConfigPack(schema.FunctionBlock.Guid, schema.ControlSystemGuid);
+					pack.Enqueue(new ConfigItem(0, ConfigProperties.SendHistory2Online, _serializer.SerializeBool(true), schema.ControlSystemGuid), DateTime.Now.Ticks);
+					var stream = new MemoryStream();
+					pack.Serialize(_serializer, stream);
+					server.Config = stream.ToArray();
+
+					Assert.True(RuntimeFixture.WaitFor(() => server.Requests.Any(r => r.Type == MessageType.SendOnlineHistoryDataRequest), 8000));
+					stream = new MemoryStream(server.Requests.First(r => r.Type == MessageType.SendOnlineHistoryDataRequest).Value);
+					var history = new DataPack();
+					history.DeSerialize(_serializer, stream);
+					var item = new DataItem();
+					item.DeSerialize(_serializer, stream);
+					var value = new DoubleN();
+					value.DeSerialize(_serializer, item.Value);
+					Assert.Equal(new[] { schema.FunctionBlock.Guid }, history.FBGuids);
+					Assert.Equal(((ushort)1, schema.FunctionBlock.FindFBAddress(1).Current.ConID, 7.0), (item.FBAddress, item.ConnectorID, value.Value));
+				}, schema =>
+				{
+					schema.IsOnline = true;
+					schema.ClientHostname = "127.0.0.1";
+					schema.ClientPort = server.Port;
+					PortConnector setpoint = schema.FunctionBlock.FindFBAddress(1).Current;
+					setpoint.Value = new DoubleN(7);
+					setpoint.GetHistoryInterval1 = 1;
+				});
+			}
 		}
 
 		private byte[] NetSnd(string portName, int hint, double value)

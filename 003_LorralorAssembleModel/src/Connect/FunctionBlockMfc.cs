@@ -175,6 +175,31 @@ namespace Lorralor.Assemble.Model.Connect
 			}
 		}
 
+		/// <summary>
+		/// Puts the value of each connector whose history interval (seconds) has passed into the
+		/// block's online history pack, every value kept; then the same in the child blocks.
+		/// </summary>
+		public void GetHistoryOnline(long ticks)
+		{
+			PortBaseMfc[] ports = PortListMfc.Values;
+			for (int p = 0; p < ports.Length; p++)
+			{
+				for (int i = 0; i < ports[p].ConnectorList.Count; i++)
+				{
+					PortConnector connector = ports[p].ConnectorList.Get(i).Connector;
+					if (connector.GetHistoryInterval1 > 0 && ticks >= connector.NextHistoryTicks)
+					{
+						connector.NextHistoryTicks = ticks + connector.GetHistoryInterval1 * TimeSpan.TicksPerSecond - TimeSpan.TicksPerSecond / 2;
+						Packs.OnlineHistoryPack.Enqueue(new DataItem(ConfigProperties.Value, Serializer.Serialize(connector.Value), Guid, ports[p].FBAddress, connector.ConID), ticks, false);
+					}
+				}
+			}
+			foreach (FunctionBlockMfc child in FunctionBlockList.Values)
+			{
+				child.GetHistoryOnline(ticks);
+			}
+		}
+
 		public void ForEachPort(Action<PortBaseMfc> action)
 		{
 			foreach (PortBaseMfc port in PortListMfc.Values)

@@ -38,6 +38,8 @@ namespace Lorralor.Assemble.Model.Connect
 		public uint GetHistoryInterval1;
 		public uint GetHistoryInterval2;
 		public uint GetVisualInterval;
+		/// <summary>When the value next goes into the online history (ticks).</summary>
+		public long NextHistoryTicks;
 		public long LastModifiedTicks;
 		public CommandItem SetCommandItem;
 		public CommandItem GetCommandItem;

@@ -463,7 +463,7 @@ namespace Lorralor.Assemble.Model.Connect
 
 		/// <summary>
 		/// Once a second: every enabled ITimedGetValue port whose interval is due gets
-		/// TimedGetValue.
+		/// TimedGetValue, and connectors whose history interval is due record their value.
 		/// </summary>
 		private ResultInfo TimedGetValues(object argument)
 		{
@@ -488,6 +488,7 @@ namespace Lorralor.Assemble.Model.Connect
 					}
 				}
 			});
+			FunctionBlock.GetHistoryOnline(now);
 			return ResultInfo.OK;
 		}
 

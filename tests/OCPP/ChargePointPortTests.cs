@@ -78,19 +78,15 @@ namespace Tests.OCPP
 
         private static void WaitFor(Func<bool> condition, string what, int seconds = 8)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
-                Thread.Sleep(50);
-            }
+            Assert.True(TestSchema.WaitFor(condition, seconds * 1000), "timed out waiting for " + what);
         }
 
         private static byte[] BuildSchema(string chargePointId, bool ocpp, bool online)
         {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { VersionNumber = 36, IsOnline = online, ClientHostname = "127.0.0.1", ClientPort = 9 };
-            schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
-            schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Charging" };
+            SchemaMfc schema = TestSchema.New(36);
+            schema.IsOnline = online;
+            schema.ClientHostname = "127.0.0.1";
+            schema.ClientPort = 9;
             CommunicationInterface ocppInterface = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.OCPP };
             ocppInterface.AddOrUpdateSetting(InterfaceSettingIndex.ID, 1);
             schema.Interfaces.Add(ocppInterface);
@@ -102,42 +98,22 @@ namespace Tests.OCPP
             C(chargePoint, OcppEnabled).Value = ocpp ? 1 : 0;
             C(chargePoint, TimeOut).Value = 5;
             fb.AddPort(new VehiclePortMfc(fb, VehicleAddress) { Name = "Car" });
-            using (MemoryStream stream = new MemoryStream())
-            {
-                schema.Serialize(schema.Serializer, stream);
-                schema.Dispose();
-                return stream.ToArray();
-            }
+            return TestSchema.Serialize(schema);
         }
-
-        private static string _volumeName;
 
         // Loaded and started by SchemaMgr as the runtime does, behind its licence gate; the
         // online server it names is a closed port on this machine.
-        private static SchemaMfc LoadAndStart(byte[] file)
+        private static TestSchema LoadAndStart(byte[] file)
         {
-            string dataDir = Directory.CreateTempSubdirectory("chargepoint").FullName;
-            _volumeName = FlashMfc.VolumeName;
-            FlashMfc.VolumeName = dataDir;
-            LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
-            Framework.NetworkManager = network;
-            Framework.Server = new CommServerMFTCP(network);
-            Framework.PDC = new ProcessDataOnline("test");
-            Framework.Client = new CommClientMfc(Framework.PDC, network);
-            Assert.True(SchemaMgr.LoadSchema(file, null).CanContinue);
-            SchemaMgr.Start();
-            Assert.True(GlobalsMfc.Schema.IsRunning);
-            return GlobalsMfc.Schema;
+            TestSchema run = new TestSchema(file, null).Start();
+            Assert.True(run.Schema.IsRunning);
+            return run;
         }
 
-        private static void Stop(SchemaMfc schema, OCPP_ConnectorICLIENT client)
+        private static void Stop(TestSchema run, OCPP_ConnectorICLIENT client)
         {
             client?.SchemaStopping();
-            SchemaMgr.Stop();
-            schema.Dispose();
-            GlobalsMfc.Schema = null;
-            Directory.Delete(FlashMfc.VolumeName, true);
-            FlashMfc.VolumeName = _volumeName;
+            run.Dispose();
         }
 
         // The port opens 3002 on the schema's threads; a charge point that finds it closed retries
@@ -193,7 +169,8 @@ namespace Tests.OCPP
         public void StationRunsATransactionAtTheChargePointPort()
         {
             string id = NewId();
-            SchemaMfc schema = LoadAndStart(BuildSchema(id, true, true));
+            TestSchema run = LoadAndStart(BuildSchema(id, true, true));
+            SchemaMfc schema = run.Schema;
             OCPP_ConnectorICLIENT client = null;
             try
             {
@@ -226,7 +203,7 @@ namespace Tests.OCPP
             }
             finally
             {
-                Stop(schema, client);
+                Stop(run, client);
             }
         }
 
@@ -234,7 +211,8 @@ namespace Tests.OCPP
         public void PortAsksTheServerForOtherTagsAndBlocksThemWithoutAnswer()
         {
             string id = NewId();
-            SchemaMfc schema = LoadAndStart(BuildSchema(id, true, true));
+            TestSchema run = LoadAndStart(BuildSchema(id, true, true));
+            SchemaMfc schema = run.Schema;
             OCPP_ConnectorICLIENT client = null;
             try
             {
@@ -263,7 +241,7 @@ namespace Tests.OCPP
             }
             finally
             {
-                Stop(schema, client);
+                Stop(run, client);
             }
         }
 
@@ -271,7 +249,8 @@ namespace Tests.OCPP
         public void PortStartsStopsAndResetsTheStation()
         {
             string id = NewId();
-            SchemaMfc schema = LoadAndStart(BuildSchema(id, true, true));
+            TestSchema run = LoadAndStart(BuildSchema(id, true, true));
+            SchemaMfc schema = run.Schema;
             OCPP_ConnectorICLIENT client = null;
             try
             {
@@ -298,7 +277,7 @@ namespace Tests.OCPP
             }
             finally
             {
-                Stop(schema, client);
+                Stop(run, client);
             }
         }
 
@@ -316,7 +295,8 @@ namespace Tests.OCPP
         public void StopTransactionTagIsCheckedAtThePort()
         {
             string id = NewId();
-            SchemaMfc schema = LoadAndStart(BuildSchema(id, true, true));
+            TestSchema run = LoadAndStart(BuildSchema(id, true, true));
+            SchemaMfc schema = run.Schema;
             try
             {
                 WaitFor(CentralSystemListens, "the central system on 3002");
@@ -334,7 +314,7 @@ namespace Tests.OCPP
             }
             finally
             {
-                Stop(schema, null);
+                Stop(run, null);
             }
         }
 
@@ -342,7 +322,8 @@ namespace Tests.OCPP
         public void VehicleAndChargePointRecordsGoToTheRemoteDataPack()
         {
             string id = NewId();
-            SchemaMfc schema = LoadAndStart(BuildSchema(id, false, true));
+            TestSchema run = LoadAndStart(BuildSchema(id, false, true));
+            SchemaMfc schema = run.Schema;
             try
             {
                 PortBaseMfc vehicle = schema.FunctionBlock.FindFBAddress(VehicleAddress);
@@ -373,14 +354,15 @@ namespace Tests.OCPP
             }
             finally
             {
-                Stop(schema, null);
+                Stop(run, null);
             }
         }
 
         [Fact]
         public void OfflineSchemaQueuesNoRecords()
         {
-            SchemaMfc schema = LoadAndStart(BuildSchema(NewId(), false, false));
+            TestSchema run = LoadAndStart(BuildSchema(NewId(), false, false));
+            SchemaMfc schema = run.Schema;
             try
             {
                 PortBaseMfc vehicle = schema.FunctionBlock.FindFBAddress(VehicleAddress);
@@ -391,7 +373,7 @@ namespace Tests.OCPP
             }
             finally
             {
-                Stop(schema, null);
+                Stop(run, null);
             }
         }
     }

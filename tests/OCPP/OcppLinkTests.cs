@@ -43,12 +43,7 @@ namespace Tests.OCPP
 
         private static void WaitFor(Func<bool> condition, string what, int seconds = 8)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
-                Thread.Sleep(50);
-            }
+            Assert.True(TestSchema.WaitFor(condition, seconds * 1000), "timed out waiting for " + what);
         }
 
         // The port's check: TAG1 and the master tag are accepted, every other tag is blocked.

@@ -48,7 +48,7 @@ namespace Tests.Start
 			SchemaMgr.IsLoadingNewSchema = false;
 
 			new FrameworkService().StartAsync();
-			WaitFor(CanConnect, 20000);
+			TestSchema.WaitFor(CanConnect, 20000);
 		}
 
 		public void Dispose()
@@ -84,13 +84,6 @@ namespace Tests.Start
 
 		public int Count(string text) => Log.GetEvents().Count(e => e.RenderedMessage.Contains(text));
 
-		public static bool WaitFor(Func<bool> condition, int ms)
-		{
-			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-			while (!condition() && DateTime.UtcNow < end)
-				Thread.Sleep(50);
-			return condition();
-		}
 	}
 
 	[Collection("Schema")]
@@ -261,7 +254,7 @@ namespace Tests.Start
 			{
 				byte[] schema = Enumerable.Range(0, 64).Select(i => (byte)i).ToArray();
 				ApplicationLayerTransmitionControl.SendPrefix(socket, (byte)MessageType.SchemaAnswer, ref schema);
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 4000));
+				Assert.True(TestSchema.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 4000));
 				Assert.False(socket.Poll(100000, SelectMode.SelectRead));
 			}
 			SchemaMgr.NewSchema = null;
@@ -274,19 +267,10 @@ namespace Tests.Start
 		/// </summary>
 		private static void WithSchemaBehindTheGate(Action<SchemaMfc> action, Action<SchemaMfc> prepare = null)
 		{
-			var schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			var schema = TestSchema.New();
 			schema.FunctionBlock.AddPort(new ParameterPortMfc(schema.FunctionBlock, 1) { Name = "Setpoint" });
 			prepare?.Invoke(schema);
-			byte[] data;
-			using (var stream = new MemoryStream())
-			{
-				schema.Serialize(schema.Serializer, stream);
-				data = stream.ToArray();
-			}
-			schema.Dispose();
-
-			Assert.True(SchemaMgr.LoadSchema(data, new ConfigPack()).CanContinue);
+			Assert.True(SchemaMgr.LoadSchema(TestSchema.Serialize(schema), new ConfigPack()).CanContinue);
 			SchemaMgr.Start();
 			try
 			{
@@ -308,14 +292,14 @@ namespace Tests.Start
 			WithSchemaBehindTheGate(schema =>
 			{
 				Assert.True(_runtime.Logged("Micro: Not enough points available!"));
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
+				Assert.True(TestSchema.WaitFor(() => _runtime.Logged("Micro: Schema is not activated"), 7000));
 
 				string reload = Path.Combine(FlashMfc.SchemaDirectoryName, "Reload");
 				Directory.CreateDirectory(FlashMfc.SchemaDirectoryName);
 				int refused = _runtime.Count("OnStart error -12: Service is not activated!");
 				File.WriteAllText(reload, string.Empty);
-				Assert.True(RuntimeFixture.WaitFor(() => !File.Exists(reload), 3000));
-				Assert.True(RuntimeFixture.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
+				Assert.True(TestSchema.WaitFor(() => !File.Exists(reload), 3000));
+				Assert.True(TestSchema.WaitFor(() => _runtime.Count("OnStart error -12: Service is not activated!") > refused, 3000));
 			});
 		}
 
@@ -327,14 +311,14 @@ namespace Tests.Start
 				WithSchemaBehindTheGate(schema =>
 				{
 					// The server turns history on through its config pack.
-					Assert.True(RuntimeFixture.WaitFor(() => server.Requests.Any(r => r.Type == MessageType.FunctionBlockPackRequest), 5000));
+					Assert.True(TestSchema.WaitFor(() => server.Requests.Any(r => r.Type == MessageType.FunctionBlockPackRequest), 5000));
 					var pack = new ConfigPack(schema.FunctionBlock.Guid, schema.ControlSystemGuid);
 					pack.Enqueue(new ConfigItem(0, ConfigProperties.SendHistory2Online, _serializer.SerializeBool(true), schema.ControlSystemGuid), DateTime.Now.Ticks);
 					var stream = new MemoryStream();
 					pack.Serialize(_serializer, stream);
 					server.Config = stream.ToArray();
 
-					Assert.True(RuntimeFixture.WaitFor(() => server.Requests.Any(r => r.Type == MessageType.SendOnlineHistoryDataRequest), 8000));
+					Assert.True(TestSchema.WaitFor(() => server.Requests.Any(r => r.Type == MessageType.SendOnlineHistoryDataRequest), 8000));
 					stream = new MemoryStream(server.Requests.First(r => r.Type == MessageType.SendOnlineHistoryDataRequest).Value);
 					var history = new DataPack();
 					history.DeSerialize(_serializer, stream);
@@ -400,7 +384,7 @@ namespace Tests.Start
 				var (type, value) = Exchange(MessageType.ConfigRequest, stream.ToArray());
 				Assert.Equal(MessageType.ConfigResponse, type);
 				Assert.Equal(new byte[] { 1 }, value);
-				Assert.True(RuntimeFixture.WaitFor(() => parameter.Current.Value.HasValue && parameter.Current.Value.Value == 42.5, 2000));
+				Assert.True(TestSchema.WaitFor(() => parameter.Current.Value.HasValue && parameter.Current.Value.Value == 42.5, 2000));
 
 				(type, value) = Exchange(MessageType.GetAllFlashDataRequest, new byte[0]);
 				Assert.Equal(MessageType.ConfigRequest, type);

@@ -50,7 +50,7 @@ namespace Tests.Modbus
                     register.LoadModbusConfig(new ModbusPortConfig { Items = new[] { new ModbusPortConfigItem { RegisterID = 60, FunctionWrite = WriteFunctions.F6_Write_Single_Register } } });
                     ParameterPortMfc setpoint = new ParameterPortMfc(fb, 3) { Name = "Setpoint" };
                     fb.AddPort(setpoint);
-                    schema.Connect(setpoint.Current, register.Current);
+                    schema.Connect(setpoint.Current, ModbusJobTests.First(register));
                 });
                 SchemaMfc loaded = ModbusJobTests.LoadAndStart(file);
                 try

@@ -89,9 +89,17 @@ namespace Tests.Modbus
             return condition();
         }
 
+        /// <summary>
+        /// The connector of the port's first item (its Current is the port's own).
+        /// </summary>
+        internal static PortConnector First(PortBaseMfc port)
+        {
+            return port.FindConnector(ModbusPortMfc.FirstConID);
+        }
+
         private static bool Has(PortBaseMfc port, double value)
         {
-            return port.Current.Value.HasValue && Math.Abs(port.Current.Value.Value - value) < 1e-9;
+            return First(port).Value.HasValue && Math.Abs(First(port).Value.Value - value) < 1e-9;
         }
 
         internal static bool HasMessage(SchemaMfc schema, SystemMessageId id)
@@ -101,12 +109,12 @@ namespace Tests.Modbus
         }
 
         /// <summary>
-        /// Holding register (divisor 10), input register, coil and a Float64 over four registers
+        /// Holding register 0 (divisor 10), input register, coil and a Float64 over four registers
         /// arrive on their ports; a parameter connected to a write item lands in the register.
         /// </summary>
         internal static void ReadAndWrite(ModbusTestSlave slave, CommunicationInterfaceTypes type, Action<CommunicationInterface> settings)
         {
-            slave.Holding[3] = 215;
+            slave.Holding[0] = 215;
             slave.InputRegisters[5] = 1234;
             slave.Coils[7] = true;
             byte[] f64 = BitConverter.GetBytes(3.25);
@@ -133,7 +141,7 @@ namespace Tests.Modbus
                 second.ByteOrder = ByteOrders.High_Reg_Low_Byte;
                 second.MultiReadEnd = true;
                 AddPort(fb, modul, 7, first, second);
-                ModbusPortConfigItem holding = Item(3, ReadFunctions.F3_Read_Holding_Registers);
+                ModbusPortConfigItem holding = Item(0, ReadFunctions.F3_Read_Holding_Registers);
                 holding.Divisor = 10;
                 AddPort(fb, modul, 1, holding);
                 AddPort(fb, modul, 2, Item(5, ReadFunctions.F4_Read_Input_Registers));
@@ -144,7 +152,7 @@ namespace Tests.Modbus
                 ModbusPortMfc written = AddPort(fb, modul, 5, output);
                 ParameterPortMfc setpoint = new ParameterPortMfc(fb, 6) { Name = "Setpoint" };
                 fb.AddPort(setpoint);
-                schema.Connect(setpoint.Current, written.Current);
+                schema.Connect(setpoint.Current, First(written));
             });
             SchemaMfc loaded = LoadAndStart(file);
             try
@@ -240,7 +248,7 @@ namespace Tests.Modbus
                 try
                 {
                     Assert.True(WaitFor(() => HasMessage(loaded, SystemMessageId.ComPortCommandError), 4000));
-                    Assert.False(loaded.FunctionBlock.FindFBAddress(1).Current.Value.HasValue);
+                    Assert.False(First(loaded.FunctionBlock.FindFBAddress(1)).Value.HasValue);
                 }
                 finally
                 {
@@ -277,8 +285,8 @@ namespace Tests.Modbus
                 Assert.True(WaitFor(() => Has(good, 7), 4000));
                 // The exception reply is read as SlaveResponseFault; the divisor's division makes
                 // it an empty value on the port, never a number.
-                Assert.False(WaitFor(() => wrong.Current.Value.HasValue, 1000));
-                Assert.Equal(NullReasons.InvalidArgument, wrong.Current.Value.NullReason);
+                Assert.False(WaitFor(() => First(wrong).Value.HasValue, 1000));
+                Assert.Equal(NullReasons.InvalidArgument, First(wrong).Value.NullReason);
 
                 // The failed read is reported and the link counts as lost; the reconnect waits for
                 // its back-off (30 s after the last connect).

@@ -136,13 +136,14 @@ namespace Tests.Oblerio
 			using (PtyPair line = new PtyPair())
 			{
 				List<byte> controls = AnswerAsMeter(line, c => c == 0x53 ? new byte[] { 0xE5 } : c == 0x7B ? RspUd(First) : c == 0x5B ? RspUd(Second) : null);
-				RunSchema(BuildSchema(line.Name, 1, 2, 3, 9), (schema, port) =>
+				RunSchema(BuildSchema(line.Name, 2, 1, 3, 9), (schema, port) =>
 				{
 					Assert.IsType<MBus>(schema.ComPorts[0]);
 					Assert.True(schema.ComPorts[0].IsConnected);
 					// The poll the interface's input thread runs once a minute.
 					schema.Interfaces[0].ExecuteInputsSimple(null);
-					Assert.Equal(new double[] { 12.345, 21.0, 1000, -1 }, port.MultiInputs.Select(c => Math.Round(c.Value.Value, 3)));
+					// Each input gets the record its item's Id names (record 9 is missing: -1).
+					Assert.Equal(new double[] { 21.0, 12.345, 1000, -1 }, port.MultiInputs.Select(c => Math.Round(c.Value.Value, 3)));
 					Assert.Equal(100, port.Current.Value.Value);
 					// Application reset, REQ_UD2, then REQ_UD2 with the FCB toggled for the second frame.
 					Assert.Equal(new byte[] { 0x53, 0x7B, 0x5B }, controls);

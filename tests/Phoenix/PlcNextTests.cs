@@ -75,8 +75,9 @@ namespace Tests.Phoenix
 
 		/// <summary>
 		/// An M-Bus meter (address 5) on the line of an AXL M-Bus module (address 4, line
-		/// AXL-COM-4): it acknowledges the application reset (E5) and answers REQ_UD2 with one
-		/// record, 12345 litres (DIF 04, VIF 13).
+		/// AXL-COM-4): it acknowledges the application reset (E5) and answers REQ_UD2 with two
+		/// records, 12345 litres (DIF 04, VIF 13) and 21.0 °C (DIF 02, VIF 5A). The port's items ask
+		/// for record 2, then record 1: each input gets the record its Id names.
 		/// </summary>
 		[Fact]
 		public void MBusMeterIsReadThroughAnAxlMBusModule()
@@ -98,14 +99,17 @@ namespace Tests.Phoenix
 					CommunicationInterface axl = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.PhoenixAxl };
 					schema.Interfaces.Add(axl);
 					MBusPortMfc port = AddPort(new MBusPortMfc(schema.FunctionBlock, 1), AddModul(schema, axl, 4, ModulTypes.PhoenixAXLFMAMBUS), 5);
-					port.Config.Create(1);
-					port.Config.Items[0].Id = 1;
-					port.MultiInputs = new[] { new PortConnector(port, 32, false, true, PortConnectorValueTypes.Number) };
+					MBusPortConfig config = new MBusPortConfig();
+					config.Create(2);
+					config.Items[0].Id = 2;
+					config.Items[1].Id = 1;
+					port.LoadConfig(config);
 					port.Modul.PortListMfc.Add(port);
 					schema.InitializeAndConnectComPorts();
 
 					Assert.True(schema.ComPorts[0].GetPortValue(port).CanContinue);
-					Assert.Equal(12.345, port.MultiInputs[0].Value.Value, 3);
+					Assert.Equal(21.0, port.MultiInputs[0].Value.Value, 3);
+					Assert.Equal(12.345, port.MultiInputs[1].Value.Value, 3);
 					Assert.Equal(100, port.Current.Value.Value);
 				}
 				finally
@@ -139,7 +143,7 @@ namespace Tests.Phoenix
 						meter.Write(new byte[] { 0xE5 }, 0, 1);
 						continue;
 					}
-					byte[] user = { 0x08, address, 0x72, 0x78, 0x56, 0x34, 0x12, 0x2D, 0x2C, 0x01, 0x07, 0x01, 0x00, 0x00, 0x00, 0x04, 0x13, 0x39, 0x30, 0x00, 0x00 };
+					byte[] user = { 0x08, address, 0x72, 0x78, 0x56, 0x34, 0x12, 0x2D, 0x2C, 0x01, 0x07, 0x01, 0x00, 0x00, 0x00, 0x04, 0x13, 0x39, 0x30, 0x00, 0x00, 0x02, 0x5A, 0xD2, 0x00 };
 					byte[] answer = new byte[user.Length + 6];
 					answer[0] = answer[3] = 0x68;
 					answer[1] = answer[2] = (byte)user.Length;
@@ -262,8 +266,10 @@ namespace Tests.Phoenix
 		}
 
 		/// <summary>
-		/// A counter module (address 1, impulse port on pin 1) and an analog output module
-		/// (address 2, 0..10 V output on pin 1, fed by a parameter).
+		/// A counter module (address 1, impulse port on pin 1), an analog output module
+		/// (address 2, 0..10 V output on pin 1, fed by a parameter), a DI/DO module (address 3,
+		/// contact on input pin 1, output pin 9 fed by a parameter) and an analog input module
+		/// (address 4, 0..10 V on pin 1).
 		/// </summary>
 		[Fact]
 		public void AxlPortsReadAndWriteThePlcBuffers()
@@ -277,6 +283,14 @@ namespace Tests.Phoenix
 				fb.AddPort(setpoint);
 				setpoint.Current.Value = 5;
 				schema.Connect(setpoint.Current, output.Current);
+				AnyModulMfc dido = AddModul(schema, axl, 3, ModulTypes.PhoenixAXLFDI8DO81);
+				AddPort(new ImpulsPortMfc(fb, 4) { Name = "Contact" }, dido, 1);
+				AnalogPortMfc relay = AddPort(new AnalogPortMfc(fb, 5) { Name = "Pump" }, dido, 9);
+				ParameterPortMfc on = new ParameterPortMfc(fb, 6) { Name = "On" };
+				fb.AddPort(on);
+				on.Current.Value = 1;
+				schema.Connect(on.Current, relay.Current);
+				AddPort(new TemperaturePortMfc(fb, 7) { Name = "Sensor", ConfigType = 1 }, AddModul(schema, axl, 4, ModulTypes.PhoenixAXLSEAI4U010), 1);
 			});
 			RunSchema(file, schema =>
 			{
@@ -285,7 +299,9 @@ namespace Tests.Phoenix
 				Assert.True(File.Exists(axlDir + "con.xml"));
 				Assert.Contains("AXL SE CNT1", File.ReadAllText(axlDir + "1.xml"));
 				Assert.Contains("AXL SE AO4", File.ReadAllText(axlDir + "2.xml"));
-				Assert.Equal(4, Directory.GetFiles(axlDir, "*.xml").Length);
+				Assert.Contains("AXL F DI8 DO8", File.ReadAllText(axlDir + "3.xml"));
+				Assert.Contains("AXL SE AI4 U", File.ReadAllText(axlDir + "4.xml"));
+				Assert.Equal(6, Directory.GetFiles(axlDir, "*.xml").Length);
 
 				// 5 V on the output: raw 5000 (0..10837 is 0..10.837 V) in the output buffer.
 				Assert.True(WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
@@ -294,6 +310,16 @@ namespace Tests.Phoenix
 				ArpPlcAnsiC.WriteVariable("GDS:1/Modul/InputData/Input/00", BitConverter.GetBytes(42UL));
 				PortBaseMfc impuls = schema.FunctionBlock.FindFBAddress(1);
 				Assert.True(WaitFor(() => impuls.Current.Value.HasValue && impuls.Current.Value.Value == 42, 3000));
+
+				// The DI/DO module: output 1 set, input 1 closed (100); the analog input reads raw
+				// 5000 as 5 V.
+				Assert.True(WaitFor(() => ArpPlcAnsiC.ReadVariable("GDS:3/Modul/OutputData/Output/00", 1)[0] == 1, 3000));
+				ArpPlcAnsiC.WriteVariable("GDS:3/Modul/InputData/Input/00", new byte[] { 1 });
+				ArpPlcAnsiC.WriteVariable("GDS:4/Modul/InputData/Input/01", BitConverter.GetBytes((short)5000));
+				PortBaseMfc contact = schema.FunctionBlock.FindFBAddress(4);
+				PortBaseMfc sensor = schema.FunctionBlock.FindFBAddress(7);
+				Assert.True(WaitFor(() => contact.Current.Value.HasValue && contact.Current.Value.Value == 100, 3000));
+				Assert.True(WaitFor(() => sensor.Current.Value.HasValue && sensor.Current.Value.Value == 5, 3000));
 			});
 		}
 
@@ -318,19 +344,21 @@ namespace Tests.Phoenix
 				{
 					Assert.True(WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
 					slave.StartRtu(peer, 7);
-					slave.Holding[10] = 1234;
-					slave.Holding[11] = 5678;
+					slave.Holding[0] = 1234;
+					slave.Holding[1] = 5678;
 					byte[] file = BuildSchema((schema, axl) =>
 					{
 						ModbusPortMfc port = AddPort(new ModbusPortMfc(schema.FunctionBlock, 1) { Name = "Meter" }, AddModul(schema, axl, 3, ModulTypes.PhoenixAXLSERS485), 7);
-						port.LoadModbusConfig(new ModbusPortConfig { Items = new[] { Register(10, true, false), Register(11, false, true) } });
+						port.LoadModbusConfig(new ModbusPortConfig { Items = new[] { Register(0, true, false), Register(1, false, true) } });
 					});
 					RunSchema(file, schema =>
 					{
-						// Both registers in one request; Current tells that the device answered (100).
+						// Registers 0 and 1 in one request; Current, the port's own, tells that the
+						// device answered (100).
 						ModbusPortMfc port = (ModbusPortMfc)schema.FunctionBlock.FindFBAddress(1);
 						PortConnector second = port.ModbusConfig.Items[1].AssignedConnector;
 						Assert.True(WaitFor(() => second.Value.HasValue && second.Value.Value == 5678, 5000));
+						Assert.Equal(1234, port.ModbusConfig.Items[0].AssignedConnector.Value.Value);
 						Assert.Equal(100, port.Current.Value.Value);
 					});
 				}

@@ -52,7 +52,7 @@ namespace Tests.Schema
 			schema.FunctionBlock.AddPort(parameter);
 			ModbusPortMfc writer = AddModbusPort(schema.FunctionBlock, 2, modul, ReadFunctions.None, WriteFunctions.F6_Write_Single_Register);
 			ModbusPortMfc reader = AddModbusPort(schema.FunctionBlock, 3, modul, ReadFunctions.F3_Read_Holding_Registers, WriteFunctions.None);
-			schema.Connect(parameter.Current, writer.Current);
+			schema.Connect(parameter.Current, writer.FindConnector(ModbusPortMfc.FirstConID));
 			byte[] file;
 			using (MemoryStream stream = new MemoryStream())
 			{
@@ -66,13 +66,13 @@ namespace Tests.Schema
 			{
 				loaded.Start();
 				Port(loaded, 1).Current.Value = 1234;
-				PortBaseMfc read = Port(loaded, 3);
+				PortConnector read = Port(loaded, 3).FindConnector(ModbusPortMfc.FirstConID);
 				DateTime end = DateTime.UtcNow.AddSeconds(4);
-				while (!(read.Current.Value.HasValue && read.Current.Value.Value == 1234) && DateTime.UtcNow < end)
+				while (!(read.Value.HasValue && read.Value.Value == 1234) && DateTime.UtcNow < end)
 				{
 					Thread.Sleep(20);
 				}
-				Assert.Equal(1234.0, read.Current.Value.Value);
+				Assert.Equal(1234.0, read.Value.Value);
 			}
 			finally
 			{

@@ -1,5 +1,7 @@
 using System;
 using Lorralor.Assemble.Model.Common;
+using Lorralor.Assemble.Model.Connect;
+using Lorralor.Assemble.Model.Ports.Extensions;
 
 namespace Lorralor.Assemble.Model.Ports
 {
@@ -56,7 +58,17 @@ namespace Lorralor.Assemble.Model.Ports
 			BasicPortBaseMfc basic = port as BasicPortBaseMfc;
 			if (basic != null && basic.FreigabeEuI && basic.Modul != null && basic.Modul.ComPort != null)
 			{
-				basic.Modul.ComPort.GetPortValue(basic);
+				ModbusPortMfc modbus = basic as ModbusPortMfc;
+				if (modbus == null)
+				{
+					basic.Modul.ComPort.GetPortValue(basic);
+					return;
+				}
+				// A Modbus port is read item by item; its Current is its own.
+				foreach (PortConnector connector in modbus.ReadConnectors)
+				{
+					basic.Modul.ComPort.GetPortValue(basic, connector);
+				}
 			}
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Lorralor.Assemble.Model.Common;
@@ -11,7 +12,8 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 {
     /// <summary>
     /// Modbus values of a device; the port's module address is the slave address. Each item of
-    /// ModbusConfig has a connector with ConID 32 + item index, and item 0's connector is Current.
+    /// ModbusConfig has a connector with ConID 32 + item index. Current (ConID 1) is the port's
+    /// own: behind an AXL serial module it is 100 while the device answers, else 0.
     /// An item with a read function is read from the device into its connector, an item with only
     /// a write function writes the value the logic gives it. Items from one with MultiReadBegin
     /// to one with MultiReadEnd form a group that the first of them reads in one request.
@@ -21,15 +23,27 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         public const byte FirstConID = 32;
         private const byte CURRENTVERSION = 1;
         private ModbusPortConfig _config = new ModbusPortConfig();
+        private PortConnector[] _readConnectors = new PortConnector[0];
 
         public ModbusPortMfc(FunctionBlockMfc fb, ushort iFBAddress)
             : base(fb, iFBAddress, PortTypes.Modbus)
         {
+            Current = new PortConnector(this, 1, false, true, PortConnectorValueTypes.Number);
+            ConnectorList.Add(Current);
         }
 
         public ModbusPortConfig ModbusConfig
         {
             get { return _config; }
+        }
+
+        /// <summary>
+        /// The connectors the interface's polling reads: each item with a read function outside a
+        /// group and the first item of each group.
+        /// </summary>
+        public PortConnector[] ReadConnectors
+        {
+            get { return _readConnectors; }
         }
 
         /// <summary>
@@ -47,6 +61,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                 }
             }
             ModbusPortConfigItem group = null;
+            List<PortConnector> reads = new List<PortConnector>();
             for (int i = 0; i < _config.Items.Length; i++)
             {
                 ModbusPortConfigItem item = _config.Items[i];
@@ -62,16 +77,20 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                 {
                     group.MultiConfigs.Add(item);
                 }
+                if (item.FunctionRead != ReadFunctions.None && (group == null || group == item))
+                {
+                    reads.Add(connector);
+                }
                 if (item.MultiReadEnd)
                 {
                     group = null;
                 }
             }
-            Current = FindConnector(FirstConID);
+            _readConnectors = reads.ToArray();
         }
 
         /// <summary>
-        /// Any item connector that the logic sets is written, not only Current.
+        /// An item connector that the logic sets is written to the device.
         /// </summary>
         public override void ConnectorValueChanged(PortConnector connector)
         {

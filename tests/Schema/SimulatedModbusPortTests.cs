@@ -46,12 +46,12 @@ namespace Tests.Schema
 			schema.FunctionBlock.AddPort(parameter);
 			ModbusPortMfc writer = AddModbusPort(schema.FunctionBlock, 2, modul, ReadFunctions.None, WriteFunctions.F6_Write_Single_Register);
 			ModbusPortMfc reader = AddModbusPort(schema.FunctionBlock, 3, modul, ReadFunctions.F3_Read_Holding_Registers, WriteFunctions.None);
-			schema.Connect(parameter.Current, writer.Current);
+			schema.Connect(parameter.Current, writer.FindConnector(ModbusPortMfc.FirstConID));
 			using (TestSchema run = SchemaJobTests.Load(TestSchema.Serialize(schema)).Start())
 			{
 				run.Port<PortBaseMfc>(1).Current.Value = 1234;
-				PortBaseMfc read = run.Port<PortBaseMfc>(3);
-				Assert.True(TestSchema.WaitFor(() => read.Current.Value.HasValue && read.Current.Value.Value == 1234, 4000));
+				PortConnector read = run.Port<PortBaseMfc>(3).FindConnector(ModbusPortMfc.FirstConID);
+				Assert.True(TestSchema.WaitFor(() => read.Value.HasValue && read.Value.Value == 1234, 4000));
 			}
 		}
 	}

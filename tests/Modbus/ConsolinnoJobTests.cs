@@ -28,7 +28,7 @@ namespace Tests.Modbus
                 slave.InputRegisters[8] = 0x0002;
                 slave.InputRegisters[10] = 0x0001;
                 slave.InputRegisters[38] = 215;
-                byte[] file = ModbusJobTests.BuildSchema(CommunicationInterfaceTypes.Consolinno, ci =>
+                using (TestSchema run = ModbusJobTests.StartSchema(CommunicationInterfaceTypes.Consolinno, ci =>
                 {
                     ci.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
                     ci.AddOrUpdateSetting(InterfaceSettingIndex.Port, slave.Port);
@@ -51,24 +51,18 @@ namespace Tests.Modbus
                     ParameterPortMfc setpoint = new ParameterPortMfc(fb, 3) { Name = "Setpoint" };
                     fb.AddPort(setpoint);
                     schema.Connect(setpoint.Current, ModbusJobTests.First(register));
-                });
-                SchemaMfc loaded = ModbusJobTests.LoadAndStart(file);
-                try
+                }))
                 {
+                    SchemaMfc loaded = run.Schema;
                     // Peripherals switched on, the PWM period written inside the configuration
                     // window that is closed again.
                     Assert.True(slave.Coils[0]);
                     Assert.Equal(500, slave.Holding[31]);
                     Assert.Equal(0x7321, slave.Holding[0]);
                     PortBaseMfc sensor = loaded.FunctionBlock.FindFBAddress(1);
-                    Assert.True(ModbusJobTests.WaitFor(() => sensor.Current.Value.HasValue && sensor.Current.Value.Value == 21.5, 4000));
+                    Assert.True(TestSchema.WaitFor(() => sensor.Current.Value.HasValue && sensor.Current.Value.Value == 21.5, 4000));
                     loaded.FunctionBlock.FindFBAddress(3).Current.Value = 77;
-                    Assert.True(ModbusJobTests.WaitFor(() => slave.Holding[60] == 77, 2000));
-                }
-                finally
-                {
-                    loaded.Dispose();
-                    Lorralor.Assemble.Model.Communication.GlobalsMfc.Schema = null;
+                    Assert.True(TestSchema.WaitFor(() => slave.Holding[60] == 77, 2000));
                 }
             }
         }

@@ -39,54 +39,19 @@ namespace Tests.Modbus
         }
 
         /// <summary>
-        /// Schema file with one Modbus interface, module 1 (the slave address) and the ports that
-        /// addPorts puts on it.
+        /// Schema with one Modbus interface, module 1 (the slave address) and the ports that
+        /// addPorts puts on it, loaded and started through SchemaMgr.
         /// </summary>
-        internal static byte[] BuildSchema(CommunicationInterfaceTypes type, Action<CommunicationInterface> settings, Action<SchemaMfc, AnyModulMfc> addPorts)
+        internal static TestSchema StartSchema(CommunicationInterfaceTypes type, Action<CommunicationInterface> settings, Action<SchemaMfc, AnyModulMfc> addPorts)
         {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-            schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
-            schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+            SchemaMfc schema = TestSchema.New();
             CommunicationInterface ci = new CommunicationInterface(schema, 1) { Type = type };
             settings(ci);
             schema.Interfaces.Add(ci);
             AnyModulMfc modul = new AnyModulMfc(ci, 1, 0);
             schema.AddModul(modul);
             addPorts(schema, modul);
-            using (MemoryStream stream = new MemoryStream())
-            {
-                schema.Serialize(schema.Serializer, stream);
-                schema.Dispose();
-                return stream.ToArray();
-            }
-        }
-
-        /// <summary>
-        /// The steps of SchemaMgr.LoadSchema and SchemaMgr.Start for a schema file (SchemaMgr
-        /// itself builds once Framework does).
-        /// </summary>
-        internal static SchemaMfc LoadAndStart(byte[] data)
-        {
-            SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-            schema.FunctionBlock = new FunctionBlockMfc(schema);
-            GlobalsMfc.Schema = schema;
-            schema.InterfacesLoaded += s => ((SchemaMfc)s).InitializeAndConnectComPorts();
-            using (MemoryStream stream = new MemoryStream(data))
-            {
-                schema.DeSerialize(new SerializeMfc(true), stream);
-            }
-            schema.Start();
-            return schema;
-        }
-
-        internal static bool WaitFor(Func<bool> condition, int ms)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-            while (!condition() && DateTime.UtcNow < end)
-            {
-                Thread.Sleep(20);
-            }
-            return condition();
+            return new TestSchema(schema).Start();
         }
 
         /// <summary>
@@ -130,7 +95,7 @@ namespace Tests.Modbus
             byte[] f32 = BitConverter.GetBytes(1.5f);
             slave.Holding[22] = (ushort)(f32[2] << 8 | f32[3]);
             slave.Holding[23] = (ushort)(f32[0] << 8 | f32[1]);
-            byte[] file = BuildSchema(type, settings, (schema, modul) =>
+            using (TestSchema run = StartSchema(type, settings, (schema, modul) =>
             {
                 FunctionBlockMfc fb = schema.FunctionBlock;
                 ModbusPortConfigItem first = Item(20, ReadFunctions.F3_Read_Holding_Registers, type: DataTypes.Integer);
@@ -153,26 +118,19 @@ namespace Tests.Modbus
                 ParameterPortMfc setpoint = new ParameterPortMfc(fb, 6) { Name = "Setpoint" };
                 fb.AddPort(setpoint);
                 schema.Connect(setpoint.Current, First(written));
-            });
-            SchemaMfc loaded = LoadAndStart(file);
-            try
+            }))
             {
-                FunctionBlockMfc fb = loaded.FunctionBlock;
-                Assert.True(WaitFor(() => Has(fb.FindFBAddress(1), 21.5), 4000));
-                Assert.True(WaitFor(() => Has(fb.FindFBAddress(2), 1234), 2000));
-                Assert.True(WaitFor(() => Has(fb.FindFBAddress(3), 1), 2000));
-                Assert.True(WaitFor(() => Has(fb.FindFBAddress(4), 3.25), 2000));
+                FunctionBlockMfc fb = run.Schema.FunctionBlock;
+                Assert.True(TestSchema.WaitFor(() => Has(fb.FindFBAddress(1), 21.5), 4000));
+                Assert.True(TestSchema.WaitFor(() => Has(fb.FindFBAddress(2), 1234), 2000));
+                Assert.True(TestSchema.WaitFor(() => Has(fb.FindFBAddress(3), 1), 2000));
+                Assert.True(TestSchema.WaitFor(() => Has(fb.FindFBAddress(4), 3.25), 2000));
                 PortBaseMfc group = fb.FindFBAddress(7);
-                Assert.True(WaitFor(() => Has(group, -100000), 2000));
+                Assert.True(TestSchema.WaitFor(() => Has(group, -100000), 2000));
                 Assert.Equal(1.5, group.FindConnector(ModbusPortMfc.FirstConID + 1).Value.Value);
                 // The setpoint's new value goes through the connection to the output port.
                 fb.FindFBAddress(6).Current.Value = 4.5;
-                Assert.True(WaitFor(() => slave.Holding[30] == 45, 2000));
-            }
-            finally
-            {
-                loaded.Dispose();
-                GlobalsMfc.Schema = null;
+                Assert.True(TestSchema.WaitFor(() => slave.Holding[30] == 45, 2000));
             }
         }
 
@@ -206,7 +164,7 @@ namespace Tests.Modbus
             {
                 try
                 {
-                    Assert.True(WaitFor(() => File.Exists(com) && File.Exists(peer), 3000));
+                    Assert.True(TestSchema.WaitFor(() => File.Exists(com) && File.Exists(peer), 3000));
                     slave.StartRtu(peer, 1);
                     job(slave, ci =>
                     {
@@ -242,18 +200,12 @@ namespace Tests.Modbus
             {
                 slave.Holding[3] = 7;
                 slave.BadCrc = true;
-                byte[] file = BuildSchema(CommunicationInterfaceTypes.ModbusRTU, settings, (schema, modul) =>
-                    AddPort(schema.FunctionBlock, modul, 1, Item(3, ReadFunctions.F3_Read_Holding_Registers)));
-                SchemaMfc loaded = LoadAndStart(file);
-                try
+                using (TestSchema run = StartSchema(CommunicationInterfaceTypes.ModbusRTU, settings, (schema, modul) =>
+                    AddPort(schema.FunctionBlock, modul, 1, Item(3, ReadFunctions.F3_Read_Holding_Registers))))
                 {
-                    Assert.True(WaitFor(() => HasMessage(loaded, SystemMessageId.ComPortCommandError), 4000));
+                    SchemaMfc loaded = run.Schema;
+                    Assert.True(TestSchema.WaitFor(() => HasMessage(loaded, SystemMessageId.ComPortCommandError), 4000));
                     Assert.False(First(loaded.FunctionBlock.FindFBAddress(1)).Value.HasValue);
-                }
-                finally
-                {
-                    loaded.Dispose();
-                    GlobalsMfc.Schema = null;
                 }
             });
         }
@@ -268,7 +220,8 @@ namespace Tests.Modbus
             ModbusTestSlave slave = new ModbusTestSlave();
             slave.StartTcp();
             slave.Holding[3] = 7;
-            byte[] file = BuildSchema(CommunicationInterfaceTypes.ModbusIP, ci =>
+            using (slave)
+            using (TestSchema run = StartSchema(CommunicationInterfaceTypes.ModbusIP, ci =>
             {
                 ci.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.1");
                 ci.AddOrUpdateSetting(InterfaceSettingIndex.Port, slave.Port);
@@ -276,29 +229,22 @@ namespace Tests.Modbus
             {
                 AddPort(schema.FunctionBlock, modul, 1, Item(3, ReadFunctions.F3_Read_Holding_Registers));
                 AddPort(schema.FunctionBlock, modul, 2, Item(500, ReadFunctions.F3_Read_Holding_Registers));
-            });
-            SchemaMfc loaded = LoadAndStart(file);
-            try
+            }))
             {
+                SchemaMfc loaded = run.Schema;
                 PortBaseMfc good = loaded.FunctionBlock.FindFBAddress(1);
                 PortBaseMfc wrong = loaded.FunctionBlock.FindFBAddress(2);
-                Assert.True(WaitFor(() => Has(good, 7), 4000));
+                Assert.True(TestSchema.WaitFor(() => Has(good, 7), 4000));
                 // The exception reply is read as SlaveResponseFault; the divisor's division makes
                 // it an empty value on the port, never a number.
-                Assert.False(WaitFor(() => First(wrong).Value.HasValue, 1000));
+                Assert.False(TestSchema.WaitFor(() => First(wrong).Value.HasValue, 1000));
                 Assert.Equal(NullReasons.InvalidArgument, First(wrong).Value.NullReason);
 
                 // The failed read is reported and the link counts as lost; the reconnect waits for
                 // its back-off (30 s after the last connect).
                 slave.Dispose();
-                Assert.True(WaitFor(() => !loaded.ComPorts[0].IsConnected, 3000));
+                Assert.True(TestSchema.WaitFor(() => !loaded.ComPorts[0].IsConnected, 3000));
                 Assert.True(HasMessage(loaded, SystemMessageId.ComPortCommandError));
-            }
-            finally
-            {
-                loaded.Dispose();
-                GlobalsMfc.Schema = null;
-                slave.Dispose();
             }
         }
     }

@@ -80,10 +80,9 @@ namespace Tests.Oblerio
 			return controls;
 		}
 
-		private static byte[] BuildSchema(string com, params int[] ids)
+		private static SchemaMfc BuildSchema(string com, params int[] ids)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc()) { ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF" };
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Plant" };
+			SchemaMfc schema = TestSchema.New();
 			CommunicationInterface mbus = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.MBus };
 			mbus.AddOrUpdateSetting(InterfaceSettingIndex.COM, com);
 			mbus.AddOrUpdateSetting(InterfaceSettingIndex.ReceiveTimeout, 300);
@@ -97,36 +96,15 @@ namespace Tests.Oblerio
 			for (int i = 0; i < ids.Length; i++) config.Items[i].Id = ids[i];
 			port.LoadConfig(config);
 			schema.FunctionBlock.AddPort(port);
-			using (MemoryStream stream = new MemoryStream())
-			{
-				schema.Serialize(schema.Serializer, stream);
-				schema.Dispose();
-				return stream.ToArray();
-			}
+			return schema;
 		}
 
-		private static void RunSchema(byte[] file, Action<SchemaMfc, MBusPortMfc> check)
+		private static void RunSchema(SchemaMfc built, Action<SchemaMfc, MBusPortMfc> check)
 		{
-			string dataDir = Directory.CreateTempSubdirectory("mbus-data").FullName;
-			string oldVolume = FlashMfc.VolumeName;
-			FlashMfc.VolumeName = dataDir;
-			LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
-			Framework.NetworkManager = network;
-			Framework.Server = new CommServerMFTCP(network);
-			Framework.PDC = new ProcessDataOnline("test");
-			Framework.Client = new CommClientMfc(Framework.PDC, network);
-			try
+			using (TestSchema run = new TestSchema(built).Start())
 			{
-				Assert.True(SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue);
-				SchemaMgr.Start();
-				Assert.True(GlobalsMfc.Schema.IsRunning);
-				check(GlobalsMfc.Schema, (MBusPortMfc)GlobalsMfc.Schema.FunctionBlock.FindFBAddress(1));
-			}
-			finally
-			{
-				SchemaMgr.Stop();
-				FlashMfc.VolumeName = oldVolume;
-				Directory.Delete(dataDir, true);
+				Assert.True(run.Schema.IsRunning);
+				check(run.Schema, run.Port<MBusPortMfc>(1));
 			}
 		}
 

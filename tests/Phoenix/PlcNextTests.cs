@@ -53,16 +53,6 @@ namespace Tests.Phoenix
 			}
 		}
 
-		private static bool WaitFor(Func<bool> condition, int ms)
-		{
-			DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
-			while (!condition() && DateTime.UtcNow < end)
-			{
-				Thread.Sleep(20);
-			}
-			return condition();
-		}
-
 		[Fact]
 		public void PlcRuntimeStartsOnAPlcNextController()
 		{
@@ -89,7 +79,7 @@ namespace Tests.Phoenix
 				SchemaMfc schema = null;
 				try
 				{
-					Assert.True(WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
+					Assert.True(TestSchema.WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
 					using SerialPort meter = new SerialPort(peer, 2400) { ReadTimeout = 5000 };
 					meter.Open();
 					new Thread(() => AnswerAsMeter(meter, 5)) { IsBackground = true }.Start();
@@ -200,23 +190,16 @@ namespace Tests.Phoenix
 		}
 
 		/// <summary>
-		/// A schema file with one PhoenixAxl interface; addModules puts modules and ports on it.
+		/// A schema with one PhoenixAxl interface; addModules puts modules and ports on it.
 		/// </summary>
-		private static byte[] BuildSchema(Action<SchemaMfc, CommunicationInterface> addModules)
+		private static SchemaMfc BuildSchema(Action<SchemaMfc, CommunicationInterface> addModules)
 		{
-			SchemaMfc schema = new SchemaMfc(new PortFactoryMfc());
-			schema.ControlSystemGuid = "0123456789ABCDEF0123456789ABCDEF";
-			schema.FunctionBlock = new FunctionBlockMfc(schema) { Name = "Axl" };
+			SchemaMfc schema = TestSchema.New();
 			CommunicationInterface axl = new CommunicationInterface(schema, 1);
 			axl.Type = CommunicationInterfaceTypes.PhoenixAxl;
 			schema.Interfaces.Add(axl);
 			addModules(schema, axl);
-			using (MemoryStream stream = new MemoryStream())
-			{
-				schema.Serialize(schema.Serializer, stream);
-				schema.Dispose();
-				return stream.ToArray();
-			}
+			return schema;
 		}
 
 		private static AnyModulMfc AddModul(SchemaMfc schema, CommunicationInterface axl, ulong address, ModulTypes type)
@@ -235,33 +218,17 @@ namespace Tests.Phoenix
 		}
 
 		/// <summary>
-		/// Loads and starts the schema file as the runtime does (SchemaMgr, behind the licence
-		/// gate), runs check on it and stops it.
+		/// Loads and starts the schema as the runtime does (SchemaMgr, behind the licence gate),
+		/// runs check on it and stops it.
 		/// </summary>
-		private static void RunSchema(byte[] file, Action<SchemaMfc> check)
+		private static void RunSchema(SchemaMfc built, Action<SchemaMfc> check)
 		{
 			StartAsFrameworkService();
-			string dataDir = Directory.CreateTempSubdirectory("plcnext-data").FullName;
-			string oldVolume = FlashMfc.VolumeName;
-			FlashMfc.VolumeName = dataDir;
-			LinuxNetworkManager network = new LinuxNetworkManager { ConfigFile = Path.Combine(dataDir, "network"), ManageInterfaces = false };
-			Framework.NetworkManager = network;
-			Framework.Server = new CommServerMFTCP(network);
-			Framework.PDC = new ProcessDataOnline("test");
-			Framework.Client = new CommClientMfc(Framework.PDC, network);
-			try
+			using (TestSchema run = new TestSchema(built))
 			{
-				Assert.True(SchemaMgr.LoadSchema(file, new ConfigPack()).CanContinue);
-				Assert.IsType<PhoenixAxlComPort>(GlobalsMfc.Schema.ComPorts[0]);
-				Assert.True(GlobalsMfc.Schema.ComPorts[0].IsConnected);
-				SchemaMgr.Start();
-				check(GlobalsMfc.Schema);
-			}
-			finally
-			{
-				SchemaMgr.Stop();
-				FlashMfc.VolumeName = oldVolume;
-				Directory.Delete(dataDir, true);
+				Assert.IsType<PhoenixAxlComPort>(run.Schema.ComPorts[0]);
+				Assert.True(run.Schema.ComPorts[0].IsConnected);
+				check(run.Start().Schema);
 			}
 		}
 
@@ -274,7 +241,7 @@ namespace Tests.Phoenix
 		[Fact]
 		public void AxlPortsReadAndWriteThePlcBuffers()
 		{
-			byte[] file = BuildSchema((schema, axl) =>
+			SchemaMfc built = BuildSchema((schema, axl) =>
 			{
 				FunctionBlockMfc fb = schema.FunctionBlock;
 				AddPort(new ImpulsPortMfc(fb, 1) { Name = "Meter" }, AddModul(schema, axl, 1, ModulTypes.PhoenixAXLSECNT1), 1);
@@ -292,7 +259,7 @@ namespace Tests.Phoenix
 				schema.Connect(on.Current, relay.Current);
 				AddPort(new TemperaturePortMfc(fb, 7) { Name = "Sensor", ConfigType = 1 }, AddModul(schema, axl, 4, ModulTypes.PhoenixAXLSEAI4U010), 1);
 			});
-			RunSchema(file, schema =>
+			RunSchema(built, schema =>
 			{
 				// The modules went into the PLC's I/O configuration and the runtime restarted.
 				string axlDir = projectsDir + "FunktrafoE/arp.io.axl.cpp/";
@@ -304,22 +271,22 @@ namespace Tests.Phoenix
 				Assert.Equal(6, Directory.GetFiles(axlDir, "*.xml").Length);
 
 				// 5 V on the output: raw 5000 (0..10837 is 0..10.837 V) in the output buffer.
-				Assert.True(WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
+				Assert.True(TestSchema.WaitFor(() => BitConverter.ToInt16(ArpPlcAnsiC.ReadVariable("GDS:2/Modul/OutputData/Output/01", 2), 0) == 5000, 3000));
 
 				// The counter module delivers 42 impulses.
 				ArpPlcAnsiC.WriteVariable("GDS:1/Modul/InputData/Input/00", BitConverter.GetBytes(42UL));
 				PortBaseMfc impuls = schema.FunctionBlock.FindFBAddress(1);
-				Assert.True(WaitFor(() => impuls.Current.Value.HasValue && impuls.Current.Value.Value == 42, 3000));
+				Assert.True(TestSchema.WaitFor(() => impuls.Current.Value.HasValue && impuls.Current.Value.Value == 42, 3000));
 
 				// The DI/DO module: output 1 set, input 1 closed (100); the analog input reads raw
 				// 5000 as 5 V.
-				Assert.True(WaitFor(() => ArpPlcAnsiC.ReadVariable("GDS:3/Modul/OutputData/Output/00", 1)[0] == 1, 3000));
+				Assert.True(TestSchema.WaitFor(() => ArpPlcAnsiC.ReadVariable("GDS:3/Modul/OutputData/Output/00", 1)[0] == 1, 3000));
 				ArpPlcAnsiC.WriteVariable("GDS:3/Modul/InputData/Input/00", new byte[] { 1 });
 				ArpPlcAnsiC.WriteVariable("GDS:4/Modul/InputData/Input/01", BitConverter.GetBytes((short)5000));
 				PortBaseMfc contact = schema.FunctionBlock.FindFBAddress(4);
 				PortBaseMfc sensor = schema.FunctionBlock.FindFBAddress(7);
-				Assert.True(WaitFor(() => contact.Current.Value.HasValue && contact.Current.Value.Value == 100, 3000));
-				Assert.True(WaitFor(() => sensor.Current.Value.HasValue && sensor.Current.Value.Value == 5, 3000));
+				Assert.True(TestSchema.WaitFor(() => contact.Current.Value.HasValue && contact.Current.Value.Value == 100, 3000));
+				Assert.True(TestSchema.WaitFor(() => sensor.Current.Value.HasValue && sensor.Current.Value.Value == 5, 3000));
 			});
 		}
 
@@ -342,22 +309,22 @@ namespace Tests.Phoenix
 			{
 				try
 				{
-					Assert.True(WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
+					Assert.True(TestSchema.WaitFor(() => File.Exists(line) && File.Exists(peer), 3000));
 					slave.StartRtu(peer, 7);
 					slave.Holding[0] = 1234;
 					slave.Holding[1] = 5678;
-					byte[] file = BuildSchema((schema, axl) =>
+					SchemaMfc built = BuildSchema((schema, axl) =>
 					{
 						ModbusPortMfc port = AddPort(new ModbusPortMfc(schema.FunctionBlock, 1) { Name = "Meter" }, AddModul(schema, axl, 3, ModulTypes.PhoenixAXLSERS485), 7);
 						port.LoadModbusConfig(new ModbusPortConfig { Items = new[] { Register(0, true, false), Register(1, false, true) } });
 					});
-					RunSchema(file, schema =>
+					RunSchema(built, schema =>
 					{
 						// Registers 0 and 1 in one request; Current, the port's own, tells that the
 						// device answered (100).
 						ModbusPortMfc port = (ModbusPortMfc)schema.FunctionBlock.FindFBAddress(1);
 						PortConnector second = port.ModbusConfig.Items[1].AssignedConnector;
-						Assert.True(WaitFor(() => second.Value.HasValue && second.Value.Value == 5678, 5000));
+						Assert.True(TestSchema.WaitFor(() => second.Value.HasValue && second.Value.Value == 5678, 5000));
 						Assert.Equal(1234, port.ModbusConfig.Items[0].AssignedConnector.Value.Value);
 						Assert.Equal(100, port.Current.Value.Value);
 					});

@@ -27,7 +27,8 @@ namespace Lorralor.Assemble.Model.Communication
         public event RssEventHandler TimeConfigChanged;
         public event RssEventHandler LicenseKeyChanged;
 
-        private ArrayList  _clientSockets = new ArrayList ();
+        // Added, removed and read by the accept thread and each client thread.
+        private ArrayList  _clientSockets = ArrayList.Synchronized(new ArrayList ());
 
 		public int ServerPort = 50000;
 

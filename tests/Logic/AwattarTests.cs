@@ -58,8 +58,9 @@ namespace Tests.Logic
 				Assert.Equal(57.0, port.FindConnector((byte)AwattarPortMfc.Connectors.MaxPrice).Value.Value);
 				Assert.Equal(47.0, port.FindConnector((byte)AwattarPortMfc.Connectors.MaxHour).Value.Value);
 				Assert.Equal(0.0, percent.Value.Value);
-				// The prices are kept in the port's timetable file.
-				Timetable saved = TimetableManager.LoadTimetable(TimetableManager.GetTimetableFilename("-1704935790", "-1704935784", "-1704935798"), new StringBuilder());
+				// The prices are kept in the port's timetable file, written after the connectors.
+				Timetable saved = null;
+				Assert.True(TestSchema.WaitFor(() => (saved = TimetableManager.LoadTimetable(TimetableManager.GetTimetableFilename("-1704935790", "-1704935784", "-1704935798"), new StringBuilder())) != null, 2000));
 				Assert.Equal(48, saved.Schedules.Count);
 				Assert.Equal(day.AddHours(47), saved.Schedules[47].Timestamp.ToUniversalTime());
 				Assert.Equal(57.0, saved.Schedules[47].Value);

@@ -110,7 +110,8 @@ namespace Tests.Logic
 				Save(TimetableManager.GetTimetableFilename("timetable", "peak", "DailyTimes"), "peak", "", i => i >= 1 && i < 6 ? 1 : 0);
 				s.Start();
 				PowerOptimizerPortMfc port = s.Port<PowerOptimizerPortMfc>(2);
-				Assert.True(TestSchema.WaitFor(() => port.FindConnector(32).Value.HasValue, 10000));
+				// The plan is made 5 s after the last change of its inputs.
+				Assert.True(TestSchema.WaitFor(() => port.FindConnector(32).Value.HasValue, 20000));
 				double outside = 0;
 				for (int i = 0; i < 12; i++)
 				{

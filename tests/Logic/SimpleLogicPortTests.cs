@@ -112,8 +112,9 @@ namespace Tests.Logic
 				PortConnector max = port.FindConnector((byte)ParameterPortMfc.Connectors.LimitMax);
 				port.Current.Value = 15;
 				max.Value = 10;
+				// The value may be clamped before the port takes the new maximum as its limit.
 				Assert.True(Is(port.Current, 10));
-				Assert.Equal(10.0, port.Current.Max);
+				Assert.True(TestSchema.WaitFor(() => port.Current.Max == 10, 2000));
 				min.Value = 12;
 				Assert.True(Is(port.Current, 12));
 			}

@@ -120,8 +120,8 @@ namespace Tests.OCPP
                 // Meter values go out clock-aligned, here every second.
                 client.ChargingPoint.ProcessTextMessage("[2,\"c\",\"ChangeConfiguration\",{\"key\":\"MeterValueSampleInterval\",\"value\":\"1\"}]", false, out _, out _, out _);
                 WaitFor(() => server.EnergyIn == 1500, "meter values");
-                lock (_meterValues)
-                    Assert.Contains(_meterValues.SelectMany(m => m.SampledValues), v => v.Measurand == Measurand.SOC && v.Value == "40");
+                // The central system's listener gets them after it has taken the meter reading.
+                WaitFor(() => { lock (_meterValues) return _meterValues.SelectMany(m => m.SampledValues).Any(v => v.Measurand == Measurand.SOC && v.Value == "40"); }, "state of charge");
 
                 client.Energy[OCPP_ConnectorICLIENT.EnergyActiveImportRegisterID] = 2500;
                 client.ChargingOnOff = false;

@@ -2,7 +2,6 @@
 // images keyed by index group (unknown group: ADS error 0x702).
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Text;
-using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Awattar;
 using Lorralor.Assemble.Model.Connect;

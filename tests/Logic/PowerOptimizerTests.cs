@@ -4,7 +4,6 @@ using System.Text;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Connect;
-using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Logic;
 using Xunit;
 using C = Lorralor.Assemble.Model.Ports.Logic.PowerOptimizerPortMfc.Connectors;

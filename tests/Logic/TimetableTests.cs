@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
-using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.MQTT;
 using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Ports.Extensions;

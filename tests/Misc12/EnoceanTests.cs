@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.EnOcean;
@@ -10,7 +9,6 @@ using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
-using Lorralor.Assemble.Model.Serializer;
 using Xunit;
 
 namespace Tests.Misc12

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Futus;
-using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Connect;
 using Xunit;
 

@@ -1,4 +1,3 @@
-using System;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.Modbus;

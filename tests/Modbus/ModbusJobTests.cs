@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Lorralor.Assemble.Model.Common;
 using Lorralor.Assemble.Model.Communication;
 using Lorralor.Assemble.Model.Communication.Interfaces;
@@ -12,7 +11,6 @@ using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
 using Lorralor.Assemble.Model.Ports.Logic;
-using Lorralor.Assemble.Model.Serializer;
 using Xunit;
 
 namespace Tests.Modbus

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Lorralor.Assemble.Model.Common;
@@ -9,12 +8,10 @@ using Lorralor.Assemble.Model.Communication.Dali;
 using Lorralor.Assemble.Model.Communication.Interfaces;
 using Lorralor.Assemble.Model.Communication.MBus;
 using Lorralor.Assemble.Model.Communication.Oblerio;
-using Lorralor.Assemble.Model.Compatibility;
 using Lorralor.Assemble.Model.Connect;
 using Lorralor.Assemble.Model.Modules;
 using Lorralor.Assemble.Model.Ports;
 using Lorralor.Assemble.Model.Ports.Extensions;
-using Lorralor.Assemble.MonoServer.FrameworkService;
 using Tests.Misc12;
 using Xunit;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using log4net;
 using log4net.Appender;
 using Lorralor.Assemble.Model.Common;

@@ -1053,7 +1053,7 @@ public static class Framework
 
                 // A hostname change restarts the client on its own thread, so the client comes
                 // back with the new name without blocking the caller.
-                if (!hostnameBefore.Equals(GlobalsMfc.Schema.ClientHostname))
+                if (!hostnameBefore.Equals(GlobalsMfc.Schema.ClientHostname ?? ""))
                 {
                     if (Client != null)
                     {

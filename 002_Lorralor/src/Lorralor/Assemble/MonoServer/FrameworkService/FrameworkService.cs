@@ -126,7 +126,8 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 			}
 			catch (Exception ex)
 			{
-				
+				Log.Error("MonoStorageService start failed: " + ex);
+				Environment.Exit(3);
 			}
 		}/* StartAsync()*/
 		/// <summary>

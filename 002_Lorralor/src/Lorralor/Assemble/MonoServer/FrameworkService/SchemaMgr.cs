@@ -277,7 +277,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 						MonitorExt.Exit(_configPackLockObject);
 					}
 				}
-				while (saveAgain);
+				while (saveAgain && MonitorExt.TryEnter(_configPackLockObject, 10));
 			}
 			else
 			{

@@ -589,6 +589,8 @@ public static partial class ControllerService
 						{
 							dateTime = DateTime.Now;
 							LogMfc.Debug(dateTime.ToString() + " Last Communication is to Old! , restart thread.");
+							Thread thread2 = new Thread(RestartClient);
+							thread2.Start();
 						}
 					}
 					dateTime = DateTime.Now;

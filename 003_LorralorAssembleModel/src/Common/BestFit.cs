@@ -15,8 +15,8 @@ namespace Lorralor.Assemble.Model.Common
         /// </summary>
         public static ArrayList CreateBins(ISizedObject[] Elements, int BinSize, int ItemPrefixLength, bool Decreasing)
         {
-            // xv is a shared static field, so concurrent calls overwrite each other's result.
-            xv = new ArrayList();
+            // xv is local to each call, so concurrent calls each build their own result.
+            var xv = new ArrayList();
             // A null input yields one empty bin rather than no bins.
             if (Elements == null)
             {
@@ -121,7 +121,5 @@ namespace Lorralor.Assemble.Model.Common
 
             return xv;
         }
-
-        private static ArrayList xv;
     }
 }

@@ -177,7 +177,7 @@ namespace Lorralor.Assemble.Model.Common
 
         public static byte Get2pos5(byte b1)
         {
-            return (byte) ((b1 & 0x18) >> 3);
+            return (byte) ((b1 & 0x30) >> 4);
         }
 
         public static byte Get5pos4(byte b1)

@@ -199,9 +199,9 @@ namespace Lorralor.Assemble.Model.Common {
         public static string GetVersionNumber(string lastConnectedMFVersion, out int v1, out int v2, out int v3, out int v4, bool isVersionWithController) {
             string strVers = lastConnectedMFVersion;
 			if (isVersionWithController) {
-                // Parsing starts at the marker text; without the marker IndexOf gives -1 and
-                // Substring throws.
-                strVers = lastConnectedMFVersion.Substring(lastConnectedMFVersion.IndexOf("Controller")).Trim();
+                // Parsing starts after the marker text; without the marker IndexOf gives -1 and
+                // the text is read from the wrong position.
+                strVers = lastConnectedMFVersion.Substring(lastConnectedMFVersion.IndexOf("Controller") + "Controller".Length).Trim();
             }
             // Expects one-digit parts at positions 0, 2, 4 and 6, as in the pattern d.d.d.d;
             // shorter text throws.
@@ -1010,7 +1010,7 @@ namespace Lorralor.Assemble.Model.Common {
 				// Example: head release time 300 ticks after now and a released value of 4.0 give
 				// currentSum 1,200.
 				if (_lastDequeue != null && _lastDequeue.Value.HasValue) {
-					currentTicksOut = _list[_queueHead].TicksOut - ticksNow;
+					currentTicksOut = Math.Max(0L, _list[_queueHead].TicksOut - ticksNow);
 					if (currentTicksOut > 0) {
 						currentSum = _lastDequeue.Value.Value * currentTicksOut;
 					}

@@ -264,7 +264,7 @@ namespace Lorralor.Assemble.Model.Common
       else if (this.HasValue)
       {
         if (ds == null)
-          return (double)obj == this.Value;
+          return (obj is double) && (double)obj == this.Value;
         else
           return this.ds.Equals(obj.ToString());
       }

@@ -136,28 +136,52 @@ namespace Lorralor.Assemble.Model.Common
     {
       // Registrations are counted, so each RegisterEvent needs its own UnregisterEvent before the
       // index stops firing.
-      if (eventKeys.ContainsKey(index))
-        eventKeys[index] = eventKeys[index] + 1;
-      else
-        eventKeys.Add(index, 1);
+      MonitorExt.Enter(syncList);
+      try
+      {
+        if (eventKeys.ContainsKey(index))
+          eventKeys[index] = eventKeys[index] + 1;
+        else
+          eventKeys.Add(index, 1);
+      }
+      finally
+      {
+        MonitorExt.Exit(syncList);
+      }
     }
 
     /// <summary>清除所有的事件索引注册集。</summary>
     public void ClearEvents()
     {
-      eventKeys.Clear();
+      MonitorExt.Enter(syncList);
+      try
+      {
+        eventKeys.Clear();
+      }
+      finally
+      {
+        MonitorExt.Exit(syncList);
+      }
     }
 
     /// <summary>将指定的<see cref="System.Int32"/>类型的索引从在事件集合中移去。该集合链接到<see cref="DataChanged"/>事件，基于该索引，<see cref="DataChanged"/>事件处理函数就能知道当前要触发的索引。</summary>
     /// <param name="index">需要移去的索引值。</param>
     public void UnregisterEvent(int index)
     {
-      if (eventKeys.ContainsKey(index))
+      MonitorExt.Enter(syncList);
+      try
       {
-        if (eventKeys[index] > 1)
-          eventKeys[index] = eventKeys[index] - 1;
-        else
-          eventKeys.Remove(index);
+        if (eventKeys.ContainsKey(index))
+        {
+          if (eventKeys[index] > 1)
+            eventKeys[index] = eventKeys[index] - 1;
+          else
+            eventKeys.Remove(index);
+        }
+      }
+      finally
+      {
+        MonitorExt.Exit(syncList);
       }
     }
 

@@ -159,34 +159,35 @@ namespace Lorralor.Assemble.Model.Common
                 currentWeekDay = 7;
             }
 
-            // This overwrites the Weekday property, so a later call sees the replaced value, not
-            // the original 0 or 9.
-            if (Weekday == 0)
+            // The replaced value is kept in a local, so the Weekday property keeps the original
+            // 0 or 9.
+            byte weekday = Weekday;
+            if (weekday == 0)
             {
                 //Daily
                 if (currentWeekDay > 5) //Saturday or Sunday
                 {
-                    Weekday = 1;
+                    weekday = 1;
                 }
                 else
                 {
-                    Weekday = 8;
+                    weekday = 8;
                 }
             }
-            else if (Weekday == 9)
+            else if (weekday == 9)
             {
                 //Monday to Sunday
                 if (currentWeekDay > 5)
                 {
-                    Weekday = 8;
+                    weekday = 8;
                 }
                 else
                 {
-                    Weekday = 6;
+                    weekday = 6;
                 }
             }
 
-            if (Weekday == 8 || Weekday == currentWeekDay)
+            if (weekday == 8 || weekday == currentWeekDay)
             {
                 dtFrom = dtFromX;
                 dtTo = dtToX;
@@ -195,15 +196,15 @@ namespace Lorralor.Assemble.Model.Common
 
             int addedDays = 0;
 
-            if (Weekday > currentWeekDay)
+            if (weekday > currentWeekDay)
             {
-                addedDays = Weekday - currentWeekDay;
+                addedDays = weekday - currentWeekDay;
             }
-            else if (Weekday < currentWeekDay)
+            else if (weekday < currentWeekDay)
             {
                 // Wraps into next week; for example a target of Monday (1) on a Wednesday (3) adds
                 // 1 + 7 - 3 = 5 days.
-                addedDays = Weekday + 7 - currentWeekDay;
+                addedDays = weekday + 7 - currentWeekDay;
             }
 
             long addedTicks = DayTicks * addedDays;

@@ -46,14 +46,14 @@ namespace Lorralor.Assemble.Model.Common
                     var method = methods[u];
                     // Pairs a method with the next method returned, relying on GetMethods order
                     // placing each getter right before its setter. A method name shorter than 4
-                    // characters makes Substring throw.
-                    if (u + 1 < methods.Length && method.Name.Substring(0, 4) == StringTable.Get(1983696443))
+                    // characters is skipped.
+                    if (u + 1 < methods.Length && method.Name.Length >= 4 && method.Name.Substring(0, 4) == StringTable.Get(1983696443))
                     {
                         string sMethod = method.Name.Substring(4);
                         // The method type "Reflection.MemberTypes.Method" does not allow us to choose which one is a getter and a setter so we assume
                         // every property follows the pattern "public int Int64" "public void Int64(value)" for get and set operations.
                         var method1 = methods[u + 1];
-                        if (method1.ReturnType == typeof(void) && method1.Name.Substring(0, 4) == StringTable.Get(1983696438))
+                        if (method1.ReturnType == typeof(void) && method1.Name.Length >= 4 && method1.Name.Substring(0, 4) == StringTable.Get(1983696438))
                         {
                             string sMethod1 = method1.Name.Substring(4);
                             // Pairs only by name; argument counts and types of the two methods are
@@ -73,11 +73,11 @@ namespace Lorralor.Assemble.Model.Common
                 for (int u = 0, loopTo1 = methods.Length - 1; u <= loopTo1; u++)
                 {
                     var method = methods[u];
-                    if (u + 1 < methods.Length && method.Name.Substring(0, 4) == StringTable.Get(1983696443))
+                    if (u + 1 < methods.Length && method.Name.Length >= 4 && method.Name.Substring(0, 4) == StringTable.Get(1983696443))
                     {
                         string sMethod = method.Name.Substring(4);
                         var method1 = methods[u + 1];
-                        if (method1.ReturnType == typeof(void) && method1.Name.Substring(0, 4) == StringTable.Get(1983696438))
+                        if (method1.ReturnType == typeof(void) && method1.Name.Length >= 4 && method1.Name.Substring(0, 4) == StringTable.Get(1983696438))
                         {
                             string sMethod1 = method1.Name.Substring(4);
                             if (sMethod == sMethod1)

@@ -295,9 +295,9 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
         /// <returns></returns>
         public Lorralor.Assemble.Model.Common.ResultInfo SetPortValue(Lorralor.Assemble.Model.Ports.BasicPortBaseMfc port, Lorralor.Assemble.Model.Connect.PortConnector connector)
         {
-            // FConnect must already exist. Calling this before any successful InternalConnect
-            // throws a NullReferenceException, because this check sits outside the try.
-            if (!FConnect.IsConnected())
+            // Without a connection object or a live connection, a connection lost result is
+            // returned.
+            if (!IsConnected)
                 return new ResultInfo(Lorralor.Assemble.Model.Common.SystemMessageId.PortSetValueFailed, new string[] { "comport:connection lost" });
 
             Ports.Extensions.BacnetPortConfigItem portNode = null;
@@ -387,9 +387,8 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
         /// <returns></returns>
         public Lorralor.Assemble.Model.Common.ResultInfo GetPortValue(Lorralor.Assemble.Model.Ports.BasicPortBaseMfc port, Lorralor.Assemble.Model.Connect.PortConnector connector)
         {
-            // Same precondition as in SetPortValue: FConnect must exist, because this check runs
-            // before the try.
-            if (!FConnect.IsConnected())
+            // Same connection check as in SetPortValue.
+            if (!IsConnected)
                 return new ResultInfo(Lorralor.Assemble.Model.Common.SystemMessageId.PortGetValueFailed, new string[] { "comport:connection lost" });
 
             Ports.Extensions.BacnetPortConfigItem portNode = null;

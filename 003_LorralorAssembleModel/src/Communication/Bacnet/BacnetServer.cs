@@ -173,10 +173,11 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
             try
             {
                 _threadRunning = false;
+                _bListen = false;
                 if (_listenThread.IsAlive)
                 {
                     _listenThread.Interrupt();
-                    if (_listenThread.IsAlive && _listenThread.ThreadState != ThreadState.WaitSleepJoin)
+                    if (_listenThread.IsAlive)
                     {
                         _listenThread.Join();
                     }
@@ -924,9 +925,10 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
 
             if (text.Length > 0)
             {
-                *maxLength = (ushort)text.Length;
                 byte[] data = System.Text.Encoding.Default.GetBytes(text);
-                Marshal.Copy(data, 0, value, data.Length);
+                int count = Math.Min(data.Length, (int)*maxLength);
+                *maxLength = (ushort)count;
+                Marshal.Copy(data, 0, value, count);
                 return true;
             }
 

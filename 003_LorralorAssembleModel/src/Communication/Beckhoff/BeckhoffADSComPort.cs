@@ -236,6 +236,10 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
               }
             }
           }
+          else if (!_adsClient.IsConnected && _status == NullReasons.HasValue)
+          {
+            _status = NullReasons.CommunicationError;
+          }
 
           // Writes are skipped while reads are failing (counterR > 0), so outputs are not pushed
           // over a link that cannot be read.
@@ -420,6 +424,7 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
     {
       try
       {
+        StopReader();
         if (_adsClient != null)
         {
           _adsClient.Dispose();

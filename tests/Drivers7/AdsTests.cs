@@ -45,11 +45,18 @@ namespace Tests.Drivers7
                 schema.Interfaces.Add(ads);
                 AnyModulMfc rtd = new AnyModulMfc(ads, 1, 3202) { Options = ModulSettings.IsRTD | ModulSettings.UseInputProcessImage, PinCount = 2 };
                 AnyModulMfc analogOut = new AnyModulMfc(ads, 2, 4002) { Options = ModulSettings.IsAnalog | ModulSettings.UseOutputProcessImage, PinCount = 2 };
+                // Two four-channel digital input terminals: the second starts on the next byte.
+                AnyModulMfc contacts = new AnyModulMfc(ads, 3, 1104) { Options = ModulSettings.IsDigital | ModulSettings.UseInputProcessImage, PinCount = 4 };
+                AnyModulMfc alarms = new AnyModulMfc(ads, 4, 1104) { Options = ModulSettings.IsDigital | ModulSettings.UseInputProcessImage, PinCount = 4 };
+                plc.Images[0xF020][4 + 7] = 0x01; // after the RTD terminal's 6 bytes and the first terminal's byte
                 schema.AddModul(rtd);
                 schema.AddModul(analogOut);
+                schema.AddModul(contacts);
+                schema.AddModul(alarms);
                 Add(schema, new TemperaturePortMfc(schema.FunctionBlock, 1) { Name = "Flow", ConfigType = (byte)TemperaturePortType.Pt100_4 }, rtd, 1);
                 Add(schema, new TemperaturePortMfc(schema.FunctionBlock, 2) { Name = "Return" }, rtd, 2);
                 AnalogPortMfc valve = Add(schema, new AnalogPortMfc(schema.FunctionBlock, 3) { Name = "Valve" }, analogOut, 1);
+                Add(schema, new TemperaturePortMfc(schema.FunctionBlock, 5) { Name = "Alarm" }, alarms, 1);
                 ParameterPortMfc setpoint = new ParameterPortMfc(schema.FunctionBlock, 4) { Name = "Setpoint" };
                 schema.FunctionBlock.AddPort(setpoint);
                 schema.Connect(setpoint.Current, valve.Current);
@@ -62,6 +69,9 @@ namespace Tests.Drivers7
                     Assert.Equal(21.5, flow.Current.Value.Value, 3);
                     // A sensor input without sensor type is refused as a configuration error.
                     Assert.Equal(NullReasons.ConfigError, schema.FunctionBlock.FindFBAddress(2).Current.NullReason);
+                    PortBaseMfc alarm = schema.FunctionBlock.FindFBAddress(5);
+                    Assert.True(TestSchema.WaitFor(() => alarm.Current.Value.HasValue, 4000));
+                    Assert.Equal(alarm.Current.Max, alarm.Current.Value.Value);
 
                     valve = (AnalogPortMfc)schema.FunctionBlock.FindFBAddress(3);
                     schema.FunctionBlock.FindFBAddress(4).Current.Value = 50;

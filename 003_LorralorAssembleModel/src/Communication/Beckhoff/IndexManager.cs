@@ -207,6 +207,10 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
                 if (modul.Options.HasFlag(ModulSettings.IsAnalog) || modul.Options.HasFlag(ModulSettings.IsRTD) || modul.Options.HasFlag(ModulSettings.IsPhase))
                 {
                     //Beispiel: RES002060010				analog			RTD
+                    if (indexBoolCount > 0)
+                    {
+                        ++size;
+                    }
                     indexBoolCount = 0;
                     foreach (BasicPortBaseMfc port in modul.PortListMfc.Values)
                     {
@@ -228,6 +232,10 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
                 else if (modul.Options.HasFlag(ModulSettings.IsImpuls))
                 {
                     //Beispiel: RES002040020			impuls counter
+                    if (indexBoolCount > 0)
+                    {
+                        ++size;
+                    }
                     indexBoolCount = 0;
                     foreach (BasicPortBaseMfc port in modul.PortListMfc.Values)
                     {
@@ -296,12 +304,11 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
                         ++size;
                     }
                 }
-                // A partly filled byte after any module is counted in size, so the next module's
-                // offsets lie beyond it.
-                if (indexBoolCount > 0)
-                {
-                    ++size;
-                }
+            }
+            // A partly filled byte left after the last module is counted in size.
+            if (indexBoolCount > 0)
+            {
+                ++size;
             }
         }
 //.............

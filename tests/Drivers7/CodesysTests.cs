@@ -66,5 +66,42 @@ namespace Tests.Drivers7
                 }
             }
         }
+
+        [Fact]
+        public void PortListLongerThanOneTelegramIsSentInTwoFragments()
+        {
+            using (CodesysPeer plc = new CodesysPeer(7, 0, new byte[0]))
+            {
+                SchemaMfc schema = TestSchema.New();
+                CommunicationInterface codesys = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Codesys };
+                codesys.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.2");
+                schema.Interfaces.Add(codesys);
+                AnyModulMfc telegram = new AnyModulMfc(codesys, 6, 0);
+                schema.AddModul(telegram);
+                CodesysPortMfc port = new CodesysPortMfc(schema.FunctionBlock, 1) { Name = "Plc", Modul = telegram };
+                CodesysPortConfig config = new CodesysPortConfig();
+                config.Create(3);
+                // 251 + 2 bytes fill the first telegram, the DINT goes into the second.
+                config.Items[0].Name = "Text";
+                config.Items[0].DataType = CodesysDataTypes.String;
+                config.Items[0].FieldLength = 250;
+                config.Items[1].Name = "Level";
+                config.Items[1].DataType = CodesysDataTypes.Int;
+                config.Items[2].Name = "Counter";
+                config.Items[2].DataType = CodesysDataTypes.Dint;
+                port.Config = config;
+                schema.FunctionBlock.AddPort(port);
+                ParameterPortMfc counter = new ParameterPortMfc(schema.FunctionBlock, 2) { Name = "Counter" };
+                schema.FunctionBlock.AddPort(counter);
+                schema.Connect(counter.Current, port.FindConnector(34));
+                using (TestSchema run = new TestSchema(schema).Start())
+                {
+                    run.Schema.FunctionBlock.FindFBAddress(2).Current.Value = 12345;
+                    Func<byte[]> second = () => { lock (plc.Received) return plc.Received.LastOrDefault(t => t[8] == 6 && BitConverter.ToUInt16(t, 10) == 1); };
+                    Assert.True(TestSchema.WaitFor(() => second() != null && BitConverter.ToInt32(second(), 20) == 12345, 3000));
+                    Assert.Equal(24, second().Length);
+                }
+            }
+        }
     }
 }

@@ -232,7 +232,7 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
 
                     for (int i = 0; i < size; dataIndex += _bMfc.Size, i++)
                     {
-                        _bMfc = pMfcPorts[i + CalculateFragCnt(dataoffset, pMfcPorts)];
+                        _bMfc = pMfcPorts[dataoffset - size + i];
 
                         Array.Resize(ref data, data.Length + _bMfc.Size);
 
@@ -328,8 +328,8 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                                     char[] cArray = new Char[_bMfc.Size];
                                     byte[] nByteArray = new byte[(int)_bMfc.Size];
                                     cArray = Convert.ToString(_bMfc.PinValue).ToCharArray();
-                                    int lastIndex = cArray.Length;
-                                    if (cArray.Length <= _bMfc.FieldLength)
+                                    int lastIndex = Math.Min(cArray.Length, _bMfc.Size - 1);
+                                    if (cArray.Length != _bMfc.Size)
                                     {
                                         Array.Resize(ref cArray, _bMfc.Size);
                                     }
@@ -503,11 +503,11 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                                 {
                                     if (Convert.ToBoolean(_receivedData[_index]))
                                     {
-                                        pMfcPorts[i].PinValue = 100;
+                                        pMfcPorts[_portOffset].PinValue = 100;
                                     }
                                     else
                                     {
-                                        pMfcPorts[i].PinValue = 0;
+                                        pMfcPorts[_portOffset].PinValue = 0;
                                     }
 
                                     _index += 1;
@@ -516,77 +516,77 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
 
                             case CodesysDataTypes.Byte:
                                 {
-                                    pMfcPorts[i].PinValue = _receivedData[_index];
+                                    pMfcPorts[_portOffset].PinValue = _receivedData[_index];
                                     _index += 1;
                                     break;
                                 }
 
                             case CodesysDataTypes.Word:
                                 {
-                                    pMfcPorts[i].PinValue = Convert.ToUInt16((_receivedData[_index + 0] | (_receivedData[_index + 1] << 8)));
+                                    pMfcPorts[_portOffset].PinValue = Convert.ToUInt16((_receivedData[_index + 0] | (_receivedData[_index + 1] << 8)));
                                     _index += 2;
                                     break;
                                 }
 
                             case CodesysDataTypes.Dword:
                                 {
-                                    pMfcPorts[i].PinValue = (UInt32)(_receivedData[_index + 0] | (_receivedData[_index + 1] << 8) | (_receivedData[_index + 2] << 16) | (_receivedData[_index + 3] << 24));
+                                    pMfcPorts[_portOffset].PinValue = (UInt32)(_receivedData[_index + 0] | (_receivedData[_index + 1] << 8) | (_receivedData[_index + 2] << 16) | (_receivedData[_index + 3] << 24));
                                     _index += 4;
                                     break;
                                 }
 
                             case CodesysDataTypes.Sint:
                                 {
-                                    pMfcPorts[i].PinValue = (SByte)_receivedData[_index];
+                                    pMfcPorts[_portOffset].PinValue = (SByte)_receivedData[_index];
                                     _index += 1;
                                     break;
                                 }
 
                             case CodesysDataTypes.Usint:
                                 {
-                                    pMfcPorts[i].PinValue = _receivedData[_index];
+                                    pMfcPorts[_portOffset].PinValue = _receivedData[_index];
                                     _index += 1;
                                     break;
                                 }
 
                             case CodesysDataTypes.Int:
                                 {
-                                    pMfcPorts[i].PinValue = BitConverter.ToInt16(_receivedData, _index);
+                                    pMfcPorts[_portOffset].PinValue = BitConverter.ToInt16(_receivedData, _index);
                                     _index += 2;
                                     break;
                                 }
 
                             case CodesysDataTypes.Uint:
                                 {
-                                    pMfcPorts[i].PinValue = Convert.ToUInt16((_receivedData[_index + 0] | (_receivedData[_index + 1] << 8)));
+                                    pMfcPorts[_portOffset].PinValue = Convert.ToUInt16((_receivedData[_index + 0] | (_receivedData[_index + 1] << 8)));
                                     _index += 2;
                                     break;
                                 }
 
                             case CodesysDataTypes.Udint:
                                 {
-                                    pMfcPorts[i].PinValue = (UInt32)(_receivedData[_index + 0] | (_receivedData[_index + 1] << 8) | (_receivedData[_index + 2] << 16) | (_receivedData[_index + 3] << 24));
+                                    pMfcPorts[_portOffset].PinValue = (UInt32)(_receivedData[_index + 0] | (_receivedData[_index + 1] << 8) | (_receivedData[_index + 2] << 16) | (_receivedData[_index + 3] << 24));
                                     _index += 4;
                                     break;
                                 }
 
                             case CodesysDataTypes.Dint:
                                 {
-                                    pMfcPorts[i].PinValue = BitConverter.ToInt32(_receivedData, _index);
+                                    pMfcPorts[_portOffset].PinValue = BitConverter.ToInt32(_receivedData, _index);
                                     _index += 4;
                                     break;
                                 }
 
                             case CodesysDataTypes.Real:
                                 {
-                                    pMfcPorts[i].PinValue = BitConverter.ToSingle(_receivedData, _index);
+                                    pMfcPorts[_portOffset].PinValue = BitConverter.ToSingle(_receivedData, _index);
                                     _index += 4;
                                     break;
                                 }
 
                             case CodesysDataTypes.Lreal:
                                 {
-                                    pMfcPorts[i].PinValue = BitConverter.ToDouble(_receivedData, _index);
+                                    pMfcPorts[_portOffset].PinValue = BitConverter.ToDouble(_receivedData, _index);
                                     _index += 8;
                                     break;
                                 }
@@ -606,9 +606,9 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                                         }
                                     }
                                     nString = nString.Substring(0, temp);
-                                    if (!ConvertMfc.TryParseAnyDouble(nString, out pMfcPorts[i].PinValue))
+                                    if (!ConvertMfc.TryParseAnyDouble(nString, out pMfcPorts[_portOffset].PinValue))
                                     {
-                                        pMfcPorts[i].PinValue = double.MinValue;
+                                        pMfcPorts[_portOffset].PinValue = double.MinValue;
                                     }
                                     _index += _m.Size;
                                     break;

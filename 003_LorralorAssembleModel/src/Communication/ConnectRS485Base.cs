@@ -348,10 +348,10 @@ namespace Lorralor.Assemble.Model.Communication
                 return new ResultInfo(new Exception("Invalidu Serial Port"), "Invaliud Serial Port ");
 
             MonitorExt.Enter(LockObject);
-            // The frame is built once and resent unchanged on every retry.
-            GetSendBuffer(modulnummer, code, valueHigh, valueLow, values);
             try
             {
+                // The frame is built once and resent unchanged on every retry.
+                GetSendBuffer(modulnummer, code, valueHigh, valueLow, values);
                 int error = 0;
                 ResultInfo functionReturn = ResultInfo.OK;
                 for (int rep = 0; rep < RetriesUntilError; rep++)
@@ -409,7 +409,7 @@ namespace Lorralor.Assemble.Model.Communication
                     else
                         functionReturn = new ResultInfo(SystemMessageId.ComPortCommandError, "Kommando " + code + " an Modul " + modulnummer, true);
                 }
-                else
+                else if (functionReturn == null || functionReturn.Exception == null)
                     _lastSuccessFullCommand = DateTime.UtcNow;
                 return functionReturn;
             }

@@ -296,9 +296,9 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                         }
                         break;
 
-                    // Nothing is configured for this type and no presence flag is checked, so this
-                    // case always ends in the "Not set" error below.
+                    // Nothing is configured for this type and no presence flag is checked.
                     case ModulTypes.ConsolinnoLeaflet:
+                        checkSuccessfullySetted = true;
                         break;
                 }
                 if (!checkSuccessfullySetted)
@@ -513,29 +513,27 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                         // WrongPortConfigType.
                         if (read.HasValueGT0)
                         {
-                            // The shift brings this port's nibble to the bottom, but the byte cast
-                            // keeps 8 bits. The compared value therefore includes the next port's
-                            // nibble unless that nibble is 0 or this is port 4. Example: word
-                            // 0x0017 with port 1 gives 0x17, not 0x07.
-                            byte val = (byte)((ushort)read.Value >> (((port.MAddress - 1) * 4)));
+                            // The shift brings this port's nibble to the bottom, and the mask
+                            // keeps only that nibble. Example: word 0x0017 with port 1 gives 0x07.
+                            byte val = (byte)(((ushort)read.Value >> (((port.MAddress - 1) * 4))) & 0x0F);
                             if (port.PortType == PortTypes.Analog)
                             {
                                 switch (val)
                                 {
                                     case 0x05:
-                                        port.ConfigType = 0x03; //Temp signed
+                                        port.ConfigType = 0x08; //Temp signed
                                         break;
                                     case 0x06:
-                                        port.ConfigType = 0x08; //Temp unsigned
+                                        port.ConfigType = 0x03; //Temp unsigned
                                         break;
                                     case 0x08:
                                         port.ConfigType = 0x04; //4-20mA
                                         break;
                                     case 0x02:
-                                        port.ConfigType = 0x02; //0-10V
+                                        port.ConfigType = 0x01; //0-10V
                                         break;
                                     case 0x01:
-                                        port.ConfigType = 0x01; //0-5V
+                                        port.ConfigType = 0x02; //0-5V
                                         break;
                                     default:
                                         result = ResultInfo.Add(result, new ResultInfo(SystemMessageId.WrongPortConfigType, new string[] { "ConsolinnoModbus: GetPortConfig: Analog, but received " + port.PortType + "-Config " + val.ToString("X2") + "!" }, true));
@@ -648,17 +646,17 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             string[] res = new string[22];
             int resIndex = 0;
 
-            resIndex = this.FillModuleName(res, ref resIndex, 8, 8, "Relais");
+            resIndex = this.FillModuleName(res, ref resIndex, 8, 8, "4PWMOut");
             // A 50 ms pause between the four register reads keeps the requests apart on the bus.
             System.Threading.Thread.Sleep(50);
 
-            resIndex = this.FillModuleName(res, ref resIndex, 9, 4, "4AnalogIO");
+            resIndex = this.FillModuleName(res, ref resIndex, 9, 4, "Relais");
             System.Threading.Thread.Sleep(50);
 
             resIndex = this.FillModuleName(res, ref resIndex, 10, 3, "16Temps");
             System.Threading.Thread.Sleep(50);
 
-            resIndex = this.FillModuleName(res, ref resIndex, 11, 7, "4PWMOut");
+            resIndex = this.FillModuleName(res, ref resIndex, 11, 7, "4AnalogIO");
             System.Threading.Thread.Sleep(50);
 
             return res;

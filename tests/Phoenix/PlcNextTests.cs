@@ -170,7 +170,7 @@ namespace Tests.Phoenix
 		{
 			// Serial module, defaults 9600 baud 8E1: baud/format indexes 7/2, packed 0x7C2580.
 			AnyModulMfc rsuni = new AnyModulMfc(null, 1, (int)ModulTypes.PhoenixAXLFRSUNI);
-			Assert.Equal("10720D0A247C2580000000000000", rsuni.PortString(false));
+			Assert.Equal("10720D0A2400007C2580000000000000", rsuni.PortString(false));
 			AnyModulMfc mbus = new AnyModulMfc(null, 2, (int)ModulTypes.PhoenixAXLFMAMBUS);
 			mbus.Settings[CustomSettingsType.PhysicalQuantities2] = "9600";
 			Assert.Equal("2580", mbus.PortString(false));

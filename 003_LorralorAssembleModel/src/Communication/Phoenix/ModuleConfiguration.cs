@@ -192,13 +192,13 @@ Bits 1…0 Number data bits - 5
                     // Shifted and plus 3, that gives 31, and 31 << 18 plus 9600 is 0x7C2580.
                     configValue = configValue + baudRate;
                     // The value is written most significant byte first into fields 5, 6 and 7, so
-                    // the example gives "7C", "25", "80". With at most 8 data bits, these three
-                    // bytes hold all 24 bits.
+                    // the example gives "00007C", "25", "80"; field 5 keeps its six digits. With at
+                    // most 8 data bits, these three bytes hold all 24 bits.
                     retVal[7] = (configValue & 0xFF).ToString("X2");
                     configValue >>= 8;
                     retVal[6] = (configValue & 0xFF).ToString("X2");
                     configValue >>= 8;
-                    retVal[5] = (configValue & 0xFF).ToString("X2");
+                    retVal[5] = (configValue & 0xFF).ToString("X6");
 
                     break;
 
@@ -370,8 +370,16 @@ Bits 1…0 Number data bits - 5
                             correctValue = true;
                             break;
                         case 52: // STCTMCFGT00_K200 =	 52, // TempN DIN46760 200Ohm
-                        case 53: // STCTMCFGT00_K300 =	 53, // TempN DIN46760 300Ohm
+                            sensortyp = PLCNextSensortyp.NiDIN;
+                            r0 = PLCNextR0.R200;
+                            correctValue = true;
+                            break;
                         case 54: // STCTMCFGT00_K500 =	 54, // TempN DIN46760 500Ohm
+                            sensortyp = PLCNextSensortyp.NiDIN;
+                            r0 = PLCNextR0.R500;
+                            correctValue = true;
+                            break;
+                        case 53: // STCTMCFGT00_K300 =	 53, // TempN DIN46760 300Ohm
                         case 55: // STCTMCFGT00_K1000 =	 55, // TempN DIN46760 1000Ohm
                             sensortyp = PLCNextSensortyp.NiDIN;
                             r0 = PLCNextR0.R1000;

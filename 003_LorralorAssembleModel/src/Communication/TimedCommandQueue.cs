@@ -211,7 +211,7 @@ namespace Lorralor.Assemble.Model.Communication
                     if (Trace) { MsgMfc.SendMessage(_schema, SystemMessageId.Stopped, _QueueName); }
                     // Empties the queue before waking the thread, so the woken loop finds no work
                     // and exits on the cleared flag.
-                    while (_iCount > 0) { DequeueInIndex(0); }
+                    using (_dataLock.TakeLock(_schema)) { while (_iCount > 0) { DequeueInIndex(0); } }
                     _waitHandle.Set();
                     if (_taskThread.IsAlive)
                     {

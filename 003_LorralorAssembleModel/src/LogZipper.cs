@@ -106,8 +106,9 @@ public static class LogZipper
         }
         finally
         {
-            // Always clean leftover temp if something failed midway
-            TryDelete(tmpPath);
+            // Always clean leftover temp if something failed midway (only when we held the lock)
+            if (lockStream != null)
+                TryDelete(tmpPath);
 
             // release locks
             lockStream?.Dispose();

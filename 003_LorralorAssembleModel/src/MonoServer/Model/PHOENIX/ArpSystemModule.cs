@@ -213,7 +213,7 @@ namespace MonoServer.Model.PHOENIX
 
         default:
           sb.Append('=');
-          sb.Append(_state3.ToString("X2"));
+          sb.Append(((uint)_state3).ToString("X2"));
           sb.Append('?');
           break;
       }
@@ -443,8 +443,7 @@ namespace MonoServer.Model.PHOENIX
               }
 
               _plcStopped = false;
-              // Cleared so that a Load callback, which sets it again, can be seen in the exit
-              // check below.
+              // Cleared so that a Load callback, which sets it again, can be seen.
               _plcCommReady = false;
               isInLoadState = true;
             }
@@ -500,9 +499,8 @@ namespace MonoServer.Model.PHOENIX
 
           count++;
 
-          // Ends after limit cycles of about 100 ms, or once the load phase has begun and the Load
-          // callback set _plcCommReady, even though the runtime is not Running yet.
-          if ((count > limit) || ((isInLoadState) && _plcCommReady))
+          // Ends after limit cycles of about 100 ms without the runtime reaching Running.
+          if (count > limit)
           {
             if (killWhenFailed)
             {

@@ -916,7 +916,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
                         {
                             if (Trace)
                             {
-                                LogMfc.Debug("ChargePointPortMfc " + Name + ": Connector" + _iServerCommunication.ChargePointID + "-" + _iServerCommunication.ConnectorID + " ConnectorValueChanged>> Charging");
+                                LogMfc.Debug("ChargePointPortMfc " + Name + ": Connector" + (_iServerCommunication != null ? _iServerCommunication.ChargePointID + "-" + _iServerCommunication.ConnectorID : string.Empty) + " ConnectorValueChanged>> Charging");
                             }
                             Current.Value = 100;
                         }
@@ -924,7 +924,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
                         {
                             if (Trace)
                             {
-                                LogMfc.Debug("ChargePointPortMfc " + Name + ": Connector" + _iServerCommunication.ChargePointID + "-" + _iServerCommunication.ConnectorID + " ConnectorValueChanged>> Not charging");
+                                LogMfc.Debug("ChargePointPortMfc " + Name + ": Connector" + (_iServerCommunication != null ? _iServerCommunication.ChargePointID + "-" + _iServerCommunication.ConnectorID : string.Empty) + " ConnectorValueChanged>> Not charging");
                             }
                             Current.Value = 0;
                             if (_optimizer != null)

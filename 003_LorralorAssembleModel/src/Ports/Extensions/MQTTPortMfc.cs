@@ -376,11 +376,14 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         }
 
         /// <summary>
-        /// Precondition: mInput is not null. Current and PCSubscribed are driven to their Max when
-        /// true and their Min when false, so downstream logic sees a plain on/off.
+        /// Does nothing while no input device exists. Current and PCSubscribed are driven to their
+        /// Max when true and their Min when false, so downstream logic sees a plain on/off.
         /// </summary>
         private void PCCurrent_SetValue()
         {
+            if (mInput == null)
+                return;
+
             Current.Value = mInput.IsConnected ? Current.Max : Current.Min;
             PCSubscribed.Value = mInput.Subscribed ? PCSubscribed.Max : PCSubscribed.Min;
             PCStatusInfo.Value = new DoubleN(((IMQTTInputDevice)mInput).StatusInfo);

@@ -619,6 +619,10 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             // below must match the reader exactly.
             stream.WriteByte(this.serializeVersion);
             stream.Write(serializer.SerializeUshort(this.RegisterID));
+            if (this.serializeVersion == 1)
+            {
+                stream.Write(serializer.SerializeUshort((ushort)0));
+            }
             stream.Write(serializer.SerializeUint(this.Divisor));
             stream.Write(serializer.SerializeByte(this.DecimalPlaces));
             stream.Write(serializer.SerializeByte((byte)this.FunctionRead));
@@ -626,8 +630,11 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             stream.Write(serializer.SerializeString(this.Name));
             stream.Write(serializer.SerializeDouble(this.Min));
             stream.Write(serializer.SerializeDouble(this.Max));
-            stream.Write(serializer.SerializeBool(this.Signed));
-            stream.Write(serializer.SerializeByte((byte)this.DataType));
+            if (this.serializeVersion > 1)
+            {
+                stream.Write(serializer.SerializeBool(this.Signed));
+                stream.Write(serializer.SerializeByte((byte)this.DataType));
+            }
             byte byteOrder;
             // Older layouts hold ByteOrder in a per-function form, converted here; DeSerialize
             // runs the same conversion after reading them back.
@@ -639,7 +646,10 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             {
                 byteOrder = (byte)this.ByteOrder;
             }
-            stream.Write(serializer.SerializeByte(byteOrder));
+            if (this.serializeVersion > 1)
+            {
+                stream.Write(serializer.SerializeByte(byteOrder));
+            }
             // Multi-read flags exist from layout 3, quantity and read interval factor from layout
             // 4.
             if (this.serializeVersion > 2)

@@ -125,10 +125,10 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     {
                         // Kein Sollwert: alle zugeordneten Clients auf 0 setzen
                         var previousClients = FunctionBlock.Schema.BalanceClients
-                            .Where(c => c.ActiveBalancerId.GetValueOrDefault() == BalancerId)
+                            .Where(c => BalancerId > 0 && c.ActiveBalancerId.GetValueOrDefault() == BalancerId)
                             .ToList();
                         foreach (var client in FunctionBlock.Schema.BalanceClients
-                                     .Where(c => c.ActiveBalancerId.GetValueOrDefault() == BalancerId))
+                                     .Where(c => BalancerId > 0 && c.ActiveBalancerId.GetValueOrDefault() == BalancerId))
                         {
                             client.Power = 0;
                         }

@@ -170,7 +170,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             if (null != blinkportName)
             {
                 if (blinkportName.Equals(_currentStepsName))
+                {
+                    LEDStep[] steps = LEDSignalManager.GetStepsByName(_currentStepsName);
+                    if (null != steps)
+                        _ledSteps = steps;
                     RestartStepAfterChange();
+                }
             }
         }
 

@@ -298,9 +298,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             PortMonitorEnter();
             try
             {
-                // Null inputs are queued only when MitNull is true. MitNull is dereferenced
-                // without a null check, so this path assumes a schema version above 10.
-                if (FunctionBlock.Schema.IsRunning && (Input.Value.HasValue || MitNull.Value.HasValueGT0))
+                // Null inputs are queued only when MitNull is true. A missing MitNull, as in
+                // schema version 10 or lower, counts as false.
+                if (FunctionBlock.Schema.IsRunning && (Input.Value.HasValue || (MitNull != null && MitNull.Value.HasValueGT0)))
                 {
                     // Time since the previous input, used to weight the damped average.
                     elapsedSeconds = TimeSpan.FromTicks(DateTime.Now.Ticks - lastInputTicks).TotalSeconds;

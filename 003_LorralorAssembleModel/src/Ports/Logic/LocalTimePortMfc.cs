@@ -215,6 +215,7 @@ public class LocalTimePortMfc : LogicPortBaseMfc, ISerializeMfc
     public override void Dispose()
     {
         ConnectorCountChanged -= PeriodTimePortMfc_ConnectorCountChanged;
+        _refreshvaluesTimer.Dispose();
         DisposeConnectors(Times);
         DisposeConnector(ref CurrentPeriod);
         DisposeConnector(ref Current);

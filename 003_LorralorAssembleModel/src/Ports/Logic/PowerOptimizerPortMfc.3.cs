@@ -581,8 +581,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         }
 
         /// <summary>
-        /// Rebuilds the slots only when the count of outputs changed. Otherwise existing slots keep
-        /// their timestamps and high-power flags, and only _slotsStartUtc moves.
+        /// Rebuilds the slots when the count of outputs, the start slot or the interval changed.
+        /// Otherwise existing slots keep their timestamps and high-power flags.
         /// </summary>
         private void EnsureSlotsSize_NoLock(DateTime startSlotUtc)
         {
@@ -603,7 +603,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             int slotIntervalMinutes = _slotIntervalMinutes;
 
             // Slots einmalig anlegen / ggf. Größe neu.
-            if (_slots == null || _slots.Length != slotCount)
+            if (_slots == null || _slots.Length != slotCount || _slots[0].TimestampUtc != startSlotUtc
+                || (slotCount > 1 && _slots[1].TimestampUtc != startSlotUtc.AddMinutes(slotIntervalMinutes)))
             {
                 _slots = new SlotInfo[slotCount];
                 DateTime ts = startSlotUtc;
@@ -652,8 +653,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     for (int i = 0; i < _slots.Length; i++)
                     {
                         SlotInfo sl = _slots[i];
-                        // The high-power flag is computed once per slot object. A reused slot
-                        // keeps its earlier flag even after the window moves.
+                        // The high-power flag is computed once per slot object. Slots are
+                        // rebuilt when the window moves.
                         if (sl.HighPowerInitialized == false)
                         {
                             sl.IsHighPowerSlot = HighPowerLimitIsActive(hptt, sl.TimestampUtc);

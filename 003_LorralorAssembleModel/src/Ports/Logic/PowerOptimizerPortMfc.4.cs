@@ -1306,7 +1306,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 if (NewAveragePriceRAW != null && NewCostInStorageEUR != null && NewEnergyInStorageKWH != null)
                 {
                     double newEnergyKWH = curEnergyInStorageKWH;
-                    if (socSim != null && socSim.Length > 0) newEnergyKWH = socSim[socSim.Length - 1];
+                    if (socSim != null && slotCount > 0 && slotCount <= socSim.Length) newEnergyKWH = socSim[slotCount - 1];
                     if (NewEnergyInStorageKWH != null) NewEnergyInStorageKWH.Value = (DoubleN)newEnergyKWH;
 
                     // Replays the plan slot by slot to track stored cost, in a fixed order: PV
@@ -1314,7 +1314,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // how room and usable energy are shared.
                     double socKWH = Clean(curEnergyInStorageKWH);
                     double trackedKWH = socKWH;
-                    double trackedCostEUR = CurCostInStorageEUR.Value.Value;
+                    double trackedCostEUR = CurCostInStorageEUR != null
+                        ? CurCostInStorageEUR.Value.Value
+                        : storageAvgPriceEurPerKwh * curEnergyInStorageKWH;
                     if (trackedKWH <= 1e-9 || trackedCostEUR < 0.0)
                     {
                         trackedKWH = Math.Max(0.0, trackedKWH);

@@ -373,7 +373,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // stays nonnegative, and changed reports to the caller that the plan was edited.
                 if (sellClamp > availAfterSellFinal + 1e-9)
                 {
-                    double reduce = sellClamp - availAfterSellFinal;
+                    double reduce = Math.Max(0.0, sellPlanClamp[i]) - availAfterSellFinal;
                     SetPlan(ref sellPlanClamp[i], Math.Max(0.0, sellPlanClamp[i] - reduce));
                     changed = true;
                     sellClamp = availAfterSellFinal;
@@ -739,6 +739,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             if (sell <= EPS) return 0.0;
 
             // Wichtig: Versuch, Einspeisung durch PV→Speicher zu kappen (statt über Entladung zu gehen)
+            double sellBeforeExportCap = sell;
             EnforceGridExportCapForSlot(
                 gridExportCapKwhPerSlot,
                 pvSurplus,
@@ -747,6 +748,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 ref socS,
                 maxSoc,
                 ref chargeCapLeft);
+
+            // The sale is taken from the SOC only below, so the cut is not counted back into it here.
+            socS = Clean(socS - (sellBeforeExportCap - sell));
 
             if (sell <= EPS) return 0.0;
 
@@ -958,9 +962,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     {
                         // Aktiver Preis: der letzte Schedule, der zu segStart noch gilt
                         Schedule activeSchedule = FindLastScheduleAtOrBefore(_ptt.Schedules, segStart);
-                        // Without a schedule at or before segStart, the whole delta is dropped and
-                        // the last sample stays unchanged.
-                        if (activeSchedule == null) return; // keine gültige Preisbasis vorhanden
+                        // Without a schedule at or before segStart, the part up to the first later
+                        // schedule has no price basis and is skipped.
+                        if (activeSchedule == null)
+                        {
+                            Schedule firstSchedule = FindFirstScheduleAfter(_ptt.Schedules, segStart);
+                            segStart = (firstSchedule != null && firstSchedule.Timestamp < utcNowLocal) ? firstSchedule.Timestamp : utcNowLocal;
+                            continue;
+                        }
 
                         curPriceEURPerKWH = ConvertPriceToEurPerKwh(activeSchedule.Value.Value);
 

@@ -323,10 +323,10 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             {
                                 dischargedForDemand = available;
                             }
-                            // Discharge for demand is also capped by sellCap.
-                            if (dischargedForDemand > sellCap)
+                            // Discharge for demand is also capped by dischargeCap.
+                            if (dischargedForDemand > dischargeCap)
                             {
-                                dischargedForDemand = sellCap;
+                                dischargedForDemand = dischargeCap;
                             }
                             demandLeft -= dischargedForDemand;
                             if (demandLeft < 0.0)
@@ -515,9 +515,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         slotPrice = sg._bufPriceKwhBySlot[i];
                     }
                     double minFutureImportPriceWithCapacity = PowerOptimizerPortMfc.GetMinFutureImportPriceWithCapacity(i, slotCount, sg._bufPriceKwhBySlot, sg._bufHasPriceBySlot, sg._bufGridCapBySlot, priceLimitKwh, 1E-09);
-                    // This test compares against priceLimitRAW, while the cheapest-future search
-                    // uses priceLimitKwh.
-                    bool aboveLimit = hasPrice && slotPrice > priceLimitRAW + EPS_PRICE;
+                    // This test and the cheapest-future search both use priceLimitKwh.
+                    bool aboveLimit = hasPrice && slotPrice > priceLimitKwh + EPS_PRICE;
                     bool aboveCheapest = hasPrice && slotPrice > minFutureImportPriceWithCapacity + 2.0 * storageUsageCostKWH + EPS_PRICE;
                     bool aboveAverage = hasPrice && slotPrice + netUsageChargeCostKWH > storageAvgPriceEurPerKwh + storageUsageCostKWH + EPS_PRICE;
                     // Storage replaces grid supply for demand if the slot is above the limit,
@@ -729,7 +728,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // Nothing is done when the first simulation succeeds or fails with no recorded
                 // shortfall. Since sx stops at the first failure, failedSim covers only the slots
                 // simulated before it.
-                if (!sx(0, PowerOptimizerPortMfc.Clean(curEnergyInStorageKWH), extraBuyPlanPC, sellPlanPC, out failedSim) || failedSim <= EPS)
+                if (sx(0, PowerOptimizerPortMfc.Clean(curEnergyInStorageKWH), extraBuyPlanPC, sellPlanPC, out failedSim) || failedSim <= EPS)
                 {
                     return;
                 }

@@ -47,6 +47,11 @@ namespace Tests.Logic
 				// Another device whose table does not exist: no values.
 				port.Device.Value = new DoubleN("missing");
 				Assert.True(TestSchema.WaitFor(() => port.TimeValues[0].Value.NullReason == NullReasons.NoData, 3000), port.Current.Value.ToString());
+				// A table that starts in two hours has no value for the slots before.
+				Timetable later = new Timetable { Device = "later", Unit = "degC", Schedules = new List<Schedule> { new Schedule { Timestamp = slot.AddHours(2), Value = 9 } } };
+				Assert.True(TimetableManager.SaveTimetable(later, new StringBuilder(), TimetableManager.GetTimetableFilename("timetable", "later", "DailyTimes"), null, false));
+				port.Device.Value = new DoubleN("later");
+				Assert.True(TestSchema.WaitFor(() => port.TimeValues[0].Value.NullReason == NullReasons.Overflow, 3000), port.TimeValues[0].Value.ToString());
 			}
 		}
 	}

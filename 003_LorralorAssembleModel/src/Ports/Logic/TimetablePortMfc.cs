@@ -507,12 +507,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					}
 				}
 
-				if (i2 < TimeValues.Length)
+				if (i2 < TimeValues.Length && timetable.Schedules.Count > 0)
 				{
 					var i = timetable.Schedules.Count - 1;
 					// The last entry has no successor, so it is treated as covering exactly one
 					// slot after its own timestamp.
-					if (timetable.Schedules[i].Timestamp.AddSeconds(deltatotalminutes) > myTime)
+					if (timetable.Schedules[i].Timestamp <= myTime && timetable.Schedules[i].Timestamp.AddSeconds(deltatotalminutes) > myTime)
 					{
 						// last Interval
 						{

@@ -68,12 +68,12 @@ public class TimetableWatcher: IDisposable
     public void ReloadTimer(bool nameChanged)
     {
         _tableNameChanged = nameChanged;
-        _refreshvaluesTimer.Change(TableReloadDelay, Timeout.Infinite);
+        _refreshvaluesTimer?.Change(TableReloadDelay, Timeout.Infinite);
     }
 
     public void Dispose()
     {
-        _refreshvaluesTimer.Change(Timeout.Infinite, Timeout.Infinite);
+        _refreshvaluesTimer?.Change(Timeout.Infinite, Timeout.Infinite);
         if (this._timetableWatcher!=null)
         {
             this._timetableWatcher.Changed -= TimetableFileChanged;

@@ -59,10 +59,13 @@ namespace Lorralor.Assemble.Model.BECKHOFF
             }
             // Any earlier client is closed and disposed before a new one is opened, so a reconnect
             // never leaves two clients on one manager.
+            lock (locker)
+            {
             Disconnect0();
             adsClient = new AdsClient();
             adsClient.Connect(amsNetIdClient, this.port);
             isConnect = true;
+            }
              
         }
 
@@ -143,6 +146,8 @@ namespace Lorralor.Assemble.Model.BECKHOFF
         }
         public static void AddRoute(Route route, BeckhoffAdsManager manager)
         {
+            lock (locker)
+            {
             if (ar == null)
             {
                 ar = new AmsTcpIpRouter(new AmsNetId("127.0.0.1.1.1"));//创建默认连接
@@ -165,6 +170,7 @@ namespace Lorralor.Assemble.Model.BECKHOFF
             for (int i = 10; ar.RouterStatus != RouterStatus.Started&&i>0; i--)
             {
               System.Threading.Thread.Sleep(10);
+            }
             }
         }
 

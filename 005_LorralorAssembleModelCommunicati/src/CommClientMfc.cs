@@ -918,17 +918,19 @@ namespace Lorralor.Assemble.Model.Communication
                 _historySent = functionBlock.Packs.OnlineHistoryPack.SendToDataClient(MessageType.SendOnlineHistoryDataRequest, _serializer, _pdc, String.Empty);
 
                 functionBlock.Packs.OnlineHistoryPack.FullInitialPack = false;
+
+                if (!_historySent)
+                {
+                    return false;
+                }
             }
 
-            if (_historySent)
+            for (int listeSayisi = functionBlock.FunctionBlockList.Count, i = 0; i < listeSayisi; i++)
             {
-                for (int listeSayisi = functionBlock.FunctionBlockList.Count, i = 0; i < listeSayisi; i++)
+                FunctionBlockMfc functionBlockSub = functionBlock.FunctionBlockList.Values[i];
+                if (!SendOnlineHistoryData(functionBlockSub, interval, timeOutUtc))
                 {
-                    FunctionBlockMfc functionBlockSub = functionBlock.FunctionBlockList.Values[i];
-                    if (!SendOnlineHistoryData(functionBlockSub, interval, timeOutUtc))
-                    {
-                        return false;
-                    }
+                    return false;
                 }
             }
 

@@ -98,7 +98,8 @@ namespace Lorralor.Assemble.Model.Communication
 					aClientThread.Schema = Schema;
 					aClientThread.MyServer = this;
 					aClientThread.MyThread = new Thread(aClientThread.AcceptData);
-					_clientSockets.Add(aClientThread);
+					lock (_clientSockets)
+						_clientSockets.Add(aClientThread);
 					aClientThread.MyThread.Start();
 
 				}
@@ -112,7 +113,8 @@ namespace Lorralor.Assemble.Model.Communication
 					MsgMfc.SendExceptionMessage(Schema, "ServerBasis: AcceptData, retry", ex);
 					CloseAcceptSocket();
 					Thread.Sleep(3000);
-					EstablishAcceptSocket();
+					if (_Running)
+						EstablishAcceptSocket();
 				}
 			}
 			if (Trace)
@@ -219,7 +221,8 @@ namespace Lorralor.Assemble.Model.Communication
 		{
 			try
 			{
-				_clientSockets.Remove(myth);
+				lock (_clientSockets)
+					_clientSockets.Remove(myth);
 				if (myth.IsVisualizing)
 					SetSchemaSendVisuOff();
 				if (myth.IsMessageing)
@@ -319,6 +322,7 @@ namespace Lorralor.Assemble.Model.Communication
 		}
 		public void Append2DataPacks (ArrayList ml, MySocketThread currentThread, long startTicks, String controlsystemID)
 		{
+			lock (_clientSockets)
 			for(var i=0; i<_clientSockets.Count; i++)
 			{
 				var st= (MySocketThread)_clientSockets[i];
@@ -345,6 +349,7 @@ namespace Lorralor.Assemble.Model.Communication
 		}
 		public void Append2MessagePacks (ArrayList ml, MySocketThread currentThread, String controlsystemID)
 		{
+			lock (_clientSockets)
 			for(var i=0; i<_clientSockets.Count; i++)
 			{
 				var st= (MySocketThread)_clientSockets[i];

@@ -248,6 +248,9 @@ namespace MBX_2_0
             m_currentSyncState = MbxReceiverSyncStateHandler.enmSyncronisationState.RX_RESET;
             // The toggle restarts at _0 here, matching the sender reset.
             m_bToggleStateSync = true;
+            m_byLastRequestByte = 0;
+            m_byLastConfigByte = 0;
+            m_LastSyncACK = MbxEnumerations.enmSyncAcknowledge.PREPARE;
             m_Config = mbxInitialConfig;
         }
         #endregion

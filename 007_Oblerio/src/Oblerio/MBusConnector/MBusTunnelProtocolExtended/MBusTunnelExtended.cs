@@ -73,10 +73,32 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocolExtended
 
         public MBusMessage SendMBusMessage(MBusMessage mBusMessage, int timeout)
         {
-            // Nothing subscribes until the wait starts, so a reply that arrives before
-            // WaitForMBusMessage is attached is missed and ends in a timeout.
-            SendMBusMessageAsync(mBusMessage);
-            return WaitForMBusMessage(timeout);
+            // The reply handler is attached before sending, so a reply that arrives quickly
+            // is still received.
+            MBusMessage response = null;
+            var resetEvent = new ManualResetEventSlim();
+            EventHandler<MBusMessageReceivedEventArgs> handler = (sender, args) =>
+            {
+                if (args.Message != null && !resetEvent.IsSet)
+                {
+                    response = args.Message;
+                    resetEvent.Set();
+                }
+            };
+            OnMBusMessageReceived += handler;
+            try
+            {
+                SendMBusMessageAsync(mBusMessage);
+                if (!resetEvent.Wait(timeout))
+                {
+                    throw new TimeoutException();
+                }
+            }
+            finally
+            {
+                OnMBusMessageReceived -= handler;
+            }
+            return response;
         }
 
         public MBusMessage SendMBusMessage(MBusMessage mBusMessage, int timeout, out long elapsedMilliseconds)

@@ -117,7 +117,7 @@ namespace Tests.MQTT
         public void EnergyRadar_ScalesValuesByTheirPower()
         {
             var erm = Start(new MQTTEnergyRadarMeter(), "site/erm", "m1");
-            broker.Publish("site/erm/", "{\"devices\":[{\"name\":\"m1\",\"data\":[{\"key\":\"v1\",\"power\":-1,\"logScale\":0,\"values\":[{\"value\":2301}]},{\"key\":\"i2\",\"power\":1,\"logScale\":0,\"values\":[{\"value\":3}]},{\"key\":\"p1\",\"power\":-2,\"logScale\":0,\"values\":[{\"value\":850}]}]}]}");
+            broker.Publish("site/erm/", "{\"devices\":[{\"name\":\"m1\",\"data\":[{\"key\":\"v1\",\"power\":-1,\"logScale\":0,\"values\":[{\"value\":2301}]},{\"key\":\"i2\",\"power\":1,\"logScale\":0,\"values\":[{\"value\":3}]},{\"key\":\"p1\",\"power\":1,\"logScale\":0,\"values\":[{\"value\":85}]}]}]}");
             Until(() => erm.ActivePowerInput != null);
             Assert.Equal(230.1, erm.Voltage1.Value, 6);
             Assert.Equal(30.0, erm.Current2.Value, 6);

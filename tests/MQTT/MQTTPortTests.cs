@@ -51,7 +51,7 @@ namespace Tests.MQTT
 			broker.Publish("plusplug/status/switch:0", "{\"id\":0,\"source\":\"button\",\"output\":true,\"apower\":45.2,\"voltage\":229.8,\"current\":0.21,\"aenergy\":{\"total\":1234.5,\"by_minute\":[10,20,30]},\"temperature\":{\"tC\":38.1}}");
 			broker.Publish("shellies/plug1/relay/0", "on");
 			broker.Publish("shellies/plug1/relay/0/apower", "12.5");
-			broker.Publish("site/erm/", "{\"devices\":[{\"name\":\"m1\",\"data\":[{\"key\":\"v1\",\"power\":-1,\"logScale\":0,\"values\":[{\"value\":2301}]},{\"key\":\"i2\",\"power\":1,\"logScale\":0,\"values\":[{\"value\":3}]},{\"key\":\"p1\",\"power\":-2,\"logScale\":0,\"values\":[{\"value\":850}]}]}]}");
+			broker.Publish("site/erm/", "{\"devices\":[{\"name\":\"m1\",\"data\":[{\"key\":\"v1\",\"power\":-1,\"logScale\":0,\"values\":[{\"value\":2301}]},{\"key\":\"i2\",\"power\":1,\"logScale\":0,\"values\":[{\"value\":3}]},{\"key\":\"p1\",\"power\":1,\"logScale\":0,\"values\":[{\"value\":85}]}]}]}");
 			string reading(double v) => "{\"value\":" + v.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"sma_time\":1700000000}";
 			broker.Publish("site/sm", "{\"name\":\"sm1\",\"1-0:32.7.0\":" + reading(230.5) + ",\"1-0:52.7.0\":" + reading(231) + ",\"1-0:72.7.0\":" + reading(232) +
 				",\"1-0:31.7.0\":" + reading(1) + ",\"1-0:51.7.0\":" + reading(2) + ",\"1-0:71.7.0\":" + reading(3) + ",\"1-0:13.7.0\":" + reading(0.9) +

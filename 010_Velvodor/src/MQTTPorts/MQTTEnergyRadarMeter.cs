@@ -278,25 +278,25 @@ namespace Velvodor.MQTTPorts
                             case "i3":
                                 SetCurrent3(Convert.ToDouble(v["value"]) * divisor);
                                 break;
-                            // Power and energy values are stored as whole numbers and the power
-                            // factor is not applied to them.
+                            // Power and energy values are stored as whole numbers after the power
+                            // factor is applied to them.
                             case "p1":
-                                SetActivePowerInput(Convert.ToInt64(v["value"]));
+                                SetActivePowerInput(Convert.ToInt64(Convert.ToDouble(v["value"]) * divisor));
                                 break;
                             case "p2":
-                                SetActivePowerOutput(Convert.ToInt64(v["value"]));
+                                SetActivePowerOutput(Convert.ToInt64(Convert.ToDouble(v["value"]) * divisor));
                                 break;
                             case "a1":
-                                SetActiveEnergyInput(Convert.ToInt64(v["value"]));
+                                SetActiveEnergyInput(Convert.ToInt64(Convert.ToDouble(v["value"]) * divisor));
                                 break;
                             case "a2":
-                                SetActiveEnergyOutput(Convert.ToInt64(v["value"]));
+                                SetActiveEnergyOutput(Convert.ToInt64(Convert.ToDouble(v["value"]) * divisor));
                                 break;
                             case "r1":
-                                SetReactiveEnergyInput(Convert.ToInt64(v["value"]));
+                                SetReactiveEnergyInput(Convert.ToInt64(Convert.ToDouble(v["value"]) * divisor));
                                 break;
                             case "r2":
-                                SetReactiveEnergyOutput(Convert.ToInt64(v["value"]));
+                                SetReactiveEnergyOutput(Convert.ToInt64(Convert.ToDouble(v["value"]) * divisor));
                                 break;
                         }
                     }

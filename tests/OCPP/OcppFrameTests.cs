@@ -39,6 +39,9 @@ namespace Tests.OCPP
             Assert.Equal("[3,\"1\",{\"status\":\"Accepted\"}]", Answer(chargePoint, "[2,\"1\",\"ChangeConfiguration\",{\"key\":\"HeartbeatInterval\",\"value\":\"30\"}]").ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal("NotSupported", (string)Answer(chargePoint, "[2,\"2\",\"ChangeConfiguration\",{\"key\":\"HeartbeatInterval\",\"value\":\"x\"}]")[2]["status"]);
             Assert.Equal("NotSupported", (string)Answer(chargePoint, "[2,\"3\",\"ChangeConfiguration\",{\"key\":\"Nope\",\"value\":\"1\"}]")[2]["status"]);
+            // A flag takes the text that GetConfiguration reads back.
+            Assert.Equal("Accepted", (string)Answer(chargePoint, "[2,\"9\",\"ChangeConfiguration\",{\"key\":\"PlugAndChargeMode\",\"value\":\"true\"}]")[2]["status"]);
+            Assert.True(chargePoint.UsePlugAndChargeMode);
 
             JToken some = Answer(chargePoint, "[2,\"4\",\"GetConfiguration\",{\"key\":[\"HeartbeatInterval\",\"Nope\"]}]")[2];
             Assert.Equal("{\"key\":\"HeartbeatInterval\",\"readonly\":false,\"value\":\"30\"}", some["configurationKey"].Single().ToString(Newtonsoft.Json.Formatting.None));

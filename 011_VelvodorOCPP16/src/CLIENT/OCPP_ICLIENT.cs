@@ -904,15 +904,15 @@ namespace Velvodor.OCPP16.CLIENT
                             break;
 
                         case "AllowOfflineTxForUnknownId":
-                            AllowOfflineTxForUnknownId = byte.Parse(dataValue, CultureInfo.InvariantCulture) > 0;
+                            AllowOfflineTxForUnknownId = ParseFlag(dataValue);
                             break;
 
                         case "StartRemoteOnceUnkwonsIdTag":
-                            _sendRemoteOnceUnkwonsIdTag = byte.Parse(dataValue, CultureInfo.InvariantCulture) > 0;
+                            _sendRemoteOnceUnkwonsIdTag = ParseFlag(dataValue);
                             break;
 
                         case "PlugAndChargeMode":
-                            UsePlugAndChargeMode = byte.Parse(dataValue, CultureInfo.InvariantCulture) > 0;
+                            UsePlugAndChargeMode = ParseFlag(dataValue);
                             break;
 
                         case "AnonymousIdTagIDs":
@@ -934,7 +934,7 @@ namespace Velvodor.OCPP16.CLIENT
                             break;
 
                         case "ClockAligned": // ClockAlignedDataInterval
-                            UseClockalignedMetervalues = int.Parse(dataValue, CultureInfo.InvariantCulture) > 0;
+                            UseClockalignedMetervalues = ParseFlag(dataValue);
                             break;
 
                         default:
@@ -967,6 +967,11 @@ namespace Velvodor.OCPP16.CLIENT
 
 
             return res;
+        }
+
+        static bool ParseFlag(string value)
+        {
+            return bool.TryParse(value, out var flag) ? flag : int.Parse(value, CultureInfo.InvariantCulture) > 0;
         }
 
         void SaveDataKeyValueFileTrigger()

@@ -103,9 +103,12 @@ namespace Velvodor.OCPP16
             DateTime aMinAuthEndDate = (DateTime.UtcNow.AddSeconds(1));
             // ToArray takes the keys before any removal; removing while enumerating the dictionary
             // itself would throw InvalidOperationException.
-            foreach (IdToken aKey in IdTagInfos.Where(a => a.Value.Expiry != null && a.Value.Expiry < aMinAuthEndDate).Select(a => a.Key).ToArray())
+            lock (_iDTagInfos)
             {
-                IdTagInfos.Remove(aKey);
+                foreach (IdToken aKey in IdTagInfos.Where(a => a.Value.Expiry != null && a.Value.Expiry < aMinAuthEndDate).Select(a => a.Key).ToArray())
+                {
+                    IdTagInfos.Remove(aKey);
+                }
             }
             StatusCheck();
         }
@@ -246,20 +249,23 @@ namespace Velvodor.OCPP16
             {
                 // The indexer overwrites an existing token, while Add would throw on a duplicate
                 // key.
-                if (_iDTagInfos.ContainsKey(token))
+                lock (_iDTagInfos)
                 {
-                    _iDTagInfos[token] = aInfo;
-                }
-                else
-                {
-                    _iDTagInfos.Add(token, aInfo);
+                    if (_iDTagInfos.ContainsKey(token))
+                    {
+                        _iDTagInfos[token] = aInfo;
+                    }
+                    else
+                    {
+                        _iDTagInfos.Add(token, aInfo);
+                    }
                 }
             }
         }
 
         /// <summary>
         /// The live dictionary is returned, not a copy; the timer removes entries from it on a pool
-        /// thread without a lock.
+        /// thread while holding a lock on the dictionary.
         /// </summary>
         public Dictionary<IdToken, IdTagInfo> IdTagInfos
         {
@@ -271,6 +277,8 @@ namespace Velvodor.OCPP16
 
         public override void Dispose()
         {
+            _timer.Elapsed -= _timer_Elapsed;
+            _timer.Dispose();
             base.Dispose();
             IdTagInfos.Clear();
         }

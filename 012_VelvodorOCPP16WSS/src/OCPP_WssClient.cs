@@ -421,9 +421,9 @@ namespace Velvodor.OCPP16.WSS
 
                             if (_chargingPoint.ServerState == ConnectionStates.WaitingConnectClient)
                             {
-                                // Arms the five-minute fallback each time a reconnect attempt is
-                                // due while disconnected.
-                                StartReconnectFallbackTimer();
+                                // Arms the five-minute fallback while disconnected, unless one
+                                // is already pending.
+                                StartReconnectFallbackTimerIfIdle();
                                 if (hadManualReconnect)
                                 {
                                     LogOCPP.Debug($"{_chargingPoint.UseChargePointID} KeepAliveLoop manual reconnect requested -> hard reset.");
@@ -579,6 +579,15 @@ namespace Velvodor.OCPP16.WSS
             lock (_reconnectFallbackLock)
             {
                 CancelReconnectFallbackTimer_NoLock();
+            }
+        }
+
+        private void StartReconnectFallbackTimerIfIdle()
+        {
+            lock (_reconnectFallbackLock)
+            {
+                if (_reconnectFallbackCts == null)
+                    StartReconnectFallbackTimer();
             }
         }
 

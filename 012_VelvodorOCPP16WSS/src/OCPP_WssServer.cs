@@ -50,9 +50,10 @@ namespace Velvodor.OCPP16.WSS
             }
             catch (Exception ex)
             {
-                // Start failures are logged and swallowed; the listener field may then hold a
-                // server that never started, which blocks later start attempts.
+                // Start failures are logged and swallowed; the listener field is cleared so a
+                // later start attempt builds a fresh server.
                 LogOCPP.DebugExc("OCPP_WssServer EXCEPTION starting Port " + _ocppUrl, ex);
+                _webSocketServer = null;
                 return;
             }
         }

@@ -48,7 +48,7 @@ namespace Tests.Logic
 				Assert.Equal(percent <= 30 ? 1.0 : percent >= 70 ? 3.0 : 2.0, port.FindConnector(CurrentRange).Value.Value);
 				// No price beyond tomorrow.
 				Assert.Equal(NullReasons.Unknown, port.Prices[48].Value.NullReason);
-				Assert.NotNull(published);
+				Assert.True(TestSchema.WaitFor(() => published != null, 2000));
 				Assert.Equal(60, published.MinutesOfPeriod);
 				Assert.Equal(day.AddHours(1), published.Schedules[1].Timestamp);
 				Assert.Equal(51.0, published.Schedules[1].Value);

@@ -122,7 +122,7 @@ namespace Velvodor.OCPP16
         /// <summary>
         /// Refreshes the connector from its charging point and tells whether it is enabled.
         /// </summary>
-        internal bool __n2c6a9bb329122292f8725a00()
+        internal bool RefreshEnabled()
         {
             GetEnabledChargingPoint()?.RefreshConnector(this);
             return _enabled;
@@ -131,7 +131,7 @@ namespace Velvodor.OCPP16
         /// <summary>
         /// Enables or disables the connector at its manager.
         /// </summary>
-        internal void __n2c6a9bb329122292f8725a00(bool enabled)
+        internal void SetEnabled(bool enabled)
         {
             _enabled = enabled;
             if (enabled)
@@ -143,12 +143,12 @@ namespace Velvodor.OCPP16
         /// <summary>
         /// The listener the connector is bound to.
         /// </summary>
-        internal IOCPP_Listener qh()
+        internal IOCPP_Listener BoundListener()
         {
             return _listener;
         }
 
-        internal void qh(IOCPP_Listener listener)
+        internal void BindListener(IOCPP_Listener listener)
         {
             _listener = listener;
         }

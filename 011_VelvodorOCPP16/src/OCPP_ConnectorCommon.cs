@@ -122,11 +122,11 @@ namespace Velvodor.OCPP16
         {
             get
             {
-                return __n2c6a9bb329122292f8725a00();
+                return RefreshEnabled();
             }
             set
             {
-                __n2c6a9bb329122292f8725a00(value);
+                SetEnabled(value);
                 // The event fires on every assignment, even when the value is unchanged.
                 OnConnectorStatusChanged();
             }
@@ -458,25 +458,25 @@ namespace Velvodor.OCPP16
             System.Threading.Monitor.Enter(lockManager);
             try
             {
-                if (ocpp_Connector.qh() != null)
+                if (ocpp_Connector.BoundListener() != null)
                 {
                     // The shared listener is stopped and dropped only when the connector list is
                     // empty; otherwise only this connector lets go of its reference.
                     if (OCPP_Connectors.Count < 1)
                     {
-                        ocpp_Connector.qh().StopListener();
+                        ocpp_Connector.BoundListener().StopListener();
                         string aKey = ocpp_Connector.ListenerKey;
                         if (_ocppListeners.ContainsKey(aKey))
                             _ocppListeners.Remove(aKey);
                     }
-                    ocpp_Connector.qh(null);
+                    ocpp_Connector.BindListener(null);
                 }
 
-                if (ocpp_Connector.__n2c6a9bb329122292f8725a00())
+                if (ocpp_Connector.RefreshEnabled())
                 {
-                    ocpp_Connector.qh(GetListener(ocpp_Connector));
+                    ocpp_Connector.BindListener(GetListener(ocpp_Connector));
                     ocpp_Connector.EnabledListenerKey = ocpp_Connector.ListenerKey;
-                    ocpp_Connector.qh().StartListener();
+                    ocpp_Connector.BoundListener().StartListener();
                 }
             }
             catch (Exception ex)
@@ -491,7 +491,7 @@ namespace Velvodor.OCPP16
 
         public void ChangeConnectorID(OCPP_ConnectorBase ocpp_Connector)
         {
-            ocpp_Connector.__n2c6a9bb329122292f8725a00();
+            ocpp_Connector.RefreshEnabled();
         }
         public void ChangeChargePoint(OCPP_ConnectorBase ocpp_Connector)
         {
@@ -510,7 +510,7 @@ namespace Velvodor.OCPP16
                 {
                     _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector);
                 }
-                ocpp_Connector.__n2c6a9bb329122292f8725a00();
+                ocpp_Connector.RefreshEnabled();
                 GetNotAssignedChargePoint();
             }
             catch (Exception ex)
@@ -542,7 +542,7 @@ namespace Velvodor.OCPP16
                         if (!string.IsNullOrEmpty(ocpp_Connector.ChargePointID) && _ocppChargingPoints.ContainsKey(ocpp_Connector.ServerHostPathID))
                         {
                             _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector);
-                            ocpp_Connector.__n2c6a9bb329122292f8725a00();
+                            ocpp_Connector.RefreshEnabled();
                             aAssigned = "Assinged";
                         }
                         else
@@ -562,23 +562,23 @@ namespace Velvodor.OCPP16
                 {
                     ocpp_Connector.ChargingPoint.RemoveConnector(ocpp_Connector);
                 }
-                if (ocpp_Connector.qh() != null)
+                if (ocpp_Connector.BoundListener() != null)
                 {
-                    ocpp_Connector.qh().StopListener();
-                    ocpp_Connector.qh(null);
+                    ocpp_Connector.BoundListener().StopListener();
+                    ocpp_Connector.BindListener(null);
                 }
 
-                ocpp_Connector.qh(GetListener(ocpp_Connector));
+                ocpp_Connector.BindListener(GetListener(ocpp_Connector));
                 if (!OCPP_Connectors.Contains(ocpp_Connector))
                 {
                     OCPP_Connectors.Add(ocpp_Connector);
                 }
                 ocpp_Connector.EnabledListenerKey = ocpp_Connector.ListenerKey;
-                ocpp_Connector.qh().StartListener();
+                ocpp_Connector.BoundListener().StartListener();
                 if (!string.IsNullOrEmpty(ocpp_Connector.ChargePointID) && _ocppChargingPoints.ContainsKey(ocpp_Connector.ServerHostPathID))
                 {
                     _ocppChargingPoints[ocpp_Connector.ServerHostPathID].AssignConnector(ocpp_Connector);
-                    ocpp_Connector.__n2c6a9bb329122292f8725a00();
+                    ocpp_Connector.RefreshEnabled();
                     aAssigned = "Assinged";
                 }
                 else
@@ -626,16 +626,16 @@ namespace Velvodor.OCPP16
                 {
                     OCPP_Connectors.Remove(ocpp_Connector);
                 }
-                if (ocpp_Connector.qh() != null)
+                if (ocpp_Connector.BoundListener() != null)
                 {
                     if (OCPP_Connectors.Count < 1)
                     {
-                        ocpp_Connector.qh().StopListener();
+                        ocpp_Connector.BoundListener().StopListener();
                         string aKey = ocpp_Connector.ListenerKey;
                         if (_ocppListeners.ContainsKey(aKey))
                             _ocppListeners.Remove(aKey);
                     }
-                    ocpp_Connector.qh(null);
+                    ocpp_Connector.BindListener(null);
                 }
                 GetNotAssignedChargePoint();
                 if (ocpp_Connector.TraceChargingPoint)

@@ -117,7 +117,7 @@ namespace Velvodor.OCPP16
                     {
                         if (ChargePoint.Trace)
                         {
-                            LogOCPP.Debug(ChargePoint.ChargePointID + " = performing message n2c6a9bb337662ad7807442c06()");
+                            LogOCPP.Debug(ChargePoint.ChargePointID + " = performing message DequeueServerMessage()");
                         }
                         return aText;
                     }

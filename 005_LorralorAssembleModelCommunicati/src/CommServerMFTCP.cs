@@ -331,7 +331,7 @@ namespace Lorralor.Assemble.Model.Communication
 					try
 					{
 						if (st.DeltaPack == null)
-							st.DeltaPack = new DataPack(true, (byte)20, controlsystemID, ((DataItem)ml[0]).FBGuid);
+							st.DeltaPack = new DataPack(true, 20, controlsystemID, ((DataItem)ml[0]).FBGuid);
 						for (var k=0; k<ml.Count; k++)
 						{
 							var di = (DataItem) ml[k];
@@ -362,7 +362,7 @@ namespace Lorralor.Assemble.Model.Communication
 						for (var k=0; k<ml.Count; k++)
 						{
 							var bi = (MessageItem) ml[k];
-							st.MessagePack.Enqueue(new MessageItem(bi.ResultType, bi.FBGuid, bi.FBAddress, bi.ConnectorID,(ushort)bi.ConnectorID, bi.MessageID, bi.MessageText, bi.StackTrace));
+							st.MessagePack.Enqueue(new MessageItem(bi.ResultType, bi.FBGuid, bi.FBAddress, bi.ConnectorID, bi.ConnectorID, bi.MessageID, bi.MessageText, bi.StackTrace));
 						}
 						if (Trace)
 							LogMfc.Debug("SERVER, Append " + ml.Count + " Items for " + st.MyId + " count: " + st.MessagePack.Count);

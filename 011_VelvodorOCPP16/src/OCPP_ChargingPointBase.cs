@@ -924,7 +924,7 @@ namespace Velvodor.OCPP16
             }
           }
         }
-        else if (jsonArray.Count == 3 && jsonArray[0].Type == JTokenType.Integer && jsonArray[0].Value<byte>() == (byte)3 && jsonArray[1].Type == JTokenType.String && jsonArray[2].Type == JTokenType.Object)
+        else if (jsonArray.Count == 3 && jsonArray[0].Type == JTokenType.Integer && jsonArray[0].Value<byte>() == 3 && jsonArray[1].Type == JTokenType.String && jsonArray[2].Type == JTokenType.Object)
         {
           nextRequest = true;
           string responseId = jsonArray[1].Value<string>()?.Trim();
@@ -957,7 +957,7 @@ namespace Velvodor.OCPP16
             }
           }
         }
-        else if (jsonArray.Count == 5 && jsonArray[0].Type == JTokenType.Integer && jsonArray[0].Value<byte>() == (byte)4 && jsonArray[1].Type == JTokenType.String && jsonArray[2].Type == JTokenType.String && jsonArray[3].Type == JTokenType.String && jsonArray[4].Type == JTokenType.Object)
+        else if (jsonArray.Count == 5 && jsonArray[0].Type == JTokenType.Integer && jsonArray[0].Value<byte>() == 4 && jsonArray[1].Type == JTokenType.String && jsonArray[2].Type == JTokenType.String && jsonArray[3].Type == JTokenType.String && jsonArray[4].Type == JTokenType.Object)
         {
           nextRequest = true;
           string responseId = jsonArray[1].Value<string>()?.Trim();

@@ -177,7 +177,7 @@ namespace BacnetTests
             lock (objects)
                 if (!objects.Contains(((ulong)objectType << 32) | instance))
                     return null;
-            return GetPresentValue(objectType, instance, out value) ? value : (double?)null;
+            return GetPresentValue(objectType, instance, out value) ? value : null;
         }
 
         private static bool GetPresentValue(uint objectType, uint instance, out double value)

@@ -163,7 +163,7 @@ namespace MonoServer.Model.PHOENIX.PLCnext
                         serialModules.Add(new AxlSerialModule(buffer + slot, inputBuffer + (int)input, "AXL-COM-" + address));
                     }
                 }
-                offset = (IntPtr)slot;
+                offset = slot;
                 return true;
             }
         }

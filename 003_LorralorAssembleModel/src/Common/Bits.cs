@@ -223,11 +223,11 @@ namespace Lorralor.Assemble.Model.Common
         public static void SetUintLsbFirst(byte[] userData, int lsb, uint figval)
         {
             userData[lsb + 0] = (byte) figval;
-            figval = (uint) figval >> 8;
+            figval = figval >> 8;
             userData[lsb + 1] = (byte) figval;
-            figval = (uint) figval >> 8;
+            figval = figval >> 8;
             userData[lsb + 2] = (byte) figval;
-            figval = (uint) figval >> 8;
+            figval = figval >> 8;
             userData[lsb + 3] = (byte) figval;
         }
 
@@ -238,11 +238,11 @@ namespace Lorralor.Assemble.Model.Common
         public static void SetUintMsbFirst(byte[] userData, int lsb, uint figval)
         {
             userData[lsb + 3] = (byte) figval;
-            figval = (uint) figval >> 8;
+            figval = figval >> 8;
             userData[lsb + 2] = (byte) figval;
-            figval = (uint) figval >> 8; // damit wird von LSB => MSB konvertiert
+            figval = figval >> 8; // damit wird von LSB => MSB konvertiert
             userData[lsb + 1] = (byte) figval;
-            figval = (uint) figval >> 8;
+            figval = figval >> 8;
             userData[lsb + 0] = (byte) figval;
         }
     }

@@ -214,7 +214,7 @@ namespace Lorralor.Assemble.Model.Common {
 
         public static UInt32 Color2UInt(Color color) {
             // Packs 0x00RRGGBB; alpha is dropped.
-            return (UInt32)(((UInt32)color.R << 16) + ((UInt32)color.G << 8) + (UInt32)color.B);
+            return ((UInt32)color.R << 16) + ((UInt32)color.G << 8) + color.B;
         }
 
         public static Color UIntToColor(UInt32 color) {
@@ -452,7 +452,7 @@ namespace Lorralor.Assemble.Model.Common {
                 b1 += h2;
 
                 h2 = (byte)((t2 & 0x03) << 6);
-                b2 = (byte)t3;
+                b2 = t3;
                 b2 += h2;
 
                 i = k * 3;

@@ -102,8 +102,8 @@ namespace Lorralor.Assemble.Model.Common
             const long DayTicks = TimeSpan.TicksPerDay;
 
             DateTime dtFromToday = dtNow.Date;
-            DateTime dtFromX = dtFromToday.AddTicks(((long)FromHH * TimeSpan.TicksPerHour) + ((long)FromMM * TimeSpan.TicksPerMinute));
-            DateTime dtToX = dtFromToday.AddTicks(((long)ToHH * TimeSpan.TicksPerHour) + ((long)ToMM * TimeSpan.TicksPerMinute));
+            DateTime dtFromX = dtFromToday.AddTicks((FromHH * TimeSpan.TicksPerHour) + (FromMM * TimeSpan.TicksPerMinute));
+            DateTime dtToX = dtFromToday.AddTicks((ToHH * TimeSpan.TicksPerHour) + (ToMM * TimeSpan.TicksPerMinute));
 
             // Equal start and end times mean a full 24 hour window, unless both are 00:00, which
             // means no window.

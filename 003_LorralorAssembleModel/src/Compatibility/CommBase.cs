@@ -6,7 +6,7 @@ namespace Lorralor.Assemble.Model.Compatibility
   public class CommBase
   {
     public CommBase()
-        : this((byte)21, 3)
+        : this(21, 3)
     {
     }
     public CommBase(byte missingByte, byte missingBytePos)

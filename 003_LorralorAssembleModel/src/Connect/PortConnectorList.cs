@@ -82,12 +82,12 @@ namespace Lorralor.Assemble.Model.Connect
 
 		private void SetEntry(byte order, PortConnector connector)
 		{
-			this.entries[(int)order] = new PortConnectorEntry(this.port, order, connector, false, false);
+			this.entries[order] = new PortConnectorEntry(this.port, order, connector, false, false);
 		}
 
 		private void SetEntry(byte order, PortConnector connector, bool hideInput, bool hideOutput)
 		{
-			this.entries[(int)order] = new PortConnectorEntry(this.port, order, connector, hideInput, hideOutput);
+			this.entries[order] = new PortConnectorEntry(this.port, order, connector, hideInput, hideOutput);
 		}
 
 		private bool IsSameConnector(PortConnector first, PortConnector second)

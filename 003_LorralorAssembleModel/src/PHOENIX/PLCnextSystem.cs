@@ -232,7 +232,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
             // ID in bits 0-7. Example: module 3, MAddress 2, ConID 1 gives 0x030201 = 197121.
             // MAddress or ConID above 255 spill into the next field and can collide with another
             // port's key.
-            return (((Int32)((BasicPortBaseMfc)conn.Port).Modul.Address) << 16) + ((Int32)conn.Port.MAddress << 8) + (Int32)conn.ConID;
+            return (((Int32)((BasicPortBaseMfc)conn.Port).Modul.Address) << 16) + (conn.Port.MAddress << 8) + conn.ConID;
         }
         
         private static int CreateFullModuleKey(AnyModulMfc modul)
@@ -901,7 +901,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                                                 if (miConnector != null)
                                                 {
                                                     DoubleN miVal = multiValue[mi];
-                                                    SetValue(miVal, miItem, miConnector, port, (DoubleN)(DummyClass)null);
+                                                    SetValue(miVal, miItem, miConnector, port, (DoubleN)null);
                                                     if (Trace)
                                                     {
                                                         LogMfc.TraceBytes(resultModbus, "ResultModbus[" + mi + "]: " + miVal.ToString());
@@ -913,7 +913,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                                         else
                                         {
                                             DoubleN result = ConnectModbusBase.DecodeValue(resultModbus, resultLength, 1, (byte)port.MAddress, configItem, Trace);
-                                            SetValue(result, configItem, connector, port, (DoubleN)(DummyClass)null);
+                                            SetValue(result, configItem, connector, port, (DoubleN)null);
                                             if (Trace)
                                             {
                                                 LogMfc.TraceBytes(resultModbus, "ResultModbus: " + result.ToString());
@@ -1133,7 +1133,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                                     // Calibration offset is added after scaling and before the
                                     // range check, so an offset can push a value out of range.
                                     DoubleN kalibrieung = port.GetKalibri();
-                                    if (kalibrieung != (DoubleN)(DummyClass)null && kalibrieung.HasValue)
+                                    if (kalibrieung != (DoubleN)null && kalibrieung.HasValue)
                                     {
                                         ioBufferValue += kalibrieung.Value;
                                     }
@@ -1285,7 +1285,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                     LogMfc.Debug("MBus Request-CFMU_SND_NK: MAdresse: " + address.ToString());
                 }
                 // Let's test with MBus-Module CF50
-                LPDU response = MBusSendApplicationReset(instance, address, (byte)0, debug);
+                LPDU response = MBusSendApplicationReset(instance, address, 0, debug);
                 if (response == null)
                 {
                     LogMfc.Debug("MBus Request-CFMU_SND_NK: MAdresse: " + address.ToString() + " --> Keine Antwort auf Normales NK");
@@ -1378,7 +1378,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                 }
                 // Non-CFMU fields are sent as a short frame whose control byte is the field value,
                 // with no reset and no multi-frame follow-up.
-                DataLongFrame = MBusSendRequestMessage(instance, address, (int)(byte)cID, debug);
+                DataLongFrame = MBusSendRequestMessage(instance, address, (byte)cID, debug);
             }
 
             if (DataLongFrame != null)
@@ -1880,7 +1880,7 @@ namespace Lorralor.Assemble.Model.PHOENIX
                 {
                     LogMfc.Debug(String.Format("Info: ModulAdr: {0} OblerioInputAdr: {1} FC-Read: {2} Result(raw): {3} --> from {4} to {5} --> Is: {6}", port.Modul.Address, configItem.RegisterIDOblerioInput, configItem.FunctionRead, result, connector.Min, connector.Max, val));
                 }
-                if (kalibrieung != (DoubleN)(DummyClass)null && kalibrieung.HasValue)
+                if (kalibrieung != (DoubleN)null && kalibrieung.HasValue)
                 {
                     val += kalibrieung.Value;
                 }

@@ -55,7 +55,7 @@ namespace Lorralor.Assemble.Model.Ports
 		/// </summary>
 		public DoubleN GetKalibri()
 		{
-			return (DoubleN)(DummyClass)null;
+			return (DoubleN)null;
 		}
 
 		public ResultInfo SetPortValue()

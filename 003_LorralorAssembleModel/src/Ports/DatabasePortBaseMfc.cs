@@ -36,7 +36,7 @@ namespace Lorralor.Assemble.Model.Ports
             : base(fb, iFBAddress, portType)
         {
             // Trigger is connector 12, so derived ports must not use that number.
-            this.Trigger = new PortConnector(this, (byte)12, false, false, PortConnectorValueTypes.Long);
+            this.Trigger = new PortConnector(this, 12, false, false, PortConnectorValueTypes.Long);
 
             // Besides Long, the trigger also accepts number and boolean values.
             this.Trigger.AlternateValueTypes = new[] { PortConnectorValueTypes.Number, PortConnectorValueTypes.Boolean };
@@ -131,7 +131,7 @@ namespace Lorralor.Assemble.Model.Ports
 
                 // The data object is serialized now, so later changes do not alter this queued
                 // item.
-                DataItem item = new DataItem(this.ConfigProperty, this.FunctionBlock.Serializer.Serialize(this.DataObject), this.FunctionBlock.Guid, this.FBAddress, (byte)255);
+                DataItem item = new DataItem(this.ConfigProperty, this.FunctionBlock.Serializer.Serialize(this.DataObject), this.FunctionBlock.Guid, this.FBAddress, 255);
 
                 this.FunctionBlock.Packs.RemoteDataPack.Enqueue(item, Ticks, !this.SendEveryItem);
 

@@ -357,7 +357,7 @@ namespace Lorralor.Assemble.Model.Ports
 					DateTime now = DateTime.Now;
 					// Shows accumulated time plus the running period without changing the stored
 					// total; incDurationByToEnQueue adds the period when the on phase ends.
-					orgSeconds = MathMfc.Round(durationSeconds + (double)(now.Ticks - dtRunStart.Ticks) / 1E+07, connectorRunTime.DecimalPlaces);
+					orgSeconds = MathMfc.Round(durationSeconds + (now.Ticks - dtRunStart.Ticks) / 1E+07, connectorRunTime.DecimalPlaces);
 					connectorRunTime.Value = (DoubleN)orgSeconds;
 					if (connectorReset.Value == (DoubleN)connectorReset.Max)
 					{
@@ -381,7 +381,7 @@ namespace Lorralor.Assemble.Model.Ports
 			{
 				TimeSpan timeSpan = now.Subtract(dtRunStart);
 				durationTicks += timeSpan.Ticks;
-				durationSeconds = (double)durationTicks / 1E+07;
+				durationSeconds = durationTicks / 1E+07;
 				orgSeconds = MathMfc.Round(durationSeconds, connectorRunTime.DecimalPlaces);
 				connectorRunTime.Value = (DoubleN)orgSeconds;
 			}
@@ -996,7 +996,7 @@ namespace Lorralor.Assemble.Model.Ports
 						// The last grid correction is added to the elapsed time, so a phase whose
 						// deadline was moved earlier is not evaluated as just short of its limit
 						// when the timer fires.
-						double num2 = (double)incTicksByOffset / 1E+07;
+						double num2 = incTicksByOffset / 1E+07;
 						if (port.Trace)
 						{
 							stringBuilder.Append(",computation:");

@@ -312,10 +312,10 @@ public static class CompactDecimal
         if(shift<32)
         {
             ulong add=((ulong)chunk)<<shift;
-            ulong lo64=(ulong)lo+(ulong)(uint)add;
+            ulong lo64= lo + (ulong)(uint)add;
             lo=(uint)lo64;
             ulong carry=lo64>>32;
-            ulong mid64=(ulong)mid+(ulong)(uint)(add>>32)+carry;
+            ulong mid64= mid + (ulong)(uint)(add>>32)+carry;
             mid=(uint)mid64;
             carry=mid64>>32;
             if(carry!=0) hi=hi+(uint)carry;
@@ -324,10 +324,10 @@ public static class CompactDecimal
         {
             int s2=shift-32;
             ulong add=((ulong)chunk)<<s2;
-            ulong mid64=(ulong)mid+(ulong)(uint)add;
+            ulong mid64= mid + (ulong)(uint)add;
             mid=(uint)mid64;
             ulong carry=mid64>>32;
-            ulong hi64=(ulong)hi+(ulong)(uint)(add>>32)+carry;
+            ulong hi64= hi + (ulong)(uint)(add>>32)+carry;
             hi=(uint)hi64;
         }
         else

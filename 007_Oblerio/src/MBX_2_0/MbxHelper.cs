@@ -16,7 +16,7 @@ namespace MBX_2_0
         {
             // The second nibble is masked to four bits but the first is not; bits above the low
             // four are lost only by the byte cast. Example: 0x3 and 0xA give 0x3A.
-            return (byte)((FirstNibble << 4) + (((byte)SecondNibble) & 0x0F));
+            return (byte)((FirstNibble << 4) + (SecondNibble & 0x0F));
         }
         /// <summary>
         /// Split a byte into his two nibbles

@@ -77,7 +77,7 @@ namespace MBX_2_0
                         // so the sender can lower its request.
                         if (receivedData <= Config.WindowSize)
                         {
-                            newConfigWindow = (byte)receivedData;
+                            newConfigWindow = receivedData;
                             Ack = this.GetNextAcknowledge(true);
                         }
                         else if (receivedData > Config.WindowSize)
@@ -86,7 +86,7 @@ namespace MBX_2_0
                     else if (cmdReceived == MbxEnumerations.enmSyncCommand.NO_DATA_REQ)
                     {
                         // NO_DATA_REQ sets the window to 1.
-                        newConfigWindow = (byte)1;
+                        newConfigWindow = 1;
                         Ack = this.GetNextAcknowledge(true);
                     }
                     else if (cmdReceived == MbxEnumerations.enmSyncCommand.MUX_REQ)
@@ -159,7 +159,7 @@ namespace MBX_2_0
                     // Command 0 and repeated LEN_REQ or NO_DATA_REQ are also answered with
                     // HOLD_ACK once sync is ready.
                     if ((cmdReceived == MbxEnumerations.enmSyncCommand.HOLD_REQ) ||
-                        (cmdReceived == (MbxEnumerations.enmSyncCommand)0) ||
+                        (cmdReceived == 0) ||
                         (cmdReceived == MbxEnumerations.enmSyncCommand.LEN_REQ) || 
                         (cmdReceived == MbxEnumerations.enmSyncCommand.NO_DATA_REQ))
                     {
@@ -228,7 +228,7 @@ namespace MBX_2_0
 
             // A repeated command with the same data gets the stored answer without another step,
             // so polling the same request neither advances the state nor flips the toggle.
-            if (m_byLastConfigByte == (byte)receivedData && m_byLastRequestByte == (byte)SyncCMD)
+            if (m_byLastConfigByte == receivedData && m_byLastRequestByte == SyncCMD)
             {
                 return (byte)this.m_LastSyncACK;
             }

@@ -37,7 +37,7 @@ namespace MBX_2_0
             {
                 // The data size per mux channel is the window minus the fragment header bytes.
                 m_lstPriorites = new ReceiverPriorityList(m_rcvSyncHanlder.Config.Prio, m_rcvSyncHanlder.Config.Mux,
-                                                          (uint)m_rcvSyncHanlder.Config.WindowSize -
+                                                          m_rcvSyncHanlder.Config.WindowSize -
                                                           MbxMessage.FRAGMENT_HEADER_BYTES);
             }
         }

@@ -42,9 +42,9 @@ namespace Velvodor.MQTTPorts
             ActivePower1 = status.apower;
             ActiveEnergyOutput1 = status.aenergy.total;
             var minutes = status.aenergy.by_minute;
-            ActiveEnergyMinute1 = minutes != null && minutes.Count > 0 ? minutes[0] : (double?)null;
-            ActiveEnergyMinute2 = minutes != null && minutes.Count > 1 ? minutes[1] : (double?)null;
-            ActiveEnergyMinute3 = minutes != null && minutes.Count > 2 ? minutes[2] : (double?)null;
+            ActiveEnergyMinute1 = minutes != null && minutes.Count > 0 ? minutes[0] : null;
+            ActiveEnergyMinute2 = minutes != null && minutes.Count > 1 ? minutes[1] : null;
+            ActiveEnergyMinute3 = minutes != null && minutes.Count > 2 ? minutes[2] : null;
             TemperatureC = status.temperature.tC;
             OnDataReceived();
         }

@@ -419,20 +419,20 @@ namespace Velvodor.OCPP16.INTERN
             if (history.StopTimestamp != null)
             {
                 // The ulong cast selects the transaction ID overload.
-                this.SetActiveSeconds((ulong?)history.StartTransId.Value);
+                this.SetActiveSeconds(history.StartTransId.Value);
                 this.SetMeterStartWh(history.StartMeter);
                 this.SetMeterStopWh(history.StopMeter);
                 // The int cast selects the seconds overload.
-                this.SetActiveSeconds((int?)history.Seconds);
+                this.SetActiveSeconds(history.Seconds);
                 this.SetActiveFlag(history.IsActive);
                 // A null stop reason gives an empty string here.
                 this.SetStopReasonText(history.StopReason.ToString());
             }
             else if (history.StartTimestamp != null)
             {
-                this.SetActiveSeconds((ulong?)history.StartTransId.Value);
+                this.SetActiveSeconds(history.StartTransId.Value);
                 this.SetMeterStartWh(history.StartMeter);
-                this.SetActiveSeconds((int?)history.Seconds);
+                this.SetActiveSeconds(history.Seconds);
                 this.SetActiveFlag(history.IsActive);
                 this.SetStopReasonText(string.Empty);
             }
@@ -443,7 +443,7 @@ namespace Velvodor.OCPP16.INTERN
                 this.SetActiveSeconds((ulong?)null);
                 this.SetMeterStartWh(null);
                 this.SetMeterStopWh(null);
-                this.SetActiveSeconds((int?)null);
+                this.SetActiveSeconds(null);
                 this.SetActiveFlag(history.IsActive);
                 this.SetStopReasonText(string.Empty);
             }

@@ -543,7 +543,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
 
         private static ulong GenerateInstance(uint objectId, uint objectType)
         {
-            return ((ulong)objectId * 1000) + (ulong)objectType;
+            return ((ulong)objectId * 1000) + objectType;
         }
 
 
@@ -926,7 +926,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
             if (text.Length > 0)
             {
                 byte[] data = System.Text.Encoding.Default.GetBytes(text);
-                int count = Math.Min(data.Length, (int)*maxLength);
+                int count = Math.Min(data.Length, *maxLength);
                 *maxLength = (ushort)count;
                 Marshal.Copy(data, 0, value, count);
                 return true;
@@ -1117,7 +1117,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                     {
                         TrackChange(instance, pb, value);
 
-                        pb.Current.Value = (double)value;
+                        pb.Current.Value = value;
                         return true;
                     }
                     else if (pb.Current.ValueType == PortConnectorValueTypes.Boolean)

@@ -929,13 +929,13 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
             // This scales the value from connector Min to Max onto 0 to 32767. For example, with
             // Min 0 and Max 20, 10 becomes 16383. Max equal to Min divides by zero and gives
             // infinity.
-            double _cvt = (double)32767 / (connector.Max - connector.Min);
+            double _cvt = 32767 / (connector.Max - connector.Min);
             short _shortvalue = (short)((_useValue.Value - connector.Min) * _cvt);
             _result = DoInternalCommand(port, _shortvalue);
           }
           else if (port.Modul.Options.HasFlag(ModulSettings.IsAnalog) && port.Modul.Options.HasFlag(ModulSettings.UseOutputProcessImage))
           {
-            double _cvt = (double)32767 / (connector.Max - connector.Min);
+            double _cvt = 32767 / (connector.Max - connector.Min);
             short _shortvalue = (short)((_useValue.Value - connector.Min) * _cvt);
             _result = DoInternalCommand(port, _shortvalue);
           }
@@ -1088,7 +1088,7 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
               {
                 // This is the inverse of the output scaling. A raw 0 to 32767 maps back to Min to
                 // Max, so 16383 with Min 0 and Max 20 gives about 10.
-                double _cvt = (double)32767 / (connector.Max - connector.Min);
+                double _cvt = 32767 / (connector.Max - connector.Min);
                 _value = _value / _cvt + connector.Min;
               }
               _result = SetPortValues(port.Current, _value, _result, port.ReadBeforeWrite, (DummyClass)null);
@@ -1099,7 +1099,7 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
                 PortConnectorValueTypes.Integer, 2);
               if (_value.HasValue)
               {
-                double _cvt = (double)32767 / (connector.Max - connector.Min);
+                double _cvt = 32767 / (connector.Max - connector.Min);
                 _value = _value / _cvt + connector.Min;
               }
               _result = SetPortValues(port.Current, _value, _result, port.ReadBeforeWrite, (DummyClass)null);
@@ -1320,11 +1320,11 @@ namespace Lorralor.Assemble.Model.Communication.Beckhoff
         // value in the platform's byte order.
         if (dataLen == 4)
         {
-          return (double)System.BitConverter.ToInt32(_inbytes, indexOffset);
+          return System.BitConverter.ToInt32(_inbytes, indexOffset);
         }
         else
         {
-          return (double)System.BitConverter.ToInt16(_inbytes, indexOffset);
+          return System.BitConverter.ToInt16(_inbytes, indexOffset);
         }
       }
       catch (Exception ex)

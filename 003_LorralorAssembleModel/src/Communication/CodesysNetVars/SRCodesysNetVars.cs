@@ -156,7 +156,7 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                 case CodesysDataTypes.Lreal:
                     return 8;
                 case CodesysDataTypes.String:
-                    return (int)pItem.Size;
+                    return pItem.Size;
                 default:
                     return 0;
             }
@@ -326,7 +326,7 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                             case CodesysDataTypes.String:
                                 {
                                     char[] cArray = new Char[_bMfc.Size];
-                                    byte[] nByteArray = new byte[(int)_bMfc.Size];
+                                    byte[] nByteArray = new byte[_bMfc.Size];
                                     cArray = Convert.ToString(_bMfc.PinValue).ToCharArray();
                                     int lastIndex = Math.Min(cArray.Length, _bMfc.Size - 1);
                                     if (cArray.Length != _bMfc.Size)
@@ -594,7 +594,7 @@ namespace Lorralor.Assemble.Model.Communication.CodesysNetVars
                             case CodesysDataTypes.String:
                                 {
                                     string nString;
-                                    nString = System.Text.Encoding.UTF8.GetString(_receivedData, _index, (int)_m.Size);
+                                    nString = System.Text.Encoding.UTF8.GetString(_receivedData, _index, _m.Size);
                                     int temp;
                                     temp = nString.Length;
                                     for (int j = 0; j < nString.Length; j++)

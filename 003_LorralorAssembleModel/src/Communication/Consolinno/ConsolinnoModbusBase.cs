@@ -93,7 +93,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             MonitorExt.Enter(ConnectInfo.LockObject);
             try
             {
-                if (_modbus.WriteRegisterDouble(MODBUS_GENERAL_COM_ADDRESS, 0, (ushort)(0x1337), this.Trace)) //Magicnumber 0x1337 
+                if (_modbus.WriteRegisterDouble(MODBUS_GENERAL_COM_ADDRESS, 0, 0x1337, this.Trace)) //Magicnumber 0x1337 
                 {
                     if (this.Trace)
                     {
@@ -125,7 +125,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             MonitorExt.Enter(ConnectInfo.LockObject);
             try
             {
-                if (_modbus.WriteRegisterDouble(MODBUS_GENERAL_COM_ADDRESS, 0, (ushort)(0x7321), this.Trace)) //Magicnumber 0x7321
+                if (_modbus.WriteRegisterDouble(MODBUS_GENERAL_COM_ADDRESS, 0, 0x7321, this.Trace)) //Magicnumber 0x7321
                 {
                     if (this.Trace)
                     {
@@ -354,7 +354,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             {
                 return true;
             }
-            return (this.ReadFeedback(iModIndex, (ushort)(8), this.feedbackModules4PWMOutput));
+            return (this.ReadFeedback(iModIndex, 8, this.feedbackModules4PWMOutput));
         }
 
 
@@ -369,7 +369,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             {
                 return true;
             }
-            return (this.ReadFeedback(iModIndex, (ushort)(11), this.feedbackModules4AnalogIO));
+            return (this.ReadFeedback(iModIndex, 11, this.feedbackModules4AnalogIO));
         }
 
         /// <summary>
@@ -382,7 +382,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             {
                 return true;
             }
-            return (this.ReadFeedback(iModIndex, (ushort)(10), this.feedbackModules16Temp));
+            return (this.ReadFeedback(iModIndex, 10, this.feedbackModules16Temp));
         }
 
 
@@ -396,7 +396,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             {
                 return true;
             }
-            return (this.ReadFeedback(iModIndex, (ushort)(9), this.feedbackModules8Relais));
+            return (this.ReadFeedback(iModIndex, 9, this.feedbackModules8Relais));
         }
 
         /// <summary>
@@ -776,7 +776,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                             // Example: module 2, channel 3 gives coil 48 + 2 + 8 = 58.
                             if ((port.MAddress <= 8) && (this.Read8OFeedback(iModAddress)))
                             {
-                                writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)48, (int)8);
+                                writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, 48, 8);
 
                                 // A relay is switched on for any value above the connector minimum
                                 // and off at or below it.
@@ -799,7 +799,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                             {
                                 // PWM duty values are holding registers starting at 38, four per
                                 // board.
-                                writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)38, 4);
+                                writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, 38, 4);
 
                                 // Sent in tenths, e.g. 37.5 is written as 375. Fractions below 0.1
                                 // are cut off, and a negative value does not fit the ushort cast.
@@ -830,13 +830,13 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                                 switch (writeRegisterOffset)
                                 {
                                     case 0x02: //0-10V
-                                        writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)102, 4);
+                                        writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, 102, 4);
                                         // The value is sent in thousandths to the block at 102,
                                         // e.g. 7.25 becomes 7250.
                                         result = this.LockedWriteRegister((ushort)(double)(newValue * 1000), writeRegister, port, this.Trace);
                                         break;
                                     case 0x08: //4-20mA
-                                        writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)130, 4);
+                                        writeRegister = this.GetAddressedRegister(iModAddress, port.MAddress, 130, 4);
                                         // Same thousandths scaling, but sent to the block at 130.
                                         result = this.LockedWriteRegister((ushort)(double)(newValue * 1000), writeRegister, port, this.Trace);
                                         break;
@@ -1009,7 +1009,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                     case ModulTypes.Consolinno8Relay:
                         if ((port.MAddress <= 8) && (this.Read8OFeedback(iModAddress)))
                         {
-                            ushort readRegister = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)48,   8);
+                            ushort readRegister = this.GetAddressedRegister(iModAddress, port.MAddress, 48,   8);
 
                             // Reads the relay coil back, so the state shows what the board
                             // actually holds.
@@ -1029,7 +1029,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                     case ModulTypes.Consolinno4PWMOutput:
                         if ((port.MAddress <= 4) && (this.CanWrite4OModule(iModAddress)))
                         {
-                            ushort readRegister = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)38, 4);
+                            ushort readRegister = this.GetAddressedRegister(iModAddress, port.MAddress, 38, 4);
 
                             DoubleN value = this.LockedRead16T4PWMOutputValueChecked(readRegister, port, (port.Trace || this.Trace));
 
@@ -1050,7 +1050,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                         {
                             // Temperature channels are input registers starting at 38, sixteen per
                             // board. Example: module 2, channel 1 gives 38 + 0 + 16 = 54.
-                            ushort channelOffset = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)38, 16);
+                            ushort channelOffset = this.GetAddressedRegister(iModAddress, port.MAddress, 38, 16);
 
                             DoubleN val = this.LockedReadInputRegisterChecked(channelOffset, true, port, this.Trace);
                             if (val.HasValue)
@@ -1098,7 +1098,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                             switch (configType)
                             {
                                 case 1: //0-10V
-                                    ushort readRegister01 = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)102, 4);
+                                    ushort readRegister01 = this.GetAddressedRegister(iModAddress, port.MAddress, 102, 4);
 
                                     DoubleN value01 = this.LockedRead16T4PWMOutputValueChecked(readRegister01, port, port.Trace || this.Trace);
                                     if (value01.HasValue)
@@ -1125,7 +1125,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                                     }
                                     return result;
                                 case 5: //4-20mA
-                                    ushort readRegister05 = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)130, 4);
+                                    ushort readRegister05 = this.GetAddressedRegister(iModAddress, port.MAddress, 130, 4);
 
                                     DoubleN value05 = this.LockedRead16T4PWMOutputValueChecked(readRegister05, port, port.Trace || this.Trace);
                                     if (value05.HasValue)
@@ -1149,7 +1149,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                                     }
                                     return result;
                                 case 6: //Temp-Unsigned
-                                    ushort readRegister06 = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)170, 4);
+                                    ushort readRegister06 = this.GetAddressedRegister(iModAddress, port.MAddress, 170, 4);
 
                                     DoubleN value06 = this.LockedReadInputRegisterChecked(readRegister06, false, port, this.Trace);
                                     if (value06.HasValue)
@@ -1175,7 +1175,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                                     }
                                     break;
                                 case 2: //PT/Ni1000 - Test
-                                    ushort readRegister03 = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)142, 4);
+                                    ushort readRegister03 = this.GetAddressedRegister(iModAddress, port.MAddress, 142, 4);
 
                                     DoubleN value03 = this.LockedReadInputRegisterChecked(readRegister03, false, port, this.Trace);
                                     if (value03.HasValue)
@@ -1199,7 +1199,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                                     }
                                     break;
                                 case 7: //PT/Ni1000
-                                    ushort readRegister02 = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)86, 4);
+                                    ushort readRegister02 = this.GetAddressedRegister(iModAddress, port.MAddress, 86, 4);
 
                                     DoubleN value02 = this.LockedReadInputRegisterChecked(readRegister02, true, port, this.Trace);
                                     if (value02.HasValue)
@@ -1239,7 +1239,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
                                     }
                                     break;
                                 case 0x08: //10-20 
-                                    ushort readRegisterI2v = this.GetAddressedRegister(iModAddress, port.MAddress, (ushort)16, 4);
+                                    ushort readRegisterI2v = this.GetAddressedRegister(iModAddress, port.MAddress, 16, 4);
 
                                     // In code 0x08 the channel is read as a discrete input, so the
                                     // reading can only be the connector's Min or Max.
@@ -1297,7 +1297,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             MonitorExt.Enter(ConnectInfo.LockObject);
             try
             {
-                return (DoubleN)_modbus.ReadDouble(MODBUS_GENERAL_COM_ADDRESS, inputRegister, ReadFunctions.F4_Read_Input_Registers, 1, trace, DataTypes.Register, false, ByteOrders.Low_Reg_High_Byte);
+                return _modbus.ReadDouble(MODBUS_GENERAL_COM_ADDRESS, inputRegister, ReadFunctions.F4_Read_Input_Registers, 1, trace, DataTypes.Register, false, ByteOrders.Low_Reg_High_Byte);
             }
             catch (System.TimeoutException)
             {
@@ -1324,7 +1324,7 @@ namespace Lorralor.Assemble.Model.Communication.Consolinno
             MonitorExt.Enter2(ConnectInfo.LockObject, port);
             try
             {
-                DoubleN result = (DoubleN)_modbus.ReadDouble(MODBUS_GENERAL_COM_ADDRESS, inputRegister, ReadFunctions.F4_Read_Input_Registers, 1, port.Trace||trace, DataTypes.Register, signed, ByteOrders.Low_Reg_High_Byte);
+                DoubleN result = _modbus.ReadDouble(MODBUS_GENERAL_COM_ADDRESS, inputRegister, ReadFunctions.F4_Read_Input_Registers, 1, port.Trace || trace, DataTypes.Register, signed, ByteOrders.Low_Reg_High_Byte);
 
                 if (result.HasValue)
                 {

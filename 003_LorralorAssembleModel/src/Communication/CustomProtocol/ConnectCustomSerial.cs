@@ -33,8 +33,8 @@ namespace Lorralor.Assemble.Model.Communication.CustomProtocol {
             this._connectInfo = connectInfo;
             string portName = connectInfo.GetStringSetting(InterfaceSettingIndex.COM);
             int baudRate = connectInfo.GetIntSetting(InterfaceSettingIndex.BaudRate, int.MinValue);
-            Parity parity = ((Parity)(Enum.Parse(typeof(Parity), (connectInfo.GetStringSetting(InterfaceSettingIndex.Parity) as string))));
-            StopBits stopBits = ((StopBits)(Enum.Parse(typeof(StopBits), (connectInfo.GetStringSetting(InterfaceSettingIndex.StopBits) as string))));
+            Parity parity = ((Parity)(Enum.Parse(typeof(Parity), connectInfo.GetStringSetting(InterfaceSettingIndex.Parity))));
+            StopBits stopBits = ((StopBits)(Enum.Parse(typeof(StopBits), connectInfo.GetStringSetting(InterfaceSettingIndex.StopBits))));
             int dataBits = connectInfo.GetIntSetting(InterfaceSettingIndex.DataBits, int.MinValue);
             this.WaitAfterWriteTimeout = connectInfo.GetIntSetting(InterfaceSettingIndex.SleepTime, int.MinValue);
             // The wait for a prefix follows the sleep time, with zero turned into no limit.

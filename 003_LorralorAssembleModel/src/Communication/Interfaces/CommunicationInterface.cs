@@ -560,7 +560,7 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
 				{
 					value = obj.ToString();
 				}
-				stream.Write(serializer.SerializeByte((byte) index));
+				stream.Write(serializer.SerializeByte(index));
 				stream.Write(serializer.SerializeString(value));
 			}
 

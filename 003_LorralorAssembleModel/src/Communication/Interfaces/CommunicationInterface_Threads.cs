@@ -151,7 +151,7 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
             {
                 try
                 {
-                    Thread.Sleep((int)_inputCommand.DelayMS);
+                    Thread.Sleep(_inputCommand.DelayMS);
                     // Milliseconds past the current full second, 0 to 999. For example, 250 when
                     // the clock stands at x.250 s.
                     int delay = (int)((DateTime.UtcNow.Ticks % 10000000) / 10000);
@@ -249,7 +249,7 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
                             _overload = 0;
                             // With RepeatMS 1000 and elapsed 300 this sleeps 703 ms, so polls
                             // start about every RepeatMS.
-                            Thread.Sleep((int)(_inputCommand.RepeatMS - elapsed + 3));
+                            Thread.Sleep(_inputCommand.RepeatMS - elapsed + 3);
                         }
                     }
                     catch (ThreadInterruptedException)
@@ -341,7 +341,7 @@ namespace Lorralor.Assemble.Model.Communication.Interfaces
             {
                 try
                 {
-                    Thread.Sleep((int)_fastInputCommand.DelayMS);
+                    Thread.Sleep(_fastInputCommand.DelayMS);
                     MsgMfc.SendTraceMessage(this, _fastInputCommand.Name + " (StartTimer)");
                 }
                 catch (ThreadInterruptedException)

@@ -620,7 +620,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus {
                     try {
                         // The request is rebuilt on every attempt, because an exception may have
                         // left the buffer in an unknown state.
-                        ConnectModbusBase.SetMessageBase((byte)0, address, config, value, trace, _write_message, out uint nLen);
+                        ConnectModbusBase.SetMessageBase(0, address, config, value, trace, _write_message, out uint nLen);
                         SendModbusMessageHel(_write_message, (int)nLen);
                         if(trace) {
                             LogMfc.TraceBytes(_write_message, (int)nLen, "Snd");
@@ -705,7 +705,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus {
                 while(retry_count < 2) {
                     retry_count++;
                     try {
-                        ConnectModbusBase.SetMessageBase((byte)0, address, registerId, value, _write_message, out uint nLen);
+                        ConnectModbusBase.SetMessageBase(0, address, registerId, value, _write_message, out uint nLen);
                         SendModbusMessageHel(_write_message, (int)nLen);
                         if(trace) {
                             LogMfc.TraceBytes(_write_message, (int)nLen, "Snd");
@@ -777,7 +777,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus {
                 while(retry_count < 2) {
                     retry_count++;
                     try {
-                        ConnectModbusBase.SetMessageBase((byte)0, address, registerId, value, _write_message, out uint nLen);
+                        ConnectModbusBase.SetMessageBase(0, address, registerId, value, _write_message, out uint nLen);
                         SendModbusMessageHel(_write_message, (int)nLen);
                         if(trace) {
                             LogMfc.TraceBytes(_write_message, (int)nLen, "Snd");
@@ -847,7 +847,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus {
                 while(retry_count < 2) {
                     retry_count++;
                     try {
-                        ConnectModbusBase.SetMessageBase((byte)0, address, registerId, value, _write_message, out uint nLen);
+                        ConnectModbusBase.SetMessageBase(0, address, registerId, value, _write_message, out uint nLen);
                         SendModbusMessageHel(_write_message, (int)nLen);
                         if(trace) {
                             LogMfc.TraceBytes(_write_message, (int)nLen, "Snd" + value.Length.ToString());

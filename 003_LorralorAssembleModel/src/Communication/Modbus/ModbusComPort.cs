@@ -899,7 +899,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 								DoubleN readValue = values[i];
 								// Values in a multi read get no calibration offset. Single reads
 								// add the port's calibration value.
-								ApplyReadValue(readValue, multiConfig, assignedConnector, port, (DoubleN)(DummyClass)null);
+								ApplyReadValue(readValue, multiConfig, assignedConnector, port, (DoubleN)null);
 							}
 						}
 						else
@@ -960,7 +960,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 			}
 			// The calibration offset is added after the divisor is applied, so it is in
 			// engineering units.
-			if (kalibricValue != (DoubleN)(DummyClass)null && kalibricValue.HasValue)
+			if (kalibricValue != (DoubleN)null && kalibricValue.HasValue)
 			{
 				converted += kalibricValue.Value;
 			}
@@ -1000,7 +1000,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 		{
 			// The divisor scales the value up before writing. For example, 21.5 with divisor 10
 			// gives 215. Reads divide by the same divisor.
-			return value.Value * (double)config.Divisor;
+			return value.Value * config.Divisor;
 		}
 
 		protected virtual double ConvertDoubleNToModbusValue(DoubleN value, PortConnector connector)
@@ -1023,7 +1023,7 @@ namespace Lorralor.Assemble.Model.Communication.Modbus
 
 		protected virtual DoubleN ConvertModbusValueToDoubleN(DoubleN value, ModbusPortConfigItem config, PortConnector connector, BasicPortBaseMfc port)
 		{
-			return value / (double)config.Divisor;
+			return value / config.Divisor;
 		}
 
 		protected virtual DoubleN ConvertModbusValueToDoubleN(DoubleN value, PortConnector connector)

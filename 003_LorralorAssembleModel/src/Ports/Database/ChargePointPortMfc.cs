@@ -88,97 +88,97 @@ namespace Lorralor.Assemble.Model.Ports.Database
             SendEveryItem = true;
 
             // Die Gewünschten Stromstärke
-            Current = new PortConnector(this, (byte)1, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            Current = new PortConnector(this, 1, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
 
             // Condig Data
-            _address = new PortConnector(this, (byte)13, false, false, PortConnectorValueTypes.String);
+            _address = new PortConnector(this, 13, false, false, PortConnectorValueTypes.String);
             _address.Send2Flash = true;
             _address.IgnoreEmptyValues = true;
             _address.IsImportantForLogic = true;
 
-            _connectorId = new PortConnector(this, (byte)14, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 1, 16));
+            _connectorId = new PortConnector(this, 14, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 1, 16));
             _connectorId.Send2Flash = true;
             _connectorId.CanChangeLimits = false;
             _connectorId.IsImportantForLogic = true;
 
-            _plugState = new PortConnector(this, (byte)15, true, false, PortConnectorValueTypes.Bool);
+            _plugState = new PortConnector(this, 15, true, false, PortConnectorValueTypes.Bool);
             _plugState.IsImportantForLogic = true;
 
-            _meterValue = new PortConnector(this, (byte)16, true, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 2251799813685248d));
+            _meterValue = new PortConnector(this, 16, true, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 2251799813685248d));
             _meterValue.CanChangeLimits = false;
             _meterValue.IsImportantForLogic = true;
 
             if (FunctionBlock != null && FunctionBlock.Schema != null && FunctionBlock.Schema.VersionNumber >= 36)
             {
-                _cardNumber = new PortConnector(this, (byte)17, true, true, PortConnectorValueTypes.String);
+                _cardNumber = new PortConnector(this, 17, true, true, PortConnectorValueTypes.String);
                 _cardNumber.IgnoreEmptyValues = true;
             }
             else
             {
-                _cardNumber = new PortConnector(this, (byte)17, true, false, PortConnectorValueTypes.String);
+                _cardNumber = new PortConnector(this, 17, true, false, PortConnectorValueTypes.String);
                 _cardNumber.IgnoreEmptyValues = true;
             }
 
-            _maxPower = new PortConnector(this, (byte)18, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 3, 0, int.MaxValue));
+            _maxPower = new PortConnector(this, 18, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 3, 0, int.MaxValue));
             _maxPower.Send2Flash = true;
             _maxPower.CanChangeLimits = false;
 
-            _energyMax = new PortConnector(this, (byte)19, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            _energyMax = new PortConnector(this, 19, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             _energyMax.Send2Flash = true;
             _energyMax.CanChangeLimits = false;
 
-            _minPower = new PortConnector(this, (byte)21, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 3, 0, int.MaxValue));
+            _minPower = new PortConnector(this, 21, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 3, 0, int.MaxValue));
             _minPower.Send2Flash = true;
             _minPower.CanChangeLimits = false;
 
-            _chargeTimeMax = new PortConnector(this, (byte)20, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            _chargeTimeMax = new PortConnector(this, 20, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             _chargeTimeMax.Send2Flash = true;
             _chargeTimeMax.CanChangeLimits = false;
 
-            _currentChargeRelease = new PortConnector(this, (byte)22, false, true, PortConnectorValueTypes.Bool);
+            _currentChargeRelease = new PortConnector(this, 22, false, true, PortConnectorValueTypes.Bool);
             _currentChargeRelease.Send2Flash = true;
 
-            _cardCheckActive = new PortConnector(this, (byte)23, false, false, PortConnectorValueTypes.Bool);
+            _cardCheckActive = new PortConnector(this, 23, false, false, PortConnectorValueTypes.Bool);
             _cardCheckActive.Send2Flash = true;
 
-            _chargePrice = new PortConnector(this, (byte)25, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 3, 0, int.MaxValue));
+            _chargePrice = new PortConnector(this, 25, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 3, 0, int.MaxValue));
             _chargePrice.CanChangeLimits = false;
 
-            _chargeDuration = new PortConnector(this, (byte)24, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            _chargeDuration = new PortConnector(this, 24, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             _chargeDuration.CanChangeLimits = false;
 
-            _priorityEnabled = new PortConnector(this, (byte)26, false, true, PortConnectorValueTypes.Bool);
+            _priorityEnabled = new PortConnector(this, 26, false, true, PortConnectorValueTypes.Bool);
             _priorityEnabled.Send2Flash = true;
 
-            _suspendCharge = new PortConnector(this, (byte)27, false, true, PortConnectorValueTypes.Bool);
+            _suspendCharge = new PortConnector(this, 27, false, true, PortConnectorValueTypes.Bool);
             _suspendCharge.Send2Flash = true;
 
-            _triggerReset = new PortConnector(this, (byte)50, false, true, PortConnectorValueTypes.Bool);
+            _triggerReset = new PortConnector(this, 50, false, true, PortConnectorValueTypes.Bool);
             _triggerReset.Send2Flash = true;
 
-            _triggerAvailable = new PortConnector(this, (byte)52, false, true, PortConnectorValueTypes.Bool);
+            _triggerAvailable = new PortConnector(this, 52, false, true, PortConnectorValueTypes.Bool);
             _triggerAvailable.Send2Flash = true;
 
-            _triggerFirmware = new PortConnector(this, (byte)51, false, true, PortConnectorValueTypes.Bool);
+            _triggerFirmware = new PortConnector(this, 51, false, true, PortConnectorValueTypes.Bool);
             _triggerFirmware.Send2Flash = true;
 
-            _status = new PortConnector(this, (byte)28, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, -1, 99));
+            _status = new PortConnector(this, 28, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, -1, 99));
             _status.CanChangeLimits = false;
             _status.IsImportantForLogic = true;
 
-            _checkType = new PortConnector(this, (byte)29, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 3));
+            _checkType = new PortConnector(this, 29, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 3));
             _checkType.Send2Flash = true;
 
-            _heartBeatInterval = new PortConnector(this, (byte)30, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            _heartBeatInterval = new PortConnector(this, 30, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             _heartBeatInterval.Send2Flash = true;
 
-            _meterValueInterval = new PortConnector(this, (byte)31, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            _meterValueInterval = new PortConnector(this, 31, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             _meterValueInterval.Send2Flash = true;
 
-            _stationTimeout = new PortConnector(this, (byte)32, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+            _stationTimeout = new PortConnector(this, 32, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             _stationTimeout.Send2Flash = true;
 
-            _stopWithCard = new PortConnector(this, (byte)33, false, false, PortConnectorValueTypes.Bool);
+            _stopWithCard = new PortConnector(this, 33, false, false, PortConnectorValueTypes.Bool);
             _stopWithCard.Send2Flash = true;
 
             InitializePort();
@@ -297,38 +297,38 @@ namespace Lorralor.Assemble.Model.Ports.Database
         {
             if (_ocppEnabled == null)
             {
-                _ocppEnabled = new PortConnector(this, (byte)34, false, false, PortConnectorValueTypes.Bool);
+                _ocppEnabled = new PortConnector(this, 34, false, false, PortConnectorValueTypes.Bool);
                 _ocppEnabled.Send2Flash = true;
             }
             if (_connectorStatus == null)
             {
-                _connectorStatus = new PortConnector(this, (byte)35, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, -1, 10));
+                _connectorStatus = new PortConnector(this, 35, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, -1, 10));
                 _connectorStatus.Send2Flash = false;
                 _connectorStatus.CanChangeLimits = false;
             }
             if (_chargingOnOff == null)
             {
-                _chargingOnOff = new PortConnector(this, (byte)36, true, false, PortConnectorValueTypes.Bool);
+                _chargingOnOff = new PortConnector(this, 36, true, false, PortConnectorValueTypes.Bool);
                 _chargingOnOff.Send2Flash = false;
             }
             if (_authorizeConnector == null)
             {
-                _authorizeConnector = new PortConnector(this, (byte)37, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 16));
+                _authorizeConnector = new PortConnector(this, 37, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 16));
                 _authorizeConnector.Send2Flash = false;
             }
             if (_currentPower == null)
             {
-                _currentPower = new PortConnector(this, (byte)38, true, true, new PortConnectorValues(PortConnectorValueTypes.Number, 3, -1000, 1000));
+                _currentPower = new PortConnector(this, 38, true, true, new PortConnectorValues(PortConnectorValueTypes.Number, 3, -1000, 1000));
                 _currentPower.Send2Flash = false;
             }
             if (_optimizerId == null)
             {
-                _optimizerId = new PortConnector(this, (byte)39, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 99));
+                _optimizerId = new PortConnector(this, 39, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 99));
                 _optimizerId.Send2Flash = true;
             }
             if (_optimizerRelease == null)
             {
-                _optimizerRelease = new PortConnector(this, (byte)40, false, true, PortConnectorValueTypes.Bool);
+                _optimizerRelease = new PortConnector(this, 40, false, true, PortConnectorValueTypes.Bool);
                 _optimizerRelease.Send2Flash = true;
             }
         }
@@ -337,35 +337,35 @@ namespace Lorralor.Assemble.Model.Ports.Database
         {
             if (_soc == null)
             {
-                _soc = new PortConnector(this, (byte)41, true, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 100));
+                _soc = new PortConnector(this, 41, true, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 100));
                 _soc.Send2Flash = false;
             }
             if (_socLimit == null)
             {
-                _socLimit = new PortConnector(this, (byte)42, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 100));
+                _socLimit = new PortConnector(this, 42, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 100));
                 _socLimit.Send2Flash = true;
             }
             if (_historyDays == null)
             {
-                _historyDays = new PortConnector(this, (byte)43, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 1, (double)DatePortMfc._maxDays));
+                _historyDays = new PortConnector(this, 43, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 1, DatePortMfc._maxDays));
                 _historyDays.Send2Flash = true;
                 _historyDays.CanChangeLimits = false;
             }
             if (_chargeDurationMax == null)
             {
-                _chargeDurationMax = new PortConnector(this, (byte)44, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 1440));
+                _chargeDurationMax = new PortConnector(this, 44, false, true, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 1440));
                 _chargeDurationMax.Send2Flash = true;
                 _chargeDurationMax.CanChangeLimits = false;
             }
             if (_chargeAmount == null)
             {
-                _chargeAmount = new PortConnector(this, (byte)45, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 2251799813685248d));
+                _chargeAmount = new PortConnector(this, 45, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 2251799813685248d));
                 _chargeAmount.Send2Flash = false;
                 _chargeAmount.CanChangeLimits = false;
             }
             if (_idTag == null)
             {
-                _idTag = new PortConnector(this, (byte)46, false, false, PortConnectorValueTypes.String);
+                _idTag = new PortConnector(this, 46, false, false, PortConnectorValueTypes.String);
                 _idTag.Send2Flash = true;
                 _idTag.IgnoreEmptyValues = true;
                 _idTag.Value = new DoubleN("MFAB");
@@ -376,18 +376,18 @@ namespace Lorralor.Assemble.Model.Ports.Database
         {
             if (_connectorType == null)
             {
-                _connectorType = new PortConnector(this, (byte)47, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 3));
+                _connectorType = new PortConnector(this, 47, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 3));
                 _connectorType.Send2Flash = true;
             }
             if (_connectorName == null)
             {
-                _connectorName = new PortConnector(this, (byte)48, false, false, PortConnectorValueTypes.String);
+                _connectorName = new PortConnector(this, 48, false, false, PortConnectorValueTypes.String);
                 _connectorName.Send2Flash = true;
                 _connectorName.IgnoreEmptyValues = true;
             }
             if (_ccsProtocolSlot == null)
             {
-                _ccsProtocolSlot = new PortConnector(this, (byte)49, false, true, PortConnectorValueTypes.Bool);
+                _ccsProtocolSlot = new PortConnector(this, 49, false, true, PortConnectorValueTypes.Bool);
                 _ccsProtocolSlot.Send2Flash = true;
             }
         }
@@ -396,15 +396,15 @@ namespace Lorralor.Assemble.Model.Ports.Database
         {
             if (_stationMaxPower == null)
             {
-                _stationMaxPower = new PortConnector(this, (byte)53, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
+                _stationMaxPower = new PortConnector(this, 53, true, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
             }
             if (_authorizeAll == null)
             {
-                _authorizeAll = new PortConnector(this, (byte)54, true, false, PortConnectorValueTypes.Bool);
+                _authorizeAll = new PortConnector(this, 54, true, false, PortConnectorValueTypes.Bool);
             }
             if (_timeOut == null)
             {
-                _timeOut = new PortConnector(this, (byte)55, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 5, 120));
+                _timeOut = new PortConnector(this, 55, false, false, new PortConnectorValues(PortConnectorValueTypes.Number, 0, 5, 120));
                 _timeOut.Value = 15;
                 _timeOut.CanChangeLimits = false;
                 _timeOut.Send2Flash = true;
@@ -553,7 +553,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
             {
                 if (_iServerCommunication.ConnectorID >= 0)
                 {
-                    _connectorStatus.Value = (double)_iServerCommunication.ConnectorStatusID;
+                    _connectorStatus.Value = _iServerCommunication.ConnectorStatusID;
                 }
             }
             if (Trace)
@@ -821,7 +821,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
                                 {
                                     LogMfc.Debug("ChargePointPortMfc " + Name + ": ConnectorValueChanged>> Remove " + _iServerCommunication.ChargePointID + "-" + _iServerCommunication.ConnectorID);
                                 }
-                                _optimizer.Remove((IChargePoint)this);
+                                _optimizer.Remove(this);
                             }
                         }
                         else if (_optimizer != null)
@@ -933,7 +933,7 @@ namespace Lorralor.Assemble.Model.Ports.Database
                                 {
                                     LogMfc.Debug("ChargePointPortMfc " + Name + ": Optimizer Remove " + _iServerCommunication.ChargePointID + "-" + _iServerCommunication.ConnectorID);
                                 }
-                                _optimizer.Remove((IChargePoint)this);
+                                _optimizer.Remove(this);
                                 _currentChargeRelease.Value = _currentChargeRelease.Min;
                             }
                         }

@@ -45,27 +45,27 @@ namespace Lorralor.Assemble.Model.Ports.Database
             : base(fb, iFBAddress, PortTypes.Vehicle)
         {
             //Wird angefordert
-            Current = new PortConnector(this, (byte)1, false, true, PortConnectorValueTypes.Boolean);
+            Current = new PortConnector(this, 1, false, true, PortConnectorValueTypes.Boolean);
 
             // Daten damit der Fahrzeugtyp nachher angezeigt werden kann
-            _VehicleReady = new PortConnector(this, (byte)13, false, false, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
+            _VehicleReady = new PortConnector(this, 13, false, false, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
             // Readiness is stored in flash, keeps fixed limits and counts for the logic.
             _VehicleReady.Send2Flash = true;
             _VehicleReady.CanChangeLimits = false;
             _VehicleReady.IsImportantForLogic = true;
 
             // Für Friendlyname und so
-            _VehicleUserIDTag = new PortConnector(this, (byte)14, false, true, new PortConnectorValues(PortConnectorValueTypes.Unicode128));
-            _VehicleLimitation = new PortConnector(this, (byte)15, false, true, new PortConnectorValues(PortConnectorValueTypes.Unicode128));
-            _VehicleLimitationCurrent = new PortConnector(this, (byte)16, false, true, new PortConnectorValues(PortConnectorValueTypes.Unicode128));
+            _VehicleUserIDTag = new PortConnector(this, 14, false, true, new PortConnectorValues(PortConnectorValueTypes.Unicode128));
+            _VehicleLimitation = new PortConnector(this, 15, false, true, new PortConnectorValues(PortConnectorValueTypes.Unicode128));
+            _VehicleLimitationCurrent = new PortConnector(this, 16, false, true, new PortConnectorValues(PortConnectorValueTypes.Unicode128));
             // Allowed values are 0 to 2; the connectors are added to the list in the same order as
             // they are created here.
-            _RemoteControl = new PortConnector(this, (byte)21, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 2)); //0=Stop, 1=Start, 2=Clear
-            _VehicleLimitationPower = new PortConnector(this, (byte)17, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 100));
-            _VehicleLimitationSoC = new PortConnector(this, (byte)18, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
+            _RemoteControl = new PortConnector(this, 21, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 2)); //0=Stop, 1=Start, 2=Clear
+            _VehicleLimitationPower = new PortConnector(this, 17, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 100));
+            _VehicleLimitationSoC = new PortConnector(this, 18, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
 
-            _VehicleMinCurrent = new PortConnector(this, (byte)19, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
-            _VehicleMaxCurrent = new PortConnector(this, (byte)20, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
+            _VehicleMinCurrent = new PortConnector(this, 19, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
+            _VehicleMaxCurrent = new PortConnector(this, 20, false, true, new PortConnectorValues(PortConnectorValueTypes.Long, 0, 0, 32767));
 
             ConnectorList.Add(_VehicleReady);
             ConnectorList.Add(_VehicleUserIDTag);

@@ -144,7 +144,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 			_device.SchemaStarted();
 			if (Trace)
 			{
-				LogMfc.Debug(Name + ": MQTT " + ((IMQTTInputDevice)_device).StatusInfo);
+				LogMfc.Debug(Name + ": MQTT " + _device.StatusInfo);
 			}
 		}
 

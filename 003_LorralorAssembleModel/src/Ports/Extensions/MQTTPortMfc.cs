@@ -234,7 +234,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                     // picks handlers by that field, so this must happen before mInputType is
                     // reassigned below.
                     StopInput();
-                    ((IMQTTInputDevice)mInput).Dispose();
+                    mInput.Dispose();
                     // This removes and disposes every device-specific connector, whatever the
                     // previous type was. Each add method then recreates only its own set. Any
                     // field not recreated keeps a disposed reference.
@@ -386,7 +386,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 
             Current.Value = mInput.IsConnected ? Current.Max : Current.Min;
             PCSubscribed.Value = mInput.Subscribed ? PCSubscribed.Max : PCSubscribed.Min;
-            PCStatusInfo.Value = new DoubleN(((IMQTTInputDevice)mInput).StatusInfo);
+            PCStatusInfo.Value = new DoubleN(mInput.StatusInfo);
         }
 
         /// <summary>
@@ -536,12 +536,12 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             UpdatePortConnectorSmartMeter(PCCurrent1, energyRadar.Current1);
             UpdatePortConnectorSmartMeter(PCCurrent2, energyRadar.Current2);
             UpdatePortConnectorSmartMeter(PCCurrent3, energyRadar.Current3);
-            UpdatePortConnectorSmartMeter(PCActivePowerInput, (double?)energyRadar.ActivePowerInput);
-            UpdatePortConnectorSmartMeter(PCActivePowerOutput, (double?)energyRadar.ActivePowerOutput);
-            UpdatePortConnectorSmartMeter(PCActiveEnergyInput, (double?)energyRadar.ActiveEnergyInput);
-            UpdatePortConnectorSmartMeter(PCActiveEnergyOutput, (double?)energyRadar.ActiveEnergyOutput);
-            UpdatePortConnectorSmartMeter(PCReactiveEnergyInput, (double?)energyRadar.ReactiveEnergyInput);
-            UpdatePortConnectorSmartMeter(PCReactiveEnergyOutput, (double?)energyRadar.ReactiveEnergyOutput);
+            UpdatePortConnectorSmartMeter(PCActivePowerInput, energyRadar.ActivePowerInput);
+            UpdatePortConnectorSmartMeter(PCActivePowerOutput, energyRadar.ActivePowerOutput);
+            UpdatePortConnectorSmartMeter(PCActiveEnergyInput, energyRadar.ActiveEnergyInput);
+            UpdatePortConnectorSmartMeter(PCActiveEnergyOutput, energyRadar.ActiveEnergyOutput);
+            UpdatePortConnectorSmartMeter(PCReactiveEnergyInput, energyRadar.ReactiveEnergyInput);
+            UpdatePortConnectorSmartMeter(PCReactiveEnergyOutput, energyRadar.ReactiveEnergyOutput);
 
             PCCurrent_SetValue();
         }
@@ -1117,9 +1117,9 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
                                     mInput.Topic = string.Empty;
 
                                 if (PCMQTTDeviceID.Value.HasValue)
-                                    ((IMQTTInputDevice)mInput).DeviceID = PCMQTTDeviceID.Value.ToString();
+                                    mInput.DeviceID = PCMQTTDeviceID.Value.ToString();
                                 else
-                                    ((IMQTTInputDevice)mInput).DeviceID = "DeviceID Not Set";
+                                    mInput.DeviceID = "DeviceID Not Set";
 
                                 mMqttClient.SetDevice(mInput);
 
@@ -1284,7 +1284,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
 
             if (mInput != null)
             {
-                ((IMQTTInputDevice)mInput).Dispose();
+                mInput.Dispose();
                 mInput = null;
             }
         }

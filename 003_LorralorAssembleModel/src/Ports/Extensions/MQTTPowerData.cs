@@ -64,7 +64,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
         {
 
             // Publishes only when the client is a power-data client. Any other client is ignored.
-            if (((IMQTTInputDevice)this).Client is MQTT_PowerDataClient PowerDataClient)
+            if (this.Client is MQTT_PowerDataClient PowerDataClient)
             {
                 string json = JsonConvert.SerializeObject(Out, new JsonSerializerSettings
                 {

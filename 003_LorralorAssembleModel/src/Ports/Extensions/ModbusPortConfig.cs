@@ -621,7 +621,7 @@ namespace Lorralor.Assemble.Model.Ports.Extensions
             stream.Write(serializer.SerializeUshort(this.RegisterID));
             if (this.serializeVersion == 1)
             {
-                stream.Write(serializer.SerializeUshort((ushort)0));
+                stream.Write(serializer.SerializeUshort(0));
             }
             stream.Write(serializer.SerializeUint(this.Divisor));
             stream.Write(serializer.SerializeByte(this.DecimalPlaces));

@@ -10,15 +10,15 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
 	{
 		public enum EventCodes : byte
 		{
-			SA_RECLAIM_NOT_SUCCESSFUL = ( byte ) 1,
-			SA_CONFIRM_LEARN = ( byte ) 2,
-			SA_LEARN_ACK = ( byte ) 3,
-			CO_READY = ( byte ) 4,
-			CO_EVENT_SECUREDEVICES = ( byte ) 5,
-			CO_DUTYCYCLE_LIMIT = ( byte ) 6,
-			CO_TRANSMIT_FAILED = ( byte ) 7,
-			Other = ( byte ) 255
-		}
+			SA_RECLAIM_NOT_SUCCESSFUL = 1,
+			SA_CONFIRM_LEARN = 2,
+			SA_LEARN_ACK = 3,
+			CO_READY = 4,
+			CO_EVENT_SECUREDEVICES = 5,
+			CO_DUTYCYCLE_LIMIT = 6,
+			CO_TRANSMIT_FAILED = 7,
+			Other = 255
+        }
 
 		public EventPacket.EventCodes EventCode;
 		protected internal byte[] EventData;
@@ -32,7 +32,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
 		{
 			// The first data byte is the event code; any value outside the enum becomes Other, so
 			// a round trip through FillData writes 255 instead of the received code.
-			if ( Enum.IsDefined ( typeof ( EventPacket.EventCodes ), ( object ) this.Payload.Data[0] ) )
+			if ( Enum.IsDefined ( typeof ( EventPacket.EventCodes ), this.Payload.Data[0]) )
 				this.EventCode = ( EventPacket.EventCodes ) this.Payload.Data[0];
 			else
 				this.EventCode = EventPacket.EventCodes.Other;

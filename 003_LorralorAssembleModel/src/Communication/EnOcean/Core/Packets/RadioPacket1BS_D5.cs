@@ -25,7 +25,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
       base.ParseData ();
       this.Db0 = this.Payload.Data[1];
       // Bit 3 of Db0 is exposed as IsData.
-      this.IsData = Bits.IsBitSet ( this.Db0, (byte) 3 );
+      this.IsData = Bits.IsBitSet ( this.Db0, 3);
     }
 
     /// <summary>
@@ -34,7 +34,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
     /// </summary>
     protected internal override void FillData ( )
     {
-      this.Db0 = Bits.SetBit ( this.Db0, (byte) 3, this.IsData );
+      this.Db0 = Bits.SetBit ( this.Db0, 3, this.IsData );
       this.Payload.Data = new byte[ 1 ] { this.Db0 };
     }
   }

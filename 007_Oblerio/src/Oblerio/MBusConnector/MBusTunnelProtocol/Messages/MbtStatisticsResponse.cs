@@ -32,10 +32,10 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocol.Messages
         /// Example: payload bytes 6..9 = 00 01 02 03 give 0x00010203 = 66051.
         /// </summary>
         public UInt32 OverallReceivedBytes
-            => (UInt32)(((UInt32)Payload[6] << 24) | ((UInt32)Payload[7] << 16) | ((UInt32)Payload[8] << 8) | Payload[9]);
+            => ((UInt32)Payload[6] << 24) | ((UInt32)Payload[7] << 16) | ((UInt32)Payload[8] << 8) | Payload[9];
 
         public  UInt32 ReceivedBytesBelongToFullyReceivedMbusFrames
-            => (UInt32)(((UInt32)Payload[10] << 24) | ((UInt32)Payload[11] << 16) | ((UInt32)Payload[12] << 8) | Payload[13]);
+            => ((UInt32)Payload[10] << 24) | ((UInt32)Payload[11] << 16) | ((UInt32)Payload[12] << 8) | Payload[13];
 
         public UInt16 RejectedMbusSendrequests => (UInt16)((Payload[4] << 8) | Payload[5]);
 

@@ -352,9 +352,9 @@ namespace Crossplatform.SSL
 
             for (int i = 1; i < octals.Length; i++)
             {
-                raw[i - 1] = (byte)((((int)(octals[i][0]) - '0') << 6) +
-                    (((int)(octals[i][1]) - '0') << 3) +
-                    ((int)(octals[i][2]) - '0'));
+                raw[i - 1] = (byte)(((octals[i][0] - '0') << 6) +
+                    ((octals[i][1] - '0') << 3) +
+                    (octals[i][2] - '0'));
             }
 
             return raw;

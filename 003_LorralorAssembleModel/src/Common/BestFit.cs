@@ -31,7 +31,7 @@ namespace Lorralor.Assemble.Model.Common
             // order.
             if (Decreasing)
             {
-                for (int i = 0, loopTo = Elements.Length - 1; i <= loopTo; i++)
+                for (int i = 0; i < Elements.Length; i++)
                 {
                     j = i;
                     while (j > 0 && Elements[i].Size > Temp[j - 1].Size)
@@ -44,7 +44,7 @@ namespace Lorralor.Assemble.Model.Common
             }
             else
             {
-                for (int i = 0, loopTo1 = Elements.Length - 1; i <= loopTo1; i++)
+                for (int i = 0; i < Elements.Length; i++)
                 {
                     j = i;
                     while (j > 0 && Elements[i].Size < Temp[j - 1].Size)
@@ -60,18 +60,18 @@ namespace Lorralor.Assemble.Model.Common
             int j1 = 0;
             int bn = 0;
             int k1 = 0;
-            for (int i = 0, loopTo2 = Temp.Length - 1; i <= loopTo2; i++)
+            for (int i = 0; i < Temp.Length; i++)
             {
                 j = -1;
                 bn = -1;
                 // The sum is taken again for every bin, so the cost grows with the number of items
                 // times the number of bins.
-                for (int li = 0, loopTo3 = j1; li <= loopTo3; li++)
+                for (int li = 0; li <= j1; li++)
                 {
                     k1 = ((ArrayList)xv[li]).Count;
                     int size = 0;
 
-                    for (int ki = 0, loopTo4 = k1 - 1; ki <= loopTo4; ki++)
+                    for (int ki = 0; ki < k1; ki++)
                         size += ((ISizedObject)((ArrayList)xv[li])[ki]).Size + ItemPrefixLength;
                     // Strict comparison, so among bins of equal fill the lowest index wins.
                     if (bn < size)
@@ -105,7 +105,7 @@ namespace Lorralor.Assemble.Model.Common
             ArrayList Bin;
             // Zero-size items take part in packing, still costing ItemPrefixLength each, and are
             // only removed afterwards; a bin can end up empty.
-            for (int li = 0, loopTo5 = j1; li <= loopTo5; li++)
+            for (int li = 0; li <= j1; li++)
             {
                 Bin = (ArrayList)xv[li];
                 for (int ki = Bin.Count - 1; ki >= 0; ki--)

@@ -16,10 +16,7 @@ namespace Lorralor.Assemble.Model.Common
         public static FieldInfo[] GetPublicRWFields(Type type)
         {
             if (type == null) throw new ArgumentNullException(StringTable.Get(1983696597));
-            {
-                var withBlock = type;
-                return withBlock.GetFields(BindingFlags.Instance | BindingFlags.Public);
-            }
+            return type.GetFields(BindingFlags.Instance | BindingFlags.Public);
         }
 
         /// <summary>
@@ -31,17 +28,15 @@ namespace Lorralor.Assemble.Model.Common
         {
             if (type == null) throw new ArgumentNullException(StringTable.Get(1983696416));
             {
-                var withBlock = type;
-
                 // First reflect all properties without arguments that have a getter and setter.
                 // Return everything as methods and match where getter and setter share the same signature.
 
-                MethodInfo[] methods = withBlock.GetMethods(BindingFlags.Instance | BindingFlags.Public);
+                MethodInfo[] methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Public);
                 int i = 0;
 
                 // This tallies how many properties meet the criteria for serialization.
 
-                for (int u = 0, loopTo = methods.Length - 1; u <= loopTo; u++)
+                for (int u = 0; u < methods.Length; u++)
                 {
                     var method = methods[u];
                     // Pairs a method with the next method returned, relying on GetMethods order
@@ -59,7 +54,7 @@ namespace Lorralor.Assemble.Model.Common
                             // Pairs only by name; argument counts and types of the two methods are
                             // not compared.
                             if (sMethod == sMethod1)
-                                i = (int)(i + 1L);
+                                i++;
                         }
                     }
                 }
@@ -70,7 +65,7 @@ namespace Lorralor.Assemble.Model.Common
                 // This second pass must repeat the first pass's tests exactly, otherwise retVal is
                 // sized wrongly and either overflows or keeps null slots.
                 i = 0;
-                for (int u = 0, loopTo1 = methods.Length - 1; u <= loopTo1; u++)
+                for (int u = 0; u < methods.Length; u++)
                 {
                     var method = methods[u];
                     if (u + 1 < methods.Length && method.Name.Length >= 4 && method.Name.Substring(0, 4) == StringTable.Get(1983696443))
@@ -83,7 +78,7 @@ namespace Lorralor.Assemble.Model.Common
                             if (sMethod == sMethod1)
                             {
                                 retVal[i] = new PropInfoMfc(method, method1);
-                                i = (int)(i + 1L);
+                                i++;
                             }
                         }
                     }

@@ -116,7 +116,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // The baseline failed energy uses the extra buys but no sales. Every sale is
                 // measured against it.
                 sx(0, curEnergyInStorageKWH, state.extraBuyPlanPC, sg._bufZero, out state.failedBaseline, true, true);
-                double priceLimitKwh = sg.ez(priceLimitRAW);
+                double priceLimitKwh = sg.PriceRawToEurPerKwh(priceLimitRAW);
 
                 // Buy slots ordered by import price ascending.
                 EnsureCapacityAndClear(ref sg._bufSlotsAsc, slotCount);

@@ -242,7 +242,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     {
                         _bufHasPriceBySlot[i] = true;
                         _bufPriceRawBySlot[i] = sl.Price.Value;
-                        _bufPriceKwhBySlot[i] = ez(_bufPriceRawBySlot[i]);
+                        _bufPriceKwhBySlot[i] = PriceRawToEurPerKwh(_bufPriceRawBySlot[i]);
                     }
                     else
                     {
@@ -261,7 +261,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     {
                         _bufHasSellPriceBySlot[i] = true;
                         _bufSellPriceRawBySlot[i] = sl.Price.Value;
-                        _bufSellPriceKwhBySlot[i] = ez(_bufSellPriceRawBySlot[i]);
+                        _bufSellPriceKwhBySlot[i] = PriceRawToEurPerKwh(_bufSellPriceRawBySlot[i]);
                     }
                     else
                     {
@@ -1212,7 +1212,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         double futureRaw = FutureBestNext(futureBestPriceRaw, nowIdx);
                         if (futureRaw > 0.0)
                         {
-                            futureSellNetKwh = ez(futureRaw) - netDischargeKwh;
+                            futureSellNetKwh = PriceRawToEurPerKwh(futureRaw) - netDischargeKwh;
                             if (futureSellNetKwh < 0.0) futureSellNetKwh = 0.0;
                         }
                     }
@@ -1324,7 +1324,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     }
                     double minKWH = minEnergyInStorageKWH;
                     double maxKWH = maxEnergyInStorageKWH;
-                    double priceLimitKwh = ez(priceLimitRAW);
+                    double priceLimitKwh = PriceRawToEurPerKwh(priceLimitRAW);
 
                     for (int k = 0; k < slotCount; k++)
                     {

@@ -245,7 +245,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				double futurePriceBySlot = (i + 1 < futureBestPriceRaw.Length) ? FutureBestNext(futureBestPriceRaw, i) : 0.0;
 				if (futurePriceBySlot > 0.0)
 				{
-					double futureSellGainKwh = sg.ez(futurePriceBySlot) - sellPriceKwh;
+					double futureSellGainKwh = sg.PriceRawToEurPerKwh(futurePriceBySlot) - sellPriceKwh;
 					double restockMarginKwh = sj(sellPriceKwh) - netSellValueKwh;
 					if (futureSellGainKwh > (restockMarginKwh + 1e-9))
 					{
@@ -323,7 +323,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 						tmpDemandValueKwh[i],
 						futureMaxDemandValueKwh[i + 1]);
 				}
-				double maxRetainableEurPerKwh = sg.ez(priceLimitRAW);
+				double maxRetainableEurPerKwh = sg.PriceRawToEurPerKwh(priceLimitRAW);
 				for (int p = 0; p < slotCount; p++)
 				{
 					SlotInfo s = sg._slots[p];
@@ -454,7 +454,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 						if (sg._bufHasPriceBySlot[p])
 						{
 							double currentGridPriceKwh = sg._bufPriceKwhBySlot[p];
-							double minFutureImportPriceEurPerKwh = GetMinFutureImportPriceWithCapacity(p, slotCount, sg._bufPriceKwhBySlot, sg._bufHasPriceBySlot, sg._bufGridCapBySlot, sg.ez(priceLimitRAW), 1e-9);
+							double minFutureImportPriceEurPerKwh = GetMinFutureImportPriceWithCapacity(p, slotCount, sg._bufPriceKwhBySlot, sg._bufHasPriceBySlot, sg._bufGridCapBySlot, sg.PriceRawToEurPerKwh(priceLimitRAW), 1e-9);
 							// A NaN future price becomes negative infinity, which means
 							// discharging for demand is always allowed in that case.
 							double futureRestockCostKwh = (double.IsNaN(minFutureImportPriceEurPerKwh) ? double.NegativeInfinity : minFutureImportPriceEurPerKwh) + 2.0 * storageUsageCostKWH;
@@ -513,7 +513,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 								double futureBestRaw = FutureBestNext(futureBestPriceRaw, p);
 								if (futureBestRaw > 0.0)
 								{
-									double futureSellValueKwh = sg.ez(futureBestRaw) - netUsageDischargeCostKWH;
+									double futureSellValueKwh = sg.PriceRawToEurPerKwh(futureBestRaw) - netUsageDischargeCostKWH;
 									if (futureSellValueKwh < 0.0) futureSellValueKwh = 0.0;
 									spillBeatsFutureSell = sg._bufSellPriceKwhBySlot[p] + 1e-9 >= futureSellValueKwh - EPS;
 								}
@@ -899,7 +899,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			return result;
 		}
 
-		private double ez(double priceRAW)
+		private double PriceRawToEurPerKwh(double priceRAW)
 		{
 			return ConvertPriceToEurPerKwh(priceRAW);
 		}
@@ -928,7 +928,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 		/// after the existing entries, so the order among equal prices is kept. The array must have
 		/// room for one more entry.
 		/// </summary>
-		private void fa(int slotId, ref FallbackBuyState a)
+		private void InsertByBuyPrice(int slotId, ref FallbackBuyState a)
 		{
 			double newBuyPrice = _bufPriceKwhBySlot[slotId];
 			int insertAt = a.orderedBuyCount;

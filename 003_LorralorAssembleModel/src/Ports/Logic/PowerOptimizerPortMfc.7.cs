@@ -15,7 +15,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 failedSim = 0.0;
                 double soc = PowerOptimizerPortMfc.Clean(startSoc);
                 double maxSoc = maxEnergyInStorageKWH;
-                double priceLimitKwh = sg.ez(priceLimitRAW);
+                double priceLimitKwh = sg.PriceRawToEurPerKwh(priceLimitRAW);
                 for (int i = startSlot; i < slotCount; i++)
                 {
                     SlotInfo slotInfo = sg._slots[i];
@@ -81,7 +81,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         if (sg._bufHasPriceBySlot[i])
                         {
                             double slotPrice = sg._bufPriceKwhBySlot[i];
-                            double futurePrice = PowerOptimizerPortMfc.GetMinFutureImportPriceWithCapacity(i, slotCount, sg._bufPriceKwhBySlot, sg._bufHasPriceBySlot, sg._bufGridCapBySlot, sg.ez(priceLimitRAW), 1E-09);
+                            double futurePrice = PowerOptimizerPortMfc.GetMinFutureImportPriceWithCapacity(i, slotCount, sg._bufPriceKwhBySlot, sg._bufHasPriceBySlot, sg._bufGridCapBySlot, sg.PriceRawToEurPerKwh(priceLimitRAW), 1E-09);
                             // Discharging for demand pays off only if this slot costs more than
                             // the cheapest later import plus one round of storage cost for
                             // charging and one for discharging. With a later price of 0.20 and a
@@ -225,7 +225,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 bool result = false;
                 double soc = curEnergyInStorageKWH;
-                double priceLimitKwh = sg.ez(priceLimitRAW);
+                double priceLimitKwh = sg.PriceRawToEurPerKwh(priceLimitRAW);
                 for (int i = 0; i < slotCount; i++)
                 {
                     if (!sg._bufHasPriceBySlot[i])
@@ -849,7 +849,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 {
                     double gridNeed = sg._bufReqSim[i];
                     // Slot 0 is never a target. Its demand is considered only as a source for
-                    // later moves once fa has registered it.
+                    // later moves once InsertByBuyPrice has registered it.
                     if (gridNeed > EPS && i > 0 && i < sg._bufHasPriceBySlot.Length && sg._bufHasPriceBySlot[i])
                     {
                         double slotPrice = sg._bufPriceKwhBySlot[i];
@@ -909,11 +909,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             }
                         }
                     }
-                    // Each priced slot is handed to fa after its own move attempt, so only earlier
+                    // Each priced slot is handed to InsertByBuyPrice after its own move attempt, so only earlier
                     // slots can receive moves from later ones.
                     if (i < sg._bufHasPriceBySlot.Length && sg._bufHasPriceBySlot[i] && !double.IsNaN(sg._bufPriceKwhBySlot[i]))
                     {
-                        sg.fa(i, ref state);
+                        sg.InsertByBuyPrice(i, ref state);
                     }
                 }
             }

@@ -179,9 +179,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     double minFutureBuy = GetMinFutureImportPrice(sellSlot, sellPrice);
                     double maxSellAhead = GetMaxSellPriceFrom(sellSlot);
 
-                    // A slot is sold in only if no later slot sells higher and sk approves the
+                    // A slot is sold in only if no later slot sells higher and SellBeatsRestock approves the
                     // price against the cheapest later import.
-                    if (!(sellPrice + EPS_PRICE >= maxSellAhead && sk(sellPrice, minFutureBuy, 0.01)))
+                    if (!(sellPrice + EPS_PRICE >= maxSellAhead && SellBeatsRestock(sellPrice, minFutureBuy, 0.01)))
                         continue;
 
                     BackupPlans(ref state);
@@ -390,7 +390,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             /// <summary>
             /// Returns +Infinity when no later slot has a price, grid capacity and approval from
-            /// sk.
+            /// SellBeatsRestock.
             /// </summary>
             internal double GetMinFutureImportPrice(int t, double sellP)
             {
@@ -400,7 +400,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     if (slot < sg._bufHasPriceBySlot.Length && sg._bufHasPriceBySlot[slot])
                     {
                         double price = sg._bufPriceKwhBySlot[slot];
-                        if (!double.IsNaN(price) && sk(sellP, price, 0d) && sg._bufGridCapBySlot[slot] > EPS && price < minPrice)
+                        if (!double.IsNaN(price) && SellBeatsRestock(sellP, price, 0d) && sg._bufGridCapBySlot[slot] > EPS && price < minPrice)
                             minPrice = price;
                     }
                 }
@@ -435,7 +435,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
             /// <summary>
             /// The horizon ends at the first later slot whose import price is within the limit, no
-            /// higher than the cheapest import after it, and approved by sk. If no slot qualifies,
+            /// higher than the cheapest import after it, and approved by SellBeatsRestock. If no slot qualifies,
             /// it is slotCount.
             /// </summary>
             internal int FindBuyHorizonEnd(int tSell, double sellP, double priceLimitKwh)
@@ -448,7 +448,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         if (!double.IsNaN(price) && !(price > priceLimitKwh + EPS_PRICE))
                         {
                             double minFuture = GetMinFutureImportPriceWithCapacity(slot, slotCount, sg._bufPriceKwhBySlot, sg._bufHasPriceBySlot, sg._bufGridCapBySlot, priceLimitKwh, 1e-09);
-                            if (!(price > minFuture + EPS_PRICE) && sk(sellP, price, 0d))
+                            if (!(price > minFuture + EPS_PRICE) && SellBeatsRestock(sellP, price, 0d))
                                 return slot;
                         }
                     }
@@ -483,7 +483,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 for (int slot = startSlot + 1; slot < slotCount; slot++)
                 {
                     double soc = slot == 0 ? curEnergyInStorageKWH : sg._bufSocSim[slot - 1];
-                    double demandAhead = sm(startSlot, slot + 1);
+                    double demandAhead = UncoveredDemandBetween(startSlot, slot + 1);
                     double keep = KeepForDemandFallback(reserveStart, slot, true, minEnergyInStorageKWH);
                     double floor = keep > minEnergyInStorageKWH + demandAhead ? keep : minEnergyInStorageKWH + demandAhead;
                     if (soc <= floor + EPS)
@@ -499,7 +499,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     if (sg._bufHasPriceBySlot[slot] && !(sg._bufPriceRawBySlot[slot] > priceLimitRAW + 1e-09))
                     {
                         double price = sg._bufPriceKwhBySlot[slot];
-                        if (sk(sellPriceEurPerKwh, price, 0d))
+                        if (SellBeatsRestock(sellPriceEurPerKwh, price, 0d))
                             sg._bufIdxWork[count++] = slot;
                     }
                 }

@@ -270,7 +270,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         _bufSellPriceKwhBySlot[i] = 0.0;
                     }
 
-                    double cap = planner.sh(i, sl);
+                    double cap = planner.GridImportCapKwh(i, sl);
                     _bufGridCapBySlot[i] = cap;
                 }
 
@@ -648,7 +648,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 for (int i = slotCount - 1; i >= 0; i--)
                 {
                     double sv = 0.0;
-                    double cap = planner.si(i);
+                    double cap = planner.GridExportCapKwh(i);
                     if (_bufHasSellPriceBySlot[i] && cap > EPS)
                     {
                         // Net sell value is floored at 0, and only slots with export capacity
@@ -739,7 +739,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // When no simulated PV export exists, export falls back to the PV surplus not
                     // charged into storage, capped at the export limit below.
                     double pvExport = _bufPvExportSim != null && i < _bufPvExportSim.Length ? Math.Max(0.0, _bufPvExportSim[i]) : Math.Max(0.0, fc - overlap - pvCharge);
-                    double exportCap = planner.si(i);
+                    double exportCap = planner.GridExportCapKwh(i);
                     if (pvExport > exportCap) pvExport = exportCap;
                     // Baseline grid import is the demand not covered by PV or by storage
                     // discharge. This gives the baseline cost, against which the optimized cost is
@@ -770,7 +770,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     if (surplus > EPS && _bufHasSellPriceBySlot[i])
                     {
                         double exportKwh = surplus;
-                        double exportCap = planner.si(i);
+                        double exportCap = planner.GridExportCapKwh(i);
                         if (exportKwh > exportCap) exportKwh = exportCap;
                         if (exportKwh > EPS)
                         {
@@ -807,7 +807,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         if (executedPreSellBySlot[i] > 0.0)
                         {
                             _bufSellPlan[i] = executedPreSellBySlot[i];
-                            double exportCap = planner.si(i);
+                            double exportCap = planner.GridExportCapKwh(i);
                             if (_bufSellPlan[i] > exportCap) _bufSellPlan[i] = exportCap;
                         }
                     }
@@ -854,7 +854,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 }
                 ConvertPriceToEurPerKwh(storagePriceAfter);
 
-                double minSellPriceKwh = planner.sj(cheapestEnergyRequired);
+                double minSellPriceKwh = planner.RestockCostKwh(cheapestEnergyRequired);
                 planner.RunArbitrage(_bufExtraBuyPlan, _bufSellPlan);
                 planner.te(_bufExtraBuyPlan, _bufSellPlan);
                 planner.tf(_bufExtraBuyPlan, _bufSellPlan);
@@ -900,10 +900,10 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         continue;
                     baselineFailedEnergy = failedNow;
 
-                    double sellable = planner.sp(sellSlot, _bufSocSim[sellSlot], _bufSellPriceKwhBySlot[sellSlot], out _, out _, out _);
+                    double sellable = planner.SellableKwh(sellSlot, _bufSocSim[sellSlot], _bufSellPriceKwhBySlot[sellSlot], out _, out _, out _);
                     if (sellable < 0.0) sellable = 0.0;
                     double dischargeCap = storageDischargeLimitKW * SlotHours(sellSlot);
-                    double maxSell = Math.Min(planner.si(sellSlot), dischargeCap);
+                    double maxSell = Math.Min(planner.GridExportCapKwh(sellSlot), dischargeCap);
                     if (maxSell <= EPS) continue;
                     double sellTarget = Math.Min(maxSell, sellable);
                     if (sellTarget <= EPS) continue;
@@ -1076,7 +1076,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // earns revenue.
                     double balance = demandD - forecastD + slS.SlotEnergyKwh;
                     if (balance < 0.0) exportKwh = -balance;
-                    double exportCap = planner.si(t3);
+                    double exportCap = planner.GridExportCapKwh(t3);
                     if (exportKwh > exportCap) exportKwh = exportCap;
 
                     double extraBuyKwh = t3 < _bufExtraBuyPlan.Length ? Math.Max(0.0, _bufExtraBuyPlan[t3]) : 0.0;
@@ -1182,7 +1182,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // Selling now pays if the net price beats the stored average plus wear, or if
                     // it beats refilling later at the cheapest future price plus both fees and two
                     // wear costs.
-                    bool sellNowProfitable = planner.sp(0, curEnergyInStorageKWH, nowSellPriceKwh, out _, out _, out _) > EPS
+                    bool sellNowProfitable = planner.SellableKwh(0, curEnergyInStorageKWH, nowSellPriceKwh, out _, out _, out _) > EPS
                         && !double.IsNaN(nowSellPriceKwh)
                         && (nowSellPriceKwh - netDischargeKwh > storedAvgPriceKwh + storageUseKwh + EPS_PRICE
                             || nowSellPriceKwh > minFutureBuyPriceKwh + netChargeKwh + netDischargeKwh + storageUseKwh + storageUseKwh + EPS_PRICE);
@@ -1351,7 +1351,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         double pvSurplus = fc - Math.Min(fc, dem);
                         double maxChargeKWH = storageChargeLimitKW * SlotHours(k);
                         double maxDischargeKWH = storageDischargeLimitKW * SlotHours(k);
-                        double maxSellKWH = Math.Min(planner.si(k), maxDischargeKWH);
+                        double maxSellKWH = Math.Min(planner.GridExportCapKwh(k), maxDischargeKWH);
 
                         double pvChargeKWH = 0.0;
                         if (chargeKWH > EPS)

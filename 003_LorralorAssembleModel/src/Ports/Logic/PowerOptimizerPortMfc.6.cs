@@ -74,7 +74,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			public double baselineFailedEnergy;
 			public PowerOptimizerPortMfc sg;
 
-			internal double sh(int sidx, SlotInfo s)
+			internal double GridImportCapKwh(int sidx, SlotInfo s)
 			{
 				// Converts a kW grid limit into kWh for the slot, using the high-power limit in
 				// high-power slots.
@@ -82,7 +82,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				return gridLim * sg.SlotHours(sidx);
 			}
 
-			internal double si(int sidx)
+			internal double GridExportCapKwh(int sidx)
 			{
 				// An export limit of zero or less means no export at all.
 				if (gridExportLimitKW <= 0.0)
@@ -98,7 +98,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// example, price 0.20, fees and wear 0.01 each, eta 0.9 gives 0.22/0.9 + 0.02 ≈ 0.264.
 			/// An invalid price returns infinity, which blocks any sell that depends on it.
 			/// </summary>
-			internal double sj(double futureBuyPriceKwh)
+			internal double RestockCostKwh(double futureBuyPriceKwh)
 			{
 				if (double.IsNaN(futureBuyPriceKwh) || double.IsInfinity(futureBuyPriceKwh))
 				{
@@ -116,9 +116,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// True when the net sell value beats restocking at the future price by more than the
 			/// margin.
 			/// </summary>
-			internal bool sk(double sellPriceKwh, double futureBuyPriceKwh, double marginKwh = 0.0)
+			internal bool SellBeatsRestock(double sellPriceKwh, double futureBuyPriceKwh, double marginKwh = 0.0)
 			{
-				double restockCost = sj(futureBuyPriceKwh);
+				double restockCost = RestockCostKwh(futureBuyPriceKwh);
 				if (double.IsInfinity(restockCost) || double.IsNaN(restockCost))
 				{
 					return false;
@@ -130,7 +130,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// Finds the first later slot where a sell at this price would still pay off against
 			/// buying back there. Returns slotCount if there is none.
 			/// </summary>
-			internal int sl(int startSlotExclusive, double sellPriceKwh)
+			internal int FindRebuySlot(int startSlotExclusive, double sellPriceKwh)
 			{
 				if (double.IsNaN(sellPriceKwh))
 				{
@@ -138,7 +138,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				}
 				for (int i = startSlotExclusive + 1; i < slotCount; i++)
 				{
-					if (sg._bufHasPriceBySlot[i] && sk(sellPriceKwh, sg._bufPriceKwhBySlot[i]))
+					if (sg._bufHasPriceBySlot[i] && SellBeatsRestock(sellPriceKwh, sg._bufPriceKwhBySlot[i]))
 					{
 						return i;
 					}
@@ -150,7 +150,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// Sums the demand not covered by PV in the slots strictly between start and stop. A
 			/// slot with PV above demand adds nothing.
 			/// </summary>
-			internal double sm(int startSlotExclusive, int stopSlotExclusive)
+			internal double UncoveredDemandBetween(int startSlotExclusive, int stopSlotExclusive)
 			{
 				double totalDemandKwh = 0.0;
 				int endSlot = stopSlotExclusive > slotCount ? slotCount : stopSlotExclusive;
@@ -170,7 +170,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// The amount to keep is the larger of the minimum energy and the reserve for that
 			/// slot. An index out of range falls back to the minimum.
 			/// </summary>
-			internal double sn(int slotIndex)
+			internal double KeepKwhAt(int slotIndex)
 			{
 				double keep = minEnergyInStorageKWH;
 				if (reserveStart != null && slotIndex >= 0 && slotIndex < reserveStart.Length && reserveStart[slotIndex] > keep)
@@ -180,7 +180,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				return keep;
 			}
 
-			internal double so(int startSlotExclusive, int stopSlotExclusive)
+			internal double PlannedExtraBuyBetween(int startSlotExclusive, int stopSlotExclusive)
 			{
 				if (sg._bufExtraBuyPlan == null)
 				{
@@ -203,12 +203,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// Energy that can be sold now after keeping the reserve, the uncovered demand and the
 			/// committed buys up to the next rebuy slot. The result can be negative.
 			/// </summary>
-			internal double sp(int slotIndex, double socKwh, double sellPriceKwh, out int rebuildSlotOut, out double demandCarryOut, out double committedBuyReserveOut)
+			internal double SellableKwh(int slotIndex, double socKwh, double sellPriceKwh, out int rebuildSlotOut, out double demandCarryOut, out double committedBuyReserveOut)
 			{
-				rebuildSlotOut = sl(slotIndex, sellPriceKwh);
-				demandCarryOut = sm(slotIndex, rebuildSlotOut);
-				committedBuyReserveOut = so(slotIndex, rebuildSlotOut);
-				double keepSocKwh = sn(slotIndex);
+				rebuildSlotOut = FindRebuySlot(slotIndex, sellPriceKwh);
+				demandCarryOut = UncoveredDemandBetween(slotIndex, rebuildSlotOut);
+				committedBuyReserveOut = PlannedExtraBuyBetween(slotIndex, rebuildSlotOut);
+				double keepSocKwh = KeepKwhAt(slotIndex);
 				return socKwh - (keepSocKwh + demandCarryOut + committedBuyReserveOut);
 			}
 
@@ -218,7 +218,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			/// value, when selling is below the stored average cost, or when a later sell is worth
 			/// more than the restock margin.
 			/// </summary>
-			internal bool sq(int i, double socS)
+			internal bool PvSurplusShouldCharge(int i, double socS)
 			{
 				if (socS + 1e-9 < reserveStart[i])
 				{
@@ -246,7 +246,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				if (futurePriceBySlot > 0.0)
 				{
 					double futureSellGainKwh = sg.PriceRawToEurPerKwh(futurePriceBySlot) - sellPriceKwh;
-					double restockMarginKwh = sj(sellPriceKwh) - netSellValueKwh;
+					double restockMarginKwh = RestockCostKwh(sellPriceKwh) - netSellValueKwh;
 					if (futureSellGainKwh > (restockMarginKwh + 1e-9))
 					{
 						return true;
@@ -379,7 +379,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 						double futureRestockBestNet = double.PositiveInfinity;
 						if (!double.IsInfinity(futureRestockBestEur) && !double.IsNaN(futureRestockBestEur))
 						{
-							futureRestockBestNet = sj(futureRestockBestEur);
+							futureRestockBestNet = RestockCostKwh(futureRestockBestEur);
 						}
 						double netRestockValueKwh = futureRestockBestRaw;
 						if (!double.IsInfinity(futureRestockBestNet))
@@ -403,7 +403,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					double pvChargeKwh = 0.0;
 					if (remainingPvForCharge > EPS)
 					{
-						bool pvChargePreferred = sq(p, soc);
+						bool pvChargePreferred = PvSurplusShouldCharge(p, soc);
 						pvExportPreferred = !pvChargePreferred;
 						if (pvChargePreferred)
 						{
@@ -520,7 +520,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 							}
 							double sellValueIdleKwh = sg._bufSellPriceKwhBySlot[p] - netUsageDischargeCostKWH;
 							if (sellValueIdleKwh < 0.0) sellValueIdleKwh = 0.0;
-							bool sellIsProfitable = sk(sg._bufSellPriceKwhBySlot[p], futureBuyPriceFromCapacityEurPerKwh, 0.02)
+							bool sellIsProfitable = SellBeatsRestock(sg._bufSellPriceKwhBySlot[p], futureBuyPriceFromCapacityEurPerKwh, 0.02)
 								|| sellValueIdleKwh > pvSpillAvgNetExportValueKwh + 0.005;
 							bool isSellTrigger = headroomSlot || (pvSpillCandidate && spillBeatsFutureSell);
 							// Sells are attempted only when at least 0.3 kWh of PV headroom is
@@ -612,7 +612,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 							ref pvChargeKwh,
 							ref soc,
 							chargeCeilingSoc,
-							si(p),
+							GridExportCapKwh(p),
 							storageDischargeLimitKW * sg.SlotHours(p),
 							minSoc,
 							reserveStart,
@@ -648,7 +648,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 								{
 									sg._bufSellPlan[p] = executedPreSellBySlot[p];
 								}
-								double maxAllowedPreSellValueKwh = si(p);
+								double maxAllowedPreSellValueKwh = GridExportCapKwh(p);
 								if (sg._bufSellPlan[p] > maxAllowedPreSellValueKwh)
 								{
 									sg._bufSellPlan[p] = maxAllowedPreSellValueKwh;

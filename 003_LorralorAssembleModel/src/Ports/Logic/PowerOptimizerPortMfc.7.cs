@@ -68,9 +68,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     double demandLeft = demand - pvToDemand;
                     double pvSurplus = forecast - pvToDemand;
                     double pvCharged = 0.0;
-                    // PV surplus reaches the battery only when sq allows it for this slot and soc.
+                    // PV surplus reaches the battery only when PvSurplusShouldCharge allows it for this slot and soc.
                     // Otherwise the surplus stays uncharged.
-                    if (pvSurplus > EPS && sq(i, soc))
+                    if (pvSurplus > EPS && PvSurplusShouldCharge(i, soc))
                     {
                         pvCharged = PowerOptimizerPortMfc.ApplyCharge(ref soc, pvSurplus, ref chargeLeft, socCeiling, etaStorage);
                     }
@@ -132,7 +132,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         // Selling is applied only after demand is settled, so a planned sale can
                         // never take energy needed for household demand. It also updates charge
                         // and discharge headroom.
-                        soldKwh = sg.ApplySellAfterDemand(i, sellKwh, pvSurplus, ref pvCharged, ref soc, socCeiling, si(i), dischargeCap, minSoc, reserveStart, ref dischargedForDemand, ref demandLeft, ref dischargeLeft, ref chargeLeft);
+                        soldKwh = sg.ApplySellAfterDemand(i, sellKwh, pvSurplus, ref pvCharged, ref soc, socCeiling, GridExportCapKwh(i), dischargeCap, minSoc, reserveStart, ref dischargedForDemand, ref demandLeft, ref dischargeLeft, ref chargeLeft);
                     }
                     // Netting PV export against grid charge is worthwhile when buying costs more
                     // than exporting earns. A slot without a buy price counts as infinitely
@@ -235,7 +235,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     SlotInfo slotInfo = sg._slots[i];
                     double forecast = slotInfo.Forecast.GetValueOrDefault();
                     double demand = slotInfo.Demand.GetValueOrDefault();
-                    double gridCap = sh(i, slotInfo);
+                    double gridCap = GridImportCapKwh(i, slotInfo);
                     // Charge and discharge caps start at the grid capacity and are tightened by
                     // the storage power limits only when those limits are positive. A zero limit
                     // therefore means the limit does not apply.
@@ -257,7 +257,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             dischargeCap = dischargeLimit;
                         }
                     }
-                    double sellCap = si(i);
+                    double sellCap = GridExportCapKwh(i);
                     PowerOptimizerPortMfc.ClampRangeIfChanged(ref sg._bufExtraBuyPlan[i], 0.0, chargeCap, ref result);
                     PowerOptimizerPortMfc.ClampRangeIfChanged(ref sg._bufSellPlan[i], 0.0, sellCap, ref result);
                     double pvToDemand = forecast;
@@ -448,7 +448,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         if (sellKwh > 1E-09)
                         {
                             double dischargeCap = storageDischargeLimitKW * sg.SlotHours(i);
-                            double sellCap = Math.Min(si(i), dischargeCap);
+                            double sellCap = Math.Min(GridExportCapKwh(i), dischargeCap);
                             double soldKwh = Math.Min(sellKwh, sellCap);
                             soc -= soldKwh;
                         }
@@ -551,7 +551,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         return false;
                     }
                     double dischargeCap = storageDischargeLimitKW * sg.SlotHours(i);
-                    double sellCap = si(i);
+                    double sellCap = GridExportCapKwh(i);
                     double extraBuyKwh = extraBuyPlanIn[i];
                     if (extraBuyKwh > 1E-09)
                     {
@@ -698,7 +698,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     if (sellKwh > 1E-09)
                     {
                         double dischargeCap = storageDischargeLimitKW * sg.SlotHours(i);
-                        double sellLimit = Math.Min(si(i), dischargeCap);
+                        double sellLimit = Math.Min(GridExportCapKwh(i), dischargeCap);
                         double soldKwh = ((sellKwh <= sellLimit) ? sellKwh : sellLimit);
                         soc -= soldKwh;
                         if (soc < minEnergyInStorageKWH)

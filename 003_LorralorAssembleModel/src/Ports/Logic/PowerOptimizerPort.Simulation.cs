@@ -45,7 +45,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     state.extraBuyPlanPC[buySlot] += tryAmount;
                     // The buy is written into the plan first so the simulation sees it, and it is
                     // taken out again if the result is rejected.
-                    bool simulated = sx(buySlot, socBefore, state.extraBuyPlanPC, sg._bufZero, out double failed, true, true);
+                    bool simulated = SimulateFrom(buySlot, socBefore, state.extraBuyPlanPC, sg._bufZero, out double failed, true, true);
                     if (simulated && failed <= state.curFailed + EPS)
                     {
                         applied = tryAmount;
@@ -115,7 +115,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 // The baseline failed energy uses the extra buys but no sales. Every sale is
                 // measured against it.
-                sx(0, curEnergyInStorageKWH, state.extraBuyPlanPC, sg._bufZero, out state.failedBaseline, true, true);
+                SimulateFrom(0, curEnergyInStorageKWH, state.extraBuyPlanPC, sg._bufZero, out state.failedBaseline, true, true);
                 double priceLimitKwh = sg.PriceRawToEurPerKwh(priceLimitRAW);
 
                 // Buy slots ordered by import price ascending.
@@ -187,7 +187,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     BackupPlans(ref state);
                     // Refreshes sg._bufSocSim for the current plans, because the SOC reads below
                     // depend on it.
-                    sx(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
+                    SimulateFrom(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
 
                     double reserveAtSell = KeepReserve(reserveStart, sellSlot, minEnergyInStorageKWH);
                     double reserveAfterSell = sellSlot + 1 < slotCount
@@ -202,7 +202,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         PreBuyBeforeSell(sellSlot, sellPrice, roomBeforeSell, buySlotsAsc, buyCount, ref state);
 
                     // Simulates again after the pre-buys so the sellable amount includes them.
-                    sx(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
+                    SimulateFrom(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
                     double sellable = (sellSlot == 0 ? curEnergyInStorageKWH : sg._bufSocSim[sellSlot - 1]) - reserveAfterSell;
                     if (sellable <= EPS)
                     {
@@ -226,11 +226,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                         if (roomBeforeSell > EPS && sellSlot > 0)
                         {
-                            sx(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
+                            SimulateFrom(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
                             PreBuyBeforeSell(sellSlot, sellPrice, roomBeforeSell, buySlotsAsc, buyCount, ref state);
                         }
 
-                        sy(state.extraBuyPlanPC, state.sellPlanPC, out _, out _, out _, out _, out _, true, true);
+                        SimulateAll(state.extraBuyPlanPC, state.sellPlanPC, out _, out _, out _, out _, out _, true, true);
 
                         // Do not sell below what the following slots up to the next cheap buy still need.
                         int horizonEnd = FindBuyHorizonEnd(sellSlot, sellPrice, priceLimitKwh);
@@ -268,7 +268,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                         double previousSell = state.sellPlanPC[sellSlot];
                         state.sellPlanPC[sellSlot] = previousSell + sellAmount;
-                        sx(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
+                        SimulateFrom(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out _, true, true);
 
                         double socAfterSell = sg._bufSocSim[sellSlot];
                         // If the sale pushes SOC below the reserve for the next slot, the
@@ -282,7 +282,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         }
                         else
                         {
-                            if (sx(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out double failedWithSell, true, true)
+                            if (SimulateFrom(0, Clean(curEnergyInStorageKWH), state.extraBuyPlanPC, state.sellPlanPC, out double failedWithSell, true, true)
                                 && failedWithSell <= state.failedBaseline + EPS)
                             {
                                 accepted = true;
@@ -366,7 +366,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         tryAmount = room;
 
                     state.extraBuyPlanPC[buySlot] += tryAmount;
-                    bool simulated = sx(buySlot, socBefore, state.extraBuyPlanPC, sg._bufZero, out double failed, true, true);
+                    bool simulated = SimulateFrom(buySlot, socBefore, state.extraBuyPlanPC, sg._bufZero, out double failed, true, true);
                     if (simulated && failed <= state.failedBaseline + EPS)
                     {
                         applied = tryAmount;
@@ -475,7 +475,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             // before the first slot whose SOC reaches its demand floor. Returns the candidate count.
             private int CollectPostBuyCandidates(int startSlot, double[] extraBuyPlan, double[] sellPlan, double sellPriceEurPerKwh)
             {
-                sy(extraBuyPlan, sellPlan, out _, out _, out _, out _, out _, true, true);
+                SimulateAll(extraBuyPlan, sellPlan, out _, out _, out _, out _, out _, true, true);
 
                 // The horizon stops at the first slot whose SOC already sits at its floor, since
                 // buys from that slot on come too late to help.
@@ -551,7 +551,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             internal bool TrySellWithPostBuy(int startSlot, double startSoc, double[] extraBuyBase, double[] sellPlanTry, double sellPriceEurPerKwh, bool commitBuys, out double failedOut)
             {
                 failedOut = 0d;
-                if (!sx(startSlot, startSoc, extraBuyBase, sellPlanTry, out failedOut, false, false))
+                if (!SimulateFrom(startSlot, startSoc, extraBuyBase, sellPlanTry, out failedOut, false, false))
                     return false;
                 if (IsNotWorseThanBaseline(failedOut))
                     return true;
@@ -591,7 +591,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         continue;
 
                     AddPlanDelta(ref buyPlan[slot], add);
-                    if (sx(startSlot, startSoc, buyPlan, sellPlanTry, out failedOut, false, false) && IsNotWorseThanBaseline(failedOut))
+                    if (SimulateFrom(startSlot, startSoc, buyPlan, sellPlanTry, out failedOut, false, false) && IsNotWorseThanBaseline(failedOut))
                         return true;
                 }
 
@@ -606,7 +606,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             internal bool TryImproveWithPostBuy(int startSlot, double startSoc, double[] extraBuyPlanIn, double[] sellPlanIn, double sellPriceEurPerKwh, out double improvedFailedOut)
             {
                 improvedFailedOut = double.PositiveInfinity;
-                if (!sx(startSlot, startSoc, extraBuyPlanIn, sellPlanIn, out double baseFailed, false, false))
+                if (!SimulateFrom(startSlot, startSoc, extraBuyPlanIn, sellPlanIn, out double baseFailed, false, false))
                     return false;
 
                 double bestFailed = baseFailed;
@@ -643,7 +643,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         continue;
 
                     AddPlanDelta(ref workPlan[slot], add);
-                    if (sx(startSlot, startSoc, workPlan, sellPlanIn, out double failed, false, false) && failed + EPS < bestFailed)
+                    if (SimulateFrom(startSlot, startSoc, workPlan, sellPlanIn, out double failed, false, false) && failed + EPS < bestFailed)
                     {
                         bestFailed = failed;
                         bestPlan = (double[])workPlan.Clone();
@@ -700,7 +700,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 for (int pass = 0; pass < 12; pass++)
                 {
-                    sx(0, curEnergyInStorageKWH, extraBuyPlanClamp, sellPlanClamp, out _, true, true);
+                    SimulateFrom(0, curEnergyInStorageKWH, extraBuyPlanClamp, sellPlanClamp, out _, true, true);
 
                     int overSlot = -1;
                     double overflow = 0d;

@@ -709,14 +709,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 ref double cycleCostEurPerKwh = ref planner.cycleCostEurPerKwh; cycleCostEurPerKwh = (netUsageChargeCostKWH + netUsageDischargeCostKWH) + 2.0 * storageUsageCostKWH;
 
                 // ================== BASELINE SIMULATION ==================
-                SimulatePlansDelegate simulateLocal = planner.ta;
+                SimulatePlansDelegate simulateLocal = planner.SimulateAllStrict;
                 Array.Clear(_bufZero, 0, slotCount);
                 double[] simSoC = _bufSocSim;
                 double[] simReq = _bufReqSim;
                 double[] simPower = _bufPowerSim;
                 // The baseline uses empty buy and sell plans. If it fails, its failed energy
                 // counts as 0, while the result buffers keep whatever the simulation left in them.
-                if (!planner.sy(_bufZero, _bufZero, out _, out double simFailed, out _, out _, out _, false, false))
+                if (!planner.SimulateAll(_bufZero, _bufZero, out _, out double simFailed, out _, out _, out _, false, false))
                 {
                     if (Trace) planner.tb(_bufZero, _bufZero);
                     baselineFailedEnergyKWH = 0.0;
@@ -858,7 +858,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 planner.RunArbitrage(_bufExtraBuyPlan, _bufSellPlan);
                 planner.te(_bufExtraBuyPlan, _bufSellPlan);
                 planner.tf(_bufExtraBuyPlan, _bufSellPlan);
-                planner.sx(0, Clean(curEnergyInStorageKWH), _bufExtraBuyPlan, _bufSellPlan, out _, false, false);
+                planner.SimulateFrom(0, Clean(curEnergyInStorageKWH), _bufExtraBuyPlan, _bufSellPlan, out _, false, false);
                 // Grid charging in the last slot is dropped, because that energy would not be used
                 // inside the horizon.
                 if (slotCount > 0) _bufExtraBuyPlan[slotCount - 1] = 0.0;
@@ -927,7 +927,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // The full amount is tried first. The plan entry is always restored after the
                     // trial, and only an accepted amount is written through SetPlan.
                     _bufSellPlan[sellSlot] = Clean(prevSell + upper);
-                    bool ok = planner.sw(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failTry, false, false);
+                    bool ok = planner.SimulateFromInto(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failTry, false, false);
                     if (ok && !planner.IsNotWorseThanBaseline(failTry)) ok = false;
                     if (ok && !planner.IsSellFeasible(sellSlot, _bufSocSim, _bufSellPlan)) ok = false;
                     _bufSellPlan[sellSlot] = savedSell;
@@ -945,7 +945,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             double mid = (lower + upper) * 0.5;
                             double savedMid = _bufSellPlan[sellSlot];
                             _bufSellPlan[sellSlot] = Clean(prevSell + mid);
-                            bool okMid = planner.sw(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failMid, false, false);
+                            bool okMid = planner.SimulateFromInto(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, out double failMid, false, false);
                             if (okMid && !planner.IsNotWorseThanBaseline(failMid))
                             {
                                 okMid = false;
@@ -1044,7 +1044,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     ref failedEnergyKWH, ref firstFailHours);
                 // The final SimulateAll overwrites the failure outputs, so the published failed
                 // energy and first failed slot come from this run.
-                planner.sy(_bufExtraBuyPlan, _bufSellPlan, out failedEnergyKWH, out firstFailHours, out simAux, out powerRequiredKWH, out failedIdx,
+                planner.SimulateAll(_bufExtraBuyPlan, _bufSellPlan, out failedEnergyKWH, out firstFailHours, out simAux, out powerRequiredKWH, out failedIdx,
                     false, false);
 
                 // ============== ACCOUNTING ==============

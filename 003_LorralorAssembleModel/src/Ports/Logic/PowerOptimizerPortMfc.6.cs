@@ -256,7 +256,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				return false;
 			}
 
-			internal bool sr(double[] extraBuy, double[] sell,
+			internal bool SimulateAllInto(double[] extraBuy, double[] sell,
 				double[] socSim, double[] reqSim, double[] powerSim,
 				out double failedSim, out double storageDeficitEnergyKwh, out double peakStorageDeficitKwhPerSlot,
 				out double peakFailedDemandKwhPerSlot, out int firstFailedSlot, bool demandFirst = false, bool allowFail = false)
@@ -764,18 +764,18 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			{
 				// The reduction simulation runs in strict mode, so any breach of minSoc or
 				// capacity counts as a failure.
-				SimulatePlansDelegate reduceSimulate = su;
+				SimulatePlansDelegate reduceSimulate = SimulateAllStrictForReduce;
 				return sg.ReduceSellsUntilNoDeficitCore(extraBuyPlanAdj, sellPlanAdj,
 					socTmpArr, reqTmp, powTmp, slotCount, reduceSimulate,
 					ss,
 					out failedAfter, out storageDefAfter, out peakDefAfter);
 			}
 
-			internal bool su(double[] eb, double[] se, double[] soc, double[] req, double[] pow,
+			internal bool SimulateAllStrictForReduce(double[] eb, double[] se, double[] soc, double[] req, double[] pow,
 				out double failed, out double storDef, out double peakStorDef,
 				out double peakFailed, out int firstFailed)
 			{
-				return sr(eb, se, soc, req, pow, out failed, out storDef, out peakStorDef, out peakFailed, out firstFailed, false, false);
+				return SimulateAllInto(eb, se, soc, req, pow, out failed, out storDef, out peakStorDef, out peakFailed, out firstFailed, false, false);
 			}
 		}
 

@@ -10,7 +10,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
     {
         private sealed partial class SellArbitragePlanner
         {
-            internal bool sw(int startSlot, double startSoc, double[] extraBuy, double[] sell, double[] socSim, double[] reqSim, double[] powerSim, out double failedSim, bool demandFirst = false, bool allowFail = false)
+            internal bool SimulateFromInto(int startSlot, double startSoc, double[] extraBuy, double[] sell, double[] socSim, double[] reqSim, double[] powerSim, out double failedSim, bool demandFirst = false, bool allowFail = false)
             {
                 failedSim = 0.0;
                 double soc = PowerOptimizerPortMfc.Clean(startSoc);
@@ -203,17 +203,17 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             }
 
             /// <summary>
-            /// Runs sw and writes the results into the shared simulation buffers, so each call
+            /// Runs SimulateFromInto and writes the results into the shared simulation buffers, so each call
             /// overwrites the previous results.
             /// </summary>
-            internal bool sx(int startSlot, double startSoc, double[] extraBuy, double[] sell, out double failedSim, bool demandFirst = false, bool allowFail = false)
+            internal bool SimulateFrom(int startSlot, double startSoc, double[] extraBuy, double[] sell, out double failedSim, bool demandFirst = false, bool allowFail = false)
             {
-                return sw(startSlot, startSoc, extraBuy, sell, sg._bufSocSim, sg._bufReqSim, sg._bufPowerSim, out failedSim, demandFirst, allowFail);
+                return SimulateFromInto(startSlot, startSoc, extraBuy, sell, sg._bufSocSim, sg._bufReqSim, sg._bufPowerSim, out failedSim, demandFirst, allowFail);
             }
 
-            internal bool sy(double[] extraBuy, double[] sell, out double failedSim, out double storageDeficitEnergyKwh, out double peakStorageDeficitKwhPerSlot, out double peakFailedDemandKwhPerSlot, out int firstFailedSlot, bool demandFirst = false, bool allowFail = false)
+            internal bool SimulateAll(double[] extraBuy, double[] sell, out double failedSim, out double storageDeficitEnergyKwh, out double peakStorageDeficitKwhPerSlot, out double peakFailedDemandKwhPerSlot, out int firstFailedSlot, bool demandFirst = false, bool allowFail = false)
             {
-                return sr(extraBuy, sell, sg._bufSocSim, sg._bufReqSim, sg._bufPowerSim, out failedSim, out storageDeficitEnergyKwh, out peakStorageDeficitKwhPerSlot, out peakFailedDemandKwhPerSlot, out firstFailedSlot, demandFirst, allowFail);
+                return SimulateAllInto(extraBuy, sell, sg._bufSocSim, sg._bufReqSim, sg._bufPowerSim, out failedSim, out storageDeficitEnergyKwh, out peakStorageDeficitKwhPerSlot, out peakFailedDemandKwhPerSlot, out firstFailedSlot, demandFirst, allowFail);
             }
 
             /// <summary>
@@ -400,9 +400,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 return result;
             }
 
-            internal bool ta(double[] eb, double[] se, double[] soc, double[] req, double[] pow, out double failed, out double storDef, out double peakStorDef, out double peakFailed, out int firstFailed)
+            internal bool SimulateAllStrict(double[] eb, double[] se, double[] soc, double[] req, double[] pow, out double failed, out double storDef, out double peakStorDef, out double peakFailed, out int firstFailed)
             {
-                return sr(eb, se, soc, req, pow, out failed, out storDef, out peakStorDef, out peakFailed, out firstFailed, demandFirst: false, allowFail: false);
+                return SimulateAllInto(eb, se, soc, req, pow, out failed, out storDef, out peakStorDef, out peakFailed, out firstFailed, demandFirst: false, allowFail: false);
             }
 
             /// <summary>
@@ -726,9 +726,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             {
                 double failedSim;
                 // Nothing is done when the first simulation succeeds or fails with no recorded
-                // shortfall. Since sx stops at the first failure, failedSim covers only the slots
+                // shortfall. Since SimulateFrom stops at the first failure, failedSim covers only the slots
                 // simulated before it.
-                if (sx(0, PowerOptimizerPortMfc.Clean(curEnergyInStorageKWH), extraBuyPlanPC, sellPlanPC, out failedSim) || failedSim <= EPS)
+                if (SimulateFrom(0, PowerOptimizerPortMfc.Clean(curEnergyInStorageKWH), extraBuyPlanPC, sellPlanPC, out failedSim) || failedSim <= EPS)
                 {
                     return;
                 }
@@ -820,7 +820,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         // After each addition the whole plan is simulated again from slot 0. The
                         // loop stops at the first slot that makes it pass, and additions made so
                         // far are kept even if it never passes.
-                        if (sx(0, PowerOptimizerPortMfc.Clean(curEnergyInStorageKWH), extraBuyPlanPC, sellPlanPC, out var failedSim2) && failedSim2 <= EPS)
+                        if (SimulateFrom(0, PowerOptimizerPortMfc.Clean(curEnergyInStorageKWH), extraBuyPlanPC, sellPlanPC, out var failedSim2) && failedSim2 <= EPS)
                         {
                             break;
                         }
@@ -837,7 +837,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 FallbackBuyState state = default;
                 state.extraBuyPlanPC = extraBuyPlanPC;
                 double failedSim;
-                if (!sx(0, curEnergyInStorageKWH, state.extraBuyPlanPC, sg._bufZero, out failedSim, demandFirst: true, allowFail: true))
+                if (!SimulateFrom(0, curEnergyInStorageKWH, state.extraBuyPlanPC, sg._bufZero, out failedSim, demandFirst: true, allowFail: true))
                 {
                     return;
                 }

@@ -718,7 +718,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // counts as 0, while the result buffers keep whatever the simulation left in them.
                 if (!planner.SimulateAll(_bufZero, _bufZero, out _, out double simFailed, out _, out _, out _, false, false))
                 {
-                    if (Trace) planner.tb(_bufZero, _bufZero);
+                    if (Trace) planner.RunDiagnosticSimulation(_bufZero, _bufZero);
                     baselineFailedEnergyKWH = 0.0;
                 }
                 else
@@ -856,8 +856,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 double minSellPriceKwh = planner.RestockCostKwh(cheapestEnergyRequired);
                 planner.RunArbitrage(_bufExtraBuyPlan, _bufSellPlan);
-                planner.te(_bufExtraBuyPlan, _bufSellPlan);
-                planner.tf(_bufExtraBuyPlan, _bufSellPlan);
+                planner.AddGridChargeUntilFeasible(_bufExtraBuyPlan, _bufSellPlan);
+                planner.ShiftBuysToCheaperEarlierSlots(_bufExtraBuyPlan, _bufSellPlan);
                 planner.SimulateFrom(0, Clean(curEnergyInStorageKWH), _bufExtraBuyPlan, _bufSellPlan, out _, false, false);
                 // Grid charging in the last slot is dropped, because that energy would not be used
                 // inside the horizon.
@@ -963,7 +963,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                             _bufSellPlan[sellSlot] = savedMid;
                             if (!okMid)
                             {
-                                if (Trace) planner.tb(_bufExtraBuyPlan, _bufSellPlan);
+                                if (Trace) planner.RunDiagnosticSimulation(_bufExtraBuyPlan, _bufSellPlan);
                                 upper = mid;
                             }
                             else
@@ -984,7 +984,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         // The sell is cut by the reserve deficit at the slot that violates it, for
                         // at most 120 rounds. The cut is at least EPS, so each round makes
                         // progress, and it never exceeds the current sell.
-                        for (int guard = 0; _bufSellPlan[sellSlot] > 1e-9 && guard < 120 && !planner.tc(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out violatingSlot, out violatingSoc, true); guard++)
+                        for (int guard = 0; _bufSellPlan[sellSlot] > 1e-9 && guard < 120 && !planner.PlanKeepsReserve(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out violatingSlot, out violatingSoc, true); guard++)
                         {
                             double floor = minEnergyInStorageKWH;
                             if (violatingSlot >= 0 && violatingSlot < slotCount)
@@ -1002,13 +1002,13 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         }
                         // A sell that still breaks the reserve after all the rounds is dropped
                         // completely.
-                        if (_bufSellPlan[sellSlot] > 1e-9 && !planner.tc(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out _, out _, true))
+                        if (_bufSellPlan[sellSlot] > 1e-9 && !planner.PlanKeepsReserve(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out _, out _, true))
                         {
                             _bufSellPlan[sellSlot] = 0.0;
                         }
                         if (Trace)
                         {
-                            planner.td(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out double socBeforeSell, out double socAfterSell, out double nextReserve);
+                            planner.GetSocAroundSell(_bufExtraBuyPlan, _bufSellPlan, sellSlot, out double socBeforeSell, out double socAfterSell, out double nextReserve);
                             TraceDiagServer($"[SELL-APPLY] slot={sellSlot} max={sellTarget:F2} kWh={_bufSellPlan[sellSlot]:F2} socBeforeSell={socBeforeSell:F2} socAfterSell={socAfterSell:F2} nextReserve={nextReserve:F2}");
                         }
                         planner.TryImproveWithPostBuy(sellSlot, socBeforeSlot, _bufExtraBuyPlan, _bufSellPlan, _bufSellPriceKwhBySlot[sellSlot], out _);
@@ -1029,13 +1029,13 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // baseline failed energy.
                 if (!simulateLocal(_bufExtraBuyPlan, _bufSellPlan, socSim, reqSim, powerSim, out failedEnergyKWH, out firstFailHours, out simAux, out powerRequiredKWH, out failedIdx))
                 {
-                    if (Trace) planner.tb(_bufExtraBuyPlan, _bufSellPlan);
+                    if (Trace) planner.RunDiagnosticSimulation(_bufExtraBuyPlan, _bufSellPlan);
                     socSim = simSoC;
                     reqSim = simReq;
                     powerSim = simPower;
                     failedEnergyKWH = baselineFailedEnergyKWH;
                 }
-                planner.sz();
+                planner.RepairPlans();
                 AdjustSellPlansForDiagnosticsAndFeasibility(_bufExtraBuyPlan, _bufSellPlan, _bufSocSim, _bufReqSim, _bufPowerSim, slotCount,
                     simulateLocal,
                     curEnergyInStorageKWH, maxEnergyInStorageKWH, minEnergyInStorageKWH, priceLimitRAW, etaStorage, cycleCostEurPerKwh,

@@ -747,7 +747,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				return true;
 			}
 
-			internal bool ss(double[] extraBuyPlanClamp, double[] sellPlanClamp)
+			internal bool ClampSellPlanToMinSoc(double[] extraBuyPlanClamp, double[] sellPlanClamp)
 			{
 				return sg.ClampSellPlanToMinSocCore(extraBuyPlanClamp, sellPlanClamp,
 					slotCount, curEnergyInStorageKWH, maxEnergyInStorageKWH, minEnergyInStorageKWH,
@@ -758,7 +758,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					reserveStart, sg._bufMinReplacementPriceFrom, futureBestPriceRaw);
 			}
 
-			internal bool st(double[] extraBuyPlanAdj, double[] sellPlanAdj,
+			internal bool ReduceSellsUntilNoDeficit(double[] extraBuyPlanAdj, double[] sellPlanAdj,
 				double[] socTmpArr, double[] reqTmp, double[] powTmp,
 				out double failedAfter, out double storageDefAfter, out double peakDefAfter)
 			{
@@ -767,7 +767,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				SimulatePlansDelegate reduceSimulate = SimulateAllStrictForReduce;
 				return sg.ReduceSellsUntilNoDeficitCore(extraBuyPlanAdj, sellPlanAdj,
 					socTmpArr, reqTmp, powTmp, slotCount, reduceSimulate,
-					ss,
+					ClampSellPlanToMinSoc,
 					out failedAfter, out storageDefAfter, out peakDefAfter);
 			}
 

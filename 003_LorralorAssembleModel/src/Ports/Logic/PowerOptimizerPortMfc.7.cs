@@ -221,7 +221,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// model. Returns true if any plan entry changed. Slots without a price are skipped and
             /// do not advance soc.
             /// </summary>
-            internal bool sz()
+            internal bool RepairPlans()
             {
                 bool result = false;
                 double soc = curEnergyInStorageKWH;
@@ -409,7 +409,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// A rough diagnostic run without efficiency, price rules or reserves. Its soc is never
             /// read afterwards, and exceptions are reported instead of thrown.
             /// </summary>
-            internal void tb(double[] extraBuyPlanDiag, double[] sellPlanDiag)
+            internal void RunDiagnosticSimulation(double[] extraBuyPlanDiag, double[] sellPlanDiag)
             {
                 try
                 {
@@ -470,7 +470,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// first failure it returns false with the slot and the soc at that point. Slots before
             /// startSlotIn are simulated but never rejected.
             /// </summary>
-            internal bool tc(double[] extraBuyPlanIn, double[] sellPlanIn, int startSlotIn, out int badSlotOut, out double badSocOut, bool traceDemandDisplacement = true)
+            internal bool PlanKeepsReserve(double[] extraBuyPlanIn, double[] sellPlanIn, int startSlotIn, out int badSlotOut, out double badSocOut, bool traceDemandDisplacement = true)
             {
                 badSlotOut = -1;
                 badSocOut = 0.0;
@@ -601,7 +601,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// the after value equals the before value. Both stay NaN if sellSlotIn is outside the
             /// slot range.
             /// </summary>
-            internal void td(double[] extraBuyPlanIn, double[] sellPlanIn, int sellSlotIn, out double socBeforeSellOut, out double socAfterSellOut, out double nextReserveOut)
+            internal void GetSocAroundSell(double[] extraBuyPlanIn, double[] sellPlanIn, int sellSlotIn, out double socBeforeSellOut, out double socAfterSellOut, out double nextReserveOut)
             {
                 double plusDemandKwh = 0.0;
                 if (sg.PlusDemandPerHourKWH != null && sg.PlusDemandPerHourKWH.Value.HasValue)
@@ -722,7 +722,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// slots before the first slot with grid use, one at a time, until a strict simulation
             /// succeeds.
             /// </summary>
-            internal void te(double[] extraBuyPlanPC, double[] sellPlanPC)
+            internal void AddGridChargeUntilFeasible(double[] extraBuyPlanPC, double[] sellPlanPC)
             {
                 double failedSim;
                 // Nothing is done when the first simulation succeeds or fails with no recorded
@@ -832,7 +832,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             /// Moves grid purchases from pricier slots to earlier cheaper slots, using a simulation
             /// that puts demand first, allows failures and sells nothing.
             /// </summary>
-            internal void tf(double[] extraBuyPlanPC, double[] sellPlanPC)
+            internal void ShiftBuysToCheaperEarlierSlots(double[] extraBuyPlanPC, double[] sellPlanPC)
             {
                 FallbackBuyState state = default;
                 state.extraBuyPlanPC = extraBuyPlanPC;

@@ -900,7 +900,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                                 {
                                     shiftKwh = storageRoom;
                                 }
-                                // Only the gain that tg reports is subtracted, and it may be less
+                                // Only the gain that TryApplyFallbackBuy reports is subtracted, and it may be less
                                 // than the amount tried.
                                 if (!(shiftKwh <= EPS) && TryApplyFallbackBuy(earlierSlot, shiftKwh, out var gain, ref state) && gain > EPS)
                                 {

@@ -926,36 +926,36 @@ namespace Lorralor.Assemble.Model.Ports.Logic
       {
         this.ConstructNewVersion2andMoreFields();
 
-        if (((PortBaseMfc)this).ConnectorList.FindConnectorByConID((byte)Connectors.StartHour) == null)
+        if (this.ConnectorList.FindConnectorByConID((byte)Connectors.StartHour) == null)
         {
-          ((PortBaseMfc)this).ConnectorList.Add(this.startHour);
+                    this.ConnectorList.Add(this.startHour);
         }
 
-        if (((PortBaseMfc)this).ConnectorList.FindConnectorByConID((byte)Connectors.NumberOfHours) == null)
+        if (this.ConnectorList.FindConnectorByConID((byte)Connectors.NumberOfHours) == null)
         {
-          ((PortBaseMfc)this).ConnectorList.Add(this.numberOfHours);
+                    this.ConnectorList.Add(this.numberOfHours);
         }
 
-        if (((PortBaseMfc)this).ConnectorList.FindConnectorByConID((byte)Connectors.CurrentHour) == null)
+        if (this.ConnectorList.FindConnectorByConID((byte)Connectors.CurrentHour) == null)
         {
-          ((PortBaseMfc)this).ConnectorList.Add(this.currentHour);
+                    this.ConnectorList.Add(this.currentHour);
         }
 
-        if (((PortBaseMfc)this).ConnectorList.FindConnectorByConID((byte)Connectors.MinHour) == null)
+        if (this.ConnectorList.FindConnectorByConID((byte)Connectors.MinHour) == null)
         {
-          ((PortBaseMfc)this).ConnectorList.Add(this.minHour);
+                    this.ConnectorList.Add(this.minHour);
         }
 
-        if (((PortBaseMfc)this).ConnectorList.FindConnectorByConID((byte)Connectors.MaxHour) == null)
+        if (this.ConnectorList.FindConnectorByConID((byte)Connectors.MaxHour) == null)
         {
-          ((PortBaseMfc)this).ConnectorList.Add(this.maxHour);
+                    this.ConnectorList.Add(this.maxHour);
         }
 
         for (int i = 0; i < 48; i++)
         {
-          if (((PortBaseMfc)this).ConnectorList.FindConnectorByConID((byte)((byte)Connectors.HourlyPrices + i)) == null)
+          if (this.ConnectorList.FindConnectorByConID((byte)((byte)Connectors.HourlyPrices + i)) == null)
           {
-            ((PortBaseMfc)this).ConnectorList.Add(this.prices[i]);
+                        this.ConnectorList.Add(this.prices[i]);
           }
         }
       }
@@ -970,7 +970,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
           if (this.prices[i] != null)
           {
-            ((PortBaseMfc)this).ConnectorList.Remove(this.prices[i]);
+                        this.ConnectorList.Remove(this.prices[i]);
           }
         }
       }

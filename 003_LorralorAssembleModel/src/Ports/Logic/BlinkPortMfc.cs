@@ -555,7 +555,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             // Seconds since the step started, rounded to the connector's decimal places and capped
             // at the connector maximum. Example: 2,500 ms gives 2.5 with one decimal place.
-            ActiveSec.Value = Math.Min(Math.Round((double)(DateTime.UtcNow.Ticks - _currentStartTicks) / TimeSpan.TicksPerMillisecond / 1000.0, (int)ActiveSec.DecimalPlaces), 0x8000000000000);
+            ActiveSec.Value = Math.Min(Math.Round((double)(DateTime.UtcNow.Ticks - _currentStartTicks) / TimeSpan.TicksPerMillisecond / 1000.0, ActiveSec.DecimalPlaces), 0x8000000000000);
         }
 
         private void ActivateNextStep(string from)
@@ -611,11 +611,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             // The current step must have a transition at _currentTransId. A step with an empty
             // Transitions array throws here.
             _currentColor = _currentStep.Transitions[_currentTransId].Color;
-            OutR.Value = (double)_currentColor.R;
-            OutG.Value = (double)_currentColor.G;
-            OutB.Value = (double)_currentColor.B;
-            Out16.Value = (double)ConvertExt.Color2Ushort(_currentColor);
-            Current.Value = (double)ConvertExt.Color2UInt(_currentColor);
+            OutR.Value = _currentColor.R;
+            OutG.Value = _currentColor.G;
+            OutB.Value = _currentColor.B;
+            Out16.Value = ConvertExt.Color2Ushort(_currentColor);
+            Current.Value = ConvertExt.Color2UInt(_currentColor);
             SetCHARXColor();
         }
 
@@ -631,7 +631,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 colorcode += CX_GREEN;
             if (_currentColor.B > 0)
                 colorcode += CX_BLUE;
-            CHARXOut.Value = (double)(colorcode);
+            CHARXOut.Value = colorcode;
         }
 
         private void SetClockAllignedTimer(int deltaMs, string info, int offset = 0)

@@ -70,7 +70,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				new PortConnectorValues(
 				PortConnectorValueTypes.Number, 0, 0, int.MaxValue));
 			Count.CanChangeLimits = false;
-			Count.Value = (DoubleN)((double)0);
+			Count.Value = (DoubleN)0;
             Min = new PortConnector(this, (byte)Connectors.Min, false, true,
                 PortConnectorValueTypes.Number);
             Min.CanChangeLimits = false;
@@ -136,13 +136,13 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             Quality = new PortConnector(this, (byte)Connectors.Quality, false, true,
                 new PortConnectorValues(PortConnectorValueTypes.Number, 0, 0, 100));
             Quality.CanChangeLimits = false;
-            Quality.Value = (DoubleN)((double)0);
+            Quality.Value = (DoubleN)0;
         }
         private void CreateMitNullConnector()
         {
             MitNull = new PortConnector(this, (byte)Connectors.MitNull, false, false,
                 PortConnectorValueTypes.Boolean);
-            MitNull.Value = (DoubleN)((double)0);
+            MitNull.Value = (DoubleN)0;
         }
 
         public override void Dispose()
@@ -181,10 +181,10 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         private void ResetOutputs()
         {
             valueQueue.Reset();
-            Count.Value = (DoubleN)((double)0);
+            Count.Value = (DoubleN)0;
             if (Quality != null)
             {
-                Quality.Value = (DoubleN)((double)0);
+                Quality.Value = (DoubleN)0;
             }
             // Outputs return to a null value with reason Normal, while Count and Quality go to 0.
             Min.Value = (DoubleN)NullReasons.Normal;

@@ -53,7 +53,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             var ex = (byte)ExchangeRate.Value.Value;
             int hash = 17;
             hash = hash * 31 + _ptt.MinutesOfPeriod;
-            hash = hash * 31 + ((byte)ex).GetHashCode();
+            hash = hash * 31 + ex.GetHashCode();
 
             for (int i = 0; i < periods; i++)
             {
@@ -490,16 +490,16 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // The counts are 196 for 15 minutes, 98 for 30 minutes and 49 for 60 minutes,
                     // which are all within MaxPeriods. Example: (200 - 2) / 4 = 49 by integer
                     // division.
-                    connectorCount = (UInt16)(MaxPeriods - 4);
+                    connectorCount = MaxPeriods - 4;
                     return EntsoeTimeResolutions.PT15M;
                 case 2: // mode30Min:
                     deltaMinutes = 30;
-                    connectorCount = (UInt16)((MaxPeriods - 4) / 2);
+                    connectorCount = (MaxPeriods - 4) / 2;
                     return EntsoeTimeResolutions.PT30M;
                 case 0: // mode60Min:
                 default:
                     deltaMinutes = 60;
-                    connectorCount = (UInt16)((MaxPeriods - 2) / 4);
+                    connectorCount = (MaxPeriods - 2) / 4;
                     return EntsoeTimeResolutions.PT60M;
             }
         }

@@ -132,20 +132,20 @@ public class LocalTimePortMfc : LogicPortBaseMfc, ISerializeMfc
         MinutesOfPeriod.AlternateValueTypes = new PortConnectorValueTypes[] { PortConnectorValueTypes.Number };
         MinutesOfPeriod.CanChangeLimits = false;
         MinutesOfPeriod.Send2Flash = true;
-        MinutesOfPeriod.Value = (DoubleN)(double)60;
+        MinutesOfPeriod.Value = (DoubleN)60;
 
         FromPeriod = new Lorralor.Assemble.Model.Connect.PortConnector(this, (byte)Connectors.FromPeriod, false, false,
             new PortConnectorValues(PortConnectorValueTypes.Int64, 0, 0)); // Out of range => 0 = from 1st period until now
         FromPeriod.AlternateValueTypes = new PortConnectorValueTypes[] { PortConnectorValueTypes.Number };
         FromPeriod.CanChangeLimits = false;
         FromPeriod.Send2Flash = true;
-        FromPeriod.Value = (DoubleN)(double)0;
+        FromPeriod.Value = (DoubleN)0;
         MaxDays = new Lorralor.Assemble.Model.Connect.PortConnector(this, (byte)Connectors.MaxDays, false, false,
             new PortConnectorValues(PortConnectorValueTypes.Int64, 0, 0)); // 0 => from first period until now
         MaxDays.AlternateValueTypes = new PortConnectorValueTypes[] { PortConnectorValueTypes.Number };
         MaxDays.CanChangeLimits = false;
         MaxDays.Send2Flash = true;
-        MaxDays.Value = (DoubleN)(double)1;
+        MaxDays.Value = (DoubleN)1;
 
         Current = new PortConnector(this, (byte)Connectors.Current, false, true, PortConnectorValueTypes.String);
         CurrentPeriod = new PortConnector(this, (byte)Connectors.CurrentPeriod, false, true,
@@ -237,7 +237,7 @@ public class LocalTimePortMfc : LogicPortBaseMfc, ISerializeMfc
     {
         // Times outputs take connector numbers from 32 upward, so with 49 connectors they reach
         // 80. The cast to byte limits how many there can be.
-        return new PortConnector(this, (byte)(int)
+        return new PortConnector(this, (byte)
             (((int)Connectors.Times) + iConIndex), false, true, PortConnectorValueTypes.String)
         { Send2Flash = false };
     }

@@ -176,7 +176,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
             m_lastVentil = d;
 
-            Ventil.Value = Math.Round(d, (int)Ventil.DecimalPlaces);
+            Ventil.Value = Math.Round(d, Ventil.DecimalPlaces);
         }
         /// <summary>
         /// NaN, not a default, tells PID2 that no measured value is available.

@@ -139,7 +139,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         }
         public override void OnFreigabeChanged()
         { }
-        byte serializeVersion = (byte)2;
+        byte serializeVersion = 2;
         /// <summary>
         /// Older target versions drop the limit connectors; middle versions keep them but write
         /// format 1 without the external ID; V541 and later write format 2.

@@ -23,40 +23,40 @@ public partial class PowerOptimizerPortMfc : LogicPortBaseMfc, ISerializeMfc, ID
         this.ConfigChanged += PowerOptimizerPortMfc_ConfigChanged;
 
         // params
-        StorageChargeLimitKW    = new PortConnector(this, (Byte)4, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
-        StorageDischargeLimitKW = new PortConnector(this, (Byte)248, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
+        StorageChargeLimitKW    = new PortConnector(this, 4, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
+        StorageDischargeLimitKW = new PortConnector(this, 248, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
 
         // use 0 .. 1000 to PM200 UI
-        StorageUsageCostCENTKW  = new PortConnector(this, (Byte)247, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 1000)) { CanChangeLimits = true, Send2Flash = true, Value = 0.0 };
-        StorageEfficiency = new PortConnector(this, (Byte)246, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.OnePlace, 1.0, 100.0)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = false };
+        StorageUsageCostCENTKW  = new PortConnector(this, 247, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 1000)) { CanChangeLimits = true, Send2Flash = true, Value = 0.0 };
+        StorageEfficiency = new PortConnector(this, 246, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.OnePlace, 1.0, 100.0)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = false };
 
         // use 0 .. 100.000 to PM200 UI
-        FixedImportPriceCENTKW  = new PortConnector(this, (Byte)245, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 100000)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = false };
-        FixedExportPriceCENTKW  = new PortConnector(this, (Byte)244, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 100000)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = false };
+        FixedImportPriceCENTKW  = new PortConnector(this, 245, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 100000)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = false };
+        FixedExportPriceCENTKW  = new PortConnector(this, 244, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 100000)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = false };
 
         // tt schedule name external pm200 storage
-        TTForecasts = new PortConnector(this, (Byte)10, true, false, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = true };
+        TTForecasts = new PortConnector(this, 10, true, false, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = true };
         TTForecasts.IsImportantForLogic = true;
         
-        TTDemands   = new PortConnector(this, (Byte)11, true, false, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = true };
+        TTDemands   = new PortConnector(this, 11, true, false, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = true };
         TTDemands.IsImportantForLogic = true;
 
-        ENTSOEPricesLink = new PortConnector(this, (Byte)12, true, false, PortConnectorValueTypes.LinkOnly) { IsImportantForLogic = true };
+        ENTSOEPricesLink = new PortConnector(this, 12, true, false, PortConnectorValueTypes.LinkOnly) { IsImportantForLogic = true };
 
-        PriceLimitRAW           = new PortConnector(this, (Byte)14, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, -1000, 1000)) { CanChangeLimits = true, Send2Flash = true };
-        PlusDemandPerHourKWH    = new PortConnector(this, (Byte)29, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, -10000, 10000)) { CanChangeLimits = true, Send2Flash = true };
+        PriceLimitRAW           = new PortConnector(this, 14, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, -1000, 1000)) { CanChangeLimits = true, Send2Flash = true };
+        PlusDemandPerHourKWH    = new PortConnector(this, 29, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, -10000, 10000)) { CanChangeLimits = true, Send2Flash = true };
 
         // use 0..1000 PM200 range
-        NetUsageChargeCostCENTKW    = new PortConnector(this, (Byte)9, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 1000)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0 };
-        NetUsageDischargeCostCENTKW = new PortConnector(this, (Byte)21, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 1000)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0};
+        NetUsageChargeCostCENTKW    = new PortConnector(this, 9, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 1000)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0 };
+        NetUsageDischargeCostCENTKW = new PortConnector(this, 21, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 1000)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0};
 
-        MinEnergyInStorageKWH = new PortConnector(this, (Byte)8, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0, IsImportantForLogic = true };
-        MaxEnergyInStorageKWH = new PortConnector(this, (Byte)16, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
+        MinEnergyInStorageKWH = new PortConnector(this, 8, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0, IsImportantForLogic = true };
+        MaxEnergyInStorageKWH = new PortConnector(this, 16, false, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
 
         // VISIONARY_MODE: Grid limits as float PortConnectors for PM200 float UI compatibility
-        GridImportLimitKW = new PortConnector(this, (Byte)13, true, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
-        GridExportLimitKW = new PortConnector(this, (Byte)7, true, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0, IsImportantForLogic = true };
-        HighPowerGridImportLimitKW = new PortConnector(this, (Byte)249, true, false,
+        GridImportLimitKW = new PortConnector(this, 13, true, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
+        GridExportLimitKW = new PortConnector(this, 7, true, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0, IsImportantForLogic = true };
+        HighPowerGridImportLimitKW = new PortConnector(this, 249, true, false,
             new PortConnectorValues(
                 PortConnectorValueTypes.Float,
                 (Byte)PortConnectorPrecisions.NineChars,
@@ -71,7 +71,7 @@ public partial class PowerOptimizerPortMfc : LogicPortBaseMfc, ISerializeMfc, ID
 
         // The active high-power slot is limited to whole numbers from 1 to 4, one for each of the
         // four seasonal link inputs below.
-        HighPowerTTActive = new PortConnector(this, (Byte)250, true, false,
+        HighPowerTTActive = new PortConnector(this, 250, true, false,
             new PortConnectorValues(
                 PortConnectorValueTypes.Float,
                 (Byte)PortConnectorPrecisions.Integers, // ganze Zahl
@@ -84,50 +84,50 @@ public partial class PowerOptimizerPortMfc : LogicPortBaseMfc, ISerializeMfc, ID
             Send2Flash = true
         };
 
-        HighPowerSpringTTLinks = new PortConnector(this, (Byte)251, true, false, PortConnectorValueTypes.LinkOnly);
-        HighPowerSummerTTLinks = new PortConnector(this, (Byte)252, true, false, PortConnectorValueTypes.LinkOnly);
-        HighPowerAutumnTTLinks = new PortConnector(this, (Byte)253, true, false, PortConnectorValueTypes.LinkOnly);
-        HighPowerWinterTTLinks = new PortConnector(this, (Byte)254, true, false, PortConnectorValueTypes.LinkOnly);
+        HighPowerSpringTTLinks = new PortConnector(this, 251, true, false, PortConnectorValueTypes.LinkOnly);
+        HighPowerSummerTTLinks = new PortConnector(this, 252, true, false, PortConnectorValueTypes.LinkOnly);
+        HighPowerAutumnTTLinks = new PortConnector(this, 253, true, false, PortConnectorValueTypes.LinkOnly);
+        HighPowerWinterTTLinks = new PortConnector(this, 254, true, false, PortConnectorValueTypes.LinkOnly);
 
         // The storage level is the only energy connector that allows negative values, so a
         // measured reading below zero is still accepted.
-        CurEnergyInStorageKWH = new PortConnector(this, (Byte)15, true, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, -2.251799813685248e15, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
+        CurEnergyInStorageKWH = new PortConnector(this, 15, true, false, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, -2.251799813685248e15, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true, IsImportantForLogic = true };
 
         // outputs / statuses
-        Current = new PortConnector(this, (Byte)1, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
+        Current = new PortConnector(this, 1, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
 
-        StatusForecasts = new PortConnector(this, (Byte)18, false, true, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = false };
-        StatusDemands   = new PortConnector(this, (Byte)19, false, true, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = false };
-        StatusPrices    = new PortConnector(this, (Byte)20, false, true, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = false };
+        StatusForecasts = new PortConnector(this, 18, false, true, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = false };
+        StatusDemands   = new PortConnector(this, 19, false, true, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = false };
+        StatusPrices    = new PortConnector(this, 20, false, true, PortConnectorValueTypes.STRING100) { CanChangeLimits = false, Send2Flash = false };
 
         // VISIONARY_MODE: Output PortConnectors as float for dashboard compatibility
-        AllocCostEUR   = new PortConnector(this, (Byte)23, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        CostWithoutStorage   = new PortConnector(this, (Byte)241, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        CostAfterOpt   = new PortConnector(this, (Byte)242, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        CostBeforeOpt   = new PortConnector(this, (Byte)243, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        AllocEnergyKWH = new PortConnector(this, (Byte)24, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        TotalForecastKWH = new PortConnector(this, (Byte)27, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        TotalDemandKWH = new PortConnector(this, (Byte)28, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        AllocCostEUR   = new PortConnector(this, 23, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        CostWithoutStorage   = new PortConnector(this, 241, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        CostAfterOpt   = new PortConnector(this, 242, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        CostBeforeOpt   = new PortConnector(this, 243, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        AllocEnergyKWH = new PortConnector(this, 24, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        TotalForecastKWH = new PortConnector(this, 27, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        TotalDemandKWH = new PortConnector(this, 28, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
 
-        PowerRequiredKW = new PortConnector(this, (Byte)17, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false };
-        FailedEnergyKWH = new PortConnector(this, (Byte)25, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false };
+        PowerRequiredKW = new PortConnector(this, 17, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false };
+        FailedEnergyKWH = new PortConnector(this, 25, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false };
         // The first failing hour is limited to whole numbers from 0 to 100.
-        FirstFailHour = new PortConnector(this, (Byte)26, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Integers, 0, 100)) { CanChangeLimits = true, Send2Flash = false };
+        FirstFailHour = new PortConnector(this, 26, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Integers, 0, 100)) { CanChangeLimits = true, Send2Flash = false };
 
-        NewEnergyInStorageKWH = new PortConnector(this, (Byte)3, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
-        UseGrid2Storage        = new PortConnector(this, (Byte)235, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
-        UseStorage2Grid     = new PortConnector(this, (Byte)236, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
-        UsePVPlus2Storage     = new PortConnector(this, (Byte)237, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
-        UsePVPlus2Grid       = new PortConnector(this, (Byte)238, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
-        UseStorage2Demand = new PortConnector(this, (Byte)239, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
+        NewEnergyInStorageKWH = new PortConnector(this, 3, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = false , Value = 0.0 };
+        UseGrid2Storage        = new PortConnector(this, 235, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
+        UseStorage2Grid     = new PortConnector(this, 236, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
+        UsePVPlus2Storage     = new PortConnector(this, 237, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
+        UsePVPlus2Grid       = new PortConnector(this, 238, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
+        UseStorage2Demand = new PortConnector(this, 239, false, true, PortConnectorValueTypes.Bit) { CanChangeLimits = false, Send2Flash = false };
 
-        CurCostInStorageEUR  = new PortConnector(this, (Byte)30, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = true };
-        NewCostInStorageEUR = new PortConnector(this, (Byte)22, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false };
+        CurCostInStorageEUR  = new PortConnector(this, 30, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = true };
+        NewCostInStorageEUR = new PortConnector(this, 22, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = false };
 
-        NewAveragePriceRAW  = new PortConnector(this, (Byte)31, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.SixPlaces, 0, 1000000)) { CanChangeLimits = true, Send2Flash = false };
+        NewAveragePriceRAW  = new PortConnector(this, 31, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.SixPlaces, 0, 1000000)) { CanChangeLimits = true, Send2Flash = false };
 
-        DischargeRevenueEUR = new PortConnector(this, (Byte)6, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0 };
-        DischargeEnergyKWH  = new PortConnector(this, (Byte)5, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0 };
+        DischargeRevenueEUR = new PortConnector(this, 6, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.Cent, -1e8, 1e8)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0 };
+        DischargeEnergyKWH  = new PortConnector(this, 5, false, true, new PortConnectorValues(PortConnectorValueTypes.Float, (Byte)PortConnectorPrecisions.NineChars, 0, 2.251799813685248e15)) { CanChangeLimits = true, Send2Flash = true , Value = 0.0 };
 
         // The connector layout is fixed, and only the GridPowerKW group can change size, through
         // ConnectorCount.

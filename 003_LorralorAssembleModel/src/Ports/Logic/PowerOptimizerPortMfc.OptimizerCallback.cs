@@ -1290,7 +1290,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 if (FailedEnergyKWH != null) FailedEnergyKWH.Value = (DoubleN)Math.Round(failedEnergyKWH, 3);
                 if (failedEnergyKWH > EPS && failedIdx >= 0)
                 {
-                    if (FirstFailHour != null) FirstFailHour.Value = (DoubleN)(double)failedIdx;
+                    if (FirstFailHour != null) FirstFailHour.Value = (DoubleN)failedIdx;
                 }
                 else if (FirstFailHour != null)
                 {
@@ -1460,7 +1460,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         // The new average price is cost per kWh times _pricePerkWhFactor, and 0
                         // when the storage is empty.
                         NewAveragePriceRAW.Value = NewEnergyInStorageKWH.Value > (DoubleN)1e-09
-                            ? NewCostInStorageEUR.Value / NewEnergyInStorageKWH.Value * (DoubleN)(double)_pricePerkWhFactor
+                            ? NewCostInStorageEUR.Value / NewEnergyInStorageKWH.Value * (DoubleN)_pricePerkWhFactor
                             : (DoubleN)0d;
                     }
                 }

@@ -725,7 +725,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                         {
 
                             // den Preis zuweisen
-                            _slots[idx].Price = (double)pItem.Value.Value;
+                            _slots[idx].Price = pItem.Value.Value;
                         }
                     }
 

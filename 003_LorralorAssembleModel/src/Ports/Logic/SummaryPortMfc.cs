@@ -488,7 +488,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     // Summe im Zeitfenster auf eine Minute umrechnen:
                     // 10000000*60 Ticks pro Minute.
                     this.Current.Value =
-                        (this._impulsSum/(double) this._impulsses*600000000L).Round(this.Current.DecimalPlaces);
+                        (this._impulsSum/ _impulsses * 600000000L).Round(this.Current.DecimalPlaces);
                     if (Trace)
                     {
                         MsgMfc.SendTraceMessage(this, "Tick :" + this.Summary.Value.ToString() + " -  " + this.Current.Value.ToString() + ".");

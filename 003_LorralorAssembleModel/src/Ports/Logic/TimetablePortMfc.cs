@@ -70,14 +70,14 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			Method.Send2Flash = true;
 
 			// Slot length range is 1 to 20160 minutes (14 days), with a default of 15.
-			useDeltaMinutes = new Connect.PortConnector(this, (byte)Connectors.UseDeltaMinutes, false, false, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, (byte)0, 1D, 20160D));
+			useDeltaMinutes = new Connect.PortConnector(this, (byte)Connectors.UseDeltaMinutes, false, false, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, 0, 1D, 20160D));
 			useDeltaMinutes.AlternateValueTypes = new Connect.PortConnectorValueTypes[] { Connect.PortConnectorValueTypes.Number };
 			useDeltaMinutes.CanChangeLimits = false;
 			useDeltaMinutes.Send2Flash = true;
 			useDeltaMinutes.Value = 15;
 
 			// Start offset, counted in whole slots from the current one, in the range 0 to 20160.
-			UseStartFrom = new Connect.PortConnector(this, (byte)Connectors.UseStartFrom, false, false, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, (byte)0, 0, 20160D));
+			UseStartFrom = new Connect.PortConnector(this, (byte)Connectors.UseStartFrom, false, false, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, 0, 0, 20160D));
 			UseStartFrom.AlternateValueTypes = new Connect.PortConnectorValueTypes[] {Connect.PortConnectorValueTypes.Number};
 			UseStartFrom.CanChangeLimits = false;
 			UseStartFrom.Send2Flash = true;
@@ -87,12 +87,12 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 			Unit.CanChangeLimits = false;
 			Unit.Send2Flash = false;
 
-			hasDeltaMinutes = new Connect.PortConnector(this, (byte)Connectors.HasDeltaMinutes, false, true, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, (byte)0, 0D, 20160D));
+			hasDeltaMinutes = new Connect.PortConnector(this, (byte)Connectors.HasDeltaMinutes, false, true, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, 0, 0D, 20160D));
 			hasDeltaMinutes.AlternateValueTypes = new Connect.PortConnectorValueTypes[] { Connect.PortConnectorValueTypes.Number };
 			hasDeltaMinutes.CanChangeLimits = false;
 			hasDeltaMinutes.Send2Flash = false;
 
-			hasTotalMinutes = new Connect.PortConnector(this, (byte)Connectors.HasTotalMinutes, false, true, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, (byte)0, 0D, 20160D));
+			hasTotalMinutes = new Connect.PortConnector(this, (byte)Connectors.HasTotalMinutes, false, true, new Connect.PortConnectorValues(Connect.PortConnectorValueTypes.Number, 0, 0D, 20160D));
 			hasTotalMinutes.AlternateValueTypes = new Connect.PortConnectorValueTypes[] { Connect.PortConnectorValueTypes.Number };
 			hasTotalMinutes.CanChangeLimits = false;
 			hasTotalMinutes.Send2Flash = false;
@@ -644,7 +644,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					if (TimeValues[i].Value.HasValue)
 					{ }
 				}
-				 Current.Value = (Double) l;
+				 Current.Value = l;
 			}
 			finally
 			{

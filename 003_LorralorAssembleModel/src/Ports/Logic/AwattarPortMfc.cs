@@ -928,34 +928,34 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
         if (this.ConnectorList.FindConnectorByConID((byte)Connectors.StartHour) == null)
         {
-                    this.ConnectorList.Add(this.startHour);
+          this.ConnectorList.Add(this.startHour);
         }
 
         if (this.ConnectorList.FindConnectorByConID((byte)Connectors.NumberOfHours) == null)
         {
-                    this.ConnectorList.Add(this.numberOfHours);
+          this.ConnectorList.Add(this.numberOfHours);
         }
 
         if (this.ConnectorList.FindConnectorByConID((byte)Connectors.CurrentHour) == null)
         {
-                    this.ConnectorList.Add(this.currentHour);
+          this.ConnectorList.Add(this.currentHour);
         }
 
         if (this.ConnectorList.FindConnectorByConID((byte)Connectors.MinHour) == null)
         {
-                    this.ConnectorList.Add(this.minHour);
+          this.ConnectorList.Add(this.minHour);
         }
 
         if (this.ConnectorList.FindConnectorByConID((byte)Connectors.MaxHour) == null)
         {
-                    this.ConnectorList.Add(this.maxHour);
+          this.ConnectorList.Add(this.maxHour);
         }
 
         for (int i = 0; i < 48; i++)
         {
           if (this.ConnectorList.FindConnectorByConID((byte)((byte)Connectors.HourlyPrices + i)) == null)
           {
-                        this.ConnectorList.Add(this.prices[i]);
+            this.ConnectorList.Add(this.prices[i]);
           }
         }
       }
@@ -970,7 +970,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
         {
           if (this.prices[i] != null)
           {
-                        this.ConnectorList.Remove(this.prices[i]);
+            this.ConnectorList.Remove(this.prices[i]);
           }
         }
       }

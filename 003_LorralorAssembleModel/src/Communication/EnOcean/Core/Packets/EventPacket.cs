@@ -18,7 +18,7 @@ namespace Lorralor.Assemble.Model.Communication.EnOcean.Core.Packets
 			CO_DUTYCYCLE_LIMIT = 6,
 			CO_TRANSMIT_FAILED = 7,
 			Other = 255
-        }
+		}
 
 		public EventPacket.EventCodes EventCode;
 		protected internal byte[] EventData;

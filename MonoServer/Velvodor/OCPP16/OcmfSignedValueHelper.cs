@@ -26,7 +26,7 @@ namespace Velvodor.OCPP16
 
         /// <summary>
         /// Builds a JSON object with camelCase keys, and publicKey uses the OCA Base64 form.
-        /// BuildSignedSampledValue calls BuildSignedMeterValueJson instead, so this output never
+        /// BuildSignedSampledValue calls BuildSignedMeterValueText instead, so this output never
         /// reaches a SampledValue.
         /// </summary>
         private static string BuildSignedMeterValueJson1(
@@ -65,10 +65,10 @@ namespace Velvodor.OCPP16
         }
 
         /// <summary>
-        /// Despite the name, this returns plain text, not JSON. The payload is decoded as UTF-8,
-        /// and publicKeyAsn1 is not used here.
+        /// Returns plain text, not JSON. The payload is decoded as UTF-8, and publicKeyAsn1 is not
+        /// used here.
         /// </summary>
-        private static string BuildSignedMeterValueJson(
+        private static string BuildSignedMeterValueText(
         byte[] ocmfPayload,
         byte[] signature,
         byte[] publicKeyAsn1,
@@ -121,7 +121,7 @@ namespace Velvodor.OCPP16
             // The default signingMethod and encodingMethod always apply here, so the value is
             // either the payload text or
             // "OCMF|<payload>|{"SA":"ECDSA-secp256r1-SHA256","SD":"<lowercase hex>"}".
-            string value = BuildSignedMeterValueJson(ocmfPayload, signature, publicKeyAsn1, hasSignatureInPayload);
+            string value = BuildSignedMeterValueText(ocmfPayload, signature, publicKeyAsn1, hasSignatureInPayload);
 
             // Format is always Signed and location always Body. Context, measurand and unit come
             // from the caller, defaulting to a TransactionEnd energy register in Wh.

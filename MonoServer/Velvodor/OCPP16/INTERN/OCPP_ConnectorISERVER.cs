@@ -272,11 +272,7 @@ namespace Velvodor.OCPP16.INTERN
         {
             get { return this._activeTransactionId; }
         }
-        /// <summary>
-        /// Despite its name, this overload stores the transaction ID; overloads differ only by
-        /// argument type, so callers need an explicit cast to pick the right one.
-        /// </summary>
-        internal void SetActiveSeconds(ulong? activeTransactionId)
+        internal void SetActiveTransactionID(ulong? activeTransactionId)
         {
             this._activeTransactionId = activeTransactionId;
         }
@@ -345,10 +341,7 @@ namespace Velvodor.OCPP16.INTERN
         {
             get { return this._SOC; }
         }
-        /// <summary>
-        /// This overload stores the state of charge, not seconds.
-        /// </summary>
-        internal void SetActiveSeconds(double? value)
+        internal void SetSOC(double? value)
         {
             this._SOC = value;
         }
@@ -418,11 +411,9 @@ namespace Velvodor.OCPP16.INTERN
             // together with its stop reason.
             if (history.StopTimestamp != null)
             {
-                // The ulong cast selects the transaction ID overload.
-                this.SetActiveSeconds(history.StartTransId.Value);
+                this.SetActiveTransactionID(history.StartTransId.Value);
                 this.SetMeterStartWh(history.StartMeter);
                 this.SetMeterStopWh(history.StopMeter);
-                // The int cast selects the seconds overload.
                 this.SetActiveSeconds(history.Seconds);
                 this.SetActiveFlag(history.IsActive);
                 // A null stop reason gives an empty string here.
@@ -430,7 +421,7 @@ namespace Velvodor.OCPP16.INTERN
             }
             else if (history.StartTimestamp != null)
             {
-                this.SetActiveSeconds(history.StartTransId.Value);
+                this.SetActiveTransactionID(history.StartTransId.Value);
                 this.SetMeterStartWh(history.StartMeter);
                 this.SetActiveSeconds(history.Seconds);
                 this.SetActiveFlag(history.IsActive);
@@ -438,9 +429,8 @@ namespace Velvodor.OCPP16.INTERN
             }
             else
             {
-                // Without any session, transaction values are cleared; the casts keep null from
-                // being ambiguous between the overloads.
-                this.SetActiveSeconds((ulong?)null);
+                // Without any session, transaction values are cleared.
+                this.SetActiveTransactionID(null);
                 this.SetMeterStartWh(null);
                 this.SetMeterStopWh(null);
                 this.SetActiveSeconds(null);
@@ -450,7 +440,7 @@ namespace Velvodor.OCPP16.INTERN
             // Energy, state of charge and status are applied in every branch; the status comes
             // last so the change event sees the restored values.
             this.SetEnergyIn(history.EnergyIn);
-            this.SetActiveSeconds(history.SOC);
+            this.SetSOC(history.SOC);
             this.SetConnectorStatus(history.CPStatus);
         }
 

@@ -43,10 +43,10 @@ namespace Velvodor.OCPP16.INTERN
         }
 
         /// <summary>
-        /// Despite the name, this sends a remote start for the given connector and id tag; the
-        /// connector state is only updated later, when the start transaction response arrives.
+        /// Sends a remote start for the given connector and id tag; the connector state is only
+        /// updated later, when the start transaction response arrives.
         /// </summary>
-        private void RefreshConnector(ConnectorHistoryISERVER connectorHistory, string idTag)
+        private void SendRemoteStart(ConnectorHistoryISERVER connectorHistory, string idTag)
         {
             if (Trace)
                 Debug("StartCharging ConnectorId #" + connectorHistory.ConnectorId.ToString() + " IdTag: " + idTag);
@@ -64,7 +64,7 @@ namespace Velvodor.OCPP16.INTERN
 
             Connector_Id cId = Connector_Id.Parse(connectorId);
             ConnectorHistoryISERVER history = GetConnectorHistory(cId);
-            RefreshConnector(history, remoteStartIdTag);
+            SendRemoteStart(history, remoteStartIdTag);
         }
 
         public override void StopCharging(int connectorId)

@@ -26,10 +26,10 @@ namespace Lorralor.Assemble.Model.Communication
         protected SchemaMfc _schema;
         protected String _QueueName;
         /// <summary>
-        /// Despite its name, true means the scheduling loop should run; Start sets it, Stop and
-        /// Dispose clear it, and IsRunning returns it.
+        /// True while the scheduling loop should run; Start sets it, Stop and Dispose clear it,
+        /// and IsRunning returns it.
         /// </summary>
-        private Boolean _interruptTaskScheduling = false;
+        private Boolean _taskSchedulingRunning = false;
         /// <summary>
         /// When true, ExecuteTasks returns without running anything; set by WakeUpThread and
         /// cleared by RestTimerToThread.
@@ -60,7 +60,7 @@ namespace Lorralor.Assemble.Model.Communication
         /// <summary>
         /// Gibt an, ob der Scheduling-Loop aktiv ist.
         /// </summary>
-        public Boolean IsRunning { get { return _interruptTaskScheduling; } }
+        public Boolean IsRunning { get { return _taskSchedulingRunning; } }
 
         public void SetName(String name)
         {
@@ -112,7 +112,7 @@ namespace Lorralor.Assemble.Model.Communication
 
             // The floor of 6 ms keeps WaitAny from spinning with a zero or negative timeout.
             Int32 minwait = Math.Max(_minWaitMS, 6);
-            while (_interruptTaskScheduling)
+            while (_taskSchedulingRunning)
             {
                 if (Trace) { MsgMfc.SendTraceMessage(_schema, _QueueName + " Checkt auf Scheduler " + _waitMS.ToString()); }
                 try
@@ -150,7 +150,7 @@ namespace Lorralor.Assemble.Model.Communication
                     MsgMfc.SendExceptionMessage(_schema, "ScheduleTaskThread=>ThreadInterruption" + _QueueName, exc);
                     // An interrupt ends the thread only when Stop has cleared the run flag;
                     // otherwise the loop continues.
-                    if (!_interruptTaskScheduling)
+                    if (!_taskSchedulingRunning)
                     {
                         return;
                     }
@@ -169,13 +169,13 @@ namespace Lorralor.Assemble.Model.Communication
         {
             // Checked before and again inside the lock so concurrent Start calls create only one
             // thread.
-            if (_interruptTaskScheduling) { return; }
+            if (_taskSchedulingRunning) { return; }
             using (_managementLock.TakeLock(_schema))
             {
                 try
                 {
-                    if (_interruptTaskScheduling) { return; }
-                    _interruptTaskScheduling = true;
+                    if (_taskSchedulingRunning) { return; }
+                    _taskSchedulingRunning = true;
                     if (Trace) { MsgMfc.SendMessage(_schema, SystemMessageId.Started, _QueueName); }
                     UpdateCountForCheckMS();
                     // A Thread object can be started only once, so a thread that has already ended
@@ -201,13 +201,13 @@ namespace Lorralor.Assemble.Model.Communication
         /// </summary>
         public void Stop()
         {
-            if (!_interruptTaskScheduling) { return; }
+            if (!_taskSchedulingRunning) { return; }
             using (_managementLock.TakeLock(_schema))
             {
                 try
                 {
-                    if (!_interruptTaskScheduling) { return; }
-                    _interruptTaskScheduling = false;
+                    if (!_taskSchedulingRunning) { return; }
+                    _taskSchedulingRunning = false;
                     if (Trace) { MsgMfc.SendMessage(_schema, SystemMessageId.Stopped, _QueueName); }
                     // Empties the queue before waking the thread, so the woken loop finds no work
                     // and exits on the cleared flag.
@@ -269,7 +269,7 @@ namespace Lorralor.Assemble.Model.Communication
         /// </summary>
         public void CheckIfThreadIsAlive()
         {
-            if (!_interruptTaskScheduling) { return; }
+            if (!_taskSchedulingRunning) { return; }
             using (_managementLock.TakeLock(_schema))
             {
                 try
@@ -662,7 +662,7 @@ namespace Lorralor.Assemble.Model.Communication
                 builder.Append(_QueueName);
                 if (_interruptTaskSchedulingIntern) { builder.Append("\nNotWorkingIntern"); }
                 if (!locktry) { builder.Append("\nNoLock"); }
-                if (!_interruptTaskScheduling) { builder.Append("\nNotWorking"); }
+                if (!_taskSchedulingRunning) { builder.Append("\nNotWorking"); }
 
                 builder.Append(" CommandQueue(");
                 builder.Append(_iCount);
@@ -747,7 +747,7 @@ namespace Lorralor.Assemble.Model.Communication
                         {
                             return;
                         }
-                        if (!_interruptTaskScheduling)
+                        if (!_taskSchedulingRunning)
                         {
                             if (Trace) { MsgMfc.SendTraceMessage(_schema, _QueueName + " ExecuteOut"); }
                             return;
@@ -977,7 +977,7 @@ namespace Lorralor.Assemble.Model.Communication
         {
             try
             {
-                _interruptTaskScheduling = false;
+                _taskSchedulingRunning = false;
                 _waitHandle.Dispose();
                 if (_commandItems != null)
                 {

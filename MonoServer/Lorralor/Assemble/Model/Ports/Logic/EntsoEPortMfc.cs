@@ -535,12 +535,11 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 // Verwendet die Zeit des letzten Schema-Tick (oder sonst die Systemzeit)
                 FunctionBlock.Schema.GetBeginOfDayAndCurrentTime(out DateTime dayBegin, out DateTime currentTime);
 
-                // Despite the name, this holds the period length in seconds: 60 minutes gives
-                // 3600.
-                int iMinutes = _ptt.MinutesOfPeriod * 60;
+                // The period length in seconds: 60 minutes gives 3600.
+                int periodSeconds = _ptt.MinutesOfPeriod * 60;
                 int iPeriod = GetPeriodFromTime(dayBegin, currentTime);
 
-                SetClockAllignedTimer(iMinutes, iPeriod, out int wait);
+                SetClockAllignedTimer(periodSeconds, iPeriod, out int wait);
                 bReturn = true;
 
                 // Period 0 is the first period of the UTC day.

@@ -357,7 +357,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					timetable = null;
 					return;
 				}
-				var lMinutesToAdd = 0;
+				var secondsToAdd = 0;
 				try
 				{
 					var prefix = TimetablePrefix.Value.ToString();
@@ -452,18 +452,18 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
 				const Int32 iSecondsPerMinute = 60;
 
-				// Despite its name, this holds the slot length in seconds: useDeltaMinutes × 60.
-				var deltatotalminutes = iSecondsPerMinute * (int)useDeltaMinutes.Value.Value;
+				// The slot length in seconds: useDeltaMinutes × 60.
+				var slotSeconds = iSecondsPerMinute * (int)useDeltaMinutes.Value.Value;
 				utc = DateTime.UtcNow;
 				var ltod = utc.TimeOfDay;
 				var secondsfrommidnight = (Int32)ltod.TotalSeconds;
 				// Seconds already elapsed in the current slot. With 15-minute slots (900 s) at
 				// 10:07:30 UTC, 36450 % 900 = 450, so the timer fires 450 s later, at 10:15:00, on
 				// the grid.
-				var nextinterval = secondsfrommidnight % deltatotalminutes;
-				lMinutesToAdd = deltatotalminutes - nextinterval;
+				var nextinterval = secondsfrommidnight % slotSeconds;
+				secondsToAdd = slotSeconds - nextinterval;
 				// Timer.Change takes milliseconds.
-				var dueTime = lMinutesToAdd * 1000;
+				var dueTime = secondsToAdd * 1000;
 				timer.Change(dueTime, System.Threading.Timeout.Infinite);
 				// Setting this flag means the finally block keeps the grid-aligned due time
 				// instead of the 60 s fallback.
@@ -475,7 +475,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 				// Computes the time of the first published slot: the start of the current slot
 				// plus UseStartFrom whole slots. For example, at 10:07:30 with 15-minute slots the
 				// current slot starts at 10:00. With UseStartFrom = 1, the first slot is 10:15.
-				var baseTimeUTC = lastMidnightUTC.AddSeconds(secondsfrommidnight - nextinterval + deltatotalminutes * (int)UseStartFrom.Value.Value);
+				var baseTimeUTC = lastMidnightUTC.AddSeconds(secondsfrommidnight - nextinterval + slotSeconds * (int)UseStartFrom.Value.Value);
 				var myTime = baseTimeUTC;
 				Int32 i2 = 0;
 
@@ -500,7 +500,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 												(dueTime/1000) + "secs)"
 											});
 							}
-							myTime = myTime.AddSeconds(deltatotalminutes);
+							myTime = myTime.AddSeconds(slotSeconds);
 						}
 
 						++i2;
@@ -512,7 +512,7 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 					var i = timetable.Schedules.Count - 1;
 					// The last entry has no successor, so it is treated as covering exactly one
 					// slot after its own timestamp.
-					if (timetable.Schedules[i].Timestamp <= myTime && timetable.Schedules[i].Timestamp.AddSeconds(deltatotalminutes) > myTime)
+					if (timetable.Schedules[i].Timestamp <= myTime && timetable.Schedules[i].Timestamp.AddSeconds(slotSeconds) > myTime)
 					{
 						// last Interval
 						{

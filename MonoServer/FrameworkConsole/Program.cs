@@ -120,7 +120,7 @@ namespace MonoServer.FrameworkConsole
                         try
                         {
                             var frameworkService = new FrameworkService();
-                            System.Threading.Thread wst = new System.Threading.Thread(frameworkService.StartAsync);
+                            System.Threading.Thread wst = new System.Threading.Thread(frameworkService.Start);
                             wst.Start();
                             Console.WriteLine("OnStart after Start");
                             wst.Join();

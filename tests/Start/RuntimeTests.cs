@@ -21,7 +21,7 @@ using Xunit;
 namespace Tests.Start
 {
 	/// <summary>
-	/// The runtime started in this process as the program starts it (FrameworkService.StartAsync),
+	/// The runtime started in this process as the program starts it (FrameworkService.Start),
 	/// its settings pointing at a temp data folder and a free loopback port; stopped afterwards
 	/// (Framework.Stop), so its worker leaves the schemas of later tests alone.
 	/// </summary>
@@ -46,7 +46,7 @@ namespace Tests.Start
 			SchemaMgr.NewSchema = null;
 			SchemaMgr.IsLoadingNewSchema = false;
 
-			new FrameworkService().StartAsync();
+			new FrameworkService().Start();
 			TestSchema.WaitFor(CanConnect, 20000);
 		}
 

@@ -17,10 +17,10 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 	{
 #pragma warning disable CA1416		
 		/// <summary>
-		/// Runs synchronously despite its name. Ends the process with exit code 3 when the
-		/// framework does not start.
+		/// Runs synchronously. Ends the process with exit code 3 when the framework does not
+		/// start.
 		/// </summary>
-		public void StartAsync()
+		public void Start()
 		{
 			try
 			{
@@ -129,7 +129,7 @@ namespace Lorralor.Assemble.MonoServer.FrameworkService
 				Log.Error("MonoStorageService start failed: " + ex);
 				Environment.Exit(3);
 			}
-		}/* StartAsync()*/
+		}/* Start()*/
 		/// <summary>
 		/// The incoming value is ignored. The result is always Framework.Start's return value.
 		/// </summary>

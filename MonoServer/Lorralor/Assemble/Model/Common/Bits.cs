@@ -232,18 +232,18 @@ namespace Lorralor.Assemble.Model.Common
         }
 
         /// <summary>
-        /// Despite the parameter name lsb, this index receives the most significant byte. The value
-        /// is written to lsb through lsb+3, highest byte first, so it mirrors GetUintMsbFirst.
+        /// The index receives the most significant byte. The value is written to msb through
+        /// msb+3, highest byte first, so it mirrors GetUintMsbFirst.
         /// </summary>
-        public static void SetUintMsbFirst(byte[] userData, int lsb, uint figval)
+        public static void SetUintMsbFirst(byte[] userData, int msb, uint figval)
         {
-            userData[lsb + 3] = (byte) figval;
+            userData[msb + 3] = (byte) figval;
             figval = figval >> 8;
-            userData[lsb + 2] = (byte) figval;
+            userData[msb + 2] = (byte) figval;
             figval = figval >> 8; // damit wird von LSB => MSB konvertiert
-            userData[lsb + 1] = (byte) figval;
+            userData[msb + 1] = (byte) figval;
             figval = figval >> 8;
-            userData[lsb + 0] = (byte) figval;
+            userData[msb + 0] = (byte) figval;
         }
     }
 }

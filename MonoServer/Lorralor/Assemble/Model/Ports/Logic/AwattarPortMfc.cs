@@ -332,10 +332,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
           TimeSpan serverTimeZoneOffset = this.FunctionBlock.Schema.SchemaTimeZone.GetUtcOffset(currentTimeUtc);
           DateTime currentTimeServerTime = currentTimeUtc + serverTimeZoneOffset;
           // Local midnight of the server's time zone, expressed as a UTC moment. Example: UTC+1 at
-          // 10:00 UTC is 11:00 local, so local midnight is 23:00 UTC of the previous day. Despite
-          // the variable's name, this is the start of the day.
-          DateTime currentTimeServerTimeEndOfDay = currentTimeServerTime.Date - serverTimeZoneOffset;
-          this.FillTimeZoneSpecificVariables(currentTimeServerTimeEndOfDay);
+          // 10:00 UTC is 11:00 local, so local midnight is 23:00 UTC of the previous day.
+          DateTime currentTimeServerTimeStartOfDay = currentTimeServerTime.Date - serverTimeZoneOffset;
+          this.FillTimeZoneSpecificVariables(currentTimeServerTimeStartOfDay);
           if (this.service != null)
           {
             // Laufkennzeichen zurücksetzen und Tracermeldungen übergeben, Service neu starten.

@@ -306,7 +306,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                 // Connector IDs start at 32 and index the config items from 0. For example, ConID
                 // 35 selects Items[3]. An ID below 32 or past the end throws, and the outer catch
                 // returns it as a result.
-                portNode = ((Lorralor.Assemble.Model.Ports.Extensions.BacnetPortMfc)port).Config.Items[connector.ConID - 32];
+                portNode = ((Lorralor.Assemble.Model.Ports.Extensions.BacnetPortMfc)port).Config.Items[connector.ConID - Ports.Extensions.BacnetPortMfc.FirstConID];
 
                 // Inputs, and outputs without a value, are skipped and reported as OK with nothing
                 // sent.
@@ -397,7 +397,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                 Ports.Extensions.BacnetPortMfc bacnetPort = (Ports.Extensions.BacnetPortMfc)port;
 
                 // Same mapping as for writes: ConID 32 is the first config item.
-                int conIDOffset = connector.ConID - 32;
+                int conIDOffset = connector.ConID - Ports.Extensions.BacnetPortMfc.FirstConID;
                 portNode = bacnetPort.Config.Items[conIDOffset];
 
                 try

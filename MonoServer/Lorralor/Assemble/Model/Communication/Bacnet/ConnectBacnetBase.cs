@@ -464,7 +464,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
             if (IsBinary(objectType))
                 value = value > 0 ? 100 : 0;
             int index = Array.FindIndex(port.Config.Items, item => item.ObjectID == objectId && (uint)item.ObjectType == objectType);
-            port.FindConnector((byte)(32 + index)).SetValueFromPin(value, true);
+            port.FindConnector((byte)(BacnetPortMfc.FirstConID + index)).SetValueFromPin(value, true);
             return true;
         }
 

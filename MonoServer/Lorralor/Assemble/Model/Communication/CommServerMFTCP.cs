@@ -30,7 +30,7 @@ namespace Lorralor.Assemble.Model.Communication
         // Added, removed and read by the accept thread and each client thread.
         private ArrayList  _clientSockets = ArrayList.Synchronized(new ArrayList ());
 
-		public int ServerPort = 50000;
+		public int ServerPort = ConstMfc.ServerPort;
 
 		public MySocketThread        SchemaLoadClient;      
 		private bool _blockVisualizationData;

@@ -28,7 +28,7 @@ public static class Framework
     public static bool ManualRTS = false;
     public static bool Trace = false;
     public static bool SendStatisticAtRestart = true;
-    public static int ServerPort = 50000;
+    public static int ServerPort = ConstMfc.ServerPort;
     private static TraceLockObject _loadLock = new("Framework._loadLock");
     private static bool _isStarting = true;
     private static int _tempNotRunningCount = 0;

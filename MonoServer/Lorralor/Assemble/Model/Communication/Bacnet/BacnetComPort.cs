@@ -115,7 +115,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                             int iSendTimeout = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.InterfaceSettingIndex.SendTimeout, int.MinValue);
                             int iReceiveTimeout = FConnectInfo.GetIntSetting(Lorralor.Assemble.Model.Communication.InterfaceSettingIndex.ReceiveTimeout, int.MinValue);
                             // 47808 (0xBAC0) is the standard BACnet/IP UDP port.
-                            FConnect = new ConnectBacnetIP(FConnectInfo, (ushort)iID, (uint)iCustom1, 47808, iSendTimeout, iReceiveTimeout);
+                            FConnect = new ConnectBacnetIP(FConnectInfo, (ushort)iID, (uint)iCustom1, BacnetServer.DEFAULT_PORT, iSendTimeout, iReceiveTimeout);
                             break;
                         default:
                             return new Lorralor.Assemble.Model.Common.ResultInfo(Lorralor.Assemble.Model.Common.SystemMessageId.ComPortMissing, new string[] { "Bacnet ComPort missing in Connect(string sComPort)" }, true);
@@ -321,7 +321,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                         {
                             try
                             {
-                                int iCustom1 = 47808;
+                                int iCustom1 = BacnetServer.DEFAULT_PORT;
 
                                 // On first use the module's Custom1 text, or 47808 if it is empty,
                                 // is cached into Settings. Later calls read only the cached entry.
@@ -330,7 +330,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                                     if (!string.IsNullOrEmpty(port.Modul.Custom1))
                                         port.Modul.Settings.Add(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1, port.Modul.Custom1);
                                     else
-                                        port.Modul.Settings.Add(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1, (ushort)47808);
+                                        port.Modul.Settings.Add(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1, BacnetServer.DEFAULT_PORT);
                                 }
                                 // The value must convert to 0..65535. A non-numeric or
                                 // out-of-range value throws on every attempt, and the silent catch
@@ -402,7 +402,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
 
                 try
                 {
-                    int iCustom1 = 47808;
+                    int iCustom1 = BacnetServer.DEFAULT_PORT;
 
                     // Same lazy caching of the Custom1 port setting as in SetPortValue.
                     if (!port.Modul.Settings.ContainsKey(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1))
@@ -410,7 +410,7 @@ namespace Lorralor.Assemble.Model.Communication.Bacnet
                         if (!string.IsNullOrEmpty(port.Modul.Custom1))
                             port.Modul.Settings.Add(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1, port.Modul.Custom1);
                         else
-                            port.Modul.Settings.Add(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1, (ushort)47808);
+                            port.Modul.Settings.Add(Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1, BacnetServer.DEFAULT_PORT);
                     }
                     iCustom1 = Convert.ToUInt16(port.Modul.Settings[Lorralor.Assemble.Model.Modules.CustomSettingsType.Custom1]);
 

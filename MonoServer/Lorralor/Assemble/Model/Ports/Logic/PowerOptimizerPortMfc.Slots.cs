@@ -77,11 +77,10 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                     return false;
                 }
 
-                // The name says seconds but the value is whole minutes, rounded up, so any time
-                // left in the slot stays positive.
+                // Whole minutes, rounded up, so any time left in the slot stays positive.
                 double remainingMin = (planSlot0EndUtc - nowUtc).TotalMinutes;
-                int remainingSec = (int)Math.Ceiling(remainingMin);
-                if (remainingSec <= 0)
+                int remainingWholeMin = (int)Math.Ceiling(remainingMin);
+                if (remainingWholeMin <= 0)
                 {
                     return false;
                 }

@@ -75,30 +75,7 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocolExtended
         {
             // The reply handler is attached before sending, so a reply that arrives quickly
             // is still received.
-            MBusMessage response = null;
-            var resetEvent = new ManualResetEventSlim();
-            EventHandler<MBusMessageReceivedEventArgs> handler = (sender, args) =>
-            {
-                if (args.Message != null && !resetEvent.IsSet)
-                {
-                    response = args.Message;
-                    resetEvent.Set();
-                }
-            };
-            OnMBusMessageReceived += handler;
-            try
-            {
-                SendMBusMessageAsync(mBusMessage);
-                if (!resetEvent.Wait(timeout))
-                {
-                    throw new TimeoutException();
-                }
-            }
-            finally
-            {
-                OnMBusMessageReceived -= handler;
-            }
-            return response;
+            return WaitForMBusMessage(timeout, () => SendMBusMessageAsync(mBusMessage));
         }
 
         public MBusMessage SendMBusMessage(MBusMessage mBusMessage, int timeout, out long elapsedMilliseconds)
@@ -125,10 +102,11 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocolExtended
 
         /// <summary>
         /// Attaches the caller's handler before the check, so the result is stored before the wait
-        /// is released. Throws TimeoutException when nothing matching arrives in time.
+        /// is released, and both before afterSubscribe runs. Throws TimeoutException when nothing
+        /// matching arrives in time.
         /// </summary>
         private void SubscribeAndWaitForEvent<TEvent, TExpectedType>(ref EventHandler<TEvent> eventHandler,
-            EventHandler<TEvent> handler, int timeout) where TEvent : EventArgs
+            EventHandler<TEvent> handler, int timeout, Action afterSubscribe = null) where TEvent : EventArgs
         {
             var resetEvent = new ManualResetEventSlim();
             EventHandler<TEvent> check = (o, args) =>
@@ -143,10 +121,18 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocolExtended
 
             eventHandler += handler;
             eventHandler += check;
-            var eventReceived = resetEvent.Wait(timeout);
-            // Both handlers are removed even after a timeout, so later messages cannot reach them.
-            eventHandler -= check;
-            eventHandler -= handler;
+            bool eventReceived;
+            try
+            {
+                afterSubscribe?.Invoke();
+                eventReceived = resetEvent.Wait(timeout);
+            }
+            finally
+            {
+                // Both handlers are removed even after a timeout, so later messages cannot reach them.
+                eventHandler -= check;
+                eventHandler -= handler;
+            }
             if (!eventReceived)
             {
                 throw new TimeoutException();
@@ -159,6 +145,11 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocolExtended
         /// </summary>
         public MBusMessage WaitForMBusMessage(int timeout) 
         {
+            return WaitForMBusMessage(timeout, null);
+        }
+
+        private MBusMessage WaitForMBusMessage(int timeout, Action afterSubscribe)
+        {
             MBusMessage Response = null;
 
             EventHandler<MBusMessageReceivedEventArgs> handler = (sender, args) =>
@@ -169,7 +160,8 @@ namespace Oblerio.MBusConnector.MBusTunnelProtocolExtended
             SubscribeAndWaitForEvent<MBusMessageReceivedEventArgs, MBusMessage>(
                 ref OnMBusMessageReceived,
                 handler,
-                timeout);
+                timeout,
+                afterSubscribe);
 
             return Response;
         }

@@ -696,8 +696,8 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 double cut = Math.Min(over, sellApplied);
                 sellApplied = Clean(sellApplied - cut);
 
-                // Kappung des physikalischen Verkaufs entspricht Entladung (sonst Energiebilanz bricht)
-                socS = Clean(socS + cut);
+                // The caller takes the sale from the SOC only afterwards, so the cut leaves the SOC
+                // as it is.
                 over -= cut;
             }
         }
@@ -739,7 +739,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
             if (sell <= EPS) return 0.0;
 
             // Wichtig: Versuch, Einspeisung durch PV→Speicher zu kappen (statt über Entladung zu gehen)
-            double sellBeforeExportCap = sell;
             EnforceGridExportCapForSlot(
                 gridExportCapKwhPerSlot,
                 pvSurplus,
@@ -748,9 +747,6 @@ namespace Lorralor.Assemble.Model.Ports.Logic
                 ref socS,
                 maxSoc,
                 ref chargeCapLeft);
-
-            // The sale is taken from the SOC only below, so the cut is not counted back into it here.
-            socS = Clean(socS - (sellBeforeExportCap - sell));
 
             if (sell <= EPS) return 0.0;
 

@@ -19,7 +19,7 @@ namespace Velvodor.OCPP16
 
             // A single Read may return fewer bytes than requested, so reading repeats until the
             // buffer is full or the stream ends. Any shortfall at end of stream stays zero.
-            for (int read = 0, n; read < length && (n = stream.Read(buffer, read, length - read)) > 0; read += n) { }
+            stream.ReadAtLeast(buffer, length, throwOnEndOfStream: false);
 
             return buffer;
         }
@@ -32,7 +32,7 @@ namespace Velvodor.OCPP16
             int length = low + 256 * high;
             byte[] buffer = new byte[length];
 
-            for (int read = 0, n; read < length && (n = stream.Read(buffer, read, length - read)) > 0; read += n) { }
+            stream.ReadAtLeast(buffer, length, throwOnEndOfStream: false);
 
             return buffer;
         }

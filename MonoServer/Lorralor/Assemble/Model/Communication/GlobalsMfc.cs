@@ -113,12 +113,10 @@ namespace Lorralor.Assemble.Model.Communication
           osVersion = osVersionInfoMethod.Invoke(null, null) as string;
         }
       }
-      // The leading digits form the major version. For example "5.1" stops here with false and "6.1"
+      // The part before the first dot is the major version. For example "5.1" stops here with false and "6.1"
       // or "10.0" goes on to the live test. The fallback texts begin with 'O', which sorts above '6', so
       // they also go on to the live test.
-      int majorEnd = 0;
-      while (majorEnd < osVersion.Length && char.IsDigit(osVersion[majorEnd])) majorEnd++;
-      if (majorEnd > 0 ? int.Parse(osVersion.Substring(0, majorEnd)) < 6 : osVersion[0] < '6') // only check for major OS version indication
+      if (int.TryParse(osVersion.Split('.')[0], out int major) ? major < 6 : osVersion[0] < '6') // only check for major OS version indication
       {
         LogMfc.Debug("ControllerHasTLSSupport: false - OSVersionInfo: " + osVersion);
         boolControllerHasTLSSupport = false;

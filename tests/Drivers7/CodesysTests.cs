@@ -14,6 +14,23 @@ namespace Tests.Drivers7
     [Collection("Schema")]
     public class CodesysTests
     {
+        /// <summary>
+        /// A schema with a Codesys interface to 127.0.0.2 and a port on telegram cobId whose three
+        /// items the caller fills.
+        /// </summary>
+        private static CodesysPortMfc NewPort(ushort cobId, out SchemaMfc schema, out CodesysPortConfig config)
+        {
+            schema = TestSchema.New();
+            CommunicationInterface codesys = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Codesys };
+            codesys.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.2");
+            schema.Interfaces.Add(codesys);
+            AnyModulMfc telegram = new AnyModulMfc(codesys, cobId, 0);
+            schema.AddModul(telegram);
+            config = new CodesysPortConfig();
+            config.Create(3);
+            return new CodesysPortMfc(schema.FunctionBlock, 1) { Name = "Plc", Modul = telegram };
+        }
+
         [Fact]
         public void PortExchangesNetworkVariablesWithTheController()
         {
@@ -21,15 +38,7 @@ namespace Tests.Drivers7
             byte[] data = BitConverter.GetBytes(0f).Concat(BitConverter.GetBytes((short)215)).Concat(new byte[] { 1 }).ToArray();
             using (CodesysPeer plc = new CodesysPeer(5, 3, data))
             {
-                SchemaMfc schema = TestSchema.New();
-                CommunicationInterface codesys = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Codesys };
-                codesys.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.2");
-                schema.Interfaces.Add(codesys);
-                AnyModulMfc telegram = new AnyModulMfc(codesys, 5, 0);
-                schema.AddModul(telegram);
-                CodesysPortMfc port = new CodesysPortMfc(schema.FunctionBlock, 1) { Name = "Plc", Modul = telegram };
-                CodesysPortConfig config = new CodesysPortConfig();
-                config.Create(3);
+                CodesysPortMfc port = NewPort(5, out SchemaMfc schema, out CodesysPortConfig config);
                 config.Items[0].Name = "Setpoint";
                 config.Items[0].DataType = CodesysDataTypes.Real;
                 config.Items[0].Divisor = 10;
@@ -72,15 +81,7 @@ namespace Tests.Drivers7
         {
             using (CodesysPeer plc = new CodesysPeer(7, 0, new byte[0]))
             {
-                SchemaMfc schema = TestSchema.New();
-                CommunicationInterface codesys = new CommunicationInterface(schema, 1) { Type = CommunicationInterfaceTypes.Codesys };
-                codesys.AddOrUpdateSetting(InterfaceSettingIndex.IP, "127.0.0.2");
-                schema.Interfaces.Add(codesys);
-                AnyModulMfc telegram = new AnyModulMfc(codesys, 6, 0);
-                schema.AddModul(telegram);
-                CodesysPortMfc port = new CodesysPortMfc(schema.FunctionBlock, 1) { Name = "Plc", Modul = telegram };
-                CodesysPortConfig config = new CodesysPortConfig();
-                config.Create(3);
+                CodesysPortMfc port = NewPort(6, out SchemaMfc schema, out CodesysPortConfig config);
                 // 251 + 2 bytes fill the first telegram, the DINT goes into the second.
                 config.Items[0].Name = "Text";
                 config.Items[0].DataType = CodesysDataTypes.String;

@@ -189,6 +189,12 @@ namespace Tests.Start
 			Assert.Equal(MessageType.Ok, Exchange(MessageType.SetNetworkConfigurationRequest, stream.ToArray()).Item1);
 			Assert.Contains("address 127.0.0.6", File.ReadAllText(_runtime.NetworkConfigFile));
 			Assert.True(_runtime.Logged("eth0 down skipped, interfaces are not managed"));
+
+			// A static eth0 with all three values, then an active static wlan0 up to the end of the file.
+			File.WriteAllText(_runtime.NetworkConfigFile, "auto eth0\niface eth0 inet static\n      address 127.0.0.7\n      netmask 255.0.0.0\n      gateway 127.0.0.1\niface wlan0 inet static\n      wpa-ssid site\n      address 192.168.43.7\n      netmask 255.255.255.0\n      gateway 192.168.43.1");
+			config = Framework.NetworkManager.ReadConfig();
+			Assert.Equal(7, config.IpDPart);
+			Assert.Equal("192.168.43.7", config.IPAddressWlan);
 		}
 
 		[Fact]

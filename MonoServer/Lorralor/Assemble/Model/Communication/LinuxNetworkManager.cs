@@ -67,8 +67,8 @@ namespace Lorralor.Assemble.Model.Communication
                                     conf.IsDhcpEnabled = row.Contains("dhcp");
                                     if (!conf.IsDhcpEnabled)
                                     {
-                                        row = sr.ReadLine().Trim();
-                                        while (!row.StartsWith(DisableSign))
+                                        row = sr.ReadLine()?.Trim();
+                                        while (row != null && !row.StartsWith(DisableSign) && !row.StartsWith(WlanConfigBegin))
                                         {
                                             if (row.StartsWith(AddressBegin))
                                             {
@@ -85,7 +85,7 @@ namespace Lorralor.Assemble.Model.Communication
                                                 row = row.Remove(0, 8);
                                                 conf.StandardGateway = row.Trim();
                                             }
-                                            row = sr.ReadLine().Trim();
+                                            row = sr.ReadLine()?.Trim();
                                         }
                                     }
                                     else 
@@ -119,7 +119,7 @@ namespace Lorralor.Assemble.Model.Communication
                                         }
                                     }
                                 }
-                                if (row.Contains(WlanConfigBegin))
+                                if (row != null && row.Contains(WlanConfigBegin))
                                 {
                                     if (row.StartsWith(WlanConfigBegin))
                                     {
@@ -130,8 +130,8 @@ namespace Lorralor.Assemble.Model.Communication
                                         conf.IsWlanActive = false;
                                     }
                                     conf.IsDhcpEnabledWlan = row.Contains("dhcp");
-                                    row = sr.ReadLine().Trim();
-                                    while (!row.StartsWith(DisableSign) || row.StartsWith(CommentSign) || row.Contains(WpaSSidBegin) || row.Contains(WpaPskBegin))
+                                    row = sr.ReadLine()?.Trim();
+                                    while (row != null && (!row.StartsWith(DisableSign) || row.StartsWith(CommentSign) || row.Contains(WpaSSidBegin) || row.Contains(WpaPskBegin)))
                                     {
                                         if (row.Contains(WpaSSidBegin))
                                         {
@@ -171,7 +171,7 @@ namespace Lorralor.Assemble.Model.Communication
                                             row = row.Remove(0, 8);
                                             conf.StandardGatewayWlan = row.Trim();
                                         }
-                                        row = sr.ReadLine().Trim();
+                                        row = sr.ReadLine()?.Trim();
                                     }
                                     if (!conf.IsWlanActive && conf.IsDhcpEnabledWlan && string.IsNullOrEmpty(conf.IPAddressWlan))
                                     {

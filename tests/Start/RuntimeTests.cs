@@ -358,7 +358,7 @@ namespace Tests.Start
 		[Fact]
 		public void NetSndSetsTheNamedPortAndCorrectsTheHint()
 		{
-			Assert.Equal(MessageType.Idle, Exchange(MessageType.NetSnd, NetSnd("Setpoint", 0, 7)).Item1);
+			Assert.Equal(MessageType.IdleResponse, Exchange(MessageType.NetSnd, NetSnd("Setpoint", 0, 7)).Item1);
 
 			WithSchemaBehindTheGate(schema =>
 			{

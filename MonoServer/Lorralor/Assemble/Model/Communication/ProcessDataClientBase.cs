@@ -147,14 +147,14 @@ namespace Lorralor.Assemble.Model.Communication
             using(var mss = new MemoryStream(ResponseValue))
                 psNet.DeSerialize(_serializer, mss);
 
-            // When no schema is present or it is not running, the value is discarded. Only Idle is
-            // sent back, so the peer still gets a reply.
+            // When no schema is present or it is not running, the value is discarded. Only
+            // IdleResponse is sent back, so the peer still gets its reply.
             if (Schema == null || !Schema.IsRunning)
             {
                 if (this.Trace || psNet.Trace)
                     MsgMfc.SendTraceMessage(Schema, _myId + ", return Idle.");
 
-                SendData(MessageType.Idle, new byte[0]);
+                SendData(MessageType.IdleResponse, new byte[0]);
                 return;
             }
             if (this.Trace)

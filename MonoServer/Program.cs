@@ -558,8 +558,9 @@ public static partial class ControllerService
 		finally
 		{
 			// Runs even if stopping failed, so the listener is always restarted after a 5-second
-			// pause.
+			// pause. A thread that has run can't be started again, so the listener gets a new one.
 			Thread.Sleep(5000);
+			NetClientThread = new Thread(TcpServer.Start);
 			NetClientThread.Start();
 		}
 	}

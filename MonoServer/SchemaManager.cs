@@ -253,12 +253,12 @@ public static class SchemaManager
 
     public static void writeToFlashThreadforceBytes()
     {
-        WriteToFlash(false);
+        WriteToFlash(true);
     }
 
     public static void writeToFlashThreadonlyWhenModified()
     {
-        WriteToFlash(true);
+        WriteToFlash(false);
     }
 
     public static void WriteToFlash(bool forceWrite)

@@ -382,7 +382,7 @@ namespace MonoServer.Model.PHOENIX
     
     /// <summary>
     /// Waits for the runtime to reach Running, loading and starting the program when needed;
-    /// returns false only on timeout without killWhenFailed. Exceptions are logged and true is
+    /// returns false on timeout without killWhenFailed. Exceptions are logged and false is
     /// returned.
     /// </summary>
     public static bool Start(int loadId, int limit, bool killWhenFailed)
@@ -538,6 +538,7 @@ namespace MonoServer.Model.PHOENIX
       catch (Exception exc)
       {
         LogMfc.DebugExc("ArpSystemModule.Start Exception occurred", exc);
+        return false;
       }
 
       return true;

@@ -261,7 +261,11 @@ namespace Tests.Phoenix
 			{
 				// The modules went into the PLC's I/O configuration and the runtime restarted.
 				string axlDir = projectsDir + "FunktrafoE/arp.io.axl.cpp/";
-				Assert.True(File.Exists(axlDir + "con.xml"));
+				// The manifest lists base.xml and the four module files, each ReadOnly False.
+				var files = System.Xml.Linq.XDocument.Load(axlDir + "con.xml").Root.Elements("file").ToList();
+				Assert.Equal(5, files.Count);
+				Assert.Equal("4.xml", (string)files[4].Attribute("uuid"));
+				Assert.All(files, f => Assert.Equal("False", (string)f.Attribute("ReadOnly")));
 				Assert.Contains("AXL SE CNT1", File.ReadAllText(axlDir + "1.xml"));
 				Assert.Contains("AXL SE AO4", File.ReadAllText(axlDir + "2.xml"));
 				Assert.Contains("AXL F DI8 DO8", File.ReadAllText(axlDir + "3.xml"));

@@ -347,14 +347,13 @@ namespace Lorralor.Assemble.Model.PHOENIX
                     ,new XAttribute("ReadOnly", "False")
                 ));
 
-                // Entries start at count 2 and name files 1 through deviceCount-1, so the file for
-                // the last module is not listed.
-                for (int count = 2; count <= deviceCount; count++)
+                // One entry for each module file, 1 through deviceCount.
+                for (int count = 1; count <= deviceCount; count++)
                 {
                     doc.Root.Add(new XElement("file",
                         new XAttribute("path", "devicedescription.xml")
-                        ,new XAttribute("uuid", (count - 1).ToString() + ".xml")
-                        ,new XAttribute("ReadOnly", count.ToString() + ".xml")
+                        ,new XAttribute("uuid", count.ToString() + ".xml")
+                        ,new XAttribute("ReadOnly", "False")
                     ));
                 }
 

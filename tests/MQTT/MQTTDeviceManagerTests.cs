@@ -62,6 +62,22 @@ namespace Tests.MQTT
         }
 
         [Fact]
+        public void Heartbeat_GoesOnForTheDevicesLeftWhenOneStops()
+        {
+            using var broker = new MqttTestBroker();
+            var ci = broker.Connect("hb2", heartbeatDelay: 2);
+            var hive = MqttTestBroker.Start(new MQTTHiveMQ { SubscribePath = "in", PublishPath = "out", InputProperties = new Dictionary<string, IMQTTIOItem>() }, ci, "site/hb2", "h2");
+            var ara = MqttTestBroker.Start(new MQTTARA(), ci, "site/ara4", "st4");
+            try
+            {
+                ara.SchemaStopping();
+                var hb = broker.WaitFor(t => t == "site/hb2/out", 6000);
+                Assert.Equal("{\"n\":\"Heartbeat\",\"v\":0}", hb.Payload);
+            }
+            finally { hive.Dispose(); }
+        }
+
+        [Fact]
         public void DeadConnection_IsRestartedAndResubscribed()
         {
             using var broker = new MqttTestBroker();

@@ -364,14 +364,14 @@ namespace Velvodor.MQTTBase
         }
         public static bool Stop(IMQTTInputDevice device)
         {
-            // The heartbeat is disarmed for all connections, not just this device's, and is
-            // re-armed only by a later Start.
+            // The heartbeat is disarmed while the device stops, and armed again afterwards while
+            // other devices still run.
+            if (device.Client == null) return false;
             m_HeartBeatTimeoutTimer.Change(-1, -1);
             if (m_mqttClientFactory == null)
             {
                 HeartbeatTimeoutTimer_FunctionCall();
             }
-            if (device.Client == null) return false;
             while (!Monitor.TryEnter(m_locker, 1000))
             {
                 LogMQTT.Debug("Failed TryEnter m_locker (Stop) at state " + m_mqttDeviceManagerState.ToString());
@@ -403,6 +403,11 @@ namespace Velvodor.MQTTBase
             {
                 // The device is always detached from its client, even when removal failed.
                 device.Client = null;
+                if (m_connectionInfos.Exists(info => info.Clients.Exists(c => c.RunningDevices.Count > 0)))
+                {
+                    mqttDeviceManagerTimerStarted = true;
+                    m_HeartBeatTimeoutTimer.Change(1000, -1);
+                }
                 Monitor.Exit(m_locker);
             }
         }

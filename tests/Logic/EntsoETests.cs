@@ -13,7 +13,7 @@ namespace Tests.Logic
 	public class EntsoETests
 	{
 		private const byte CurrentPrice = 0x12, CurrentPercent = 0x13, CurrentRange = 0x14, MinPrice = 0x15, MaxPrice = 0x16,
-			MinPeriod = 0x17, MaxPeriod = 0x18, CurrentPeriod = 0x19, EICCode = 0xFE;
+			MinPeriod = 0x17, MaxPeriod = 0x18, CurrentPeriod = 0x19, FromPeriod = 0x10, NumberOfPeriods = 0x11, EICCode = 0xFE;
 
 		[Fact]
 		public void PricesOfTheAreaFileArePublished()
@@ -52,6 +52,10 @@ namespace Tests.Logic
 				Assert.Equal(60, published.MinutesOfPeriod);
 				Assert.Equal(day.AddHours(1), published.Schedules[1].Timestamp);
 				Assert.Equal(51.0, published.Schedules[1].Value);
+				// A window of the current period alone: its price is both minimum and maximum, at 0 percent.
+				port.FindConnector(FromPeriod).Value = hour;
+				port.FindConnector(NumberOfPeriods).Value = 1;
+				Assert.True(TestSchema.WaitFor(() => port.FindConnector(MaxPrice).Value.Value == 50.0 + hour && port.FindConnector(CurrentPercent).Value.Value == 0, 3000), port.FindConnector(CurrentPercent).Value.ToString());
 				// An area code that is not known is put back.
 				PortConnector eic = port.FindConnector(EICCode);
 				eic.Value = new DoubleN("10XX-UNKNOWN----");

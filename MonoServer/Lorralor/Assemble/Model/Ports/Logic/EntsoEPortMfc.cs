@@ -706,10 +706,9 @@ namespace Lorralor.Assemble.Model.Ports.Logic
 
                 if (CurrentPrice.Value.HasValue)
                 {
-                    // When all prices in the window are equal, dblMax - dblMin is zero and the
-                    // double division yields NaN or infinity instead of an exception. Example: min
+                    // When all prices in the window are equal, the percent is 0. Example: min
                     // 5, max 15, current 8 gives (8 - 5) / 10 * 100 = 30.
-                    double percent = (CurrentPrice.Value.Value - dblMin) / (dblMax - dblMin) * 100;
+                    double percent = dblMax > dblMin ? (CurrentPrice.Value.Value - dblMin) / (dblMax - dblMin) * 100 : 0;
                     CurrentPercent.Value = percent;
 
                     // Range reagiert auf beide Limits per Definition

@@ -445,13 +445,13 @@ namespace Lorralor.Assemble.Model.Common
         }
 
         /// <summary>
-        /// Result for a skipped connect
+        /// Result for a skipped connect, a new one each time, as Add changes the result it adds to
         /// </summary>
         public static ResultInfo ConnectSkipped
         {
             get
             {
-                return skipResult;
+                return new ResultInfo(SystemMessageId.ConnectSkipped);
             }
         }
 
@@ -460,10 +460,6 @@ namespace Lorralor.Assemble.Model.Common
         /// is not treated as OK.
         /// </summary>
         private static ResultInfo okResult = new ResultInfo(SystemMessageId.None);
-        /// <summary>
-        /// Shared by all callers, so adding sub results to it changes it for every later user.
-        /// </summary>
-        private static ResultInfo skipResult = new ResultInfo(SystemMessageId.ConnectSkipped);
         #endregion
 
 

@@ -221,9 +221,8 @@ namespace Lorralor.Assemble.Model.Common
     /// <param name="index">发生变化的数据索引。</param>
     private void OnValueChanged(int index)
     {
-      // Handlers receive the new value, not its index.
       if (DataChangedEvent != null && eventKeys.ContainsKey(index))
-        DataChangedEvent(data[index]);
+        DataChangedEvent(index);
     }
   }
 }

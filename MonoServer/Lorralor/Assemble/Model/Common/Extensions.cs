@@ -82,7 +82,7 @@ namespace Lorralor.Assemble.Model.Common
     }
 
     /// <summary>Reads the whole content of the stream into a new array.</summary>
-    public static byte[] GetBuffer(this MemoryStream stream)
+    public static byte[] GetBufferCopy(this MemoryStream stream)
     {
       byte[] buffer = new byte[stream.Length];
       // Reads from the start regardless of the current Position and leaves Position at the end.

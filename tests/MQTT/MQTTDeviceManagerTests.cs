@@ -71,7 +71,9 @@ namespace Tests.MQTT
             try
             {
                 ara.SchemaStopping();
-                var hb = broker.WaitFor(t => t == "site/hb2/out", 6000);
+                Tick(false);
+                Tick(false);
+                var hb = broker.WaitFor(t => t == "site/hb2/out");
                 Assert.Equal("{\"n\":\"Heartbeat\",\"v\":0}", hb.Payload);
             }
             finally { hive.Dispose(); }

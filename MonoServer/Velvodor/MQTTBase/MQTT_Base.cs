@@ -131,8 +131,8 @@ namespace Velvodor.MQTTBase
             {
                 // The timer is one-shot (period -1) and is re-armed here in a finally block, so
                 // the next check is scheduled one second later even when the lock could not be
-                // taken or a restart threw. Stop disarms it first, so a tick already running can
-                // re-arm it after Stop returns.
+                // taken or a restart threw. Stop disarms it when the last device stops, so a tick
+                // already running can re-arm it after Stop returns.
                 m_HeartBeatTimeoutTimer.Change(1000, -1);
             }
         }
@@ -364,21 +364,18 @@ namespace Velvodor.MQTTBase
         }
         public static bool Stop(IMQTTInputDevice device)
         {
-            // The heartbeat is disarmed while the device stops, and armed again afterwards while
-            // other devices still run.
-            if (device.Client == null) return false;
-            m_HeartBeatTimeoutTimer.Change(-1, -1);
+            // The heartbeat is disarmed only when no other device still runs.
             if (m_mqttClientFactory == null)
             {
                 HeartbeatTimeoutTimer_FunctionCall();
             }
+            if (device.Client == null) return false;
             while (!Monitor.TryEnter(m_locker, 1000))
             {
                 LogMQTT.Debug("Failed TryEnter m_locker (Stop) at state " + m_mqttDeviceManagerState.ToString());
             }
             try
             {
-                mqttDeviceManagerTimerStarted = false;
                 m_mqttDeviceManagerState = 9;
                 device.StatusInfo = "Stopping client (unsubscribing, stopping connection, etc)!";
                 MQTT_ClientBase client = device.Client;
@@ -403,10 +400,10 @@ namespace Velvodor.MQTTBase
             {
                 // The device is always detached from its client, even when removal failed.
                 device.Client = null;
-                if (m_connectionInfos.Exists(info => info.Clients.Exists(c => c.RunningDevices.Count > 0)))
+                if (!m_connectionInfos.Exists(info => info.Clients.Exists(c => c.RunningDevices.Count > 0)))
                 {
-                    mqttDeviceManagerTimerStarted = true;
-                    m_HeartBeatTimeoutTimer.Change(1000, -1);
+                    mqttDeviceManagerTimerStarted = false;
+                    m_HeartBeatTimeoutTimer.Change(-1, -1);
                 }
                 Monitor.Exit(m_locker);
             }
